@@ -16,38 +16,38 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
     /// <summary>
     /// Release the locks when the action failed.
     /// </summary>
-    /// <param name="ibo">OperationContext</param>
-    public override void OnActionFailed(OperationContext ibo)
+    /// <param name="action">OperationContext</param>
+    public override void OnActionFailed(OperationContext action)
     {
         // A separate connection context is opened and disposed just to release the locks.
-        using (var connection = CreateSessionContext(ibo))
+        using (var connection = CreateSessionContext(action))
         {
-            ReleaseLocks(ibo, connection);
+            ReleaseLocks(action, connection);
         }
     }
 
     /// <summary>
     /// Release the named lock or unlock the tables.
     /// </summary>
-    /// <param name="ibo">OperationContext</param>
+    /// <param name="action">OperationContext</param>
     /// <param name="connection">Connection</param>
-    public void ReleaseLocks(OperationContext ibo, DisposableConnectionBase connection)
+    public void ReleaseLocks(OperationContext action, DisposableConnectionBase connection)
     {
         using (var cm = connection.Connection.CreateCommand())
         {
-            cm.CommandTimeout = ibo.BulkOperation.context.CommandTimeout;
-            cm.Transaction = ibo.Transaction;
+            cm.CommandTimeout = action.BulkOperation.context.CommandTimeout;
+            cm.Transaction = action.Transaction;
 
             // When a named lock is used, only RELEASE_LOCK is attempted, and the method returns
             // without issuing UNLOCK TABLES. The result is selected into a session variable so
             // that nothing is returned to the caller.
-            if (ibo.UseNamedLock.Value)
+            if (action.UseNamedLock.Value)
             {
                 try
                 {
                     var lockName = cm.CreateParameter();
                     lockName.ParameterName = "@zzz_LockName";
-                    lockName.Value = (object)ibo.LockName ?? DBNull.Value;
+                    lockName.Value = (object)action.LockName ?? DBNull.Value;
                     cm.Parameters.Add(lockName);
                     cm.CommandText = "SELECT RELEASE_LOCK(@zzz_LockName) into @ZZZ_notPrint2;";
                     cm.ExecuteNonQuery();
@@ -213,11 +213,11 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
     /// <summary>
     /// Returns the connection used by the session.
     /// </summary>
-    /// <param name="ibo">OperationContext</param>
+    /// <param name="action">OperationContext</param>
     /// <returns>The connection.</returns>
-    public override DisposableConnectionBase CreateSessionContext(OperationContext ibo)
+    public override DisposableConnectionBase CreateSessionContext(OperationContext action)
     {
-        return new ProviderConnectionOpener(ibo.BulkOperation);
+        return new ProviderConnectionOpener(action.BulkOperation);
     }
 
     /// <summary>
@@ -304,9 +304,9 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
     /// <summary>
     /// Copy the inserted values of the output into the entities.
     /// </summary>
-    /// <param name="ibo">OperationContext</param>
+    /// <param name="action">OperationContext</param>
     /// <param name="ds">DataSet</param>
-    internal void ApplyInsertedValues(OperationContext ibo, DataSet ds)
+    internal void ApplyInsertedValues(OperationContext action, DataSet ds)
     {
         DataRow row1;
 
@@ -320,11 +320,11 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
         {
             DataTable dtAll = new();
             // With index tracking on, CurrentTable is rebuilt as a list of every index seen, from
-            // the first table and from each INSERT row. It is exposed through ibo, not read here.
-            if (ibo.BulkOperation.context.UseIndexTracking)
+            // the first table and from each INSERT row. It is exposed through action, not read here.
+            if (action.BulkOperation.context.UseIndexTracking)
             {
                 dtAll.Columns.Add(new DataColumn("ZZZ_Index"));
-                ibo.ResultTable = dtAll;
+                action.ResultTable = dtAll;
                 foreach (DataRow drAll in ds.Tables[0].Rows)
                 {
                     var index = Convert.ToInt32(drAll["ZZZ_Index"]);
@@ -336,7 +336,7 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
 
             var indexToInsert = new HashSet<int>();
 
-            for (var index = ibo.StartIndex; index <= ibo.EndIndex; index++)
+            for (var index = action.StartIndex; index <= action.EndIndex; index++)
             {
                 indexToInsert.Add(index);
             }
@@ -348,7 +348,7 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
                 {
                     drData.Add(dr);
 
-                    if (ibo.BulkOperation.context.UseIndexTracking)
+                    if (action.BulkOperation.context.UseIndexTracking)
                     {
                         var index = Convert.ToInt32(dr["ZZZ_Index"]);
 
@@ -362,10 +362,10 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
                     var index = Convert.ToInt32(dr["ZZZ_Index"]);
                     indexToInsert.Remove(index);
 
-                    foreach (var columnMapping in ibo.BulkOperation.context.OutputMappings)
+                    foreach (var columnMapping in action.BulkOperation.context.OutputMappings)
                     {
                         var value = dr[columnMapping.Name + "_zzzinserted"];
-                        ibo.Source.SetValue(index, columnMapping.Accessor, value);
+                        action.Source.SetValue(index, columnMapping.Accessor, value);
                     }
                 }
             }
@@ -386,24 +386,24 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
                     DataRow dr = drData[i];
                     var index = indexOf[i];
 
-                    foreach (var columnMapping in ibo.BulkOperation.context.OutputMappings)
+                    foreach (var columnMapping in action.BulkOperation.context.OutputMappings)
                     {
                         var value = dr[columnMapping.Name + "_zzzinserted"];
-                        ibo.Source.SetValue(index, columnMapping.Accessor, value);
+                        action.Source.SetValue(index, columnMapping.Accessor, value);
                     }
                 }
             }
         }
         else
         {
-            if (ibo.BulkOperation.context.UseIndexTracking)
+            if (action.BulkOperation.context.UseIndexTracking)
             {
-                ibo.ResultTable = dtData;
+                action.ResultTable = dtData;
                 // For an update that returned two tables, the first table is the one exposed as
                 // CurrentTable, not the data table.
-                if (ds.Tables.Count == 2 && ibo.BulkOperation.ActionType == BulkOperationActionType.Update)
+                if (ds.Tables.Count == 2 && action.BulkOperation.ActionType == BulkOperationActionType.Update)
                 {
-                    ibo.ResultTable = ds.Tables[0];
+                    action.ResultTable = ds.Tables[0];
                 }
             }
 
@@ -416,22 +416,22 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
                     // Outside a merge, an INSERT row is mapped by its position in the output. Row
                     // i goes to entity FirstIndex + i, so the output order must match the batch
                     // order. UPDATE rows instead carry their own ZZZ_Index.
-                    var index = ibo.StartIndex + i;
+                    var index = action.StartIndex + i;
 
-                    foreach (var columnMapping in ibo.BulkOperation.context.OutputMappings)
+                    foreach (var columnMapping in action.BulkOperation.context.OutputMappings)
                     {
                         var value = row1[columnMapping.Name + "_zzzinserted"];
-                        ibo.Source.SetValue(index, columnMapping.Accessor, value);
+                        action.Source.SetValue(index, columnMapping.Accessor, value);
                     }
                 }
                 else if (row1["$action"].ToString() == "UPDATE")
                 {
                     var index = Convert.ToInt32(row1["ZZZ_Index"]);
 
-                    foreach (var columnMapping in ibo.BulkOperation.context.OutputMappings)
+                    foreach (var columnMapping in action.BulkOperation.context.OutputMappings)
                     {
                         var value = row1[columnMapping.Name + "_zzzinserted"];
-                        ibo.Source.SetValue(index, columnMapping.Accessor, value);
+                        action.Source.SetValue(index, columnMapping.Accessor, value);
                     }
                 }
             }
@@ -441,42 +441,42 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
     /// <summary>
     /// Prepare the delete command.
     /// </summary>
-    /// <param name="ibo">OperationContext</param>
+    /// <param name="action">OperationContext</param>
     /// <param name="cm">Command</param>
-    public override void PrepareDeleteCommand(OperationContext ibo, DbCommand cm)
+    public override void PrepareDeleteCommand(OperationContext action, DbCommand cm)
     {
-        ActionHandlers.AppendDeleteCommand(ibo, cm);
+        ActionHandlers.AppendDeleteCommand(action, cm);
     }
 
     /// <summary>
     /// Bind the delete parameters.
     /// </summary>
-    /// <param name="ibo">OperationContext</param>
+    /// <param name="action">OperationContext</param>
     /// <param name="cm">Command</param>
-    public override void BindDeleteParameters(OperationContext ibo, DbCommand cm)
+    public override void BindDeleteParameters(OperationContext action, DbCommand cm)
     {
         // The delete binding goes to the builder's merge binder.
-        ActionHandlers.BindMergeParameters(ibo, cm);
+        ActionHandlers.BindMergeParameters(action, cm);
     }
 
     /// <summary>
     /// Execute the delete command.
     /// </summary>
-    /// <param name="ibo">OperationContext</param>
+    /// <param name="action">OperationContext</param>
     /// <param name="cm">Command</param>
-    public override void AfterDeleteCommand(OperationContext ibo, DbCommand cm)
+    public override void AfterDeleteCommand(OperationContext action, DbCommand cm)
     {
         // For a Delete, output values are only read back when index tracking is on. Audit alone
         // still forces the result set to be read.
-        var hasOutput = ibo.BulkOperation.context.OutputMappings.Count > 0 && (ibo.BulkOperation.ActionType != BulkOperationActionType.Delete || ibo.BulkOperation.context.UseIndexTracking);
+        var hasOutput = action.BulkOperation.context.OutputMappings.Count > 0 && (action.BulkOperation.ActionType != BulkOperationActionType.Delete || action.BulkOperation.context.UseIndexTracking);
 
-        if (ibo.BulkOperation.UseAudit || hasOutput)
+        if (action.BulkOperation.UseAudit || hasOutput)
         {
-            DataSet? ds = ExecuteDataSet(cm, ibo.BulkOperation);
+            DataSet? ds = ExecuteDataSet(cm, action.BulkOperation);
 
-            if (ibo.BulkOperation.UseAudit)
+            if (action.BulkOperation.UseAudit)
             {
-                CreateAuditEntries(ibo.BulkOperation, ds);
+                CreateAuditEntries(action.BulkOperation, ds);
             }
 
             if (!hasOutput)
@@ -486,116 +486,116 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
 
             // The last table is renamed to the action type so that ApplyInsertedValues can tell a
             // Merge result from the others.
-            ds.Tables[ds.Tables.Count - 1].TableName = ibo.BulkOperation.ActionType.ToString();
-            ApplyInsertedValues(ibo, ds);
+            ds.Tables[ds.Tables.Count - 1].TableName = action.BulkOperation.ActionType.ToString();
+            ApplyInsertedValues(action, ds);
             return;
         }
 
-        ExecuteCommand(cm, ibo.BulkOperation);
+        ExecuteCommand(cm, action.BulkOperation);
     }
 
     /// <summary>
     /// Prepare the insert command.
     /// </summary>
-    /// <param name="ibo">OperationContext</param>
+    /// <param name="action">OperationContext</param>
     /// <param name="cm">Command</param>
-    public override void PrepareInsertCommand(OperationContext ibo, DbCommand cm)
+    public override void PrepareInsertCommand(OperationContext action, DbCommand cm)
     {
-        ActionHandlers.AppendInsertCommand(ibo, cm);
+        ActionHandlers.AppendInsertCommand(action, cm);
     }
 
     /// <summary>
     /// Bind the insert parameters.
     /// </summary>
-    /// <param name="ibo">OperationContext</param>
+    /// <param name="action">OperationContext</param>
     /// <param name="cm">Command</param>
-    public override void BindInsertParameters(OperationContext ibo, DbCommand cm)
+    public override void BindInsertParameters(OperationContext action, DbCommand cm)
     {
         // The insert binding goes to the builder's update binder.
-        ActionHandlers.BindUpdateParameters(ibo, cm);
+        ActionHandlers.BindUpdateParameters(action, cm);
     }
 
     /// <summary>
     /// Execute the insert command.
     /// </summary>
-    /// <param name="ibo">OperationContext</param>
+    /// <param name="action">OperationContext</param>
     /// <param name="cm">Command</param>
-    public override void AfterInsertCommand(OperationContext ibo, DbCommand cm)
+    public override void AfterInsertCommand(OperationContext action, DbCommand cm)
     {
         // The condition reads as audit, or (output mappings and not a Delete), because && binds
         // tighter than ||.
-        if (ibo.BulkOperation.UseAudit || ibo.BulkOperation.context.OutputMappings.Count > 0 && ibo.BulkOperation.ActionType != BulkOperationActionType.Delete)
+        if (action.BulkOperation.UseAudit || action.BulkOperation.context.OutputMappings.Count > 0 && action.BulkOperation.ActionType != BulkOperationActionType.Delete)
         {
-            DataSet? ds = ExecuteDataSet(cm, ibo.BulkOperation);
+            DataSet? ds = ExecuteDataSet(cm, action.BulkOperation);
 
-            if (ibo.BulkOperation.UseAudit)
+            if (action.BulkOperation.UseAudit)
             {
-                CreateAuditEntries(ibo.BulkOperation, ds);
+                CreateAuditEntries(action.BulkOperation, ds);
             }
 
             // When only audit was needed, the values are never copied back.
-            if (ibo.BulkOperation.context.OutputMappings.Count <= 0 || ibo.BulkOperation.ActionType == BulkOperationActionType.Delete)
+            if (action.BulkOperation.context.OutputMappings.Count <= 0 || action.BulkOperation.ActionType == BulkOperationActionType.Delete)
             {
                 return;
             }
 
-            ds.Tables[ds.Tables.Count - 1].TableName = ibo.BulkOperation.ActionType.ToString();
-            ApplyInsertedValues(ibo, ds);
+            ds.Tables[ds.Tables.Count - 1].TableName = action.BulkOperation.ActionType.ToString();
+            ApplyInsertedValues(action, ds);
             return;
         }
 
-        ExecuteCommand(cm, ibo.BulkOperation);
+        ExecuteCommand(cm, action.BulkOperation);
     }
 
     /// <summary>
     /// Prepare the merge command.
     /// </summary>
-    /// <param name="ibo">OperationContext</param>
+    /// <param name="action">OperationContext</param>
     /// <param name="cm">Command</param>
-    public override void PrepareMergeCommand(OperationContext ibo, DbCommand cm)
+    public override void PrepareMergeCommand(OperationContext action, DbCommand cm)
     {
-        ActionHandlers.AppendMergeCommand(ibo, cm);
+        ActionHandlers.AppendMergeCommand(action, cm);
     }
 
     /// <summary>
     /// Bind the merge parameters.
     /// </summary>
-    /// <param name="ibo">OperationContext</param>
+    /// <param name="action">OperationContext</param>
     /// <param name="cm">Command</param>
-    public override void BindMergeParameters(OperationContext ibo, DbCommand cm)
+    public override void BindMergeParameters(OperationContext action, DbCommand cm)
     {
         // The merge binding goes to the builder's insert binder.
-        ActionHandlers.BindInsertParameters(ibo, cm);
+        ActionHandlers.BindInsertParameters(action, cm);
     }
 
     /// <summary>
     /// Execute the merge command.
     /// </summary>
-    /// <param name="ibo">OperationContext</param>
+    /// <param name="action">OperationContext</param>
     /// <param name="cm">Command</param>
-    public override void AfterMergeCommand(OperationContext ibo, DbCommand cm)
+    public override void AfterMergeCommand(OperationContext action, DbCommand cm)
     {
         // A synchronize batch with no incoming rows (LastIndex of -1 or less) has nothing to
         // execute or reconcile, so it returns before running the command.
-        if (ibo.BulkOperation.ActionType == BulkOperationActionType.Synchronize && ibo.EndIndex <= -1)
+        if (action.BulkOperation.ActionType == BulkOperationActionType.Synchronize && action.EndIndex <= -1)
         {
             return;
         }
 
-        if (ibo.BulkOperation.UseAudit || ibo.BulkOperation.context.OutputMappings.Count > 0 && ibo.BulkOperation.ActionType != BulkOperationActionType.Delete)
+        if (action.BulkOperation.UseAudit || action.BulkOperation.context.OutputMappings.Count > 0 && action.BulkOperation.ActionType != BulkOperationActionType.Delete)
         {
-            DataSet? ds = ExecuteDataSet(cm, ibo.BulkOperation);
+            DataSet? ds = ExecuteDataSet(cm, action.BulkOperation);
 
-            var hasOutput = ibo.BulkOperation.context.OutputMappings.Count > 0;
-            var needIndex = ibo.BulkOperation.UseAudit || ibo.BulkOperation.context.UseIndexTracking;
+            var hasOutput = action.BulkOperation.context.OutputMappings.Count > 0;
+            var needIndex = action.BulkOperation.UseAudit || action.BulkOperation.context.UseIndexTracking;
             // Change tracking counts as on when there is no permanent merge table, or when the
             // permanent tracking flag is explicitly true.
-            var changeTrackingEnabled = ibo.BulkOperation.context.DestinationTable.IdentityColumn == null
-                                        || (ibo.IsSingleKeyMatch.HasValue && ibo.IsSingleKeyMatch.Value);
+            var changeTrackingEnabled = action.BulkOperation.context.DestinationTable.IdentityColumn == null
+                                        || (action.IsSingleKeyMatch.HasValue && action.IsSingleKeyMatch.Value);
 
             var importOutput = false;
 
-            if ((needIndex || (hasOutput && ibo.BulkOperation.OutputInsertedOnly)) && changeTrackingEnabled)
+            if ((needIndex || (hasOutput && action.BulkOperation.OutputInsertedOnly)) && changeTrackingEnabled)
             {
                 // The last two tables are expected to be the changed-rows table and the output
                 // table, in that order. The whole branch depends on that layout of the result set.
@@ -633,7 +633,7 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
                 // When only inserted values are wanted, UPDATE rows are collected first and
                 // removed afterwards. Removing them while indexing through Rows would shift later
                 // rows and skip some.
-                if (ibo.BulkOperation.OutputInsertedOnly)
+                if (action.BulkOperation.OutputInsertedOnly)
                 {
                     List<DataRow> updatedRows = new();
                     for (var i = 0; i < mergeOutputTable.Rows.Count; i++)
@@ -680,35 +680,35 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
                 }
             }
 
-            if (ibo.BulkOperation.UseAudit)
+            if (action.BulkOperation.UseAudit)
             {
-                CreateAuditEntries(ibo.BulkOperation, ds);
+                CreateAuditEntries(action.BulkOperation, ds);
             }
 
-            if (ibo.BulkOperation.context.OutputMappings.Count > 0 && ibo.BulkOperation.ActionType != BulkOperationActionType.Delete)
+            if (action.BulkOperation.context.OutputMappings.Count > 0 && action.BulkOperation.ActionType != BulkOperationActionType.Delete)
             {
-                ds.Tables[ds.Tables.Count - 1].TableName = ibo.BulkOperation.ActionType.ToString();
-                ApplyInsertedValues(ibo, ds);
+                ds.Tables[ds.Tables.Count - 1].TableName = action.BulkOperation.ActionType.ToString();
+                ApplyInsertedValues(action, ds);
                 return;
             }
         }
         else
         {
-            ExecuteCommand(cm, ibo.BulkOperation);
+            ExecuteCommand(cm, action.BulkOperation);
         }
     }
 
     /// <summary>
     /// Create the key tables and load the destination keys.
     /// </summary>
-    /// <param name="ibo">OperationContext</param>
-    public override void OnActionStarting(OperationContext ibo)
+    /// <param name="action">OperationContext</param>
+    public override void OnActionStarting(OperationContext action)
     {
-        var use_subset = ibo.BulkOperation.context.SubsetKeyMappings.Count > 0;
+        var use_subset = action.BulkOperation.context.SubsetKeyMappings.Count > 0;
 
         var outputTable = new DataTable();
-        ibo.SourceTable = outputTable;
-        foreach (var destinationColumn in ibo.BulkOperation.context.PrimaryKeyColumns)
+        action.SourceTable = outputTable;
+        foreach (var destinationColumn in action.BulkOperation.context.PrimaryKeyColumns)
         {
             outputTable.Columns.Add(destinationColumn.DestinationName);
         }
@@ -716,14 +716,14 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
         if (use_subset)
         {
             var outputTableFull = new DataTable();
-            foreach (var destinationColumn in ibo.BulkOperation.context.SubsetKeyMappings)
+            foreach (var destinationColumn in action.BulkOperation.context.SubsetKeyMappings)
             {
                 // The subset columns are prefixed so that they cannot collide with primary key
                 // columns in the same row.
                 outputTableFull.Columns.Add(BulkTableProvider.SubsetPrefix + destinationColumn.Name);
             }
 
-            ibo.SubsetTable = outputTableFull;
+            action.SubsetTable = outputTableFull;
         }
 
         // This loads the distinct destination keys, plus subset columns when present, optionally
@@ -731,40 +731,40 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
         // against the keys in LocalTable.
         var sql = "SELECT DISTINCT @(Model.PrimaryKeys) FROM @(Model.DestinationTable) AS DestinationTable @(Model.DestinationTableFilterFormula)";
 
-        var sqlSelectColumns = string.Join(", ", ibo.BulkOperation.context.PrimaryKeyColumns.Select(i => i.DestinationName));
+        var sqlSelectColumns = string.Join(", ", action.BulkOperation.context.PrimaryKeyColumns.Select(i => i.DestinationName));
         if (use_subset)
         {
-            sqlSelectColumns += ", " + string.Join(", ", ibo.BulkOperation.context.SubsetKeyMappings.Select(i => i.DestinationName + " AS " + BulkTableProvider.SubsetPrefix + i.Name));
+            sqlSelectColumns += ", " + string.Join(", ", action.BulkOperation.context.SubsetKeyMappings.Select(i => i.DestinationName + " AS " + BulkTableProvider.SubsetPrefix + i.Name));
         }
 
         // The filter formula is spliced into the SQL text unchanged, after WHERE.
-        var sqlFilter = string.IsNullOrEmpty(ibo.BulkOperation.SynchronizeDeleteDestinationTableFilterFormula) ? "" : "WHERE " + ibo.BulkOperation.SynchronizeDeleteDestinationTableFilterFormula;
+        var sqlFilter = string.IsNullOrEmpty(action.BulkOperation.SynchronizeDeleteDestinationTableFilterFormula) ? "" : "WHERE " + action.BulkOperation.SynchronizeDeleteDestinationTableFilterFormula;
 
-        sql = sql.Replace("@(Model.PrimaryKeys)", sqlSelectColumns).Replace("@(Model.DestinationTable)", ibo.BulkOperation.context.DestinationTableName).Replace("@(Model.DestinationTableFilterFormula)", sqlFilter);
+        sql = sql.Replace("@(Model.PrimaryKeys)", sqlSelectColumns).Replace("@(Model.DestinationTable)", action.BulkOperation.context.DestinationTableName).Replace("@(Model.DestinationTableFilterFormula)", sqlFilter);
 
-        var cm = ibo.ConnectionScope.Connection.CreateCommand();
-        cm.CommandTimeout = ibo.BulkOperation.context.CommandTimeout;
+        var cm = action.ConnectionScope.Connection.CreateCommand();
+        cm.CommandTimeout = action.BulkOperation.context.CommandTimeout;
         cm.CommandText = sql;
-        cm.Transaction = ibo.Transaction;
+        cm.Transaction = action.Transaction;
 
-        DataTable? dt = ExecuteDataTable(cm, ibo.BulkOperation);
-        ibo.DestinationTable = dt;
+        DataTable? dt = ExecuteDataTable(cm, action.BulkOperation);
+        action.DestinationTable = dt;
     }
 
     /// <summary>
     /// Delete or soft delete the destination rows that are not in the source.
     /// </summary>
-    /// <param name="ibo">OperationContext</param>
-    public override void OnSynchronizeCompleted(OperationContext ibo)
+    /// <param name="action">OperationContext</param>
+    public override void OnSynchronizeCompleted(OperationContext action)
     {
-        DataTable localTable = (DataTable)ibo.SourceTable;
-        DataTable permanentTable = (DataTable)ibo.DestinationTable;
+        DataTable localTable = (DataTable)action.SourceTable;
+        DataTable permanentTable = (DataTable)action.DestinationTable;
         DataTable? subsetTable = null;
 
-        var filterOnSubset = ibo.BulkOperation.context.SubsetKeyMappings.Count > 0;
+        var filterOnSubset = action.BulkOperation.context.SubsetKeyMappings.Count > 0;
         if (filterOnSubset)
         {
-            subsetTable = (DataTable)ibo.SubsetTable;
+            subsetTable = (DataTable)action.SubsetTable;
         }
 
         // Destination rows are keyed by their column values joined with ";zzz;". NULL becomes "".
@@ -781,7 +781,7 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
                     // With a subset, the destination key is built only from the subset columns,
                     // while the source key at 724 uses every LocalTable column. The two keys match
                     // only when those columns line up in order.
-                    if (filterOnSubset && !ibo.BulkOperation.context.SubsetKeyMappings.Select(x => BulkTableProvider.SubsetPrefix + x.Name).Contains(col.ColumnName, StringComparer.OrdinalIgnoreCase))
+                    if (filterOnSubset && !action.BulkOperation.context.SubsetKeyMappings.Select(x => BulkTableProvider.SubsetPrefix + x.Name).Contains(col.ColumnName, StringComparer.OrdinalIgnoreCase))
                     {
                         continue;
                     }
@@ -831,7 +831,7 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
                     var values = new List<string>();
                     foreach (DataColumn col in permanentTable.Columns)
                     {
-                        if (ibo.BulkOperation.context.SubsetKeyMappings.Select(x => BulkTableProvider.SubsetPrefix + x.Name).Contains(col.ColumnName, StringComparer.OrdinalIgnoreCase))
+                        if (action.BulkOperation.context.SubsetKeyMappings.Select(x => BulkTableProvider.SubsetPrefix + x.Name).Contains(col.ColumnName, StringComparer.OrdinalIgnoreCase))
                         {
                             values.Add(row[col] != DBNull.Value ? row[col].ToString() : "");
                         }
@@ -884,47 +884,47 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
         // A non-empty soft delete formula turns the removal into a bulk update flagged as a soft
         // delete, and the hard delete is skipped. Audit, rows-affected results, log dump and log
         // are shared with the parent operation so that their totals accumulate.
-        if (!string.IsNullOrEmpty(ibo.BulkOperation.SynchronizeSoftDeleteFormula))
+        if (!string.IsNullOrEmpty(action.BulkOperation.SynchronizeSoftDeleteFormula))
         {
             var ibodelete = new BulkOperation
             {
-                Transaction = ibo.Transaction,
-                DestinationTableName = ibo.BulkOperation.context.DestinationTableName,
-                BatchSize = ibo.BulkOperation.BatchSize,
+                Transaction = action.Transaction,
+                DestinationTableName = action.BulkOperation.context.DestinationTableName,
+                BatchSize = action.BulkOperation.BatchSize,
                 DataSource = rowsToDelete,
-                Connection = ibo.ConnectionScope.Connection,
-                SynchronizeSoftDeleteFormula = ibo.BulkOperation.SynchronizeSoftDeleteFormula,
+                Connection = action.ConnectionScope.Connection,
+                SynchronizeSoftDeleteFormula = action.BulkOperation.SynchronizeSoftDeleteFormula,
                 InternalOptions =
                 {
                     IsBulkUpdateFromSynchronizeSoftDelete = true
                 }
             };
 
-            if (ibo.BulkOperation.UseAudit)
+            if (action.BulkOperation.UseAudit)
             {
                 ibodelete.UseAudit = true;
-                ibodelete.AuditEntries = ibo.BulkOperation.AuditEntries;
+                ibodelete.AuditEntries = action.BulkOperation.AuditEntries;
             }
-            if (ibo.BulkOperation.UseRowsAffected)
+            if (action.BulkOperation.UseRowsAffected)
             {
                 ibodelete.UseRowsAffected = true;
-                ibodelete.ResultInfo = ibo.BulkOperation.ResultInfo;
+                ibodelete.ResultInfo = action.BulkOperation.ResultInfo;
             }
-            if (ibo.BulkOperation.NotificationsEnabled)
+            if (action.BulkOperation.NotificationsEnabled)
             {
                 ibodelete.NotificationsEnabled = true;
-                ibodelete._internalExecutionPerformedStringBuilder = ibo.BulkOperation._internalExecutionPerformedStringBuilder;
+                ibodelete._internalExecutionPerformedStringBuilder = action.BulkOperation._internalExecutionPerformedStringBuilder;
             }
-            if (ibo.BulkOperation.ProgressHandler != null)
+            if (action.BulkOperation.ProgressHandler != null)
             {
-                ibodelete.ProgressHandler = ibo.BulkOperation.ProgressHandler;
+                ibodelete.ProgressHandler = action.BulkOperation.ProgressHandler;
             }
 
             // The child operation is keyed on the destination table's columns. With a subset, only
             // the subset columns are used.
             foreach (DataColumn col in permanentTable.Columns)
             {
-                if (filterOnSubset && !ibo.BulkOperation.context.SubsetKeyMappings.Select(x => BulkTableProvider.SubsetPrefix + x.Name).Contains(col.ColumnName, StringComparer.OrdinalIgnoreCase))
+                if (filterOnSubset && !action.BulkOperation.context.SubsetKeyMappings.Select(x => BulkTableProvider.SubsetPrefix + x.Name).Contains(col.ColumnName, StringComparer.OrdinalIgnoreCase))
                 {
                     continue;
                 }
@@ -939,40 +939,40 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
 
         var bo = new BulkOperation()
         {
-            Transaction = ibo.Transaction,
-            DestinationTableName = ibo.BulkOperation.context.DestinationTableName,
-            BatchSize = ibo.BulkOperation.BatchSize,
+            Transaction = action.Transaction,
+            DestinationTableName = action.BulkOperation.context.DestinationTableName,
+            BatchSize = action.BulkOperation.BatchSize,
             DataSource = rowsToDelete,
-            Connection = ibo.ConnectionScope.Connection,
+            Connection = action.ConnectionScope.Connection,
         };
 
-        if (ibo.BulkOperation.UseAudit)
+        if (action.BulkOperation.UseAudit)
         {
             bo.UseAudit = true;
-            bo.AuditEntries = ibo.BulkOperation.AuditEntries;
+            bo.AuditEntries = action.BulkOperation.AuditEntries;
         }
 
-        if (ibo.BulkOperation.UseRowsAffected)
+        if (action.BulkOperation.UseRowsAffected)
         {
             bo.UseRowsAffected = true;
-            bo.ResultInfo = ibo.BulkOperation.ResultInfo;
+            bo.ResultInfo = action.BulkOperation.ResultInfo;
         }
 
-        if (ibo.BulkOperation.NotificationsEnabled)
+        if (action.BulkOperation.NotificationsEnabled)
         {
             bo.NotificationsEnabled = true;
-            bo._internalExecutionPerformedStringBuilder = ibo.BulkOperation._internalExecutionPerformedStringBuilder;
+            bo._internalExecutionPerformedStringBuilder = action.BulkOperation._internalExecutionPerformedStringBuilder;
         }
 
-        if (ibo.BulkOperation.ProgressHandler != null)
+        if (action.BulkOperation.ProgressHandler != null)
         {
-            bo.ProgressHandler = ibo.BulkOperation.ProgressHandler;
+            bo.ProgressHandler = action.BulkOperation.ProgressHandler;
         }
 
         // The same key-column rule applies to the hard delete.
         foreach (DataColumn col in permanentTable.Columns)
         {
-            if (filterOnSubset && !ibo.BulkOperation.context.SubsetKeyMappings.Select(x => BulkTableProvider.SubsetPrefix + x.Name).Contains(col.ColumnName, StringComparer.OrdinalIgnoreCase))
+            if (filterOnSubset && !action.BulkOperation.context.SubsetKeyMappings.Select(x => BulkTableProvider.SubsetPrefix + x.Name).Contains(col.ColumnName, StringComparer.OrdinalIgnoreCase))
             {
                 continue;
             }
@@ -987,53 +987,53 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
     /// <summary>
     /// Prepare the update command.
     /// </summary>
-    /// <param name="ibo">OperationContext</param>
+    /// <param name="action">OperationContext</param>
     /// <param name="cm">Command</param>
-    public override void PrepareUpdateCommand(OperationContext ibo, DbCommand cm)
+    public override void PrepareUpdateCommand(OperationContext action, DbCommand cm)
     {
-        ActionHandlers.AppendUpdateCommand(ibo, cm);
+        ActionHandlers.AppendUpdateCommand(action, cm);
     }
 
     /// <summary>
     /// Bind the update parameters.
     /// </summary>
-    /// <param name="ibo">OperationContext</param>
+    /// <param name="action">OperationContext</param>
     /// <param name="cm">Command</param>
-    public override void BindUpdateParameters(OperationContext ibo, DbCommand cm)
+    public override void BindUpdateParameters(OperationContext action, DbCommand cm)
     {
         // The update binding goes to the builder's delete binder.
-        ActionHandlers.BindDeleteParameters(ibo, cm);
+        ActionHandlers.BindDeleteParameters(action, cm);
     }
 
     /// <summary>
     /// Execute the update command.
     /// </summary>
-    /// <param name="ibo">OperationContext</param>
+    /// <param name="action">OperationContext</param>
     /// <param name="cm">Command</param>
-    public override void AfterUpdateCommand(OperationContext ibo, DbCommand cm)
+    public override void AfterUpdateCommand(OperationContext action, DbCommand cm)
     {
         // This follows the same rule as inserts: read the result set when audit is needed, or when
         // there are output mappings and the action is not a Delete.
-        if (ibo.BulkOperation.UseAudit || ibo.BulkOperation.context.OutputMappings.Count > 0 && ibo.BulkOperation.ActionType != BulkOperationActionType.Delete)
+        if (action.BulkOperation.UseAudit || action.BulkOperation.context.OutputMappings.Count > 0 && action.BulkOperation.ActionType != BulkOperationActionType.Delete)
         {
-            DataSet? ds = ExecuteDataSet(cm, ibo.BulkOperation);
+            DataSet? ds = ExecuteDataSet(cm, action.BulkOperation);
 
-            if (ibo.BulkOperation.UseAudit)
+            if (action.BulkOperation.UseAudit)
             {
-                CreateAuditEntries(ibo.BulkOperation, ds);
+                CreateAuditEntries(action.BulkOperation, ds);
             }
 
-            if (ibo.BulkOperation.context.OutputMappings.Count <= 0 || ibo.BulkOperation.ActionType == BulkOperationActionType.Delete)
+            if (action.BulkOperation.context.OutputMappings.Count <= 0 || action.BulkOperation.ActionType == BulkOperationActionType.Delete)
             {
                 return;
             }
 
-            ds.Tables[ds.Tables.Count - 1].TableName = ibo.BulkOperation.ActionType.ToString();
-            ApplyInsertedValues(ibo, ds);
+            ds.Tables[ds.Tables.Count - 1].TableName = action.BulkOperation.ActionType.ToString();
+            ApplyInsertedValues(action, ds);
             return;
         }
 
-        ExecuteCommand(cm, ibo.BulkOperation);
+        ExecuteCommand(cm, action.BulkOperation);
     }
 
     /// <summary>
