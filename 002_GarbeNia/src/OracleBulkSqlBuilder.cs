@@ -440,7 +440,7 @@ internal class OracleBulkSqlBuilder {
         // i lines up with value i.
         IEnumerable<ColumnMapping2> mappings = (bulkOperation.ActionType != BulkOperationActionType.Insert || !bulkOperation.InsertIfNotExists)
                        ? (IEnumerable<ColumnMapping2>)bulkOperation.context.InsertTargetMappings
-                       : bulkOperation.context.ColumnMappings.Where(csc => csc.DestinationName != "ZZZ_INDEX");
+                       : bulkOperation.context.ColumnMappings.Where(x => x.DestinationName != "ZZZ_INDEX");
 
         var param1 = (from columnMapping in mappings where ShouldIncludeInsertColumn(operationContext, columnMapping) select columnMapping.DestinationName).ToList();
 
@@ -453,10 +453,10 @@ internal class OracleBulkSqlBuilder {
         var bulkOperation = operationContext.BulkOperation;
         IEnumerable<ColumnMapping2> mappings = (bulkOperation.ActionType != BulkOperationActionType.Insert || !bulkOperation.InsertIfNotExists)
                        ? (IEnumerable<ColumnMapping2>)bulkOperation.context.InsertTargetMappings
-                       : bulkOperation.context.ColumnMappings.Where(csc => csc.DestinationName != "ZZZ_INDEX");
+                       : bulkOperation.context.ColumnMappings.Where(x => x.DestinationName != "ZZZ_INDEX");
 
         var insertMappings = (from columnMapping in mappings where ShouldIncludeInsertColumn(operationContext, columnMapping) select columnMapping).ToList();
-        var formulaList = insertMappings.Where(csc => csc.ColumnMapping != null && !string.IsNullOrEmpty(csc.ColumnMapping.InsertFormula));
+        var formulaList = insertMappings.Where(x => x.ColumnMapping != null && !string.IsNullOrEmpty(x.ColumnMapping.InsertFormula));
 
         foreach (var columnMapping in formulaList) {
             var formula = columnMapping.ColumnMapping;
@@ -553,7 +553,7 @@ internal class OracleBulkSqlBuilder {
 
             // Resolves staging references to bind names and destination references to escaped
             // column names. This is limited to the mappings that are kept in the SET list.
-            foreach (var columnMapping in updateSetMappings.Where(csc => csc.ColumnMapping != null && !string.IsNullOrEmpty(csc.ColumnMapping.UpdateFormula))) {
+            foreach (var columnMapping in updateSetMappings.Where(x => x.ColumnMapping != null && !string.IsNullOrEmpty(x.ColumnMapping.UpdateFormula))) {
                 var formula = columnMapping.ColumnMapping;
                 formula.ResolvedFormulaUpdate = formula.UpdateFormula;
                 foreach (var columnMapping1 in updateSetMappings) {

@@ -153,8 +153,8 @@ internal class SqlStatementBuilder
 	{
 		var query = ClusterIndexTemplate;
 
-		var ict = context.TemporaryTableName.Replace(".", "");
-		query = query.Replace("@(Model.TemporaryTableName)", context.TemporaryTableName).Replace("@(Model.IndexName)", string.IsNullOrEmpty(context.BulkOperation.TemporaryTableSchemaName) ? ict :
+		var defaultIndexName = context.TemporaryTableName.Replace(".", "");
+		query = query.Replace("@(Model.TemporaryTableName)", context.TemporaryTableName).Replace("@(Model.IndexName)", string.IsNullOrEmpty(context.BulkOperation.TemporaryTableSchemaName) ? defaultIndexName :
 			TemporaryIndexName);
 
 		command.CommandText += query;
@@ -164,9 +164,9 @@ internal class SqlStatementBuilder
 	{
 		var query = CreateUniqueIndexTemplate;
 
-		var ict = context.TemporaryTableName.Replace(".", "");
+		var defaultIndexName = context.TemporaryTableName.Replace(".", "");
 		TemporaryIndexName = "QuaroRix_" + Guid.NewGuid().ToString().Replace("-", "_");
-		query = query.Replace("@(Model.TemporaryTableName)", context.TemporaryTableName).Replace("@(Model.IndexName)", string.IsNullOrEmpty(context.BulkOperation.TemporaryTableSchemaName) ? ict :
+		query = query.Replace("@(Model.TemporaryTableName)", context.TemporaryTableName).Replace("@(Model.IndexName)", string.IsNullOrEmpty(context.BulkOperation.TemporaryTableSchemaName) ? defaultIndexName :
 			TemporaryIndexName);
 
 		command.CommandText += query;

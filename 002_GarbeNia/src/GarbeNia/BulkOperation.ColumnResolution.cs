@@ -192,19 +192,19 @@ public partial class BulkOperation : IDisposable
                 var isMappingAlreadyDefined = false;
 
                 // Check if mapped column name has already been defined
-                foreach (var fmn in context.InputMappings)
+                foreach (var inputMapping in context.InputMappings)
                 {
                     // Both the column and the member path must match for reuse. The same column
                     // reached through a different member gets its own mapping.
-                    if ((fmn.DestinationColumn == column) && (fmn.Accessor.ToString() == columnName.ToString()))
+                    if ((inputMapping.DestinationColumn == column) && (inputMapping.Accessor.ToString() == columnName.ToString()))
                     {
                         isMappingAlreadyDefined = true;
 
                         // Column can only be used once, first mapping win
-                        if (fmn.IsPrimaryKey) break;
+                        if (inputMapping.IsPrimaryKey) break;
 
-                        fmn.IsPrimaryKey = true;
-                        context.PrimaryKeyMappings.Add(fmn);
+                        inputMapping.IsPrimaryKey = true;
+                        context.PrimaryKeyMappings.Add(inputMapping);
                         break;
                     }
                 }
@@ -212,7 +212,7 @@ public partial class BulkOperation : IDisposable
                 // Create a new mapped if the mapping is not already defined
                 if (!isMappingAlreadyDefined)
                 {
-                    var csp = new ColumnMapping2
+                    var newMapping = new ColumnMapping2
                     {
                         Accessor = columnName,
                         DestinationColumn = column,
@@ -221,21 +221,21 @@ public partial class BulkOperation : IDisposable
 
                     // Names are copied from the resolved column. If FindColumn returns null this
                     // throws, and the error is wrapped below.
-                    csp.Name = csp.DestinationColumn.Name;
-                    csp.DestinationName = csp.DestinationColumn.EscapedName;
-                    csp.StagingName = csp.DestinationName;
-                    csp.ColumnNameSource = csp.DestinationColumn.hnx;
+                    newMapping.Name = newMapping.DestinationColumn.Name;
+                    newMapping.DestinationName = newMapping.DestinationColumn.EscapedName;
+                    newMapping.StagingName = newMapping.DestinationName;
+                    newMapping.ColumnNameSource = newMapping.DestinationColumn.hnx;
 
-                    context.ColumnMappings.Add(csp);
+                    context.ColumnMappings.Add(newMapping);
 
                     // With automatic column mapping the key mapping stays out of hef, but it is
                     // still tracked in hff and hes.
                     if (!AutoMapColumns)
                     {
-                        context.InputMappings.Add(csp);
+                        context.InputMappings.Add(newMapping);
                     }
 
-                    context.PrimaryKeyMappings.Add(csp);
+                    context.PrimaryKeyMappings.Add(newMapping);
                 }
             }
 
@@ -292,16 +292,16 @@ public partial class BulkOperation : IDisposable
                 var isMappingAlreadyDefined = false;
 
                 // Check if mapped column name has already been defined
-                foreach (var fmn in context.InputMappings)
+                foreach (var inputMapping in context.InputMappings)
                 {
-                    if ((fmn.DestinationColumn == column) && (fmn.Accessor.ToString() == columnName.ToString()))
+                    if ((inputMapping.DestinationColumn == column) && (inputMapping.Accessor.ToString() == columnName.ToString()))
                     {
                         isMappingAlreadyDefined = true;
 
                         // Column can only be used once, first mapping win
-                        if (context.SynchronizeDeleteKeyExpressionColumns.Contains(fmn)) break;
+                        if (context.SynchronizeDeleteKeyExpressionColumns.Contains(inputMapping)) break;
 
-                        context.SynchronizeDeleteKeyExpressionColumns.Add(fmn);
+                        context.SynchronizeDeleteKeyExpressionColumns.Add(inputMapping);
                         break;
                     }
                 }
@@ -309,26 +309,26 @@ public partial class BulkOperation : IDisposable
                 // Create a new mapped if the mapping is not already defined
                 if (!isMappingAlreadyDefined)
                 {
-                    var csp = new ColumnMapping2
+                    var newMapping = new ColumnMapping2
                     {
                         Accessor = columnName,
                         DestinationColumn = column,
                         Direction = ColumnMappingDirectionType.None
                     };
 
-                    csp.Name = csp.DestinationColumn.Name;
-                    csp.DestinationName = csp.DestinationColumn.EscapedName;
-                    csp.StagingName = csp.DestinationName;
-                    csp.ColumnNameSource = csp.DestinationColumn.hnx;
+                    newMapping.Name = newMapping.DestinationColumn.Name;
+                    newMapping.DestinationName = newMapping.DestinationColumn.EscapedName;
+                    newMapping.StagingName = newMapping.DestinationName;
+                    newMapping.ColumnNameSource = newMapping.DestinationColumn.hnx;
 
-                    context.ColumnMappings.Add(csp);
+                    context.ColumnMappings.Add(newMapping);
 
                     if (!AutoMapColumns)
                     {
-                        context.InputMappings.Add(csp);
+                        context.InputMappings.Add(newMapping);
                     }
 
-                    context.SynchronizeDeleteKeyExpressionColumns.Add(csp);
+                    context.SynchronizeDeleteKeyExpressionColumns.Add(newMapping);
                 }
             }
 

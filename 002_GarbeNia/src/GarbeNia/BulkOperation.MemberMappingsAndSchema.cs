@@ -41,24 +41,24 @@ namespace GarbeNia
                 {
                     Column destinationColumn = FindColumn(j, context.IsSourceCaseInsensitive, CaseSensitive2, false);
 
-                    var icm = new ColumnMapping2
+                    var newMapping = new ColumnMapping2
                     {
                         Accessor = context.Source.CreateAccessor(ss),
                         DestinationColumn = destinationColumn,
                         Direction = ColumnMappingDirectionType.Input
                     };
-                    icm.Name = icm.DestinationColumn.Name;
-                    icm.DestinationName = icm.DestinationColumn.EscapedName;
-                    icm.StagingName = icm.DestinationName;
-                    icm.DestinationDataType = icm.DestinationColumn.DataTypeName;
+                    newMapping.Name = newMapping.DestinationColumn.Name;
+                    newMapping.DestinationName = newMapping.DestinationColumn.EscapedName;
+                    newMapping.StagingName = newMapping.DestinationName;
+                    newMapping.DestinationDataType = newMapping.DestinationColumn.DataTypeName;
 
                     // Deduplicates on the escaped destination name, so when two accessors resolve
                     // to the same column only the first is kept and later ones are dropped
                     // silently.
-                    if (!context.InputMappings.Any(x => x.DestinationName == icm.DestinationName))
+                    if (!context.InputMappings.Any(x => x.DestinationName == newMapping.DestinationName))
                     {
-                        context.ColumnMappings.Add(icm);
-                        context.InputMappings.Add(icm);
+                        context.ColumnMappings.Add(newMapping);
+                        context.InputMappings.Add(newMapping);
                     }
                 }
                 catch
@@ -94,21 +94,21 @@ namespace GarbeNia
                                     if (!TryResolveColumn(destination, context.IsSourceCaseInsensitive, CaseSensitive2, false)) continue;
                                 }
 
-                                var icm = new ColumnMapping2
+                                var newMapping = new ColumnMapping2
                                 {
                                     Accessor = context.Source.CreateAccessor(myMemberKey),
                                     DestinationColumn = FindColumn(destination, context.IsSourceCaseInsensitive, CaseSensitive2, false),
                                     Direction = ColumnMappingDirectionType.Input
                                 };
-                                icm.Name = icm.DestinationColumn.Name;
-                                icm.DestinationName = icm.DestinationColumn.EscapedName;
-                                icm.StagingName = icm.DestinationName;
-                                icm.DestinationDataType = icm.DestinationColumn.DataTypeName;
+                                newMapping.Name = newMapping.DestinationColumn.Name;
+                                newMapping.DestinationName = newMapping.DestinationColumn.EscapedName;
+                                newMapping.StagingName = newMapping.DestinationName;
+                                newMapping.DestinationDataType = newMapping.DestinationColumn.DataTypeName;
 
-                                if (!context.InputMappings.Any(x => x.DestinationName == icm.DestinationName))
+                                if (!context.InputMappings.Any(x => x.DestinationName == newMapping.DestinationName))
                                 {
-                                    context.ColumnMappings.Add(icm);
-                                    context.InputMappings.Add(icm);
+                                    context.ColumnMappings.Add(newMapping);
+                                    context.InputMappings.Add(newMapping);
                                 }
                             }
                         }
@@ -152,21 +152,21 @@ namespace GarbeNia
                 {
                     Column destinationColumn = FindColumn(j, context.IsSourceCaseInsensitive, CaseSensitive2, false);
 
-                    var icm = new ColumnMapping2
+                    var newMapping = new ColumnMapping2
                     {
                         Accessor = context.Source.CreateAccessor(ss),
                         DestinationColumn = destinationColumn,
                         Direction = ColumnMappingDirectionType.Output
                     };
-                    icm.Name = icm.DestinationColumn.Name;
-                    icm.DestinationName = icm.DestinationColumn.EscapedName;
-                    icm.StagingName = icm.DestinationName;
-                    icm.DestinationDataType = icm.DestinationColumn.DataTypeName;
+                    newMapping.Name = newMapping.DestinationColumn.Name;
+                    newMapping.DestinationName = newMapping.DestinationColumn.EscapedName;
+                    newMapping.StagingName = newMapping.DestinationName;
+                    newMapping.DestinationDataType = newMapping.DestinationColumn.DataTypeName;
 
-                    if (!context.OutputMappings.Any(x => x.DestinationName == icm.DestinationName))
+                    if (!context.OutputMappings.Any(x => x.DestinationName == newMapping.DestinationName))
                     {
-                        context.ColumnMappings.Add(icm);
-                        context.OutputMappings.Add(icm);
+                        context.ColumnMappings.Add(newMapping);
+                        context.OutputMappings.Add(newMapping);
                     }
                 }
                 catch
@@ -194,21 +194,21 @@ namespace GarbeNia
                                     if (!TryResolveColumn(destination, context.IsSourceCaseInsensitive, CaseSensitive2, false)) continue;
                                 }
 
-                                var icm = new ColumnMapping2
+                                var newMapping = new ColumnMapping2
                                 {
                                     Accessor = context.Source.CreateAccessor(myMemberKey),
                                     DestinationColumn = FindColumn(destination, context.IsSourceCaseInsensitive, CaseSensitive2, false),
                                     Direction = ColumnMappingDirectionType.Output
                                 };
-                                icm.Name = icm.DestinationColumn.Name;
-                                icm.DestinationName = icm.DestinationColumn.EscapedName;
-                                icm.StagingName = icm.DestinationName;
-                                icm.DestinationDataType = icm.DestinationColumn.DataTypeName;
+                                newMapping.Name = newMapping.DestinationColumn.Name;
+                                newMapping.DestinationName = newMapping.DestinationColumn.EscapedName;
+                                newMapping.StagingName = newMapping.DestinationName;
+                                newMapping.DestinationDataType = newMapping.DestinationColumn.DataTypeName;
 
-                                if (!context.OutputMappings.Any(x => x.DestinationName == icm.DestinationName))
+                                if (!context.OutputMappings.Any(x => x.DestinationName == newMapping.DestinationName))
                                 {
-                                    context.ColumnMappings.Add(icm);
-                                    context.OutputMappings.Add(icm);
+                                    context.ColumnMappings.Add(newMapping);
+                                    context.OutputMappings.Add(newMapping);
                                 }
                             }
                         }
