@@ -134,9 +134,8 @@ internal class OracleBulkSqlBuilder {
         // Only merge passes true. It adds the target for the literal 1 that BuildReturningClause
         // appends when isUpdatedParam is set.
         if (isUpdatedParam) {
-            var ziu = IsUpdatedColumnName;
             o = command.CreateParameter();
-            o.ParameterName = ParameterPrefix + ziu;
+            o.ParameterName = ParameterPrefix + IsUpdatedColumnName;
             o.Direction = ParameterDirection.Output;
             BindValueAction(o, DefaultOutputDbType);
             command.Parameters.Add(o);
