@@ -70,7 +70,7 @@ internal class AccessorIterator : AccessorIteratorBase, IDisposable
     /// <returns>The iterator</returns>
     public static AccessorIteratorBase FromDataRows(List<DataRow> dataRowList)
     {
-        return new DataRowListReader((IList<DataRow>)dataRowList);
+        return new DataRowListReader(dataRowList);
     }
 
     /// <summary>
@@ -441,7 +441,7 @@ internal class AccessorIterator : AccessorIteratorBase, IDisposable
 
         // The batch holds references to the same items, not copies, and its indexes start again at
         // zero.
-        return new SequenceReader<object>((IList<object>)items);
+        return new SequenceReader<object>(items);
     }
 
     /// <summary>

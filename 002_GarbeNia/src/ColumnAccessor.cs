@@ -84,7 +84,7 @@ internal class ColumnAccessor : MemberAccessor
                     num = 1;
                 }
 
-                variable.DisplayText = num != 0 ? Path : Path + string.Join(".", (IEnumerable<Type>)PathTypes.AsEnumerable());
+                variable.DisplayText = num != 0 ? Path : Path + string.Join(".", PathTypes.AsEnumerable());
             }
             else
             {
@@ -96,7 +96,7 @@ internal class ColumnAccessor : MemberAccessor
                 {
                     if (Members != null)
                     {
-                        DisplayText = string.Join(".", (IEnumerable<string>)Members.Select((MemberInfo x) => x.Name));
+                        DisplayText = string.Join(".", Members.Select((MemberInfo x) => x.Name));
                     }
                     else
                     {

@@ -174,8 +174,8 @@ internal class SchemaReader2 : InformationSchemaReader
 
                                 int providerType = (int)fieldInformation["ProviderType"];
                                 int columnSize = Convert.ToInt32(fieldInformation["ColumnSize"]);
-                                int? numericPrecision = fieldInformation["NumericPrecision"] != DBNull.Value ? (int?)Convert.ToInt32(fieldInformation["NumericPrecision"]) : null;
-                                int? numericScale = fieldInformation["NumericScale"] != DBNull.Value ? (int?)Convert.ToInt32(fieldInformation["NumericScale"]) : null;
+                                int? numericPrecision = fieldInformation["NumericPrecision"] != DBNull.Value ? Convert.ToInt32(fieldInformation["NumericPrecision"]) : null;
+                                int? numericScale = fieldInformation["NumericScale"] != DBNull.Value ? Convert.ToInt32(fieldInformation["NumericScale"]) : null;
                                 string col_typeName = fieldInformation["TypeName"].ToString();
                                 // For provider type 19 with no precision, the declared type is
                                 // built from the column size instead.

@@ -20,7 +20,7 @@ internal static class DataExtensions
             var that = dataRow as DataRow;
             // A bitwise test, so a combined mask such as Added | Modified selects both kinds of
             // rows; a mask of zero yields an empty list.
-            if ((that.RowState & rowState) == (DataRowState) 0)
+            if ((that.RowState & rowState) == 0)
             {
                 continue;
             }

@@ -102,7 +102,7 @@ internal class DataRowReader : IDataReader
             // Null, DBNull and a MaxLength of 0 or less pass through untouched. Otherwise the text
             // is cut to MaxLength, so "abcdef" with MaxLength 4 becomes "abcd".
             if (value != null
-            && value != (object)DBNull.Value
+            && value != DBNull.Value
             && customColumn.MaxLength > 0)
             {
                 var text = value.ToString();

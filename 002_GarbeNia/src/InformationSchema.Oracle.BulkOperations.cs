@@ -190,8 +190,8 @@ internal class InformationSchemaReader : BulkTableProvider
                             };
 
                             int sourceDbType = (int)schemaRow["ProviderType"];
-                            int? precision = schemaRow["NumericPrecision"] == DBNull.Value ? (int?)null : Convert.ToInt32(schemaRow["NumericPrecision"]);
-                            int? scale = schemaRow["NumericScale"] != DBNull.Value ? Convert.ToInt32(schemaRow["NumericScale"]) : (int?)null;
+                            int? precision = schemaRow["NumericPrecision"] == DBNull.Value ? null : Convert.ToInt32(schemaRow["NumericPrecision"]);
+                            int? scale = schemaRow["NumericScale"] != DBNull.Value ? Convert.ToInt32(schemaRow["NumericScale"]) : null;
 
                             if (sourceDbType == 101)
                             {

@@ -299,7 +299,7 @@ internal class MemberAccessor : Accessor
 
                 // num is 1 when PathTypes is null, giving Path alone. Otherwise the type names are
                 // appended directly after Path with no separator.
-                variable.DisplayText = num != 0 ? Path : Path + string.Join(".", (IEnumerable<Type>)PathTypes.AsEnumerable());
+                variable.DisplayText = num != 0 ? Path : Path + string.Join(".", PathTypes.AsEnumerable());
             }
             else
             {
@@ -311,7 +311,7 @@ internal class MemberAccessor : Accessor
                 {
                     if (Members != null)
                     {
-                        DisplayText = string.Join(".", (IEnumerable<string>)Members.Select((MemberInfo x) => x.Name));
+                        DisplayText = string.Join(".", Members.Select((MemberInfo x) => x.Name));
                     }
                     else
                     {

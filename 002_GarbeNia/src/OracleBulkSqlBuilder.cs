@@ -438,7 +438,7 @@ internal class OracleBulkSqlBuilder {
         // Must select exactly the same mappings and filter as BuildParameterNames, so that column
         // i lines up with value i.
         IEnumerable<ColumnMapping2> mappings = (bulkOperation.ActionType != BulkOperationActionType.Insert || !bulkOperation.InsertIfNotExists)
-                       ? (IEnumerable<ColumnMapping2>)bulkOperation.context.InsertTargetMappings
+                       ? bulkOperation.context.InsertTargetMappings
                        : bulkOperation.context.ColumnMappings.Where(x => x.DestinationName != "ZZZ_INDEX");
 
         var param1 = (from columnMapping in mappings where ShouldIncludeInsertColumn(operationContext, columnMapping) select columnMapping.DestinationName).ToList();
@@ -451,7 +451,7 @@ internal class OracleBulkSqlBuilder {
     public string BuildParameterNames(OperationContext operationContext) {
         var bulkOperation = operationContext.BulkOperation;
         IEnumerable<ColumnMapping2> mappings = (bulkOperation.ActionType != BulkOperationActionType.Insert || !bulkOperation.InsertIfNotExists)
-                       ? (IEnumerable<ColumnMapping2>)bulkOperation.context.InsertTargetMappings
+                       ? bulkOperation.context.InsertTargetMappings
                        : bulkOperation.context.ColumnMappings.Where(x => x.DestinationName != "ZZZ_INDEX");
 
         var insertMappings = (from columnMapping in mappings where ShouldIncludeInsertColumn(operationContext, columnMapping) select columnMapping).ToList();

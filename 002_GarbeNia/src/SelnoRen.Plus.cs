@@ -21,7 +21,7 @@ internal class BulkOperationExecutor3 : BulkOperationExecutor2
     /// </summary>
     public static object ConvertValueReverse(OperationContext action, object value, Type type)
     {
-        var connection = action.BulkOperation.Connection as DbConnection;
+        var connection = action.BulkOperation.Connection;
 
         var state = connection.GetType().GetField("container", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).GetValue(connection);
         var converterProvider = state.GetType().GetField("converter", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).GetValue(state);
@@ -39,7 +39,7 @@ internal class BulkOperationExecutor3 : BulkOperationExecutor2
     /// </summary>
     public static object ConvertValueForward(OperationContext action, object value, Type type)
     {
-        var connection = action.BulkOperation.Connection as DbConnection;
+        var connection = action.BulkOperation.Connection;
 
         var state = connection.GetType().GetField("container", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).GetValue(connection);
         var converterProvider = state.GetType().GetField("converter", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).GetValue(state);

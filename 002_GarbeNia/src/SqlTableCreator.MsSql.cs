@@ -395,7 +395,7 @@ END";
                     bulk.ColumnInputNames = dicTableColumnInputName.Select(i => i.Key).ToList();
                     bulk.PropertyToColumnNames = dicTableColumnInputName;
 
-                    ((BulkOperation)bulk).BulkInsert(entities);
+                    bulk.BulkInsert(entities);
                 }
             }
         }

@@ -82,13 +82,13 @@ namespace GarbeNia
         public Expression<Func<TEntity, object>> ColumnInputExpression
         {
             get { return (Expression<Func<TEntity, object>>)ColumnInputLambda; }
-            set { ColumnInputLambda = (LambdaExpression)value; }
+            set { ColumnInputLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> ColumnInputOutputExpression
         {
             get { return (Expression<Func<TEntity, object>>)ColumnInputOutputLambda; }
-            set { ColumnInputOutputLambda = (LambdaExpression)value; }
+            set { ColumnInputOutputLambda = value; }
         }
 
         /// <summary>
@@ -97,7 +97,7 @@ namespace GarbeNia
         public new Expression<Func<TEntity, object>> ColumnOutputExpression
         {
             get { return (Expression<Func<TEntity, object>>)ColumnOutputLambda; }
-            set { ColumnOutputLambda = (LambdaExpression)value; }
+            set { ColumnOutputLambda = value; }
         }
 
         /// <summary>
@@ -107,13 +107,13 @@ namespace GarbeNia
         public Expression<Func<TEntity, object>> AutoMapKeyExpression
         {
             get { return (Expression<Func<TEntity, object>>)ByIndexerNameSelector; }
-            set { ByIndexerNameSelector = (LambdaExpression)value; }
+            set { ByIndexerNameSelector = value; }
         }
 
         public Expression<Func<TEntity, object>> AutoMapIdentityExpression
         {
             get { return (Expression<Func<TEntity, object>>)ByNameSelector; }
-            set { ByNameSelector = (LambdaExpression)value; }
+            set { ByNameSelector = value; }
         }
 
         /// <summary>
@@ -123,211 +123,211 @@ namespace GarbeNia
         public Expression<Func<TEntity, object>> ColumnPrimaryKeyExpression
         {
             get { return (Expression<Func<TEntity, object>>)PrimaryKeyExpression; }
-            set { PrimaryKeyExpression = (LambdaExpression)value; }
+            set { PrimaryKeyExpression = value; }
         }
 
         public Expression<Func<TEntity, object>> ColumnSynchronizeDeleteKeySubsetExpression
         {
             get { return (Expression<Func<TEntity, object>>)SynchronizeDeleteKeyExpression; }
-            set { SynchronizeDeleteKeyExpression = (LambdaExpression)value; }
+            set { SynchronizeDeleteKeyExpression = value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreOnInsertExpression
         {
             get { return (Expression<Func<TEntity, object>>)IgnoreOnInsertLambda; }
-            set { IgnoreOnInsertLambda = (LambdaExpression)value; }
+            set { IgnoreOnInsertLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreColumnOutputExpression
         {
             get { return (Expression<Func<TEntity, object>>)IgnoreColumnOutputLambda; }
-            set { IgnoreColumnOutputLambda = (LambdaExpression)value; }
+            set { IgnoreColumnOutputLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreOnUpdateExpression
         {
             get { return (Expression<Func<TEntity, object>>)IgnoreOnUpdateLambda; }
-            set { IgnoreOnUpdateLambda = (LambdaExpression)value; }
+            set { IgnoreOnUpdateLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreOnMergeInsertExpression
         {
             get { return (Expression<Func<TEntity, object>>)IgnoreOnMergeInsertLambda; }
-            set { IgnoreOnMergeInsertLambda = (LambdaExpression)value; }
+            set { IgnoreOnMergeInsertLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreOnMergeUpdateExpression
         {
             get { return (Expression<Func<TEntity, object>>)IgnoreOnMergeUpdateLambda; }
-            set { IgnoreOnMergeUpdateLambda = (LambdaExpression)value; }
+            set { IgnoreOnMergeUpdateLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreOnSynchronizeInsertExpression
         {
             get { return (Expression<Func<TEntity, object>>)IgnoreOnSynchronizeInsertLambda; }
-            set { IgnoreOnSynchronizeInsertLambda = (LambdaExpression)value; }
+            set { IgnoreOnSynchronizeInsertLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreOnSynchronizeUpdateExpression
         {
             get { return (Expression<Func<TEntity, object>>)IgnoreOnSynchronizeUpdateLambda; }
-            set { IgnoreOnSynchronizeUpdateLambda = (LambdaExpression)value; }
+            set { IgnoreOnSynchronizeUpdateLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> MergeMatchedAndConditionExpression
         {
             get { return (Expression<Func<TEntity, object>>)MergeMatchedAndConditionLambda; }
-            set { MergeMatchedAndConditionLambda = (LambdaExpression)value; }
+            set { MergeMatchedAndConditionLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> MergeMatchedAndOneNotConditionExpression
         {
             get { return (Expression<Func<TEntity, object>>)MergeMatchedAndOneNotConditionLambda; }
-            set { MergeMatchedAndOneNotConditionLambda = (LambdaExpression)value; }
+            set { MergeMatchedAndOneNotConditionLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> UpdateMatchedAndConditionExpression
         {
             get { return (Expression<Func<TEntity, object>>)UpdateMatchedAndConditionLambda; }
-            set { UpdateMatchedAndConditionLambda = (LambdaExpression)value; }
+            set { UpdateMatchedAndConditionLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> UpdateMatchedAndOneNotConditionExpression
         {
             get { return (Expression<Func<TEntity, object>>)UpdateMatchedAndOneNotConditionLambda; }
-            set { UpdateMatchedAndOneNotConditionLambda = (LambdaExpression)value; }
+            set { UpdateMatchedAndOneNotConditionLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> DeleteMatchedAndConditionExpression
         {
             get { return (Expression<Func<TEntity, object>>)DeleteMatchedAndConditionLambda; }
-            set { DeleteMatchedAndConditionLambda = (LambdaExpression)value; }
+            set { DeleteMatchedAndConditionLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> DeleteMatchedAndOneNotConditionExpression
         {
             get { return (Expression<Func<TEntity, object>>)DeleteMatchedAndOneNotConditionLambda; }
-            set { DeleteMatchedAndOneNotConditionLambda = (LambdaExpression)value; }
+            set { DeleteMatchedAndOneNotConditionLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> SynchronizeMatchedAndConditionExpression
         {
             get { return (Expression<Func<TEntity, object>>)SynchronizeMatchedAndConditionLambda; }
-            set { SynchronizeMatchedAndConditionLambda = (LambdaExpression)value; }
+            set { SynchronizeMatchedAndConditionLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> SynchronizeMatchedAndOneNotConditionExpression
         {
             get { return (Expression<Func<TEntity, object>>)SynchronizeMatchedAndOneNotConditionLambda; }
-            set { SynchronizeMatchedAndOneNotConditionLambda = (LambdaExpression)value; }
+            set { SynchronizeMatchedAndOneNotConditionLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreOnMergeMatchedAndConditionExpression
         {
             get { return (Expression<Func<TEntity, object>>)IgnoreOnMergeMatchedAndConditionLambda; }
-            set { IgnoreOnMergeMatchedAndConditionLambda = (LambdaExpression)value; }
+            set { IgnoreOnMergeMatchedAndConditionLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreOnMergeMatchedAndOneNotConditionExpression
         {
             get { return (Expression<Func<TEntity, object>>)IgnoreOnMergeMatchedAndOneNotConditionLambda; }
-            set { IgnoreOnMergeMatchedAndOneNotConditionLambda = (LambdaExpression)value; }
+            set { IgnoreOnMergeMatchedAndOneNotConditionLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreOnDeleteMatchedAndConditionExpression
         {
             get { return (Expression<Func<TEntity, object>>)IgnoreOnDeleteMatchedAndConditionLambda; }
-            set { IgnoreOnDeleteMatchedAndConditionLambda = (LambdaExpression)value; }
+            set { IgnoreOnDeleteMatchedAndConditionLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreOnDeleteMatchedAndOneNotConditionExpression
         {
             get { return (Expression<Func<TEntity, object>>)IgnoreOnDeleteMatchedAndOneNotConditionLambda; }
-            set { IgnoreOnDeleteMatchedAndOneNotConditionLambda = (LambdaExpression)value; }
+            set { IgnoreOnDeleteMatchedAndOneNotConditionLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreOnUpdateMatchedAndConditionExpression
         {
             get { return (Expression<Func<TEntity, object>>)IgnoreOnUpdateMatchedAndConditionLambda; }
-            set { IgnoreOnUpdateMatchedAndConditionLambda = (LambdaExpression)value; }
+            set { IgnoreOnUpdateMatchedAndConditionLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreOnUpdateMatchedAndOneNotConditionExpression
         {
             get { return (Expression<Func<TEntity, object>>)IgnoreOnUpdateMatchedAndOneNotConditionLambda; }
-            set { IgnoreOnUpdateMatchedAndOneNotConditionLambda = (LambdaExpression)value; }
+            set { IgnoreOnUpdateMatchedAndOneNotConditionLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreOnSynchronizeMatchedAndConditionExpression
         {
             get { return (Expression<Func<TEntity, object>>)IgnoreOnSynchronizeMatchedAndConditionLambda; }
-            set { IgnoreOnSynchronizeMatchedAndConditionLambda = (LambdaExpression)value; }
+            set { IgnoreOnSynchronizeMatchedAndConditionLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreOnSynchronizeMatchedAndOneNotConditionExpression
         {
             get { return (Expression<Func<TEntity, object>>)IgnoreOnSynchronizeMatchedAndOneNotConditionLambda; }
-            set { IgnoreOnSynchronizeMatchedAndOneNotConditionLambda = (LambdaExpression)value; }
+            set { IgnoreOnSynchronizeMatchedAndOneNotConditionLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> CoalesceOnMergeUpdateExpression
         {
             get { return (Expression<Func<TEntity, object>>)CoalesceOnMergeUpdateLambda; }
-            set { CoalesceOnMergeUpdateLambda = (LambdaExpression)value; }
+            set { CoalesceOnMergeUpdateLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> CoalesceDestinationOnMergeUpdateExpression
         {
             get { return (Expression<Func<TEntity, object>>)CoalesceDestinationOnMergeUpdateLambda; }
-            set { CoalesceDestinationOnMergeUpdateLambda = (LambdaExpression)value; }
+            set { CoalesceDestinationOnMergeUpdateLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> CoalesceOnSynchronizeUpdateExpression
         {
             get { return (Expression<Func<TEntity, object>>)CoalesceOnSynchronizeUpdateLambda; }
-            set { CoalesceOnSynchronizeUpdateLambda = (LambdaExpression)value; }
+            set { CoalesceOnSynchronizeUpdateLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> CoalesceDestinationOnSynchronizeUpdateExpression
         {
             get { return (Expression<Func<TEntity, object>>)CoalesceDestinationOnSynchronizeUpdateLambda; }
-            set { CoalesceDestinationOnSynchronizeUpdateLambda = (LambdaExpression)value; }
+            set { CoalesceDestinationOnSynchronizeUpdateLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> CoalesceOnUpdateExpression
         {
             get { return (Expression<Func<TEntity, object>>)CoalesceOnUpdateLambda; }
-            set { CoalesceOnUpdateLambda = (LambdaExpression)value; }
+            set { CoalesceOnUpdateLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> CoalesceDestinationOnUpdateExpression
         {
             get { return (Expression<Func<TEntity, object>>)CoalesceDestinationOnUpdateLambda; }
-            set { CoalesceDestinationOnUpdateLambda = (LambdaExpression)value; }
+            set { CoalesceDestinationOnUpdateLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> OnMergeUpdateInputExpression
         {
             get { return (Expression<Func<TEntity, object>>)MergeUpdateInput; }
-            set { MergeUpdateInput = (LambdaExpression)value; }
+            set { MergeUpdateInput = value; }
         }
 
         public Expression<Func<TEntity, object>> OnMergeInsertInputExpression
         {
             get { return (Expression<Func<TEntity, object>>)MergeInsertInput; }
-            set { MergeInsertInput = (LambdaExpression)value; }
+            set { MergeInsertInput = value; }
         }
 
         public Expression<Func<TEntity, object>> OnSynchronizeUpdateInputExpression
         {
             get { return (Expression<Func<TEntity, object>>)SynchronizeUpdateInput; }
-            set { SynchronizeUpdateInput = (LambdaExpression)value; }
+            set { SynchronizeUpdateInput = value; }
         }
 
         public Expression<Func<TEntity, object>> OnSynchronizeInsertInputExpression
         {
             get { return (Expression<Func<TEntity, object>>)SynchronizeInsertInput; }
-            set { SynchronizeInsertInput = (LambdaExpression)value; }
+            set { SynchronizeInsertInput = value; }
         }
 
         /// <summary>
@@ -337,7 +337,7 @@ namespace GarbeNia
         public Expression<Func<TEntity, object>> ColumnStagingTableFormulaExpression
         {
             get { return (Expression<Func<TEntity, object>>)ColumnStagingTableFormulaLambda; }
-            set { ColumnStagingTableFormulaLambda = (LambdaExpression)value; }
+            set { ColumnStagingTableFormulaLambda = value; }
         }
 
         #endregion Public Properties

@@ -640,7 +640,7 @@ public partial class BulkOperation : IDisposable
                 // use the PrimaryKey propert name to find the column
                 var expression = item.ColumnMapping.SourceExpression == item.ColumnMapping.DestinationExpression
                     ? item.Accessor.ToString()
-                    : ExpressionMemberExtensions.GetSingleMember((LambdaExpression)item.ColumnMapping.DestinationExpression).ToString();
+                    : ExpressionMemberExtensions.GetSingleMember(item.ColumnMapping.DestinationExpression).ToString();
 
                 switch (expression)
                 {

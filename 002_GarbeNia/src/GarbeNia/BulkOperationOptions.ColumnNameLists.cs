@@ -43,7 +43,7 @@ namespace GarbeNia
                 defaultValueResolution = resolution;
                 BulkOperationActions.Add(op =>
                 {
-                    ((BulkOperation)op).DefaultValueResolution = resolution;
+                    op.DefaultValueResolution = resolution;
                 });
             }
         }
@@ -57,7 +57,7 @@ namespace GarbeNia
                 underscoreMatching = matchWithUnderscores;
                 BulkOperationActions.Add(op =>
                 {
-                    ((BulkOperation)op).MatchNamesWithUnderscores = matchWithUnderscores;
+                    op.MatchNamesWithUnderscores = matchWithUnderscores;
                 });
             }
         }
@@ -71,7 +71,7 @@ namespace GarbeNia
                 matchNameFactoryDelegate = nameFactory;
                 BulkOperationActions.Add(op =>
                 {
-                    ((BulkOperation)op).MatchNameFactory = nameFactory;
+                    op.MatchNameFactory = nameFactory;
                 });
             }
         }
@@ -85,7 +85,7 @@ namespace GarbeNia
                 smartMatching = smartMatch;
                 BulkOperationActions.Add(op =>
                 {
-                    ((BulkOperation)op).UseSmartMatchNames = smartMatch;
+                    op.UseSmartMatchNames = smartMatch;
                 });
             }
         }
@@ -108,7 +108,7 @@ namespace GarbeNia
                 columnInputNameList = names;
                 BulkOperationActions.Add(op =>
                 {
-                    ((BulkOperation)op).ColumnInputNames = names;
+                    op.ColumnInputNames = names;
                 });
             }
         }
@@ -125,7 +125,7 @@ namespace GarbeNia
                 columnInputOutputNameList = names;
                 BulkOperationActions.Add(op =>
                 {
-                    ((BulkOperation)op).ColumnInputOutputNames = names;
+                    op.ColumnInputOutputNames = names;
                 });
             }
         }
@@ -142,7 +142,7 @@ namespace GarbeNia
                 columnOutputNameList = names;
                 BulkOperationActions.Add(op =>
                 {
-                    ((BulkOperation)op).ColumnOutputNames = names;
+                    op.ColumnOutputNames = names;
                 });
             }
         }
@@ -156,7 +156,7 @@ namespace GarbeNia
                 primaryKeyNameList = names;
                 BulkOperationActions.Add(op =>
                 {
-                    ((BulkOperation)op).ColumnPrimaryKeyNames = names;
+                    op.ColumnPrimaryKeyNames = names;
                 });
             }
         }
@@ -170,7 +170,7 @@ namespace GarbeNia
                 deleteKeySubsetNameList = names;
                 BulkOperationActions.Add(op =>
                 {
-                    ((BulkOperation)op).ColumnSynchronizeDeleteKeySubsetNames = names;
+                    op.ColumnSynchronizeDeleteKeySubsetNames = names;
                 });
             }
         }
@@ -184,7 +184,7 @@ namespace GarbeNia
                 ignoreMergeInsertNameList = names;
                 BulkOperationActions.Add(op =>
                 {
-                    ((BulkOperation)op).IgnoreOnMergeInsertNames = names;
+                    op.IgnoreOnMergeInsertNames = names;
                 });
             }
         }
@@ -198,7 +198,7 @@ namespace GarbeNia
                 ignoreMergeUpdateNameList = names;
                 BulkOperationActions.Add(op =>
                 {
-                    ((BulkOperation)op).IgnoreOnMergeUpdateNames = names;
+                    op.IgnoreOnMergeUpdateNames = names;
                 });
             }
         }
@@ -212,7 +212,7 @@ namespace GarbeNia
                 ignoreSyncInsertNameList = names;
                 BulkOperationActions.Add(op =>
                 {
-                    ((BulkOperation)op).IgnoreOnSynchronizeInsertNames = names;
+                    op.IgnoreOnSynchronizeInsertNames = names;
                 });
             }
         }
@@ -226,7 +226,7 @@ namespace GarbeNia
                 ignoreSyncUpdateNameList = names;
                 BulkOperationActions.Add(op =>
                 {
-                    ((BulkOperation)op).IgnoreOnSynchronizeUpdateNames = names;
+                    op.IgnoreOnSynchronizeUpdateNames = names;
                 });
             }
         }
@@ -240,7 +240,7 @@ namespace GarbeNia
                 ignoreInsertNameList = names;
                 BulkOperationActions.Add(op =>
                 {
-                    ((BulkOperation)op).IgnoreOnInsertNames = names;
+                    op.IgnoreOnInsertNames = names;
                 });
             }
         }
@@ -254,7 +254,7 @@ namespace GarbeNia
                 ignoreUpdateNameList = names;
                 BulkOperationActions.Add(op =>
                 {
-                    ((BulkOperation)op).IgnoreOnUpdateNames = names;
+                    op.IgnoreOnUpdateNames = names;
                 });
             }
         }
@@ -271,7 +271,7 @@ namespace GarbeNia
                 mergeMatchedConditionNameList = names;
                 BulkOperationActions.Add(op =>
                 {
-                    ((BulkOperation)op).MergeMatchedAndConditionNames = names;
+                    op.MergeMatchedAndConditionNames = names;
                 });
             }
         }
@@ -288,7 +288,7 @@ namespace GarbeNia
                 mergeMatchedOneNotNameList = names;
                 BulkOperationActions.Add(op =>
                 {
-                    ((BulkOperation)op).MergeMatchedAndOneNotConditionNames = names;
+                    op.MergeMatchedAndOneNotConditionNames = names;
                 });
             }
         }
@@ -305,7 +305,7 @@ namespace GarbeNia
                 updateMatchedConditionNameList = names;
                 BulkOperationActions.Add(op =>
                 {
-                    ((BulkOperation)op).UpdateMatchedAndConditionNames = names;
+                    op.UpdateMatchedAndConditionNames = names;
                 });
             }
         }
@@ -322,7 +322,7 @@ namespace GarbeNia
                 updateMatchedOneNotNameList = names;
                 BulkOperationActions.Add(op =>
                 {
-                    ((BulkOperation)op).UpdateMatchedAndOneNotConditionNames = names;
+                    op.UpdateMatchedAndOneNotConditionNames = names;
                 });
             }
         }
@@ -339,7 +339,7 @@ namespace GarbeNia
                 deleteMatchedConditionNameList = names;
                 BulkOperationActions.Add(op =>
                 {
-                    ((BulkOperation)op).DeleteMatchedAndConditionNames = names;
+                    op.DeleteMatchedAndConditionNames = names;
                 });
             }
         }
@@ -356,7 +356,7 @@ namespace GarbeNia
                 deleteMatchedOneNotNameList = names;
                 BulkOperationActions.Add(op =>
                 {
-                    ((BulkOperation)op).DeleteMatchedAndOneNotConditionNames = names;
+                    op.DeleteMatchedAndOneNotConditionNames = names;
                 });
             }
         }
@@ -373,7 +373,7 @@ namespace GarbeNia
                 synchronizeMatchedConditionNameList = names;
                 BulkOperationActions.Add(op =>
                 {
-                    ((BulkOperation)op).SynchronizeMatchedAndConditionNames = names;
+                    op.SynchronizeMatchedAndConditionNames = names;
                 });
             }
         }

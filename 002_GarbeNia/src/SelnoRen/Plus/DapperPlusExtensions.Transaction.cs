@@ -111,7 +111,7 @@ namespace SelnoRen.Plus
             // an IEnumerable<T>. Keep it, so the call does not move to the overload that takes a
             // single item. A call with no items passes an empty array, not null. A null array
             // passed explicitly reaches the constructor as null.
-            return new DapperPlusActionSet<T>(DapperPlusManager.DefaultContext, transaction, mapperKey, DapperPlusActionKind.Update, (IEnumerable<T>)items);
+            return new DapperPlusActionSet<T>(DapperPlusManager.DefaultContext, transaction, mapperKey, DapperPlusActionKind.Update, items);
         }
 
         /// <summary>
@@ -743,7 +743,7 @@ namespace SelnoRen.Plus
             // The sync delete builds the action set directly, with no root. The async delete goes
             // through UseBulkOptions. Changes to how the context or mapping key is passed must be
             // made on both paths. The cast keeps the array bound to the collection constructor.
-            return new DapperPlusActionSet<T>(context, transaction, mapperKey, DapperPlusActionKind.Delete, (IEnumerable<T>)items);
+            return new DapperPlusActionSet<T>(context, transaction, mapperKey, DapperPlusActionKind.Delete, items);
         }
 
         /// <summary>
@@ -960,7 +960,7 @@ namespace SelnoRen.Plus
         {
             // The cast keeps the array bound to the collection constructor. An empty params call
             // yields zero items, not null.
-            return new DapperPlusActionSet<T>(context, transaction, mapperKey, DapperPlusActionKind.Insert, (IEnumerable<T>)items);
+            return new DapperPlusActionSet<T>(context, transaction, mapperKey, DapperPlusActionKind.Insert, items);
         }
 
         /// <summary>
@@ -1175,7 +1175,7 @@ namespace SelnoRen.Plus
             string mapperKey, params T[] items)
         {
             // The cast keeps the array bound to the collection constructor.
-            return new DapperPlusActionSet<T>(context, transaction, mapperKey, DapperPlusActionKind.Merge, (IEnumerable<T>)items);
+            return new DapperPlusActionSet<T>(context, transaction, mapperKey, DapperPlusActionKind.Merge, items);
         }
 
         /// <summary>

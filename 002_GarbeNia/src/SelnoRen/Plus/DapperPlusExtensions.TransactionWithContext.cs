@@ -44,7 +44,7 @@ namespace SelnoRen.Plus
         public static DapperPlusActionSet<T> BulkSynchronize<T>(this IDbTransaction transaction, DapperPlusContext context, string mapperKey, params T[] items)
         {
  #pragma warning restore 1591
-           return new DapperPlusActionSet<T>(context, transaction, mapperKey, DapperPlusActionKind.Synchronize, (IEnumerable<T>)items);
+           return new DapperPlusActionSet<T>(context, transaction, mapperKey, DapperPlusActionKind.Synchronize, items);
         }
         
         public static DapperPlusActionSet<T> BulkSynchronize<T>(this IDbTransaction transaction, DapperPlusContext context, string mapperKey, T item, params System.Func<T, object> [] selectors)
@@ -104,7 +104,7 @@ namespace SelnoRen.Plus
         
         public static DapperPlusActionSet<T> BulkUpdate<T>(this IDbTransaction transaction, DapperPlusContext context, string mapperKey, params T[] items)
         {
-           return new DapperPlusActionSet<T>(context, transaction, mapperKey, DapperPlusActionKind.Update, (IEnumerable<T>)items);
+           return new DapperPlusActionSet<T>(context, transaction, mapperKey, DapperPlusActionKind.Update, items);
         }
         
         public static DapperPlusActionSet<T> BulkUpdate<T>(this IDbTransaction transaction, DapperPlusContext context, string mapperKey, T item, params System.Func<T, object> [] selectors)
@@ -126,7 +126,7 @@ namespace SelnoRen.Plus
         {
            var options = UseBulkOptions(transaction, context, static _ => { });
            options.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(options.BulkOptionsBuilder);
-           return options.BulkDeleteAsync<T>(mapperKey, (IEnumerable<T>)new List<T>{item});
+           return options.BulkDeleteAsync<T>(mapperKey, new List<T>{item});
         }
         
         public static void SingleDelete<T>(this IDbTransaction transaction, DapperPlusContext context, T item)
@@ -138,7 +138,7 @@ namespace SelnoRen.Plus
         {
            var options = UseBulkOptions(transaction, context, static _ => { });
            options.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(options.BulkOptionsBuilder);
-           options.BulkDelete<T>(mapperKey, (IEnumerable<T>)new List<T>{item});
+           options.BulkDelete<T>(mapperKey, new List<T>{item});
         }
         
         public static Task SingleInsertAsync<T>(this IDbTransaction transaction, DapperPlusContext context, T item)
@@ -150,7 +150,7 @@ namespace SelnoRen.Plus
         {
            var options = UseBulkOptions(transaction, context, static _ => { });
            options.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(options.BulkOptionsBuilder);
-           return options.BulkInsertAsync<T>(mapperKey, (IEnumerable<T>)new List<T>{item});
+           return options.BulkInsertAsync<T>(mapperKey, new List<T>{item});
         }
         
         public static void SingleInsert<T>(this IDbTransaction transaction, DapperPlusContext context, T item)
@@ -162,7 +162,7 @@ namespace SelnoRen.Plus
         {
            var options = UseBulkOptions(transaction, context, static _ => { });
            options.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(options.BulkOptionsBuilder);
-           options.BulkInsert<T>(mapperKey, (IEnumerable<T>)new List<T>{item});
+           options.BulkInsert<T>(mapperKey, new List<T>{item});
         }
         
         public static Task SingleMergeAsync<T>(this IDbTransaction transaction, DapperPlusContext context, T item)
@@ -174,7 +174,7 @@ namespace SelnoRen.Plus
         {
            var options = UseBulkOptions(transaction, context, static _ => { });
            options.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(options.BulkOptionsBuilder);
-           return options.BulkMergeAsync<T>(mapperKey, (IEnumerable<T>)new List<T>{item});
+           return options.BulkMergeAsync<T>(mapperKey, new List<T>{item});
         }
         
         public static Task SingleSynchronizeAsync<T>(this IDbTransaction transaction, DapperPlusContext context, T item)
@@ -186,7 +186,7 @@ namespace SelnoRen.Plus
         {
            var options = UseBulkOptions(transaction, context, static _ => { });
            options.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(options.BulkOptionsBuilder);
-           return options.BulkSynchronizeAsync<T>(mapperKey, (IEnumerable<T>)new List<T>{item});
+           return options.BulkSynchronizeAsync<T>(mapperKey, new List<T>{item});
         }
         
         public static Task SingleUpdateAsync<T>(this IDbTransaction transaction, DapperPlusContext context, T item)
@@ -198,7 +198,7 @@ namespace SelnoRen.Plus
         {
            var options = UseBulkOptions(transaction, context, static _ => { });
            options.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(options.BulkOptionsBuilder);
-           return options.BulkUpdateAsync<T>(mapperKey, (IEnumerable<T>)new List<T>{item});
+           return options.BulkUpdateAsync<T>(mapperKey, new List<T>{item});
         }
         
         public static void SingleUpdate<T>(this IDbTransaction transaction, DapperPlusContext context, T item)
@@ -210,7 +210,7 @@ namespace SelnoRen.Plus
         {
            var options = UseBulkOptions(transaction, context, static _ => { });
            options.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(options.BulkOptionsBuilder);
-           options.BulkUpdate<T>(mapperKey, (IEnumerable<T>)new List<T>{item});
+           options.BulkUpdate<T>(mapperKey, new List<T>{item});
         }
         
         public static void SingleSynchronize<T>(this IDbTransaction transaction, DapperPlusContext context, T item)
@@ -222,7 +222,7 @@ namespace SelnoRen.Plus
         {
            var options = UseBulkOptions(transaction, context, static _ => { });
            options.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(options.BulkOptionsBuilder);
-           options.BulkSynchronize<T>(mapperKey, (IEnumerable<T>)new List<T>{item});
+           options.BulkSynchronize<T>(mapperKey, new List<T>{item});
         }
         
         public static void SingleMerge<T>(this IDbTransaction transaction, DapperPlusContext context, T item)
@@ -234,7 +234,7 @@ namespace SelnoRen.Plus
         {
            var options = UseBulkOptions(transaction, context, static _ => { });
            options.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(options.BulkOptionsBuilder);
-           options.BulkMerge<T>(mapperKey, (IEnumerable<T>)new List<T>{item});
+           options.BulkMerge<T>(mapperKey, new List<T>{item});
         }
         
         public static DapperPlusActionSetRoot<object> UseBulkOptions(this IDbTransaction transaction, DapperPlusContext context, System.Action<BulkOperation> bulkOptionsBuilder)

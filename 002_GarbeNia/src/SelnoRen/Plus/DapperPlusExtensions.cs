@@ -482,7 +482,7 @@ public static partial class DapperPlusExtensions
         // The cast binds the array to the constructor that takes a sequence, so the array's
         // elements, not the array itself, are the items. An empty params array gives an empty
         // sequence.
-        return new DapperPlusActionSet<T>(context, connection, mapperKey, DapperPlusActionKind.Delete, (IEnumerable<T>)items);
+        return new DapperPlusActionSet<T>(context, connection, mapperKey, DapperPlusActionKind.Delete, items);
     }
 
     /// <summary>Deletes the item using a connection.</summary>
@@ -638,7 +638,7 @@ public static partial class DapperPlusExtensions
     {
         // Same cast as in BulkDelete. Only the action kind differs, Insert here, so the elements
         // of the array are the items.
-        return new DapperPlusActionSet<T>(context, connection, mapperKey, DapperPlusActionKind.Insert, (IEnumerable<T>)items);
+        return new DapperPlusActionSet<T>(context, connection, mapperKey, DapperPlusActionKind.Insert, items);
     }
 
     /// <summary>Insert the item using a connection.</summary>
@@ -792,7 +792,7 @@ public static partial class DapperPlusExtensions
 		public static DapperPlusActionSet<T> BulkMerge<T>(this IDbConnection connection, DapperPlusContext context, string? mapperKey, params T[] items)
     {
         // Same cast as in BulkDelete and BulkInsert, with the Merge kind.
-        return new DapperPlusActionSet<T>(context, connection, mapperKey, DapperPlusActionKind.Merge, (IEnumerable<T>)items);
+        return new DapperPlusActionSet<T>(context, connection, mapperKey, DapperPlusActionKind.Merge, items);
     }
 
     /// <summary>Merge the item using a connection.</summary>

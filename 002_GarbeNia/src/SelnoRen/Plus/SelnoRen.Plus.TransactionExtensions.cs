@@ -24,7 +24,7 @@ namespace SelnoRen.Plus
             // The cast makes the null bind to the items-collection overload. Without it the call
             // can be ambiguous or resolve to another overload. A null collection here means the
             // table comes from T alone.
-            return CreateTable<T>(connection, (System.Collections.Generic.IEnumerable<T>)null, tableName,
+            return CreateTable<T>(connection, null, tableName,
                 CreateTableType.Permanent);
         }
 
@@ -60,7 +60,7 @@ namespace SelnoRen.Plus
         {
             // Both casts pin the four-argument overload. A bare null for the name could otherwise
             // match other candidates.
-            return CreateTable<T>(connection, (System.Collections.Generic.IEnumerable<T>)null, (string?)null,
+            return CreateTable<T>(connection, null, null,
                 createTableType);
         }
 
@@ -76,7 +76,7 @@ namespace SelnoRen.Plus
             where T : class
         {
             // A null name is deliberate here, since these overloads never require a table name.
-            return CreateTable<T>(connection, items, (string?)null,
+            return CreateTable<T>(connection, items, null,
                 createTableType);
         }
 
@@ -363,7 +363,7 @@ namespace SelnoRen.Plus
             // The cast selects the constructor that takes a collection. An array passed uncast
             // could otherwise bind to the single-item constructor and be treated as one element.
             return new DapperPlusActionSet<T>(DapperPlusManager.DefaultContext,
-                transaction, mapperKey, DapperPlusActionKind.Delete, (System.Collections.Generic.IEnumerable<T>)items);
+                transaction, mapperKey, DapperPlusActionKind.Delete, items);
         }
 
         /// <summary>A DbTransaction method used to execute a delete operation. This operation use primary key to locate row.
@@ -570,7 +570,7 @@ namespace SelnoRen.Plus
             // The cast selects the collection constructor, so the array is not taken as a single
             // item.
             return new DapperPlusActionSet<T>(DapperPlusManager.DefaultContext,
-                transaction, mapperKey, DapperPlusActionKind.Insert, (System.Collections.Generic.IEnumerable<T>)items);
+                transaction, mapperKey, DapperPlusActionKind.Insert, items);
         }
 
         /// <summary>A DbTransaction method used to execute a insert operation.</summary>
@@ -772,7 +772,7 @@ namespace SelnoRen.Plus
         {
             // The cast selects the collection constructor rather than the single-item one.
             return new DapperPlusActionSet<T>(DapperPlusManager.DefaultContext,
-                transaction, mapperKey, DapperPlusActionKind.Merge, (System.Collections.Generic.IEnumerable<T>)items);
+                transaction, mapperKey, DapperPlusActionKind.Merge, items);
         }
 
         /// <summary>A DbTransaction method used to execute a merge operation.</summary>
@@ -975,7 +975,7 @@ namespace SelnoRen.Plus
             // The cast selects the collection constructor, so the array is not taken as a single
             // item.
             return new DapperPlusActionSet<T>(DapperPlusManager.DefaultContext,
-                transaction, mapperKey, DapperPlusActionKind.Synchronize, (System.Collections.Generic.IEnumerable<T>)items);
+                transaction, mapperKey, DapperPlusActionKind.Synchronize, items);
         }
 
         /// <summary>A DbTransaction method used to execute a synchronize operation.</summary>
