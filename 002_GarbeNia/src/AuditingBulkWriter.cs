@@ -21,8 +21,8 @@ Thread.Sleep(operation.BatchDelayInterval);
 }
 /// <summary>
 /// Turns merge output into audit entries. Each row's "$action" selects the kind. Inserts read the
-/// "_zzzinserted" copies of the hdt columns, updates read both "_zzzdeleted" and "_zzzinserted"
-/// copies of the hds columns, and deletes read only "_zzzdeleted".
+/// "_zzzinserted" copies of the InsertedOutputColumns columns, updates read both "_zzzdeleted" and "_zzzinserted"
+/// copies of the DeletedOutputColumns columns, and deletes read only "_zzzdeleted".
 /// </summary>
 public void BuildAuditEntries(BulkOperation operation, DataTable table)
 {
@@ -69,7 +69,7 @@ var oldValue = row[column.Name + "_zzzdeleted"];
 entry.Values.Add(new AuditEntryItem() {ColumnName = column.Name, OldValue = oldValue});
 }
 }
-// A row whose action is none of the three still adds a null entry here, so cuo can hold one null
+// A row whose action is none of the three still adds a null entry here, so AuditBag can hold one null
 // per such row.
 operation.AuditBag.Add(entry);
 }
@@ -93,12 +93,12 @@ command.CommandType = CommandType.TableDirect;
 CommandFactory.SetIndexName(command, operationContext.BulkOperation.context.DestinationTable.PrimaryKeyIndex);
 }
 var operation = operationContext.BulkOperation;
-// The array is allocated once and refilled for every row. Each key goes to slot hct, so hct must
+// The array is allocated once and refilled for every row. Each key goes to slot OrdinalIndex, so OrdinalIndex must
 // run 0 to Count-1 with no gaps or repeats, or values collide or the array overflows.
 var keyValues = new object[operation.context.PrimaryKeyColumns.Count];
 using (var reader = CommandFactory.ExecuteResultSet(command, 1))
 {
-// The row range is inclusive at both ends. For gsb 0 and gsa 9, ten rows are written.
+// The row range is inclusive at both ends. For StartIndex 0 and EndIndex 9, ten rows are written.
 for (var row = operationContext.StartIndex; row <= operationContext.EndIndex; row++)
 {
 operationContext.Source.MoveNext();
@@ -120,7 +120,7 @@ entry.TableName = operation.context.DestinationTableName;
 entry.Date = DateTime.Now;
 entry.Action = AuditActionType.Delete;
 entry.Values = new List<AuditEntryItem>();
-// The entry joins cuo before its values are filled, so the list and the entry always share the
+// The entry joins AuditBag before its values are filled, so the list and the entry always share the
 // same item list.
 if (operation.UseAudit)
 operation.AuditBag.Add(entry);
@@ -176,7 +176,7 @@ foreach (var outputColumn in operation.context.OutputMappings)
 {
 var ordinal = outputColumn.DestinationColumn.Ordinal;
 var value = reader.GetValue(ordinal);
-// The output value is written to gru at the current row, so gru must stay in step with grz's
+// The output value is written to Source at the current row, so Source must stay in step with the reader's
 // position.
 operationContext.Source.SetValue(outputColumn.Accessor, value);
 }
@@ -236,7 +236,7 @@ updateFilter = column =>
 if (operationContext.BulkOperation.ActionType == BulkOperationActionType.Merge)
 {
 // For Merge, columns flagged IgnoreOnMergeUpdate (on the column or its mapping) keep their stored values.
-// Any other action updates every hfe column.
+// Any other action updates every UpdateColumns column.
 if (!column.IgnoreOnMergeUpdate)
 return column.ColumnMapping == null || !column.ColumnMapping.IgnoreOnMergeUpdate;
 return false;
@@ -257,7 +257,7 @@ if (operation.UseRowsAffected)
 for (int index = 0; index < operation.context.DeletedOutputColumns.Count; index++)
 {
 var column = operation.context.DeletedOutputColumns[index];
-// This relies on entry.Values holding one item per hds column in the same order, which the loop
+// This relies on entry.Values holding one item per DeletedOutputColumns column in the same order, which the loop
 // that read the old values guarantees.
 entry.Values[index].NewValue = reader.GetValue(column.DestinationColumn.Ordinal);
 }

@@ -357,7 +357,7 @@ internal class BulkCopyFactory
                             value = theGuid.ToByteArray();
                         }
 
-                        // Values are set by column name, so the names in hcp.hnx must match the
+                        // Values are set by column name, so the names in DestinationColumn.hnx must match the
                         // loader's columns.
                         devartOracleSetValue(devartLoader, propertyKeyValue.DestinationColumn.hnx, value);
                         i++;
@@ -486,7 +486,7 @@ internal class BulkCopyFactory
                         }
 
                         // When the table name has a schema prefix, the escaped column name is
-                        // used. Otherwise the plain name from hcm is used.
+                        // used. Otherwise the plain name from StagingName is used.
                         pgSqlSetValue(devartLoader,
                             hasSchemaPrefix ? propertyKeyValue.DestinationColumn.EscapedName : propertyKeyValue.StagingName,
                             value);

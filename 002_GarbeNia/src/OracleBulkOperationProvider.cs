@@ -137,7 +137,7 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
 
     /// <summary>
     /// Each row counts toward RowsAffected and toward the counter for its ZZZ_action value. Audit
-    /// entries are collected only when cjx is set.
+    /// entries are collected only when UseAudit is set.
     /// </summary>
     public void WriteAuditEntries(BulkOperation bulkOperation, DataTable dt)
     {
@@ -160,7 +160,7 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
                     Action = AuditActionType.Insert,
                     Values = new List<AuditEntryItem>()
                 };
-                // Insert entries use the hdt mappings. Update and delete entries use hds. The
+                // Insert entries use the InsertedOutputColumns mappings. Update and delete entries use DeletedOutputColumns. The
                 // column names come from the mapping name plus the "_zzzinserted" or "_zzzdeleted"
                 // suffix.
                 foreach (ColumnMapping2 bm in bulkOperation.context.InsertedOutputColumns)
@@ -396,8 +396,8 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
     }
 
     /// <summary>
-    /// Copies the rows into the temporary table gsi, using the delete mappings for a delete and the
-    /// hfb mappings otherwise. The depth argument is not used here.
+    /// Copies the rows into the temporary table TemporaryTableName, using the delete mappings for a delete and the
+    /// StagingColumns mappings otherwise. The depth argument is not used here.
     /// </summary>
     public virtual bool BulkDelete(OperationContext bulkOperation, DbConnection connection, DbTransaction transaction, int depth = 0)
     {
@@ -411,7 +411,7 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
     }
 
     /// <summary>
-    /// ZZZ_INDEX is the position of the source item in gru. Each mapped column in hej is copied
+    /// ZZZ_INDEX is the position of the source item in Source. Each mapped column in OutputMappings is copied
     /// back from its "_zzzinserted" column into that item.
     /// </summary>
     internal void WriteSequenceValues(OperationContext bulkOperation, DataTable dt)
@@ -480,7 +480,7 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
 
     public override void OnActionFailed(OperationContext bulkOperation)
     {
-        // Cleanup after a failed action: every temporary table still listed in gsc is truncated
+        // Cleanup after a failed action: every temporary table still listed in ConcurrencyErrors is truncated
         // and then dropped.
         using (DisposableConnectionBase connection = CreateSessionContext(bulkOperation))
         using (DbCommand command = connection.Connection.CreateCommand())
@@ -529,7 +529,7 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
     }
 
     /// <summary>
-    /// With an identity column name in hfr.hox and a need for output, the order is: create the
+    /// With an identity column name in DestinationTable.IdentitySequenceName and a need for output, the order is: create the
     /// identity table (unless a global sequence index table is used), run the insert, read the
     /// inserted identities, then truncate the global table or drop the per-batch one. Reading after
     /// the insert is required because the rows only exist then.
@@ -682,7 +682,7 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
     }
 
     /// <summary>
-    /// The temporary table is added to gsc only after it was created, so failure cleanup never
+    /// The temporary table is added to ConcurrencyErrors only after it was created, so failure cleanup never
     /// tries to drop a table that does not exist.
     /// </summary>
     public override void OnInsertAction(OperationContext bulkOperation)
@@ -716,7 +716,7 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
     }
 
     /// <summary>
-    /// Truncates and then drops the temporary table. It is removed from gsc only after both
+    /// Truncates and then drops the temporary table. It is removed from ConcurrencyErrors only after both
     /// succeeded. If either step fails, the table stays listed, and OnActionFailed tries again.
     /// </summary>
     public override void OnMergeAction(OperationContext bulkOperation)

@@ -278,8 +278,8 @@ internal class SchemaLoader : BulkTableProvider
         {
             Table table = item.Value;
 
-            // hog takes every column and throws on a duplicate name. hoh keeps the first column of
-            // each name, and later duplicates are recorded in hon.
+            // ColumnsByName takes every column and throws on a duplicate name. ColumnsByNameIgnoreCase keeps the first column of
+            // each name, and later duplicates are recorded in DuplicateColumnNames.
             foreach (Column column in table.Columns)
             {
                 table.ColumnsByName.Add(column.Name, column);
@@ -738,7 +738,7 @@ internal class SchemaLoader : BulkTableProvider
         // 2090 stays under the SQL Server limit of 2100 parameters per command. Example: 10 mapped
         // columns allow 209 records per batch. A count of zero would divide by zero.
         int maxParameters = 2090;
-        // Deletes use hfd when it has entries, otherwise hfc. Every other action uses hfb.
+        // Deletes use DeleteKeyColumns when it has entries, otherwise PrimaryKeyColumns. Every other action uses StagingColumns.
         int count = (Operation.ActionType == BulkOperationActionType.Delete) ? ((Operation.context.DeleteKeyColumns.Count > 0) ? Operation.context.DeleteKeyColumns.Count : Operation.context.PrimaryKeyColumns.Count) : Operation.context.StagingColumns.Count;
         int maxRecords = maxParameters / count;
         Operation.TempMinRecord = Math.Min(Operation.TempMinRecord, maxRecords);

@@ -19,7 +19,7 @@ internal class ProviderParameterSetter : BulkCommandBuilder {
 }
 internal class BulkCommandExecutor2 : OracleBulkOperationProvider2 {
     /// <summary>
-    /// Sets the array bind count before executing so one command sends hdr rows at once; when hdr
+    /// Sets the array bind count before executing so one command sends ArrayBindCount rows at once; when ArrayBindCount
     /// is zero the command runs with whatever count it already has.
     /// </summary>
     public override int ExecuteWithArrayBind(DbCommand command, BulkOperation operation, int level = 0) {
@@ -30,7 +30,7 @@ internal class BulkCommandExecutor2 : OracleBulkOperationProvider2 {
                 operation.CustomProvider.SetArrayBindCount(command, operation.context.ArrayBindCount);
             }
             else if (operation.Provider == ProviderType.HibernatingRhinosAppenderOracle || operation.Provider == ProviderType.HibernatingRhinosAppenderOracleManaged || operation.Provider == ProviderType.HibernatingRhinosAppenderOracleDevArt) {
-                // For these provider types the count is set on the command returned by htq rather
+                // For these provider types the count is set on the command returned by CommandFactory.GetProviderCommand rather
                 // than on the command passed in.
                 innerCommand = CommandFactory.GetProviderCommand(command);
                 innerCommand.GetType().GetPropertyCore("ArrayBindCount").SetValue(innerCommand, operation.context.ArrayBindCount, null);
@@ -109,8 +109,8 @@ internal class BulkSchemaReader : OracleSchemaProvider {
         foreach (var kvp in tables) {
             var table = kvp.Value;
             foreach (var column in table.Columns) {
-                // Adding to hog throws on a repeated column name; hoh keeps the first column seen
-                // under a name and later repeats are collected in hon.
+                // Adding to ColumnsByName throws on a repeated column name; ColumnsByNameIgnoreCase keeps the first column seen
+                // under a name and later repeats are collected in DuplicateColumnNames.
                 table.ColumnsByName.Add(column.Name, column);
                 if (table.ColumnsByNameIgnoreCase.ContainsKey(column.Name)) {
                     table.DuplicateColumnNames.Add(column.Name);

@@ -146,7 +146,7 @@ public partial class BulkOperation : IDisposable
 
     /// <summary>
     /// Builds the key mappings from PrimaryKeyExpression, in order of precedence: an explicit
-    /// custom path in jqm, then a single jqm key ending with the member path, then a name attribute
+    /// custom path in PropertyToColumnNames, then a single PropertyToColumnNames key ending with the member path, then a name attribute
     /// that resolves to a real column. The raw member path is the last resort.
     /// </summary>
     private void ResolvePrimaryKeys()
@@ -228,8 +228,8 @@ public partial class BulkOperation : IDisposable
 
                     context.ColumnMappings.Add(newMapping);
 
-                    // With automatic column mapping the key mapping stays out of hef, but it is
-                    // still tracked in hff and hes.
+                    // With automatic column mapping the key mapping stays out of InputMappings, but it is
+                    // still tracked in ColumnMappings and PrimaryKeyMappings.
                     if (!AutoMapColumns)
                     {
                         context.InputMappings.Add(newMapping);
@@ -257,7 +257,7 @@ public partial class BulkOperation : IDisposable
     #region Resolve Expression Synchronize
 
     /// <summary>
-    /// Same resolution as ResolvePrimaryKeys except that there is no suffix match against jqm keys.
+    /// Same resolution as ResolvePrimaryKeys except that there is no suffix match against PropertyToColumnNames keys.
     /// Duplicates are detected through membership in SynchronizeDeleteKeyExpressionColumns instead of a flag.
     /// </summary>
     private void ResolveSynchronizeDeleteKey()
@@ -356,7 +356,7 @@ public partial class BulkOperation : IDisposable
     private bool HasNoDeleteKeys() => context.DestinationInsensitiveMappings.Count == 0;
 
     /// <summary>
-    /// Binds each mapping in hea to its schema column by exact, case-sensitive name. Dictionary.Add
+    /// Binds each mapping in DestinationSensitiveMappings to its schema column by exact, case-sensitive name. Dictionary.Add
     /// throws if the schema holds the same name twice, and that error is wrapped like a missing
     /// column.
     /// </summary>
@@ -574,7 +574,7 @@ public partial class BulkOperation : IDisposable
     }
 
     /// <summary>
-    /// For each mapping in heb, a Display attribute Name takes precedence when the attribute is
+    /// For each mapping in DestinationMappings, a Display attribute Name takes precedence when the attribute is
     /// present exactly once. If that name fails to resolve, the error is swallowed and the property
     /// name is used instead. Only a failure on the fallback path aborts the whole resolution.
     /// </summary>
@@ -621,7 +621,7 @@ public partial class BulkOperation : IDisposable
                                     item.DestinationColumn = FindColumn(name, item.CaseSensitiveDestination, CaseSensitive2, false);
                                     item.Name = item.DestinationColumn.Name;
                                     item.DestinationName = item.DestinationColumn.EscapedName;
-                                    // An explicit destination name in flc takes precedence over
+                                    // An explicit destination name in ColumnMapping.DestinationName takes precedence over
                                     // the escaped column name.
                                     item.StagingName = string.IsNullOrEmpty(item.ColumnMapping.DestinationName) ? item.DestinationName : item.ColumnMapping.DestinationName;
                                     item.ColumnNameSource = item.DestinationColumn.hnx;

@@ -157,7 +157,7 @@ namespace GarbeNia
                 if (DataSource == null)
                 {
                     // With no data source, an empty AccessorIterator is used, so later code can
-                    // always read context.hdu without a null check.
+                    // always read context.Source without a null check.
                     var iterator = new AccessorIterator();
                     context.Source = iterator;
                 }
@@ -255,7 +255,7 @@ namespace GarbeNia
                         {
                             // Compiler-generated types, such as anonymous types whose names start
                             // with "<>", and types from System namespaces give no table name. In
-                            // that case context.jtf is left unchanged.
+                            // that case context.DestinationTableName is left unchanged.
                             if (!elementType.Name.StartsWith_InvariantCulture_Core("<>"))
                             {
                                 if (!elementType.FullName.StartsWith_InvariantCulture_Core("System."))
@@ -397,7 +397,7 @@ namespace GarbeNia
 
         private void ResolveRowsAffectedValidation()
         {
-            // Once hfq is true, it stays true. Otherwise it is forced on by jqj, or else takes
+            // Once context.HasCustomKey is true, it stays true. Otherwise it is forced on by jqj, or else takes
             // ForceRowsAffectedValidation.
             context.HasCustomKey = (((context.HasCustomKey) || (true == jqj)) ? true : ForceRowsAffectedValidation);
         }
@@ -412,7 +412,7 @@ namespace GarbeNia
                 {
                     if (PropertyToColumnNames.ContainsKey(key))
                     {
-                        // Names found in jqm are translated to another column name before lookup.
+                        // Names found in PropertyToColumnNames are translated to another column name before lookup.
                         // The mapping still keeps the untranslated name for reading values from
                         // the iterator.
                         key = PropertyToColumnNames[key];

@@ -28,7 +28,7 @@ namespace GarbeNia
         internal List<string> updateMatchedOneNotNameList;
 
         /// <summary>
-        /// Each setter stores the value and also queues an action on jpy that applies it to the
+        /// Each setter stores the value and also queues an action on BulkOperationActions that applies it to the
         /// operation later. Setting a property twice queues two actions, and the one queued last
         /// decides the final state when they run in order.
         /// </summary>

@@ -10,7 +10,7 @@ namespace GarbeNia
     {
         /// <summary>
         /// These fields are the backing store for the properties below. Writing a field directly
-        /// skips the jpy.Add call in its setter, so the change is stored here but never recorded
+        /// skips the BulkOperationActions.Add call in its setter, so the change is stored here but never recorded
         /// for replay.
         /// </summary>
         internal string insertNotMatchedFilter;
@@ -229,7 +229,7 @@ namespace GarbeNia
         {
             get => updatePrimaryKeyFilter;
             // Same pattern as the other formula setters: the field is updated before the entry is
-            // queued, so the getter already returns the new value when jpy.Add runs.
+            // queued, so the getter already returns the new value when BulkOperationActions.Add runs.
             set
             {
                 updatePrimaryKeyFilter = value;

@@ -31,7 +31,7 @@ namespace GarbeNia
             set
             {
                 BinaryImportTimeoutValue = value;
-                // Each setter stores the value locally and also queues an action on jpy that sets
+                // Each setter stores the value locally and also queues an action on BulkOperationActions that sets
                 // the same property on a qj. Keeping this pair is what makes a change also reach
                 // the running operation. If the queue step is left out, the getter here reports a
                 // value the operation never gets.
@@ -167,7 +167,7 @@ namespace GarbeNia
         #region AllowDuplicateKeys
 
         /// <summary>
-        /// IsTracked is only a wrapper around isTracked. It is not queued on jpy, unlike the public
+        /// IsTracked is only a wrapper around isTracked. It is not queued on BulkOperationActions, unlike the public
         /// options.
         /// </summary>
         internal bool IsTracked { get { return isTracked; } set { isTracked = value; } }

@@ -34,7 +34,7 @@ public partial class BulkOperation
     {
         foreach (var columnMapping in context.InputMappings)
         {
-            // Identity and hcx mappings are kept out of heg but still go into heh.
+            // Identity columns and IsIdentity mappings are kept out of InsertColumns but still go into InsertColumnsWithIdentity.
             if (!columnMapping.DestinationColumn.IsIdentity && !columnMapping.IsIdentity)
             {
                 context.InsertColumns.Add(columnMapping);
@@ -61,8 +61,8 @@ public partial class BulkOperation
 
                 context.ColumnMappings.Add(mapping);
 
-                // A mapping with fla and Input direction also reaches hef in the direction switch
-                // below, so it ends up in hfg, hef and hee, and in hej unless jqr is set.
+                // A mapping with IsKey and Input direction also reaches InputMappings in the direction switch
+                // below, so it ends up in KeyMappings, InputMappings and FormulaMappings, and in OutputMappings unless SkipOutput is set.
                 if (columnMapping.IsKey)
                 {
                     context.HasCustomKey = true;
@@ -226,7 +226,7 @@ public partial class BulkOperation
     private void BuildDeleteColumns()
     {
         // Under AuditEnabled with Include mode, every table column is taken except those named in
-        // hdx, matched by name. Otherwise only the hdy mappings are used.
+        // AuditExcludedMappings, matched by name. Otherwise only the AuditIncludedMappings mappings are used.
         if (AuditEnabled && auditMode == AuditModeType.Include)
         {
             foreach (var columnMapping in context.DestinationTable.Columns)
@@ -284,8 +284,8 @@ public partial class BulkOperation
         }
         else if (AuditEnabled)
         {
-            // Union returns distinct references, but two mappings can still share one hcr. The
-            // second pass keeps one entry per name, and its hcp comes from the first mapping with
+            // Union returns distinct references, but two mappings can still share one Name. The
+            // second pass keeps one entry per name, and its DestinationColumn comes from the first mapping with
             // that name.
             var auditColumns = context.AuditIncludedMappings.Union(context.OutputMappings).ToList().Distinct().ToList();
             foreach (var columnMapping in auditColumns.Select(p => p.Name).ToList().Distinct().ToList())
@@ -326,7 +326,7 @@ public partial class BulkOperation
 
         foreach (var columnMapping in context.PrimaryKeyMappings)
         {
-            // hes entries are skipped only when the same reference is already present.
+            // PrimaryKeyMappings entries are skipped only when the same reference is already present.
             if (!context.StagingColumns.Contains(columnMapping))
             {
                 context.StagingColumns.Add(columnMapping);
@@ -337,7 +337,7 @@ public partial class BulkOperation
         {
             if (!context.StagingColumns.Contains(columnMapping))
             {
-                // SynchronizeDeleteKeyExpressionColumns entries are also skipped when any column with the same hcp.Name is already
+                // SynchronizeDeleteKeyExpressionColumns entries are also skipped when any column with the same DestinationColumn.Name is already
                 // present, so a second mapping of one column is dropped.
                 if (!context.StagingColumns.Any(p => p.DestinationColumn.Name == columnMapping.DestinationColumn.Name))
                 {
@@ -346,7 +346,7 @@ public partial class BulkOperation
             }
         }
 
-        // hee entries are appended without a duplicate check.
+        // FormulaMappings entries are appended without a duplicate check.
         foreach (var columnMapping in context.FormulaMappings)
         {
             context.StagingColumns.Add(columnMapping);
@@ -357,8 +357,8 @@ public partial class BulkOperation
     {
         if (context.DeleteMatchedAndConditionExpressionColumns.Count > 0 || context.DeleteMatchedAndOneNotConditionExpressionColumns.Count > 0 || context.FormulaMappings.Count > 0)
         {
-            // hfd starts as a copy of hfc at call time, so columns added to hfc afterwards do not
-            // appear in hfd.
+            // DeleteKeyColumns starts as a copy of PrimaryKeyColumns at call time, so columns added to PrimaryKeyColumns afterwards do not
+            // appear in DeleteKeyColumns.
             context.DeleteKeyColumns = new List<ColumnMapping2>(context.PrimaryKeyColumns);
 
             foreach (var columnMapping in context.DeleteMatchedAndConditionExpressionColumns)
@@ -423,7 +423,7 @@ public partial class BulkOperation
             {
                 foreach (var columnMapping1 in context.InputMappings)
                 {
-                    // hdg is set on every hef mapping, even one whose type gets no truncation
+                    // HasMaxLength is set on every InputMappings mapping, even one whose type gets no truncation
                     // length below.
                     columnMapping1.HasMaxLength = true;
                     if (columnMapping1.Accessor != null && columnMapping1.DestinationColumn != null)
@@ -498,7 +498,7 @@ public partial class BulkOperation
     {
         foreach (var columnMapping in context.InputMappings)
         {
-            // Primary keys are left out unless updatePrimaryKey is set. Identity and hcx mappings
+            // Primary keys are left out unless AllowUpdatePrimaryKeys is set. Identity columns and IsIdentity mappings
             // are always left out.
             if (columnMapping.IsPrimaryKey && !AllowUpdatePrimaryKeys)
             {
@@ -535,11 +535,11 @@ public partial class BulkOperation
         {
             foreach (string str in ColumnStagingTableFormulaNames!)
             {
-                // Names are compared with hcq, the escaped name, not with the plain column name.
+                // Names are compared with DestinationName, the escaped name, not with the plain column name.
                 if (!context.ColumnMappings.Any(p => p.DestinationName == str))
                 {
                     string strname = str;
-                    // The jqm lookup changes only the name used to find the column. hcy is still
+                    // The PropertyToColumnNames lookup changes only the name used to find the column. Accessor is still
                     // built from the original str.
                     if (PropertyToColumnNames is not null)
                     {
@@ -584,7 +584,7 @@ public partial class BulkOperation
                 }
                 else
                 {
-                    // Every existing mapping with that escaped name is added to hee, not just the
+                    // Every existing mapping with that escaped name is added to FormulaMappings, not just the
                     // first one.
                     foreach (var columnMapping in context.ColumnMappings.Where(p => p.DestinationName == str))
                     {
