@@ -1080,12 +1080,12 @@ internal class BulkOperationExecutor2
                     throw;
                 }
 
-                // For non-SQL Server failures, actions with concurrency errors or a known
-                // affected-row count are told that they failed before the transaction is rolled
+                // For non-SQL Server failures, actions with tables to drop or a named-lock
+                // setting are told that they failed before the transaction is rolled
                 // back.
                 foreach (var action2 in actions)
                 {
-                    if (action2.ConcurrencyErrors.Value.Count > 0 || action2.UseNamedLock.HasValue)
+                    if (action2.TablesToDrop.Value.Count > 0 || action2.UseNamedLock.HasValue)
                         OnActionFailed(action2);
                 }
 

@@ -40,5 +40,5 @@ internal class OperationContext
     public bool IsExecuted;
 
     /// <summary>Tables this step created and that must be dropped when it ends or fails.</summary>
-    public Lazy<List<string>> ConcurrencyErrors = new Lazy<List<string>>();
+    public Lazy<List<string>> TablesToDrop = new Lazy<List<string>>();
 }

@@ -48,7 +48,7 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
         command.ExecuteNonQuery();
         // Registers the identity table only after it was created, so OnActionFailed truncates and
         // drops only tables that exist.
-        bulkOperation.ConcurrencyErrors.Value.Add(bulkOperation.IdentityTableName);
+        bulkOperation.TablesToDrop.Value.Add(bulkOperation.IdentityTableName);
     }
 
     public DataTable SelectRowsAfterPrepare(OperationContext bulkOperation, DbCommand command)
@@ -480,7 +480,7 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
 
     public override void OnActionFailed(OperationContext bulkOperation)
     {
-        // Cleanup after a failed action: every temporary table still listed in ConcurrencyErrors is truncated
+        // Cleanup after a failed action: every temporary table still listed in TablesToDrop is truncated
         // and then dropped.
         using (DisposableConnectionBase connection = CreateSessionContext(bulkOperation))
         using (DbCommand command = connection.Connection.CreateCommand())
@@ -488,7 +488,7 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
             command.CommandTimeout = bulkOperation.BulkOperation.context.CommandTimeout;
             command.Transaction = bulkOperation.Transaction;
 
-            foreach (string tableName in bulkOperation.ConcurrencyErrors.Value)
+            foreach (string tableName in bulkOperation.TablesToDrop.Value)
             {
                 // Each table is handled on its own, so an error on one table does not stop the
                 // cleanup of the rest. The original failure is the one that reaches the caller.
@@ -682,7 +682,7 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
     }
 
     /// <summary>
-    /// The temporary table is added to ConcurrencyErrors only after it was created, so failure cleanup never
+    /// The temporary table is added to TablesToDrop only after it was created, so failure cleanup never
     /// tries to drop a table that does not exist.
     /// </summary>
     public override void OnInsertAction(OperationContext bulkOperation)
@@ -691,7 +691,7 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
         try
         {
             ExecuteCounted(command, bulkOperation.BulkOperation, 0);
-            bulkOperation.ConcurrencyErrors.Value.Add(bulkOperation.TemporaryTableName);
+            bulkOperation.TablesToDrop.Value.Add(bulkOperation.TemporaryTableName);
         }
         finally
         {
@@ -716,7 +716,7 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
     }
 
     /// <summary>
-    /// Truncates and then drops the temporary table. It is removed from ConcurrencyErrors only after both
+    /// Truncates and then drops the temporary table. It is removed from TablesToDrop only after both
     /// succeeded. If either step fails, the table stays listed, and OnActionFailed tries again.
     /// </summary>
     public override void OnMergeAction(OperationContext bulkOperation)
@@ -726,7 +726,7 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
         {
             RestoreCommandText(bulkOperation, command);
             ExecuteCounted(command, bulkOperation.BulkOperation, 0);
-            bulkOperation.ConcurrencyErrors.Value.Remove(bulkOperation.TemporaryTableName);
+            bulkOperation.TablesToDrop.Value.Remove(bulkOperation.TemporaryTableName);
         }
         finally
         {

@@ -32,17 +32,17 @@ namespace GarbeNia
             {
                 BinaryImportTimeoutValue = value;
                 // Each setter stores the value locally and also queues an action on BulkOperationActions that sets
-                // the same property on a qj. Keeping this pair is what makes a change also reach
+                // the same property on a BulkOperation. Keeping this pair is what makes a change also reach
                 // the running operation. If the queue step is left out, the getter here reports a
                 // value the operation never gets.
-                BulkOperationActions.Add(qj =>
+                BulkOperationActions.Add(x =>
 
                 {
 
                     // The lambda captures value, not the field, so a later replay applies the
                     // value from the moment this setter ran. Replaying the queue in order makes
                     // the last assignment win.
-                    qj.PostgreSqlBinaryImportTimeout = value;
+                    x.PostgreSqlBinaryImportTimeout = value;
 
                 });
             }
@@ -61,11 +61,11 @@ namespace GarbeNia
             set
             {
                 InsertOnConflictDoNothingEnabled = value;
-                BulkOperationActions.Add(qj =>
+                BulkOperationActions.Add(x =>
 
                 {
 
-                    qj.UsePostgreSqlInsertOnConflictDoNothing = value;
+                    x.UsePostgreSqlInsertOnConflictDoNothing = value;
 
                 });
             }
@@ -86,11 +86,11 @@ namespace GarbeNia
             set
             {
                 TimeZoneEnabled = value;
-                BulkOperationActions.Add(qj =>
+                BulkOperationActions.Add(x =>
 
                 {
 
-                    qj.UsePostgreSqlTimeZone = value;
+                    x.UsePostgreSqlTimeZone = value;
 
                 });
             }
@@ -108,11 +108,11 @@ namespace GarbeNia
             set
             {
                 SpecializedCastDisabled = value;
-                BulkOperationActions.Add(qj =>
+                BulkOperationActions.Add(x =>
 
                 {
 
-                    qj.DisablePostgreSqlSpecializedCastForIdentity = value;
+                    x.DisablePostgreSqlSpecializedCastForIdentity = value;
 
                 });
             }
@@ -131,11 +131,11 @@ namespace GarbeNia
             set
             {
                 InformationSchema2Enabled = value;
-                BulkOperationActions.Add(qj =>
+                BulkOperationActions.Add(x =>
 
                 {
 
-                    qj.UsePostgreSqlGetInformationSchema2 = value;
+                    x.UsePostgreSqlGetInformationSchema2 = value;
 
                 });
             }
@@ -153,11 +153,11 @@ namespace GarbeNia
             set
             {
                 UnprepareEnabled = value;
-                BulkOperationActions.Add(qj =>
+                BulkOperationActions.Add(x =>
 
                 {
 
-                    qj.UsePostgreSqlUnprepare = value;
+                    x.UsePostgreSqlUnprepare = value;
 
                 });
             }
@@ -182,11 +182,11 @@ namespace GarbeNia
             set
             {
                 DuplicateKeysAllowed = value;
-                BulkOperationActions.Add(qj =>
+                BulkOperationActions.Add(x =>
 
                 {
 
-                    qj.AllowDuplicateKeys = value;
+                    x.AllowDuplicateKeys = value;
 
                 });
             }
@@ -208,11 +208,11 @@ namespace GarbeNia
             set
             {
                 PrimaryKeyUpdatesAllowed = value;
-                BulkOperationActions.Add(qj =>
+                BulkOperationActions.Add(x =>
 
                 {
 
-                    qj.AllowUpdatePrimaryKeys = value;
+                    x.AllowUpdatePrimaryKeys = value;
 
                 });
             }
@@ -229,11 +229,11 @@ namespace GarbeNia
             set
             {
                 InsertIfMissing = value;
-                BulkOperationActions.Add(qj =>
+                BulkOperationActions.Add(x =>
 
                 {
 
-                    qj.InsertIfNotExists = value;
+                    x.InsertIfNotExists = value;
 
                 });
             }
@@ -252,11 +252,11 @@ namespace GarbeNia
             set
             {
                 PrimaryKeyNullCheckDisabled = value;
-                BulkOperationActions.Add(qj =>
+                BulkOperationActions.Add(x =>
 
                 {
 
-                    qj.DisablePrimaryKeyNullCheck = value;
+                    x.DisablePrimaryKeyNullCheck = value;
 
                 });
             }
@@ -272,11 +272,11 @@ namespace GarbeNia
             set
             {
                 ProviderKind = value;
-                BulkOperationActions.Add(qj =>
+                BulkOperationActions.Add(x =>
 
                 {
 
-                    qj.Provider = value;
+                    x.Provider = value;
 
                 });
             }
@@ -294,11 +294,11 @@ namespace GarbeNia
             set
             {
                 ProviderAssemblyOverride = value;
-                BulkOperationActions.Add(qj =>
+                BulkOperationActions.Add(x =>
 
                 {
 
-                    qj.ProviderAssembly = value;
+                    x.ProviderAssembly = value;
 
                 });
             }
@@ -319,11 +319,11 @@ namespace GarbeNia
             set
             {
                 ResolutionMode = value;
-                BulkOperationActions.Add(qj =>
+                BulkOperationActions.Add(x =>
 
                 {
 
-                    qj.Resolution = value;
+                    x.Resolution = value;
 
                 });
             }
@@ -347,11 +347,11 @@ namespace GarbeNia
                 // The override is stored as a non-null bool here, so after any assignment the
                 // global default no longer affects this instance.
                 TriggerResolutionOverride = value;
-                BulkOperationActions.Add(qj =>
+                BulkOperationActions.Add(x =>
 
                 {
 
-                    qj.ForceTriggerResolution = value;
+                    x.ForceTriggerResolution = value;
 
                 });
             }
@@ -373,11 +373,11 @@ namespace GarbeNia
             set
             {
                 InformationSchemaCacheDisabled = value;
-                BulkOperationActions.Add(qj =>
+                BulkOperationActions.Add(x =>
 
                 {
 
-                    qj.DisableInformationSchemaCache = value;
+                    x.DisableInformationSchemaCache = value;
 
                 });
             }
@@ -394,11 +394,11 @@ namespace GarbeNia
                 // Replacing the ResultInfo drops any count stored in the earlier instance, and
                 // RowsAffected afterwards reads and writes the new object.
                 ResultDetails = value;
-                BulkOperationActions.Add(qj =>
+                BulkOperationActions.Add(x =>
 
                 {
 
-                    qj.ResultInfo = value;
+                    x.ResultInfo = value;
 
                 });
             }
@@ -419,11 +419,11 @@ namespace GarbeNia
                 // instance sees the change. The queued action then sets the value again on the
                 // target options.
                 ResultDetails.RowsAffected = value;
-                BulkOperationActions.Add(qj =>
+                BulkOperationActions.Add(x =>
 
                 {
 
-                    qj.RowsAffected = value;
+                    x.RowsAffected = value;
 
                 });
             }
@@ -437,11 +437,11 @@ namespace GarbeNia
             set
             {
                 RowsAffectedUsed = value;
-                BulkOperationActions.Add(qj =>
+                BulkOperationActions.Add(x =>
 
                 {
 
-                    qj.UseRowsAffected = value;
+                    x.UseRowsAffected = value;
 
                 });
             }
@@ -461,11 +461,11 @@ namespace GarbeNia
             set
             {
                 NoDuplicateKeyValidation = value;
-                BulkOperationActions.Add(qj =>
+                BulkOperationActions.Add(x =>
 
                 {
 
-                    qj.ValidateNoDuplicateKey = value;
+                    x.ValidateNoDuplicateKey = value;
 
                 });
             }
@@ -481,11 +481,11 @@ namespace GarbeNia
             set
             {
                 TemporaryClusteredIndexDisabled = value;
-                BulkOperationActions.Add(qj =>
+                BulkOperationActions.Add(x =>
 
                 {
 
-                    qj.DisableTemporaryTableClusteredIndex = value;
+                    x.DisableTemporaryTableClusteredIndex = value;
 
                 });
             }
@@ -502,11 +502,11 @@ namespace GarbeNia
             {
                 // The text is stored and queued exactly as given, including null or empty.
                 TemporaryAppendSql = value;
-                BulkOperationActions.Add(qj =>
+                BulkOperationActions.Add(x =>
 
                 {
 
-                    qj.TemporaryTableAppendSql = value;
+                    x.TemporaryTableAppendSql = value;
 
                 });
             }
@@ -522,11 +522,11 @@ namespace GarbeNia
             set
             {
                 SqlBulkCopyDirectDisabled = value;
-                BulkOperationActions.Add(qj =>
+                BulkOperationActions.Add(x =>
 
                 {
 
-                    qj.DisableSqlBulkCopyDirect = value;
+                    x.DisableSqlBulkCopyDirect = value;
 
                 });
             }
@@ -542,11 +542,11 @@ namespace GarbeNia
             set
             {
                 UnmodifiedRowOutput = value;
-                BulkOperationActions.Add(qj =>
+                BulkOperationActions.Add(x =>
 
                 {
 
-                    qj.ForceOutputFromUnmodifiedRow = value;
+                    x.ForceOutputFromUnmodifiedRow = value;
 
                 });
             }
