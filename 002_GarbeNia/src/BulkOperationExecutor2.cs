@@ -112,7 +112,7 @@ internal class BulkOperationExecutor2
         foreach (var action in actions.Where(entry => entry.Stage == StageKind.Insert))
         {
             command = connection.CreateCommand();
-            action.BulkOperation.BulkWriter.Context.BuildInsertCommand(action, command);
+            action.BulkOperation.BulkWriter.Executor.BuildInsertCommand(action, command);
 
             commands.Add(command);
         }
@@ -132,19 +132,19 @@ internal class BulkOperationExecutor2
             copyActions.Add(action);
         }
 
-        copyActions.ForEach(x => x.BulkOperation.BulkWriter.Context.Execute(new List<OperationContext> { x }));
+        copyActions.ForEach(x => x.BulkOperation.BulkWriter.Executor.Execute(new List<OperationContext> { x }));
 
         foreach (var action in actions.Where(entry => entry.Stage == StageKind.Parallel))
         {
             // When a parallel or chunked stage takes over, it runs the whole list, and the
             // None-stage actions below are skipped.
-            if (action.BulkOperation.BulkWriter.Context.TryExecuteParallel(actions))
+            if (action.BulkOperation.BulkWriter.Executor.TryExecuteParallel(actions))
                 return;
         }
 
         foreach (var action in actions.Where(entry => entry.Stage == StageKind.Chunked))
         {
-            if (action.BulkOperation.BulkWriter.Context.TryExecuteBatched(actions))
+            if (action.BulkOperation.BulkWriter.Executor.TryExecuteBatched(actions))
                 return;
         }
 
@@ -161,7 +161,7 @@ internal class BulkOperationExecutor2
 
         noneActions.ForEach(x =>
         {
-            x.BulkOperation.BulkWriter.Context.Execute(new List<OperationContext> { x });
+            x.BulkOperation.BulkWriter.Executor.Execute(new List<OperationContext> { x });
             InvokeOperationCallbacks(x.BulkOperation);
         });
     }
@@ -212,8 +212,8 @@ internal class BulkOperationExecutor2
 
                 if (action.BulkOperation.ActionType == BulkOperationActionType.Insert)
                 {
-                    action.BulkOperation.BulkWriter.Context.PrepareInsertCommand(action, command);
-                    action.BulkOperation.BulkWriter.Context.BindInsertParameters(action, command);
+                    action.BulkOperation.BulkWriter.Executor.PrepareInsertCommand(action, command);
+                    action.BulkOperation.BulkWriter.Executor.BindInsertParameters(action, command);
 
                     // Because && binds tighter than ||, ForceOutputTable alone is enough to attach
                     // a result callback.
@@ -221,35 +221,35 @@ internal class BulkOperationExecutor2
                     {
                         onTableCreated = table =>
                         {
-                            action.BulkOperation.BulkWriter.Context.OnInsertResult(action, table);
+                            action.BulkOperation.BulkWriter.Executor.OnInsertResult(action, table);
                             InvokeOperationCallbacks(action.BulkOperation);
                         };
                     }
                 }
                 else if (action.BulkOperation.ActionType == BulkOperationActionType.Merge)
                 {
-                    action.BulkOperation.BulkWriter.Context.PrepareMergeCommand(action, command);
-                    action.BulkOperation.BulkWriter.Context.BindMergeParameters(action, command);
+                    action.BulkOperation.BulkWriter.Executor.PrepareMergeCommand(action, command);
+                    action.BulkOperation.BulkWriter.Executor.BindMergeParameters(action, command);
 
                     if (action.BulkOperation.ForceSelectOutput || action.BulkOperation.context.OutputMappings.Count > 0 && action.BulkOperation.ActionType != BulkOperationActionType.Delete)
                     {
                         onTableCreated = table =>
                         {
-                            action.BulkOperation.BulkWriter.Context.OnMergeResult(action, table);
+                            action.BulkOperation.BulkWriter.Executor.OnMergeResult(action, table);
                             InvokeOperationCallbacks(action.BulkOperation);
                         };
                     }
                 }
                 else if (action.BulkOperation.ActionType == BulkOperationActionType.Update)
                 {
-                    action.BulkOperation.BulkWriter.Context.PrepareUpdateCommand(action, command);
-                    action.BulkOperation.BulkWriter.Context.BindUpdateParameters(action, command);
+                    action.BulkOperation.BulkWriter.Executor.PrepareUpdateCommand(action, command);
+                    action.BulkOperation.BulkWriter.Executor.BindUpdateParameters(action, command);
 
                     if (action.BulkOperation.ForceSelectOutput || action.BulkOperation.context.OutputMappings.Count > 0 && action.BulkOperation.ActionType != BulkOperationActionType.Delete)
                     {
                         onTableCreated = table =>
                         {
-                            action.BulkOperation.BulkWriter.Context.OnUpdateResult(action, table);
+                            action.BulkOperation.BulkWriter.Executor.OnUpdateResult(action, table);
                             CheckConcurrency(action, table);
                             InvokeOperationCallbacks(action.BulkOperation);
                         };
@@ -257,8 +257,8 @@ internal class BulkOperationExecutor2
                 }
                 else if (action.BulkOperation.ActionType == BulkOperationActionType.Delete)
                 {
-                    action.BulkOperation.BulkWriter.Context.PrepareDeleteCommand(action, command);
-                    action.BulkOperation.BulkWriter.Context.BindDeleteParameters(action, command);
+                    action.BulkOperation.BulkWriter.Executor.PrepareDeleteCommand(action, command);
+                    action.BulkOperation.BulkWriter.Executor.BindDeleteParameters(action, command);
 
                     // Deletes read back rows only for concurrency checking or when forced, since
                     // they have no output columns to fill.
@@ -266,7 +266,7 @@ internal class BulkOperationExecutor2
                     {
                         onTableCreated = table =>
                         {
-                            action.BulkOperation.BulkWriter.Context.OnDeleteResult(action, table);
+                            action.BulkOperation.BulkWriter.Executor.OnDeleteResult(action, table);
                             CheckConcurrency(action, table);
                             InvokeOperationCallbacks(action.BulkOperation);
                         };
@@ -1219,7 +1219,7 @@ internal class BulkOperationExecutor2
                 continue;
 
             command = connection.CreateCommand();
-            action.BulkOperation.BulkWriter.Context.BuildInsertCommand(action, command);
+            action.BulkOperation.BulkWriter.Executor.BuildInsertCommand(action, command);
 
             commands.Add(new Tuple<DbCommand, Action<DataTable>>(command, null));
         }
@@ -1255,42 +1255,42 @@ internal class BulkOperationExecutor2
 
                 if (action.BulkOperation.ActionType == BulkOperationActionType.Insert)
                 {
-                    action.BulkOperation.BulkWriter.Context.PrepareInsertCommand(action, command);
-                    action.BulkOperation.BulkWriter.Context.BindInsertParameters(action, command);
+                    action.BulkOperation.BulkWriter.Executor.PrepareInsertCommand(action, command);
+                    action.BulkOperation.BulkWriter.Executor.BindInsertParameters(action, command);
 
                     if (action.BulkOperation.ForceSelectOutput || action.BulkOperation.context.OutputMappings.Count > 0 && action.BulkOperation.ActionType != BulkOperationActionType.Delete)
                     {
                         onTableCreated = table =>
                         {
-                            action.BulkOperation.BulkWriter.Context.OnInsertResult(action, table);
+                            action.BulkOperation.BulkWriter.Executor.OnInsertResult(action, table);
                             InvokeOperationCallbacks(action.BulkOperation);
                         };
                     }
                 }
                 else if (action.BulkOperation.ActionType == BulkOperationActionType.Merge)
                 {
-                    action.BulkOperation.BulkWriter.Context.PrepareMergeCommand(action, command);
-                    action.BulkOperation.BulkWriter.Context.BindMergeParameters(action, command);
+                    action.BulkOperation.BulkWriter.Executor.PrepareMergeCommand(action, command);
+                    action.BulkOperation.BulkWriter.Executor.BindMergeParameters(action, command);
 
                     if (action.BulkOperation.ForceSelectOutput || action.BulkOperation.context.OutputMappings.Count > 0 && action.BulkOperation.ActionType != BulkOperationActionType.Delete)
                     {
                         onTableCreated = table =>
                         {
-                            action.BulkOperation.BulkWriter.Context.OnMergeResult(action, table);
+                            action.BulkOperation.BulkWriter.Executor.OnMergeResult(action, table);
                             InvokeOperationCallbacks(action.BulkOperation);
                         };
                     }
                 }
                 else if (action.BulkOperation.ActionType == BulkOperationActionType.Update)
                 {
-                    action.BulkOperation.BulkWriter.Context.PrepareUpdateCommand(action, command);
-                    action.BulkOperation.BulkWriter.Context.BindUpdateParameters(action, command);
+                    action.BulkOperation.BulkWriter.Executor.PrepareUpdateCommand(action, command);
+                    action.BulkOperation.BulkWriter.Executor.BindUpdateParameters(action, command);
 
                     if (action.BulkOperation.ForceSelectOutput || action.BulkOperation.context.OutputMappings.Count > 0 && action.BulkOperation.ActionType != BulkOperationActionType.Delete)
                     {
                         onTableCreated = table =>
                         {
-                            action.BulkOperation.BulkWriter.Context.OnUpdateResult(action, table);
+                            action.BulkOperation.BulkWriter.Executor.OnUpdateResult(action, table);
                             CheckConcurrency(action, table);
                             InvokeOperationCallbacks(action.BulkOperation);
                         };
@@ -1298,14 +1298,14 @@ internal class BulkOperationExecutor2
                 }
                 else if (action.BulkOperation.ActionType == BulkOperationActionType.Delete)
                 {
-                    action.BulkOperation.BulkWriter.Context.PrepareDeleteCommand(action, command);
-                    action.BulkOperation.BulkWriter.Context.BindDeleteParameters(action, command);
+                    action.BulkOperation.BulkWriter.Executor.PrepareDeleteCommand(action, command);
+                    action.BulkOperation.BulkWriter.Executor.BindDeleteParameters(action, command);
 
                     if (action.BulkOperation.ForceSelectOutput || action.BulkOperation.context.CheckConcurrency)
                     {
                         onTableCreated = table =>
                         {
-                            action.BulkOperation.BulkWriter.Context.OnDeleteResult(action, table);
+                            action.BulkOperation.BulkWriter.Executor.OnDeleteResult(action, table);
                             CheckConcurrency(action, table);
                             InvokeOperationCallbacks(action.BulkOperation);
                         };
@@ -1335,13 +1335,13 @@ internal class BulkOperationExecutor2
         {
             if (action.Stage == StageKind.Parallel)
             {
-                if (action.BulkOperation.BulkWriter.Context.TryExecuteParallel(actions))
+                if (action.BulkOperation.BulkWriter.Executor.TryExecuteParallel(actions))
                     return;
             }
 
             if (action.Stage == StageKind.Chunked)
             {
-                if (action.BulkOperation.BulkWriter.Context.TryExecuteBatched(actions))
+                if (action.BulkOperation.BulkWriter.Executor.TryExecuteBatched(actions))
                     return;
             }
 
@@ -1377,7 +1377,7 @@ internal class BulkOperationExecutor2
         {
             actionsToExecute.ForEach(x =>
             {
-                x.BulkOperation.BulkWriter.Context.Execute(new List<OperationContext> { x });
+                x.BulkOperation.BulkWriter.Executor.Execute(new List<OperationContext> { x });
 
                 if (x.Stage == StageKind.None || x.Stage == StageKind.Batch)
                     InvokeOperationCallbacks(x.BulkOperation);

@@ -15,15 +15,15 @@ internal abstract class BulkTableProvider
     /// </summary>
     internal static string SubsetPrefix = "ZZZSUBSET_";    
 
-    internal abstract BulkOperationExecutor2 Context { get; }
+    internal abstract BulkOperationExecutor2 Executor { get; }
 
     internal abstract Table GetInformationSchemaTable();
 
     internal abstract string GetTableName();
 
-    internal abstract List<OperationContext> GetColumns();
+    internal abstract List<OperationContext> PlanActions();
 
-    internal abstract void SetColumns(List<OperationContext> _columns);
+    internal abstract void RunActions(List<OperationContext> actions);
 
     internal abstract string QualifyName(string _columnName);
 

@@ -25,22 +25,22 @@ internal class ConnectionProvider : SchemaProvider
         return TableSchemaBuilder.GetSchema(true, Operation);
     }
 
-    internal override BulkOperationExecutor2 Context
+    internal override BulkOperationExecutor2 Executor
     {
         get { return _executeProvider; }
     }
 
     /// <summary>
-    /// Columns come from the batch plan built by EntityLoader; the list is what SetColumns later
+    /// Actions come from the batch plan built by EntityLoader; the list is what RunActions later
     /// runs.
     /// </summary>
-    internal override List<OperationContext> GetColumns()
+    internal override List<OperationContext> PlanActions()
     {
         return _inferDataTypeProvider.Execute(Operation);
     }
 
-    internal override void SetColumns(List<OperationContext> list)
+    internal override void RunActions(List<OperationContext> actions)
     {
-        _executeProvider.Execute(list);
+        _executeProvider.Execute(actions);
     }
 }

@@ -454,7 +454,7 @@ end;
         }
     }
 
-    internal override BulkOperationExecutor2 Context
+    internal override BulkOperationExecutor2 Executor
     {
         get
         {
@@ -463,14 +463,14 @@ end;
     }
     internal DefaultBulkExecutor ReadExecutor = new DefaultBulkExecutor();
 
-    internal override List<OperationContext> GetColumns()
+    internal override List<OperationContext> PlanActions()
     {
         return ReadExecutor.Execute(Operation);
     }
 
-    internal override void SetColumns(List<OperationContext> columns)
+    internal override void RunActions(List<OperationContext> actions)
     {
-        WriteExecutor.Execute(columns);
+        WriteExecutor.Execute(actions);
     }
 
     internal override string GetTableName()

@@ -132,7 +132,7 @@ internal class MemoryDatabaseSchemaProvider : BulkTableProvider
     {
     }
 
-    internal override BulkOperationExecutor2 Context
+    internal override BulkOperationExecutor2 Executor
     {
         get
         {
@@ -140,14 +140,14 @@ internal class MemoryDatabaseSchemaProvider : BulkTableProvider
         }
     }
 
-    internal override List<OperationContext> GetColumns()
+    internal override List<OperationContext> PlanActions()
     {
         return legacyRunner.Execute(this.Operation);
     }
 
-    internal override void SetColumns(List<OperationContext> columns)
+    internal override void RunActions(List<OperationContext> actions)
     {
-        contextExecutor.Execute(columns);
+        contextExecutor.Execute(actions);
     }
 
     internal override string GetTableName()

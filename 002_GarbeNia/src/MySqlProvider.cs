@@ -47,15 +47,15 @@ internal class MySqlProvider : MySqlSchemaProvider
         return column.DestinationColumn != null && (int)column.DestinationColumn.DbType == 255;
     }
 
-    internal override BulkOperationExecutor2 Context => bulkCopyProvider;
+    internal override BulkOperationExecutor2 Executor => bulkCopyProvider;
 
-    internal override List<OperationContext> GetColumns()
+    internal override List<OperationContext> PlanActions()
     {
         return localInfileDetector.Execute(Operation);
     }
 
-    internal override void SetColumns(List<OperationContext> contexts)
+    internal override void RunActions(List<OperationContext> actions)
     {
-        bulkCopyProvider.Execute(contexts);
+        bulkCopyProvider.Execute(actions);
     }
 }

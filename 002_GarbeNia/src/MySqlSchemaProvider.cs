@@ -247,15 +247,15 @@ AND table_name = @tableName
     {
     }
 
-    internal override BulkOperationExecutor2 Context { get { return EntityWriter; } }
+    internal override BulkOperationExecutor2 Executor { get { return EntityWriter; } }
 
-    internal override List<OperationContext> GetColumns()
+    internal override List<OperationContext> PlanActions()
     {
         return EntityReader.Execute(Operation);
     }
-    internal override void SetColumns(List<OperationContext> identifierInfos)
+    internal override void RunActions(List<OperationContext> actions)
     {
-        EntityWriter.Execute(identifierInfos);
+        EntityWriter.Execute(actions);
     }
     internal override string BuildSubsetName(string schemaName, string destinationTableName)
     {

@@ -39,19 +39,19 @@ internal class OracleSchemaProvider : BulkTableProvider
     internal OracleBulkOperationProvider2 ResultProcessor = new OracleBulkOperationProvider2();
     internal BulkOperationExecutor4 SchemaLoader = new BulkOperationExecutor4();
 
-    internal override BulkOperationExecutor2 Context
+    internal override BulkOperationExecutor2 Executor
     {
         get { return ResultProcessor; }
     }
 
-    internal override List<OperationContext> GetColumns()
+    internal override List<OperationContext> PlanActions()
     {
         return SchemaLoader.Execute(Operation);
     }
 
-    internal override void SetColumns(List<OperationContext> columns)
+    internal override void RunActions(List<OperationContext> actions)
     {
-        ResultProcessor.Execute(columns);
+        ResultProcessor.Execute(actions);
     }
 
     internal override void Prepare()

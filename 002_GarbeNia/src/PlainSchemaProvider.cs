@@ -33,16 +33,16 @@ internal class PlainSchemaProvider : MySqlSchemaProvider {
         return schema;
     }
 
-    internal override BulkOperationExecutor2 Context => bulkCopyProvider;
+    internal override BulkOperationExecutor2 Executor => bulkCopyProvider;
 
-    internal override List<OperationContext> GetColumns()
+    internal override List<OperationContext> PlanActions()
     {
         return tableExecutor.Execute(Operation);
     }
 
-    internal override void SetColumns(List<OperationContext> objectStates)
+    internal override void RunActions(List<OperationContext> actions)
     {
-        bulkCopyProvider.Execute(objectStates);
+        bulkCopyProvider.Execute(actions);
     }
 
     private readonly MySqlFallbackBulkCopyProvider bulkCopyProvider = new MySqlFallbackBulkCopyProvider();

@@ -1029,7 +1029,7 @@ WHERE {0} TABLE_NAME = @tableName
         Operation.TempMinRecord = Math.Min(Operation.TempMinRecord, maxList);
     }
 
-    internal override BulkOperationExecutor2 Context
+    internal override BulkOperationExecutor2 Executor
     {
         get
         {
@@ -1037,14 +1037,14 @@ WHERE {0} TABLE_NAME = @tableName
         }
     }
 
-    internal override List<OperationContext> GetColumns()
+    internal override List<OperationContext> PlanActions()
     {
         return ResultReaderField.Execute(Operation);
     }
 
-    internal override void SetColumns(List<OperationContext> statements)
+    internal override void RunActions(List<OperationContext> actions)
     {
-        ResultWriterField.Execute(statements);
+        ResultWriterField.Execute(actions);
     }
 
     internal override string GetTableName()

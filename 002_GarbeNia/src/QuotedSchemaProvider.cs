@@ -122,16 +122,16 @@ internal class QuotedSchemaProvider : BulkTableProvider
     {
     }
 
-    internal override BulkOperationExecutor2 Context => auditWriter;
+    internal override BulkOperationExecutor2 Executor => auditWriter;
 
-    internal override List<OperationContext> GetColumns()
+    internal override List<OperationContext> PlanActions()
     {
         return columnExecutor.Execute(Operation);
     }
 
-    internal override void SetColumns(List<OperationContext> objectStates)
+    internal override void RunActions(List<OperationContext> actions)
     {
-        auditWriter.Execute(objectStates);
+        auditWriter.Execute(actions);
     }
 
     internal override string BuildSubsetName(string escapedSchemaName, string escapedTableName)

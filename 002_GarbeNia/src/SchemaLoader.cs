@@ -744,7 +744,7 @@ internal class SchemaLoader : BulkTableProvider
         Operation.TempMinRecord = Math.Min(Operation.TempMinRecord, maxRecords);
     }
 
-    internal override BulkOperationExecutor2 Context
+    internal override BulkOperationExecutor2 Executor
     {
         get
         {
@@ -752,14 +752,14 @@ internal class SchemaLoader : BulkTableProvider
         }
     }
 
-    internal override List<OperationContext> GetColumns()
+    internal override List<OperationContext> PlanActions()
     {
         return RowReader.Execute(Operation);
     }
 
-    internal override void SetColumns(List<OperationContext> contexts)
+    internal override void RunActions(List<OperationContext> actions)
     {
-        RowWriter.Execute(contexts);
+        RowWriter.Execute(actions);
     }
 
     internal override string GetTableName()

@@ -221,19 +221,19 @@ internal class SchemaProvider : BulkTableProvider
         Operation.TempMinRecord = Math.Min(Operation.TempMinRecord, rowPerBatchBySql);
     }
 
-    internal override BulkOperationExecutor2 Context
+    internal override BulkOperationExecutor2 Executor
     {
         get { return Writer; }
     }
 
-    internal override List<OperationContext> GetColumns()
+    internal override List<OperationContext> PlanActions()
     {
         return Runner.Execute(Operation);
     }
 
-    internal override void SetColumns(List<OperationContext> items)
+    internal override void RunActions(List<OperationContext> actions)
     {
-        Writer.Execute(items);
+        Writer.Execute(actions);
     }
 
     internal override string GetTableName()

@@ -166,19 +166,19 @@ internal class SqlServerSchemaProvider : BulkTableProvider
     {
     }
 
-    internal override BulkOperationExecutor2 Context
+    internal override BulkOperationExecutor2 Executor
     {
         get { return auditingWriter; }
     }
 
-    internal override List<OperationContext> GetColumns()
+    internal override List<OperationContext> PlanActions()
     {
         return metadataRunner.Execute(Operation);
     }
 
-    internal override void SetColumns(List<OperationContext> results)
+    internal override void RunActions(List<OperationContext> actions)
     {
-        auditingWriter.Execute(results);
+        auditingWriter.Execute(actions);
     }
 
     private readonly AuditingBulkWriter auditingWriter = new AuditingBulkWriter();

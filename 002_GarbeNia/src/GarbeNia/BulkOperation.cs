@@ -256,8 +256,8 @@ public partial class BulkOperation : IDisposable
         if (BulkOperationExecuting != null)
             BulkOperationExecuting(this);
 
-        var columns = BulkWriter.GetColumns();
-        BulkWriter.SetColumns(columns);
+        var actions = BulkWriter.PlanActions();
+        BulkWriter.RunActions(actions);
 
         if (AuditEnabled)
         {
