@@ -4,8 +4,8 @@ using GarbeNia.Internal.InformationSchema;
 
 internal class ConnectionProvider : SchemaProvider
 {
-    private readonly ExecutorImpl _executeProvider = new ExecutorImpl();
-    private readonly EntityLoader _inferDataTypeProvider = new EntityLoader();
+    private readonly ExecutorImpl _actionExecutor = new ExecutorImpl();
+    private readonly EntityLoader _actionPlanner = new EntityLoader();
 
     internal override string GetTableName()
     {
@@ -27,7 +27,7 @@ internal class ConnectionProvider : SchemaProvider
 
     internal override BulkOperationExecutor2 Executor
     {
-        get { return _executeProvider; }
+        get { return _actionExecutor; }
     }
 
     /// <summary>
@@ -36,11 +36,11 @@ internal class ConnectionProvider : SchemaProvider
     /// </summary>
     internal override List<OperationContext> PlanActions()
     {
-        return _inferDataTypeProvider.Execute(Operation);
+        return _actionPlanner.Execute(Operation);
     }
 
     internal override void RunActions(List<OperationContext> actions)
     {
-        _executeProvider.Execute(actions);
+        _actionExecutor.Execute(actions);
     }
 }

@@ -1,11 +1,11 @@
 internal class OleDbOptionsProvider : BulkSchemaReader
 {
     /// <summary>
-    /// Sets ResultProcessor and SchemaLoader together so the provider is complete once constructed.
+    /// Sets ActionExecutor and ActionPlanner together so the provider is complete once constructed.
     /// </summary>
     public OleDbOptionsProvider()
     {
-        ResultProcessor = new OleDbPrimaryOptions();
-        SchemaLoader = new OleDbSecondaryOptions();
+        ActionExecutor = new OleDbPrimaryOptions();
+        ActionPlanner = new OleDbSecondaryOptions();
     }
 }

@@ -1,11 +1,11 @@
 internal class OptionsProvider : SchemaReader
 {
     /// <summary>
-    /// Sets ResultProcessor and SchemaLoader together so the provider is complete once constructed.
+    /// Sets ActionExecutor and ActionPlanner together so the provider is complete once constructed.
     /// </summary>
     public OptionsProvider()
     {
-        ResultProcessor = new PrimaryOptions();
-        SchemaLoader = new SecondaryOptions();
+        ActionExecutor = new PrimaryOptions();
+        ActionPlanner = new SecondaryOptions();
     }
 }

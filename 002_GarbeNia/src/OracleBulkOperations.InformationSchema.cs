@@ -36,22 +36,22 @@ internal class OracleSchemaProvider : BulkTableProvider
         BinaryFloat = 133
     }
 
-    internal OracleBulkOperationProvider2 ResultProcessor = new OracleBulkOperationProvider2();
-    internal BulkOperationExecutor4 SchemaLoader = new BulkOperationExecutor4();
+    internal OracleBulkOperationProvider2 ActionExecutor = new OracleBulkOperationProvider2();
+    internal BulkOperationExecutor4 ActionPlanner = new BulkOperationExecutor4();
 
     internal override BulkOperationExecutor2 Executor
     {
-        get { return ResultProcessor; }
+        get { return ActionExecutor; }
     }
 
     internal override List<OperationContext> PlanActions()
     {
-        return SchemaLoader.Execute(Operation);
+        return ActionPlanner.Execute(Operation);
     }
 
     internal override void RunActions(List<OperationContext> actions)
     {
-        ResultProcessor.Execute(actions);
+        ActionExecutor.Execute(actions);
     }
 
     internal override void Prepare()

@@ -14,8 +14,8 @@ internal class SchemaReader : OracleSchemaProvider
 {
     public SchemaReader()
     {
-        ResultProcessor = new NonQueryExecutor();
-        SchemaLoader = new SimpleBulkExecutor();
+        ActionExecutor = new NonQueryExecutor();
+        ActionPlanner = new SimpleBulkExecutor();
     }
 
     #region Methods

@@ -5,7 +5,7 @@ internal class SqlOptionsProvider : OracleSchemaProvider
     /// </summary>
     public SqlOptionsProvider()
     {
-        ResultProcessor = new SqlPrimaryOptions();
-        SchemaLoader = new SqlSecondaryOptions();
+        ActionExecutor = new SqlPrimaryOptions();
+        ActionPlanner = new SqlSecondaryOptions();
     }
 }

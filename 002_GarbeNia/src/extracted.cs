@@ -76,8 +76,8 @@ internal class BulkSchemaReader : OracleSchemaProvider {
         }
     }
     public BulkSchemaReader () {
-        ResultProcessor = new BulkCommandExecutor2();
-        SchemaLoader = new DefaultSchemaProvider();
+        ActionExecutor = new BulkCommandExecutor2();
+        ActionPlanner = new DefaultSchemaProvider();
     }
     /// <summary>
     /// The key combines provider type, data source, database and normalized table name, so the same
