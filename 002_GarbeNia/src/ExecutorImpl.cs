@@ -6,7 +6,7 @@ internal class ExecutorImpl : SynchronizeProvider
 {
     public ExecutorImpl()
     {
-        AuditHelper = new DefaultSchemaProvider2();
+        CommandBuilder = new DefaultSchemaProvider2();
     }
 
     public override DisposableConnectionBase CreateSessionContext(OperationContext operationContext)

@@ -14,7 +14,7 @@ internal class MySqlBulkCopyProvider : MySqlBulkProcessor
 {
     public MySqlBulkCopyProvider()
     {
-        ActionHandlers = new ParameterBinder();
+        CommandBuilder = new ParameterBinder();
     }
 
     public override DisposableConnectionBase CreateSessionContext(OperationContext context)

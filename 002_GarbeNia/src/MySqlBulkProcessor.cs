@@ -11,7 +11,7 @@ using GarbeNia;
 /// </summary>
 internal class MySqlBulkProcessor : BulkOperationExecutor2
 {
-    internal BulkCommandBuilder2 ActionHandlers = new BulkCommandBuilder2();
+    internal BulkCommandBuilder2 CommandBuilder = new BulkCommandBuilder2();
 
     /// <summary>
     /// Release the locks when the action failed.
@@ -445,7 +445,7 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
     /// <param name="cm">Command</param>
     public override void PrepareDeleteCommand(OperationContext action, DbCommand cm)
     {
-        ActionHandlers.AppendDeleteCommand(action, cm);
+        CommandBuilder.AppendDeleteCommand(action, cm);
     }
 
     /// <summary>
@@ -456,7 +456,7 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
     public override void BindDeleteParameters(OperationContext action, DbCommand cm)
     {
         // The delete binding goes to the builder's merge binder.
-        ActionHandlers.BindMergeParameters(action, cm);
+        CommandBuilder.BindMergeParameters(action, cm);
     }
 
     /// <summary>
@@ -501,7 +501,7 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
     /// <param name="cm">Command</param>
     public override void PrepareInsertCommand(OperationContext action, DbCommand cm)
     {
-        ActionHandlers.AppendInsertCommand(action, cm);
+        CommandBuilder.AppendInsertCommand(action, cm);
     }
 
     /// <summary>
@@ -512,7 +512,7 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
     public override void BindInsertParameters(OperationContext action, DbCommand cm)
     {
         // The insert binding goes to the builder's update binder.
-        ActionHandlers.BindUpdateParameters(action, cm);
+        CommandBuilder.BindUpdateParameters(action, cm);
     }
 
     /// <summary>
@@ -554,7 +554,7 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
     /// <param name="cm">Command</param>
     public override void PrepareMergeCommand(OperationContext action, DbCommand cm)
     {
-        ActionHandlers.AppendMergeCommand(action, cm);
+        CommandBuilder.AppendMergeCommand(action, cm);
     }
 
     /// <summary>
@@ -565,7 +565,7 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
     public override void BindMergeParameters(OperationContext action, DbCommand cm)
     {
         // The merge binding goes to the builder's insert binder.
-        ActionHandlers.BindInsertParameters(action, cm);
+        CommandBuilder.BindInsertParameters(action, cm);
     }
 
     /// <summary>
@@ -991,7 +991,7 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
     /// <param name="cm">Command</param>
     public override void PrepareUpdateCommand(OperationContext action, DbCommand cm)
     {
-        ActionHandlers.AppendUpdateCommand(action, cm);
+        CommandBuilder.AppendUpdateCommand(action, cm);
     }
 
     /// <summary>
@@ -1002,7 +1002,7 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
     public override void BindUpdateParameters(OperationContext action, DbCommand cm)
     {
         // The update binding goes to the builder's delete binder.
-        ActionHandlers.BindDeleteParameters(action, cm);
+        CommandBuilder.BindDeleteParameters(action, cm);
     }
 
     /// <summary>

@@ -10,7 +10,7 @@ internal class MySqlFallbackBulkCopyProvider : MySqlBulkProcessor
 {
     public MySqlFallbackBulkCopyProvider()
     {
-        ActionHandlers = new ParameterActionInitializer();
+        CommandBuilder = new ParameterActionInitializer();
     }
 
     public override void OnActionFailed(OperationContext context)

@@ -10,7 +10,7 @@ internal class NonQueryExecutor : OracleBulkOperationProvider2
 {
     public NonQueryExecutor()
     {
-        BulkHelpers = new OracleParameterSetup();
+        SqlBuilder = new OracleParameterSetup();
     }
 
     #region Methods

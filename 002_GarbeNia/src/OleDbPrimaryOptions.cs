@@ -5,6 +5,6 @@ internal class OleDbPrimaryOptions : BulkCommandExecutor2
 {
     public OleDbPrimaryOptions()
     {
-        BulkHelpers = new OracleParameterSetter();
+        SqlBuilder = new OracleParameterSetter();
     }
 }

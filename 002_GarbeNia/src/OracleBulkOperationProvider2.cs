@@ -13,7 +13,7 @@ using GarbeNia.Internal;
 /// </summary>
 internal class OracleBulkOperationProvider2 : BulkOperationExecutor2
 {
-    internal OracleBulkSqlBuilder BulkHelpers = new OracleBulkSqlBuilder();
+    internal OracleBulkSqlBuilder SqlBuilder = new OracleBulkSqlBuilder();
 
     public override DisposableConnectionBase CreateSessionContext(OperationContext operationContext)
     {
@@ -110,7 +110,7 @@ internal class OracleBulkOperationProvider2 : BulkOperationExecutor2
                 var columnMapping = operationContext.BulkOperation.context.OutputMappings[num];
                 // Output parameters are named by their position in OutputColumns, so that order
                 // must match the order used when the command was built.
-                var paramName = BulkHelpers.ParameterPrefix + "ZZZOUTPUT_" + num.ToString();
+                var paramName = SqlBuilder.ParameterPrefix + "ZZZOUTPUT_" + num.ToString();
                 dynamic values = command.Parameters[paramName].Value;
                 // Output arrays are indexed from zero within the batch, while the data source uses
                 // absolute item indexes.
@@ -169,12 +169,12 @@ internal class OracleBulkOperationProvider2 : BulkOperationExecutor2
 
     public override void PrepareDeleteCommand(OperationContext operationContext, DbCommand command)
     {
-        BulkHelpers.PrepareDeleteCommand(operationContext, command);
+        SqlBuilder.PrepareDeleteCommand(operationContext, command);
     }
 
     public override void BindDeleteParameters(OperationContext operationContext, DbCommand command)
     {
-        BulkHelpers.BindDeleteValues(operationContext, command);
+        SqlBuilder.BindDeleteValues(operationContext, command);
     }
 
     public override void AfterDeleteCommand(OperationContext operationContext, DbCommand command)
@@ -186,12 +186,12 @@ internal class OracleBulkOperationProvider2 : BulkOperationExecutor2
 
     public override void PrepareInsertCommand(OperationContext operationContext, DbCommand command)
     {
-        BulkHelpers.PrepareInsertCommand(operationContext, command);
+        SqlBuilder.PrepareInsertCommand(operationContext, command);
     }
 
     public override void BindInsertParameters(OperationContext operationContext, DbCommand command)
     {
-        BulkHelpers.BindInsertValues(operationContext, command);
+        SqlBuilder.BindInsertValues(operationContext, command);
     }
 
     public void ReadOutputIfAny(OperationContext operationContext, DbCommand command)
@@ -265,7 +265,7 @@ internal class OracleBulkOperationProvider2 : BulkOperationExecutor2
         insertCommand.Transaction = command.Transaction;
         var enumerable3 = operationContext.BulkOperation.context.DestinationColumns.Where(i => !i.IsIdentity && (i.ColumnMapping == null || !i.ColumnMapping.IgnoreOnInsert));
         var includedColumns = string.Join(",", enumerable3.Select(i => i.DestinationName));
-        var arg2 = BulkHelpers.BuildPrimaryKeyJoinWithAlias(operationContext, text);
+        var arg2 = SqlBuilder.BuildPrimaryKeyJoinWithAlias(operationContext, text);
         // Only rows with no primary key match in the destination are copied, so the row counts
         // report just the newly inserted rows.
         insertCommand.CommandText = $"\r\n                INSERT {operationContext.BulkOperation.OracleInsertTableHintSql} INTO {operationContext.BulkOperation.context.DestinationTableName} ({includedColumns})\r\n                SELECT {includedColumns} FROM {text}\r\n                WHERE NOT EXISTS (SELECT {operationContext.BulkOperation.OracleSelectInsertIfNotExistsTableHintSql} 1 FROM {operationContext.BulkOperation.context.DestinationTableName} WHERE {arg2})";
@@ -280,12 +280,12 @@ internal class OracleBulkOperationProvider2 : BulkOperationExecutor2
 
     public override void PrepareMergeCommand(OperationContext operationContext, DbCommand command)
     {
-        BulkHelpers.PrepareUpdateWithInsertCommand(operationContext, command);
+        SqlBuilder.PrepareUpdateWithInsertCommand(operationContext, command);
     }
 
     public override void BindMergeParameters(OperationContext operationContext, DbCommand command)
     {
-        BulkHelpers.BindMergeParameters(operationContext, command);
+        SqlBuilder.BindMergeParameters(operationContext, command);
     }
 
     public void ReadOutputAfterMerge(OperationContext operationContext, DbCommand command)
@@ -319,7 +319,7 @@ internal class OracleBulkOperationProvider2 : BulkOperationExecutor2
         var list2 = new List<int>();
         // Rows whose ZZZ_IS_UPDATED flag is null, DBNull or zero were not matched by the update
         // and must be inserted in a second pass; their indexes are collected in order.
-        var obj = ((IEnumerable)command.Parameters[BulkHelpers.ParameterPrefix + "ZZZ_IS_UPDATED"].Value).GetEnumerator();
+        var obj = ((IEnumerable)command.Parameters[SqlBuilder.ParameterPrefix + "ZZZ_IS_UPDATED"].Value).GetEnumerator();
         for (var index = 0; obj.MoveNext(); index++)
         {
             var current = obj.Current;
@@ -399,7 +399,7 @@ internal class OracleBulkOperationProvider2 : BulkOperationExecutor2
             for (num2 = 0; num2 < command.Parameters.Count; num2++)
             {
                 var parameter = command.Parameters[num2];
-                var isInternalParameter = parameter.ParameterName.StartsWith_InvariantCulture_Core(BulkHelpers.ParameterPrefix + "ZZZ");
+                var isInternalParameter = parameter.ParameterName.StartsWith_InvariantCulture_Core(SqlBuilder.ParameterPrefix + "ZZZ");
                 // A parameter stays bound if it is internal ("ZZZ" prefix) and named on the insert
                 // line, or if it is a user parameter named there followed by "," or ")".
                 // Everything else is unbound for the retry.
@@ -444,7 +444,7 @@ internal class OracleBulkOperationProvider2 : BulkOperationExecutor2
             {
                 var dbParameter = command.Parameters[num2];
                 var array5 = array2[num2];
-                if (dbParameter.ParameterName.StartsWith_InvariantCulture_Core(BulkHelpers.ParameterPrefix + "ZZZ"))
+                if (dbParameter.ParameterName.StartsWith_InvariantCulture_Core(SqlBuilder.ParameterPrefix + "ZZZ"))
                 {
                     var array4 = (Array)dbParameter.Value;
                     // Example: with rows 2 and 5 retried, retry value n=0 goes to row 2 and n=1 to
@@ -479,12 +479,12 @@ internal class OracleBulkOperationProvider2 : BulkOperationExecutor2
 
     public override void PrepareUpdateCommand(OperationContext operationContext, DbCommand command)
     {
-        BulkHelpers.PrepareUpdateCommand(operationContext, command);
+        SqlBuilder.PrepareUpdateCommand(operationContext, command);
     }
 
     public override void BindUpdateParameters(OperationContext operationContext, DbCommand command)
     {
-        BulkHelpers.BindSynchronizeParameters(operationContext, command);
+        SqlBuilder.BindSynchronizeParameters(operationContext, command);
     }
 
     public void ReadOutputAfterUpsert(OperationContext operationContext, DbCommand command)

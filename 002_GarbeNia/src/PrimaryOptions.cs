@@ -5,6 +5,6 @@ internal class PrimaryOptions : NonQueryExecutor
 {
     public PrimaryOptions()
     {
-        BulkHelpers = new OracleParameterSetup();
+        SqlBuilder = new OracleParameterSetup();
     }
 }

@@ -5,6 +5,6 @@ internal class SqlPrimaryOptions : OracleBulkOperationProvider2
 {
     public SqlPrimaryOptions()
     {
-        BulkHelpers = new OracleBulkSqlBuilder();
+        SqlBuilder = new OracleBulkSqlBuilder();
     }
 }

@@ -7,7 +7,7 @@ using GarbeNia;
 
 internal class SynchronizeProvider : BulkOperationExecutor2
 {
-    internal BulkCommandBuilder3 AuditHelper = new BulkCommandBuilder3();
+    internal BulkCommandBuilder3 CommandBuilder = new BulkCommandBuilder3();
 
     public SynchronizeProvider()
     {
@@ -535,12 +535,12 @@ internal class SynchronizeProvider : BulkOperationExecutor2
 
     public override void PrepareDeleteCommand(OperationContext i, DbCommand s)
     {
-        AuditHelper.BuildDeleteCommand(i, s);
+        CommandBuilder.BuildDeleteCommand(i, s);
     }
 
     public override void BindDeleteParameters(OperationContext i, DbCommand s)
     {
-        AuditHelper.AssignKeyValues(i, s);
+        CommandBuilder.AssignKeyValues(i, s);
     }
 
     public override void AfterDeleteCommand(OperationContext i, DbCommand s)
@@ -570,12 +570,12 @@ internal class SynchronizeProvider : BulkOperationExecutor2
 
     public override void PrepareInsertCommand(OperationContext i, DbCommand s)
     {
-        AuditHelper.BuildInsertCommand(i, s);
+        CommandBuilder.BuildInsertCommand(i, s);
     }
 
     public override void BindInsertParameters(OperationContext i, DbCommand s)
     {
-        AuditHelper.AssignInsertValues(i, s);
+        CommandBuilder.AssignInsertValues(i, s);
     }
 
     public override void AfterInsertCommand(OperationContext i, DbCommand s)
@@ -600,12 +600,12 @@ internal class SynchronizeProvider : BulkOperationExecutor2
 
     public override void PrepareMergeCommand(OperationContext i, DbCommand s)
     {
-        AuditHelper.BuildMergeCommand(i, s);
+        CommandBuilder.BuildMergeCommand(i, s);
     }
 
     public override void BindMergeParameters(OperationContext i, DbCommand s)
     {
-        AuditHelper.AssignSynchronizeValues(i, s);
+        CommandBuilder.AssignSynchronizeValues(i, s);
     }
 
     public override void AfterMergeCommand(OperationContext i, DbCommand s)
@@ -630,12 +630,12 @@ internal class SynchronizeProvider : BulkOperationExecutor2
 
     public override void PrepareUpdateCommand(OperationContext i, DbCommand s)
     {
-        AuditHelper.BuildUpdateCommand(i, s);
+        CommandBuilder.BuildUpdateCommand(i, s);
     }
 
     public override void BindUpdateParameters(OperationContext i, DbCommand s)
     {
-        AuditHelper.AssignUpdateValues(i, s);
+        CommandBuilder.AssignUpdateValues(i, s);
     }
 
     public override void AfterUpdateCommand(OperationContext i, DbCommand s)

@@ -51,7 +51,7 @@ internal class BulkCommandExecutor2 : OracleBulkOperationProvider2 {
         return rowsAffected;
     }
     public BulkCommandExecutor2 () {
-        BulkHelpers = new OracleParameterSetter();
+        SqlBuilder = new OracleParameterSetter();
     }
     public override DisposableConnectionBase CreateSessionContext(OperationContext context) {
         return new FactoryConnectionOpener(context.BulkOperation);
