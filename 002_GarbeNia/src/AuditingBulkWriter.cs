@@ -79,10 +79,10 @@ public override DisposableConnectionBase CreateSessionContext(OperationContext o
 return new StringConnectionOpener(operationContext.BulkOperation);
 }
 /// <summary>
-/// Despite its name, this deletes rows. Each source row's key is sought and, if found, that row is
+/// This deletes rows. Each source row's key is sought and, if found, that row is
 /// removed; keys with no match are skipped silently.
 /// </summary>
-protected internal void WriteUpdateRows(OperationContext operationContext, DbCommand command)
+protected internal void WriteDeleteRows(OperationContext operationContext, DbCommand command)
 {
 if (string.IsNullOrEmpty(command.CommandText))
 {
@@ -317,10 +317,10 @@ operationContext.Source.SetValue(outputColumn.Accessor, reader.GetValue(outputCo
 }
 }
 /// <summary>
-/// Despite its name, this only updates rows that exist. A key with no matching row is skipped, and
+/// This only updates rows that exist. A key with no matching row is skipped, and
 /// nothing is inserted.
 /// </summary>
-protected internal void WriteUpsertRows(OperationContext operationContext, DbCommand command)
+protected internal void WriteUpdateRows(OperationContext operationContext, DbCommand command)
 {
 if (string.IsNullOrEmpty(command.CommandText))
 {
@@ -435,7 +435,7 @@ operationContext.Source.SetValue(row, outputColumn.Accessor, value);
 }
 public override void AfterDeleteCommand(OperationContext operationContext, DbCommand command)
 {
-WriteUpdateRows(operationContext, command);
+WriteDeleteRows(operationContext, command);
 }
 public override void AfterInsertCommand(OperationContext operationContext, DbCommand command)
 {
@@ -447,6 +447,6 @@ WriteMergeRows(operationContext, command);
 }
 public override void AfterUpdateCommand(OperationContext operationContext, DbCommand command)
 {
-WriteUpsertRows(operationContext, command);
+WriteUpdateRows(operationContext, command);
 }
 }
