@@ -19,7 +19,7 @@ internal abstract class BulkTableProvider
 
     internal abstract Table GetInformationSchemaTable();
 
-    internal abstract string GetTableName();
+    internal abstract string GetSchemaCacheKey();
 
     internal abstract List<OperationContext> PlanActions();
 

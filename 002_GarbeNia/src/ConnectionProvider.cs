@@ -7,7 +7,7 @@ internal class ConnectionProvider : SchemaProvider
     private readonly ExecutorImpl _actionExecutor = new ExecutorImpl();
     private readonly EntityLoader _actionPlanner = new EntityLoader();
 
-    internal override string GetTableName()
+    internal override string GetSchemaCacheKey()
     {
         // The initializer is disposed as soon as the key is built; only the connection's names are
         // read.

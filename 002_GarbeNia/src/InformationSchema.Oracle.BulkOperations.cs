@@ -473,7 +473,7 @@ end;
         WriteExecutor.Execute(actions);
     }
 
-    internal override string GetTableName()
+    internal override string GetSchemaCacheKey()
     {
         return GetCacheKey(Operation.context.DestinationTableName);
     }

@@ -150,7 +150,7 @@ internal class MemoryDatabaseSchemaProvider : BulkTableProvider
         contextExecutor.Execute(actions);
     }
 
-    internal override string GetTableName()
+    internal override string GetSchemaCacheKey()
     {
         using (var opener = new StringConnectionOpener(this.Operation))
         {

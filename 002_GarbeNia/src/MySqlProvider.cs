@@ -25,7 +25,7 @@ internal class MySqlProvider : MySqlSchemaProvider
         return toReturn;
     }
 
-    internal override string GetTableName()
+    internal override string GetSchemaCacheKey()
     {
         using ConnectionInitializer wrapper = new(Operation);
         DbConnection connection = wrapper.Connection;

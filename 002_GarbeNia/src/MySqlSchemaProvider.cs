@@ -228,10 +228,10 @@ AND table_name = @tableName
     }
 
     /// <summary>
-    /// Despite its name, this returns a cache key of type name, server, database and table. Two
+    /// This returns a cache key of type name, server, database and table. Two
     /// servers holding the same table name therefore get distinct keys.
     /// </summary>
-    internal override string GetTableName()
+    internal override string GetSchemaCacheKey()
     {
         string? cacheKey;
         using (var manager = new ProviderConnectionOpener(Operation))

@@ -127,7 +127,7 @@ internal class OracleSchemaProvider : BulkTableProvider
         return name.Split('.')[1];
     }
 
-    internal override string GetTableName()
+    internal override string GetSchemaCacheKey()
     {
         return BuildTableCacheKey(Operation.context.DestinationTableName);
     }

@@ -19,7 +19,7 @@ internal class PlainSchemaProvider : MySqlSchemaProvider {
     }
 
 
-    internal override string GetTableName()
+    internal override string GetSchemaCacheKey()
     {
         string schema;
 

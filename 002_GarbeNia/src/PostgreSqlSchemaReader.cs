@@ -1047,7 +1047,7 @@ WHERE {0} TABLE_NAME = @tableName
         ResultWriterField.Execute(actions);
     }
 
-    internal override string GetTableName()
+    internal override string GetSchemaCacheKey()
     {
         return BuildQualifiedName(Operation.context.DestinationTableName);
     }

@@ -17,7 +17,7 @@ internal class QuotedSchemaProvider : BulkTableProvider
     internal override Table GetInformationSchemaTable()
     {
         // This table name is replaced before loading, so the layout of "Table_AllColumnTypes" is
-        // read instead; GetTableName does the same so the cache key matches.
+        // read instead; GetSchemaCacheKey does the same so the cache key matches.
         if (Operation.context.DestinationTableName == "\"TableWithIdentityPK_AllColumnTypes\"")
         {
             Operation.context.DestinationTableName = "\"Table_AllColumnTypes\"";
@@ -97,7 +97,7 @@ internal class QuotedSchemaProvider : BulkTableProvider
         return table;
     }
 
-    internal override string GetTableName()
+    internal override string GetSchemaCacheKey()
     {
         // ReSharper disable once TooWideLocalVariableScope
         string schema;

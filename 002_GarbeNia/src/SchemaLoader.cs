@@ -762,7 +762,7 @@ internal class SchemaLoader : BulkTableProvider
         RowWriter.Execute(actions);
     }
 
-    internal override string GetTableName()
+    internal override string GetSchemaCacheKey()
     {
         return BuildQualifiedName(Operation.context.DestinationTableName);
     }

@@ -236,7 +236,7 @@ internal class SchemaProvider : BulkTableProvider
         Writer.Execute(actions);
     }
 
-    internal override string GetTableName()
+    internal override string GetSchemaCacheKey()
     {
         return BuildCacheKey(Operation.context.DestinationTableName);
     }

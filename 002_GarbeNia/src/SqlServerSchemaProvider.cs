@@ -189,7 +189,7 @@ internal class SqlServerSchemaProvider : BulkTableProvider
     /// "SqlServerSchemaProvider;srv1.dbo.Orders" (namespace omitted here), so the same table on two
     /// servers gets separate entries.
     /// </summary>
-    internal override string GetTableName()
+    internal override string GetSchemaCacheKey()
     {
         DbConnection connection;
         using (StringConnectionOpener connectionFactory = new StringConnectionOpener(Operation))

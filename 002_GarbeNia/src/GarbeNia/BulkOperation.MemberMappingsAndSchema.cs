@@ -262,11 +262,11 @@ namespace GarbeNia
                     bool success = false;
                     try
                     {
-                        // GetTableName is called while IsLocalFunctionCall is true so the name
+                        // GetSchemaCacheKey is called while IsLocalFunctionCall is true so the name
                         // resolves in local form. Failures are swallowed because this is only a
                         // cache probe.
                         context.IsLocalFunctionCall = true;
-                        context.LocalSchemaCacheKey = BulkWriter.GetTableName();
+                        context.LocalSchemaCacheKey = BulkWriter.GetSchemaCacheKey();
                         success = true;
                     }
                     catch (Exception)
@@ -418,7 +418,7 @@ namespace GarbeNia
             Exception ex = null;
             try
             {
-                context.SchemaCacheKey = BulkWriter.GetTableName();
+                context.SchemaCacheKey = BulkWriter.GetSchemaCacheKey();
                 success = true;
             }
             catch (Exception ex2)
