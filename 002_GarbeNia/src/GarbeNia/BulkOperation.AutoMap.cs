@@ -81,7 +81,7 @@ public partial class BulkOperation : IDisposable
         try
         {
             List<string> columnNames = GetColumnNames();
-            Dictionary<string, Internal.InformationSchema.Column> columns = context.DestinationTable.GetMatchingColumnsDictionary(this);
+            Dictionary<string, Internal.InformationSchema.Column> columns = context.DestinationTable.GetColumnsByName(this);
 
             if (columnNames.Count > 0)
             {
@@ -251,7 +251,7 @@ public partial class BulkOperation : IDisposable
             List<string> sourceColumns = GetColumnNames();
             List<string> byIndexerNames = GetByIndexerNames();
             List<string> byNames = GetByNames();
-            Dictionary<string, Internal.InformationSchema.Column> columns = context.DestinationTable.GetMatchingColumnsDictionary(this);
+            Dictionary<string, Internal.InformationSchema.Column> columns = context.DestinationTable.GetColumnsByName(this);
 
             if (sourceColumns.Count > 0)
             {

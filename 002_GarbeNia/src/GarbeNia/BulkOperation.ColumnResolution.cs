@@ -458,11 +458,11 @@ public partial class BulkOperation : IDisposable
     /// Never throws. Any failure inside FindColumn, including an ambiguous match, is reported as
     /// false so callers can fall back to the member path.
     /// </summary>
-    private bool TryResolveColumn(string expression, bool hasPrimaryKey, bool isCaseSensitive, bool doNotThrow)
+    private bool TryResolveColumn(string expression, bool isDestinationCaseSensitive, bool isCaseSensitive, bool doNotThrow)
     {
         try
         {
-            return FindColumn(expression, hasPrimaryKey, isCaseSensitive, doNotThrow) is not null;
+            return FindColumn(expression, isDestinationCaseSensitive, isCaseSensitive, doNotThrow) is not null;
         }
         catch
         {
@@ -474,60 +474,60 @@ public partial class BulkOperation : IDisposable
     /// Looks up a table column for a member path, trying the exact name first and then a normalized
     /// form. With UseSmartMatchNames, dots, underscores and spaces are stripped, so
     /// "Address.City_Name" becomes "AddressCityName". Otherwise only dots become underscores, so
-    /// "Address.City" becomes "Address_City". Despite its name, hasPrimaryKey selects which lookup
+    /// "Address.City" becomes "Address_City". isDestinationCaseSensitive selects which lookup
     /// set is searched first. When doNotThrow is false a miss throws with a message naming the
     /// entity and table. Otherwise a miss returns null.
     /// </summary>
-    private Column? FindColumn(string expression, bool hasPrimaryKey, bool isCaseSensitive, bool doNotThrow)
+    private Column? FindColumn(string expression, bool isDestinationCaseSensitive, bool isCaseSensitive, bool doNotThrow)
     {
         // smart replace
         var smartExpression = UseSmartMatchNames
             ? expression.Replace(".", "").Replace("_", "").Replace(" ", "")
             : expression.Replace(".", "_");
 
-        var dicColumnsNotPK = context.DestinationTable.GetMatchingColumnsDictionary(this);
-        var dicColumnsPK = context.DestinationTable.GetFilteredColumnInformation(this);
-        var hashColumnsPK = context.DestinationTable.GetDuplicateColumnNames(this);
+        var columnsByName = context.DestinationTable.GetColumnsByName(this);
+        var columnsByNameIgnoreCase = context.DestinationTable.GetColumnsByNameIgnoreCase(this);
+        var duplicateColumnNames = context.DestinationTable.GetDuplicateColumnNames(this);
 
-        if (hasPrimaryKey)
+        if (isDestinationCaseSensitive)
         {
-            if (dicColumnsNotPK.ContainsKey(expression))
-                return dicColumnsNotPK[expression];
+            if (columnsByName.ContainsKey(expression))
+                return columnsByName[expression];
 
-            if (dicColumnsNotPK.ContainsKey(smartExpression))
-                return dicColumnsNotPK[smartExpression];
+            if (columnsByName.ContainsKey(smartExpression))
+                return columnsByName[smartExpression];
 
             // In this branch a non-case-sensitive lookup never falls back to the second
             // dictionary; it always throws.
             if (isCaseSensitive)
             {
-                if (hashColumnsPK.Contains(smartExpression))
+                if (duplicateColumnNames.Contains(smartExpression))
                     throw new Exception(BuildMissingColumnMessage(expression));
 
-                if (!dicColumnsPK.ContainsKey(expression)) throw new Exception(BuildMissingColumnMessage(expression));
+                if (!columnsByNameIgnoreCase.ContainsKey(expression)) throw new Exception(BuildMissingColumnMessage(expression));
 
-                return dicColumnsPK[expression];
+                return columnsByNameIgnoreCase[expression];
             }
 
             throw new Exception(BuildMissingColumnMessage(expression));
         }
 
-        if (dicColumnsPK.ContainsKey(expression))
+        if (columnsByNameIgnoreCase.ContainsKey(expression))
         {
             // A normalized name found in the hash set counts as ambiguous and is reported as
             // missing rather than guessed.
-            if (hashColumnsPK.Contains(smartExpression)) throw new Exception(BuildMissingColumnMessage(expression));
+            if (duplicateColumnNames.Contains(smartExpression)) throw new Exception(BuildMissingColumnMessage(expression));
 
-            return dicColumnsPK[expression];
+            return columnsByNameIgnoreCase[expression];
         }
 
         if (UseSmartMatchNames || smartExpression != expression)
         {
-            if (dicColumnsPK.ContainsKey(smartExpression))
+            if (columnsByNameIgnoreCase.ContainsKey(smartExpression))
             {
-                if (hashColumnsPK.Contains(smartExpression)) throw new Exception(BuildMissingColumnMessage(expression));
+                if (duplicateColumnNames.Contains(smartExpression)) throw new Exception(BuildMissingColumnMessage(expression));
 
-                return dicColumnsPK[smartExpression];
+                return columnsByNameIgnoreCase[smartExpression];
             }
         }
 

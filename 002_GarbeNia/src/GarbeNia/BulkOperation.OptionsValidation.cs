@@ -482,7 +482,7 @@ namespace GarbeNia
                 bool valid = true;
                 var invalidSourceMapping = new List<string>();
                 var sourceMappings = GetColumnNames();
-                var destinationColumns = context.DestinationTable.GetFilteredColumnInformation(this);
+                var destinationColumns = context.DestinationTable.GetColumnsByNameIgnoreCase(this);
 
                 foreach (var sourceMapping in sourceMappings)
                 {

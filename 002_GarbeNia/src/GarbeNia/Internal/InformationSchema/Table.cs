@@ -55,12 +55,12 @@ namespace GarbeNia.Internal.InformationSchema
 
         public bool IsSqlAzure => ServerVersion != null && ServerVersion.Contains("Azure");
 
-        internal Dictionary<string, Column> GetMatchingColumnsDictionary(BulkOperation bulkOperation)
+        internal Dictionary<string, Column> GetColumnsByName(BulkOperation bulkOperation)
         {
             return ColumnsByName;
         }
 
-        internal Dictionary<string, Column> GetFilteredColumnInformation(BulkOperation bulkOperation)
+        internal Dictionary<string, Column> GetColumnsByNameIgnoreCase(BulkOperation bulkOperation)
         {
             return ColumnsByNameIgnoreCase;
         }
