@@ -349,18 +349,18 @@ public partial class BulkOperation : IDisposable
 
     #region Resolve Expression Columns
 
-    private bool HasInputMappings() => context.DestinationMappings.Count > 0;
-    private bool HasOutputMappings() => context.DestinationNameMappings.Count > 0;
-    private bool HasPrimaryKeyMappings() => context.DestinationOrdinalMappings.Count > 0;
+    private bool HasDestinationMappings() => context.DestinationMappings.Count > 0;
+    private bool HasDestinationNameMappings() => context.DestinationNameMappings.Count > 0;
+    private bool HasDestinationOrdinalMappings() => context.DestinationOrdinalMappings.Count > 0;
 
-    private bool HasNoDeleteKeys() => context.DestinationInsensitiveMappings.Count == 0;
+    private bool HasNoDestinationInsensitiveMappings() => context.DestinationInsensitiveMappings.Count == 0;
 
     /// <summary>
     /// Binds each mapping in DestinationSensitiveMappings to its schema column by exact, case-sensitive name. Dictionary.Add
     /// throws if the schema holds the same name twice, and that error is wrapped like a missing
     /// column.
     /// </summary>
-    private void ResolveColumnExpressions()
+    private void ResolveDestinationSensitiveMappings()
     {
         var success = false;
         Exception? exception = null;

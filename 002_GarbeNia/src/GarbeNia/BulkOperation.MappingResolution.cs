@@ -254,7 +254,7 @@ namespace GarbeNia
         /// Turns each expression mapping into an accessor for the single member the expression
         /// selects. An expression that does not reduce to one member fails and is reported wrapped.
         /// </summary>
-        private void ResolveColumnExpressions2()
+        private void ResolveColumnExpressions()
         {
             var success = false;
             Exception? innerException = null;

@@ -160,15 +160,15 @@ public partial class BulkOperation : IDisposable
         if (HasColumnMappings())
         {
             if (HasColumnExpressions())
-                ResolveColumnExpressions2();
+                ResolveColumnExpressions();
 
             if (HasColumnNames())
                 ResolveColumnNames();
 
-            if (HasInputMappings())
+            if (HasDestinationMappings())
                 ResolveMappingByAttributes();
 
-            if (HasOutputMappings())
+            if (HasDestinationNameMappings())
                 ResolveMappingsByName();
         }
 
