@@ -21,7 +21,7 @@ namespace GarbeNia
 
             foreach (var col in columns)
             {
-                var scope = new KeyFilterScope11();
+                var scope = new RebuildDeleteMatchedAndConditionScope();
                 scope.Member = col;
 
                 // Matches are looked up in ColumnMappings, not DeleteMatchedAndConditionExpressionColumns, so removing from DeleteMatchedAndConditionExpressionColumns inside this loop
@@ -46,7 +46,7 @@ namespace GarbeNia
 
             foreach (var col in columns)
             {
-                var scope = new KeyFilterScope12();
+                var scope = new RebuildDeleteMatchedAndOneNotConditionScope();
                 scope.Member = col;
 
                 foreach (var remove in this.context.ColumnMappings.Where(scope.IsMatch))
@@ -68,7 +68,7 @@ namespace GarbeNia
 
             foreach (var col in columns)
             {
-                var scope = new KeyFilterScope13();
+                var scope = new RebuildUpdateMatchedAndConditionScope();
                 scope.Member = col;
 
                 foreach (var remove in this.context.ColumnMappings.Where(scope.IsMatch))
@@ -90,7 +90,7 @@ namespace GarbeNia
 
             foreach (var col in columns)
             {
-                var scope = new KeyFilterScope14();
+                var scope = new RebuildUpdateMatchedAndOneNotConditionScope();
                 scope.Member = col;
 
                 foreach (var remove in this.context.ColumnMappings.Where(scope.IsMatch))
@@ -109,7 +109,7 @@ namespace GarbeNia
         {
             foreach (var col in ExpressionMemberExtensions.GetMembers(this.IgnoreOnUpdateLambda))
             {
-                var scope = new KeyFilterScope15();
+                var scope = new IgnoreOnUpdateScope();
                 scope.Member = col;
 
                 foreach (var dbColumn in this.context.ColumnMappings.Where(scope.IsMatch))
@@ -160,7 +160,7 @@ namespace GarbeNia
         {
             foreach (var col in ExpressionMemberExtensions.GetMembers(this.CoalesceDestinationOnMergeUpdateLambda))
             {
-                var scope = new KeyFilterScope18();
+                var scope = new IgnoreOnUpdateByCoalesceDestinationOnMergeUpdateScope();
                 scope.Member = col;
 
                 foreach (var dbColumn in this.context.ColumnMappings.Where(scope.IsMatch))
@@ -178,7 +178,7 @@ namespace GarbeNia
         {
             foreach (var col in ExpressionMemberExtensions.GetMembers(this.CoalesceOnMergeUpdateLambda))
             {
-                var scope = new KeyFilterScope19();
+                var scope = new IgnoreOnInsertByCoalesceOnMergeUpdateScope();
                 scope.Member = col;
 
                 foreach (var dbColumn in this.context.ColumnMappings.Where(scope.IsMatch))
@@ -199,7 +199,7 @@ namespace GarbeNia
 
             foreach (var col in columns)
             {
-                var scope = new KeyFilterScope20();
+                var scope = new RebuildMergeMatchedAndConditionScope();
                 scope.Member = col;
 
                 foreach (var remove in this.context.ColumnMappings.Where(scope.IsMatch))
@@ -221,7 +221,7 @@ namespace GarbeNia
 
             foreach (var col in columns)
             {
-                var scope = new KeyFilterScope21();
+                var scope = new RebuildMergeMatchedAndOneNotConditionScope();
                 scope.Member = col;
 
                 foreach (var remove in this.context.ColumnMappings.Where(scope.IsMatch))
@@ -243,7 +243,7 @@ namespace GarbeNia
 
             foreach (var col in columns)
             {
-                var scope = new KeyFilterScope22();
+                var scope = new RebuildSynchronizeMatchedAndConditionScope();
                 scope.Member = col;
 
                 foreach (var remove in this.context.ColumnMappings.Where(scope.IsMatch))
@@ -355,7 +355,7 @@ namespace GarbeNia
 
             foreach (var col in columns)
             {
-                var scope = new KeyFilterScope28();
+                var scope = new RebuildSynchronizeMatchedAndOneNotConditionScope();
                 scope.Member = col;
 
                 foreach (var remove in this.context.ColumnMappings.Where(scope.IsMatch))
@@ -421,16 +421,16 @@ namespace GarbeNia
         private sealed class AppendSynchronizeMatchedAndOneNotConditionScope : MemberScope { }
         private sealed class IgnoreOnSynchronizeUpdateScope : MemberScope { }
         private sealed class IgnoreOnSynchronizeInsertScope : MemberScope { }
-        private sealed class KeyFilterScope11 : MemberScope { }
-        private sealed class KeyFilterScope12 : MemberScope { }
-        private sealed class KeyFilterScope13 : MemberScope { }
-        private sealed class KeyFilterScope14 : MemberScope { }
-        private sealed class KeyFilterScope15 : MemberScope { }
-        private sealed class KeyFilterScope18 : MemberScope { }
-        private sealed class KeyFilterScope19 : MemberScope { }
-        private sealed class KeyFilterScope20 : MemberScope { }
-        private sealed class KeyFilterScope21 : MemberScope { }
-        private sealed class KeyFilterScope22 : MemberScope { }
-        private sealed class KeyFilterScope28 : MemberScope { }
+        private sealed class RebuildDeleteMatchedAndConditionScope : MemberScope { }
+        private sealed class RebuildDeleteMatchedAndOneNotConditionScope : MemberScope { }
+        private sealed class RebuildUpdateMatchedAndConditionScope : MemberScope { }
+        private sealed class RebuildUpdateMatchedAndOneNotConditionScope : MemberScope { }
+        private sealed class IgnoreOnUpdateScope : MemberScope { }
+        private sealed class IgnoreOnUpdateByCoalesceDestinationOnMergeUpdateScope : MemberScope { }
+        private sealed class IgnoreOnInsertByCoalesceOnMergeUpdateScope : MemberScope { }
+        private sealed class RebuildMergeMatchedAndConditionScope : MemberScope { }
+        private sealed class RebuildMergeMatchedAndOneNotConditionScope : MemberScope { }
+        private sealed class RebuildSynchronizeMatchedAndConditionScope : MemberScope { }
+        private sealed class RebuildSynchronizeMatchedAndOneNotConditionScope : MemberScope { }
     }
 }
