@@ -440,7 +440,7 @@ namespace GarbeNia
             }
         }
 
-        private sealed class RowsAffectedState
+        private sealed class ForceRowsAffectedValidationState
         {
             public bool ForceRowsAffectedValidation;
 
@@ -764,7 +764,7 @@ namespace GarbeNia
             }
         }
 
-        private sealed class IgnoreOnMergeUpdateState2
+        private sealed class IgnoreOnMergeUpdateState
         {
             public bool IgnoreOnMergeUpdate;
 
@@ -774,7 +774,7 @@ namespace GarbeNia
             }
         }
 
-        private sealed class IgnoreOnMergeInsertState2
+        private sealed class IgnoreOnMergeInsertState
         {
             public bool IgnoreOnMergeInsert;
 
@@ -1173,7 +1173,7 @@ namespace GarbeNia
             }
         }
 
-        private sealed class RowsAffectedState2
+        private sealed class RowsAffectedState
         {
             public int RowsAffected;
 
