@@ -370,7 +370,7 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Mapping is by the member's string form against Propertyname, so this must run after the
+        /// Mapping is by the member's string form against the mapping's Accessor, so this must run after the
         /// mappings exist. Members with no mapping are ignored without error.
         /// </summary>
         private void MarkPrimaryKeyColumns()
@@ -385,7 +385,7 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// This matches by the Propertyname string in the same way as the primary key marking, and
+        /// This matches by the Accessor string in the same way as the primary key marking, and
         /// unmapped members are skipped silently.
         /// </summary>
         private void MarkIdentityColumns()
@@ -400,7 +400,7 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// The computed flag is set on every mapping whose Propertyname equals the member's string
+        /// The computed flag is set on every mapping whose Accessor equals the member's string
         /// form.
         /// </summary>
         private void MarkComputedColumns()

@@ -19,7 +19,7 @@ namespace GarbeNia
         /// </summary>
         private void MarkIgnoredSynchronizeInsert()
         {
-            // Every mapping whose ColumnName equals the name with ordinal, case-sensitive string
+            // Every mapping whose DestinationName equals the name with ordinal, case-sensitive string
             // equality is flagged. Names with no match are ignored. A null list throws, so guard
             // with HasIgnoreOnSynchronizeInsert.
             foreach(string ignoreOnSynchronizeInsertName in IgnoreOnSynchronizeInsertNames)
@@ -778,7 +778,7 @@ namespace GarbeNia
                         ColumnMapping2 mapping = new ColumnMapping2() {Accessor = expressionInfos, DestinationColumn = column, Direction = ColumnMappingDirectionType.None};
 
                         // All three names are taken from the column, not from the caller's string.
-                        // Here ColumnName equals the column's escaped name.
+                        // Here DestinationName equals the column's escaped name.
                         mapping.ColumnAttributeName = mapping.DestinationColumn.Name;
                         mapping.DestinationName = mapping.DestinationColumn.EscapedName;
 
