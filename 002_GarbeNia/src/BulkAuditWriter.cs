@@ -338,7 +338,7 @@ internal class BulkAuditWriter : BulkOperationExecutor2
         // other name takes the positional branch below.
         if (dataTable.TableName == BulkOperationActionType.Merge.ToString())
         {
-            // This starts as every item index in the batch, StartIndex to StopIndex inclusive.
+            // This starts as every item index in the batch, StartIndex to EndIndex inclusive.
             // Each UPDATE row then removes its own index.
             var idsNoUpdated = new HashSet<int>();
             for (int i = execute.StartIndex; i <= execute.EndIndex; i++)
@@ -367,7 +367,7 @@ internal class BulkAuditWriter : BulkOperationExecutor2
 
             // The indices left here belong to items the MERGE inserted. They are sorted ascending
             // and paired by position with the INSERT rows, in the order those rows came back. For
-            // example, with StartIndex 10, StopIndex 13 and one UPDATE row for index 11, the
+            // example, with StartIndex 10, EndIndex 13 and one UPDATE row for index 11, the
             // INSERT rows fill items 10, 12 and 13 in that order. There must be no more INSERT
             // rows than remaining indices, or the lookup below goes out of range.
             var idsNoInserted = idsNoUpdated.ToList().OrderBy(i => i).ToList();
@@ -512,7 +512,7 @@ internal class BulkAuditWriter : BulkOperationExecutor2
 
     public override void AfterMergeCommand(OperationContext execute, DbCommand command)
     {
-        // A Synchronize batch with StopIndex of -1 or less holds no items, so no statement is run.
+        // A Synchronize batch with EndIndex of -1 or less holds no items, so no statement is run.
         if (execute.BulkOperation.ActionType == BulkOperationActionType.Synchronize && execute.EndIndex <= -1)
         {
             return;

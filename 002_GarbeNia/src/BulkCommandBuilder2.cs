@@ -412,7 +412,7 @@ OUTPUT
     }
 
     /// <summary>
-    /// Sets UsesNamedLock only when the condition holds; otherwise the earlier value stays.
+    /// Sets UseNamedLock only when the condition holds; otherwise the earlier value stays.
     /// </summary>
     internal void ApplyOptionalFlag(OperationContext context, bool condition, bool value)
     {
@@ -756,7 +756,7 @@ OUTPUT
             if (!operation.MySqlDisableLocking)
             {
                 ApplyOptionalFlag(context, requiresIdentityFetch, useTransaction);
-                // UsesNamedLock is recorded only when identities are fetched back.
+                // UseNamedLock is recorded only when identities are fetched back.
                 beginLock = useTransaction ? GetLockSql : LockReadSql;
                 releaseLock = useTransaction ? ReleaseLockSql : UnlockSql;
 

@@ -120,7 +120,7 @@ internal class BulkCommandBuilder3
         var bulkText = new StringBuilder();
 
         // Each row gets its own statement, so the command text holds one DELETE per row from
-        // BatchFromIndex to BatchToIndex inclusive.
+        // StartIndex to EndIndex inclusive.
         for (int i = context.StartIndex; i <= context.EndIndex; i++)
         {
             var rowPart = GetRowPart(context, i);

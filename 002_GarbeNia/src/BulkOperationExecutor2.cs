@@ -194,7 +194,7 @@ internal class BulkOperationExecutor2
 
             while (hasNextBatch)
             {
-                // IndexMin/IndexMax are shared action fields and are overwritten for every batch.
+                // StartIndex/EndIndex are shared action fields and are overwritten for every batch.
                 // The result callbacks read them only when the table arrives.
                 action.BatchRecords = action.Source;
 
@@ -721,13 +721,13 @@ internal class BulkOperationExecutor2
 
                                     // When a reader buffer exists, the batch reads from it.
                                     // Otherwise it reads from the full record list, and
-                                    // IndexMin/IndexMax address into it.
+                                    // StartIndex/EndIndex address into it.
                                     action2.BatchRecords = (AccessorIteratorBase)recordsBuffered ?? action2.Source;
 
                                     var indexMin = index;
-                                    // IndexMax is inclusive. For Streaming it is capped by the
+                                    // indexMax is inclusive. For Streaming it is capped by the
                                     // rows buffered since startIndex, and for Batch by count. For
-                                    // example, index 200, BatchSize 100 and 250 rows give IndexMax
+                                    // example, index 200, BatchSize 100 and 250 rows give indexMax
                                     // = min(300, 250) - 1 = 249.
                                     var indexMax = action2.Stage == StageKind.Streaming
                                         ? Math.Min(index + action2.BatchSize, startIndex + action2.BatchRecords.Count) - 1
@@ -794,9 +794,9 @@ internal class BulkOperationExecutor2
 
                                         // The rows fetched for the previous output are checked
                                         // against the expected count of the current batch. Fewer
-                                        // rows than IndexMax - IndexMin + 1 means some rows were
+                                        // rows than EndIndex - StartIndex + 1 means some rows were
                                         // not affected and is reported as a concurrency conflict.
-                                        // FetchedTable is cleared so it is never checked twice.
+                                        // ResultTable is cleared so it is never checked twice.
                                         if (action2.BulkOperation.context.CheckConcurrency)
                                         {
                                             var expectedCount = action2.EndIndex - action2.StartIndex + 1;

@@ -108,7 +108,7 @@ internal class BulkOperationExecutor3 : BulkOperationExecutor2
     }
 
     /// <summary>
-    /// Blocks the calling thread for BatchDelay milliseconds between batches.
+    /// Blocks the calling thread for BatchDelayInterval milliseconds between batches.
     /// </summary>
     public void DelayBetweenBatches4(OperationContext action, BulkOperation bulkOperation)
     {
@@ -201,7 +201,7 @@ internal class BulkOperationExecutor3 : BulkOperationExecutor2
                 transaction = pi.GetValue(command.Transaction, null);
         }
 
-        // FirstIndex and LastIndex are inclusive, so the reader is advanced LastIndex - FirstIndex
+        // StartIndex and EndIndex are inclusive, so the reader is advanced EndIndex - StartIndex
         // + 1 times. For example, 10..19 gives ten reads, one per source row.
         for (var index = action.StartIndex; index <= action.EndIndex; index++)
         {

@@ -124,7 +124,7 @@ internal class InformationSchemaReader : BulkTableProvider
             {
 
                 // ColumnsByName.Add throws on an exact duplicate name. Names that differ only in
-                // case keep the first column in ColumnsIgnoreCase and are recorded as duplicates.
+                // case keep the first column in ColumnsByNameIgnoreCase and are recorded as duplicates.
                 lastTable.ColumnsByName.Add(column.Name, column);
                 if (lastTable.ColumnsByNameIgnoreCase.ContainsKey(column.Name))
                 {

@@ -78,8 +78,8 @@ internal class MemoryDatabaseSchemaProvider : BulkTableProvider
             }
         }
 
-        // ColumnsDictionary.Add throws on a repeated name before the duplicate check below runs,
-        // so FoundDuplicateColumns is filled only if that add succeeds.
+        // ColumnsByName.Add throws on a repeated name before the duplicate check below runs,
+        // so DuplicateColumnNames is filled only if that add succeeds.
         foreach (var c in table.Columns)
         {
             table.ColumnsByName.Add(c.Name, c);

@@ -215,7 +215,7 @@ AND table_name = @tableName
 
         // The case-sensitive dictionary throws on an exact duplicate name. Names that differ only
         // by case are kept once in the insensitive map, and each later one is recorded in
-        // ColumnDuplicateName.
+        // DuplicateColumnNames.
         foreach (var item in table.Columns)
         {
             table.ColumnsByName.Add(item.Name, item);

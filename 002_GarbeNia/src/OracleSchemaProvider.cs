@@ -203,7 +203,7 @@ internal class OracleSchemaProvider : BulkTableProvider
             foreach (var column in table.Value.Columns)
             {
                 table.Value.ColumnsByName.Add(column.Name, column);
-                // When two columns share a name, the first one stays in ColumnsByAdjustedName and
+                // When two columns share a name, the first one stays in ColumnsByNameIgnoreCase and
                 // the name is recorded as a duplicate. ColumnsByName.Add above throws on a
                 // duplicate name before this point is reached.
                 if (table.Value.ColumnsByNameIgnoreCase.ContainsKey(column.Name))

@@ -83,7 +83,7 @@ internal class QuotedSchemaProvider : BulkTableProvider
             foreach (var column in table.Columns)
             {
 
-                // ColumnByName.Add throws on an exact duplicate name; names differing only in case
+                // ColumnsByName.Add throws on an exact duplicate name; names differing only in case
                 // go to DuplicateColumnNames, and the first one keeps the case-insensitive slot.
                 table.ColumnsByName.Add(column.Name, column);
 

@@ -116,7 +116,7 @@ internal class SqlServerSchemaProvider : BulkTableProvider
             // twice fails here.
             metaData.ColumnsByName.Add(column.Name, column);
 
-            // Names that differ only by case are recorded in ColumnsDuplicate; the insensitive map
+            // Names that differ only by case are recorded in DuplicateColumnNames; the insensitive map
             // keeps the first column seen.
             if (metaData.ColumnsByNameIgnoreCase.ContainsKey(column.Name))
             {

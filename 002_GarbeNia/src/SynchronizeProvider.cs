@@ -15,8 +15,8 @@ internal class SynchronizeProvider : BulkOperationExecutor2
 
     /// <summary>
     /// Builds the key tables used later by OnSynchronizeCompleted and loads the destination's
-    /// existing keys. cacheValue gets only the primary-key columns and starts empty; cacheValue3
-    /// exists only when synchronize keys are set. cacheValue2 holds the destination rows.
+    /// existing keys. SourceTable gets only the primary-key columns and starts empty; SubsetTable
+    /// exists only when synchronize keys are set. DestinationTable holds the destination rows.
     /// </summary>
     public override void OnActionStarting(OperationContext i)
     {
@@ -68,8 +68,8 @@ internal class SynchronizeProvider : BulkOperationExecutor2
 
     /// <summary>
     /// Computes the destination rows to remove. It takes every loaded destination row, drops those
-    /// whose primary key appears in cacheValue, and, with synchronize keys, also drops rows whose
-    /// subset never appears in cacheValue3. The rest are soft-deleted or hard-deleted.
+    /// whose primary key appears in SourceTable, and, with synchronize keys, also drops rows whose
+    /// subset never appears in SubsetTable. The rest are soft-deleted or hard-deleted.
     /// </summary>
     public override void OnSynchronizeCompleted(OperationContext i)
     {
@@ -92,7 +92,7 @@ internal class SynchronizeProvider : BulkOperationExecutor2
                 foreach (System.Data.DataColumn y in destinationLoad.Columns)
                 {
                     // Subset columns are skipped here so the key matches the primary-key-only
-                    // layout of cacheValue. Without the skip, no destination key would ever equal
+                    // layout of SourceTable. Without the skip, no destination key would ever equal
                     // a source key.
                     if (i.BulkOperation.context.SynchronizeKeys.Count > 0 &&
                             i.BulkOperation.context.SynchronizeKeys.Select(z => BulkTableProvider.SubsetPrefix + z.Name).Contains(y.ColumnName, StringComparer.OrdinalIgnoreCase))
@@ -124,7 +124,7 @@ internal class SynchronizeProvider : BulkOperationExecutor2
             {
                 var values = new List<string>();
 
-                // cacheValue has only primary-key columns, in PrimaryKeys order. Its keys
+                // SourceTable has only primary-key columns, in PrimaryKeys order. Its keys
                 // therefore line up with the destination keys built above.
                 foreach (System.Data.DataColumn y in destinationAll.Columns)
                 {
@@ -166,7 +166,7 @@ internal class SynchronizeProvider : BulkOperationExecutor2
                     foreach (System.Data.DataColumn y in destinationLoad.Columns)
                     {
                         // This key uses only the subset columns, in destination column order. It
-                        // has to match the column order of cacheValue3, which was built in
+                        // has to match the column order of SubsetTable, which was built in
                         // SynchronizeKeys order.
                         if (i.BulkOperation.context.SynchronizeKeys.Select(z => BulkTableProvider.SubsetPrefix + z.Name).Contains(y.ColumnName, StringComparer.OrdinalIgnoreCase))
                             values.Add(x[y] != DBNull.Value ? x[y].ToString() : "");
@@ -183,7 +183,7 @@ internal class SynchronizeProvider : BulkOperationExecutor2
             }
 
             // destinationSynchronizeLoad is non-null here because this branch runs only when
-            // SynchronizeKeys is non-empty, the same condition used when reading cacheValue3.
+            // SynchronizeKeys is non-empty, the same condition used when reading SubsetTable.
             if (destinationSynchronizeLoad.Rows.Count > 0)
             {
                 foreach (System.Data.DataRow x in destinationSynchronizeLoad.Rows)
@@ -310,7 +310,7 @@ internal class SynchronizeProvider : BulkOperationExecutor2
                         entry.Values.Add(new AuditEntryItem { ColumnName = col.DestinationName, NewValue = newValue });
                     }
 
-                    // Counters are updated even when AuditEntriesEnabled is false; only the entry
+                    // Counters are updated even when UseAudit is false; only the entry
                     // list depends on it.
                     if (i.UseAudit)
                         i.AuditEntries.Add(entry);

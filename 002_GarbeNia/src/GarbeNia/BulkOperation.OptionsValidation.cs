@@ -472,7 +472,7 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Does nothing unless ValidateSourceEnabled is set. All offending members are collected
+        /// Does nothing unless ValidateAllSourceMapped is set. All offending members are collected
         /// before a single exception lists them, comma separated.
         /// </summary>
         internal void ValidateSourceMapped()
@@ -516,7 +516,7 @@ namespace GarbeNia
             }
         }
         /// <summary>
-        /// Does nothing unless ValidateDestinationEnabled is set. Columns are compared by name, and
+        /// Does nothing unless ValidateAllDestinationMapped is set. Columns are compared by name, and
         /// every unmapped destination column is listed in one exception.
         /// </summary>
         void ValidateDestinationMapped()

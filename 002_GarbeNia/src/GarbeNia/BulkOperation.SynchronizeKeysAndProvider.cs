@@ -14,7 +14,7 @@ namespace GarbeNia
     {
         #region Methods - Internal
         /// <summary>
-        /// Adds each name in ColumnSynchronizeDeleteKeySubsetNames to context.ColumnPrimaryKeys. A
+        /// Adds each name in ColumnSynchronizeDeleteKeySubsetNames to context.PrimaryKeyColumns. A
         /// name that already has a mapping to the same destination column is reused. Otherwise a
         /// new mapping is created and added. Any failure is rethrown as one wrapping exception with
         /// the original as its inner exception.
@@ -30,14 +30,14 @@ namespace GarbeNia
             try
             {
                 // An empty subset adds nothing, and success is still set. Duplicate names in the
-                // subset leave one entry each, because a mapping already in ColumnPrimaryKeys is
+                // subset leave one entry each, because a mapping already in PrimaryKeyColumns is
                 // skipped.
                 foreach (string columnName in ColumnSynchronizeDeleteKeySubsetNames)
                 {
                     // Use the mapped column name when a mapping exists
                     string sourceColumnName = columnName;
                     // The lookup goes through the mapping only to find the source column name. The
-                    // ColumnName used for matching below is still resolved from the unmapped
+                    // accessor used for matching below is still resolved from the unmapped
                     // destination name.
                     if (DestinationToSourceColumnsMapping is not null
                         && DestinationToSourceColumnsMapping.ContainsKey(sourceColumnName))
@@ -154,7 +154,7 @@ namespace GarbeNia
 
         private bool HasProviderName()
         {
-            // This reads the configuration entry by ConnectionName2. It assumes such an entry
+            // This reads the configuration entry by ConnectionName. It assumes such an entry
             // exists; HasConnectionName only checks that the name is not empty.
             return !string.IsNullOrEmpty(ConfigurationManager.ConnectionStrings[this.ConnectionName].ProviderName);
         }
@@ -171,8 +171,8 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Sets Provider from the runtime type of Connection2, or from a connection made by
-        /// ConnectionFactory2 when Connection2 is null. For most types it also records the assembly
+        /// Sets Provider from the runtime type of Connection, or from a connection made by
+        /// ConnectionFactory when Connection is null. For most types it also records the assembly
         /// that type was loaded from in AssemblyLoader, so later code can reach driver types
         /// through it. Throws when nothing matches.
         /// </summary>
@@ -529,7 +529,7 @@ namespace GarbeNia
                 }
             }
 
-            // Reached when neither Connection2 nor ConnectionFactory2 is set, or when no type
+            // Reached when neither Connection nor ConnectionFactory is set, or when no type
             // matched. Callers can avoid this by setting Provider.
             if (!success) throw new Exception("The Provider could not be resolved. You must explicitly set the Provider.");
         }
