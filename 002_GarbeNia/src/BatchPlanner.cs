@@ -600,10 +600,10 @@ internal class BatchPlanner
               foreach (var item in group)
               {
                   // A source no larger than one chunk is kept whole instead of being copied
-                  // through TakeNext.
+                  // through TakeBatch.
                   if (item.Count > chunkSize)
                   {
-                      // TakeNext must advance Position, otherwise this loop never ends. Example:
+                      // TakeBatch must advance Position, otherwise this loop never ends. Example:
                       // 2500 rows with a chunk of 1000 yield chunks of 1000, 1000 and 500.
                       while (item.Position < item.Count - 1)
                       {

@@ -549,7 +549,7 @@ internal class BulkAuditWriter : BulkOperationExecutor2
 
     public override void OnActionStarting(OperationContext execute)
     {
-        // The source table is given one column per mapped column, named by NetName, so its layout
+        // The source table is given one column per mapped column, named by Name, so its layout
         // matches the destination snapshot.
         var dataSource = new DataTable();
         execute.SourceTable = dataSource;

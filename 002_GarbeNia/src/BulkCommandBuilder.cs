@@ -441,10 +441,10 @@ internal class BulkCommandBuilder
             for (int columnIndex = 0; columnIndex < columns.Count; columnIndex++)
             {
                 ColumnMapping2 column = columns[columnIndex];
-                // Without IsMultiple, the row part of a name is relative to IndexStart, so every
+                // Without UseAbsoluteParameterIndex, the row part of a name is relative to StartIndex, so every
                 // batch produces the same names (0_, 1_, ...) and the same command can be
-                // re-bound. With IsMultiple, the absolute index keeps names unique when several
-                // batches share one command. Example: IndexStart 100, row 102, column 3 gives "z_"
+                // re-bound. With UseAbsoluteParameterIndex, the absolute index keeps names unique when several
+                // batches share one command. Example: StartIndex 100, row 102, column 3 gives "z_"
                 // + prefix + "2_3" + suffix when not multiple, and "z_" + prefix + "102_3" +
                 // suffix when multiple.
                 string rowText = !context.BulkOperation.UseAbsoluteParameterIndex ? (index - context.StartIndex).ToString() + "_" : index.ToString() + "_";
@@ -855,7 +855,7 @@ internal class BulkCommandBuilder
         {
             List<ColumnMapping2> columns = UseIdentityInsertColumns(context) ? context.BulkOperation.context.InsertIdentityColumns : context.BulkOperation.context.InsertColumns;
 
-            // A formula's InsertValue replaces the staging column in the same position, so it
+            // A mapping's InsertFormula replaces the staging column in the same position, so it
             // keeps its alignment with InsertColumnNames.
             InsertStagingCache = string.Join(", ", columns.Select(x => x.ColumnMapping != null && !string.IsNullOrEmpty(x.ColumnMapping.InsertFormula) ? x.ColumnMapping.InsertFormula : x.StagingName));
         }
@@ -1145,7 +1145,7 @@ internal class BulkCommandBuilder
         {
             UpdateValueCache = string.Join(", ", context.BulkOperation.context.UpdateColumns.Select(x =>
             {
-                // Here UpdateValue is checked before UpdateIfNotNull, the reverse of the order in
+                // Here UpdateFormula is checked before UpdateIfNotNull, the reverse of the order in
                 // UpdateSetFieldNames. The list must stay aligned, column by column, with
                 // UpdateSetFieldList.
                 if (x.ColumnMapping != null && !string.IsNullOrEmpty(x.ColumnMapping.UpdateFormula))

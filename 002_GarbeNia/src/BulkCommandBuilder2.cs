@@ -1051,8 +1051,8 @@ OUTPUT
             subsetTable = (DataTable)context.SubsetTable;
         }
 
-        // Synchronize also copies key values into SynchronizeDataTable and subset columns into
-        // SubsetDataTable, one DataRow per source row.
+        // Synchronize also copies key values into SourceTable and subset columns into
+        // SubsetTable, one DataRow per source row.
         if (operation.ActionType == BulkOperationActionType.Synchronize)
         {
             var synchronizeTable = (DataTable)context.SourceTable;

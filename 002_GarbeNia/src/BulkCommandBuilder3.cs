@@ -547,7 +547,7 @@ internal class BulkCommandBuilder3
                     foreach (var column in context.BulkOperation.context.ColumnSubset)
                     {
                         var value = context.BatchRecords.GetValue(column.Accessor);
-                        // Subset columns are stored under SubsetPrefix + MemberName, so the subset
+                        // Subset columns are stored under SubsetPrefix + Name, so the subset
                         // table must already have columns named that way.
                         subsetRow[BulkTableProvider.SubsetPrefix + column.Name] = value;
                     }

@@ -423,7 +423,7 @@ internal class BulkCommandBuilder4
                 {
                     // Name is prefix + row + "_" + column position + suffix. With prefix "p",
                     // empty suffix, StartIndex 100, row 102 and column 3, this gives "@p2_3" when
-                    // CommandNonUniqueParameters is false and "@p102_3" when it is true. The
+                    // UseAbsoluteParameterIndex is false and "@p102_3" when it is true. The
                     // position counts ZZZ_Index columns too, so the numbers can have gaps where
                     // that column is skipped.
                     string parameterName = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.UseAbsoluteParameterIndex is false ? (stagingIndex - context.StartIndex).ToString() + "_" : stagingIndex.ToString() + "_") + index + context.BulkOperation.CommandParameterSuffix;
@@ -707,7 +707,7 @@ internal class BulkCommandBuilder4
     /// <summary>
     /// Sets the index range parameters to 0 and int.MaxValue, so the range covers every
     /// non-negative index. Here the StartIndex part appears in the name only when
-    /// CommandNonUniqueParameters is true. Both parameters must already exist, or the indexer
+    /// UseAbsoluteParameterIndex is true. Both parameters must already exist, or the indexer
     /// throws.
     /// </summary>
     public void BindIdentityParameters(OperationContext context, DbCommand command)
@@ -747,7 +747,7 @@ internal class BulkCommandBuilder4
 
         string insertStagingNames = String.Join(", ", columnMappingList.Select(i =>
         {
-            // An InsertValueFormula is placed as raw SQL in the VALUES list instead of the staged
+            // An InsertFormula is placed as raw SQL in the VALUES list instead of the staged
             // column.
             if (i.ColumnMapping != null && String.IsNullOrEmpty(i.ColumnMapping.InsertFormula) is false)
                 return i.ColumnMapping.InsertFormula;
@@ -913,7 +913,7 @@ internal class BulkCommandBuilder4
 
     /// <summary>
     /// Builds the SET list. UpdateIfNotNull keeps the existing value when the staged one is NULL,
-    /// and an UpdateValueFormula replaces the staged value outright.
+    /// and an UpdateFormula replaces the staged value outright.
     /// </summary>
     public string BuildUpdateSetClause(OperationContext context)
     {

@@ -61,7 +61,7 @@ internal class BulkCommandExecutor : BulkOperationProvider
                 return SchemaLoader.RetryOnTransientError<DataTable>(operation, retryAttempt, e, tries => FetchDataTable(command, operation, tries));
             }
 
-            // OnError is reported only when the error is not retried, so a retried failure is not
+            // The error is logged only when the error is not retried, so a retried failure is not
             // logged twice.
             if (operation.ShouldUseStopwatchTiming())
             {
@@ -81,7 +81,7 @@ internal class BulkCommandExecutor : BulkOperationProvider
                 operation.Log_AddLogExecutingSqlCommand(command);
             }
 
-            // The affected-row count is also handed to PostCommand as a string.
+            // The affected-row count is also handed to Log_AddLogExecutedSqlCommand as a string.
             int result = command.ExecuteNonQuery();
 
             if (operation.ShouldUseStopwatchTiming())

@@ -215,7 +215,7 @@ internal class BulkOperationExecutor2
                     action.BulkOperation.BulkWriter.Executor.PrepareInsertCommand(action, command);
                     action.BulkOperation.BulkWriter.Executor.BindInsertParameters(action, command);
 
-                    // Because && binds tighter than ||, ForceOutputTable alone is enough to attach
+                    // Because && binds tighter than ||, ForceSelectOutput alone is enough to attach
                     // a result callback.
                     if (action.BulkOperation.ForceSelectOutput || action.BulkOperation.context.OutputMappings.Count > 0 && action.BulkOperation.ActionType != BulkOperationActionType.Delete)
                     {
@@ -436,7 +436,7 @@ internal class BulkOperationExecutor2
     }
 
     /// <summary>
-    /// Audit entries either replace the previous list or, with AppendAuditEntries and an existing
+    /// Audit entries either replace the previous list or, with KeepAuditLog and an existing
     /// list, are added to it. The list is copied with ToList. The batch and operation callbacks
     /// then run, in that order.
     /// </summary>

@@ -675,7 +675,7 @@ internal partial class BulkSqlBuilder
         else
         {
             // Without the temporary table, OUTPUT returns rows directly. That path is refused when
-            // HasAllOperationsWithoutOutputOnValue reports true.
+            // ForceTriggerResolution is set.
             if (filter.Operation.ForceTriggerResolution)
                 throw new Exception(ExceptionMessage.ResolveCommandOutputToTemporaryTable_ObsoleteTriggerResolution);
 

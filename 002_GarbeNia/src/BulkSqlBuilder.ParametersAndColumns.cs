@@ -156,7 +156,7 @@ WHERE @(Model.FormulaWhereFilter)".Replace("@(Model.FormulaWhereFilter)", bulk.U
     {
         var bulk = context.BulkOperation;
 
-        // Delete matches on KeyColumns when any are configured and otherwise on the primary key;
+        // Delete matches on DeleteKeyColumns when any are configured and otherwise on the primary key;
         // other actions bind every bulk column.
         var keys = bulk.ActionType == BulkOperationActionType.Delete
             ? bulk.context.DeleteKeyColumns.Count > 0
@@ -175,7 +175,7 @@ WHERE @(Model.FormulaWhereFilter)".Replace("@(Model.FormulaWhereFilter)", bulk.U
 
                 var cp = bulk.CommandParameterSuffix;
                 // Names must match the parameters created for the command. With
-                // CanBulkBatchAsSingle the absolute row index is used, so several batches can
+                // UseAbsoluteParameterIndex the absolute row index is used, so several batches can
                 // share one command; otherwise the index restarts at 0 per batch. Example: start
                 // index 100, row 102, column 3 gives 102_3 or 2_3.
                 var parameterName = $"@{bulk.CommandParameterPrefix}{(bulk.UseAbsoluteParameterIndex ? i : i - context.StartIndex)}_{j}{cp}";
@@ -233,7 +233,7 @@ WHERE @(Model.FormulaWhereFilter)".Replace("@(Model.FormulaWhereFilter)", bulk.U
 
     public void BindIndexRange(OperationContext context, DbCommand command)
     {
-        // With CanBulkBatchAsSingle the parameter names carry the batch start index, such as
+        // With UseAbsoluteParameterIndex the parameter names carry the batch start index, such as
         // 100_IndexStart, to keep batches in one command apart.
         var index = context.BulkOperation.UseAbsoluteParameterIndex ? context.StartIndex + "_" : "";
         var startParameterName = $"@{context.BulkOperation.CommandParameterPrefix}{index}IndexStart{context.BulkOperation.CommandParameterSuffix}";

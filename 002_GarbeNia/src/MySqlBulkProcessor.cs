@@ -319,7 +319,7 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
         if (dtData.TableName == BulkOperationActionType.Merge.ToString())
         {
             DataTable dtAll = new();
-            // With index tracking on, CurrentTable is rebuilt as a list of every index seen, from
+            // With index tracking on, ResultTable is rebuilt as a list of every index seen, from
             // the first table and from each INSERT row. It is exposed through action, not read here.
             if (action.BulkOperation.context.UseIndexTracking)
             {
@@ -400,7 +400,7 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
             {
                 action.ResultTable = dtData;
                 // For an update that returned two tables, the first table is the one exposed as
-                // CurrentTable, not the data table.
+                // ResultTable, not the data table.
                 if (ds.Tables.Count == 2 && action.BulkOperation.ActionType == BulkOperationActionType.Update)
                 {
                     action.ResultTable = ds.Tables[0];
@@ -728,7 +728,7 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
 
         // This loads the distinct destination keys, plus subset columns when present, optionally
         // restricted by the synchronize filter formula. OnSynchronizeCompleted later compares them
-        // against the keys in LocalTable.
+        // against the keys in SourceTable.
         var sql = "SELECT DISTINCT @(Model.PrimaryKeys) FROM @(Model.DestinationTable) AS DestinationTable @(Model.DestinationTableFilterFormula)";
 
         var sqlSelectColumns = string.Join(", ", action.BulkOperation.context.PrimaryKeyColumns.Select(i => i.DestinationName));
@@ -779,7 +779,7 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
                 foreach (DataColumn col in permanentTable.Columns)
                 {
                     // With a subset, the destination key is built only from the subset columns,
-                    // while the source key at 724 uses every LocalTable column. The two keys match
+                    // while the source key below uses every localTable column. The two keys match
                     // only when those columns line up in order.
                     if (filterOnSubset && !action.BulkOperation.context.SubsetKeyMappings.Select(x => BulkTableProvider.SubsetPrefix + x.Name).Contains(col.ColumnName, StringComparer.OrdinalIgnoreCase))
                     {

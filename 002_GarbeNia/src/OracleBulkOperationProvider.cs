@@ -128,7 +128,7 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
     }
 
     /// <summary>
-    /// Blocks the calling thread for BatchDelay milliseconds between batches.
+    /// Blocks the calling thread for BatchDelayInterval milliseconds between batches.
     /// </summary>
     public void PauseBetweenBatches(OperationContext context, BulkOperation bulkOperation)
     {

@@ -108,7 +108,7 @@ internal class OracleBulkOperationProvider2 : BulkOperationExecutor2
             for (var num = 0; num < operationContext.BulkOperation.context.OutputMappings.Count; num++)
             {
                 var columnMapping = operationContext.BulkOperation.context.OutputMappings[num];
-                // Output parameters are named by their position in OutputColumns, so that order
+                // Output parameters are named by their position in OutputMappings, so that order
                 // must match the order used when the command was built.
                 var paramName = SqlBuilder.ParameterPrefix + "ZZZOUTPUT_" + num.ToString();
                 dynamic values = command.Parameters[paramName].Value;

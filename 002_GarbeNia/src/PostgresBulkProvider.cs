@@ -120,7 +120,7 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
 
     public void PauseBeforeRetry(OperationContext context, BulkOperation bulk)
     {
-        // BatchDelay is passed straight to Thread.Sleep, so it blocks the calling thread and is
+        // BatchDelayInterval is passed straight to Thread.Sleep, so it blocks the calling thread and is
         // read as milliseconds.
         Thread.Sleep(bulk.BatchDelayInterval);
     }
@@ -832,7 +832,7 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
                             {
                                 // With a staging filter formula, only ordinals found in dtori
                                 // receive a merged row, taken in ascending order. The loop covers
-                                // left through BulkCopyLastRowNumber inclusive. More matches than
+                                // left through EndIndex inclusive. More matches than
                                 // merged rows throws rather than indexing past dtmerged.
                                 for (var i = left; i <= context.EndIndex; i++)
                                 {

@@ -1525,7 +1525,7 @@ internal class SqlStatementBuilder
 	}
 
 	/// <summary>
-	/// Precedence: FormulaUpdate first, then COALESCE preferring the staging value, then COALESCE
+	/// Precedence: UpdateFormula first, then COALESCE preferring the staging value, then COALESCE
 	/// preferring the destination value, then EXCLUDED under ON CONFLICT DO UPDATE, then the plain
 	/// staging value.
 	/// </summary>

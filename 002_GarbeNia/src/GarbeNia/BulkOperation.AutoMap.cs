@@ -159,8 +159,8 @@ public partial class BulkOperation : IDisposable
             }
         }
 
-        // Only the first insert setting present is used, in this order: formula, index, value,
-        // factory, ValueFactory. An index of -1 means no index was set.
+        // Only the first insert setting present is used, in this order: name, ordinal, expression,
+        // constant, factory. An index of -1 means no index was set.
         if (!string.IsNullOrEmpty(cm.SourceName))
             context.NameMappings.Add(mapping);
         else if (cm.SourceOrdinal != -1)
@@ -348,7 +348,7 @@ public partial class BulkOperation : IDisposable
         }
         catch (Exception e) { exception = e; }
 
-        // This also fails when GetAutoMapColumnNames returns an empty list, not only when an
+        // This also fails when GetColumnNames returns an empty list, not only when an
         // exception is caught.
         if (success == false) throw new Exception("An error occured while resolving AutoMap.ByName. See the inner exception for details.", exception);
     }

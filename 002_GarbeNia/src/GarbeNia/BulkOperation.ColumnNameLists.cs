@@ -761,7 +761,7 @@ namespace GarbeNia
                                     break;
                                 }
 
-                                // A matched key column is flagged IsIgnoreOnMergeInsert before it
+                                // A matched key column is flagged IgnoreOnMergeInsert before it
                                 // is added to the key list.
                                 mapping.IgnoreOnMergeInsert = true;
                                 context.MappingPrimaryKeys.Add(mapping);

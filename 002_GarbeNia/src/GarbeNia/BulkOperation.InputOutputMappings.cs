@@ -136,7 +136,7 @@ public partial class BulkOperation : IDisposable
 	}
 
 	/// <summary>
-	/// Adds an output mapping for each plain column name, resolving it through CustomMappings
+	/// Adds an output mapping for each plain column name, resolving it through PropertyToColumnNames
 	/// first.
 	/// </summary>
 	private bool AddOutputNameMappings(IEnumerable<string> list)
@@ -144,7 +144,7 @@ public partial class BulkOperation : IDisposable
 		foreach (string item in list)
 		{
 			string customMappedName = item;
-			// The custom mapping changes only the destination lookup. SourceColumn is still
+			// The custom mapping changes only the destination lookup. The Accessor is still
 			// derived from the original name.
 			if (PropertyToColumnNames != null && PropertyToColumnNames.ContainsKey(customMappedName))
 			{
@@ -179,7 +179,7 @@ public partial class BulkOperation : IDisposable
 
 	/// <summary>
 	/// Adds output mappings for member accessors. This mirrors AddInputPathMappings but targets
-	/// OutputColumns.
+	/// OutputMappings.
 	/// </summary>
 	private bool AddOutputPathMappings(IEnumerable<MemberAccessor> accessors)
 	{
@@ -282,7 +282,7 @@ public partial class BulkOperation : IDisposable
 		foreach (string item in list)
 		{
 			string customMappedName = item;
-			// The custom mapping changes only the destination lookup. SourceColumn still uses the
+			// The custom mapping changes only the destination lookup. The Accessor still uses the
 			// original item.
 			if (PropertyToColumnNames != null && PropertyToColumnNames.ContainsKey(item))
 			{
@@ -318,7 +318,7 @@ public partial class BulkOperation : IDisposable
 	}
 
 	/// <summary>
-	/// Adds output mappings for plain column names and skips any already present in OutputColumns.
+	/// Adds output mappings for plain column names and skips any already present in OutputMappings.
 	/// </summary>
 	private bool AddOutputColumnMappings(IEnumerable<string> list)
 	{

@@ -352,7 +352,7 @@ namespace GarbeNia
                 }
 
                 // The loop does not stop here, so a later qualifying index replaces an earlier
-                // one. The last match in ConstraintsIndexes order is the one kept.
+                // one. The last match in DestinationTable.Indexes order is the one kept.
                 if (foundInIndex)
                 {
                     context.DestinationTable.PrimaryKeyIndex = index;

@@ -321,7 +321,7 @@ namespace GarbeNia
             set
             {
                 // The ignore-on-matched settings are queued as their own properties on the
-                // operation. They do not modify the MergeMatchedAndCondition values stored above.
+                // operation. They do not modify the MergeMatchedAndConditionLambda values stored above.
                 BulkOperationActions.Add(i => ((BulkOperation<TEntity>)i).IgnoreOnMergeMatchedAndConditionExpression = value);
                 IgnoreOnMergeMatchedAndCondition = value;
             }
