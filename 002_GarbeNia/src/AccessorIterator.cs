@@ -194,7 +194,7 @@ internal class AccessorIterator : AccessorIteratorBase, IDisposable
     /// <summary>
     /// Get the type of an accessor
     /// </summary>
-    /// <param name="accessor">ColumnAccessor/PropertyAccessor</param>
+    /// <param name="accessor">ColumnAccessor/MemberAccessor</param>
     /// <returns>Type of the member for the accessor from the source on the current row</returns>
     public virtual Type GetValueType(Accessor accessor)
     {

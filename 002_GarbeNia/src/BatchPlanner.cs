@@ -241,7 +241,7 @@ internal class BatchPlanner
 
     public bool CanInsertWithBulkCopy()
       {
-          // With KeepIdentity the identity column is part of the copy, so the column set checked
+          // With IsKeepIdentity the identity column is part of the copy, so the column set checked
           // depends on it; no columns means nothing to bulk copy.
           bool hasColumns = ((Operation.IsKeepIdentity == true ? Operation.context.InsertColumnsWithIdentity : Operation.context.InsertColumns).Count > 0);
           bool canBulkCopy = BulkCopyDisabled == true && Operation.DisableSqlBulkCopyDirect == false && hasColumns

@@ -372,7 +372,7 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
 
             // Indexes still in the set belong to source rows that no UPDATE row claimed. Sorted
             // ascending, they are paired positionally with the INSERT rows in output order. For
-            // example, with FirstIndex 0, LastIndex 3 and UPDATEs on indexes 1 and 2, INSERT row 0
+            // example, with StartIndex 0, EndIndex 3 and UPDATEs on indexes 1 and 2, INSERT row 0
             // writes to entity 0 and INSERT row 1 writes to entity 3.
             var indexOf = indexToInsert.ToList();
             indexOf = indexOf.OrderBy(i => i).ToList();
@@ -414,7 +414,7 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
                 if (row1["$action"].ToString() == "INSERT")
                 {
                     // Outside a merge, an INSERT row is mapped by its position in the output. Row
-                    // i goes to entity FirstIndex + i, so the output order must match the batch
+                    // i goes to entity StartIndex + i, so the output order must match the batch
                     // order. UPDATE rows instead carry their own ZZZ_Index.
                     var index = action.StartIndex + i;
 
@@ -575,7 +575,7 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
     /// <param name="cm">Command</param>
     public override void AfterMergeCommand(OperationContext action, DbCommand cm)
     {
-        // A synchronize batch with no incoming rows (LastIndex of -1 or less) has nothing to
+        // A synchronize batch with no incoming rows (EndIndex of -1 or less) has nothing to
         // execute or reconcile, so it returns before running the command.
         if (action.BulkOperation.ActionType == BulkOperationActionType.Synchronize && action.EndIndex <= -1)
         {

@@ -22,7 +22,7 @@ internal class SqlServerTruncateExecutor
         // TABLE [dbo].[Orders] WITH (PARTITIONS (2,5));".
         string sql = SqlServerTruncateSql.Replace("{TableName}", tableName);
 
-        // add partition numbers. Partition numbers need to be distinct because there could be duplicated partition numbers in PartitionsNumbers, but we can truncate the same partition only once per statement.
+        // add partition numbers. Partition numbers need to be distinct because there could be duplicated partition numbers in PartitionNumbers, but we can truncate the same partition only once per statement.
         if (options.PartitionNumbers != null && options.PartitionNumbers.Count() > 0) 
             sql = sql + " WITH (PARTITIONS (" + string.Join(",", options.PartitionNumbers.Distinct()) + "));";
 

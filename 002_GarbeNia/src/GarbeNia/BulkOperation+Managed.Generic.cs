@@ -54,7 +54,7 @@ namespace GarbeNia
             }
 
             // Assigned after the hook runs, so this argument replaces any value the hook wrote to
-            // Connection2.
+            // Connection.
             Connection = connection;
         }
 

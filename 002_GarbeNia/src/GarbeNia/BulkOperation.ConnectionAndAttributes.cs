@@ -190,7 +190,7 @@ public partial class BulkOperation : IDisposable
     }
 
     /// <summary>
-    /// Unlike ValidateConnectionSpecified, an existing Connection2 does not count here, because
+    /// Unlike ValidateConnectionSpecified, an existing Connection does not count here, because
     /// this is the path where the connection has to be built from settings.
     /// </summary>
     private void ValidateConnectionSource()
@@ -202,9 +202,9 @@ public partial class BulkOperation : IDisposable
     }
 
     /// <summary>
-    /// Throws when more than one of Connection2, SchemaName, ConnectionName2 and ConnectionFactory2
+    /// Throws when more than one of Connection, DestinationSchemaName, ConnectionName and ConnectionFactory
     /// is set. Each set source clears exclusive if an earlier one was already present, and later
-    /// checks are skipped once it is false. For example, SchemaName plus ConnectionFactory2 gives
+    /// checks are skipped once it is false. For example, DestinationSchemaName plus ConnectionFactory gives
     /// hasConnection true at the factory step, so exclusive becomes false. None set is accepted
     /// here; ValidateConnectionSpecified rejects that case.
     /// </summary>
@@ -251,7 +251,7 @@ public partial class BulkOperation : IDisposable
     }
 
     /// <summary>
-    /// Assumes Connection2 is non-null, so it should run only after a connection has been
+    /// Assumes Connection is non-null, so it should run only after a connection has been
     /// confirmed.
     /// </summary>
     private void ValidateConnectionOpen()

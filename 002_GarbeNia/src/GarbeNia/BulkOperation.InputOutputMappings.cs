@@ -340,7 +340,7 @@ public partial class BulkOperation : IDisposable
 				state.Mapping.StagingName = state.Mapping.DestinationName;
 				state.Mapping.DestinationDataType = state.Mapping.DestinationColumn.DataTypeName;
 
-				// Only OutputColumns is checked for duplicates here. The other output methods
+				// Only OutputMappings is checked for duplicates here. The other output methods
 				// append without checking.
 				if (!context.OutputMappings.Any(state.Matches))
 				{

@@ -580,8 +580,8 @@ namespace GarbeNia
         {
             ColumnMapping2 cm;
 
-            // Oracle-family providers are tested on Provider, while the later branches test
-            // Provider2. The Oracle mapping uses an upper-case, double-quoted name and NUMBER(38),
+            // Oracle-family providers are tested first, and the later branches test the
+            // other providers. The Oracle mapping uses an upper-case, double-quoted name and NUMBER(38),
             // and it sets ColumnNameSource, which the other branches leave unset.
             if (Provider == ProviderType.Oracle
                 || Provider == ProviderType.OracleManaged

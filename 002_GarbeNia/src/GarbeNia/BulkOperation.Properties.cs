@@ -80,7 +80,7 @@ namespace GarbeNia
         /// Rejects conflicting option combinations before the operation runs. Each rule throws a
         /// plain Exception at the first conflict, so the later rules are not checked. Two steps
         /// differ: the custom primary key rule only writes a warning, and the last step sets a flag
-        /// instead of validating. The rules read Provider2, ActionType, InternalOptions and
+        /// instead of validating. The rules read Provider, ActionType, InternalOptions and
         /// context, so these must already be set when this runs.
         /// </summary>
         private void ValidateOptions()

@@ -369,7 +369,7 @@ namespace GarbeNia
                 // NullReferenceException rather than the message at the end.
                 DbConnection conn = this.ConnectionFactory();
 
-                // This branch does not check CustomProvider, unlike the Connection2 path. A
+                // This branch does not check CustomProvider, unlike the Connection path. A
                 // factory connection is resolved from its type alone.
                 if (conn.GetType().IsOfTypeName("SqlConnection"))
                 {

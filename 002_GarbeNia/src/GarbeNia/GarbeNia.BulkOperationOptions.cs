@@ -10,7 +10,7 @@ public partial class BulkOperationOptions : IDisposable
 
     /// <summary>
     /// Each setter below follows one pattern: store the value in a backing member, then append a
-    /// closure to onOptionsChanged that copies the same value onto an operation. Setting a property
+    /// closure to BulkOperationActions that copies the same value onto an operation. Setting a property
     /// twice appends two closures; when they are replayed in order, the last assignment wins.
     /// </summary>
     public Expression<Func<object, object>> ColumnPrimaryKeyExpression
