@@ -70,7 +70,7 @@ internal class AccessorIterator : AccessorIteratorBase, IDisposable
     /// <returns>The iterator</returns>
     public static AccessorIteratorBase FromDataRows(List<DataRow> dataRowList)
     {
-        return new DataRowListReader((IList<DataRow>)dataRowList);
+        return new DataRowListReader(dataRowList);
     }
 
     /// <summary>
@@ -194,7 +194,7 @@ internal class AccessorIterator : AccessorIteratorBase, IDisposable
     /// <summary>
     /// Get the type of an accessor
     /// </summary>
-    /// <param name="accessor">ColumnAccessor/PropertyAccessor</param>
+    /// <param name="accessor">ColumnAccessor/MemberAccessor</param>
     /// <returns>Type of the member for the accessor from the source on the current row</returns>
     public virtual Type GetValueType(Accessor accessor)
     {
@@ -441,7 +441,7 @@ internal class AccessorIterator : AccessorIteratorBase, IDisposable
 
         // The batch holds references to the same items, not copies, and its indexes start again at
         // zero.
-        return new SequenceReader<object>((IList<object>)items);
+        return new SequenceReader<object>(items);
     }
 
     /// <summary>

@@ -412,7 +412,7 @@ OUTPUT
     }
 
     /// <summary>
-    /// Sets UsesNamedLock only when the condition holds; otherwise the earlier value stays.
+    /// Sets UseNamedLock only when the condition holds; otherwise the earlier value stays.
     /// </summary>
     internal void ApplyOptionalFlag(OperationContext context, bool condition, bool value)
     {
@@ -756,7 +756,7 @@ OUTPUT
             if (!operation.MySqlDisableLocking)
             {
                 ApplyOptionalFlag(context, requiresIdentityFetch, useTransaction);
-                // UsesNamedLock is recorded only when identities are fetched back.
+                // UseNamedLock is recorded only when identities are fetched back.
                 beginLock = useTransaction ? GetLockSql : LockReadSql;
                 releaseLock = useTransaction ? ReleaseLockSql : UnlockSql;
 
@@ -1051,8 +1051,8 @@ OUTPUT
             subsetTable = (DataTable)context.SubsetTable;
         }
 
-        // Synchronize also copies key values into SynchronizeDataTable and subset columns into
-        // SubsetDataTable, one DataRow per source row.
+        // Synchronize also copies key values into SourceTable and subset columns into
+        // SubsetTable, one DataRow per source row.
         if (operation.ActionType == BulkOperationActionType.Synchronize)
         {
             var synchronizeTable = (DataTable)context.SourceTable;

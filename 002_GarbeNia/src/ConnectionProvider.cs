@@ -4,10 +4,10 @@ using GarbeNia.Internal.InformationSchema;
 
 internal class ConnectionProvider : SchemaProvider
 {
-    private readonly ExecutorImpl _executeProvider = new ExecutorImpl();
-    private readonly EntityLoader _inferDataTypeProvider = new EntityLoader();
+    private readonly ExecutorImpl _actionExecutor = new ExecutorImpl();
+    private readonly EntityLoader _actionPlanner = new EntityLoader();
 
-    internal override string GetTableName()
+    internal override string GetSchemaCacheKey()
     {
         // The initializer is disposed as soon as the key is built; only the connection's names are
         // read.
@@ -25,22 +25,22 @@ internal class ConnectionProvider : SchemaProvider
         return TableSchemaBuilder.GetSchema(true, Operation);
     }
 
-    internal override BulkOperationExecutor2 Context
+    internal override BulkOperationExecutor2 Executor
     {
-        get { return _executeProvider; }
+        get { return _actionExecutor; }
     }
 
     /// <summary>
-    /// Columns come from the batch plan built by EntityLoader; the list is what SetColumns later
+    /// Actions come from the batch plan built by EntityLoader; the list is what RunActions later
     /// runs.
     /// </summary>
-    internal override List<OperationContext> GetColumns()
+    internal override List<OperationContext> PlanActions()
     {
-        return _inferDataTypeProvider.Execute(Operation);
+        return _actionPlanner.Execute(Operation);
     }
 
-    internal override void SetColumns(List<OperationContext> list)
+    internal override void RunActions(List<OperationContext> actions)
     {
-        _executeProvider.Execute(list);
+        _actionExecutor.Execute(actions);
     }
 }

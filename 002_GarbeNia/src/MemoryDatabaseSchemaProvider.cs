@@ -78,8 +78,8 @@ internal class MemoryDatabaseSchemaProvider : BulkTableProvider
             }
         }
 
-        // ColumnsDictionary.Add throws on a repeated name before the duplicate check below runs,
-        // so FoundDuplicateColumns is filled only if that add succeeds.
+        // ColumnsByName.Add throws on a repeated name before the duplicate check below runs,
+        // so DuplicateColumnNames is filled only if that add succeeds.
         foreach (var c in table.Columns)
         {
             table.ColumnsByName.Add(c.Name, c);
@@ -132,7 +132,7 @@ internal class MemoryDatabaseSchemaProvider : BulkTableProvider
     {
     }
 
-    internal override BulkOperationExecutor2 Context
+    internal override BulkOperationExecutor2 Executor
     {
         get
         {
@@ -140,17 +140,17 @@ internal class MemoryDatabaseSchemaProvider : BulkTableProvider
         }
     }
 
-    internal override List<OperationContext> GetColumns()
+    internal override List<OperationContext> PlanActions()
     {
         return legacyRunner.Execute(this.Operation);
     }
 
-    internal override void SetColumns(List<OperationContext> columns)
+    internal override void RunActions(List<OperationContext> actions)
     {
-        contextExecutor.Execute(columns);
+        contextExecutor.Execute(actions);
     }
 
-    internal override string GetTableName()
+    internal override string GetSchemaCacheKey()
     {
         using (var opener = new StringConnectionOpener(this.Operation))
         {

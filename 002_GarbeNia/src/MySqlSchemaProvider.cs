@@ -215,7 +215,7 @@ AND table_name = @tableName
 
         // The case-sensitive dictionary throws on an exact duplicate name. Names that differ only
         // by case are kept once in the insensitive map, and each later one is recorded in
-        // ColumnDuplicateName.
+        // DuplicateColumnNames.
         foreach (var item in table.Columns)
         {
             table.ColumnsByName.Add(item.Name, item);
@@ -228,10 +228,10 @@ AND table_name = @tableName
     }
 
     /// <summary>
-    /// Despite its name, this returns a cache key of type name, server, database and table. Two
+    /// This returns a cache key of type name, server, database and table. Two
     /// servers holding the same table name therefore get distinct keys.
     /// </summary>
-    internal override string GetTableName()
+    internal override string GetSchemaCacheKey()
     {
         string? cacheKey;
         using (var manager = new ProviderConnectionOpener(Operation))
@@ -247,15 +247,15 @@ AND table_name = @tableName
     {
     }
 
-    internal override BulkOperationExecutor2 Context { get { return EntityWriter; } }
+    internal override BulkOperationExecutor2 Executor { get { return EntityWriter; } }
 
-    internal override List<OperationContext> GetColumns()
+    internal override List<OperationContext> PlanActions()
     {
         return EntityReader.Execute(Operation);
     }
-    internal override void SetColumns(List<OperationContext> identifierInfos)
+    internal override void RunActions(List<OperationContext> actions)
     {
-        EntityWriter.Execute(identifierInfos);
+        EntityWriter.Execute(actions);
     }
     internal override string BuildSubsetName(string schemaName, string destinationTableName)
     {

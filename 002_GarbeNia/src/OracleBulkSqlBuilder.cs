@@ -134,9 +134,8 @@ internal class OracleBulkSqlBuilder {
         // Only merge passes true. It adds the target for the literal 1 that BuildReturningClause
         // appends when isUpdatedParam is set.
         if (isUpdatedParam) {
-            var ziu = IsUpdatedColumnName;
             o = command.CreateParameter();
-            o.ParameterName = ParameterPrefix + ziu;
+            o.ParameterName = ParameterPrefix + IsUpdatedColumnName;
             o.Direction = ParameterDirection.Output;
             BindValueAction(o, DefaultOutputDbType);
             command.Parameters.Add(o);
@@ -439,8 +438,8 @@ internal class OracleBulkSqlBuilder {
         // Must select exactly the same mappings and filter as BuildParameterNames, so that column
         // i lines up with value i.
         IEnumerable<ColumnMapping2> mappings = (bulkOperation.ActionType != BulkOperationActionType.Insert || !bulkOperation.InsertIfNotExists)
-                       ? (IEnumerable<ColumnMapping2>)bulkOperation.context.InsertTargetMappings
-                       : bulkOperation.context.ColumnMappings.Where(csc => csc.DestinationName != "ZZZ_INDEX");
+                       ? bulkOperation.context.InsertTargetMappings
+                       : bulkOperation.context.ColumnMappings.Where(x => x.DestinationName != "ZZZ_INDEX");
 
         var param1 = (from columnMapping in mappings where ShouldIncludeInsertColumn(operationContext, columnMapping) select columnMapping.DestinationName).ToList();
 
@@ -452,11 +451,11 @@ internal class OracleBulkSqlBuilder {
     public string BuildParameterNames(OperationContext operationContext) {
         var bulkOperation = operationContext.BulkOperation;
         IEnumerable<ColumnMapping2> mappings = (bulkOperation.ActionType != BulkOperationActionType.Insert || !bulkOperation.InsertIfNotExists)
-                       ? (IEnumerable<ColumnMapping2>)bulkOperation.context.InsertTargetMappings
-                       : bulkOperation.context.ColumnMappings.Where(csc => csc.DestinationName != "ZZZ_INDEX");
+                       ? bulkOperation.context.InsertTargetMappings
+                       : bulkOperation.context.ColumnMappings.Where(x => x.DestinationName != "ZZZ_INDEX");
 
         var insertMappings = (from columnMapping in mappings where ShouldIncludeInsertColumn(operationContext, columnMapping) select columnMapping).ToList();
-        var formulaList = insertMappings.Where(csc => csc.ColumnMapping != null && !string.IsNullOrEmpty(csc.ColumnMapping.InsertFormula));
+        var formulaList = insertMappings.Where(x => x.ColumnMapping != null && !string.IsNullOrEmpty(x.ColumnMapping.InsertFormula));
 
         foreach (var columnMapping in formulaList) {
             var formula = columnMapping.ColumnMapping;
@@ -553,7 +552,7 @@ internal class OracleBulkSqlBuilder {
 
             // Resolves staging references to bind names and destination references to escaped
             // column names. This is limited to the mappings that are kept in the SET list.
-            foreach (var columnMapping in updateSetMappings.Where(csc => csc.ColumnMapping != null && !string.IsNullOrEmpty(csc.ColumnMapping.UpdateFormula))) {
+            foreach (var columnMapping in updateSetMappings.Where(x => x.ColumnMapping != null && !string.IsNullOrEmpty(x.ColumnMapping.UpdateFormula))) {
                 var formula = columnMapping.ColumnMapping;
                 formula.ResolvedFormulaUpdate = formula.UpdateFormula;
                 foreach (var columnMapping1 in updateSetMappings) {

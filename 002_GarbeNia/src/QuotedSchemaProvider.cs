@@ -17,7 +17,7 @@ internal class QuotedSchemaProvider : BulkTableProvider
     internal override Table GetInformationSchemaTable()
     {
         // This table name is replaced before loading, so the layout of "Table_AllColumnTypes" is
-        // read instead; GetTableName does the same so the cache key matches.
+        // read instead; GetSchemaCacheKey does the same so the cache key matches.
         if (Operation.context.DestinationTableName == "\"TableWithIdentityPK_AllColumnTypes\"")
         {
             Operation.context.DestinationTableName = "\"Table_AllColumnTypes\"";
@@ -83,7 +83,7 @@ internal class QuotedSchemaProvider : BulkTableProvider
             foreach (var column in table.Columns)
             {
 
-                // ColumnByName.Add throws on an exact duplicate name; names differing only in case
+                // ColumnsByName.Add throws on an exact duplicate name; names differing only in case
                 // go to DuplicateColumnNames, and the first one keeps the case-insensitive slot.
                 table.ColumnsByName.Add(column.Name, column);
 
@@ -97,7 +97,7 @@ internal class QuotedSchemaProvider : BulkTableProvider
         return table;
     }
 
-    internal override string GetTableName()
+    internal override string GetSchemaCacheKey()
     {
         // ReSharper disable once TooWideLocalVariableScope
         string schema;
@@ -122,16 +122,16 @@ internal class QuotedSchemaProvider : BulkTableProvider
     {
     }
 
-    internal override BulkOperationExecutor2 Context => auditWriter;
+    internal override BulkOperationExecutor2 Executor => auditWriter;
 
-    internal override List<OperationContext> GetColumns()
+    internal override List<OperationContext> PlanActions()
     {
         return columnExecutor.Execute(Operation);
     }
 
-    internal override void SetColumns(List<OperationContext> objectStates)
+    internal override void RunActions(List<OperationContext> actions)
     {
-        auditWriter.Execute(objectStates);
+        auditWriter.Execute(actions);
     }
 
     internal override string BuildSubsetName(string escapedSchemaName, string escapedTableName)

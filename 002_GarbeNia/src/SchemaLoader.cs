@@ -12,28 +12,28 @@ using GarbeNia.Internal.InformationSchema;
 internal class SchemaLoader : BulkTableProvider
 {
     /// <summary>
-    /// The result is computed once and stored in cto. Later calls return the stored value even if
+    /// The result is computed once and stored in HasUdtColumns. Later calls return the stored value even if
     /// mappings change.
     /// </summary>
     internal static bool MarkGeographyColumns(BulkOperation operation, List<ColumnMapping2> mappings)
     {
-        if (!operation.cto.HasValue)
+        if (!operation.HasUdtColumns.HasValue)
         {
             if (mappings.Any((ColumnMapping2 f) => f.DestinationColumn != null && ((SqlDbType)f.DestinationColumn.DbType == SqlDbType.Udt)))
             {
                 foreach (ColumnPair<Column, Accessor> pair in mappings.Where((ColumnMapping2 f) => f.DestinationColumn != null && ((SqlDbType)f.DestinationColumn.DbType == SqlDbType.Udt)).Select((ColumnMapping2 f) => new ColumnPair<Column, Accessor>(f.DestinationColumn, f.Accessor)))
                 {
-                    if (pair.jpq.hnw)
-                        pair.jpr.IsGeography = true;
+                    if (pair.Column.hnw)
+                        pair.Accessor.IsGeography = true;
                 }
 
-                operation.cto = true;
+                operation.HasUdtColumns = true;
             }
             else
-                operation.cto = false;
+                operation.HasUdtColumns = false;
         }
 
-        return operation.cto.Value;
+        return operation.HasUdtColumns.Value;
     }
 
     public DbDataReader ExecuteReaderWithRetry(DbCommand command, CommandBehavior behavior, BulkOperation operation, int attempt = 0)
@@ -278,8 +278,8 @@ internal class SchemaLoader : BulkTableProvider
         {
             Table table = item.Value;
 
-            // hog takes every column and throws on a duplicate name. hoh keeps the first column of
-            // each name, and later duplicates are recorded in hon.
+            // ColumnsByName takes every column and throws on a duplicate name. ColumnsByNameIgnoreCase keeps the first column of
+            // each name, and later duplicates are recorded in DuplicateColumnNames.
             foreach (Column column in table.Columns)
             {
                 table.ColumnsByName.Add(column.Name, column);
@@ -738,13 +738,13 @@ internal class SchemaLoader : BulkTableProvider
         // 2090 stays under the SQL Server limit of 2100 parameters per command. Example: 10 mapped
         // columns allow 209 records per batch. A count of zero would divide by zero.
         int maxParameters = 2090;
-        // Deletes use hfd when it has entries, otherwise hfc. Every other action uses hfb.
+        // Deletes use DeleteKeyColumns when it has entries, otherwise PrimaryKeyColumns. Every other action uses StagingColumns.
         int count = (Operation.ActionType == BulkOperationActionType.Delete) ? ((Operation.context.DeleteKeyColumns.Count > 0) ? Operation.context.DeleteKeyColumns.Count : Operation.context.PrimaryKeyColumns.Count) : Operation.context.StagingColumns.Count;
         int maxRecords = maxParameters / count;
         Operation.TempMinRecord = Math.Min(Operation.TempMinRecord, maxRecords);
     }
 
-    internal override BulkOperationExecutor2 Context
+    internal override BulkOperationExecutor2 Executor
     {
         get
         {
@@ -752,17 +752,17 @@ internal class SchemaLoader : BulkTableProvider
         }
     }
 
-    internal override List<OperationContext> GetColumns()
+    internal override List<OperationContext> PlanActions()
     {
         return RowReader.Execute(Operation);
     }
 
-    internal override void SetColumns(List<OperationContext> contexts)
+    internal override void RunActions(List<OperationContext> actions)
     {
-        RowWriter.Execute(contexts);
+        RowWriter.Execute(actions);
     }
 
-    internal override string GetTableName()
+    internal override string GetSchemaCacheKey()
     {
         return BuildQualifiedName(Operation.context.DestinationTableName);
     }

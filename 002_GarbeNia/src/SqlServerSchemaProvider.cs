@@ -116,7 +116,7 @@ internal class SqlServerSchemaProvider : BulkTableProvider
             // twice fails here.
             metaData.ColumnsByName.Add(column.Name, column);
 
-            // Names that differ only by case are recorded in ColumnsDuplicate; the insensitive map
+            // Names that differ only by case are recorded in DuplicateColumnNames; the insensitive map
             // keeps the first column seen.
             if (metaData.ColumnsByNameIgnoreCase.ContainsKey(column.Name))
             {
@@ -166,19 +166,19 @@ internal class SqlServerSchemaProvider : BulkTableProvider
     {
     }
 
-    internal override BulkOperationExecutor2 Context
+    internal override BulkOperationExecutor2 Executor
     {
         get { return auditingWriter; }
     }
 
-    internal override List<OperationContext> GetColumns()
+    internal override List<OperationContext> PlanActions()
     {
         return metadataRunner.Execute(Operation);
     }
 
-    internal override void SetColumns(List<OperationContext> results)
+    internal override void RunActions(List<OperationContext> actions)
     {
-        auditingWriter.Execute(results);
+        auditingWriter.Execute(actions);
     }
 
     private readonly AuditingBulkWriter auditingWriter = new AuditingBulkWriter();
@@ -189,7 +189,7 @@ internal class SqlServerSchemaProvider : BulkTableProvider
     /// "SqlServerSchemaProvider;srv1.dbo.Orders" (namespace omitted here), so the same table on two
     /// servers gets separate entries.
     /// </summary>
-    internal override string GetTableName()
+    internal override string GetSchemaCacheKey()
     {
         DbConnection connection;
         using (StringConnectionOpener connectionFactory = new StringConnectionOpener(Operation))

@@ -54,7 +54,7 @@ namespace GarbeNia
             }
 
             // Assigned after the hook runs, so this argument replaces any value the hook wrote to
-            // Connection2.
+            // Connection.
             Connection = connection;
         }
 
@@ -81,14 +81,14 @@ namespace GarbeNia
         /// </summary>
         public Expression<Func<TEntity, object>> ColumnInputExpression
         {
-            get { return (Expression<Func<TEntity, object>>)ColumnInputExpression3; }
-            set { ColumnInputExpression3 = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)ColumnInputLambda; }
+            set { ColumnInputLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> ColumnInputOutputExpression
         {
-            get { return (Expression<Func<TEntity, object>>)ColumnInputOutputExpression2; }
-            set { ColumnInputOutputExpression2 = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)ColumnInputOutputLambda; }
+            set { ColumnInputOutputLambda = value; }
         }
 
         /// <summary>
@@ -96,8 +96,8 @@ namespace GarbeNia
         /// </summary>
         public new Expression<Func<TEntity, object>> ColumnOutputExpression
         {
-            get { return (Expression<Func<TEntity, object>>)ColumnOutputExpression2; }
-            set { ColumnOutputExpression2 = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)ColumnOutputLambda; }
+            set { ColumnOutputLambda = value; }
         }
 
         /// <summary>
@@ -107,237 +107,237 @@ namespace GarbeNia
         public Expression<Func<TEntity, object>> AutoMapKeyExpression
         {
             get { return (Expression<Func<TEntity, object>>)ByIndexerNameSelector; }
-            set { ByIndexerNameSelector = (LambdaExpression)value; }
+            set { ByIndexerNameSelector = value; }
         }
 
         public Expression<Func<TEntity, object>> AutoMapIdentityExpression
         {
             get { return (Expression<Func<TEntity, object>>)ByNameSelector; }
-            set { ByNameSelector = (LambdaExpression)value; }
+            set { ByNameSelector = value; }
         }
 
         /// <summary>
         /// Stored in PrimaryKeyExpression. CoalesceDestinationOnSynchronizeUpdateExpression uses
-        /// the separate PrimaryKeyExpression2, so setting one never changes the other.
+        /// the separate CoalesceDestinationOnSynchronizeUpdateLambda, so setting one never changes the other.
         /// </summary>
         public Expression<Func<TEntity, object>> ColumnPrimaryKeyExpression
         {
             get { return (Expression<Func<TEntity, object>>)PrimaryKeyExpression; }
-            set { PrimaryKeyExpression = (LambdaExpression)value; }
+            set { PrimaryKeyExpression = value; }
         }
 
         public Expression<Func<TEntity, object>> ColumnSynchronizeDeleteKeySubsetExpression
         {
             get { return (Expression<Func<TEntity, object>>)SynchronizeDeleteKeyExpression; }
-            set { SynchronizeDeleteKeyExpression = (LambdaExpression)value; }
+            set { SynchronizeDeleteKeyExpression = value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreOnInsertExpression
         {
-            get { return (Expression<Func<TEntity, object>>)ReadOnlyExpression; }
-            set { ReadOnlyExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreOnInsertLambda; }
+            set { IgnoreOnInsertLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreColumnOutputExpression
         {
-            get { return (Expression<Func<TEntity, object>>)CustomFilter; }
-            set { CustomFilter = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreColumnOutputLambda; }
+            set { IgnoreColumnOutputLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreOnUpdateExpression
         {
-            get { return (Expression<Func<TEntity, object>>)DefaultExpression; }
-            set { DefaultExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreOnUpdateLambda; }
+            set { IgnoreOnUpdateLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreOnMergeInsertExpression
         {
-            get { return (Expression<Func<TEntity, object>>)OutputExpression; }
-            set { OutputExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreOnMergeInsertLambda; }
+            set { IgnoreOnMergeInsertLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreOnMergeUpdateExpression
         {
-            get { return (Expression<Func<TEntity, object>>)DeleteMatchExpression; }
-            set { DeleteMatchExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreOnMergeUpdateLambda; }
+            set { IgnoreOnMergeUpdateLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreOnSynchronizeInsertExpression
         {
-            get { return (Expression<Func<TEntity, object>>)InputExpression; }
-            set { InputExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreOnSynchronizeInsertLambda; }
+            set { IgnoreOnSynchronizeInsertLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreOnSynchronizeUpdateExpression
         {
-            get { return (Expression<Func<TEntity, object>>)FilterExpression; }
-            set { FilterExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreOnSynchronizeUpdateLambda; }
+            set { IgnoreOnSynchronizeUpdateLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> MergeMatchedAndConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)IncludeExpression; }
-            set { IncludeExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)MergeMatchedAndConditionLambda; }
+            set { MergeMatchedAndConditionLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> MergeMatchedAndOneNotConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)CreatedExpression; }
-            set { CreatedExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)MergeMatchedAndOneNotConditionLambda; }
+            set { MergeMatchedAndOneNotConditionLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> UpdateMatchedAndConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)UpdatedExpression; }
-            set { UpdatedExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)UpdateMatchedAndConditionLambda; }
+            set { UpdateMatchedAndConditionLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> UpdateMatchedAndOneNotConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)VersionExpression; }
-            set { VersionExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)UpdateMatchedAndOneNotConditionLambda; }
+            set { UpdateMatchedAndOneNotConditionLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> DeleteMatchedAndConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)TenantExpression; }
-            set { TenantExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)DeleteMatchedAndConditionLambda; }
+            set { DeleteMatchedAndConditionLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> DeleteMatchedAndOneNotConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)SoftDeleteExpression; }
-            set { SoftDeleteExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)DeleteMatchedAndOneNotConditionLambda; }
+            set { DeleteMatchedAndOneNotConditionLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> SynchronizeMatchedAndConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)AuditExpression; }
-            set { AuditExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)SynchronizeMatchedAndConditionLambda; }
+            set { SynchronizeMatchedAndConditionLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> SynchronizeMatchedAndOneNotConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)RowVersionExpression; }
-            set { RowVersionExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)SynchronizeMatchedAndOneNotConditionLambda; }
+            set { SynchronizeMatchedAndOneNotConditionLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreOnMergeMatchedAndConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)ParentExpression; }
-            set { ParentExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreOnMergeMatchedAndConditionLambda; }
+            set { IgnoreOnMergeMatchedAndConditionLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreOnMergeMatchedAndOneNotConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)ChildExpression; }
-            set { ChildExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreOnMergeMatchedAndOneNotConditionLambda; }
+            set { IgnoreOnMergeMatchedAndOneNotConditionLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreOnDeleteMatchedAndConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)ForeignKeyExpression; }
-            set { ForeignKeyExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreOnDeleteMatchedAndConditionLambda; }
+            set { IgnoreOnDeleteMatchedAndConditionLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreOnDeleteMatchedAndOneNotConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)UniqueExpression; }
-            set { UniqueExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreOnDeleteMatchedAndOneNotConditionLambda; }
+            set { IgnoreOnDeleteMatchedAndOneNotConditionLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreOnUpdateMatchedAndConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)IgnoreOnUpdateMatchedExpression; }
-            set { IgnoreOnUpdateMatchedExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreOnUpdateMatchedAndConditionLambda; }
+            set { IgnoreOnUpdateMatchedAndConditionLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreOnUpdateMatchedAndOneNotConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)DefaultValueExpression; }
-            set { DefaultValueExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreOnUpdateMatchedAndOneNotConditionLambda; }
+            set { IgnoreOnUpdateMatchedAndOneNotConditionLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreOnSynchronizeMatchedAndConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)NullableExpression; }
-            set { NullableExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreOnSynchronizeMatchedAndConditionLambda; }
+            set { IgnoreOnSynchronizeMatchedAndConditionLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreOnSynchronizeMatchedAndOneNotConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)SequenceExpression; }
-            set { SequenceExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreOnSynchronizeMatchedAndOneNotConditionLambda; }
+            set { IgnoreOnSynchronizeMatchedAndOneNotConditionLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> CoalesceOnMergeUpdateExpression
         {
-            get { return (Expression<Func<TEntity, object>>)GeneratedExpression; }
-            set { GeneratedExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)CoalesceOnMergeUpdateLambda; }
+            set { CoalesceOnMergeUpdateLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> CoalesceDestinationOnMergeUpdateExpression
         {
-            get { return (Expression<Func<TEntity, object>>)CheckExpression; }
-            set { CheckExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)CoalesceDestinationOnMergeUpdateLambda; }
+            set { CoalesceDestinationOnMergeUpdateLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> CoalesceOnSynchronizeUpdateExpression
         {
-            get { return (Expression<Func<TEntity, object>>)ComputedExpression; }
-            set { ComputedExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)CoalesceOnSynchronizeUpdateLambda; }
+            set { CoalesceOnSynchronizeUpdateLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> CoalesceDestinationOnSynchronizeUpdateExpression
         {
-            get { return (Expression<Func<TEntity, object>>)PrimaryKeyExpression2; }
-            set { PrimaryKeyExpression2 = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)CoalesceDestinationOnSynchronizeUpdateLambda; }
+            set { CoalesceDestinationOnSynchronizeUpdateLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> CoalesceOnUpdateExpression
         {
-            get { return (Expression<Func<TEntity, object>>)IgnoredExpression; }
-            set { IgnoredExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)CoalesceOnUpdateLambda; }
+            set { CoalesceOnUpdateLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> CoalesceDestinationOnUpdateExpression
         {
-            get { return (Expression<Func<TEntity, object>>)IdentityExpression; }
-            set { IdentityExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)CoalesceDestinationOnUpdateLambda; }
+            set { CoalesceDestinationOnUpdateLambda = value; }
         }
 
         public Expression<Func<TEntity, object>> OnMergeUpdateInputExpression
         {
             get { return (Expression<Func<TEntity, object>>)MergeUpdateInput; }
-            set { MergeUpdateInput = (LambdaExpression)value; }
+            set { MergeUpdateInput = value; }
         }
 
         public Expression<Func<TEntity, object>> OnMergeInsertInputExpression
         {
             get { return (Expression<Func<TEntity, object>>)MergeInsertInput; }
-            set { MergeInsertInput = (LambdaExpression)value; }
+            set { MergeInsertInput = value; }
         }
 
         public Expression<Func<TEntity, object>> OnSynchronizeUpdateInputExpression
         {
             get { return (Expression<Func<TEntity, object>>)SynchronizeUpdateInput; }
-            set { SynchronizeUpdateInput = (LambdaExpression)value; }
+            set { SynchronizeUpdateInput = value; }
         }
 
         public Expression<Func<TEntity, object>> OnSynchronizeInsertInputExpression
         {
             get { return (Expression<Func<TEntity, object>>)SynchronizeInsertInput; }
-            set { SynchronizeInsertInput = (LambdaExpression)value; }
+            set { SynchronizeInsertInput = value; }
         }
 
         /// <summary>
-        /// Stored in ColumnInputExpression2, which is separate from ColumnInputExpression3 behind
+        /// Stored in ColumnStagingTableFormulaLambda, which is separate from ColumnInputLambda behind
         /// ColumnInputExpression, so both can be set at once.
         /// </summary>
         public Expression<Func<TEntity, object>> ColumnStagingTableFormulaExpression
         {
-            get { return (Expression<Func<TEntity, object>>)ColumnInputExpression2; }
-            set { ColumnInputExpression2 = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)ColumnStagingTableFormulaLambda; }
+            set { ColumnStagingTableFormulaLambda = value; }
         }
 
         #endregion Public Properties

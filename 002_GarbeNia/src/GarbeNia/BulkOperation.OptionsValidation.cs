@@ -352,7 +352,7 @@ namespace GarbeNia
                 }
 
                 // The loop does not stop here, so a later qualifying index replaces an earlier
-                // one. The last match in ConstraintsIndexes order is the one kept.
+                // one. The last match in DestinationTable.Indexes order is the one kept.
                 if (foundInIndex)
                 {
                     context.DestinationTable.PrimaryKeyIndex = index;
@@ -472,7 +472,7 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Does nothing unless ValidateSourceEnabled is set. All offending members are collected
+        /// Does nothing unless ValidateAllSourceMapped is set. All offending members are collected
         /// before a single exception lists them, comma separated.
         /// </summary>
         internal void ValidateSourceMapped()
@@ -482,7 +482,7 @@ namespace GarbeNia
                 bool valid = true;
                 var invalidSourceMapping = new List<string>();
                 var sourceMappings = GetColumnNames();
-                var destinationColumns = context.DestinationTable.GetFilteredColumnInformation(this);
+                var destinationColumns = context.DestinationTable.GetColumnsByNameIgnoreCase(this);
 
                 foreach (var sourceMapping in sourceMappings)
                 {
@@ -516,7 +516,7 @@ namespace GarbeNia
             }
         }
         /// <summary>
-        /// Does nothing unless ValidateDestinationEnabled is set. Columns are compared by name, and
+        /// Does nothing unless ValidateAllDestinationMapped is set. Columns are compared by name, and
         /// every unmapped destination column is listed in one exception.
         /// </summary>
         void ValidateDestinationMapped()

@@ -160,22 +160,22 @@ public partial class BulkOperation : IDisposable
         if (HasColumnMappings())
         {
             if (HasColumnExpressions())
-                ResolveColumnExpressions2();
+                ResolveColumnExpressions();
 
             if (HasColumnNames())
                 ResolveColumnNames();
 
-            if (HasInputMappings())
+            if (HasDestinationMappings())
                 ResolveMappingByAttributes();
 
-            if (HasOutputMappings())
+            if (HasDestinationNameMappings())
                 ResolveMappingsByName();
         }
 
-        if (HasMatchExpression())
+        if (HasColumnInputLambda())
             ResolveColumnInput();
 
-        if (HasSourceKeyExpression())
+        if (HasPrimaryKeyExpression())
             ResolvePrimaryKeys();
 
         ValidateSourceNames();
@@ -194,14 +194,14 @@ public partial class BulkOperation : IDisposable
 
         // The ignore options flag the resolved mappings an action leaves out, by expression and
         // by name.
-        if (HasDefaultExpression())
-            MarkPrimaryFlagRows();
+        if (HasIgnoreOnUpdateLambda())
+            MarkIgnoreOnUpdateByExpression();
 
-        if (HasExcludeExpression())
-            MarkUpdateColumns();
+        if (HasIgnoreOnMergeInsertLambda())
+            MarkIgnoreOnMergeInsertByExpression();
 
-        if (HasFilterExpression())
-            MarkDeleteColumns();
+        if (HasIgnoreOnMergeUpdateLambda())
+            MarkIgnoreOnMergeUpdateByExpression();
 
         if (HasIgnoreOnUpdate())
             MarkIgnoredUpdate();
@@ -256,10 +256,10 @@ public partial class BulkOperation : IDisposable
         if (BulkOperationExecuting != null)
             BulkOperationExecuting(this);
 
-        var columns = BulkWriter.GetColumns();
-        BulkWriter.SetColumns(columns);
+        var actions = BulkWriter.PlanActions();
+        BulkWriter.RunActions(actions);
 
-        if (SkipAuditing)
+        if (AuditEnabled)
         {
             // The list is replaced unless KeepAuditLog is set and a list already exists, in which
             // case entries are appended.

@@ -55,17 +55,17 @@ namespace GarbeNia.Internal.InformationSchema
 
         public bool IsSqlAzure => ServerVersion != null && ServerVersion.Contains("Azure");
 
-        internal Dictionary<string, Column> GetMatchingColumnsDictionary(BulkOperation bulkOperation)
+        internal Dictionary<string, Column> GetColumnsByName(BulkOperation bulkOperation)
         {
             return ColumnsByName;
         }
 
-        internal Dictionary<string, Column> GetFilteredColumnInformation(BulkOperation bulkOperation)
+        internal Dictionary<string, Column> GetColumnsByNameIgnoreCase(BulkOperation bulkOperation)
         {
             return ColumnsByNameIgnoreCase;
         }
 
-        internal HashSet<string> hpg(BulkOperation bulkOperation)
+        internal HashSet<string> GetDuplicateColumnNames(BulkOperation bulkOperation)
         {
             return DuplicateColumnNames;
         }

@@ -18,10 +18,10 @@ public partial class BulkOperation : IDisposable
     internal void ResolveSqlServerProvider()
     {
         var provider = false;
-        // SchemaName takes priority as the connection string; context.hfi is used only when it is
+        // DestinationSchemaName takes priority as the connection string; context.SchemaName is used only when it is
         // null or empty.
         var connectionString = string.IsNullOrEmpty(DestinationSchemaName) ? context.SchemaName : DestinationSchemaName;
-        context.hfx = true;
+        context.SqlServerProviderProbed = true;
 
         try
         {
@@ -58,7 +58,7 @@ public partial class BulkOperation : IDisposable
             {
                 // Set before the probe so the factory builds a Microsoft.Data.SqlClient
                 // connection; it is reset in the catch so a failed probe leaves it false.
-                context.hfw = true;
+                context.UseMicrosoftDataSqlClient = true;
 
                 var signType = AssemblyResolver.GetSqlClientAssembly(this).GetType("Microsoft.Data.SqlClient.SqlConnectionStringBuilder");
                 var connectionStringBuilder = signType!.GetConstructor(new Type[] { typeof(string) })!.Invoke(new object[] { connectionString });
@@ -78,7 +78,7 @@ public partial class BulkOperation : IDisposable
             }
             catch (Exception)
             {
-                context.hfw = false;
+                context.UseMicrosoftDataSqlClient = false;
             }
         }
 
@@ -102,7 +102,7 @@ public partial class BulkOperation : IDisposable
 
         if (providerName is "microsoft.data.sqlclient")
         {
-            context.hfw = true;
+            context.UseMicrosoftDataSqlClient = true;
             Provider = ProviderType.SqlServer;
             return;
         }
@@ -190,7 +190,7 @@ public partial class BulkOperation : IDisposable
     }
 
     /// <summary>
-    /// Unlike ValidateConnectionSpecified, an existing Connection2 does not count here, because
+    /// Unlike ValidateConnectionSpecified, an existing Connection does not count here, because
     /// this is the path where the connection has to be built from settings.
     /// </summary>
     private void ValidateConnectionSource()
@@ -202,9 +202,9 @@ public partial class BulkOperation : IDisposable
     }
 
     /// <summary>
-    /// Throws when more than one of Connection2, SchemaName, ConnectionName2 and ConnectionFactory2
+    /// Throws when more than one of Connection, DestinationSchemaName, ConnectionName and ConnectionFactory
     /// is set. Each set source clears exclusive if an earlier one was already present, and later
-    /// checks are skipped once it is false. For example, SchemaName plus ConnectionFactory2 gives
+    /// checks are skipped once it is false. For example, DestinationSchemaName plus ConnectionFactory gives
     /// hasConnection true at the factory step, so exclusive becomes false. None set is accepted
     /// here; ValidateConnectionSpecified rejects that case.
     /// </summary>
@@ -251,7 +251,7 @@ public partial class BulkOperation : IDisposable
     }
 
     /// <summary>
-    /// Assumes Connection2 is non-null, so it should run only after a connection has been
+    /// Assumes Connection is non-null, so it should run only after a connection has been
     /// confirmed.
     /// </summary>
     private void ValidateConnectionOpen()

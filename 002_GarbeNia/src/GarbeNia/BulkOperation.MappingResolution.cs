@@ -254,7 +254,7 @@ namespace GarbeNia
         /// Turns each expression mapping into an accessor for the single member the expression
         /// selects. An expression that does not reduce to one member fails and is reported wrapped.
         /// </summary>
-        private void ResolveColumnExpressions2()
+        private void ResolveColumnExpressions()
         {
             var success = false;
             Exception? innerException = null;
@@ -580,8 +580,8 @@ namespace GarbeNia
         {
             ColumnMapping2 cm;
 
-            // Oracle-family providers are tested on Provider, while the later branches test
-            // Provider2. The Oracle mapping uses an upper-case, double-quoted name and NUMBER(38),
+            // Oracle-family providers are tested first, and the later branches test the
+            // other providers. The Oracle mapping uses an upper-case, double-quoted name and NUMBER(38),
             // and it sets ColumnNameSource, which the other branches leave unset.
             if (Provider == ProviderType.Oracle
                 || Provider == ProviderType.OracleManaged

@@ -84,7 +84,7 @@ namespace GarbeNia
             {
                 if (DataSource is DataTable)
                 {
-                    context.hfh = new List<System.Data.DataColumn>();
+                    context.UnlockedReadOnlyColumns = new List<System.Data.DataColumn>();
                     table = (System.Data.DataTable)DataSource;
                     using (IEnumerator<ColumnMapping2> enumerator = context.OutputMappings.GetEnumerator())
                         while (enumerator.MoveNext())
@@ -95,20 +95,20 @@ namespace GarbeNia
                                 // The source name takes priority over the ordinal when both are
                                 // present.
                                 System.Data.DataColumn column = (mapping.ColumnMapping.SourceName != null) ? table.Columns[mapping.ColumnMapping.SourceName] : table.Columns[mapping.ColumnMapping.SourceOrdinal];
-                                // Only columns that were read-only are recorded in context.hfh, so
+                                // Only columns that were read-only are recorded in context.UnlockedReadOnlyColumns, so
                                 // LockReadOnlyColumns restores exactly those and leaves writable
                                 // columns writable.
                                 if (column.ReadOnly)
                                 {
                                     column.ReadOnly = false;
-                                    context.hfh.Add(column);
+                                    context.UnlockedReadOnlyColumns.Add(column);
                                 }
                             }
                         }
                 }
                 else if (DataSource is IEnumerable<DataRow>)
                 {
-                    context.hfh = new List<System.Data.DataColumn>();
+                    context.UnlockedReadOnlyColumns = new List<System.Data.DataColumn>();
                     // The table is taken from the first row, which assumes all rows belong to one
                     // table. First throws on an empty sequence.
                     table = ((IEnumerable<System.Data.DataRow>)DataSource).First().Table;
@@ -122,7 +122,7 @@ namespace GarbeNia
                                 if (column.ReadOnly)
                                 {
                                     column.ReadOnly = false;
-                                    context.hfh.Add(column);
+                                    context.UnlockedReadOnlyColumns.Add(column);
                                 }
                             }
                         }
@@ -136,9 +136,9 @@ namespace GarbeNia
         /// </summary>
         private void LockReadOnlyColumns()
         {
-            if (context.hfh != null)
+            if (context.UnlockedReadOnlyColumns != null)
             {
-                using (List<DataColumn>.Enumerator enumerator = context.hfh.GetEnumerator())
+                using (List<DataColumn>.Enumerator enumerator = context.UnlockedReadOnlyColumns.GetEnumerator())
                     while (enumerator.MoveNext())
                     {
                         enumerator.Current.ReadOnly = true;
@@ -157,7 +157,7 @@ namespace GarbeNia
                 if (DataSource == null)
                 {
                     // With no data source, an empty AccessorIterator is used, so later code can
-                    // always read context.hdu without a null check.
+                    // always read context.Source without a null check.
                     var iterator = new AccessorIterator();
                     context.Source = iterator;
                 }
@@ -255,7 +255,7 @@ namespace GarbeNia
                         {
                             // Compiler-generated types, such as anonymous types whose names start
                             // with "<>", and types from System namespaces give no table name. In
-                            // that case context.jtf is left unchanged.
+                            // that case context.DestinationTableName is left unchanged.
                             if (!elementType.Name.StartsWith_InvariantCulture_Core("<>"))
                             {
                                 if (!elementType.FullName.StartsWith_InvariantCulture_Core("System."))
@@ -315,10 +315,10 @@ namespace GarbeNia
 
         private void ResolveEscapedTableName()
         {
-            context.hfn = NameEscaper.EscapeTableName(context.DestinationTableName, true);
-            // hfl records whether escaping changed the name, comparing the original with the
+            context.EscapedDestinationTableName = NameEscaper.EscapeTableName(context.DestinationTableName, true);
+            // IsDestinationTableNameEscaped records whether escaping changed the name, comparing the original with the
             // escaped value using ordinal string equality.
-            context.hfl = context.DestinationTableName.Equals(context.hfn) == false;
+            context.IsDestinationTableNameEscaped = context.DestinationTableName.Equals(context.EscapedDestinationTableName) == false;
         }
 
         private void ConvertBitColumns()
@@ -397,7 +397,7 @@ namespace GarbeNia
 
         private void ResolveRowsAffectedValidation()
         {
-            // Once hfq is true, it stays true. Otherwise it is forced on by jqj, or else takes
+            // Once context.HasCustomKey is true, it stays true. Otherwise it is forced on by jqj, or else takes
             // ForceRowsAffectedValidation.
             context.HasCustomKey = (((context.HasCustomKey) || (true == jqj)) ? true : ForceRowsAffectedValidation);
         }
@@ -412,7 +412,7 @@ namespace GarbeNia
                 {
                     if (PropertyToColumnNames.ContainsKey(key))
                     {
-                        // Names found in jqm are translated to another column name before lookup.
+                        // Names found in PropertyToColumnNames are translated to another column name before lookup.
                         // The mapping still keeps the untranslated name for reading values from
                         // the iterator.
                         key = PropertyToColumnNames[key];

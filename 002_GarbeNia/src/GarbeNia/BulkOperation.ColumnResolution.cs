@@ -22,18 +22,18 @@ public partial class BulkOperation : IDisposable
     /// </summary>
     private void AddIncludedColumns()
     {
-        foreach (var member in ExpressionMemberExtensions.GetMembers(IncludeExpression))
+        foreach (var member in ExpressionMemberExtensions.GetMembers(MergeMatchedAndConditionLambda))
         {
             foreach (var mapping in context.ColumnMappings.Where(x => x.Accessor.ToString() == member.ToString()))
             {
-                context.hek.Add(mapping);
+                context.MergeMatchedAndConditionExpressionColumns.Add(mapping);
             }
         }
     }
 
-    private void MarkUpdateColumns()
+    private void MarkIgnoreOnMergeInsertByExpression()
     {
-        foreach (var member in ExpressionMemberExtensions.GetMembers(OutputExpression))
+        foreach (var member in ExpressionMemberExtensions.GetMembers(IgnoreOnMergeInsertLambda))
         {
             foreach (var mapping in context.ColumnMappings.Where(x => x.Accessor.ToString() == member.ToString()))
             {
@@ -42,9 +42,9 @@ public partial class BulkOperation : IDisposable
         }
     }
 
-    private void MarkDeleteColumns()
+    private void MarkIgnoreOnMergeUpdateByExpression()
     {
-        foreach (var member in ExpressionMemberExtensions.GetMembers(DeleteMatchExpression))
+        foreach (var member in ExpressionMemberExtensions.GetMembers(IgnoreOnMergeUpdateLambda))
         {
             foreach (var mapping in context.ColumnMappings.Where(x => x.Accessor.ToString() == member.ToString()))
             {
@@ -66,7 +66,7 @@ public partial class BulkOperation : IDisposable
         // is null when the call just returned false.
         try
         {
-            var members = ExpressionMemberExtensions.GetMembers(ColumnInputOutputExpression2);
+            var members = ExpressionMemberExtensions.GetMembers(ColumnInputOutputLambda);
             success = AddInsertMappings(members);
         }
         catch (Exception e)
@@ -84,7 +84,7 @@ public partial class BulkOperation : IDisposable
 
         try
         {
-            var members = ExpressionMemberExtensions.GetMembers(ColumnInputOutputExpression2);
+            var members = ExpressionMemberExtensions.GetMembers(ColumnInputOutputLambda);
             outputSuccess = AddOutputMappings(members);
         }
         catch (Exception e)
@@ -105,7 +105,7 @@ public partial class BulkOperation : IDisposable
 
         try
         {
-            var members = ExpressionMemberExtensions.GetMembers(ColumnInputExpression3);
+            var members = ExpressionMemberExtensions.GetMembers(ColumnInputLambda);
             success = AddInputPathMappings(members);
         }
         catch (Exception e)
@@ -146,7 +146,7 @@ public partial class BulkOperation : IDisposable
 
     /// <summary>
     /// Builds the key mappings from PrimaryKeyExpression, in order of precedence: an explicit
-    /// custom path in jqm, then a single jqm key ending with the member path, then a name attribute
+    /// custom path in PropertyToColumnNames, then a single PropertyToColumnNames key ending with the member path, then a name attribute
     /// that resolves to a real column. The raw member path is the last resort.
     /// </summary>
     private void ResolvePrimaryKeys()
@@ -192,19 +192,19 @@ public partial class BulkOperation : IDisposable
                 var isMappingAlreadyDefined = false;
 
                 // Check if mapped column name has already been defined
-                foreach (var fmn in context.InputMappings)
+                foreach (var inputMapping in context.InputMappings)
                 {
                     // Both the column and the member path must match for reuse. The same column
                     // reached through a different member gets its own mapping.
-                    if ((fmn.DestinationColumn == column) && (fmn.Accessor.ToString() == columnName.ToString()))
+                    if ((inputMapping.DestinationColumn == column) && (inputMapping.Accessor.ToString() == columnName.ToString()))
                     {
                         isMappingAlreadyDefined = true;
 
                         // Column can only be used once, first mapping win
-                        if (fmn.IsPrimaryKey) break;
+                        if (inputMapping.IsPrimaryKey) break;
 
-                        fmn.IsPrimaryKey = true;
-                        context.PrimaryKeyMappings.Add(fmn);
+                        inputMapping.IsPrimaryKey = true;
+                        context.PrimaryKeyMappings.Add(inputMapping);
                         break;
                     }
                 }
@@ -212,7 +212,7 @@ public partial class BulkOperation : IDisposable
                 // Create a new mapped if the mapping is not already defined
                 if (!isMappingAlreadyDefined)
                 {
-                    var csp = new ColumnMapping2
+                    var newMapping = new ColumnMapping2
                     {
                         Accessor = columnName,
                         DestinationColumn = column,
@@ -221,21 +221,21 @@ public partial class BulkOperation : IDisposable
 
                     // Names are copied from the resolved column. If FindColumn returns null this
                     // throws, and the error is wrapped below.
-                    csp.Name = csp.DestinationColumn.Name;
-                    csp.DestinationName = csp.DestinationColumn.EscapedName;
-                    csp.StagingName = csp.DestinationName;
-                    csp.ColumnNameSource = csp.DestinationColumn.hnx;
+                    newMapping.Name = newMapping.DestinationColumn.Name;
+                    newMapping.DestinationName = newMapping.DestinationColumn.EscapedName;
+                    newMapping.StagingName = newMapping.DestinationName;
+                    newMapping.ColumnNameSource = newMapping.DestinationColumn.hnx;
 
-                    context.ColumnMappings.Add(csp);
+                    context.ColumnMappings.Add(newMapping);
 
-                    // With automatic column mapping the key mapping stays out of hef, but it is
-                    // still tracked in hff and hes.
+                    // With automatic column mapping the key mapping stays out of InputMappings, but it is
+                    // still tracked in ColumnMappings and PrimaryKeyMappings.
                     if (!AutoMapColumns)
                     {
-                        context.InputMappings.Add(csp);
+                        context.InputMappings.Add(newMapping);
                     }
 
-                    context.PrimaryKeyMappings.Add(csp);
+                    context.PrimaryKeyMappings.Add(newMapping);
                 }
             }
 
@@ -257,8 +257,8 @@ public partial class BulkOperation : IDisposable
     #region Resolve Expression Synchronize
 
     /// <summary>
-    /// Same resolution as ResolvePrimaryKeys except that there is no suffix match against jqm keys.
-    /// Duplicates are detected through membership in het instead of a flag.
+    /// Same resolution as ResolvePrimaryKeys except that there is no suffix match against PropertyToColumnNames keys.
+    /// Duplicates are detected through membership in SynchronizeDeleteKeyExpressionColumns instead of a flag.
     /// </summary>
     private void ResolveSynchronizeDeleteKey()
     {
@@ -292,16 +292,16 @@ public partial class BulkOperation : IDisposable
                 var isMappingAlreadyDefined = false;
 
                 // Check if mapped column name has already been defined
-                foreach (var fmn in context.InputMappings)
+                foreach (var inputMapping in context.InputMappings)
                 {
-                    if ((fmn.DestinationColumn == column) && (fmn.Accessor.ToString() == columnName.ToString()))
+                    if ((inputMapping.DestinationColumn == column) && (inputMapping.Accessor.ToString() == columnName.ToString()))
                     {
                         isMappingAlreadyDefined = true;
 
                         // Column can only be used once, first mapping win
-                        if (context.het.Contains(fmn)) break;
+                        if (context.SynchronizeDeleteKeyExpressionColumns.Contains(inputMapping)) break;
 
-                        context.het.Add(fmn);
+                        context.SynchronizeDeleteKeyExpressionColumns.Add(inputMapping);
                         break;
                     }
                 }
@@ -309,26 +309,26 @@ public partial class BulkOperation : IDisposable
                 // Create a new mapped if the mapping is not already defined
                 if (!isMappingAlreadyDefined)
                 {
-                    var csp = new ColumnMapping2
+                    var newMapping = new ColumnMapping2
                     {
                         Accessor = columnName,
                         DestinationColumn = column,
                         Direction = ColumnMappingDirectionType.None
                     };
 
-                    csp.Name = csp.DestinationColumn.Name;
-                    csp.DestinationName = csp.DestinationColumn.EscapedName;
-                    csp.StagingName = csp.DestinationName;
-                    csp.ColumnNameSource = csp.DestinationColumn.hnx;
+                    newMapping.Name = newMapping.DestinationColumn.Name;
+                    newMapping.DestinationName = newMapping.DestinationColumn.EscapedName;
+                    newMapping.StagingName = newMapping.DestinationName;
+                    newMapping.ColumnNameSource = newMapping.DestinationColumn.hnx;
 
-                    context.ColumnMappings.Add(csp);
+                    context.ColumnMappings.Add(newMapping);
 
                     if (!AutoMapColumns)
                     {
-                        context.InputMappings.Add(csp);
+                        context.InputMappings.Add(newMapping);
                     }
 
-                    context.het.Add(csp);
+                    context.SynchronizeDeleteKeyExpressionColumns.Add(newMapping);
                 }
             }
 
@@ -349,18 +349,18 @@ public partial class BulkOperation : IDisposable
 
     #region Resolve Expression Columns
 
-    private bool HasInputMappings() => context.DestinationMappings.Count > 0;
-    private bool HasOutputMappings() => context.DestinationNameMappings.Count > 0;
-    private bool HasPrimaryKeyMappings() => context.DestinationOrdinalMappings.Count > 0;
+    private bool HasDestinationMappings() => context.DestinationMappings.Count > 0;
+    private bool HasDestinationNameMappings() => context.DestinationNameMappings.Count > 0;
+    private bool HasDestinationOrdinalMappings() => context.DestinationOrdinalMappings.Count > 0;
 
-    private bool HasNoDeleteKeys() => context.DestinationInsensitiveMappings.Count == 0;
+    private bool HasNoDestinationInsensitiveMappings() => context.DestinationInsensitiveMappings.Count == 0;
 
     /// <summary>
-    /// Binds each mapping in hea to its schema column by exact, case-sensitive name. Dictionary.Add
+    /// Binds each mapping in DestinationSensitiveMappings to its schema column by exact, case-sensitive name. Dictionary.Add
     /// throws if the schema holds the same name twice, and that error is wrapped like a missing
     /// column.
     /// </summary>
-    private void ResolveColumnExpressions()
+    private void ResolveDestinationSensitiveMappings()
     {
         var success = false;
         Exception? exception = null;
@@ -458,11 +458,11 @@ public partial class BulkOperation : IDisposable
     /// Never throws. Any failure inside FindColumn, including an ambiguous match, is reported as
     /// false so callers can fall back to the member path.
     /// </summary>
-    private bool TryResolveColumn(string expression, bool hasPrimaryKey, bool isCaseSensitive, bool doNotThrow)
+    private bool TryResolveColumn(string expression, bool isDestinationCaseSensitive, bool isCaseSensitive, bool doNotThrow)
     {
         try
         {
-            return FindColumn(expression, hasPrimaryKey, isCaseSensitive, doNotThrow) is not null;
+            return FindColumn(expression, isDestinationCaseSensitive, isCaseSensitive, doNotThrow) is not null;
         }
         catch
         {
@@ -474,60 +474,60 @@ public partial class BulkOperation : IDisposable
     /// Looks up a table column for a member path, trying the exact name first and then a normalized
     /// form. With UseSmartMatchNames, dots, underscores and spaces are stripped, so
     /// "Address.City_Name" becomes "AddressCityName". Otherwise only dots become underscores, so
-    /// "Address.City" becomes "Address_City". Despite its name, hasPrimaryKey selects which lookup
+    /// "Address.City" becomes "Address_City". isDestinationCaseSensitive selects which lookup
     /// set is searched first. When doNotThrow is false a miss throws with a message naming the
     /// entity and table. Otherwise a miss returns null.
     /// </summary>
-    private Column? FindColumn(string expression, bool hasPrimaryKey, bool isCaseSensitive, bool doNotThrow)
+    private Column? FindColumn(string expression, bool isDestinationCaseSensitive, bool isCaseSensitive, bool doNotThrow)
     {
         // smart replace
         var smartExpression = UseSmartMatchNames
             ? expression.Replace(".", "").Replace("_", "").Replace(" ", "")
             : expression.Replace(".", "_");
 
-        var dicColumnsNotPK = context.DestinationTable.GetMatchingColumnsDictionary(this);
-        var dicColumnsPK = context.DestinationTable.GetFilteredColumnInformation(this);
-        var hashColumnsPK = context.DestinationTable.hpg(this);
+        var columnsByName = context.DestinationTable.GetColumnsByName(this);
+        var columnsByNameIgnoreCase = context.DestinationTable.GetColumnsByNameIgnoreCase(this);
+        var duplicateColumnNames = context.DestinationTable.GetDuplicateColumnNames(this);
 
-        if (hasPrimaryKey)
+        if (isDestinationCaseSensitive)
         {
-            if (dicColumnsNotPK.ContainsKey(expression))
-                return dicColumnsNotPK[expression];
+            if (columnsByName.ContainsKey(expression))
+                return columnsByName[expression];
 
-            if (dicColumnsNotPK.ContainsKey(smartExpression))
-                return dicColumnsNotPK[smartExpression];
+            if (columnsByName.ContainsKey(smartExpression))
+                return columnsByName[smartExpression];
 
             // In this branch a non-case-sensitive lookup never falls back to the second
             // dictionary; it always throws.
             if (isCaseSensitive)
             {
-                if (hashColumnsPK.Contains(smartExpression))
+                if (duplicateColumnNames.Contains(smartExpression))
                     throw new Exception(BuildMissingColumnMessage(expression));
 
-                if (!dicColumnsPK.ContainsKey(expression)) throw new Exception(BuildMissingColumnMessage(expression));
+                if (!columnsByNameIgnoreCase.ContainsKey(expression)) throw new Exception(BuildMissingColumnMessage(expression));
 
-                return dicColumnsPK[expression];
+                return columnsByNameIgnoreCase[expression];
             }
 
             throw new Exception(BuildMissingColumnMessage(expression));
         }
 
-        if (dicColumnsPK.ContainsKey(expression))
+        if (columnsByNameIgnoreCase.ContainsKey(expression))
         {
             // A normalized name found in the hash set counts as ambiguous and is reported as
             // missing rather than guessed.
-            if (hashColumnsPK.Contains(smartExpression)) throw new Exception(BuildMissingColumnMessage(expression));
+            if (duplicateColumnNames.Contains(smartExpression)) throw new Exception(BuildMissingColumnMessage(expression));
 
-            return dicColumnsPK[expression];
+            return columnsByNameIgnoreCase[expression];
         }
 
         if (UseSmartMatchNames || smartExpression != expression)
         {
-            if (dicColumnsPK.ContainsKey(smartExpression))
+            if (columnsByNameIgnoreCase.ContainsKey(smartExpression))
             {
-                if (hashColumnsPK.Contains(smartExpression)) throw new Exception(BuildMissingColumnMessage(expression));
+                if (duplicateColumnNames.Contains(smartExpression)) throw new Exception(BuildMissingColumnMessage(expression));
 
-                return dicColumnsPK[smartExpression];
+                return columnsByNameIgnoreCase[smartExpression];
             }
         }
 
@@ -574,7 +574,7 @@ public partial class BulkOperation : IDisposable
     }
 
     /// <summary>
-    /// For each mapping in heb, a Display attribute Name takes precedence when the attribute is
+    /// For each mapping in DestinationMappings, a Display attribute Name takes precedence when the attribute is
     /// present exactly once. If that name fails to resolve, the error is swallowed and the property
     /// name is used instead. Only a failure on the fallback path aborts the whole resolution.
     /// </summary>
@@ -621,7 +621,7 @@ public partial class BulkOperation : IDisposable
                                     item.DestinationColumn = FindColumn(name, item.CaseSensitiveDestination, CaseSensitive2, false);
                                     item.Name = item.DestinationColumn.Name;
                                     item.DestinationName = item.DestinationColumn.EscapedName;
-                                    // An explicit destination name in flc takes precedence over
+                                    // An explicit destination name in ColumnMapping.DestinationName takes precedence over
                                     // the escaped column name.
                                     item.StagingName = string.IsNullOrEmpty(item.ColumnMapping.DestinationName) ? item.DestinationName : item.ColumnMapping.DestinationName;
                                     item.ColumnNameSource = item.DestinationColumn.hnx;
@@ -640,7 +640,7 @@ public partial class BulkOperation : IDisposable
                 // use the PrimaryKey propert name to find the column
                 var expression = item.ColumnMapping.SourceExpression == item.ColumnMapping.DestinationExpression
                     ? item.Accessor.ToString()
-                    : ExpressionMemberExtensions.GetSingleMember((LambdaExpression)item.ColumnMapping.DestinationExpression).ToString();
+                    : ExpressionMemberExtensions.GetSingleMember(item.ColumnMapping.DestinationExpression).ToString();
 
                 switch (expression)
                 {

@@ -124,7 +124,7 @@ internal class InformationSchemaReader : BulkTableProvider
             {
 
                 // ColumnsByName.Add throws on an exact duplicate name. Names that differ only in
-                // case keep the first column in ColumnsIgnoreCase and are recorded as duplicates.
+                // case keep the first column in ColumnsByNameIgnoreCase and are recorded as duplicates.
                 lastTable.ColumnsByName.Add(column.Name, column);
                 if (lastTable.ColumnsByNameIgnoreCase.ContainsKey(column.Name))
                 {
@@ -190,8 +190,8 @@ internal class InformationSchemaReader : BulkTableProvider
                             };
 
                             int sourceDbType = (int)schemaRow["ProviderType"];
-                            int? precision = schemaRow["NumericPrecision"] == DBNull.Value ? (int?)null : Convert.ToInt32(schemaRow["NumericPrecision"]);
-                            int? scale = schemaRow["NumericScale"] != DBNull.Value ? Convert.ToInt32(schemaRow["NumericScale"]) : (int?)null;
+                            int? precision = schemaRow["NumericPrecision"] == DBNull.Value ? null : Convert.ToInt32(schemaRow["NumericPrecision"]);
+                            int? scale = schemaRow["NumericScale"] != DBNull.Value ? Convert.ToInt32(schemaRow["NumericScale"]) : null;
 
                             if (sourceDbType == 101)
                             {
@@ -454,7 +454,7 @@ end;
         }
     }
 
-    internal override BulkOperationExecutor2 Context
+    internal override BulkOperationExecutor2 Executor
     {
         get
         {
@@ -463,17 +463,17 @@ end;
     }
     internal DefaultBulkExecutor ReadExecutor = new DefaultBulkExecutor();
 
-    internal override List<OperationContext> GetColumns()
+    internal override List<OperationContext> PlanActions()
     {
         return ReadExecutor.Execute(Operation);
     }
 
-    internal override void SetColumns(List<OperationContext> columns)
+    internal override void RunActions(List<OperationContext> actions)
     {
-        WriteExecutor.Execute(columns);
+        WriteExecutor.Execute(actions);
     }
 
-    internal override string GetTableName()
+    internal override string GetSchemaCacheKey()
     {
         return GetCacheKey(Operation.context.DestinationTableName);
     }

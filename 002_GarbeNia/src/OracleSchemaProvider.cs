@@ -36,22 +36,22 @@ internal class OracleSchemaProvider : BulkTableProvider
         BinaryFloat = 133
     }
 
-    internal OracleBulkOperationProvider2 ResultProcessor = new OracleBulkOperationProvider2();
-    internal BulkOperationExecutor4 SchemaLoader = new BulkOperationExecutor4();
+    internal OracleBulkOperationProvider2 ActionExecutor = new OracleBulkOperationProvider2();
+    internal BulkOperationExecutor4 ActionPlanner = new BulkOperationExecutor4();
 
-    internal override BulkOperationExecutor2 Context
+    internal override BulkOperationExecutor2 Executor
     {
-        get { return ResultProcessor; }
+        get { return ActionExecutor; }
     }
 
-    internal override List<OperationContext> GetColumns()
+    internal override List<OperationContext> PlanActions()
     {
-        return SchemaLoader.Execute(Operation);
+        return ActionPlanner.Execute(Operation);
     }
 
-    internal override void SetColumns(List<OperationContext> columns)
+    internal override void RunActions(List<OperationContext> actions)
     {
-        ResultProcessor.Execute(columns);
+        ActionExecutor.Execute(actions);
     }
 
     internal override void Prepare()
@@ -127,7 +127,7 @@ internal class OracleSchemaProvider : BulkTableProvider
         return name.Split('.')[1];
     }
 
-    internal override string GetTableName()
+    internal override string GetSchemaCacheKey()
     {
         return BuildTableCacheKey(Operation.context.DestinationTableName);
     }
@@ -203,7 +203,7 @@ internal class OracleSchemaProvider : BulkTableProvider
             foreach (var column in table.Value.Columns)
             {
                 table.Value.ColumnsByName.Add(column.Name, column);
-                // When two columns share a name, the first one stays in ColumnsByAdjustedName and
+                // When two columns share a name, the first one stays in ColumnsByNameIgnoreCase and
                 // the name is recorded as a duplicate. ColumnsByName.Add above throws on a
                 // duplicate name before this point is reached.
                 if (table.Value.ColumnsByNameIgnoreCase.ContainsKey(column.Name))

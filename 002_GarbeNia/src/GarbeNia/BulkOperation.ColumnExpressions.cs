@@ -12,7 +12,7 @@ namespace GarbeNia
         #region ResolveColumnInputs
 
         /// <summary>
-        /// Turns each member of ColumnInputExpression2 into column mappings in context.ColumnMappings and
+        /// Turns each member of ColumnStagingTableFormulaLambda into column mappings in context.ColumnMappings and
         /// context.ColumnMappings, and expands nested class properties when needed.
         /// </summary>
         private void ResolveColumnInputs()
@@ -22,7 +22,7 @@ namespace GarbeNia
 
             try
             {
-                foreach (var item in ExpressionMemberExtensions.GetMembers(this.ColumnInputExpression2))
+                foreach (var item in ExpressionMemberExtensions.GetMembers(this.ColumnStagingTableFormulaLambda))
                 {
                     var itemName = item.ToString();
                     // A member that already has mappings reuses them, so repeated resolution does
@@ -179,54 +179,54 @@ namespace GarbeNia
 
         #endregion
 
-        private bool HasColumnInputExpression()
+        private bool HasColumnStagingTableFormulaLambda()
         {
-            return this.ColumnInputExpression2 != null;
+            return this.ColumnStagingTableFormulaLambda != null;
         }
 
-        private bool HasPrimaryKeyExpression()
+        private bool HasCoalesceDestinationOnSynchronizeUpdateLambda()
         {
-            return this.PrimaryKeyExpression2 != null;
+            return this.CoalesceDestinationOnSynchronizeUpdateLambda != null;
         }
 
-        private bool HasIdentityExpression()
+        private bool HasCoalesceDestinationOnUpdateLambda()
         {
-            return this.IdentityExpression != null;
+            return this.CoalesceDestinationOnUpdateLambda != null;
         }
 
-        private bool HasComputedExpression()
+        private bool HasCoalesceOnSynchronizeUpdateLambda()
         {
-            return this.ComputedExpression != null;
+            return this.CoalesceOnSynchronizeUpdateLambda != null;
         }
 
-        private bool HasIgnoredExpression()
+        private bool HasCoalesceOnUpdateLambda()
         {
-            return this.IgnoredExpression != null;
+            return this.CoalesceOnUpdateLambda != null;
         }
 
-        private bool HasReadOnlyExpression()
+        private bool HasIgnoreOnInsertLambda()
         {
-            return this.ReadOnlyExpression != null;
+            return this.IgnoreOnInsertLambda != null;
         }
 
-        private bool HasGeneratedExpression()
+        private bool HasCoalesceOnMergeUpdateLambda()
         {
-            return this.GeneratedExpression != null;
+            return this.CoalesceOnMergeUpdateLambda != null;
         }
 
-        private bool HasCheckExpression()
+        private bool HasCoalesceDestinationOnMergeUpdateLambda()
         {
-            return this.CheckExpression != null;
+            return this.CoalesceDestinationOnMergeUpdateLambda != null;
         }
 
-        private bool HasForeignKeyExpression()
+        private bool HasIgnoreOnDeleteMatchedAndConditionLambda()
         {
-            return this.ForeignKeyExpression != null;
+            return this.IgnoreOnDeleteMatchedAndConditionLambda != null;
         }
 
-        private bool HasUniqueExpression()
+        private bool HasIgnoreOnDeleteMatchedAndOneNotConditionLambda()
         {
-            return this.UniqueExpression != null;
+            return this.IgnoreOnDeleteMatchedAndOneNotConditionLambda != null;
         }
 
         private bool HasMergeInsertInput()
@@ -254,128 +254,128 @@ namespace GarbeNia
             return this.cnt != null;
         }
 
-        private bool HasDefaultValueExpression()
+        private bool HasIgnoreOnUpdateMatchedAndOneNotConditionLambda()
         {
-            return this.DefaultValueExpression != null;
+            return this.IgnoreOnUpdateMatchedAndOneNotConditionLambda != null;
         }
 
-        private bool HasDefaultExpression()
+        private bool HasIgnoreOnUpdateLambda()
         {
-            return this.DefaultExpression != null;
+            return this.IgnoreOnUpdateLambda != null;
         }
 
-        private bool HasValueExpression()
+        private bool HasIgnoreOnSynchronizeInsertLambda()
         {
-            return this.InputExpression != null;
+            return this.IgnoreOnSynchronizeInsertLambda != null;
         }
 
-        private bool HasInputExpression()
+        private bool HasIgnoreOnSynchronizeUpdateLambda()
         {
-            return this.FilterExpression != null;
+            return this.IgnoreOnSynchronizeUpdateLambda != null;
         }
 
-        private bool HasDeleteExpression()
+        private bool HasColumnInputOutputLambda()
         {
-            return this.ColumnInputOutputExpression2 != null;
+            return this.ColumnInputOutputLambda != null;
         }
 
-        private bool HasParentExpression()
+        private bool HasIgnoreOnMergeMatchedAndConditionLambda()
         {
-            return this.ParentExpression != null;
+            return this.IgnoreOnMergeMatchedAndConditionLambda != null;
         }
 
-        private bool HasChildExpression()
+        private bool HasIgnoreOnMergeMatchedAndOneNotConditionLambda()
         {
-            return this.ChildExpression != null;
+            return this.IgnoreOnMergeMatchedAndOneNotConditionLambda != null;
         }
 
-        private bool HasNullableExpression()
+        private bool HasIgnoreOnSynchronizeMatchedAndConditionLambda()
         {
-            return this.NullableExpression != null;
+            return this.IgnoreOnSynchronizeMatchedAndConditionLambda != null;
         }
 
-        private bool HasTenantExpression()
+        private bool HasDeleteMatchedAndConditionLambda()
         {
-            return this.TenantExpression != null;
+            return this.DeleteMatchedAndConditionLambda != null;
         }
 
-        private bool HasUpdatedExpression()
+        private bool HasUpdateMatchedAndConditionLambda()
         {
-            return this.UpdatedExpression != null;
+            return this.UpdateMatchedAndConditionLambda != null;
         }
 
-        private bool HasSoftDeleteExpression()
+        private bool HasDeleteMatchedAndOneNotConditionLambda()
         {
-            return this.SoftDeleteExpression != null;
+            return this.DeleteMatchedAndOneNotConditionLambda != null;
         }
 
-        private bool HasVersionExpression()
+        private bool HasUpdateMatchedAndOneNotConditionLambda()
         {
-            return this.VersionExpression != null;
+            return this.UpdateMatchedAndOneNotConditionLambda != null;
         }
 
-        private bool HasAuditExpression()
+        private bool HasSynchronizeMatchedAndConditionLambda()
         {
-            return this.AuditExpression != null;
+            return this.SynchronizeMatchedAndConditionLambda != null;
         }
 
-        private bool HasSequenceExpression()
+        private bool HasIgnoreOnSynchronizeMatchedAndOneNotConditionLambda()
         {
-            return this.SequenceExpression != null;
+            return this.IgnoreOnSynchronizeMatchedAndOneNotConditionLambda != null;
         }
 
-        private bool HasRowVersionExpression()
+        private bool HasSynchronizeMatchedAndOneNotConditionLambda()
         {
-            return this.RowVersionExpression != null;
+            return this.SynchronizeMatchedAndOneNotConditionLambda != null;
         }
 
-        private bool HasCreatedExpression()
+        private bool HasMergeMatchedAndOneNotConditionLambda()
         {
-            return this.CreatedExpression != null;
+            return this.MergeMatchedAndOneNotConditionLambda != null;
         }
 
-        private bool HasTimestampExpression()
+        private bool HasMergeMatchedAndConditionLambda()
         {
-            return this.IncludeExpression != null;
+            return this.MergeMatchedAndConditionLambda != null;
         }
 
-        private bool HasExcludeExpression()
+        private bool HasIgnoreOnMergeInsertLambda()
         {
-            return this.OutputExpression != null;
+            return this.IgnoreOnMergeInsertLambda != null;
         }
 
-        private bool HasFilterExpression()
+        private bool HasIgnoreOnMergeUpdateLambda()
         {
-            return this.DeleteMatchExpression != null;
+            return this.IgnoreOnMergeUpdateLambda != null;
         }
 
-        private bool HasMatchExpression()
+        private bool HasColumnInputLambda()
         {
-            return this.ColumnInputExpression3 != null;
+            return this.ColumnInputLambda != null;
         }
 
-        private bool HasCorrelateExpression()
+        private bool HasColumnOutputLambda()
         {
-            return this.ColumnOutputExpression2 != null;
+            return this.ColumnOutputLambda != null;
         }
 
-        internal bool HasSourceKeyExpression()
+        internal bool HasPrimaryKeyExpression()
         {
             return this.PrimaryKeyExpression != null;
         }
 
-        private bool HasTargetKeyExpression()
+        private bool HasSynchronizeDeleteKeyExpression()
         {
             return this.SynchronizeDeleteKeyExpression != null;
         }
 
         /// <summary>
-        /// Mapping is by the member's string form against Propertyname, so this must run after the
+        /// Mapping is by the member's string form against the mapping's Accessor, so this must run after the
         /// mappings exist. Members with no mapping are ignored without error.
         /// </summary>
         private void MarkPrimaryKeyColumns()
         {
-            foreach (var item in ExpressionMemberExtensions.GetMembers(this.PrimaryKeyExpression2))
+            foreach (var item in ExpressionMemberExtensions.GetMembers(this.CoalesceDestinationOnSynchronizeUpdateLambda))
             {
                 foreach (var mapping in this.context.ColumnMappings.Where(column => column.Accessor.ToString() == item.ToString()))
                 {
@@ -385,12 +385,12 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// This matches by the Propertyname string in the same way as the primary key marking, and
+        /// This matches by the Accessor string in the same way as the primary key marking, and
         /// unmapped members are skipped silently.
         /// </summary>
         private void MarkIdentityColumns()
         {
-            foreach (var item in ExpressionMemberExtensions.GetMembers(this.IdentityExpression))
+            foreach (var item in ExpressionMemberExtensions.GetMembers(this.CoalesceDestinationOnUpdateLambda))
             {
                 foreach (var mapping in this.context.ColumnMappings.Where(column => column.Accessor.ToString() == item.ToString()))
                 {
@@ -400,12 +400,12 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// The computed flag is set on every mapping whose Propertyname equals the member's string
+        /// The computed flag is set on every mapping whose Accessor equals the member's string
         /// form.
         /// </summary>
         private void MarkComputedColumns()
         {
-            foreach (var item in ExpressionMemberExtensions.GetMembers(this.ComputedExpression))
+            foreach (var item in ExpressionMemberExtensions.GetMembers(this.CoalesceOnSynchronizeUpdateLambda))
             {
                 foreach (var mapping in this.context.ColumnMappings.Where(column => column.Accessor.ToString() == item.ToString()))
                 {
@@ -419,7 +419,7 @@ namespace GarbeNia
         /// </summary>
         private void MarkIgnoredColumns()
         {
-            foreach (var item in ExpressionMemberExtensions.GetMembers(this.IgnoredExpression))
+            foreach (var item in ExpressionMemberExtensions.GetMembers(this.CoalesceOnUpdateLambda))
             {
                 foreach (var mapping in this.context.ColumnMappings.Where(column => column.Accessor.ToString() == item.ToString()))
                 {
@@ -434,7 +434,7 @@ namespace GarbeNia
         /// </summary>
         private void RemoveExcludedColumns()
         {
-            foreach (var item in ExpressionMemberExtensions.GetMembers(this.CustomFilter))
+            foreach (var item in ExpressionMemberExtensions.GetMembers(this.IgnoreColumnOutputLambda))
             {
                 foreach (var mapping in this.context.ColumnMappings.Where(column => column.Accessor.ToString() == item.ToString()))
                 {
@@ -449,7 +449,7 @@ namespace GarbeNia
         /// </summary>
         private void MarkReadOnlyColumns()
         {
-            foreach (var item in ExpressionMemberExtensions.GetMembers(this.ReadOnlyExpression))
+            foreach (var item in ExpressionMemberExtensions.GetMembers(this.IgnoreOnInsertLambda))
             {
                 foreach (var mapping in this.context.ColumnMappings.Where(column => column.Accessor.ToString() == item.ToString()))
                 {
