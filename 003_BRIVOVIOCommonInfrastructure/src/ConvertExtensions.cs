@@ -701,15 +701,15 @@ namespace BRIVOVIO.Common.Infrastructure
         {
             // obj2 must serialize to a JSON object, or reading it as a JObject throws. Date-like
             // text stays text. t is changed in place and then returned.
-            string json2 = ToSerialize(obj2);
-            JObject ojb2 = JsonConvert.DeserializeObject<JObject>(json2, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
-            PropertyInfo[] p1 = t.GetType().GetProperties();
-            Dictionary<string, object> dobj2 = ojb2.ToObject<Dictionary<string, object>>();
-            foreach (var kvp in dobj2)
+            string json = ToSerialize(obj2);
+            JObject jObject = JsonConvert.DeserializeObject<JObject>(json, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
+            PropertyInfo[] properties = t.GetType().GetProperties();
+            Dictionary<string, object> values = jObject.ToObject<Dictionary<string, object>>();
+            foreach (var kvp in values)
             {
                 // Names match without regard to case. When several properties differ only in case,
                 // the first one found wins.
-                var p = p1.FirstOrDefault(p => p.Name.ToUpper() == kvp.Key.ToUpper());
+                var p = properties.FirstOrDefault(p => p.Name.ToUpper() == kvp.Key.ToUpper());
                 if (p != null)
                 {
                     // Only string, int, decimal and DateTime properties, and their nullable forms,
