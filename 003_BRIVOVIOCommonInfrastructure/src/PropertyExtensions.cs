@@ -103,8 +103,8 @@ namespace BRIVOVIO.Common.Infrastructure
         {
             // Uses TypeDescriptor rather than reflection, so descriptors added at runtime are
             // included; the name lookup is case-sensitive.
-            PropertyDescriptor PD = TypeDescriptor.GetProperties(value)[Name];
-            DescriptionAttribute myAttribute = (PD == null) ? null : PD.Attributes[typeof(DescriptionAttribute)] as DescriptionAttribute;
+            PropertyDescriptor descriptor = TypeDescriptor.GetProperties(value)[Name];
+            DescriptionAttribute myAttribute = (descriptor == null) ? null : descriptor.Attributes[typeof(DescriptionAttribute)] as DescriptionAttribute;
             // Returns an empty string, not null, when the property or its description is missing;
             // this differs from GetDesc.
             return myAttribute == null ? "" : myAttribute.Description;
