@@ -12,8 +12,7 @@ namespace GarbeNia
 		#region Properties
 
 		/// <summary>
-		/// Backing field names here do not follow the property names. Match each field to its
-		/// property through the getter and setter, not by name.
+		/// Each backing field here is matched to its property through the getter and setter.
 		/// </summary>
 		internal LambdaExpression IgnoreOnDeleteMatchedAndOneNotConditionLambda;
 

@@ -15,7 +15,7 @@ namespace GarbeNia
         /// </summary>
         internal System.Collections.Generic.List<string> SynchronizeMatchedAndConditionNamesStore;
         /// <summary>
-        /// Holds the value of SynchronizeMatchedAndOneNotConditionNames, despite the field name.
+        /// Holds the value of SynchronizeMatchedAndOneNotConditionNames.
         /// </summary>
         internal System.Collections.Generic.List<string> SynchronizeMatchedAndOneNotConditionNamesStore;
         internal System.Collections.Generic.List<string> IgnoreOnMergeMatchedAndConditionNamesStore;

@@ -28,7 +28,7 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Holds the value of BulkOperationExecuting, which despite the field name is the
+        /// Holds the value of BulkOperationExecuting, which is the
         /// before-operation hook.
         /// </summary>
         internal Action<BulkOperation> BulkOperationExecutingValue;
@@ -100,8 +100,8 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Holds InsertNotMatchedAndFormula, an SQL fragment. The field names from here down do not
-        /// describe their contents; each one stores only the formula of the property just below it.
+        /// Holds InsertNotMatchedAndFormula, an SQL fragment. Each field from here down stores only
+        /// the formula of the property just below it.
         /// </summary>
         internal string InsertNotMatchedAndFormulaValue;
 

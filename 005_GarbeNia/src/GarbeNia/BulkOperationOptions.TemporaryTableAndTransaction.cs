@@ -129,8 +129,7 @@ namespace GarbeNia
         /// <returns>Returns the TemporaryTableIsMemory value to use a memory optimized temporary table.</returns>
         public bool TemporaryTableIsMemory
         {
-            // The backing field name does not match the property. Go by the property name; the
-            // field only stores this flag.
+            // The backing field only stores this flag.
             get { return this.TemporaryTableIsMemoryValue; }
             set
             {
@@ -229,7 +228,7 @@ namespace GarbeNia
         /// <returns>Returns a value indicating if an external provider like SqlBulkCopy or FastMember must be used to increase performance.</returns>
         public bool UnsafeMode
         {
-            // The backing field name does not describe this setting. It only stores the UnsafeMode
+            // The backing field only stores the UnsafeMode
             // flag, which is replayed through the UnsafeMode property.
             get { return this.UnsafeModeValue; }
             set
@@ -246,8 +245,7 @@ namespace GarbeNia
         /// <returns>Returns true if all data from the source must be mapped; otherwise, false.</returns>
         public bool ValidateAllSourceMapped
         {
-            // The backing field name is unrelated to mapping validation. It only stores the
-            // ValidateAllSourceMapped flag.
+            // The backing field only stores the ValidateAllSourceMapped flag.
             get { return this.ValidateAllSourceMappedValue; }
             set
             {
@@ -263,8 +261,7 @@ namespace GarbeNia
         /// <returns>Returns true if all data from the destination must be mapped; otherwise, false.</returns>
         public bool ValidateAllDestinationMapped
         {
-            // The backing field name is unrelated to mapping validation. It only stores the
-            // ValidateAllDestinationMapped flag.
+            // The backing field only stores the ValidateAllDestinationMapped flag.
             get { return this.ValidateAllDestinationMappedValue; }
             set
             {

@@ -82,9 +82,8 @@ namespace GarbeNia
         {
             get
             {
-                // This property and the others below are stored in base fields whose names do not
-                // match the property names. Use the field named here when reading or changing this
-                // setting, not a field with a similar-sounding name.
+                // This property and the others below are stored in fields of the base class. Use the
+                // field named here when reading or changing this setting.
                 return (Expression<Func<TEntity, object>>)this.ColumnInputOutputLambda;
             }
             set
@@ -459,8 +458,8 @@ namespace GarbeNia
             }
             set
             {
-                // Each ignore-condition property below is stored in a base field with an unrelated
-                // name, such as IgnoreOnMergeMatchedAndConditionLambda, IgnoreOnDeleteMatchedAndConditionLambda or IgnoreOnUpdateMatchedAndConditionLambda. The
+                // Each ignore-condition property below is stored in a base field named after it
+                // (Lambda for Expression), such as IgnoreOnMergeMatchedAndConditionLambda, IgnoreOnDeleteMatchedAndConditionLambda or IgnoreOnUpdateMatchedAndConditionLambda. The
                 // pairing must stay one-to-one so that each getter returns what its own setter
                 // stored.
                 this.IgnoreOnMergeMatchedAndConditionLambda = value;
@@ -630,7 +629,7 @@ namespace GarbeNia
             set
             {
                 // This value is kept in CoalesceOnSynchronizeUpdateLambda, and the following properties use
-                // CoalesceDestinationOnSynchronizeUpdateLambda, CoalesceOnUpdateLambda and CoalesceDestinationOnUpdateLambda. Despite those names,
+                // CoalesceDestinationOnSynchronizeUpdateLambda, CoalesceOnUpdateLambda and CoalesceDestinationOnUpdateLambda. Typed LambdaExpression,
                 // these fields hold coalesce column selectors of type Expression<Func<TEntity,
                 // object>>.
                 this.CoalesceOnSynchronizeUpdateLambda = value;
