@@ -406,8 +406,8 @@ namespace GarbeNia
             caseDuplicateNames = Context.Table.GetNames(this);
 
 
-            // The argument only picks the lookup order. Exact and normalized prefix matches come
-            // first, then, only when fallBackToIgnoreCase is set, the smart-match table. Without
+            // The caseSensitive argument only picks the lookup order. Exact and normalized matches in
+            // columnsByName come first, then, only when fallBackToIgnoreCase is set, the ignore-case map. Without
             // fallBackToIgnoreCase, a miss always throws, whatever returnNullIfMissing says.
             if (caseSensitive)
             {
@@ -433,7 +433,7 @@ namespace GarbeNia
 
             if (columnsByNameIgnoreCase.ContainsKey(name))
             {
-                // Even an exact hit in the smart-match table is rejected when its normalized form
+                // Even an exact hit in the ignore-case map is rejected when its normalized form
                 // is ambiguous.
                 if (caseDuplicateNames.Contains(smartMatchName)) throw new Exception(BuildMissingColumnMessage(name));
 
