@@ -200,8 +200,7 @@ namespace GarbeNia
         /// <value>true if disable automatic transaction, false if not.</value>
         public bool UseInternalTransaction
         {
-            // The getter reads UseInternalTransactionValue rather than a field of its own, so this
-            // property and that one report the same stored flag.
+            // The getter reads UseInternalTransactionValue, the field that stores this flag.
             get { return UseInternalTransactionValue; }
             set
             {
