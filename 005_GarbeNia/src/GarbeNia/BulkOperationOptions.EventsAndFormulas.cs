@@ -73,7 +73,7 @@ namespace GarbeNia
         /// Storage for IsValidationSuppressed only. Unlike the public settings, changing it queues
         /// nothing in ActionCallbacks.
         /// </summary>
-        private bool IsRunning;
+        private bool IsValidationSuppressedValue;
 
         /// <summary>
         /// Internal switch with no reapply entry, so a later replay of ActionCallbacks never
@@ -81,8 +81,8 @@ namespace GarbeNia
         /// </summary>
         internal bool IsValidationSuppressed
         {
-            get { return IsRunning; }
-            set { IsRunning = value; }
+            get { return IsValidationSuppressedValue; }
+            set { IsValidationSuppressedValue = value; }
         }
 
         public bool ForceRowsAffectedValidation
