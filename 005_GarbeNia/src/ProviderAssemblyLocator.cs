@@ -11,8 +11,8 @@ using GarbeNia;
 /// </summary>
 class ProviderAssemblyLocator
     {
-        private static Assembly diblingAssembly4;
-        private static Assembly diblingAssembly;
+        private static Assembly microsoftSqlClientAssembly;
+        private static Assembly systemSqlClientAssembly;
 
         public static Assembly SystemDataSQLiteAssembly;
         public static Assembly MicrosoftDataSQLiteAssembly;
@@ -45,14 +45,14 @@ class ProviderAssemblyLocator
                 // Microsoft.Data.SqlClient goes to its own slot so that it never replaces the
                 // System.Data.SqlClient assembly, and the other way round.
                 bulk.Context.IsMicrosoftSqlClient = true;
-                if (diblingAssembly4 == null)
+                if (microsoftSqlClientAssembly == null)
                 {
-                    diblingAssembly4 = assamblyBase;
+                    microsoftSqlClientAssembly = assamblyBase;
                 }
             }
-            else if (diblingAssembly == null)
+            else if (systemSqlClientAssembly == null)
             {
-                diblingAssembly = assamblyBase;
+                systemSqlClientAssembly = assamblyBase;
             }
         }
 
@@ -64,29 +64,29 @@ class ProviderAssemblyLocator
         {
             if (bulk.Context.UsesMicrosoftSqlClient(bulk))
             {
-                if (diblingAssembly4 == null)
+                if (microsoftSqlClientAssembly == null)
                 {
                     // SingleOrDefault throws InvalidOperationException when more than one loaded
                     // assembly has this name. The same holds for every SingleOrDefault lookup
                     // below.
-                    diblingAssembly4 = AppDomain.CurrentDomain.GetAssemblies().SingleOrDefault(i => i.GetName().Name == "Microsoft.Data.SqlClient");
+                    microsoftSqlClientAssembly = AppDomain.CurrentDomain.GetAssemblies().SingleOrDefault(i => i.GetName().Name == "Microsoft.Data.SqlClient");
 
                 }
-                return diblingAssembly4;
+                return microsoftSqlClientAssembly;
             }
             else
             {
-                if (diblingAssembly == null)
+                if (systemSqlClientAssembly == null)
                 {
-                    diblingAssembly = AppDomain.CurrentDomain.GetAssemblies().SingleOrDefault(i => i.GetName().Name == "System.Data.SqlClient");
-                    if (diblingAssembly == null)
+                    systemSqlClientAssembly = AppDomain.CurrentDomain.GetAssemblies().SingleOrDefault(i => i.GetName().Name == "System.Data.SqlClient");
+                    if (systemSqlClientAssembly == null)
                     {
                         // On .NET Framework the SqlClient types live in System.Data, so that
                         // assembly is used when no standalone System.Data.SqlClient is loaded.
-                        diblingAssembly = AppDomain.CurrentDomain.GetAssemblies().SingleOrDefault(i => i.GetName().Name == "System.Data");
+                        systemSqlClientAssembly = AppDomain.CurrentDomain.GetAssemblies().SingleOrDefault(i => i.GetName().Name == "System.Data");
                     }
                 }
-                return diblingAssembly;
+                return systemSqlClientAssembly;
             }
         }
 
