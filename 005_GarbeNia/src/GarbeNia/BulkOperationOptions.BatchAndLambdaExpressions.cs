@@ -63,10 +63,10 @@ namespace GarbeNia
                 // The callback captures this call's value, not the field. A later set queues a
                 // second callback and does not replace this one.
                 ActionCallbacks.Add(b => { b.BatchTimeout = value; });
-                // AllowPartialBatches is recomputed on every set and is true only when the timeout
+                // IsBatchTimeoutZero is recomputed on every set and is true only when the timeout
                 // is exactly 0. Setting any nonzero value turns it back off. For example, setting
                 // 30 then 0 leaves it true, and setting 0 then 30 leaves it false.
-                AllowPartialBatches = BatchTimeoutSeconds == 0;
+                IsBatchTimeoutZero = BatchTimeoutSeconds == 0;
             }
         }
 

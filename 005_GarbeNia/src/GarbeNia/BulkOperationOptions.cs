@@ -33,7 +33,7 @@ namespace GarbeNia
         internal int BatchDelayIntervalValue;
         internal int BatchSizeValue;
         internal int BatchTimeoutSeconds;
-        internal bool AllowPartialBatches;
+        internal bool IsBatchTimeoutZero;
         internal bool SkipValidation;
         internal List<BulkOperationContext> OperationContexts;
         internal CaseSensitiveType CaseSensitivity;
