@@ -313,7 +313,7 @@ namespace GarbeNia
                 {
                     if (Action == BulkOperationActionType.Insert)
                     {
-                        var hasUpdateColumns = iif || Context.UpdateColumns.Count > 0;
+                        var hasUpdateColumns = updateColumnsRequested || Context.UpdateColumns.Count > 0;
                         // The join SQL is built even when hasUpdateColumns is false and its result
                         // is then not used.
                         var sqlCommand = BulkSqlBuilder.BuildPrimaryKeyJoin(this);

@@ -69,7 +69,7 @@ namespace GarbeNia
         internal bool IsBulkInsert;
         internal bool isSoftDeleteSync;
         internal bool outputRequested;
-        internal bool iif;
+        internal bool updateColumnsRequested;
         internal bool NoTimeout;
         internal bool SkipNameEscaping;
         internal bool UseSelectOnly;
