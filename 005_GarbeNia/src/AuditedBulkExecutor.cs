@@ -17,7 +17,7 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
     }
 
     /// <summary>
-    /// Blocks the calling thread for BatchDelayValue milliseconds between batches; a value of zero
+    /// Blocks the calling thread for BatchDelayInterval milliseconds between batches; a value of zero
     /// returns at once.
     /// </summary>
     public void WaitBetweenBatches(BulkOperationContext context, BulkOperation bulkOperation)

@@ -36,7 +36,7 @@ internal class BulkOperationContext
     public bool? IsOutputEnabled;
 
     /// <summary>
-    /// The temporary table name is "ZZZ_" followed by BulkOperation.Context.ilc. It requires
+    /// The temporary table name is "ZZZ_" followed by BulkOperation.Context.DestinationTableName. It requires
     /// BulkOperation and its Context to be set.
     /// </summary>
     /// <summary>The action, and the temporary-table options, of the operation this context runs.</summary>

@@ -498,7 +498,7 @@ internal class BulkOperationPlanner
 
         int generatedBatchSize = operation.Context.BatchSize;
         // If the product overflows int, the plain BatchSize is kept. Example: BatchSize 1000 with
-        // parallelBatchByTaskValue 4 gives chunks of 4000 rows.
+        // ParallelBatchByTask 4 gives chunks of 4000 rows.
         try { generatedBatchSize = checked(operation.Context.BatchSize * operation.ParallelBatchByTask); }
         catch (Exception) { }
 
@@ -510,7 +510,7 @@ internal class BulkOperationPlanner
             {
                 if (listLine1.Count > generatedBatchSize)
                 {
-                    // The loop ends only when Index reaches Count - 1, so every CloneSkipTake call
+                    // The loop ends only when Position reaches Count - 1, so every Take call
                     // must move Index forward. Otherwise this loop never ends.
                     while (listLine1.Position < listLine1.Count - 1)
                         result.Add(new List<AccessorIteratorBase>() { listLine1.Take(generatedBatchSize) });

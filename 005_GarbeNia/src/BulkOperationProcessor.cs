@@ -137,12 +137,12 @@ internal class BulkOperationProcessor
         var countLimit = items[0].BulkOperation.CombineMaxCommand;
         var rowLimit = items[0].BulkOperation.Context.BatchSize;
 
-        // A command joins a group only while the group stays under BatchCommandLimit commands and
-        // its total row count after the addition is still at most MaxRowsPerBatch.
+        // A command joins a group only while the group stays under countLimit commands and
+        // its total row count after the addition is still at most rowLimit.
         Func<List<BatchCommand>, BatchCommand, bool> canFitInBatch = (group, next) =>
             next != null && group.Count < countLimit && group.Sum(x => x.Item3) + next.Item3 <= rowLimit;
 
-        // A command whose row count already reaches MaxRowsPerBatch cannot share a group, so each
+        // A command whose row count already reaches rowLimit cannot share a group, so each
         // one runs alone in its own command set.
         foreach (var command in commands.Where(x => x.Item3 >= rowLimit))
             ExecuteBatchItem(connection, transaction, items[0], command);

@@ -100,7 +100,7 @@ internal class EntityBulkProvider : BulkOperationProcessor
 	
 	public void DelayBetweenBatches2(BulkOperationContext context, BulkOperation bulkOperation)
 	{
-		// Blocks the calling thread for BatchDelayValue between batches.
+		// Blocks the calling thread for BatchDelayInterval between batches.
 		System.Threading.Thread.Sleep(bulkOperation.BatchDelayInterval);
 	}
 	

@@ -289,7 +289,7 @@ internal class ExecutorBase : BulkOperationProcessor
 
     public void WaitBetweenBatches(BulkOperationContext context, BulkOperation bulkOperation)
     {
-        // BatchDelayValue is passed straight to Thread.Sleep and is read as milliseconds.
+        // BatchDelayInterval is passed straight to Thread.Sleep and is read as milliseconds.
         Thread.Sleep(bulkOperation.BatchDelayInterval);
     }
 

@@ -151,7 +151,7 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
     }
 
     /// <summary>
-    /// Sleeps the calling thread for BatchDelayValue between query batches. OnDeleteFromQuery calls
+    /// Sleeps the calling thread for BatchDelayInterval between query batches. OnDeleteFromQuery calls
     /// it only when the value is above zero.
     /// </summary>
     public void ApplyDelay(BulkOperationContext context, BulkOperation bulkOperation)
@@ -575,7 +575,7 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
 
             while (hasDeletedRows)
             {
-                // There is no delay before the first batch. Later batches wait BatchDelayValue
+                // There is no delay before the first batch. Later batches wait BatchDelayInterval
                 // milliseconds when it is positive.
                 if (!isFirstBatch && context.BulkOperation.BatchDelayInterval > 0)
                 {

@@ -136,7 +136,7 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
     }
 
     /// <summary>
-    /// delayResult is always false here, so the thread always sleeps for BatchDelayValue.
+    /// delayResult is always false here, so the thread always sleeps for BatchDelayInterval.
     /// </summary>
     public void SleepForDelay(BulkOperationContext context, BulkOperation bulkOperation)
     {
@@ -1046,7 +1046,7 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
 
     public override void OnItemStarting(BulkOperationContext context)
     {
-        // This command runs under ExternalTransaction and not ActiveTransaction. The finally block
+        // This command runs under BulkOperation.Transaction and not ActiveTransaction. The finally block
         // disposes it even when execution or audit throws.
         DbCommand cmd = context.ConnectionScope.Connection.CreateCommand();
         try

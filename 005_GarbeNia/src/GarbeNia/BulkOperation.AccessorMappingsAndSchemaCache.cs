@@ -11,7 +11,7 @@ namespace GarbeNia
     {
         /// <summary>
         /// Maps each accessor to a destination column as an input mapping. Name resolution order is
-        /// the explicit MemberColumnNames entry, then a column attribute name that resolves, then
+        /// the explicit ColumnMap entry, then a column attribute name that resolves, then
         /// the member path itself. Returns true whenever it finishes; an unresolvable non-nested
         /// member rethrows instead.
         /// </summary>
@@ -27,7 +27,7 @@ namespace GarbeNia
                 member = accessor.Members.Last();
                 string columnName = null;
 
-                // An explicit MemberColumnNames entry wins even when the column attribute names
+                // An explicit ColumnMap entry wins even when the column attribute names
                 // something else.
                 if (ColumnMap != null && ColumnMap.ContainsKey(memberName))
                 {
@@ -94,7 +94,7 @@ namespace GarbeNia
                                 string nestedColumnName = "";
                                 string nestedMemberName = accessor.ToString() + "." + property.Name;
 
-                                // An explicit MemberColumnNames entry for the dotted path takes
+                                // An explicit ColumnMap entry for the dotted path takes
                                 // precedence here too.
                                 if (ColumnMap != null && ColumnMap.ContainsKey(nestedMemberName))
                                 {

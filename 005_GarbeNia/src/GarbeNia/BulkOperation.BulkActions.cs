@@ -77,7 +77,7 @@ namespace GarbeNia
 
         /// <summary>
         /// Stops the stopwatch without checking it. If UseStopwatchForSqlExecutingTime is turned on
-        /// after BeginSqlExecution ran, SqlStopwatch may be null or not running here.
+        /// after BeginSqlExecution ran, StopwatchForSqlExecutingTime may be null or not running here.
         /// </summary>
         internal void EndSqlExecution()
         {
@@ -111,7 +111,7 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Adds the count both to the entry for Context.ilc and to the overall totals, so each
+        /// Adds the count both to the entry for Context.DestinationTableName and to the overall totals, so each
         /// total equals the sum over the entries. For example, Insert with 3 and then with 2 gives
         /// 5 in both places. An entry is created on first use with the current ElementType. Kinds
         /// that are not listed still create the entry but add nothing.

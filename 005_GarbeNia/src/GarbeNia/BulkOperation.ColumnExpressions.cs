@@ -33,7 +33,7 @@ namespace GarbeNia
 
                     if (!Context.Mappings.Any(keyed.MatchesKey))
                     {
-                        // The member path string is both the key into ColumnNameOverrides and the
+                        // The member path string is both the key into ColumnMap and the
                         // last-resort column name.
                         var path = keyed.key.ToString();
                         var memberInfo = keyed.key.Members.Last();

@@ -136,7 +136,7 @@ namespace GarbeNia
                         {
                             columnFound = true;
                             // This guard keeps a column that appears twice in the key expression
-                            // from being added to PrimaryKeyColumnList twice.
+                            // from being added to PrimaryKeyMappings twice.
                             if (!colMatch.IsPrimaryKey)
                             {
                                 colMatch.IsPrimaryKey = true;
@@ -161,7 +161,7 @@ namespace GarbeNia
                         Context.Mappings.Add(column);
 
                         // When missing columns must throw, a key-only mapping is kept out of
-                        // MappingColumnList. It is still recorded in AllColumnMappings and used as
+                        // InputMappings. It is still recorded in Mappings and used as
                         // a key.
                         if (!ThrowIfMissingColumn)
                             Context.InputMappings.Add(column);
@@ -571,7 +571,7 @@ namespace GarbeNia
                 {
 
                     item.DestinationColumn = FindColumn(item.Mapping.DestinationName, item.IsDestinationCaseSensitive, IgnoreCaseFallback, item.IsOptional);
-                    // A null column can only come back when RecurseFindForeignKey allowed a null
+                    // A null column can only come back when IsOptional allowed a null
                     // result. Such entries are collected and dropped after the loop, because
                     // removing them during the foreach would invalidate the enumerator.
                     if (item.DestinationColumn != null || item.IsOptional == false)

@@ -322,7 +322,7 @@ namespace GarbeNia
             // rows per batch; any other value is used as given.
             this.Context.BatchSize = this.BatchSize == 0 ? 10000 : this.BatchSize;
             // A zero timeout falls back to the connection's own timeout, or 15 seconds when no
-            // connection is set; for example, BatchTimeoutValue 0 with ConnectionTimeout 30 gives
+            // connection is set; for example, BatchTimeout 0 with ConnectionTimeout 30 gives
             // 30.
             this.Context.BatchTimeout = this.BatchTimeout == 0 ? this.Connection2 != null ? this.Connection2.ConnectionTimeout : 15 : this.BatchTimeout;
             // NoTimeout overrides any computed timeout, since zero is passed on as the batch

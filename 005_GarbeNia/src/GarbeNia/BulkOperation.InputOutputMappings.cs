@@ -21,7 +21,7 @@ namespace GarbeNia
     {
         /// <summary>
         /// Maps each member accessor to a table column as an input mapping. The column name is
-        /// chosen in this order: an exact ColumnNameMap entry for the member path, then the
+        /// chosen in this order: an exact ColumnMap entry for the member path, then the
         /// member's column attribute name if that column resolves, then the member path itself. If
         /// an accessor is already covered by an existing input mapping, it is skipped. Always
         /// returns true; when a column cannot be found, the failure is swallowed or rethrown as
@@ -38,7 +38,7 @@ namespace GarbeNia
                 // such as "Address.City", the attribute on City is used, not the one on Address.
                 MemberInfo member = accessor.Members.Last();
 
-                // A ColumnNameMap entry always wins, even over an attribute. Its value is passed
+                // A ColumnMap entry always wins, even over an attribute. Its value is passed
                 // to FindColumn without first checking that the column exists, so a bad entry ends
                 // up in the catch block.
                 if (ColumnMap != null)
@@ -196,7 +196,7 @@ namespace GarbeNia
 
         /// <summary>
         /// Maps plain names to output columns so their values are read back from the table. Only an
-        /// exact ColumnNameMap key renames a column; no attribute lookup is done. The accessor is
+        /// exact ColumnMap key renames a column; no attribute lookup is done. The accessor is
         /// still built from the original name, so renaming changes the column only, not the value
         /// read. There is no duplicate check, so a name listed twice adds two output mappings.
         /// </summary>

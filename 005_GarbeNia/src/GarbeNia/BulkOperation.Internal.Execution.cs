@@ -197,8 +197,7 @@ namespace GarbeNia
 
         private void ValidateParallelSynchronize()
         {
-            // Throws when IsCancelled is true or the action is Synchronize. Here IsCancelled is
-            // read as the parallel flag named in the message.
+            // Throws when UseParallel is true or the action is Synchronize.
             if (!((!this.UseParallel) && !(this.Action == BulkOperationActionType.Synchronize)))
             {
                 throw new Exception("Parallel and BulkSynchronize is not supported for SQL Compact provider. UseParallel must be set to false.");
@@ -218,7 +217,7 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// BatchByTableCount, InsertBatchSizeValue and MinRecordCount all accept zero. Only
+        /// TemporaryTableBatchByTable, TemporaryTableInsertBatchSize and TemporaryTableMinRecord all accept zero. Only
         /// negative values are rejected.
         /// </summary>
         private void ValidateBatchByTable()
@@ -262,7 +261,7 @@ namespace GarbeNia
 
         private void ValidateExternalTransactionParallel()
         {
-            // When IsCancelled is set (the parallel case in the message), ExternalTransaction must
+            // When UseParallel is set, Transaction (the external transaction) must
             // be null.
             if (!(!this.UseParallel || this.Transaction == null))
             {
@@ -272,7 +271,7 @@ namespace GarbeNia
 
         private void ValidateByOperationParallel()
         {
-            // When IsCancelled is set, the ByOperation internal transaction mode is rejected.
+            // When UseParallel is set, the ByOperation internal transaction mode is rejected.
             // Other internal modes are still allowed.
             if (!(!this.UseParallel || !(this.InternalTransaction == InternalTransactionType.ByOperation)))
             {
@@ -328,8 +327,8 @@ namespace GarbeNia
                             var column = this.FindColumn(columnSource, this.Context.IsDestinationCaseSensitive, this.IgnoreCaseFallback, false);
 
                             // A name that matches a destination column must still appear as a
-                            // SourceName in CustomColumnMappings, using the name FindColumn
-                            // resolves under MatchByName and CaseSensitive2.
+                            // DestinationColumn in Context.Mappings, as the column FindColumn
+                            // resolves under IsDestinationCaseSensitive and IgnoreCaseFallback.
                             if (!this.Context.Mappings.Any(x => x.DestinationColumn == column))
                             {
                                 hasValue = false;

@@ -54,7 +54,7 @@ namespace GarbeNia
                 this.LogDump.Append(log);
 
             // Both callbacks receive the same finished text as the buffer. Each one is invoked
-            // even when LogSqlEnabled is false.
+            // even when UseLogDump is false.
             if (this.AttachedLog != null)
                 this.AttachedLog(log);
 
