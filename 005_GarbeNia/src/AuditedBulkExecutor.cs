@@ -495,7 +495,7 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
     /// </summary>
     protected internal SchemaFilter FindPrimaryKeyIndex(BulkOperationContext context)
     {
-        foreach (var index in context.BulkOperation.Context.Table.ForeignKeys)
+        foreach (var index in context.BulkOperation.Context.Table.Indexes)
         {
             bool containsAll = true;
 

@@ -689,13 +689,13 @@ internal class EntityBulkProvider : BulkOperationProcessor
 	}
 	
 	/// <summary>
-	/// Although the loop variable is named index, it goes through Table.ForeignKeys and returns the
+	/// It goes through Table.Indexes and returns the
 	/// first one whose column names include every primary key column. It throws if that match is
 	/// not unique or if none matches.
 	/// </summary>
 	protected internal SchemaFilter FindUniqueIndex(BulkOperationContext ContextForEntity)
 	{
-		foreach (SchemaFilter index in ContextForEntity.BulkOperation.Context.Table.ForeignKeys)
+		foreach (SchemaFilter index in ContextForEntity.BulkOperation.Context.Table.Indexes)
 		{
 			bool containsAllKeys = true;
 			

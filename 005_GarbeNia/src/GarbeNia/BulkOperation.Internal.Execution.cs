@@ -161,7 +161,7 @@ namespace GarbeNia
         {
             bool hasValue = false;
 
-            foreach (var uniqueIndex in this.Context.Table.ForeignKeys)
+            foreach (var uniqueIndex in this.Context.Table.Indexes)
             {
                 if (uniqueIndex.IsUnique)
                 {

@@ -81,7 +81,7 @@ namespace GarbeNia
                     command.Parameters.Add(tableNameParameter);
                     using (var reader = command.ExecuteReader())
                     {
-                        result.ForeignKeys = new List<SchemaFilter>();
+                        result.Indexes = new List<SchemaFilter>();
                         SchemaFilter current = null;
 
                         while (reader.Read())
@@ -103,7 +103,7 @@ namespace GarbeNia
                                                   ColumnNames = new List<string>()
                                               };
 
-                                result.ForeignKeys.Add(current);
+                                result.Indexes.Add(current);
                                 // The group whose first row is marked primary key becomes
                                 // PrimaryKeyInfo; a later one would replace it.
                                 if (isPrimaryKey)

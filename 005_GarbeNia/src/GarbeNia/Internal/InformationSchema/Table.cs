@@ -24,7 +24,7 @@ namespace GarbeNia.Internal.InformationSchema
 
         internal object SyncRoot = new object();
 
-        internal List<SchemaFilter> ForeignKeys;
+        internal List<SchemaFilter> Indexes;
 
         /// <summary>
         /// List of all the primary keys columns of the table.
@@ -312,26 +312,26 @@ namespace GarbeNia.Internal.InformationSchema
 
             var primaryKeyInfoCloned = false;
 
-            if (this.ForeignKeys != null)
+            if (this.Indexes != null)
             {
-                table.ForeignKeys = new List<SchemaFilter>();
+                table.Indexes = new List<SchemaFilter>();
 
-                foreach (var foreignKey in this.ForeignKeys)
+                foreach (var index in this.Indexes)
                 {
-                    var foreignKeyClone = new SchemaFilter() { ColumnNames = new List<string>(foreignKey.ColumnNames), IsTemporary = foreignKey.IsTemporary, IsUnique = foreignKey.IsUnique, SchemaName = foreignKey.SchemaName };
-                    table.ForeignKeys.Add(foreignKeyClone);
+                    var indexClone = new SchemaFilter() { ColumnNames = new List<string>(index.ColumnNames), IsTemporary = index.IsTemporary, IsUnique = index.IsUnique, SchemaName = index.SchemaName };
+                    table.Indexes.Add(indexClone);
 
-                    // PrimaryKeyInfo is compared by reference. When it is one of the ForeignKeys,
+                    // PrimaryKeyInfo is compared by reference. When it is one of the Indexes,
                     // the clone reuses that same copy so the two stay one object.
-                    if (this.PrimaryKeyInfo != foreignKey)
+                    if (this.PrimaryKeyInfo != index)
                         continue;
 
-                    table.PrimaryKeyInfo = foreignKeyClone;
+                    table.PrimaryKeyInfo = indexClone;
                     primaryKeyInfoCloned = true;
                 }
             }
 
-            // A PrimaryKeyInfo that is not in ForeignKeys still gets its own independent copy.
+            // A PrimaryKeyInfo that is not in Indexes still gets its own independent copy.
             if (!primaryKeyInfoCloned && this.PrimaryKeyInfo != null)
             {
                 table.PrimaryKeyInfo = new SchemaFilter() { ColumnNames = new List<string>(this.PrimaryKeyInfo.ColumnNames), IsTemporary = this.PrimaryKeyInfo.IsTemporary, IsUnique = this.PrimaryKeyInfo.IsUnique, SchemaName = this.PrimaryKeyInfo.SchemaName };
