@@ -112,7 +112,7 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
         {
             cmd.CommandText = context.BulkOperation.Context.DestinationTableName;
             cmd.CommandType = CommandType.TableDirect;
-            DbCommandUnwrapper.SetIndexName(cmd, context.BulkOperation.Context.UniqueIndex.SchemaName);
+            DbCommandUnwrapper.SetIndexName(cmd, context.BulkOperation.Context.UniqueIndex.IndexName);
         }
 
         var bulkOperation = context.BulkOperation;
@@ -255,7 +255,7 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
         {
             cmd.CommandText = context.BulkOperation.Context.DestinationTableName;
             cmd.CommandType = CommandType.TableDirect;
-            DbCommandUnwrapper.SetIndexName(cmd, context.BulkOperation.Context.UniqueIndex.SchemaName);
+            DbCommandUnwrapper.SetIndexName(cmd, context.BulkOperation.Context.UniqueIndex.IndexName);
         }
 
         var bulkOperation = context.BulkOperation;
@@ -402,7 +402,7 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
         {
             cmd.CommandText = context.BulkOperation.Context.DestinationTableName;
             cmd.CommandType = CommandType.TableDirect;
-            DbCommandUnwrapper.SetIndexName(cmd, context.BulkOperation.Context.UniqueIndex.SchemaName);
+            DbCommandUnwrapper.SetIndexName(cmd, context.BulkOperation.Context.UniqueIndex.IndexName);
         }
 
         var bulkOperation = context.BulkOperation;

@@ -1,12 +1,12 @@
 using System.Collections.Generic;
 
 /// <summary>
-/// Selects columns by schema, name list and temporary or unique flags.
+/// One index of a table: its name, its column names, and whether it is unique or the primary key.
 /// </summary>
 internal class SchemaFilter
 {
     public List<string> ColumnNames;
-    public bool IsTemporary;
+    public bool IsPrimaryKey;
     public bool IsUnique;
-    public string SchemaName;
+    public string IndexName;
 }

@@ -93,12 +93,12 @@ namespace GarbeNia
 
                             // The query is ordered by index name, so each new name starts a new
                             // group and later rows add columns to it in ordinal order.
-                            if (current == null || current.SchemaName != indexName)
+                            if (current == null || current.IndexName != indexName)
                             {
                                 current = new SchemaFilter
                                               {
-                                                  SchemaName = indexName,
-                                                  IsTemporary = isPrimaryKey,
+                                                  IndexName = indexName,
+                                                  IsPrimaryKey = isPrimaryKey,
                                                   IsUnique = isUnique,
                                                   ColumnNames = new List<string>()
                                               };

@@ -318,7 +318,7 @@ namespace GarbeNia.Internal.InformationSchema
 
                 foreach (var index in this.Indexes)
                 {
-                    var indexClone = new SchemaFilter() { ColumnNames = new List<string>(index.ColumnNames), IsTemporary = index.IsTemporary, IsUnique = index.IsUnique, SchemaName = index.SchemaName };
+                    var indexClone = new SchemaFilter() { ColumnNames = new List<string>(index.ColumnNames), IsPrimaryKey = index.IsPrimaryKey, IsUnique = index.IsUnique, IndexName = index.IndexName };
                     table.Indexes.Add(indexClone);
 
                     // PrimaryKeyInfo is compared by reference. When it is one of the Indexes,
@@ -334,7 +334,7 @@ namespace GarbeNia.Internal.InformationSchema
             // A PrimaryKeyInfo that is not in Indexes still gets its own independent copy.
             if (!primaryKeyInfoCloned && this.PrimaryKeyInfo != null)
             {
-                table.PrimaryKeyInfo = new SchemaFilter() { ColumnNames = new List<string>(this.PrimaryKeyInfo.ColumnNames), IsTemporary = this.PrimaryKeyInfo.IsTemporary, IsUnique = this.PrimaryKeyInfo.IsUnique, SchemaName = this.PrimaryKeyInfo.SchemaName };
+                table.PrimaryKeyInfo = new SchemaFilter() { ColumnNames = new List<string>(this.PrimaryKeyInfo.ColumnNames), IsPrimaryKey = this.PrimaryKeyInfo.IsPrimaryKey, IsUnique = this.PrimaryKeyInfo.IsUnique, IndexName = this.PrimaryKeyInfo.IndexName };
             }
 
             foreach (var keyword in this.CaseDuplicateNames)
