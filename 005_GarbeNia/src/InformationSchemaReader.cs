@@ -231,13 +231,13 @@ order by decode(o.owner, SYS_CONTEXT('USERENV', 'CURRENT_SCHEMA'), 0, 1)
 ";
                     // The select leaves the closing quote off the object name, so it is added
                     // here; when no sequence row matches, ExecuteScalar returns null and
-                    // SchemaName is left unset.
+                    // SequenceName is left unset.
                     object sequenceNameFull = sqlCommand.ExecuteScalar();
                     sqlCommand.Parameters.Clear();
 
-                    // SchemaName holds the quoted, owner-qualified sequence name.
+                    // SequenceName holds the quoted, owner-qualified sequence name.
                     if (sequenceNameFull != null && sequenceNameFull != DBNull.Value)
-                        tables.Last().SchemaName = sequenceNameFull + "\"";
+                        tables.Last().SequenceName = sequenceNameFull + "\"";
                 }
 
                 // Any failure creating the temporary table turns the option off for the whole

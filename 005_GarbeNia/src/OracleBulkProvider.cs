@@ -427,11 +427,11 @@ where o.object_name = '{0}'
 order by decode(o.owner, SYS_CONTEXT('USERENV', 'CURRENT_SCHEMA'), 0, 1)
 ", rawIdentityName.Replace("'", "''"), informationSchema.Last().IdentityColumn.Name.Replace("'", "''"));
                     // The query opens the quote before object_name and does not close it, so the
-                    // closing quote is appended here. The sequence name is stored in SchemaName.
-                    // If no row matches, ExecuteScalar returns null and SchemaName is left unset.
+                    // closing quote is appended here. The sequence name is stored in SequenceName.
+                    // If no row matches, ExecuteScalar returns null and SequenceName is left unset.
                     var sequenceName = cmd.ExecuteScalar();
                     if (sequenceName != null && sequenceName != DBNull.Value)
-                        informationSchema.Last().SchemaName = sequenceName + "\"";
+                        informationSchema.Last().SequenceName = sequenceName + "\"";
                     cmd.Parameters.Clear();
                 }
 

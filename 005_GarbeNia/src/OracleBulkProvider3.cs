@@ -649,7 +649,7 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
     {
         bool requiresOutput = context.BulkOperation.UseAudit || context.BulkOperation.Context.OutputMappings.Count > 0;
 
-        if (!string.IsNullOrEmpty(context.BulkOperation.Context.Table.SchemaName) && requiresOutput)
+        if (!string.IsNullOrEmpty(context.BulkOperation.Context.Table.SequenceName) && requiresOutput)
         {
             if (!context.BulkOperation.UseOracleGlobalSequenceIndexTable)
             {
@@ -728,7 +728,7 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
     {
         bool requiresOutput = context.BulkOperation.UseAudit || context.BulkOperation.Context.OutputMappings.Count > 0;
 
-        if (!string.IsNullOrEmpty(context.BulkOperation.Context.Table.SchemaName) && requiresOutput)
+        if (!string.IsNullOrEmpty(context.BulkOperation.Context.Table.SequenceName) && requiresOutput)
         {
             if (!context.BulkOperation.UseOracleGlobalSequenceIndexTable)
             {

@@ -9,7 +9,7 @@ using GarbeNia;
 /// Writes the Oracle statements of OracleBulkProvider3, which works through a staging table: the
 /// rows of the operation are bulk-copied into context.TableName with their position in
 /// "ZZZ_INDEX", and each batch statement reads the staging rows whose index lies between the
-/// :IndexStart and :IndexEnd parameters. With a sequence (Table.SchemaName) and values to read
+/// :IndexStart and :IndexEnd parameters. With a sequence (Table.SequenceName) and values to read
 /// back, the generated keys are drawn first into the identity table (SequenceIndexTableName).
 /// </summary>
 internal class ParameterBinderBase
@@ -218,7 +218,7 @@ internal class ParameterBinderBase
     private static bool UsesSequenceOutput(BulkOperationContext context)
     {
         var operation = context.BulkOperation;
-        return !string.IsNullOrEmpty(operation.Context.Table.SchemaName) && (operation.UseAudit || operation.Context.OutputMappings.Count > 0);
+        return !string.IsNullOrEmpty(operation.Context.Table.SequenceName) && (operation.UseAudit || operation.Context.OutputMappings.Count > 0);
     }
 
     /// <summary>
@@ -233,7 +233,7 @@ internal class ParameterBinderBase
         var columns = InsertColumns(context).Where(x => x.DestinationColumn != identity).ToList();
 
         return "BEGIN"
-            + " INSERT INTO " + context.SequenceIndexTableName + " (\"ZZZ_INDEX\", \"ZZZ_IDENTITY\") SELECT StagingTable.\"ZZZ_INDEX\", " + operation.Context.Table.SchemaName + ".NEXTVAL FROM " + context.TableName + " StagingTable WHERE " + IndexRange() + notExists + ";"
+            + " INSERT INTO " + context.SequenceIndexTableName + " (\"ZZZ_INDEX\", \"ZZZ_IDENTITY\") SELECT StagingTable.\"ZZZ_INDEX\", " + operation.Context.Table.SequenceName + ".NEXTVAL FROM " + context.TableName + " StagingTable WHERE " + IndexRange() + notExists + ";"
             + " INSERT INTO " + operation.Context.DestinationTableName + " (" + identity.EscapedName + string.Concat(columns.Select(x => ", " + x.DestinationEscapedName)) + ")"
             + " SELECT IdentityTable.\"ZZZ_IDENTITY\"" + string.Concat(columns.Select(x => ", StagingTable." + x.DestinationEscapedName))
             + " FROM " + context.TableName + " StagingTable INNER JOIN " + context.SequenceIndexTableName + " IdentityTable ON IdentityTable.\"ZZZ_INDEX\" = StagingTable.\"ZZZ_INDEX\" WHERE " + IndexRange() + ";"

@@ -46,7 +46,7 @@ namespace GarbeNia.Internal.InformationSchema
         internal bool IsReadOnly;
         internal bool IsView;
         internal bool IsSystemTable;
-        internal string SchemaName;
+        internal string SequenceName;
         internal object Tag;
         internal bool IsMemoryOptimized;
         internal bool? IsEnabled;
@@ -353,7 +353,7 @@ namespace GarbeNia.Internal.InformationSchema
             table.IsReadOnly = IsReadOnly;
             table.IsView = IsView;
             table.IsSystemTable = IsSystemTable;
-            table.SchemaName = SchemaName;
+            table.SequenceName = SequenceName;
             // Tag is copied by reference; the object it points to is shared between the original
             // and the clone.
             table.Tag = Tag;
