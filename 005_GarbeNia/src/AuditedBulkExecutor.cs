@@ -230,7 +230,7 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
                 }
 
                 // Output columns write database values back into context.Iterator, the source,
-                // at each column's SourceIndex.
+                // at each column's Accessor.
                 if (bulkOperation.Context.OutputMappings.Count > 0)
                 {
                     foreach (var column in bulkOperation.Context.OutputMappings)

@@ -269,7 +269,7 @@ internal class BulkOperationProcessor
             bulkOperation.AuditEntries.AddRange(bulkOperation.AuditBag.ToList());
         }
 
-        // OnExecuting is raised here after execution and just before OnCompleted, and both run
+        // BulkOperationExecuted is raised here after execution and just before OnCompleted, and both run
         // only when assigned.
         if (bulkOperation.BulkOperationExecuted != null)
             bulkOperation.BulkOperationExecuted(bulkOperation);
@@ -1237,7 +1237,7 @@ internal class BulkOperationProcessor
         {
             item.BulkOperation.ProviderOperationInstance.Dialect.BeforeInsert(item, command);
             item.BulkOperation.ProviderOperationInstance.Dialect.OnInsert(item, command);
-            // && binds tighter than ||, so output is requested when ReturnOutput is set or when
+            // && binds tighter than ||, so output is requested when UseAudit is set or when
             // output columns exist. The Delete test always holds in this branch.
             if (item.BulkOperation.UseAudit || item.BulkOperation.Context.OutputMappings.Count > 0 && item.BulkOperation.Action != BulkOperationActionType.Delete)
             {

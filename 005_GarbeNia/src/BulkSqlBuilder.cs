@@ -607,7 +607,7 @@ internal class BulkSqlBuilder
 			{
 				var column = columns[j];
 				// The parameter name is built as alias + row + "_" + column + suffix. Without
-				// UseGlobalParameterIndex the row number is relative to the batch, so row 12 of a
+				// CommandParameterAddRowIndex the row number is relative to the batch, so row 12 of a
 				// batch starting at 10 gives "@X2_3" for column 3. SetParameterValues must build
 				// exactly the same name to find this parameter again.
 				var commandParameterName = "@" + context.BulkOperation.CommandParameterPrefix + (!context.BulkOperation.CommandParameterAddRowIndex ? (index - context.RowCount).ToString() : index.ToString()) + "_" + j + context.BulkOperation.CommandParameterSuffix;
@@ -743,7 +743,7 @@ internal class BulkSqlBuilder
 					// A null property value is sent as DBNull.Value, because a parameter with a
 					// null Value is not treated as SQL NULL.
 					dbCommand.Parameters[commandParameterName].Value = propertyValue ?? DBNull.Value;
-					// Only columns that belong to DestinationTableKeys are written into the result
+					// Only columns that belong to PrimaryKeyMappings are written into the result
 					// row. Other columns are sent to the server but are not recorded here.
 					if (operation.Context.PrimaryKeyMappings.Contains(column))
 					{
@@ -790,7 +790,7 @@ internal class BulkSqlBuilder
 		var indexEnd = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.CommandParameterAddRowIndex ? context.RowCount.ToString() + "_" : "") + "IndexEnd" + context.BulkOperation.CommandParameterSuffix;
 
 		// The range 0 to int.MaxValue places no restriction on the index. The parameter names must
-		// match the ones created with the same UseGlobalParameterIndex rule.
+		// match the ones created with the same CommandParameterAddRowIndex rule.
 		dbCommand.Parameters[indexStart].Value = 0;
 		dbCommand.Parameters[indexEnd].Value = int.MaxValue;
 	}

@@ -123,7 +123,7 @@ internal class BulkSqlBuilder2
     public void PrepareDeleteCommand(BulkOperationContext i, DbCommand dbCommand)
     {
         // The statement template is built only once per instance and reused for every later batch.
-        // A change to UseOutput, the output columns or the table name after the first call has no
+        // A change to IsValidationRequired, the output columns or the table name after the first call has no
         // effect on this cache.
         if (string.IsNullOrEmpty(DeleteSqlCache))
         {
@@ -131,7 +131,7 @@ internal class BulkSqlBuilder2
             var output = operation.IsValidationRequired;
             var hasOutput = operation.Context.OutputMappings.Count > 0;
 
-            // With UseOutput the SELECT of the old values is placed before the DELETE, so it reads
+            // With IsValidationRequired the SELECT of the old values is placed before the DELETE, so it reads
             // the row while it still exists.
             var commandPattern = output ? DeleteOutputTemplate + DeleteTemplate : DeleteTemplate;
             commandPattern = commandPattern.Replace("@(Model.DestinationTableName)", i.BulkOperation.Context.DestinationTableName);
@@ -160,7 +160,7 @@ internal class BulkSqlBuilder2
                 var column = primaryKeys[j];
 
                 // Parameter names are "@pk_" + prefix + row token + "_" + key position + suffix.
-                // With UseSingleParameters off the row token is the row's position within the
+                // With CommandParameterAddRowIndex off the row token is the row's position within the
                 // batch, so the batch starting at row 40 names its third row's second key
                 // "@pk_2_1"; with it on the token is the absolute row number n, giving "@pk_42_1".
                 // The Assign methods rebuild the same name to find the parameter, so both sides
@@ -351,7 +351,7 @@ internal class BulkSqlBuilder2
             else
                 baseCommand = UpdateOnlyTemplate;
 
-            // UseOutput adds the pre-image SELECT ahead of the write. Any output afterwards reads
+            // IsValidationRequired adds the pre-image SELECT ahead of the write. Any output afterwards reads
             // rows by key join or, when the statement before changed a row, by the last inserted
             // ROWID.
             var commandPattern = output ? DeleteOutputTemplate + baseCommand + KeyInsertOutputTemplate : (hasOutput ? baseCommand + KeyInsertOutputTemplate : baseCommand);
@@ -482,7 +482,7 @@ internal class BulkSqlBuilder2
             var hasOutput = operation.Context.OutputMappings.Count > 0;
 
             // Update output uses the insert output template to read the new values after the
-            // UPDATE. With UseOutput, the delete output template comes first to capture the old
+            // UPDATE. With IsValidationRequired, the delete output template comes first to capture the old
             // values.
             var commandPattern = output ? DeleteOutputTemplate + UpdateTemplate + InsertOutputTemplate : (hasOutput ? UpdateTemplate + InsertOutputTemplate : UpdateTemplate);
             commandPattern = commandPattern.Replace("@(Model.DestinationTableName)", i.BulkOperation.Context.DestinationTableName);
@@ -596,7 +596,7 @@ internal class BulkSqlBuilder2
 
         for (int n = i.RowCount; n <= i.BatchOffset; n++)
         {
-            // ReadNextRow is called once per loop pass, so the reader must already sit just before
+            // MoveNext is called once per loop pass, so the reader must already sit just before
             // row RowCount and hold at least BatchOffset - RowCount + 1 rows. The Assign methods
             // must run after the matching Prepare method, because they look up parameters by name
             // and never create them.
@@ -671,7 +671,7 @@ internal class BulkSqlBuilder2
         var updates = GetUpdateColumns(i);
         var primaryKeys = operation.Context.PrimaryKeyMappings;
 
-        // CustomState is expected to hold the subset table whenever ColumnsSubset is non-empty.
+        // CustomState is expected to hold the subset table whenever SynchronizeDeleteKeySubsetMappings is non-empty.
         DataTable subsetTable = null;
         var hasSubset = i.BulkOperation.Context.SynchronizeDeleteKeySubsetMappings.Count > 0;
 

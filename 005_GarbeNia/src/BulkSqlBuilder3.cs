@@ -234,12 +234,12 @@ internal class BulkSqlBuilder3
     for (int i = 0; i < columns.Count; i++)
     {
       ColumnMapping2 column = columns[i];
-      // The parameter is chosen by the key column's position in ColumnsUpdate, not in the key
+      // The parameter is chosen by the key column's position in UpdateColumns, not in the key
       // list.
       int parameterIndex = bulk.Context.UpdateColumns.IndexOf(column);
       if (column.SourceName != "ZZZ_Index")
       {
-        // This name always uses row part "0_", whatever UseStagingNameInParameters is.
+        // This name always uses row part "0_", whatever CommandParameterAddRowIndex is.
         string parameterName = "@" + bulk.CommandParameterPrefix + "0_" + parameterIndex + bulk.CommandParameterSuffix;
         assignments.Add("DestinationTable." + column.DestinationName + " = " + parameterName);
       }
@@ -649,7 +649,7 @@ internal class BulkSqlBuilder3
       var columns = GetInsertColumns(bulk);
       for (int rowIndex = context.RowCount; rowIndex <= context.BatchOffset; rowIndex++)
       {
-        // Each row reads its values through BatchIterator. FillValues is called once per row,
+        // Each row reads its values through BatchIterator. MoveNext is called once per row,
         // before the row's columns are read by source ordinal.
         context.BatchIterator.MoveNext();
         for (int columnIndex = 0; columnIndex < columns.Count; columnIndex++)
@@ -750,8 +750,8 @@ internal class BulkSqlBuilder3
   public void SetIndexRangeParameters(BulkOperationContext context, DbCommand command)
   {
     BulkOperation bulk = context.BulkOperation;
-    // Both names follow the same pattern: the staging name, then the RowCount part when
-    // UseStagingNameInParameters is set, then the suffix.
+    // Both names follow the same pattern: CommandParameterPrefix, then the RowCount part when
+    // CommandParameterAddRowIndex is set, then the suffix.
     string startName = "@" + bulk.CommandParameterPrefix + (bulk.CommandParameterAddRowIndex ? context.RowCount.ToString() + "_" : "") + "IndexStart" + bulk.CommandParameterSuffix;
     string endName = "@" + bulk.CommandParameterPrefix + (bulk.CommandParameterAddRowIndex ? context.RowCount.ToString() + "_" : "") + "IndexEnd" + bulk.CommandParameterSuffix;
     // The range 0 to int.MaxValue covers every index.
@@ -840,8 +840,8 @@ internal class BulkSqlBuilder3
       {
         int rowIndex = context.RowCount;
         ColumnMapping2 column = keyColumns[i];
-        // Parameters were created in ColumnsUpdate order, so the key column's position in that
-        // list picks its parameter. A key that is not in ColumnsUpdate gives -1.
+        // Parameters were created in UpdateColumns order, so the key column's position in that
+        // list picks its parameter. A key that is not in UpdateColumns gives -1.
         int parameterIndex = bulk.Context.UpdateColumns.IndexOf(column);
         if (column.SourceName != "ZZZ_Index")
         {
@@ -918,7 +918,7 @@ internal class BulkSqlBuilder3
   private static List<ColumnMapping2> GetInsertColumns(BulkOperation bulk)
   {
     var columns = bulk.Context.InsertColumns;
-    // When InsertKeepIdentity is set, ColumnsAll is used so that identity values from the source
+    // When InsertKeepIdentity is set, StagingColumns is used so that identity values from the source
     // are inserted as well.
     if (bulk.InsertKeepIdentity)
     {
@@ -930,8 +930,8 @@ internal class BulkSqlBuilder3
   private static string GetParameterName(BulkOperationContext context, string prefix, int rowIndex, int columnIndex)
   {
     BulkOperation bulk = context.BulkOperation;
-    // Example: StagingTableName "ZZZ", RowCount 10, rowIndex 12, columnIndex 3 and an empty suffix
-    // give "@ZZZ2_3" by default, or "@ZZZ12_3" when UseStagingNameInParameters is set. The staging
+    // Example: CommandParameterPrefix "ZZZ", RowCount 10, rowIndex 12, columnIndex 3 and an empty suffix
+    // give "@ZZZ2_3" by default, or "@ZZZ12_3" when CommandParameterAddRowIndex is set. The staging
     // selects, the binders and the key and set builders must all name parameters through this
     // method so the names match.
     return prefix + bulk.CommandParameterPrefix + (bulk.CommandParameterAddRowIndex ? rowIndex.ToString() + "_" : (rowIndex - context.RowCount).ToString() + "_") + columnIndex + bulk.CommandParameterSuffix;

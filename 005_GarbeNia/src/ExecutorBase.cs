@@ -13,13 +13,13 @@ internal class ExecutorBase : BulkOperationProcessor
     public override void OnItemStarting(BulkOperationContext context)
     {
         BulkOperation bulkOperation = context.BulkOperation;
-        // DeleteKeySubsetColumns limits synchronize-delete to destination rows whose subset values
+        // SynchronizeDeleteKeySubsetMappings limits synchronize-delete to destination rows whose subset values
         // also occur in the source (see OnSynchronized).
         bool hasKeySubset = bulkOperation.Context.SynchronizeDeleteKeySubsetMappings.Count > 0;
 
         DataTable sourceKeys = new DataTable();
         // context.Result starts as an empty table of source keys with one column per primary key.
-        // It is read in OnSynchronized, so its columns must stay in PrimaryKeyColumns order to
+        // It is read in OnSynchronized, so its columns must stay in PrimaryKeyMappings order to
         // line up with the destination columns selected below.
         context.Result = sourceKeys;
 
@@ -325,7 +325,7 @@ internal class ExecutorBase : BulkOperationProcessor
                         te.Values.Add(new AuditEntryItem { ColumnName = column.DestinationName, NewValue = value });
                     }
 
-                    // The entry is always built, but it is stored only when CaptureAuditEntries is
+                    // The entry is always built, but it is stored only when UseAudit is
                     // set.
                     if (bulkOperation.UseAudit)
                     {

@@ -150,7 +150,7 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 
 			AuditEntry auditEntry = null;
 
-			// Counts are added for every row, even when CanAudit is false and the entry is not
+			// Counts are added for every row, even when UseAudit is false and the entry is not
 			// stored.
 			operation.AddRowsAffected(BulkOperation.OperationKind.Total, 1);
 

@@ -742,7 +742,7 @@ internal class OracleBulkCommandBuilder
     {
         if (column.Mapping != null && !string.IsNullOrEmpty(column.Mapping.FormulaUpdate))
         {
-            // The formula check uses FormulaUpdateValue, but the resolved text written into the
+            // The formula check uses FormulaUpdate, but the resolved text written into the
             // SQL is FormulaUpdateResolved.
             return column.DestinationEscapedName + " = " + column.Mapping.FormulaUpdateResolved;
         }

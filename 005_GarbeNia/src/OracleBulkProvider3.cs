@@ -428,8 +428,8 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
 
     /// <summary>
     /// Bulk-copies the rows into context.TableName (the staging table), not into the destination
-    /// table. A delete action copies only the DeleteColumns; every other action copies the
-    /// WriteColumns. This method always returns true.
+    /// table. A delete action copies only the DeleteKeyMappings; every other action copies the
+    /// StagingColumns. This method always returns true.
     /// </summary>
     public virtual bool ExecuteBulkDelete(BulkOperationContext context, DbConnection destinationConnection, DbTransaction transaction, int reEnterTimes = 0)
     {

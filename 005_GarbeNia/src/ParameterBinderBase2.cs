@@ -537,8 +537,8 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
         if (string.IsNullOrEmpty(CachedDeleteSql))
         {
             BulkOperation bulkOperation = context.BulkOperation;
-            // Delete has its own output-column test, HasDeleteOutput, while insert, merge and
-            // update check the number of OutputColumns.
+            // Delete has its own output-column test, HasOutputDeleted, while insert, merge and
+            // update check the number of OutputMappings.
             bool hasOutput = bulkOperation.IsValidationRequired || bulkOperation.Context.HasOutputDeleted;
 
             string sql = hasOutput ? UpdateSqlCustomCodeMergeWhenMatchedAndColumnOutput : UpdateSqlCustomCodeMergeWhenMatchedAndColumn;
@@ -1823,7 +1823,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
     {
         BulkOperation bulkOperation = context.BulkOperation;
         // By default parameter numbers restart at zero for each batch, so a prepared command can
-        // be reused. UseBatchIndexInParameterName keeps the absolute row index instead, for
+        // be reused. CommandParameterAddRowIndex keeps the absolute row index instead, for
         // example "@p" + "150_3" for row 150, column 3.
         string rowPart = bulkOperation.CommandParameterAddRowIndex ? rowIndex.ToString() + "_" : (rowIndex - context.RowCount).ToString() + "_";
 

@@ -526,7 +526,7 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
     public bool InsertIntoTemporaryTable(BulkOperationContext context, DbConnection dbConnection, DbTransaction transaction, int index = 0)
     {
         var bulkOperation = context.BulkOperation;
-        // Delete stages only key columns, and DeleteKeyColumns take priority when there are any.
+        // Delete stages only key columns, and DeleteKeyMappings take priority when there are any.
         // All other actions stage StagingColumns.
         var columns = bulkOperation.Action == BulkOperationActionType.Delete ? bulkOperation.Context.DeleteKeyMappings.Count > 0 ? bulkOperation.Context.DeleteKeyMappings : bulkOperation.Context.PrimaryKeyMappings : bulkOperation.Context.StagingColumns;
 

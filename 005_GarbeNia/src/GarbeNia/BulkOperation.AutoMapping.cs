@@ -303,7 +303,7 @@ namespace GarbeNia
 
                         if (AutoMapValueFactory != null)
                         {
-                            // Wraps the accessor so every read goes through ColumnValueConverter.
+                            // Wraps the accessor so every read goes through AutoMapValueFactory.
                             // The mapping is then treated as a computed value.
                             information.Accessor = new FuncValueAccessor(sourceColumn, AutoMapValueFactory, information.Accessor);
                             Context.ComputedValueMappings.Add(information);

@@ -627,15 +627,15 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Rebuilds Context.OutputMappings from scratch: every mapping that passes IsIncluded,
-        /// minus those matching a member of TargetLambda.
+        /// Rebuilds Context.OutputMappings from scratch: every identity or output mapping,
+        /// minus those matching a member of LambdaIgnoreColumnOutputExpression.
         /// </summary>
         private void RemoveIgnoredOutputColumns()
         {
             var members = MemberPathExtensions.ToMemberPaths(LambdaIgnoreColumnOutputExpression);
 
             // Clearing first makes repeated calls give the same result instead of piling up
-            // entries. For example, 5 included mappings with 2 matched by TargetLambda leave 3.
+            // entries. For example, 5 included mappings with 2 matched by LambdaIgnoreColumnOutputExpression leave 3.
             Context.OutputMappings.Clear();
             Context.OutputMappings.AddRange(Context.Mappings.Where(x => x.IsIdentity || x.Direction == ColumnMappingDirectionType.Output || x.Direction == ColumnMappingDirectionType.InputOutput || x.Direction == ColumnMappingDirectionType.FormulaOutput));
 

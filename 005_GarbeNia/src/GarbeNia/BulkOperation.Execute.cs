@@ -297,7 +297,7 @@ namespace GarbeNia
 
                 this.ValidatePrimaryKeys();
                 // When the bulk update cannot proceed the method returns here, so the batch
-                // settings, the OnPreparing, OnExecuting and OnCompleted events and the audit
+                // settings, the BulkOperationExecuting, BulkOperationExecuted and OnCompleted events and the audit
                 // collection are all skipped.
                 if (!this.CanBulkUpdate())
                 {

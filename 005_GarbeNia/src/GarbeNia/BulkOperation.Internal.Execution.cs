@@ -154,7 +154,7 @@ namespace GarbeNia
 
         /// <summary>
         /// A unique index qualifies only if every mapped destination column is one of its columns.
-        /// When several indexes qualify, the last one in DestinationTable.UniqueIndexes wins,
+        /// When several indexes qualify, the last one in Context.Table.Indexes wins,
         /// because the loop keeps overwriting UniqueIndex.
         /// </summary>
         private void SetUniqueIndex()
