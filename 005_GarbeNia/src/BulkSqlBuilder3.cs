@@ -961,7 +961,7 @@ internal class BulkSqlBuilder3
   private static string BuildSetAssignment(ColumnMapping2 column)
   {
     // UpdateIfNotNull keeps the current value when the staging value is NULL. It comes before
-    // UpdateFormula, so that formula is ignored for this formula type.
+    // Mapping.FormulaUpdate, so that formula is ignored for this formula type.
     if (column.Mapping != null && column.Mapping.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
     {
       return "DestinationTable." + column.DestinationName + " = IFNULL(StagingTable." + column.StagingName + ", DestinationTable." + column.DestinationName + ")";

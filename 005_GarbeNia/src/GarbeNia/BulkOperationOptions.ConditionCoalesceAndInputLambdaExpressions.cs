@@ -400,7 +400,7 @@ namespace GarbeNia
                 // Assigning the typed expression to the LambdaExpression field is an implicit
                 // upcast, which keeps the cast in the getter valid.
                 ColumnInputLambda = value;
-                // The operation's property here is LambdaColumnInputExpression, which differs in
+                // The operation's property here is LambdaInputExpression, which differs in
                 // name from this options property.
                 Action<BulkOperation> changes = (bulkOperation) => { bulkOperation.LambdaInputExpression = value; };
                 ActionCallbacks.Add(changes);
@@ -420,7 +420,7 @@ namespace GarbeNia
             set {
                 // Values set through this property always fit the cast in the getter.
                 ColumnInputOutputLambda = value;
-                // The operation's property here is LambdaColumnInputOutputExpression.
+                // The operation's property here is LambdaInputOutputExpression.
                 Action<BulkOperation> changes =
                     (bulkOperation) => { bulkOperation.LambdaInputOutputExpression = value; };
                 ActionCallbacks.Add(changes);
