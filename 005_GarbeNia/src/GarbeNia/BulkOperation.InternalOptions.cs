@@ -75,7 +75,7 @@ namespace GarbeNia
 
         internal bool SkipInsertFlag;
 
-        internal bool BulkUpdateFlag;
+        internal bool AutoMapOutputIdentityFlag;
 
         internal System.Text.StringBuilder CopyTableNameBuilder;
 

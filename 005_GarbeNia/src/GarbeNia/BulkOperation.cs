@@ -635,8 +635,8 @@ namespace GarbeNia
 
         public bool AutoMapOutputIdentity
         {
-            get { return InternalOptions.BulkUpdateFlag; }
-            set { InternalOptions.BulkUpdateFlag = value; }
+            get { return InternalOptions.AutoMapOutputIdentityFlag; }
+            set { InternalOptions.AutoMapOutputIdentityFlag = value; }
         }
 
         internal LambdaExpression LambdaAutoMapKeyExpression;

@@ -370,15 +370,15 @@ namespace GarbeNia
         /// <value>true if output identity, false if not.</value>
         public bool AutoMapOutputIdentity
         {
-            // The value lives in InternalOptions.BulkUpdateFlag, so InternalOptions must be
+            // The value lives in InternalOptions.AutoMapOutputIdentityFlag, so InternalOptions must be
             // non-null before this property is read or written.
-            get { return InternalOptions.BulkUpdateFlag; }
+            get { return InternalOptions.AutoMapOutputIdentityFlag; }
             set
             {
                 // The flag is stored on InternalOptions, so replacing that object through the
                 // InternalOptions setter discards this value. The callback already queued still
                 // carries it.
-                InternalOptions.BulkUpdateFlag = value;
+                InternalOptions.AutoMapOutputIdentityFlag = value;
                 ActionCallbacks.Add(operation => operation.AutoMapOutputIdentity = value);
             }
         }
