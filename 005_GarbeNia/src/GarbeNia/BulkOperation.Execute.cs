@@ -670,8 +670,8 @@ namespace GarbeNia
         /// </summary>
         private void ConvertToMemorySource()
         {
-            bool ild = false;
-            System.Exception dof = null;
+            bool converted = false;
+            System.Exception conversionError = null;
             try
             {
                 // DataRow sequences are checked first, so they are not treated as plain object
@@ -692,18 +692,18 @@ namespace GarbeNia
                     }
                 }
 
-                ild = true;
+                converted = true;
             }
             catch (System.Exception _Exception)
             {
-                dof = _Exception;
+                conversionError = _Exception;
             }
 
             // Any failure, including the unsupported type case, is rethrown wrapped with the
             // original as the inner exception.
-            if (!ild)
+            if (!converted)
             {
-                throw new System.Exception("An error occured while converting the IEnumerable DataSource to a List. Enumerable are not supported yet unless it can be converted to a list. See the inner exception for details.", dof);
+                throw new System.Exception("An error occured while converting the IEnumerable DataSource to a List. Enumerable are not supported yet unless it can be converted to a list. See the inner exception for details.", conversionError);
             }
         }
 
@@ -713,15 +713,15 @@ namespace GarbeNia
         /// </summary>
         private void ConvertReaderToMemorySource()
         {
-            bool ild = false;
-            System.Exception dof = null;
+            bool converted = false;
+            System.Exception conversionError = null;
             try
             {
                 if (this.Source is System.Data.IDataReader)
                 {
-                    System.Data.DataTable fbi = new DataTable();
-                    fbi.Load((System.Data.IDataReader)this.Source);
-                    this.Context.Iterator = new DataTableCursor(fbi);
+                    System.Data.DataTable dataTable = new DataTable();
+                    dataTable.Load((System.Data.IDataReader)this.Source);
+                    this.Context.Iterator = new DataTableCursor(dataTable);
                 }
                 else
                 {
@@ -745,18 +745,18 @@ namespace GarbeNia
                     }
                 }
 
-                ild = true;
+                converted = true;
             }
             catch (System.Exception _Exception)
             {
-                dof = _Exception;
+                conversionError = _Exception;
             }
 
-            if (!ild)
+            if (!converted)
             {
                 // This message says a memory source is required for parallel operation or a
                 // limited temporary table size.
-                throw new System.Exception("An error occured while converting the DataSource to a Memory DataSource. A Memory DataSource is required when using parallel operation or limiting the temporary table size. See the inner exception for details.", dof);
+                throw new System.Exception("An error occured while converting the DataSource to a Memory DataSource. A Memory DataSource is required when using parallel operation or limiting the temporary table size. See the inner exception for details.", conversionError);
             }
         }
 
