@@ -284,14 +284,14 @@ namespace GarbeNia
             {
                 if (!this.HasOutputColumns())
                 {
-                    bool fiu;
+                    bool columnsMatched;
                     if (!this.MatchPrimaryKeys())
                     {
-                        fiu = this.MarkMatchedColumns();
+                        columnsMatched = this.MarkMatchedColumns();
                     }
                     else
                     {
-                        fiu = true;
+                        columnsMatched = true;
                     }
                 }
 
@@ -347,8 +347,8 @@ namespace GarbeNia
                 this.BulkOperationExecuting(this);
             }
 
-            System.Collections.Generic.List<BulkOperationContext> fcz = this.ProviderOperationInstance.GetSubsetItems();
-            this.ProviderOperationInstance.SetSubsetItems(fcz);
+            System.Collections.Generic.List<BulkOperationContext> batchContexts = this.ProviderOperationInstance.GetSubsetItems();
+            this.ProviderOperationInstance.SetSubsetItems(batchContexts);
             // Audit entries are replaced unless appending is requested and a list already exists,
             // so a null list is created even in append mode.
             if (this.UseAudit)
@@ -639,19 +639,19 @@ namespace GarbeNia
 
         private bool IsEnumerableDataSource()
         {
-            int fco;
+            int streaming;
             if (!this.Context.Iterator.IsStreaming)
             {
-                fco = 0;
+                streaming = 0;
             }
             else
             {
-                fco = 1;
+                streaming = 1;
             }
 
             // This is true only for a source that is not already an in-memory list and is an
             // IEnumerable of object.
-            return fco == 1 && this.Source is IEnumerable<object>;
+            return streaming == 1 && this.Source is IEnumerable<object>;
         }
 
         private bool IsInMemoryList()
