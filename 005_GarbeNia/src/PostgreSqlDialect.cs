@@ -150,7 +150,7 @@ internal class PostgreSqlDialect : SubsetBulkOperation {
             return null;
         }
 
-        Dictionary<string, Table> dicc = new Dictionary<string, Table>(); 
+        Dictionary<string, Table> tablesByName = new Dictionary<string, Table>(); 
 
         using (DefaultConnectionInitializer wrappedConnection = new DefaultConnectionInitializer(Operation)) {
             List<Table> its = LoadTableSchemas(wrappedConnection, tableNames);
@@ -165,11 +165,11 @@ internal class PostgreSqlDialect : SubsetBulkOperation {
                 throw new Exception($"Oops! The following table has not been found {string.Join(", ", missingTables.Select(a => "'" + a + "'"))}. Ensure the table name have the right case sensitive and plural/singular.");
             }
             // ToDictionary throws if two requested names resolve to the same Name.
-            dicc = its.ToDictionary(j => j.Name);
+            tablesByName = its.ToDictionary(j => j.Name);
         }
         
         Table presult;
-        foreach (KeyValuePair<string, Table> keyValuePair in dicc) {
+        foreach (KeyValuePair<string, Table> keyValuePair in tablesByName) {
             presult = keyValuePair.Value;
 
             if (presult.Name == "\"TableWithIdentityPK_DestinationInsensitiveMany\"") {
@@ -200,7 +200,7 @@ internal class PostgreSqlDialect : SubsetBulkOperation {
 
         // Only the first table is returned; the other tables are just cached. Dictionary
         // enumeration order is not guaranteed to match the request order.
-        return dicc.First().Value;
+        return tablesByName.First().Value;
     }
 
     internal List<Table> LoadTableSchemas(DefaultConnectionInitializer connection, params string[] tableNames) {

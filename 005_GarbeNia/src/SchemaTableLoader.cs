@@ -31,16 +31,16 @@ internal class SchemaTableLoader : PostgreSqlDialect
         // Table.
         if (tableNames.Length == 0) return null;
 
-        var lnama = new Dictionary<string, Table>();
+        var tablesByName = new Dictionary<string, Table>();
         using (var information = new DefaultConnectionInitializer(Operation))
         {
             var tableList = LoadTables(information, tableNames);
             // ToDictionary throws when two requested names normalise to the same value, because a
             // duplicate name would produce a duplicate key.
-            lnama = tableList.ToDictionary(r => r.Name);
+            tablesByName = tableList.ToDictionary(r => r.Name);
         }
 
-        foreach (var table in lnama)
+        foreach (var table in tablesByName)
         {
             var dt = table;
 
@@ -72,7 +72,7 @@ internal class SchemaTableLoader : PostgreSqlDialect
 
         // Dictionary enumeration order is not guaranteed, so "first" here means the first entry
         // the dictionary yields, which is usually the first table requested.
-        return lnama.First().Value;
+        return tablesByName.First().Value;
     }
 
     /// <summary>
