@@ -313,23 +313,23 @@ internal class ExecutorBase : BulkOperationProcessor
 
                 if (dr != null)
                 {
-                    AuditEntry te = new AuditEntry();
-                    te.TableName = bulkOperation.Context.DestinationTableName;
-                    te.Date = DateTime.Now;
-                    te.Action = AuditActionType.Insert;
-                    te.Values = new List<AuditEntryItem>();
+                    AuditEntry auditEntry = new AuditEntry();
+                    auditEntry.TableName = bulkOperation.Context.DestinationTableName;
+                    auditEntry.Date = DateTime.Now;
+                    auditEntry.Action = AuditActionType.Insert;
+                    auditEntry.Values = new List<AuditEntryItem>();
 
                     foreach (ColumnMapping2 column in bulkOperation.Context.AuditColumns)
                     {
                         object value = dr[column.DestinationName + "_zzzinserted"];
-                        te.Values.Add(new AuditEntryItem { ColumnName = column.DestinationName, NewValue = value });
+                        auditEntry.Values.Add(new AuditEntryItem { ColumnName = column.DestinationName, NewValue = value });
                     }
 
                     // The entry is always built, but it is stored only when UseAudit is
                     // set.
                     if (bulkOperation.UseAudit)
                     {
-                        bulkOperation.AuditBag.Add(te);
+                        bulkOperation.AuditBag.Add(auditEntry);
                     }
                 }
             }
@@ -350,23 +350,23 @@ internal class ExecutorBase : BulkOperationProcessor
 
                 if (drOld != null && drNew != null)
                 {
-                    AuditEntry te = new AuditEntry();
-                    te.TableName = bulkOperation.Context.DestinationTableName;
-                    te.Date = DateTime.Now;
-                    te.Action = AuditActionType.Update;
-                    te.Values = new List<AuditEntryItem>();
+                    AuditEntry auditEntry = new AuditEntry();
+                    auditEntry.TableName = bulkOperation.Context.DestinationTableName;
+                    auditEntry.Date = DateTime.Now;
+                    auditEntry.Action = AuditActionType.Update;
+                    auditEntry.Values = new List<AuditEntryItem>();
 
                     foreach (ColumnMapping2 column in bulkOperation.Context.AuditColumns)
                     {
                         object oldValue = drOld[column.DestinationName + "_zzzdeleted"];
                         object newValue = drNew[column.DestinationName + "_zzzinserted"];
 
-                        te.Values.Add(new AuditEntryItem { ColumnName = column.DestinationName, OldValue = oldValue, NewValue = newValue });
+                        auditEntry.Values.Add(new AuditEntryItem { ColumnName = column.DestinationName, OldValue = oldValue, NewValue = newValue });
                     }
 
                     if (bulkOperation.UseAudit)
                     {
-                        bulkOperation.AuditBag.Add(te);
+                        bulkOperation.AuditBag.Add(auditEntry);
                     }
                 }
             }
@@ -407,11 +407,11 @@ internal class ExecutorBase : BulkOperationProcessor
                         bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Inserted, 1);
                     }
 
-                    AuditEntry te = new AuditEntry();
-                    te.TableName = bulkOperation.Context.DestinationTableName;
-                    te.Date = DateTime.Now;
-                    te.Action = action;
-                    te.Values = new List<AuditEntryItem>();
+                    AuditEntry auditEntry = new AuditEntry();
+                    auditEntry.TableName = bulkOperation.Context.DestinationTableName;
+                    auditEntry.Date = DateTime.Now;
+                    auditEntry.Action = action;
+                    auditEntry.Values = new List<AuditEntryItem>();
 
                     if (action == AuditActionType.Insert)
                     {
@@ -419,7 +419,7 @@ internal class ExecutorBase : BulkOperationProcessor
                         {
                             object insertedValue = drNew[column.DestinationName + "_zzzinserted"];
 
-                            te.Values.Add(new AuditEntryItem { ColumnName = column.DestinationName, NewValue = insertedValue });
+                            auditEntry.Values.Add(new AuditEntryItem { ColumnName = column.DestinationName, NewValue = insertedValue });
                         }
                     }
                     else
@@ -429,13 +429,13 @@ internal class ExecutorBase : BulkOperationProcessor
                             object deletedValue = drOld[column.DestinationName + "_zzzdeleted"];
                             object insertedValue = drNew[column.DestinationName + "_zzzinserted"];
 
-                            te.Values.Add(new AuditEntryItem { ColumnName = column.DestinationName, OldValue = deletedValue, NewValue = insertedValue });
+                            auditEntry.Values.Add(new AuditEntryItem { ColumnName = column.DestinationName, OldValue = deletedValue, NewValue = insertedValue });
                         }
                     }
 
                     if (bulkOperation.UseAudit)
                     {
-                        bulkOperation.AuditBag.Add(te);
+                        bulkOperation.AuditBag.Add(auditEntry);
                     }
                 }
             }
@@ -454,22 +454,22 @@ internal class ExecutorBase : BulkOperationProcessor
 
                 if (dr != null)
                 {
-                    AuditEntry te = new AuditEntry();
-                    te.TableName = bulkOperation.Context.DestinationTableName;
-                    te.Date = DateTime.Now;
-                    te.Action = AuditActionType.Delete;
-                    te.Values = new List<AuditEntryItem>();
+                    AuditEntry auditEntry = new AuditEntry();
+                    auditEntry.TableName = bulkOperation.Context.DestinationTableName;
+                    auditEntry.Date = DateTime.Now;
+                    auditEntry.Action = AuditActionType.Delete;
+                    auditEntry.Values = new List<AuditEntryItem>();
 
                     foreach (ColumnMapping2 column in bulkOperation.Context.AuditColumns)
                     {
                         object deletedValue = dr[column.DestinationName + "_zzzdeleted"];
 
-                        te.Values.Add(new AuditEntryItem { ColumnName = column.DestinationName, OldValue = deletedValue });
+                        auditEntry.Values.Add(new AuditEntryItem { ColumnName = column.DestinationName, OldValue = deletedValue });
                     }
 
                     if (bulkOperation.UseAudit)
                     {
-                        bulkOperation.AuditBag.Add(te);
+                        bulkOperation.AuditBag.Add(auditEntry);
                     }
                 }
             }
