@@ -47,8 +47,7 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
                     Values = new List<AuditEntryItem>()
                 };
 
-                // Insert entries cover only InsertAuditColumns, while update and delete entries
-                // cover AllColumns.
+                // Insert entries, like update and delete entries, cover AuditColumns.
                 foreach (var column in bulkOperation.Context.AuditColumns)
                 {
                     var newValue = row[column.DestinationName + "_zzzinserted"];
@@ -316,7 +315,7 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
 
                     if (bulkOperation.IsValidationRequired)
                     {
-                        // The update entry's Values were added in AllColumns order, so index j
+                        // The update entry's Values were added in AuditColumns order, so index j
                         // pairs each new value with the old value captured before Update.
                         for (int j = 0; j < bulkOperation.Context.AuditColumns.Count; j++)
                         {

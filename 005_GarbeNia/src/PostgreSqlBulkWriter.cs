@@ -176,7 +176,7 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
                         Action = AuditActionType.Insert,
                         Values = new List<AuditEntryItem>()
                     };
-                    // Inserts use AuditInsertColumns, while updates and deletes use AuditColumns.
+                    // Inserts, like updates and deletes, use AuditColumns.
                     foreach (var column in bulkOperation.Context.AuditColumns)
                     {
                         var val = dataRow[column.DestinationName + "_zzzinserted"];
