@@ -479,7 +479,7 @@ end;
         int maxParameterCount = 2090;
         int columnCount = Operation.Action == BulkOperationActionType.Delete ? Operation.Context.PrimaryKeyMappings.Count : Operation.Context.StagingColumns.Count;
         int batchSize = maxParameterCount / columnCount;
-        // Math.Min only lowers MinRecordCount and never raises a smaller value the caller set. A
+        // Math.Min only lowers TemporaryTableMinRecord and never raises a smaller value the caller set. A
         // columnCount of zero would throw DivideByZeroException on the line above.
         Operation.TemporaryTableMinRecord = Math.Min(Operation.TemporaryTableMinRecord, batchSize);
     }

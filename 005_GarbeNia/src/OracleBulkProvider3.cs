@@ -484,8 +484,8 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
     }
 
     /// <summary>
-    /// The staging rows are kept before the audit and identity steps run, so KeepStagingTable sees
-    /// the output table no matter which of those steps apply.
+    /// With HasConcurrencyColumn the staging rows are kept before the audit and identity steps run,
+    /// so they hold the output table no matter which of those steps apply.
     /// </summary>
     public override void AfterDeleteData(BulkOperationContext context, DataTable table)
     {

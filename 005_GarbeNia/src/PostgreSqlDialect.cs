@@ -911,7 +911,7 @@ WHERE {1} TABLE_NAME = '{0}'
         // counts only primary key columns, because only those are bound. If the count is zero, the
         // division throws DivideByZeroException.
         int maxBatchSize = maxPostgresSqlParam / totalCol;
-        // This only lowers MinRecordCount, never raises it. A configured value smaller than the
+        // This only lowers TemporaryTableMinRecord, never raises it. A configured value smaller than the
         // computed cap is kept.
         Operation.TemporaryTableMinRecord = Math.Min(Operation.TemporaryTableMinRecord, maxBatchSize);
     }
