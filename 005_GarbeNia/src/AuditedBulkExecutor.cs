@@ -17,7 +17,7 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
     }
 
     /// <summary>
-    /// Blocks the calling thread for BatchDelayValue milliseconds between batches; a value of zero
+    /// Blocks the calling thread for BatchDelayInterval milliseconds between batches; a value of zero
     /// returns at once.
     /// </summary>
     public void WaitBetweenBatches(BulkOperationContext context, BulkOperation bulkOperation)
@@ -47,8 +47,7 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
                     Values = new List<AuditEntryItem>()
                 };
 
-                // Insert entries cover only InsertAuditColumns, while update and delete entries
-                // cover AllColumns.
+                // Insert entries, like update and delete entries, cover AuditColumns.
                 foreach (var column in bulkOperation.Context.AuditColumns)
                 {
                     var newValue = row[column.DestinationName + "_zzzinserted"];
@@ -112,7 +111,7 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
         {
             cmd.CommandText = context.BulkOperation.Context.DestinationTableName;
             cmd.CommandType = CommandType.TableDirect;
-            DbCommandUnwrapper.SetIndexName(cmd, context.BulkOperation.Context.UniqueIndex.SchemaName);
+            DbCommandUnwrapper.SetIndexName(cmd, context.BulkOperation.Context.UniqueIndex.IndexName);
         }
 
         var bulkOperation = context.BulkOperation;
@@ -230,7 +229,7 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
                 }
 
                 // Output columns write database values back into context.Iterator, the source,
-                // at each column's SourceIndex.
+                // at each column's Accessor.
                 if (bulkOperation.Context.OutputMappings.Count > 0)
                 {
                     foreach (var column in bulkOperation.Context.OutputMappings)
@@ -255,7 +254,7 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
         {
             cmd.CommandText = context.BulkOperation.Context.DestinationTableName;
             cmd.CommandType = CommandType.TableDirect;
-            DbCommandUnwrapper.SetIndexName(cmd, context.BulkOperation.Context.UniqueIndex.SchemaName);
+            DbCommandUnwrapper.SetIndexName(cmd, context.BulkOperation.Context.UniqueIndex.IndexName);
         }
 
         var bulkOperation = context.BulkOperation;
@@ -316,7 +315,7 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
 
                     if (bulkOperation.IsValidationRequired)
                     {
-                        // The update entry's Values were added in AllColumns order, so index j
+                        // The update entry's Values were added in AuditColumns order, so index j
                         // pairs each new value with the old value captured before Update.
                         for (int j = 0; j < bulkOperation.Context.AuditColumns.Count; j++)
                         {
@@ -402,7 +401,7 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
         {
             cmd.CommandText = context.BulkOperation.Context.DestinationTableName;
             cmd.CommandType = CommandType.TableDirect;
-            DbCommandUnwrapper.SetIndexName(cmd, context.BulkOperation.Context.UniqueIndex.SchemaName);
+            DbCommandUnwrapper.SetIndexName(cmd, context.BulkOperation.Context.UniqueIndex.IndexName);
         }
 
         var bulkOperation = context.BulkOperation;
@@ -495,7 +494,7 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
     /// </summary>
     protected internal SchemaFilter FindPrimaryKeyIndex(BulkOperationContext context)
     {
-        foreach (var index in context.BulkOperation.Context.Table.ForeignKeys)
+        foreach (var index in context.BulkOperation.Context.Table.Indexes)
         {
             bool containsAll = true;
 

@@ -137,12 +137,12 @@ internal class BulkOperationProcessor
         var countLimit = items[0].BulkOperation.CombineMaxCommand;
         var rowLimit = items[0].BulkOperation.Context.BatchSize;
 
-        // A command joins a group only while the group stays under BatchCommandLimit commands and
-        // its total row count after the addition is still at most MaxRowsPerBatch.
+        // A command joins a group only while the group stays under countLimit commands and
+        // its total row count after the addition is still at most rowLimit.
         Func<List<BatchCommand>, BatchCommand, bool> canFitInBatch = (group, next) =>
             next != null && group.Count < countLimit && group.Sum(x => x.Item3) + next.Item3 <= rowLimit;
 
-        // A command whose row count already reaches MaxRowsPerBatch cannot share a group, so each
+        // A command whose row count already reaches rowLimit cannot share a group, so each
         // one runs alone in its own command set.
         foreach (var command in commands.Where(x => x.Item3 >= rowLimit))
             ExecuteBatchItem(connection, transaction, items[0], command);
@@ -269,7 +269,7 @@ internal class BulkOperationProcessor
             bulkOperation.AuditEntries.AddRange(bulkOperation.AuditBag.ToList());
         }
 
-        // OnExecuting is raised here after execution and just before OnCompleted, and both run
+        // BulkOperationExecuted is raised here after execution and just before OnCompleted, and both run
         // only when assigned.
         if (bulkOperation.BulkOperationExecuted != null)
             bulkOperation.BulkOperationExecuted(bulkOperation);
@@ -1237,7 +1237,7 @@ internal class BulkOperationProcessor
         {
             item.BulkOperation.ProviderOperationInstance.Dialect.BeforeInsert(item, command);
             item.BulkOperation.ProviderOperationInstance.Dialect.OnInsert(item, command);
-            // && binds tighter than ||, so output is requested when ReturnOutput is set or when
+            // && binds tighter than ||, so output is requested when UseAudit is set or when
             // output columns exist. The Delete test always holds in this branch.
             if (item.BulkOperation.UseAudit || item.BulkOperation.Context.OutputMappings.Count > 0 && item.BulkOperation.Action != BulkOperationActionType.Delete)
             {

@@ -427,11 +427,11 @@ where o.object_name = '{0}'
 order by decode(o.owner, SYS_CONTEXT('USERENV', 'CURRENT_SCHEMA'), 0, 1)
 ", rawIdentityName.Replace("'", "''"), informationSchema.Last().IdentityColumn.Name.Replace("'", "''"));
                     // The query opens the quote before object_name and does not close it, so the
-                    // closing quote is appended here. The sequence name is stored in SchemaName.
-                    // If no row matches, ExecuteScalar returns null and SchemaName is left unset.
+                    // closing quote is appended here. The sequence name is stored in SequenceName.
+                    // If no row matches, ExecuteScalar returns null and SequenceName is left unset.
                     var sequenceName = cmd.ExecuteScalar();
                     if (sequenceName != null && sequenceName != DBNull.Value)
-                        informationSchema.Last().SchemaName = sequenceName + "\"";
+                        informationSchema.Last().SequenceName = sequenceName + "\"";
                     cmd.Parameters.Clear();
                 }
 
@@ -479,7 +479,7 @@ end;
         int maxParameterCount = 2090;
         int columnCount = Operation.Action == BulkOperationActionType.Delete ? Operation.Context.PrimaryKeyMappings.Count : Operation.Context.StagingColumns.Count;
         int batchSize = maxParameterCount / columnCount;
-        // Math.Min only lowers MinRecordCount and never raises a smaller value the caller set. A
+        // Math.Min only lowers TemporaryTableMinRecord and never raises a smaller value the caller set. A
         // columnCount of zero would throw DivideByZeroException on the line above.
         Operation.TemporaryTableMinRecord = Math.Min(Operation.TemporaryTableMinRecord, batchSize);
     }

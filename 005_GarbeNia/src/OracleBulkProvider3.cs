@@ -151,7 +151,7 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
     }
 
     /// <summary>
-    /// Sleeps the calling thread for BatchDelayValue between query batches. OnDeleteFromQuery calls
+    /// Sleeps the calling thread for BatchDelayInterval between query batches. OnDeleteFromQuery calls
     /// it only when the value is above zero.
     /// </summary>
     public void ApplyDelay(BulkOperationContext context, BulkOperation bulkOperation)
@@ -428,8 +428,8 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
 
     /// <summary>
     /// Bulk-copies the rows into context.TableName (the staging table), not into the destination
-    /// table. A delete action copies only the DeleteColumns; every other action copies the
-    /// WriteColumns. This method always returns true.
+    /// table. A delete action copies only the DeleteKeyMappings; every other action copies the
+    /// StagingColumns. This method always returns true.
     /// </summary>
     public virtual bool ExecuteBulkDelete(BulkOperationContext context, DbConnection destinationConnection, DbTransaction transaction, int reEnterTimes = 0)
     {
@@ -484,8 +484,8 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
     }
 
     /// <summary>
-    /// The staging rows are kept before the audit and identity steps run, so KeepStagingTable sees
-    /// the output table no matter which of those steps apply.
+    /// With HasConcurrencyColumn the staging rows are kept before the audit and identity steps run,
+    /// so they hold the output table no matter which of those steps apply.
     /// </summary>
     public override void AfterDeleteData(BulkOperationContext context, DataTable table)
     {
@@ -575,7 +575,7 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
 
             while (hasDeletedRows)
             {
-                // There is no delay before the first batch. Later batches wait BatchDelayValue
+                // There is no delay before the first batch. Later batches wait BatchDelayInterval
                 // milliseconds when it is positive.
                 if (!isFirstBatch && context.BulkOperation.BatchDelayInterval > 0)
                 {
@@ -649,7 +649,7 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
     {
         bool requiresOutput = context.BulkOperation.UseAudit || context.BulkOperation.Context.OutputMappings.Count > 0;
 
-        if (!string.IsNullOrEmpty(context.BulkOperation.Context.Table.SchemaName) && requiresOutput)
+        if (!string.IsNullOrEmpty(context.BulkOperation.Context.Table.SequenceName) && requiresOutput)
         {
             if (!context.BulkOperation.UseOracleGlobalSequenceIndexTable)
             {
@@ -728,7 +728,7 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
     {
         bool requiresOutput = context.BulkOperation.UseAudit || context.BulkOperation.Context.OutputMappings.Count > 0;
 
-        if (!string.IsNullOrEmpty(context.BulkOperation.Context.Table.SchemaName) && requiresOutput)
+        if (!string.IsNullOrEmpty(context.BulkOperation.Context.Table.SequenceName) && requiresOutput)
         {
             if (!context.BulkOperation.UseOracleGlobalSequenceIndexTable)
             {

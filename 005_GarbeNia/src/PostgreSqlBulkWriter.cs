@@ -136,7 +136,7 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
     }
 
     /// <summary>
-    /// delayResult is always false here, so the thread always sleeps for BatchDelayValue.
+    /// delayResult is always false here, so the thread always sleeps for BatchDelayInterval.
     /// </summary>
     public void SleepForDelay(BulkOperationContext context, BulkOperation bulkOperation)
     {
@@ -176,7 +176,7 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
                         Action = AuditActionType.Insert,
                         Values = new List<AuditEntryItem>()
                     };
-                    // Inserts use AuditInsertColumns, while updates and deletes use AuditColumns.
+                    // Inserts, like updates and deletes, use AuditColumns.
                     foreach (var column in bulkOperation.Context.AuditColumns)
                     {
                         var val = dataRow[column.DestinationName + "_zzzinserted"];
@@ -526,7 +526,7 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
     public bool InsertIntoTemporaryTable(BulkOperationContext context, DbConnection dbConnection, DbTransaction transaction, int index = 0)
     {
         var bulkOperation = context.BulkOperation;
-        // Delete stages only key columns, and DeleteKeyColumns take priority when there are any.
+        // Delete stages only key columns, and DeleteKeyMappings take priority when there are any.
         // All other actions stage StagingColumns.
         var columns = bulkOperation.Action == BulkOperationActionType.Delete ? bulkOperation.Context.DeleteKeyMappings.Count > 0 ? bulkOperation.Context.DeleteKeyMappings : bulkOperation.Context.PrimaryKeyMappings : bulkOperation.Context.StagingColumns;
 
@@ -1046,7 +1046,7 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
 
     public override void OnItemStarting(BulkOperationContext context)
     {
-        // This command runs under ExternalTransaction and not ActiveTransaction. The finally block
+        // This command runs under BulkOperation.Transaction and not ActiveTransaction. The finally block
         // disposes it even when execution or audit throws.
         DbCommand cmd = context.ConnectionScope.Connection.CreateCommand();
         try

@@ -284,20 +284,20 @@ namespace GarbeNia
             {
                 if (!this.HasOutputColumns())
                 {
-                    bool fiu;
+                    bool columnsMatched;
                     if (!this.MatchPrimaryKeys())
                     {
-                        fiu = this.MarkMatchedColumns();
+                        columnsMatched = this.MarkMatchedColumns();
                     }
                     else
                     {
-                        fiu = true;
+                        columnsMatched = true;
                     }
                 }
 
                 this.ValidatePrimaryKeys();
                 // When the bulk update cannot proceed the method returns here, so the batch
-                // settings, the OnPreparing, OnExecuting and OnCompleted events and the audit
+                // settings, the BulkOperationExecuting, BulkOperationExecuted and OnCompleted events and the audit
                 // collection are all skipped.
                 if (!this.CanBulkUpdate())
                 {
@@ -322,7 +322,7 @@ namespace GarbeNia
             // rows per batch; any other value is used as given.
             this.Context.BatchSize = this.BatchSize == 0 ? 10000 : this.BatchSize;
             // A zero timeout falls back to the connection's own timeout, or 15 seconds when no
-            // connection is set; for example, BatchTimeoutValue 0 with ConnectionTimeout 30 gives
+            // connection is set; for example, BatchTimeout 0 with ConnectionTimeout 30 gives
             // 30.
             this.Context.BatchTimeout = this.BatchTimeout == 0 ? this.Connection2 != null ? this.Connection2.ConnectionTimeout : 15 : this.BatchTimeout;
             // NoTimeout overrides any computed timeout, since zero is passed on as the batch
@@ -347,8 +347,8 @@ namespace GarbeNia
                 this.BulkOperationExecuting(this);
             }
 
-            System.Collections.Generic.List<BulkOperationContext> fcz = this.ProviderOperationInstance.GetSubsetItems();
-            this.ProviderOperationInstance.SetSubsetItems(fcz);
+            System.Collections.Generic.List<BulkOperationContext> batchContexts = this.ProviderOperationInstance.GetSubsetItems();
+            this.ProviderOperationInstance.SetSubsetItems(batchContexts);
             // Audit entries are replaced unless appending is requested and a list already exists,
             // so a null list is created even in append mode.
             if (this.UseAudit)
@@ -639,19 +639,19 @@ namespace GarbeNia
 
         private bool IsEnumerableDataSource()
         {
-            int fco;
+            int streaming;
             if (!this.Context.Iterator.IsStreaming)
             {
-                fco = 0;
+                streaming = 0;
             }
             else
             {
-                fco = 1;
+                streaming = 1;
             }
 
             // This is true only for a source that is not already an in-memory list and is an
             // IEnumerable of object.
-            return fco == 1 && this.Source is IEnumerable<object>;
+            return streaming == 1 && this.Source is IEnumerable<object>;
         }
 
         private bool IsInMemoryList()
@@ -670,8 +670,8 @@ namespace GarbeNia
         /// </summary>
         private void ConvertToMemorySource()
         {
-            bool ild = false;
-            System.Exception dof = null;
+            bool converted = false;
+            System.Exception conversionError = null;
             try
             {
                 // DataRow sequences are checked first, so they are not treated as plain object
@@ -692,18 +692,18 @@ namespace GarbeNia
                     }
                 }
 
-                ild = true;
+                converted = true;
             }
             catch (System.Exception _Exception)
             {
-                dof = _Exception;
+                conversionError = _Exception;
             }
 
             // Any failure, including the unsupported type case, is rethrown wrapped with the
             // original as the inner exception.
-            if (!ild)
+            if (!converted)
             {
-                throw new System.Exception("An error occured while converting the IEnumerable DataSource to a List. Enumerable are not supported yet unless it can be converted to a list. See the inner exception for details.", dof);
+                throw new System.Exception("An error occured while converting the IEnumerable DataSource to a List. Enumerable are not supported yet unless it can be converted to a list. See the inner exception for details.", conversionError);
             }
         }
 
@@ -713,15 +713,15 @@ namespace GarbeNia
         /// </summary>
         private void ConvertReaderToMemorySource()
         {
-            bool ild = false;
-            System.Exception dof = null;
+            bool converted = false;
+            System.Exception conversionError = null;
             try
             {
                 if (this.Source is System.Data.IDataReader)
                 {
-                    System.Data.DataTable fbi = new DataTable();
-                    fbi.Load((System.Data.IDataReader)this.Source);
-                    this.Context.Iterator = new DataTableCursor(fbi);
+                    System.Data.DataTable dataTable = new DataTable();
+                    dataTable.Load((System.Data.IDataReader)this.Source);
+                    this.Context.Iterator = new DataTableCursor(dataTable);
                 }
                 else
                 {
@@ -745,18 +745,18 @@ namespace GarbeNia
                     }
                 }
 
-                ild = true;
+                converted = true;
             }
             catch (System.Exception _Exception)
             {
-                dof = _Exception;
+                conversionError = _Exception;
             }
 
-            if (!ild)
+            if (!converted)
             {
                 // This message says a memory source is required for parallel operation or a
                 // limited temporary table size.
-                throw new System.Exception("An error occured while converting the DataSource to a Memory DataSource. A Memory DataSource is required when using parallel operation or limiting the temporary table size. See the inner exception for details.", dof);
+                throw new System.Exception("An error occured while converting the DataSource to a Memory DataSource. A Memory DataSource is required when using parallel operation or limiting the temporary table size. See the inner exception for details.", conversionError);
             }
         }
 

@@ -69,7 +69,7 @@ namespace GarbeNia
         internal bool IsBulkInsert;
         internal bool isSoftDeleteSync;
         internal bool outputRequested;
-        internal bool iif;
+        internal bool updateColumnsRequested;
         internal bool NoTimeout;
         internal bool SkipNameEscaping;
         internal bool UseSelectOnly;
@@ -635,8 +635,8 @@ namespace GarbeNia
 
         public bool AutoMapOutputIdentity
         {
-            get { return InternalOptions.BulkUpdateFlag; }
-            set { InternalOptions.BulkUpdateFlag = value; }
+            get { return InternalOptions.AutoMapOutputIdentityFlag; }
+            set { InternalOptions.AutoMapOutputIdentityFlag = value; }
         }
 
         internal LambdaExpression LambdaAutoMapKeyExpression;

@@ -28,7 +28,7 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Holds the value of BulkOperationExecuting, which despite the field name is the
+        /// Holds the value of BulkOperationExecuting, which is the
         /// before-operation hook.
         /// </summary>
         internal Action<BulkOperation> BulkOperationExecutingValue;
@@ -73,7 +73,7 @@ namespace GarbeNia
         /// Storage for IsValidationSuppressed only. Unlike the public settings, changing it queues
         /// nothing in ActionCallbacks.
         /// </summary>
-        private bool IsRunning;
+        private bool IsValidationSuppressedValue;
 
         /// <summary>
         /// Internal switch with no reapply entry, so a later replay of ActionCallbacks never
@@ -81,8 +81,8 @@ namespace GarbeNia
         /// </summary>
         internal bool IsValidationSuppressed
         {
-            get { return IsRunning; }
-            set { IsRunning = value; }
+            get { return IsValidationSuppressedValue; }
+            set { IsValidationSuppressedValue = value; }
         }
 
         public bool ForceRowsAffectedValidation
@@ -100,8 +100,8 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Holds InsertNotMatchedAndFormula, an SQL fragment. The field names from here down do not
-        /// describe their contents; each one stores only the formula of the property just below it.
+        /// Holds InsertNotMatchedAndFormula, an SQL fragment. Each field from here down stores only
+        /// the formula of the property just below it.
         /// </summary>
         internal string InsertNotMatchedAndFormulaValue;
 

@@ -33,7 +33,7 @@ namespace GarbeNia
         internal int BatchDelayIntervalValue;
         internal int BatchSizeValue;
         internal int BatchTimeoutSeconds;
-        internal bool AllowPartialBatches;
+        internal bool IsBatchTimeoutZero;
         internal bool SkipValidation;
         internal List<BulkOperationContext> OperationContexts;
         internal CaseSensitiveType CaseSensitivity;
@@ -200,8 +200,7 @@ namespace GarbeNia
         /// <value>true if disable automatic transaction, false if not.</value>
         public bool UseInternalTransaction
         {
-            // The getter reads UseInternalTransactionValue rather than a field of its own, so this
-            // property and that one report the same stored flag.
+            // The getter reads UseInternalTransactionValue, the field that stores this flag.
             get { return UseInternalTransactionValue; }
             set
             {
@@ -371,15 +370,15 @@ namespace GarbeNia
         /// <value>true if output identity, false if not.</value>
         public bool AutoMapOutputIdentity
         {
-            // The value lives in InternalOptions.BulkUpdateFlag, so InternalOptions must be
+            // The value lives in InternalOptions.AutoMapOutputIdentityFlag, so InternalOptions must be
             // non-null before this property is read or written.
-            get { return InternalOptions.BulkUpdateFlag; }
+            get { return InternalOptions.AutoMapOutputIdentityFlag; }
             set
             {
                 // The flag is stored on InternalOptions, so replacing that object through the
                 // InternalOptions setter discards this value. The callback already queued still
                 // carries it.
-                InternalOptions.BulkUpdateFlag = value;
+                InternalOptions.AutoMapOutputIdentityFlag = value;
                 ActionCallbacks.Add(operation => operation.AutoMapOutputIdentity = value);
             }
         }

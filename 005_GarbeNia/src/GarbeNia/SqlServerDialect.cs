@@ -81,7 +81,7 @@ namespace GarbeNia
                     command.Parameters.Add(tableNameParameter);
                     using (var reader = command.ExecuteReader())
                     {
-                        result.ForeignKeys = new List<SchemaFilter>();
+                        result.Indexes = new List<SchemaFilter>();
                         SchemaFilter current = null;
 
                         while (reader.Read())
@@ -93,17 +93,17 @@ namespace GarbeNia
 
                             // The query is ordered by index name, so each new name starts a new
                             // group and later rows add columns to it in ordinal order.
-                            if (current == null || current.SchemaName != indexName)
+                            if (current == null || current.IndexName != indexName)
                             {
                                 current = new SchemaFilter
                                               {
-                                                  SchemaName = indexName,
-                                                  IsTemporary = isPrimaryKey,
+                                                  IndexName = indexName,
+                                                  IsPrimaryKey = isPrimaryKey,
                                                   IsUnique = isUnique,
                                                   ColumnNames = new List<string>()
                                               };
 
-                                result.ForeignKeys.Add(current);
+                                result.Indexes.Add(current);
                                 // The group whose first row is marked primary key becomes
                                 // PrimaryKeyInfo; a later one would replace it.
                                 if (isPrimaryKey)
