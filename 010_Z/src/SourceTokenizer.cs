@@ -62,7 +62,7 @@ internal class SourceTokenizer { // Lexer
       var infos = ReadTokenParts(source, ref tokenInfo);
       tokens.AddRange(infos);
       // ReadTokenParts may swap in the full token (whole string or comment), so the scan resumes
-      // after its end, btg; reading tokenInfo before that call would rescan the string's contents.
+      // after its end, endPosition; reading tokenInfo before that call would rescan the string's contents.
       position = tokenInfo.endPosition + 1;
     }
 
@@ -139,7 +139,7 @@ internal class SourceTokenizer { // Lexer
         var tokenInfos = TokenizerExtensions.TokenizeInterpolatedCharacter(source, token.startPosition);
         tokens.AddRange(tokenInfos);
         // Parts were already added, so jumping to Trivia skips adding again; the first part is
-        // kept only to give the caller the end position through btg.
+        // kept only to give the caller the end position through endPosition.
         token = tokenInfos[0];
         goto case SyntaxKind.Trivia;
       }
