@@ -8,8 +8,8 @@ internal class ArgumentBuilder
         internal ParameterInfo[] Parameters;
         internal int ParameterIndex;
         internal System.Collections.Generic.List<System.Linq.Expressions.Expression> Arguments;
-        internal bool IsParamsCall;
-        internal bool IsOutCall;
+        internal bool IsAmbiguous;
+        internal bool IsExtensionCall;
         internal int FirstArgIndex;
 
         internal int ArgCount;

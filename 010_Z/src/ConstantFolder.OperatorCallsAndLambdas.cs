@@ -81,7 +81,7 @@ internal static partial class ConstantFolder
 
         if (builder != null)
         {
-            if (builder.IsParamsCall)
+            if (builder.IsAmbiguous)
                 throw ErrorMessages.CreateError("Oops! An ambigious member has been found.Contact our support team for more information or if you believe it's an error on our part: support@vendor.example", node);
 
             if (isShortCircuit)
@@ -182,9 +182,8 @@ internal static partial class ConstantFolder
         if (builder == null)
             return null;
 
-        // A match that needs a params array is reported as ambiguous, since operator methods take
-        // a fixed one or two arguments.
-        if (builder.IsParamsCall)
+        // A match that PickBetterCandidate could not decide is reported as ambiguous.
+        if (builder.IsAmbiguous)
             throw ErrorMessages.CreateError("Oops! An ambigious member has been found.Contact our support team for more information or if you believe it's an error on our part: support@vendor.example", node);
 
         var call = (Expression)null;

@@ -81,7 +81,7 @@ internal static class ExpressionHelpers
             // against this candidate's parameter types. Sharing the list would leak one
             // candidate's lambdas into the others.
             applicableMember.Arguments = new List<Expression>(args);
-            applicableMember.IsOutCall = method.IsDefined(typeof(ExtensionAttribute), false);
+            applicableMember.IsExtensionCall = method.IsDefined(typeof(ExtensionAttribute), false);
 
             var candidate = applicableMember;
 
@@ -144,7 +144,7 @@ internal static class ExpressionHelpers
     internal static ParameterInfo[] GetEffectiveParameters(ArgumentBuilder applicable)
     {
         var pie = applicable.InvokeMethod.GetParameters();
-        if (applicable.IsOutCall)
+        if (applicable.IsExtensionCall)
         {
             var lhs = pie[0].ParameterType;
             var rhs = applicable.TargetType;
@@ -196,9 +196,9 @@ internal static class ExpressionHelpers
             best = PickBetterCandidate(best, applicable[i]);
         }
 
-        // IsParamsCall is set by PickBetterCandidate only when neither candidate wins. A flagged
+        // IsAmbiguous is set by PickBetterCandidate only when neither candidate wins. A flagged
         // winner therefore means the call could not be decided.
-        if (best.IsParamsCall)
+        if (best.IsAmbiguous)
         {
             throw ErrorMessages.CreateError("Oops! An ambigious member has been found.Contact our support team for more information or if you believe it's an error on our part: info@vendor.example", node);
         }
@@ -210,7 +210,7 @@ internal static class ExpressionHelpers
     /// Compares two candidates by the rank each gave to the same parameter position, where a lower
     /// rank is better. If one candidate is better at one position and the other is better at
     /// another, the match is ambiguous. The winner of the first difference is flagged with
-    /// IsParamsCall and returned at once.
+    /// IsAmbiguous and returned at once.
     /// </summary>
     internal static ArgumentBuilder PickBetterCandidate(ArgumentBuilder lhs, ArgumentBuilder rhs)
     {
@@ -231,7 +231,7 @@ internal static class ExpressionHelpers
             }
             else if (!ReferenceEquals(rv, better))
             {
-                rv.IsParamsCall = true;
+                rv.IsAmbiguous = true;
                 return rv;
             }
         }
@@ -257,7 +257,7 @@ internal static class ExpressionHelpers
             else
             {
                 rv = lhs;
-                rv.IsParamsCall = true;
+                rv.IsAmbiguous = true;
             }
         }
 
@@ -707,7 +707,7 @@ internal static class ExpressionHelpers
             {
                 // An extension call's Arguments list lacks the receiver, while ArgumentIndex
                 // counts it. Hence the shift by one.
-                var node = info.Candidate.IsOutCall
+                var node = info.Candidate.IsExtensionCall
                     ? (SyntaxNode)((ConstantExpression)info.Candidate.Arguments[info.ArgumentIndex - 1]).Value
                     : (SyntaxNode)((ConstantExpression)info.Candidate.Arguments[info.ArgumentIndex]).Value;
 
@@ -806,7 +806,7 @@ internal static class ExpressionHelpers
     /// </summary>
     internal static MethodInfo ResolveGenericCandidate(ArgumentBuilder applicable)
     {
-        if (applicable.IsOutCall)
+        if (applicable.IsExtensionCall)
         {
             applicable.ArgCount = 4;
 
