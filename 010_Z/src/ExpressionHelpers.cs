@@ -143,10 +143,10 @@ internal static class ExpressionHelpers
     /// </summary>
     internal static ParameterInfo[] GetEffectiveParameters(ArgumentBuilder applicable)
     {
-        var pie = applicable.InvokeMethod.GetParameters();
+        var parameters = applicable.InvokeMethod.GetParameters();
         if (applicable.IsExtensionCall)
         {
-            var lhs = pie[0].ParameterType;
+            var lhs = parameters[0].ParameterType;
             var rhs = applicable.TargetType;
 
             // ResolveGenericCandidate runs first and has already set ArgCount to 4 for a generic
@@ -164,10 +164,10 @@ internal static class ExpressionHelpers
                 return null;
             }
 
-            return pie.ToList().Skip(1).ToArray();
+            return parameters.ToList().Skip(1).ToArray();
         }
 
-        return pie;
+        return parameters;
     }
 
     internal static ArgumentBuilder CreateIndexerCandidate(Type type, Type[] types, List<Expression> args)
@@ -215,7 +215,7 @@ internal static class ExpressionHelpers
     internal static ArgumentBuilder PickBetterCandidate(ArgumentBuilder lhs, ArgumentBuilder rhs)
     {
         var count = Math.Min(lhs.ParameterIndex, rhs.ParameterIndex);
-        ArgumentBuilder rv = null;
+        ArgumentBuilder winner = null;
         for (var i = 0; i < count; i++)
         {
             if (!lhs.IndexMap.ContainsKey(i) || !rhs.IndexMap.ContainsKey(i) || lhs.IndexMap[i] == rhs.IndexMap[i])
@@ -225,14 +225,14 @@ internal static class ExpressionHelpers
 
             var better = lhs.IndexMap[i] < rhs.IndexMap[i] ? lhs : rhs;
 
-            if (rv == null)
+            if (winner == null)
             {
-                rv = better;
+                winner = better;
             }
-            else if (!ReferenceEquals(rv, better))
+            else if (!ReferenceEquals(winner, better))
             {
-                rv.IsAmbiguous = true;
-                return rv;
+                winner.IsAmbiguous = true;
+                return winner;
             }
         }
 
@@ -240,58 +240,58 @@ internal static class ExpressionHelpers
         // ArgCount wins: 1 for plain, 2 for generic, 3 for extension, 4 for generic extension.
         // Next a lower FirstArgIndex wins, so unexpanded beats expanded params. Then more
         // parameters wins. If all of these are equal, the pair is ambiguous.
-        if (rv == null)
+        if (winner == null)
         {
             if (lhs.ArgCount != rhs.ArgCount)
             {
-                rv = lhs.ArgCount < rhs.ArgCount ? lhs : rhs;
+                winner = lhs.ArgCount < rhs.ArgCount ? lhs : rhs;
             }
             else if (lhs.FirstArgIndex != rhs.FirstArgIndex)
             {
-                rv = lhs.FirstArgIndex < rhs.FirstArgIndex ? lhs : rhs;
+                winner = lhs.FirstArgIndex < rhs.FirstArgIndex ? lhs : rhs;
             }
             else if (lhs.ParameterIndex != rhs.ParameterIndex)
             {
-                rv = lhs.ParameterIndex > rhs.ParameterIndex ? lhs : rhs;
+                winner = lhs.ParameterIndex > rhs.ParameterIndex ? lhs : rhs;
             }
             else
             {
-                rv = lhs;
-                rv.IsAmbiguous = true;
+                winner = lhs;
+                winner.IsAmbiguous = true;
             }
         }
 
-        return rv;
+        return winner;
     }
 
     /// <summary>
     /// It adjusts the arguments according to the Parameters declared. Params arrays and optional parameters are supported.
     /// </summary>
-    internal static List<Expression> BuildArguments(ArgumentBuilder app)
+    internal static List<Expression> BuildArguments(ArgumentBuilder candidate)
     {
         // CountProperty is set only for indexer candidates, whose arguments are passed on
         // unchanged.
-        if (app.CountProperty != null)
+        if (candidate.CountProperty != null)
         {
-            return app.Arguments;
+            return candidate.Arguments;
         }
 
-        var args = app.Arguments;
+        var args = candidate.Arguments;
         var results = new List<Expression>();
 
         // FirstArgIndex 2 is set by IsApplicable only when the params parameter is used in
         // expanded form.
-        var useParamsArray = app.FirstArgIndex == 2;
-        for (var i = 0; i < app.Parameters.Length; i++)
+        var useParamsArray = candidate.FirstArgIndex == 2;
+        for (var i = 0; i < candidate.Parameters.Length; i++)
         {
-            var param = app.Parameters[i];
+            var param = candidate.Parameters[i];
 
-            var lastArgument = i == app.Parameters.Length - 1;
+            var lastArgument = i == candidate.Parameters.Length - 1;
 
             // CASE LAST ARG IS getting in the params
             if (useParamsArray && lastArgument)
             {
-                var et = param.ParameterType.GetElementType();
+                var elementType = param.ParameterType.GetElementType();
                 var lstExp = new List<Expression>();
                 // The arguments from this position to the end are each converted to the element
                 // type. With no arguments left, this builds an empty array.
@@ -299,9 +299,9 @@ internal static class ExpressionHelpers
                 {
                     var arg = args[a];
 
-                    if (arg.Type != et)
+                    if (arg.Type != elementType)
                     {
-                        lstExp.Add(Expression.Convert(arg, et));
+                        lstExp.Add(Expression.Convert(arg, elementType));
                     }
                     else
                     {
@@ -309,7 +309,7 @@ internal static class ExpressionHelpers
                     }
                 }
 
-                results.Add(Expression.NewArrayInit(et, lstExp));
+                results.Add(Expression.NewArrayInit(elementType, lstExp));
                 break;
             }
 
@@ -828,15 +828,15 @@ internal static class ExpressionHelpers
     /// <returns>If the element is valid or not.</returns>
     internal static bool IsApplicable(ArgumentBuilder candidate)
     {
-        var pie = candidate.Parameters;
+        var parameters = candidate.Parameters;
         // parms holds the argument types, one per supplied argument.
         var parms = candidate.TypeArguments;
         var isApplicable = true;
 
-        for (var i = 0; i < pie.Length; i++)
+        for (var i = 0; i < parameters.Length; i++)
         {
-            var param = pie[i];
-            var isLast = i == pie.Length - 1;
+            var param = parameters[i];
+            var isLast = i == parameters.Length - 1;
 
             // A parameter beyond the supplied arguments is accepted only if it is optional or
             // params. Missing params means an empty expanded array, so FirstArgIndex is 2.
