@@ -118,13 +118,13 @@ internal static partial class ConstantFolder
                 var exp = scope.GetValueExpressionOrNull(scope, node.Token.Value, false);
                 if (exp != null && exp.Type != typeof(object))
                 {
-                    var di = exp.Type.GetMethod("Invoke", BindingFlags.Public | BindingFlags.Instance);
-                    if (di == null)
+                    var invokeMethod = exp.Type.GetMethod("Invoke", BindingFlags.Public | BindingFlags.Instance);
+                    if (invokeMethod == null)
                     {
                         throw ErrorMessages.CreateError("The " + node.Token.Value + " is not a method/constructor", node);
                     }
 
-                    var param = BuildArguments(di, accessor, false, null, null);
+                    var param = BuildArguments(invokeMethod, accessor, false, null, null);
                     return Expression.Invoke(exp, param);
                 }
             }
@@ -161,17 +161,17 @@ internal static partial class ConstantFolder
             var isUserStatic = false;
             // For a private-access match the resolved MethodInfo is not passed on; the placeholder
             // string "1" is passed instead.
-            object us = "1";
+            object resolvedMethod = "1";
             if (overloadResolution != null)
             {
                 isUserStatic = !overloadResolution.HasDynamicArguments && overloadResolution.IsExtensionMethod;
-                us = overloadResolution.HasDynamicArguments ? us : overloadResolution.Method;
+                resolvedMethod = overloadResolution.HasDynamicArguments ? resolvedMethod : overloadResolution.Method;
             }
 
             return Expression.Call(dynamicMethodInfo,
                 instance,
                 Expression.Constant(isUserStatic),
-                Expression.Constant(us),
+                Expression.Constant(resolvedMethod),
                 Expression.Constant(name, name.GetType()),
                 paramsInExpression,
                 Expression.Constant(accessor),

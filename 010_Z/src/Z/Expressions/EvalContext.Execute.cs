@@ -86,10 +86,10 @@ public partial class EvalContext : IDisposable
             if (parameters.GetType().Name.StartsWith("<>f__AnonymousType"))
             {
                 // NOTE: Anonymous Type
-                var pis = parameters.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.FlattenHierarchy);
+                var properties = parameters.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.FlattenHierarchy);
                 // Reads every public property, which runs each getter. Only ExpandoObject values
                 // add names here.
-                foreach (var item in pis.ToDictionary(PropertyInfo => PropertyInfo.Name, PropertyInfo => PropertyInfo.GetValue(parameters, null)))
+                foreach (var item in properties.ToDictionary(PropertyInfo => PropertyInfo.Name, PropertyInfo => PropertyInfo.GetValue(parameters, null)))
                 {
                     if (item.Value is System.Dynamic.ExpandoObject expando)
                     {

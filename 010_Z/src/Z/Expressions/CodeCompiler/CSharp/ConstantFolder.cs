@@ -273,24 +273,24 @@ using Z.Expressions.CodeCompiler.CSharp.Helper;
             return result;
         }
 
-        internal static Tuple<TypeCode, bool> GetConstantOperandTypeCode(ConstantExpression el, ConstantExpression er)
+        internal static Tuple<TypeCode, bool> GetConstantOperandTypeCode(ConstantExpression left, ConstantExpression right)
         {
             // Nullable operands are compared by their underlying types; isConv records that at
             // least one side was nullable.
-            Type type1 = el.Type.IsGenericType && el.Type.GetGenericTypeDefinition() == typeof(Nullable<>) ? el.Type.GetGenericArguments()[0] : el.Type;
-            Type type2 = er.Type.IsGenericType && er.Type.GetGenericTypeDefinition() == typeof(Nullable<>) ? er.Type.GetGenericArguments()[0] : er.Type;
-            var isConv = type1 != el.Type || type2 != er.Type;
+            Type type1 = left.Type.IsGenericType && left.Type.GetGenericTypeDefinition() == typeof(Nullable<>) ? left.Type.GetGenericArguments()[0] : left.Type;
+            Type type2 = right.Type.IsGenericType && right.Type.GetGenericTypeDefinition() == typeof(Nullable<>) ? right.Type.GetGenericArguments()[0] : right.Type;
+            var isConv = type1 != left.Type || type2 != right.Type;
             TypeCode typeCode1 = TypeHelper.GetTypeCode(type1);
             TypeCode typeCode2 = TypeHelper.GetTypeCode(type2);
             if (typeCode1 < typeCode2)
             {
                 (typeCode1, typeCode2) = (typeCode2, typeCode1);
-                // Swapping the codes means el now holds the operand with the smaller type code, so
-                // er is pointed at it and its value is the one read below.
-                er = el;
+                // Swapping the codes means left now holds the operand with the smaller type code, so
+                // right is pointed at it and its value is the one read below.
+                right = left;
             }
 
-            var value = er.Value;
+            var value = right.Value;
             TypeCode result = TypeCode.Empty;
             if (typeCode1 == TypeCode.Object || typeCode2 == TypeCode.Object)
                 result = TypeCode.Object;
