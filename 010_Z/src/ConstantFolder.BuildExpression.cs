@@ -499,7 +499,7 @@ internal static partial class ConstantFolder
                var breakExpr = Expression.Break(loopScope.GetBreakLabel(null));
                // A missing condition makes the loop run until an explicit break.
                var loop = Expression.Loop(condition is not null ? Expression.IfThenElse(condition, loopBody, breakExpr) : loopBody, loopScope.GetBreakLabel(null));
-               result = initializer is not null ? Expression.Block(initializer, loop) : (Expression)loop;
+               result = initializer is not null ? Expression.Block(initializer, loop) : loop;
                forScope.Expressions.Add(result);
                result = forScope.CreateBody(false, null);
                break;

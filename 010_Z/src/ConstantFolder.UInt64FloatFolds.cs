@@ -143,21 +143,21 @@ internal static partial class ConstantFolder
     switch (kind)
     {
     case Z.Expressions.CodeAnalysis.SyntaxKind.AddExpression:
-      // The cast to object matters: with a non-null result, the constant's type is float rather
-      // than float?. With a null result, the constant has type object.
-      expression = Expression.Constant((object) (scope.IsNotUnchecked ? x + y : x + y));
+      // Expression.Constant takes the value boxed: with a non-null result, the constant's type is
+      // float rather than float?. With a null result, the constant has type object.
+      expression = Expression.Constant(scope.IsNotUnchecked ? x + y : x + y);
       break;
     case Z.Expressions.CodeAnalysis.SyntaxKind.SubtractExpression:
-      expression = Expression.Constant((object) (scope.IsNotUnchecked ? x - y : x - y));
+      expression = Expression.Constant(scope.IsNotUnchecked ? x - y : x - y);
       break;
     case Z.Expressions.CodeAnalysis.SyntaxKind.MultiplyExpression:
-      expression = Expression.Constant((object) (scope.IsNotUnchecked ? x * y : x * y));
+      expression = Expression.Constant(scope.IsNotUnchecked ? x * y : x * y);
       break;
     case Z.Expressions.CodeAnalysis.SyntaxKind.DivideExpression:
-      expression = Expression.Constant((object) (x / y));
+      expression = Expression.Constant(x / y);
       break;
     case Z.Expressions.CodeAnalysis.SyntaxKind.ModuloExpression:
-      expression = Expression.Constant((object) (x % y));
+      expression = Expression.Constant(x % y);
       break;
     case Z.Expressions.CodeAnalysis.SyntaxKind.EqualsExpression:
       expression = Expression.Constant(x == y);
@@ -264,11 +264,11 @@ internal static partial class ConstantFolder
     switch (kind)
     {
     case Z.Expressions.CodeAnalysis.SyntaxKind.UnaryPlusExpression:
-      expression = Expression.Constant((object) x);
+      expression = Expression.Constant(x);
       break;
     case Z.Expressions.CodeAnalysis.SyntaxKind.UnaryMinusExpression:
       // Negating 0f gives -0f, which is a distinct constant although it compares equal to 0f.
-      expression = Expression.Constant((object) (-x));
+      expression = Expression.Constant(-x);
       break;
     default:
       expression = null;

@@ -121,7 +121,7 @@ public partial class EvalContext : IDisposable
                 throw new Exception("Oops! Some variable names have been found more than once with the option 'UseSmartExecuteParameterResolution': '" + string.Join("; ", variableNames) + "'");
             }
 
-            return Execute<TResult>(code, (object)initialDictionary);
+            return Execute<TResult>(code, initialDictionary);
         }
     }
 
