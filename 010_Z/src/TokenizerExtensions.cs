@@ -69,21 +69,21 @@ internal static class TokenizerExtensions
 
             for (var i = 1; i < value.Length - 1; i++)
             {
-                var sl = value[i];
-                length += sl.Length;
+                var line = value[i];
+                length += line.Length;
 
                 // An empty line, or a whitespace-only line that the indentation starts with,
                 // yields an empty line.
-                if (indentation.StartsWith(sl)) sl = indentation;
+                if (indentation.StartsWith(line)) line = indentation;
 
                 // length is a running sum of content line lengths. It is passed as the reported
                 // position.
-                if (!sl.StartsWith(indentation)) throw ParserErrors.BuildEvalException("Line does not start with the same whitespace as the closing line of the raw string literal. The error happened at position {1} near \"{2}\".", source, source.ToString(start, end - start + 1), length, null);
+                if (!line.StartsWith(indentation)) throw ParserErrors.BuildEvalException("Line does not start with the same whitespace as the closing line of the raw string literal. The error happened at position {1} near \"{2}\".", source, source.ToString(start, end - start + 1), length, null);
 
                 // No line break is added after the last content line, so the break before the
                 // closing delimiter is not part of the value.
-                if (i == value.Length - 2) sb.Append(sl.Substring(indentation.Length));
-                else sb.AppendLine(sl.Substring(indentation.Length));
+                if (i == value.Length - 2) sb.Append(line.Substring(indentation.Length));
+                else sb.AppendLine(line.Substring(indentation.Length));
             }
 
             text = sb.ToString();
@@ -102,13 +102,13 @@ internal static class TokenizerExtensions
 
         while (i < source.Length)
         {
-            var sl = source[i];
+            var ch = source[i];
             i++;
 
             // i already points past the '*', so End lands on the '/' of the closing pair.
-            if (sl == '*' && i < source.Length && source[i] == '/') break;
+            if (ch == '*' && i < source.Length && source[i] == '/') break;
 
-            sb.Append(sl);
+            sb.Append(ch);
         }
 
         i = Math.Min(source.Length - 1, i);
@@ -126,20 +126,20 @@ internal static class TokenizerExtensions
 
         while (i < source.Length)
         {
-            var sl = source[i];
+            var ch = source[i];
             i++;
 
             // For CRLF, End is the '\n'. For a lone LF, the step back makes End the character
             // before it, leaving the '\n' to the next read.
-            if (sl == '\r' && i < source.Length && source[i] == '\n') break;
+            if (ch == '\r' && i < source.Length && source[i] == '\n') break;
 
-            if (sl == '\n')
+            if (ch == '\n')
             {
                 i--;
                 break;
             }
 
-            sb.Append(sl);
+            sb.Append(ch);
         }
 
         i = Math.Min(source.Length - 1, i);
@@ -160,15 +160,15 @@ internal static class TokenizerExtensions
 
         for (var i = start + 2; i < source.Length; i++)
         {
-            var sl = source[i];
+            var ch = source[i];
 
-            if (sl == '#')
+            if (ch == '#')
             {
                 startDelimiter = new TokenInfo(SyntaxKind.DateTimeExpression, sb.ToString(), source, start, i);
                 break;
             }
 
-            sb.Append(sl);
+            sb.Append(ch);
         }
 
         return startDelimiter;
@@ -193,18 +193,18 @@ internal static class TokenizerExtensions
 
             while (i < source.Length)
             {
-                var sl = source[i];
+                var ch = source[i];
                 i++;
 
-                if (sl == '\r' && i < source.Length && source[i] == '\n') break;
+                if (ch == '\r' && i < source.Length && source[i] == '\n') break;
 
-                if (sl == '\n')
+                if (ch == '\n')
                 {
                     i--;
                     break;
                 }
 
-                sb.Append(sl);
+                sb.Append(ch);
             }
 
             i = Math.Min(source.Length - 1, i);
@@ -222,18 +222,18 @@ internal static class TokenizerExtensions
 
             while (j < source.Length)
             {
-                var sl = source[j];
+                var ch = source[j];
                 j++;
 
-                if (sl == '\r' && j < source.Length && source[j] == '\n') break;
+                if (ch == '\r' && j < source.Length && source[j] == '\n') break;
 
-                if (sl == '\n')
+                if (ch == '\n')
                 {
                     j--;
                     break;
                 }
 
-                sb.Append(sl);
+                sb.Append(ch);
             }
 
             j = Math.Min(source.Length - 1, j);
@@ -404,21 +404,21 @@ internal static class TokenizerExtensions
 
         while (i < source.Length)
         {
-            var sl = source[i];
+            var ch = source[i];
 
             // A quote stops the scan but is kept, so that combinations such as `$"` or `@"` can be
             // looked up as one key.
-            if (sl == '\'' || sl == '"')
+            if (ch == '\'' || ch == '"')
             {
-                sb.Append(sl);
+                sb.Append(ch);
                 break;
             }
 
-            if (sl == '/' && i + 1 < source.Length && (source[i + 1] == '/' || source[i + 1] == '*'))
+            if (ch == '/' && i + 1 < source.Length && (source[i + 1] == '/' || source[i + 1] == '*'))
             {
                 if (sb.Length == 0)
                 {
-                    sb.Append(sl);
+                    sb.Append(ch);
                     i++;
                     sb.Append(source[i]);
                     break;
@@ -428,9 +428,9 @@ internal static class TokenizerExtensions
                 break;
             }
 
-            if (sl >= '!' && sl <= '/' || sl >= ':' && sl <= '@' || sl >= '[' && sl <= '`' || sl >= '{' && sl <= '~')
+            if (ch >= '!' && ch <= '/' || ch >= ':' && ch <= '@' || ch >= '[' && ch <= '`' || ch >= '{' && ch <= '~')
             {
-                sb.Append(sl);
+                sb.Append(ch);
                 i++;
             }
             else
@@ -486,19 +486,19 @@ internal static class TokenizerExtensions
 
         for (var i = start + 2 + offset; i < source.Length; i++)
         {
-            var sl = source[i];
+            var ch = source[i];
 
-            if (sl == '"' && i + 1 < source.Length && source[i + 1] == '"')
+            if (ch == '"' && i + 1 < source.Length && source[i + 1] == '"')
             {
-                sb.Append(sl);
+                sb.Append(ch);
                 i++;
             }
-            else if (sl == '"')
+            else if (ch == '"')
             {
                 startDelimiter = new TokenInfo(SyntaxKind.String, sb.ToString(), source, start, i);
                 break;
             }
-            else sb.Append(sl);
+            else sb.Append(ch);
         }
 
         if (startDelimiter == null) throw ParserErrors.FormatBufferError("Unexpected end of string with unclosed string at position {1} near \"{2}\".", source, start);
@@ -518,19 +518,19 @@ internal static class TokenizerExtensions
 
         for (var i = start + 2 + offset; i < source.Length; i++)
         {
-            var sl = source[i];
+            var ch = source[i];
 
-            if (sl == '\'' && i + 1 < source.Length && source[i + 1] == '\'')
+            if (ch == '\'' && i + 1 < source.Length && source[i + 1] == '\'')
             {
-                sb.Append(sl);
+                sb.Append(ch);
                 i++;
             }
-            else if (sl == '\'')
+            else if (ch == '\'')
             {
                 startDelimiter = new TokenInfo(SyntaxKind.String, sb.ToString(), source, start, i);
                 break;
             }
-            else sb.Append(sl);
+            else sb.Append(ch);
         }
 
         if (startDelimiter == null) throw ParserErrors.FormatBufferError("Unexpected end of string with unclosed string at position {1} near \"{2}\".", source, start);
@@ -795,32 +795,32 @@ internal static class TokenizerExtensions
                         continue;
                     }
 
-                    var sl = sb.ReadNextToken(i);
+                    var token = sb.ReadNextToken(i);
 
-                    if (sl == null) break;
+                    if (token == null) break;
 
                     List<TokenInfo> sl6 = null;
                     // Format text after ':' is not split into parts. Expression tokens are
                     // expanded by ReadTokenParts.
-                    if (!isFormat) sl6 = SourceTokenizer.ReadTokenParts(sb, ref sl).ToList();
+                    if (!isFormat) sl6 = SourceTokenizer.ReadTokenParts(sb, ref token).ToList();
 
                     // Nested braces inside the expression raise the depth, so only the matching
                     // close brace ends the interpolation.
-                    if (sl.Kind == SyntaxKind.OpenBraceToken) curly++;
-                    else if (sl.Kind == SyntaxKind.CloseBraceToken) curly--;
+                    if (token.Kind == SyntaxKind.OpenBraceToken) curly++;
+                    else if (token.Kind == SyntaxKind.CloseBraceToken) curly--;
 
-                    if (sl.Kind == SyntaxKind.CloseBraceToken && curly == 0)
+                    if (token.Kind == SyntaxKind.CloseBraceToken && curly == 0)
                     {
                         // Raw literals need until closing braces. The first was read above; here
                         // the remaining until - 1 are required.
                         for (var i3 = 1; i3 < until; i3++)
                         {
-                            sl = sb.ReadNextToken(i);
+                            token = sb.ReadNextToken(i);
 
-                            if (sl == null || sl.Kind != SyntaxKind.CloseBraceToken)
+                            if (token == null || token.Kind != SyntaxKind.CloseBraceToken)
                                 throw new Exception("The interpolation must end with the same number of closing braces as the number of '$' characters that the raw string literal started with.");
 
-                            i = sl.endPosition + 1;
+                            i = token.endPosition + 1;
                         }
 
                         fixedString.Append("{");
@@ -870,22 +870,22 @@ internal static class TokenizerExtensions
                     // A colon starts the format only outside parentheses. This keeps a colon
                     // inside the expression, such as in (a ? b : c), as part of the expression.
                     // A colon inside the format, such as in HH:mm, belongs to the format.
-                    if (sl.Kind == SyntaxKind.ColonToken && round == 0 && !isFormat)
+                    if (token.Kind == SyntaxKind.ColonToken && round == 0 && !isFormat)
                     {
                         isFormat = true;
                     }
                     else if (isFormat)
                     {
-                        sl2.Add(sl);
+                        sl2.Add(token);
                     }
                     else
                     {
-                        if (sl.Kind == SyntaxKind.OpenParenToken) round++;
-                        if (sl.Kind == SyntaxKind.CloseParenToken && round > 0) round--;
+                        if (token.Kind == SyntaxKind.OpenParenToken) round++;
+                        if (token.Kind == SyntaxKind.CloseParenToken && round > 0) round--;
                         sl1.AddRange(sl6);
                     }
 
-                    i = sl.endPosition + 1;
+                    i = token.endPosition + 1;
                 }
             }
             else if (until > 1 && c == '{')
