@@ -829,8 +829,8 @@ internal static class ExpressionHelpers
     internal static bool IsApplicable(ArgumentBuilder candidate)
     {
         var parameters = candidate.Parameters;
-        // parms holds the argument types, one per supplied argument.
-        var parms = candidate.TypeArguments;
+        // argumentTypes holds the argument types, one per supplied argument.
+        var argumentTypes = candidate.TypeArguments;
         var isApplicable = true;
 
         for (var i = 0; i < parameters.Length; i++)
@@ -842,7 +842,7 @@ internal static class ExpressionHelpers
             // params. Missing params means an empty expanded array, so FirstArgIndex is 2.
             if (param.IsOptional || TypeHelper.IsDefined(param, typeof(ParamArrayAttribute), false))
             {
-                if (i >= parms.Length)
+                if (i >= argumentTypes.Length)
                 {
                     if (TypeHelper.IsDefined(param, typeof(ParamArrayAttribute), false))
                     {
@@ -853,7 +853,7 @@ internal static class ExpressionHelpers
                 }
             }
 
-            if (i >= parms.Length)
+            if (i >= argumentTypes.Length)
             {
                 return false;
             }
@@ -864,12 +864,12 @@ internal static class ExpressionHelpers
 
                 // A single argument in the params position is first tried as the array itself. For
                 // example, int[] passed to params int[] ranks 0 and is not expanded.
-                if (i == parms.Length - 1)
+                if (i == argumentTypes.Length - 1)
                 {
                     var constant = candidate.Arguments[i] as ConstantExpression;
                     cmp = constant != null && constant.Value == null && TypeHelper.GetTypeCode(param.ParameterType) == TypeCode.Object
                         ? 1
-                        : GetConversionRank(parms[i], param.ParameterType);
+                        : GetConversionRank(argumentTypes[i], param.ParameterType);
 
                     if (cmp != -1)
                     {
@@ -879,12 +879,12 @@ internal static class ExpressionHelpers
                 }
 
                 // a params array exists, hence compare the array element type with each argument type
-                var parm = param.ParameterType.GetElementType();
+                var elementType = param.ParameterType.GetElementType();
                 // In expanded form the parameter's rank is the worst element rank. For example,
                 // arguments of type int and long passed to params long[] rank max(1, 0) = 1.
-                for (var j = i; j < parms.Length; j++)
+                for (var j = i; j < argumentTypes.Length; j++)
                 {
-                    var elementCmp = GetConversionRank(parms[j], parm);
+                    var elementCmp = GetConversionRank(argumentTypes[j], elementType);
                     if (elementCmp == -1)
                     {
                         isApplicable = false;
@@ -900,17 +900,17 @@ internal static class ExpressionHelpers
             }
 
             // A last parameter that is not params cannot absorb the arguments left over after it.
-            if (isLast && i < parms.Length - 1)
+            if (isLast && i < argumentTypes.Length - 1)
             {
                 return false;
             }
 
-            var argt = parms[i];
+            var argumentType = argumentTypes[i];
             var argument = candidate.Arguments[i];
 
             // A SyntaxNode argument type marks an unbound lambda. It is compiled against this
             // parameter's type, and the argument's type becomes the resulting delegate type.
-            if (argt == typeof(SyntaxNode))
+            if (argumentType == typeof(SyntaxNode))
             {
                 var node = (SyntaxNode)((ConstantExpression)candidate.Arguments[i]).Value;
                 var newArg = ConstantFolder.CreateNestedLambda(candidate.Scope, node, candidate.InvokeMethod, param);
@@ -921,7 +921,7 @@ internal static class ExpressionHelpers
                 }
 
                 candidate.Arguments[i] = newArg;
-                argt = newArg.Type;
+                argumentType = newArg.Type;
             }
 
             // null literals are a special case - a null literal converts to any reference type
@@ -930,7 +930,7 @@ internal static class ExpressionHelpers
             // closest numeric widening and beats the 99 given for reference assignability.
             var rank = constantArgument != null && constantArgument.Value == null && TypeHelper.GetTypeCode(param.ParameterType) == TypeCode.Object
                 ? 1
-                : GetConversionRank(argt, param.ParameterType);
+                : GetConversionRank(argumentType, param.ParameterType);
 
             if (rank == -1)
             {

@@ -27,9 +27,9 @@ public partial class EvalContext : IDisposable
             }
 
             // Recurses into nested expandos so that their members get typed keys as well.
-            if (property.Value != null && property.Value is ExpandoObject exo)
+            if (property.Value != null && property.Value is ExpandoObject expando)
             {
-                CollectExpandoTypes(property.Key, exo, variables);
+                CollectExpandoTypes(property.Key, expando, variables);
             }
         }
     }
