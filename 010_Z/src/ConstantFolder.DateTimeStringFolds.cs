@@ -28,7 +28,7 @@ internal static partial class ConstantFolder
             case SyntaxKind.GreaterThanOrEqualExpression:
                 return Expression.Constant(left >= right);
             case SyntaxKind.SubtractExpression:
-                // Both branches subtract the same way, so ManageStopWatch does not change the
+                // Both branches subtract the same way, so IsNotUnchecked does not change the
                 // result; the constant is a TimeSpan, e.g. 2024-01-03 minus 2024-01-01 gives
                 // 2.00:00:00.
                 return Expression.Constant(scope.IsNotUnchecked ? left - right : left - right);

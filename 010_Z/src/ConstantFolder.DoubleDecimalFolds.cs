@@ -40,7 +40,7 @@ internal static partial class ConstantFolder
             }
             case SyntaxKind.MultiplyExpression:
             {
-                // IEEE multiplication is commutative, so swapping the operands under IsLeftToRight
+                // IEEE multiplication is commutative, so swapping the operands when IsNotUnchecked is false
                 // leaves the value unchanged. The same holds for addition above.
                 result = Expression.Constant(
                     scope.IsNotUnchecked ? left * right : right * left);

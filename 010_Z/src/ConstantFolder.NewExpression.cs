@@ -84,7 +84,7 @@ internal static partial class ConstantFolder
                 return newExpression;
             }
 
-            // The final true lets the resolver return a result with a null ApplicableMI instead of
+            // The final true lets the resolver return a result with a null Method instead of
             // failing. That null is what the anonymous-type and dynamic branches below test for.
             overloadResolution = MemberResolver.SelectApplicableMember(scope, null, newType, null, localParameters, node, applicableList, true);
 

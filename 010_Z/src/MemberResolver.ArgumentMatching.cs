@@ -9,7 +9,7 @@ using Z.Expressions.CodeCompiler.CSharp.OverloadResolution;
 
 /// <summary>
 /// Matches call arguments to the parameters of one candidate method or indexer and infers generic
-/// arguments from lambda arguments. Failures clear applicableMember.IsValid rather than throw.
+/// arguments from lambda arguments. Failures clear applicableMember.IsApplicable rather than throw.
 /// </summary>
 internal partial class MemberResolver
 {
@@ -67,7 +67,7 @@ internal partial class MemberResolver
                         {
                             applicableMember.IsApplicable = false;
                             // Breaking here, instead of returning, still lets the loop below run
-                            // with a partial parameterTypes list. IsValid is already false, so the
+                            // with a partial parameterTypes list. IsApplicable is already false, so the
                             // member is rejected whatever the binding does.
                             break;
                         }
@@ -334,7 +334,7 @@ internal partial class MemberResolver
         }
 
         // All remaining arguments are consumed here, so the caller's count check passes and
-        // validity depends only on IsValid.
+        // validity depends only on IsApplicable.
         return applicableMethodParameters.Count;
     }
 

@@ -18,7 +18,7 @@ internal partial class MemberResolver
     /// <summary>
     /// Decides whether member can take its arguments. Each argument expression is rewritten in
     /// place (compiled lambdas, nullable wraps, char-to-string, converts), and ValueType and Power
-    /// are set for ranking. Returns member.IsCanApply; rewrites made before a rejection are kept.
+    /// are set for ranking. Returns member.IsApplicable; rewrites made before a rejection are kept.
     /// </summary>
     public static bool CheckApplicable(ApplicableMember member, bool allowConvertedByReference)
     {
@@ -58,7 +58,7 @@ internal partial class MemberResolver
                     {
                         // With allowConvertedByReference set, an argument still held as an
                         // uncompiled SyntaxNode rejects the whole member. This break only leaves
-                        // the element loop; the IsCanApply check after the loop then leaves the
+                        // the element loop; the IsApplicable check after the loop then leaves the
                         // parameter loop.
                         if (allowConvertedByReference
                             && valueExpression.Type == typeof(SyntaxNode))
@@ -111,7 +111,7 @@ internal partial class MemberResolver
                     continue;
                 }
 
-                // An element failed and IsCanApply is already false. This break skips the
+                // An element failed and IsApplicable is already false. This break skips the
                 // remaining parameters, but the re-scoring loops at the end still run.
                 break;
             }
