@@ -118,12 +118,12 @@ internal static partial class ConstantFolder
                         dict.Add(keyNode.ToString(), value);
                     }
                     var paramList = new List<Expression>();
-                    foreach (var dpi in parameterList)
+                    foreach (var parameter in parameterList)
                     {
                         // Arguments follow the constructor's parameter order, not the order
                         // written in the initializer. For example, "{ B = 2, A = 1 }" with a
                         // constructor (A, B) gives the arguments (1, 2).
-                        dict.TryGetValue(dpi.Name, out var dict2);
+                        dict.TryGetValue(parameter.Name, out var dict2);
                         paramList.Add(dict2);
                     }
                     arguments = new List<Expression>();
@@ -537,9 +537,9 @@ internal static partial class ConstantFolder
                     dict.Add(keyNode.ToString(), value);
                 }
                 var paramList = new List<Expression>();
-                foreach (var dpi in parameterList)
+                foreach (var parameter in parameterList)
                 {
-                    dict.TryGetValue(dpi.Name, out var dict2);
+                    dict.TryGetValue(parameter.Name, out var dict2);
                     paramList.Add(dict2);
                 }
 

@@ -36,11 +36,11 @@ internal static class ExpressionHelpers
                 .ToList();
         }
 
-        var sc = scope.TopScope.BindingFlags.HasFlag(BindingFlags.IgnoreCase) ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
+        var stringComparison = scope.TopScope.BindingFlags.HasFlag(BindingFlags.IgnoreCase) ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
 
         var methods = isStatic
-            ? targetType.GetMethods(BindingFlags.Static | scope.TopScope.BindingFlags).Where(mi => string.Equals(mi.Name, findMemberName, sc)).ToList()
-            : targetType.GetMethods(BindingFlags.Instance | scope.TopScope.BindingFlags).Where(mi => string.Equals(mi.Name, findMemberName, sc)).ToList();
+            ? targetType.GetMethods(BindingFlags.Static | scope.TopScope.BindingFlags).Where(mi => string.Equals(mi.Name, findMemberName, stringComparison)).ToList()
+            : targetType.GetMethods(BindingFlags.Instance | scope.TopScope.BindingFlags).Where(mi => string.Equals(mi.Name, findMemberName, stringComparison)).ToList();
 
         // Alias extension methods are added whatever their receiver type. GetEffectiveParameters
         // filters them later.
@@ -746,14 +746,14 @@ internal static class ExpressionHelpers
             while (somethingAssigned)
             {
                 somethingAssigned = false;
-                foreach (var kpi in unassigned.Where(x => x.InferredType == null && x.SyntaxArguments.Count > 0))
+                foreach (var info in unassigned.Where(x => x.InferredType == null && x.SyntaxArguments.Count > 0))
                 {
-                    for (var j = 0; j < kpi.SyntaxArguments.Count; j++)
+                    for (var j = 0; j < info.SyntaxArguments.Count; j++)
                     {
-                        var node = kpi.SyntaxArguments[j];
+                        var node = info.SyntaxArguments[j];
 
                         // The lambda can only be compiled once all of its input types are known
-                        var typeArgs = kpi.CollectedTypes[j].GetGenericArguments();
+                        var typeArgs = info.CollectedTypes[j].GetGenericArguments();
                         var canInfer = true;
 
                         // The last generic argument of the Func is the lambda's result, so only
@@ -777,17 +777,17 @@ internal static class ExpressionHelpers
                         // kept from this closing. The order of unassigned follows
                         // GetGenericArguments(), which MakeGenericMethod relies on.
                         var tArgs = unassigned.Select(k => k.InferredType ?? typeof(object)).ToArray();
-                        var mInfo = kpi.Candidate.InvokeMethod.MakeGenericMethod(tArgs);
-                        var expression = (LambdaExpression)ConstantFolder.CreateNestedLambda(kpi.Candidate.Scope, node, mInfo, mInfo.GetParameters()[kpi.SyntaxParameterIndexes[j]]);
+                        var mInfo = info.Candidate.InvokeMethod.MakeGenericMethod(tArgs);
+                        var expression = (LambdaExpression)ConstantFolder.CreateNestedLambda(info.Candidate.Scope, node, mInfo, mInfo.GetParameters()[info.SyntaxParameterIndexes[j]]);
 
                         if (expression != null)
                         {
-                            kpi.InferredType = expression.ReturnType;
+                            info.InferredType = expression.ReturnType;
                             break;
                         }
                     }
 
-                    if (kpi.InferredType == null)
+                    if (info.InferredType == null)
                     {
                         continue;
                     }

@@ -941,16 +941,16 @@ internal static class TokenizerExtensions
 
         for (var i = start + 3; i < source.Length; i++)
         {
-            var sl = source[i];
+            var ch = source[i];
 
-            if (sl == '#' && i + 1 < source.Length && source[i + 1] == '#')
+            if (ch == '#' && i + 1 < source.Length && source[i + 1] == '#')
             {
                 i++;
                 startDelimiter = new TokenInfo(SyntaxKind.TimeExpression, sb.ToString(), source, start, i);
                 break;
             }
 
-            sb.Append(sl);
+            sb.Append(ch);
         }
 
         return startDelimiter;
