@@ -23,16 +23,16 @@ internal class MethodRegistrar
 
         // Fails with a cast exception unless item is a lambda.
         MethodInfo mi = ((LambdaExpression)item).Type.GetMethod("Invoke", BindingFlags.Instance | BindingFlags.Public);
-        ZedMethodInfo methodTest;
+        ZedMethodInfo method;
         // Parameter info is passed only when some parameter is optional; null parameters count as
         // none.
         if (parameters != null && parameters.Any(x => x.IsOptional))
         {
-            methodTest = new ZedMethodInfo(mi, isExtensionMethod, (LambdaExpression)item, parameters.ToArray());
+            method = new ZedMethodInfo(mi, isExtensionMethod, (LambdaExpression)item, parameters.ToArray());
         }
         else
         {
-            methodTest = new ZedMethodInfo(mi, isExtensionMethod, (LambdaExpression)item);
+            method = new ZedMethodInfo(mi, isExtensionMethod, (LambdaExpression)item);
         }
 
         var nameKey = name;
@@ -43,15 +43,15 @@ internal class MethodRegistrar
             // overloads instead of replacing each other.
             scope.TopScope.AliasStaticMembersScope.AddOrUpdate(nameKey, (x) =>
             {
-                var moreStatic = new ConcurrentDictionary<MemberInfo, byte>();
+                var methods = new ConcurrentDictionary<MemberInfo, byte>();
 
-                moreStatic.TryAdd(methodTest, 1);
-                return moreStatic;
+                methods.TryAdd(method, 1);
+                return methods;
             }, (x, t) =>
             {
                 // TryAdd leaves an entry already in the set unchanged; the byte value is only a
                 // placeholder.
-                t.TryAdd(methodTest, 1);
+                t.TryAdd(method, 1);
                 return t;
             });
         }
@@ -59,13 +59,13 @@ internal class MethodRegistrar
         {
             scope.TopScope.AliasExtensionMethodsScope.AddOrUpdate(nameKey, (x) =>
             {
-                var moreStatic = new ConcurrentDictionary<MethodInfo, byte>();
+                var methods = new ConcurrentDictionary<MethodInfo, byte>();
 
-                moreStatic.TryAdd(methodTest, 1);
-                return moreStatic;
+                methods.TryAdd(method, 1);
+                return methods;
             }, (x, t) =>
             {
-                t.TryAdd(methodTest, 1);
+                t.TryAdd(method, 1);
                 return t;
             });
         }
