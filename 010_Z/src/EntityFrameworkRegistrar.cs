@@ -76,7 +76,7 @@ internal class EntityFrameworkRegistrar
             // The provider assembly is found through the IDatabaseCreator service, which the
             // provider supplies, so its assembly names the provider even though the query type
             // itself comes from the core assembly.
-            var closestAssembly = ResolveDatabaseCreatorAssembly(GetStateManager(query, assembly), assembly);
+            var closestAssembly = ResolveDatabaseCreatorAssembly(GetStateManagerContext(query, assembly), assembly);
             var openProvider = closestAssembly.GetName().Name;
             switch (openProvider)
             {
@@ -121,10 +121,10 @@ internal class EntityFrameworkRegistrar
     }
 
     /// <summary>
-    /// Despite the name, this returns the DbContext held by the state manager, not the state
-    /// manager itself.
+    /// Returns the DbContext held by the state manager (its Context), not the state manager
+    /// itself.
     /// </summary>
-    internal static object GetStateManager(IQueryable query, Assembly assembly)
+    internal static object GetStateManagerContext(IQueryable query, Assembly assembly)
     {
         object stateManager = null;
 
