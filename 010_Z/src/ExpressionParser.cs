@@ -457,7 +457,7 @@ internal static class ExpressionParser
                 if (parser.IsCurrentToken(SyntaxKind.OpenBraceToken))
                 {
                     var initializerRules = new SyntaxFixupRules();
-                    initializerRules.IsTerminal = true;
+                    initializerRules.IsInitializer = true;
 
                     ParseBlockBody(parser, initializerRules, node);
                 }
@@ -632,9 +632,9 @@ internal static class ExpressionParser
                 break;
 
             case SyntaxKind.ColonToken:
-                // In strict mode, used for call arguments, ':' is a named-argument separator at
+                // In a call argument list, ':' is a named-argument separator at
                 // precedence 2. Otherwise it closes a label and ends the statement.
-                if (rules != null && rules.IsStrict)
+                if (rules != null && rules.IsCallArgumentList)
                 {
                     node = ParseInfixExpression(parser, null, left, 2);
                     break;
@@ -696,9 +696,9 @@ internal static class ExpressionParser
                 else
                     dotToken.Kind = SyntaxKind.SimpleMemberAccessExpression;
 
-                // In lenient mode, used inside generic argument lists, ".<" is never a generic
+                // Inside a generic argument list, ".<" is never a generic
                 // call. It stays a plain member access.
-                if (rules != null && rules.IsLenient && parser.CurrentToken.Kind == SyntaxKind.MethodGenericAccessExpression)
+                if (rules != null && rules.IsGenericArgumentList && parser.CurrentToken.Kind == SyntaxKind.MethodGenericAccessExpression)
                     parser.CurrentToken.Kind = SyntaxKind.SimpleMemberAccessExpression;
 
                 node = ParseExpressionNode(parser, rules, left, false);
@@ -795,10 +795,10 @@ internal static class ExpressionParser
 
             case SyntaxKind.OpenBraceToken:
                 // Chooses what a '{' starts. A number alone in braces, such as "{0}", is a
-                // parameter placeholder. In a terminal (initializer) context anything else is a
+                // parameter placeholder. In an initializer context anything else is a
                 // body. At statement level a leading number makes the case ambiguous. Elsewhere
                 // the braces are an anonymous body.
-                if (rules != null && rules.IsTerminal)
+                if (rules != null && rules.IsInitializer)
                 {
                     parser.CurrentToken.Kind = parser.IsNextToken(SyntaxKind.Number) && parser.PeekToken(1) != null && parser.PeekToken(1).Kind == SyntaxKind.CloseBraceToken
                         ? SyntaxKind.AnonymousBodyOrParameterExpression
@@ -1587,7 +1587,7 @@ internal static class ExpressionParser
         {
             parser.ConsumeToken(SyntaxKind.OpenBraceToken, false);
 
-            var blockRules = rules != null && rules.IsTerminal && node.Kind == SyntaxKind.NewKeyword ? rules : null;
+            var blockRules = rules != null && rules.IsInitializer && node.Kind == SyntaxKind.NewKeyword ? rules : null;
             node.Body = new SyntaxNode(SyntaxKind.BodyContainer, ParseExpressionList(parser, blockRules));
 
             parser.ConsumeToken(SyntaxKind.CloseBraceToken, true);
@@ -1655,7 +1655,7 @@ internal static class ExpressionParser
         parser.ConsumeToken(SyntaxKind.LessThanToken, false);
 
         var argumentRules = SyntaxFixupRules.ForKinds(new[] { SyntaxKind.GreaterThanToken });
-        argumentRules.IsLenient = true;
+        argumentRules.IsGenericArgumentList = true;
 
         var list = ParseExpressionList(parser, argumentRules);
         if (list.Count > 1)
@@ -1691,8 +1691,8 @@ internal static class ExpressionParser
     {
         parser.ConsumeToken(SyntaxKind.OpenParenToken, false);
 
-        // Strict rules let "name: value" parse as a named argument instead of a label.
-        var list = ParseExpressionList(parser, new SyntaxFixupRules { IsStrict = true });
+        // Call-argument rules let "name: value" parse as a named argument instead of a label.
+        var list = ParseExpressionList(parser, new SyntaxFixupRules { IsCallArgumentList = true });
         if (list.Count > 1)
             throw ParserErrors.FormatTokenInfoError("Unsupported parameter list at position {1} near \"{2}\".", node.Token);
 

@@ -10,9 +10,9 @@ using Z.Expressions.CodeAnalysis.CSharp;
 internal class SyntaxFixupRules
 {
     internal Action<ParserCallback<SyntaxParser, SyntaxNode>> Handlers;
-    internal bool IsStrict;
-    internal bool IsLenient;
-    internal bool IsTerminal;
+    internal bool IsCallArgumentList;
+    internal bool IsGenericArgumentList;
+    internal bool IsInitializer;
 
     internal static SyntaxFixupRules ForKinds(params SyntaxKind[] kinds)
     {
