@@ -249,12 +249,12 @@ internal static class TokenizerExtensions
     /// </summary>
     internal static TokenInfo ReadHexadecimalLiteral(this StringBuilder source, int start)
     {
-        StringBuilder sb = new StringBuilder(), sb2 = null; string ss;
+        StringBuilder sb = new StringBuilder(), sb2 = null; string prefix;
         bool hasDigits = false, hasSuffix = false;
 
         if (start + 1 >= source.Length || source[start] != '0' || source[start + 1] != 'x' && source[start + 1] != 'X') return null;
 
-        ss = source.ToString(start, 2);
+        prefix = source.ToString(start, 2);
 
         var i = start + 2;
 
@@ -287,7 +287,7 @@ internal static class TokenizerExtensions
 
         // A suffix is looked up under the key "{#" + suffix + "}". The dictionary indexer throws
         // KeyNotFoundException for an unknown suffix. `0x` with no digits returns null.
-        if (hasDigits) return new TokenInfo(SyntaxKind.Hexadecimal, sb.ToString(), source, start, i) { Prefix = ss, SuffixKind = sb2 != null ? SourceTokenizer.KeywordKinds["{#" + sb2.ToString() + "}"] : SyntaxKind.None };
+        if (hasDigits) return new TokenInfo(SyntaxKind.Hexadecimal, sb.ToString(), source, start, i) { Prefix = prefix, SuffixKind = sb2 != null ? SourceTokenizer.KeywordKinds["{#" + sb2.ToString() + "}"] : SyntaxKind.None };
 
         return null;
     }
@@ -295,7 +295,7 @@ internal static class TokenizerExtensions
     internal static TokenInfo ReadIdentifier(this StringBuilder source, int start)
     {
         StringBuilder sb = new StringBuilder();
-        string ss;
+        string identifier;
         var i = start; var escaped = false; var found = false;
 
         while (i < source.Length)
@@ -336,8 +336,8 @@ internal static class TokenizerExtensions
 
         if (found)
         {
-            ss = sb.ToString();
-            return SourceTokenizer.KeywordKinds.TryGetValue(ss, out var sk) ? new TokenInfo(sk, ss, source, start, i) : new TokenInfo(SyntaxKind.Literal, ss, source, start, i);
+            identifier = sb.ToString();
+            return SourceTokenizer.KeywordKinds.TryGetValue(identifier, out var keywordKind) ? new TokenInfo(keywordKind, identifier, source, start, i) : new TokenInfo(SyntaxKind.Literal, identifier, source, start, i);
         }
 
         return null;
@@ -459,9 +459,9 @@ internal static class TokenizerExtensions
         while (startDelimiter == null && sb.Length > 0)
         {
             var s = sb.ToString();
-            if (SourceTokenizer.KeywordKinds.TryGetValue(s, out var sk))
+            if (SourceTokenizer.KeywordKinds.TryGetValue(s, out var keywordKind))
             {
-                startDelimiter = new TokenInfo(sk, s, source, start, i);
+                startDelimiter = new TokenInfo(keywordKind, s, source, start, i);
             }
             else
             {
@@ -610,8 +610,8 @@ internal static class TokenizerExtensions
                 {
                     if (i + 5 >= source.Length) throw ParserErrors.BuildEvalException("Unrecognized escape sequence \"{0}\" at position {1} near \"{2}\".", source, source.ToString(i, source.Length - i), i, null);
 
-                    var ss = source.ToString(i, 6);
-                    sb.Append(Regex.Unescape(ss));
+                    var escapeSequence = source.ToString(i, 6);
+                    sb.Append(Regex.Unescape(escapeSequence));
                     i += 5;
                 }
                 else if (c == '"')
@@ -706,8 +706,8 @@ internal static class TokenizerExtensions
                 {
                     if (i + 5 >= source.Length) throw ParserErrors.BuildEvalException("Unrecognized escape sequence \"{0}\" at position {1} near \"{2}\".", source, source.ToString(i, source.Length - i), i, null);
 
-                    var ss = source.ToString(i, 6);
-                    sb.Append(Regex.Unescape(ss));
+                    var escapeSequence = source.ToString(i, 6);
+                    sb.Append(Regex.Unescape(escapeSequence));
                     i += 5;
                 }
                 else if (c == '\'')
