@@ -14,11 +14,11 @@ internal class ArgumentBuilder
 
         internal int ArgCount;
         internal MethodInfo InvokeMethod;
-        internal MethodInfo CastMethod;
+        internal MethodInfo Method;
         internal PropertyInfo LengthProperty;
         internal Type[] TypeArguments;
         internal PropertyInfo ItemProperty;
-        internal PropertyInfo CountProperty;
+        internal PropertyInfo IndexerProperty;
         internal Z.Expressions.CodeCompiler.CSharp.ExpressionScope Scope;
         internal System.Type TargetType;
         internal System.Linq.Expressions.Expression Instance;

@@ -70,11 +70,11 @@ internal static class ExpressionHelpers
             var applicableMember = new ArgumentBuilder
             {
                 Scope = scope,
-                CastMethod = method,
+                Method = method,
                 InvokeMethod = method,
                 ArgCount = 1
             };
-            applicableMember.TargetType = type ?? applicableMember.CastMethod.DeclaringType;
+            applicableMember.TargetType = type ?? applicableMember.Method.DeclaringType;
             applicableMember.TypeArguments = types;
             applicableMember.Instance = target;
             // This is a copy because IsApplicable replaces lambda arguments with lambdas compiled
@@ -88,7 +88,7 @@ internal static class ExpressionHelpers
             if (method.IsGenericMethod)
             {
                 // The method is closed before GetEffectiveParameters reads InvokeMethod, so
-                // parameter types are concrete. CastMethod keeps the open definition.
+                // parameter types are concrete. Method keeps the open definition.
                 candidate.InvokeMethod = ResolveGenericCandidate(candidate);
                 if (candidate.InvokeMethod == null)
                 {
@@ -172,11 +172,11 @@ internal static class ExpressionHelpers
 
     internal static ArgumentBuilder CreateIndexerCandidate(Type type, Type[] types, List<Expression> args)
     {
-        var ppiList = GetIndexerProperties(type, "");
+        var indexerProperties = GetIndexerProperties(type, "");
         var applicable = new ArgumentBuilder
         {
             Arguments = args,
-            CountProperty = ppiList[0]
+            IndexerProperty = indexerProperties[0]
         };
 
         return applicable;
@@ -269,9 +269,9 @@ internal static class ExpressionHelpers
     /// </summary>
     internal static List<Expression> BuildArguments(ArgumentBuilder candidate)
     {
-        // CountProperty is set only for indexer candidates, whose arguments are passed on
+        // IndexerProperty is set only for indexer candidates, whose arguments are passed on
         // unchanged.
-        if (candidate.CountProperty != null)
+        if (candidate.IndexerProperty != null)
         {
             return candidate.Arguments;
         }
