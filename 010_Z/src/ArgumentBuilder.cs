@@ -6,13 +6,13 @@ using System.Reflection;
 internal class ArgumentBuilder
     {
         internal ParameterInfo[] Parameters;
-        internal int ParameterIndex;
+        internal int ParameterCount;
         internal System.Collections.Generic.List<System.Linq.Expressions.Expression> Arguments;
         internal bool IsAmbiguous;
         internal bool IsExtensionCall;
         internal int FirstArgIndex;
 
-        internal int ArgCount;
+        internal int CallKind;
         internal MethodInfo InvokeMethod;
         internal MethodInfo Method;
         internal PropertyInfo LengthProperty;
@@ -24,20 +24,20 @@ internal class ArgumentBuilder
         internal System.Linq.Expressions.Expression Instance;
 
         /// <summary>
-        /// Builds the argument list from this builder's state, then for ArgCount 3 or 4 prepends
+        /// Builds the argument list from this builder's state, then for CallKind 3 or 4 prepends
         /// Instance so the target object becomes the first argument; every other count returns the
         /// list unchanged.
         /// </summary>
         public List<Expression> BuildArguments()
         {
             List<Expression> arguments = ExpressionHelpers.BuildArguments(this);
-            switch (ArgCount)
+            switch (CallKind)
             {
                 case 3:
                 case 4:
                     {
                         // Insert at 0 shifts every built argument one slot right, so the list
-                        // holds ArgCount-based arguments plus the instance in front.
+                        // holds CallKind-based arguments plus the instance in front.
                         arguments.Insert(0, this.Instance);
                         return arguments;
                     }

@@ -86,7 +86,7 @@ internal static partial class ConstantFolder
 
             if (isShortCircuit)
             {
-                if (builder.ArgCount == 1 || builder.ArgCount == 2)
+                if (builder.CallKind == 1 || builder.CallKind == 2)
                 {
                     // The short-circuit form of && and || needs the user-defined operator to
                     // return the operand type and the type to declare op_True and op_False;
@@ -98,12 +98,12 @@ internal static partial class ConstantFolder
 
             Expression call = null;
 
-            if (builder.ArgCount == 1)
+            if (builder.CallKind == 1)
             {
                 arguments = ExpressionHelpers.BuildArguments(builder);
                 call = Expression.Call(builder.InvokeMethod, arguments);
             }
-            else if (builder.ArgCount == 2)
+            else if (builder.CallKind == 2)
             {
                 arguments = ExpressionHelpers.BuildArguments(builder);
                 call = Expression.Call(builder.InvokeMethod, arguments);
@@ -189,13 +189,13 @@ internal static partial class ConstantFolder
         var call = (Expression)null;
 
         // Argument lists are rebuilt by the resolver so any conversions it chose are applied
-        // before the call; an ArgCount other than 1 or 2 yields a null call.
-        if (builder.ArgCount == 1)
+        // before the call; a CallKind other than 1 or 2 yields a null call.
+        if (builder.CallKind == 1)
         {
             arguments = ExpressionHelpers.BuildArguments(builder);
             call = Expression.Call(builder.InvokeMethod, arguments);
         }
-        else if (builder.ArgCount == 2)
+        else if (builder.CallKind == 2)
         {
             arguments = ExpressionHelpers.BuildArguments(builder);
             call = Expression.Call(builder.InvokeMethod, arguments);

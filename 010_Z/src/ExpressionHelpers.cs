@@ -72,7 +72,7 @@ internal static class ExpressionHelpers
                 Scope = scope,
                 Method = method,
                 InvokeMethod = method,
-                ArgCount = 1
+                CallKind = 1
             };
             applicableMember.TargetType = type ?? applicableMember.Method.DeclaringType;
             applicableMember.TypeArguments = types;
@@ -107,9 +107,9 @@ internal static class ExpressionHelpers
                 continue;
             }
 
-            // ParameterIndex holds the effective parameter count. PickBetterCandidate uses it to
+            // ParameterCount holds the effective parameter count. PickBetterCandidate uses it to
             // limit the positions it compares and as a tie-breaker.
-            candidate.ParameterIndex = candidate.Parameters.Length;
+            candidate.ParameterCount = candidate.Parameters.Length;
             applicable.Add(candidate);
         }
 
@@ -149,12 +149,12 @@ internal static class ExpressionHelpers
             var lhs = parameters[0].ParameterType;
             var rhs = applicable.TargetType;
 
-            // ResolveGenericCandidate runs first and has already set ArgCount to 4 for a generic
+            // ResolveGenericCandidate runs first and has already set CallKind to 4 for a generic
             // extension. Only the plain value 1 is raised to 3 here, so the generic extension
             // keeps its higher tie-break cost.
-            if (applicable.ArgCount == 1)
+            if (applicable.CallKind == 1)
             {
-                applicable.ArgCount = 3;
+                applicable.CallKind = 3;
             }
 
             // The receiver type must accept the target type, for example IEnumerable<int> from
@@ -214,7 +214,7 @@ internal static class ExpressionHelpers
     /// </summary>
     internal static ArgumentBuilder PickBetterCandidate(ArgumentBuilder lhs, ArgumentBuilder rhs)
     {
-        var count = Math.Min(lhs.ParameterIndex, rhs.ParameterIndex);
+        var count = Math.Min(lhs.ParameterCount, rhs.ParameterCount);
         ArgumentBuilder winner = null;
         for (var i = 0; i < count; i++)
         {
@@ -237,22 +237,22 @@ internal static class ExpressionHelpers
         }
 
         // The ranks are equal at every position, so tie-breakers apply in order. First a lower
-        // ArgCount wins: 1 for plain, 2 for generic, 3 for extension, 4 for generic extension.
+        // CallKind wins: 1 for plain, 2 for generic, 3 for extension, 4 for generic extension.
         // Next a lower FirstArgIndex wins, so unexpanded beats expanded params. Then more
         // parameters wins. If all of these are equal, the pair is ambiguous.
         if (winner == null)
         {
-            if (lhs.ArgCount != rhs.ArgCount)
+            if (lhs.CallKind != rhs.CallKind)
             {
-                winner = lhs.ArgCount < rhs.ArgCount ? lhs : rhs;
+                winner = lhs.CallKind < rhs.CallKind ? lhs : rhs;
             }
             else if (lhs.FirstArgIndex != rhs.FirstArgIndex)
             {
                 winner = lhs.FirstArgIndex < rhs.FirstArgIndex ? lhs : rhs;
             }
-            else if (lhs.ParameterIndex != rhs.ParameterIndex)
+            else if (lhs.ParameterCount != rhs.ParameterCount)
             {
-                winner = lhs.ParameterIndex > rhs.ParameterIndex ? lhs : rhs;
+                winner = lhs.ParameterCount > rhs.ParameterCount ? lhs : rhs;
             }
             else
             {
@@ -808,7 +808,7 @@ internal static class ExpressionHelpers
     {
         if (applicable.IsExtensionCall)
         {
-            applicable.ArgCount = 4;
+            applicable.CallKind = 4;
 
             // The receiver's argument type goes in front so that ArgumentTypes lines up with
             // GetParameters(), which still includes the receiver at index 0.
@@ -818,7 +818,7 @@ internal static class ExpressionHelpers
             return InferGenericMethod(applicable, typeList.ToArray());
         }
 
-        applicable.ArgCount = 2;
+        applicable.CallKind = 2;
         return InferGenericMethod(applicable, applicable.TypeArguments);
     }
 
