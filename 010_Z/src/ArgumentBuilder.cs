@@ -10,7 +10,7 @@ internal class ArgumentBuilder
         internal System.Collections.Generic.List<System.Linq.Expressions.Expression> Arguments;
         internal bool IsAmbiguous;
         internal bool IsExtensionCall;
-        internal int FirstArgIndex;
+        internal int ExpandedParamsRank;
 
         internal int CallKind;
         internal MethodInfo InvokeMethod;

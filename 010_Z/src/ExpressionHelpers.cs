@@ -238,7 +238,7 @@ internal static class ExpressionHelpers
 
         // The ranks are equal at every position, so tie-breakers apply in order. First a lower
         // CallKind wins: 1 for plain, 2 for generic, 3 for extension, 4 for generic extension.
-        // Next a lower FirstArgIndex wins, so unexpanded beats expanded params. Then more
+        // Next a lower ExpandedParamsRank wins, so unexpanded beats expanded params. Then more
         // parameters wins. If all of these are equal, the pair is ambiguous.
         if (winner == null)
         {
@@ -246,9 +246,9 @@ internal static class ExpressionHelpers
             {
                 winner = lhs.CallKind < rhs.CallKind ? lhs : rhs;
             }
-            else if (lhs.FirstArgIndex != rhs.FirstArgIndex)
+            else if (lhs.ExpandedParamsRank != rhs.ExpandedParamsRank)
             {
-                winner = lhs.FirstArgIndex < rhs.FirstArgIndex ? lhs : rhs;
+                winner = lhs.ExpandedParamsRank < rhs.ExpandedParamsRank ? lhs : rhs;
             }
             else if (lhs.ParameterCount != rhs.ParameterCount)
             {
@@ -279,9 +279,9 @@ internal static class ExpressionHelpers
         var args = candidate.Arguments;
         var results = new List<Expression>();
 
-        // FirstArgIndex 2 is set by IsApplicable only when the params parameter is used in
+        // ExpandedParamsRank 2 is set by IsApplicable only when the params parameter is used in
         // expanded form.
-        var useParamsArray = candidate.FirstArgIndex == 2;
+        var useParamsArray = candidate.ExpandedParamsRank == 2;
         for (var i = 0; i < candidate.Parameters.Length; i++)
         {
             var param = candidate.Parameters[i];
@@ -839,14 +839,14 @@ internal static class ExpressionHelpers
             var isLast = i == parameters.Length - 1;
 
             // A parameter beyond the supplied arguments is accepted only if it is optional or
-            // params. Missing params means an empty expanded array, so FirstArgIndex is 2.
+            // params. Missing params means an empty expanded array, so ExpandedParamsRank is 2.
             if (param.IsOptional || TypeHelper.IsDefined(param, typeof(ParamArrayAttribute), false))
             {
                 if (i >= argumentTypes.Length)
                 {
                     if (TypeHelper.IsDefined(param, typeof(ParamArrayAttribute), false))
                     {
-                        candidate.FirstArgIndex = 2;
+                        candidate.ExpandedParamsRank = 2;
                     }
 
                     continue;
@@ -894,7 +894,7 @@ internal static class ExpressionHelpers
                     cmp = Math.Max(cmp, elementCmp);
                 }
 
-                candidate.FirstArgIndex = 2;
+                candidate.ExpandedParamsRank = 2;
                 candidate.IndexMap.Add(i, cmp);
                 continue;
             }
