@@ -82,7 +82,7 @@ using Z.Expressions.CodeCompiler.CSharp.Helper;
             return expressionConverted;
         }
 
-        internal static bool IsDynamicType(Type tp) => TypeHelper.GetAllInterfaces(tp).Contains(typeof(IDynamicMetaObjectProvider));
+        internal static bool IsDynamicType(Type type) => TypeHelper.GetAllInterfaces(type).Contains(typeof(IDynamicMetaObjectProvider));
 
         internal static List<ParameterExpressionInfo> BuildParameterInfos(ExpressionScope scope, SyntaxNode current)
         {
