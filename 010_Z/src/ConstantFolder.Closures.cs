@@ -29,7 +29,7 @@ internal static partial class ConstantFolder
       // jumps give false.
       int flag; if (expression is global::System.Linq.Expressions.GotoExpression) flag = 0; else flag = 1;
       
-      return flag == 0 && ((global::System.Linq.Expressions.GotoExpression)(object)expression).Kind == global::System.Linq.Expressions.GotoExpressionKind.Return;
+      return flag == 0 && ((global::System.Linq.Expressions.GotoExpression)expression).Kind == global::System.Linq.Expressions.GotoExpressionKind.Return;
     }
 
     internal bool IsCollectionInterface(global::System.Type type)
