@@ -36,11 +36,11 @@ internal static class ExpressionHelpers
                 .ToList();
         }
 
-        var sc = scope.TopScope.BindingFlags.HasFlag(BindingFlags.IgnoreCase) ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
+        var stringComparison = scope.TopScope.BindingFlags.HasFlag(BindingFlags.IgnoreCase) ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
 
         var methods = isStatic
-            ? targetType.GetMethods(BindingFlags.Static | scope.TopScope.BindingFlags).Where(mi => string.Equals(mi.Name, findMemberName, sc)).ToList()
-            : targetType.GetMethods(BindingFlags.Instance | scope.TopScope.BindingFlags).Where(mi => string.Equals(mi.Name, findMemberName, sc)).ToList();
+            ? targetType.GetMethods(BindingFlags.Static | scope.TopScope.BindingFlags).Where(mi => string.Equals(mi.Name, findMemberName, stringComparison)).ToList()
+            : targetType.GetMethods(BindingFlags.Instance | scope.TopScope.BindingFlags).Where(mi => string.Equals(mi.Name, findMemberName, stringComparison)).ToList();
 
         // Alias extension methods are added whatever their receiver type. GetEffectiveParameters
         // filters them later.
@@ -70,25 +70,25 @@ internal static class ExpressionHelpers
             var applicableMember = new ArgumentBuilder
             {
                 Scope = scope,
-                CastMethod = method,
+                Method = method,
                 InvokeMethod = method,
-                ArgCount = 1
+                CallKind = 1
             };
-            applicableMember.TargetType = type ?? applicableMember.CastMethod.DeclaringType;
+            applicableMember.TargetType = type ?? applicableMember.Method.DeclaringType;
             applicableMember.TypeArguments = types;
             applicableMember.Instance = target;
             // This is a copy because IsApplicable replaces lambda arguments with lambdas compiled
             // against this candidate's parameter types. Sharing the list would leak one
             // candidate's lambdas into the others.
             applicableMember.Arguments = new List<Expression>(args);
-            applicableMember.IsOutCall = method.IsDefined(typeof(ExtensionAttribute), false);
+            applicableMember.IsExtensionCall = method.IsDefined(typeof(ExtensionAttribute), false);
 
             var candidate = applicableMember;
 
             if (method.IsGenericMethod)
             {
                 // The method is closed before GetEffectiveParameters reads InvokeMethod, so
-                // parameter types are concrete. CastMethod keeps the open definition.
+                // parameter types are concrete. Method keeps the open definition.
                 candidate.InvokeMethod = ResolveGenericCandidate(candidate);
                 if (candidate.InvokeMethod == null)
                 {
@@ -107,9 +107,9 @@ internal static class ExpressionHelpers
                 continue;
             }
 
-            // ParameterIndex holds the effective parameter count. PickBetterCandidate uses it to
+            // ParameterCount holds the effective parameter count. PickBetterCandidate uses it to
             // limit the positions it compares and as a tie-breaker.
-            candidate.ParameterIndex = candidate.Parameters.Length;
+            candidate.ParameterCount = candidate.Parameters.Length;
             applicable.Add(candidate);
         }
 
@@ -143,18 +143,18 @@ internal static class ExpressionHelpers
     /// </summary>
     internal static ParameterInfo[] GetEffectiveParameters(ArgumentBuilder applicable)
     {
-        var pie = applicable.InvokeMethod.GetParameters();
-        if (applicable.IsOutCall)
+        var parameters = applicable.InvokeMethod.GetParameters();
+        if (applicable.IsExtensionCall)
         {
-            var lhs = pie[0].ParameterType;
+            var lhs = parameters[0].ParameterType;
             var rhs = applicable.TargetType;
 
-            // ResolveGenericCandidate runs first and has already set ArgCount to 4 for a generic
+            // ResolveGenericCandidate runs first and has already set CallKind to 4 for a generic
             // extension. Only the plain value 1 is raised to 3 here, so the generic extension
             // keeps its higher tie-break cost.
-            if (applicable.ArgCount == 1)
+            if (applicable.CallKind == 1)
             {
-                applicable.ArgCount = 3;
+                applicable.CallKind = 3;
             }
 
             // The receiver type must accept the target type, for example IEnumerable<int> from
@@ -164,19 +164,19 @@ internal static class ExpressionHelpers
                 return null;
             }
 
-            return pie.ToList().Skip(1).ToArray();
+            return parameters.ToList().Skip(1).ToArray();
         }
 
-        return pie;
+        return parameters;
     }
 
     internal static ArgumentBuilder CreateIndexerCandidate(Type type, Type[] types, List<Expression> args)
     {
-        var ppiList = GetIndexerProperties(type, "");
+        var indexerProperties = GetIndexerProperties(type, "");
         var applicable = new ArgumentBuilder
         {
             Arguments = args,
-            CountProperty = ppiList[0]
+            IndexerProperty = indexerProperties[0]
         };
 
         return applicable;
@@ -196,9 +196,9 @@ internal static class ExpressionHelpers
             best = PickBetterCandidate(best, applicable[i]);
         }
 
-        // IsParamsCall is set by PickBetterCandidate only when neither candidate wins. A flagged
+        // IsAmbiguous is set by PickBetterCandidate only when neither candidate wins. A flagged
         // winner therefore means the call could not be decided.
-        if (best.IsParamsCall)
+        if (best.IsAmbiguous)
         {
             throw ErrorMessages.CreateError("Oops! An ambigious member has been found.Contact our support team for more information or if you believe it's an error on our part: info@vendor.example", node);
         }
@@ -210,12 +210,12 @@ internal static class ExpressionHelpers
     /// Compares two candidates by the rank each gave to the same parameter position, where a lower
     /// rank is better. If one candidate is better at one position and the other is better at
     /// another, the match is ambiguous. The winner of the first difference is flagged with
-    /// IsParamsCall and returned at once.
+    /// IsAmbiguous and returned at once.
     /// </summary>
     internal static ArgumentBuilder PickBetterCandidate(ArgumentBuilder lhs, ArgumentBuilder rhs)
     {
-        var count = Math.Min(lhs.ParameterIndex, rhs.ParameterIndex);
-        ArgumentBuilder rv = null;
+        var count = Math.Min(lhs.ParameterCount, rhs.ParameterCount);
+        ArgumentBuilder winner = null;
         for (var i = 0; i < count; i++)
         {
             if (!lhs.IndexMap.ContainsKey(i) || !rhs.IndexMap.ContainsKey(i) || lhs.IndexMap[i] == rhs.IndexMap[i])
@@ -225,73 +225,73 @@ internal static class ExpressionHelpers
 
             var better = lhs.IndexMap[i] < rhs.IndexMap[i] ? lhs : rhs;
 
-            if (rv == null)
+            if (winner == null)
             {
-                rv = better;
+                winner = better;
             }
-            else if (!ReferenceEquals(rv, better))
+            else if (!ReferenceEquals(winner, better))
             {
-                rv.IsParamsCall = true;
-                return rv;
+                winner.IsAmbiguous = true;
+                return winner;
             }
         }
 
         // The ranks are equal at every position, so tie-breakers apply in order. First a lower
-        // ArgCount wins: 1 for plain, 2 for generic, 3 for extension, 4 for generic extension.
-        // Next a lower FirstArgIndex wins, so unexpanded beats expanded params. Then more
+        // CallKind wins: 1 for plain, 2 for generic, 3 for extension, 4 for generic extension.
+        // Next a lower ExpandedParamsRank wins, so unexpanded beats expanded params. Then more
         // parameters wins. If all of these are equal, the pair is ambiguous.
-        if (rv == null)
+        if (winner == null)
         {
-            if (lhs.ArgCount != rhs.ArgCount)
+            if (lhs.CallKind != rhs.CallKind)
             {
-                rv = lhs.ArgCount < rhs.ArgCount ? lhs : rhs;
+                winner = lhs.CallKind < rhs.CallKind ? lhs : rhs;
             }
-            else if (lhs.FirstArgIndex != rhs.FirstArgIndex)
+            else if (lhs.ExpandedParamsRank != rhs.ExpandedParamsRank)
             {
-                rv = lhs.FirstArgIndex < rhs.FirstArgIndex ? lhs : rhs;
+                winner = lhs.ExpandedParamsRank < rhs.ExpandedParamsRank ? lhs : rhs;
             }
-            else if (lhs.ParameterIndex != rhs.ParameterIndex)
+            else if (lhs.ParameterCount != rhs.ParameterCount)
             {
-                rv = lhs.ParameterIndex > rhs.ParameterIndex ? lhs : rhs;
+                winner = lhs.ParameterCount > rhs.ParameterCount ? lhs : rhs;
             }
             else
             {
-                rv = lhs;
-                rv.IsParamsCall = true;
+                winner = lhs;
+                winner.IsAmbiguous = true;
             }
         }
 
-        return rv;
+        return winner;
     }
 
     /// <summary>
     /// It adjusts the arguments according to the Parameters declared. Params arrays and optional parameters are supported.
     /// </summary>
-    internal static List<Expression> BuildArguments(ArgumentBuilder app)
+    internal static List<Expression> BuildArguments(ArgumentBuilder candidate)
     {
-        // CountProperty is set only for indexer candidates, whose arguments are passed on
+        // IndexerProperty is set only for indexer candidates, whose arguments are passed on
         // unchanged.
-        if (app.CountProperty != null)
+        if (candidate.IndexerProperty != null)
         {
-            return app.Arguments;
+            return candidate.Arguments;
         }
 
-        var args = app.Arguments;
+        var args = candidate.Arguments;
         var results = new List<Expression>();
 
-        // FirstArgIndex 2 is set by IsApplicable only when the params parameter is used in
+        // ExpandedParamsRank 2 is set by IsApplicable only when the params parameter is used in
         // expanded form.
-        var useParamsArray = app.FirstArgIndex == 2;
-        for (var i = 0; i < app.Parameters.Length; i++)
+        var useParamsArray = candidate.ExpandedParamsRank == 2;
+        for (var i = 0; i < candidate.Parameters.Length; i++)
         {
-            var param = app.Parameters[i];
+            var param = candidate.Parameters[i];
 
-            var lastArgument = i == app.Parameters.Length - 1;
+            var lastArgument = i == candidate.Parameters.Length - 1;
 
             // CASE LAST ARG IS getting in the params
             if (useParamsArray && lastArgument)
             {
-                var et = param.ParameterType.GetElementType();
+                var elementType = param.ParameterType.GetElementType();
                 var lstExp = new List<Expression>();
                 // The arguments from this position to the end are each converted to the element
                 // type. With no arguments left, this builds an empty array.
@@ -299,9 +299,9 @@ internal static class ExpressionHelpers
                 {
                     var arg = args[a];
 
-                    if (arg.Type != et)
+                    if (arg.Type != elementType)
                     {
-                        lstExp.Add(Expression.Convert(arg, et));
+                        lstExp.Add(Expression.Convert(arg, elementType));
                     }
                     else
                     {
@@ -309,7 +309,7 @@ internal static class ExpressionHelpers
                     }
                 }
 
-                results.Add(Expression.NewArrayInit(et, lstExp));
+                results.Add(Expression.NewArrayInit(elementType, lstExp));
                 break;
             }
 
@@ -707,7 +707,7 @@ internal static class ExpressionHelpers
             {
                 // An extension call's Arguments list lacks the receiver, while ArgumentIndex
                 // counts it. Hence the shift by one.
-                var node = info.Candidate.IsOutCall
+                var node = info.Candidate.IsExtensionCall
                     ? (SyntaxNode)((ConstantExpression)info.Candidate.Arguments[info.ArgumentIndex - 1]).Value
                     : (SyntaxNode)((ConstantExpression)info.Candidate.Arguments[info.ArgumentIndex]).Value;
 
@@ -746,14 +746,14 @@ internal static class ExpressionHelpers
             while (somethingAssigned)
             {
                 somethingAssigned = false;
-                foreach (var kpi in unassigned.Where(x => x.InferredType == null && x.SyntaxArguments.Count > 0))
+                foreach (var info in unassigned.Where(x => x.InferredType == null && x.SyntaxArguments.Count > 0))
                 {
-                    for (var j = 0; j < kpi.SyntaxArguments.Count; j++)
+                    for (var j = 0; j < info.SyntaxArguments.Count; j++)
                     {
-                        var node = kpi.SyntaxArguments[j];
+                        var node = info.SyntaxArguments[j];
 
                         // The lambda can only be compiled once all of its input types are known
-                        var typeArgs = kpi.CollectedTypes[j].GetGenericArguments();
+                        var typeArgs = info.CollectedTypes[j].GetGenericArguments();
                         var canInfer = true;
 
                         // The last generic argument of the Func is the lambda's result, so only
@@ -777,17 +777,17 @@ internal static class ExpressionHelpers
                         // kept from this closing. The order of unassigned follows
                         // GetGenericArguments(), which MakeGenericMethod relies on.
                         var tArgs = unassigned.Select(k => k.InferredType ?? typeof(object)).ToArray();
-                        var mInfo = kpi.Candidate.InvokeMethod.MakeGenericMethod(tArgs);
-                        var expression = (LambdaExpression)ConstantFolder.CreateNestedLambda(kpi.Candidate.Scope, node, mInfo, mInfo.GetParameters()[kpi.SyntaxParameterIndexes[j]]);
+                        var mInfo = info.Candidate.InvokeMethod.MakeGenericMethod(tArgs);
+                        var expression = (LambdaExpression)ConstantFolder.CreateNestedLambda(info.Candidate.Scope, node, mInfo, mInfo.GetParameters()[info.SyntaxParameterIndexes[j]]);
 
                         if (expression != null)
                         {
-                            kpi.InferredType = expression.ReturnType;
+                            info.InferredType = expression.ReturnType;
                             break;
                         }
                     }
 
-                    if (kpi.InferredType == null)
+                    if (info.InferredType == null)
                     {
                         continue;
                     }
@@ -806,9 +806,9 @@ internal static class ExpressionHelpers
     /// </summary>
     internal static MethodInfo ResolveGenericCandidate(ArgumentBuilder applicable)
     {
-        if (applicable.IsOutCall)
+        if (applicable.IsExtensionCall)
         {
-            applicable.ArgCount = 4;
+            applicable.CallKind = 4;
 
             // The receiver's argument type goes in front so that ArgumentTypes lines up with
             // GetParameters(), which still includes the receiver at index 0.
@@ -818,7 +818,7 @@ internal static class ExpressionHelpers
             return InferGenericMethod(applicable, typeList.ToArray());
         }
 
-        applicable.ArgCount = 2;
+        applicable.CallKind = 2;
         return InferGenericMethod(applicable, applicable.TypeArguments);
     }
 
@@ -828,32 +828,32 @@ internal static class ExpressionHelpers
     /// <returns>If the element is valid or not.</returns>
     internal static bool IsApplicable(ArgumentBuilder candidate)
     {
-        var pie = candidate.Parameters;
-        // parms holds the argument types, one per supplied argument.
-        var parms = candidate.TypeArguments;
+        var parameters = candidate.Parameters;
+        // argumentTypes holds the argument types, one per supplied argument.
+        var argumentTypes = candidate.TypeArguments;
         var isApplicable = true;
 
-        for (var i = 0; i < pie.Length; i++)
+        for (var i = 0; i < parameters.Length; i++)
         {
-            var param = pie[i];
-            var isLast = i == pie.Length - 1;
+            var param = parameters[i];
+            var isLast = i == parameters.Length - 1;
 
             // A parameter beyond the supplied arguments is accepted only if it is optional or
-            // params. Missing params means an empty expanded array, so FirstArgIndex is 2.
+            // params. Missing params means an empty expanded array, so ExpandedParamsRank is 2.
             if (param.IsOptional || TypeHelper.IsDefined(param, typeof(ParamArrayAttribute), false))
             {
-                if (i >= parms.Length)
+                if (i >= argumentTypes.Length)
                 {
                     if (TypeHelper.IsDefined(param, typeof(ParamArrayAttribute), false))
                     {
-                        candidate.FirstArgIndex = 2;
+                        candidate.ExpandedParamsRank = 2;
                     }
 
                     continue;
                 }
             }
 
-            if (i >= parms.Length)
+            if (i >= argumentTypes.Length)
             {
                 return false;
             }
@@ -864,12 +864,12 @@ internal static class ExpressionHelpers
 
                 // A single argument in the params position is first tried as the array itself. For
                 // example, int[] passed to params int[] ranks 0 and is not expanded.
-                if (i == parms.Length - 1)
+                if (i == argumentTypes.Length - 1)
                 {
                     var constant = candidate.Arguments[i] as ConstantExpression;
                     cmp = constant != null && constant.Value == null && TypeHelper.GetTypeCode(param.ParameterType) == TypeCode.Object
                         ? 1
-                        : GetConversionRank(parms[i], param.ParameterType);
+                        : GetConversionRank(argumentTypes[i], param.ParameterType);
 
                     if (cmp != -1)
                     {
@@ -879,12 +879,12 @@ internal static class ExpressionHelpers
                 }
 
                 // a params array exists, hence compare the array element type with each argument type
-                var parm = param.ParameterType.GetElementType();
+                var elementType = param.ParameterType.GetElementType();
                 // In expanded form the parameter's rank is the worst element rank. For example,
                 // arguments of type int and long passed to params long[] rank max(1, 0) = 1.
-                for (var j = i; j < parms.Length; j++)
+                for (var j = i; j < argumentTypes.Length; j++)
                 {
-                    var elementCmp = GetConversionRank(parms[j], parm);
+                    var elementCmp = GetConversionRank(argumentTypes[j], elementType);
                     if (elementCmp == -1)
                     {
                         isApplicable = false;
@@ -894,23 +894,23 @@ internal static class ExpressionHelpers
                     cmp = Math.Max(cmp, elementCmp);
                 }
 
-                candidate.FirstArgIndex = 2;
+                candidate.ExpandedParamsRank = 2;
                 candidate.IndexMap.Add(i, cmp);
                 continue;
             }
 
             // A last parameter that is not params cannot absorb the arguments left over after it.
-            if (isLast && i < parms.Length - 1)
+            if (isLast && i < argumentTypes.Length - 1)
             {
                 return false;
             }
 
-            var argt = parms[i];
+            var argumentType = argumentTypes[i];
             var argument = candidate.Arguments[i];
 
             // A SyntaxNode argument type marks an unbound lambda. It is compiled against this
             // parameter's type, and the argument's type becomes the resulting delegate type.
-            if (argt == typeof(SyntaxNode))
+            if (argumentType == typeof(SyntaxNode))
             {
                 var node = (SyntaxNode)((ConstantExpression)candidate.Arguments[i]).Value;
                 var newArg = ConstantFolder.CreateNestedLambda(candidate.Scope, node, candidate.InvokeMethod, param);
@@ -921,7 +921,7 @@ internal static class ExpressionHelpers
                 }
 
                 candidate.Arguments[i] = newArg;
-                argt = newArg.Type;
+                argumentType = newArg.Type;
             }
 
             // null literals are a special case - a null literal converts to any reference type
@@ -930,7 +930,7 @@ internal static class ExpressionHelpers
             // closest numeric widening and beats the 99 given for reference assignability.
             var rank = constantArgument != null && constantArgument.Value == null && TypeHelper.GetTypeCode(param.ParameterType) == TypeCode.Object
                 ? 1
-                : GetConversionRank(argt, param.ParameterType);
+                : GetConversionRank(argumentType, param.ParameterType);
 
             if (rank == -1)
             {

@@ -27,9 +27,9 @@ public partial class EvalContext : IDisposable
             }
 
             // Recurses into nested expandos so that their members get typed keys as well.
-            if (property.Value != null && property.Value is ExpandoObject exo)
+            if (property.Value != null && property.Value is ExpandoObject expando)
             {
-                CollectExpandoTypes(property.Key, exo, variables);
+                CollectExpandoTypes(property.Key, expando, variables);
             }
         }
     }
@@ -121,7 +121,7 @@ public partial class EvalContext : IDisposable
                 throw new Exception("Oops! Some variable names have been found more than once with the option 'UseSmartExecuteParameterResolution': '" + string.Join("; ", variableNames) + "'");
             }
 
-            return Execute<TResult>(code, (object)initialDictionary);
+            return Execute<TResult>(code, initialDictionary);
         }
     }
 
