@@ -80,7 +80,7 @@ namespace GarbeNia
         /// </summary>
         public bool OnMergeUpdateUseCoalesceDestination
         {
-            // This setting is stored in IsMatchOnIdentity, so code reading that field gets this
+            // This setting is stored in OnMergeUpdateUseCoalesceDestinationValue, so code reading that field gets this
             // value, and writing the field changes this property.
             get { return OnMergeUpdateUseCoalesceDestinationValue; }
             set
@@ -108,7 +108,7 @@ namespace GarbeNia
         /// </summary>
         public bool OnUpdateUseCoalesceDestination
         {
-            // This setting is stored in IsUpdateOnly, so that field and this property always hold
+            // This setting is stored in OnUpdateUseCoalesceDestinationValue, so that field and this property always hold
             // the same value.
             get { return OnUpdateUseCoalesceDestinationValue; }
             set
@@ -123,7 +123,7 @@ namespace GarbeNia
         /// </summary>
         public bool OnSynchronizeUpdateUseCoalesce
         {
-            // This setting is stored in IsDeleteEnabled, so that field and this property always
+            // This setting is stored in OnSynchronizeUpdateUseCoalesceValue, so that field and this property always
             // hold the same value.
             get { return OnSynchronizeUpdateUseCoalesceValue; }
             set
@@ -138,7 +138,7 @@ namespace GarbeNia
         /// </summary>
         public bool OnSynchronizeUpdateUseCoalesceDestination
         {
-            // This setting is stored in IsMergeEnabled, so that field and this property always
+            // This setting is stored in OnSynchronizeUpdateUseCoalesceDestinationValue, so that field and this property always
             // hold the same value.
             get { return OnSynchronizeUpdateUseCoalesceDestinationValue; }
             set
@@ -166,7 +166,7 @@ namespace GarbeNia
         /// </summary>
         public bool MatchNamesWithUnderscores
         {
-            // This setting is stored in IsPreservingOrder, which MatchNamesEnabled also reads.
+            // This setting is stored in MatchNamesWithUnderscoresValue, which MatchNamesEnabled also reads.
             get { return MatchNamesWithUnderscoresValue; }
             set
             {
@@ -194,7 +194,7 @@ namespace GarbeNia
         /// </summary>
         public bool UseSmartMatchNames
         {
-            // This setting is stored in IsNameNormalized, so that field and this property always
+            // This setting is stored in UseSmartMatchNamesValue, so that field and this property always
             // hold the same value.
             get { return UseSmartMatchNamesValue; }
             set

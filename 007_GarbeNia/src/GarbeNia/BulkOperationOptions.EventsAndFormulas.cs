@@ -59,7 +59,7 @@ namespace GarbeNia
             get { return BulkOperationExecutingValue; }
             set
             {
-                // The callback is stored under the field named BeforeUpdateAction. The replay
+                // The callback is stored under the field named BulkOperationExecutingValue. The replay
                 // assigns the same delegate instance to the target, and null clears it there.
                 BulkOperationExecutingValue = value;
                 PostOperationActions.Add(x => x.BulkOperationExecuting = value);
@@ -75,7 +75,7 @@ namespace GarbeNia
             get { return BulkOperationExecutedValue; }
             set
             {
-                // The callback is stored under the field named BeforeInsertAction, so that field
+                // The callback is stored under the field named BulkOperationExecutedValue, so that field
                 // holds the executed callback.
                 BulkOperationExecutedValue = value;
                 PostOperationActions.Add(x => x.BulkOperationExecuted = value);
@@ -91,7 +91,7 @@ namespace GarbeNia
             get { return DeleteFromQueryExecutedValue; }
             set
             {
-                // The callback is stored under the field named BeforeDeleteAction, so that field
+                // The callback is stored under the field named DeleteFromQueryExecutedValue, so that field
                 // holds the delete-from-query callback.
                 DeleteFromQueryExecutedValue = value;
                 PostOperationActions.Add(x => x.DeleteFromQueryExecuted = value);
@@ -150,7 +150,7 @@ namespace GarbeNia
         /// <value>The filter formula used when merging results from the staging table that contains the bulk insert data into the destination table.</value>
         public string InsertStagingTableFilterFormula
         {
-            // The formula is stored in the field named DeleteStatementText, so any code reading
+            // The formula is stored in the field named InsertStagingTableFilterFormulaValue, so any code reading
             // that field gets this insert filter formula, and anything writing it replaces the
             // formula.
             get { return InsertStagingTableFilterFormulaValue; }
@@ -168,7 +168,7 @@ namespace GarbeNia
         /// <value>The filter formula used when merging results from the staging table that contains the bulk insert data into the destination table.</value>
         public string UpdateStagingTableFilterFormula
         {
-            // Backed by SelectStatementText; anything that reads or writes that field sees or
+            // Backed by UpdateStagingTableFilterFormulaValue; anything that reads or writes that field sees or
             // changes this update filter formula.
             get { return UpdateStagingTableFilterFormulaValue; }
             set
@@ -185,7 +185,7 @@ namespace GarbeNia
         /// <value>The filter formula used when merging results from the staging table that contains the bulk insert data into the destination table.</value>
         public string DeleteStagingTableFilterFormula
         {
-            // Backed by CreateTableStatementText; anything that reads or writes that field sees or
+            // Backed by DeleteStagingTableFilterFormulaValue; anything that reads or writes that field sees or
             // changes this delete filter formula.
             get { return DeleteStagingTableFilterFormulaValue; }
             set
@@ -202,7 +202,7 @@ namespace GarbeNia
         /// <value>The filter formula used when merging results from the staging table that contains the bulk insert data into the destination table.</value>
         public string SynchronizeDeleteDestinationTableFilterFormula
         {
-            // Backed by DropTableStatementText; anything that reads or writes that field sees or
+            // Backed by SynchronizeDeleteDestinationTableFilterFormulaValue; anything that reads or writes that field sees or
             // changes this synchronize delete filter formula.
             get { return SynchronizeDeleteDestinationTableFilterFormulaValue; }
             set
@@ -287,7 +287,7 @@ namespace GarbeNia
         /// <value>The filter formual added to the WHEN MATCHED UPDATE.</value>
         public string MergeMatchedAndFormula
         {
-            // Backed by IdentityColumnName, so that field holds this MERGE matched formula rather
+            // Backed by MergeMatchedAndFormulaValue, so that field holds this MERGE matched formula rather
             // than a separate value.
             get { return MergeMatchedAndFormulaValue; }
             set
@@ -304,7 +304,7 @@ namespace GarbeNia
         /// <value>The filter formual added to the WHEN MATCHED UPDATE.</value>
         public string SynchronizeMatchedAndFormula
         {
-            // Backed by KeyColumnName, so that field holds this SYNCHRONIZE matched formula rather
+            // Backed by SynchronizeMatchedAndFormulaValue, so that field holds this SYNCHRONIZE matched formula rather
             // than a separate value.
             get { return SynchronizeMatchedAndFormulaValue; }
             set
@@ -338,7 +338,7 @@ namespace GarbeNia
         /// <value>The filter formual added to the WHEN MATCHED DELETE.</value>
         public string DeleteMatchedAndFormula
         {
-            // Backed by CreatedDateColumnName, so that field holds this DELETE matched formula
+            // Backed by DeleteMatchedAndFormulaValue, so that field holds this DELETE matched formula
             // rather than a separate value.
             get { return DeleteMatchedAndFormulaValue; }
             set
@@ -372,7 +372,7 @@ namespace GarbeNia
         /// <value>The filter formual added to the UPDATE PRIMARY KEY ON.</value>
         public string MergePrimaryKeyAndFormula
         {
-            // Backed by DeletedFlagColumnName, so that field holds this MERGE primary key formula
+            // Backed by MergePrimaryKeyAndFormulaValue, so that field holds this MERGE primary key formula
             // rather than a separate value.
             get { return MergePrimaryKeyAndFormulaValue; }
             set

@@ -38,13 +38,13 @@ namespace GarbeNia
         /// </summary>
         public int CombineMaxCommand
         {
-            // This returns DefaultBatchSize, which is the same field the setter below writes.
+            // This returns CombineMaxCommandValue, which is the same field the setter below writes.
             get { return CombineMaxCommandValue; }
             set
             {
                 var holder = new CombineMaxCommandHolder();
                 holder.CombineMaxCommand = value;
-                // The combine limit is stored in DefaultBatchSize, not in BatchSize3.
+                // The combine limit is stored in CombineMaxCommandValue, not in BatchSize3.
                 // CombineMaxCommand and BatchSize are therefore read from separate fields and
                 // never overwrite each other.
                 CombineMaxCommandValue = holder.CombineMaxCommand;

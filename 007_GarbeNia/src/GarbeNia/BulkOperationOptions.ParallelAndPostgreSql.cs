@@ -35,8 +35,8 @@ namespace GarbeNia
             get { return ParallelBatchByTaskValue; }
             set
             {
-                // The getter reads Concurrency, so this property and anything else reading
-                // Concurrency share one stored value.
+                // The getter reads ParallelBatchByTaskValue, so this property and anything else reading
+                // ParallelBatchByTaskValue share one stored value.
                 ParallelBatchByTaskValue = value;
                 this.PostOperationActions.Add(b => b.ParallelBatchByTask = value);
             }
@@ -54,7 +54,7 @@ namespace GarbeNia
             get { return ParallelMinBatchValue; }
             set
             {
-                // The getter reads BatchCount. By the remarks above, a count of 2500 against
+                // The getter reads ParallelMinBatchValue. By the remarks above, a count of 2500 against
                 // ParallelMinBatch = 2000 still runs on one thread.
                 ParallelMinBatchValue = value;
                 this.PostOperationActions.Add(b => b.ParallelMinBatch = value);
@@ -75,7 +75,7 @@ namespace GarbeNia
             get { return ParallelMinRecordValue; }
             set
             {
-                // This is stored in MaxDegreeOfParallelism. By the remarks above, when it is below
+                // This is stored in ParallelMinRecordValue. By the remarks above, when it is below
                 // ParallelMinBatch, this value is the one used.
                 ParallelMinRecordValue = value;
                 this.PostOperationActions.Add(b => b.ParallelMinRecord = value);
@@ -90,7 +90,7 @@ namespace GarbeNia
             get { return UseParallelValue; }
             set
             {
-                // This flag is stored in IsProgressReported. Reading UseParallel returns whatever
+                // This flag is stored in UseParallelValue. Reading UseParallel returns whatever
                 // that field currently holds.
                 UseParallelValue = value;
                 this.PostOperationActions.Add(b => b.UseParallel = value);
@@ -105,7 +105,7 @@ namespace GarbeNia
             get { return UsePostgreSqlInsertOverridingSystemValueValue; }
             set
             {
-                // This is stored in IsRetriable. The remarks above say the option needs PostgreSQL
+                // This is stored in UsePostgreSqlInsertOverridingSystemValueValue. The remarks above say the option needs PostgreSQL
                 // 10.0 or later.
                 UsePostgreSqlInsertOverridingSystemValueValue = value;
                 this.PostOperationActions.Add(b => b.UsePostgreSqlInsertOverridingSystemValue = value);
@@ -120,7 +120,7 @@ namespace GarbeNia
             get { return UsePostgreOnMergeSqlInsertOnConflictDoUpdateValue; }
             set
             {
-                // This is stored in IsTransientFaultHandled.
+                // This is stored in UsePostgreOnMergeSqlInsertOnConflictDoUpdateValue.
                 UsePostgreOnMergeSqlInsertOnConflictDoUpdateValue = value;
                 this.PostOperationActions.Add(b => b.UsePostgreOnMergeSqlInsertOnConflictDoUpdate = value);
             }
@@ -134,7 +134,7 @@ namespace GarbeNia
             get { return UsePostgreSqlInsertOverridingUserValueValue; }
             set
             {
-                // This is stored in IsDeadlockRetried. The remarks above say the option needs
+                // This is stored in UsePostgreSqlInsertOverridingUserValueValue. The remarks above say the option needs
                 // PostgreSQL 10.0 or later.
                 UsePostgreSqlInsertOverridingUserValueValue = value;
                 this.PostOperationActions.Add(b => b.UsePostgreSqlInsertOverridingUserValue = value);
@@ -164,7 +164,7 @@ namespace GarbeNia
             get { return UsePostgreSqlInsertOnConflictDoNothingValue; }
             set
             {
-                // This is stored in IsAffectedRowsChecked. The remarks above say the option needs
+                // This is stored in UsePostgreSqlInsertOnConflictDoNothingValue. The remarks above say the option needs
                 // PostgreSQL 9.5 or later.
                 UsePostgreSqlInsertOnConflictDoNothingValue = value;
                 this.PostOperationActions.Add(b => b.UsePostgreSqlInsertOnConflictDoNothing = value);
@@ -180,7 +180,7 @@ namespace GarbeNia
             get { return UsePostgreSqlTimeZoneValue; }
             set
             {
-                // This is stored in IsIdentityReturned.
+                // This is stored in UsePostgreSqlTimeZoneValue.
                 UsePostgreSqlTimeZoneValue = value;
                 this.PostOperationActions.Add(b => b.UsePostgreSqlTimeZone = value);
             }
@@ -207,7 +207,7 @@ namespace GarbeNia
             get { return UsePostgreSqlGetInformationSchema2Value; }
             set
             {
-                // This is stored in IsOutputEnabled.
+                // This is stored in UsePostgreSqlGetInformationSchema2Value.
                 UsePostgreSqlGetInformationSchema2Value = value;
                 this.PostOperationActions.Add(b => b.UsePostgreSqlGetInformationSchema2 = value);
             }
@@ -221,7 +221,7 @@ namespace GarbeNia
             get { return UsePostgreSqlUnprepareValue; }
             set
             {
-                // This is stored in IsCancellable.
+                // This is stored in UsePostgreSqlUnprepareValue.
                 UsePostgreSqlUnprepareValue = value;
                 this.PostOperationActions.Add(b => b.UsePostgreSqlUnprepare = value);
             }
