@@ -219,16 +219,16 @@ internal partial class BulkSqlBuilder2
 
             if (bulkContext.Operation.ActionType == GarbeNia.BulkOperationActionType.Update)
             {
-                if (bulkContext.Operation.Context.EncryptedColumns.Count > 0)
+                if (bulkContext.Operation.Context.UpdateMatchedAndConditionColumns.Count > 0)
                 {
-                    JoinConditionSql = JoinConditionSql + " AND (" + string.Join(" AND ", bulkContext.Operation.Context.EncryptedColumns.Select(ColumnSqlFormatters.Instance.EqualOrBothNullClause)) + ")";
+                    JoinConditionSql = JoinConditionSql + " AND (" + string.Join(" AND ", bulkContext.Operation.Context.UpdateMatchedAndConditionColumns.Select(ColumnSqlFormatters.Instance.EqualOrBothNullClause)) + ")";
                 }
 
-                if (bulkContext.Operation.Context.SpatialColumns.Count > 0)
+                if (bulkContext.Operation.Context.UpdateMatchedAndOneNotConditionColumns.Count > 0)
                 {
                     // Columns joined with OR make the update fire only when at least one column
                     // differs, with a null on one side counting as a difference.
-                    JoinConditionSql = JoinConditionSql + " AND (" + string.Join(" OR ", bulkContext.Operation.Context.SpatialColumns.Select(ColumnSqlFormatters.Instance.NotEqualOrNullMismatchClause)) + ")";
+                    JoinConditionSql = JoinConditionSql + " AND (" + string.Join(" OR ", bulkContext.Operation.Context.UpdateMatchedAndOneNotConditionColumns.Select(ColumnSqlFormatters.Instance.NotEqualOrNullMismatchClause)) + ")";
                 }
 
                 if (!string.IsNullOrEmpty(bulkContext.Operation.UpdateMatchedAndFormula))
@@ -237,14 +237,14 @@ internal partial class BulkSqlBuilder2
                 }
             } else if (bulkContext.Operation.ActionType == GarbeNia.BulkOperationActionType.Merge)
             {
-                if (bulkContext.Operation.Context.TimestampColumns.Count > 0)
+                if (bulkContext.Operation.Context.MergeMatchedAndConditionColumns.Count > 0)
                 {
-                    JoinConditionSql = JoinConditionSql + " AND (" + string.Join(" AND ", bulkContext.Operation.Context.TimestampColumns.Select(ColumnSqlFormatters.Instance.EqualOrBothNullCondition)) + ")";
+                    JoinConditionSql = JoinConditionSql + " AND (" + string.Join(" AND ", bulkContext.Operation.Context.MergeMatchedAndConditionColumns.Select(ColumnSqlFormatters.Instance.EqualOrBothNullCondition)) + ")";
                 }
 
-                if (bulkContext.Operation.Context.RowVersionColumns.Count > 0)
+                if (bulkContext.Operation.Context.MergeMatchedAndOneNotConditionColumns.Count > 0)
                 {
-                    JoinConditionSql = JoinConditionSql + " AND (" + string.Join(" OR ", bulkContext.Operation.Context.RowVersionColumns.Select(ColumnSqlFormatters.Instance.NotEqualOrNullMismatchCondition)) + ")";
+                    JoinConditionSql = JoinConditionSql + " AND (" + string.Join(" OR ", bulkContext.Operation.Context.MergeMatchedAndOneNotConditionColumns.Select(ColumnSqlFormatters.Instance.NotEqualOrNullMismatchCondition)) + ")";
                 }
 
                 if (!string.IsNullOrEmpty(bulkContext.Operation.MergeMatchedAndFormula))
@@ -253,14 +253,14 @@ internal partial class BulkSqlBuilder2
                 }
             } else if (bulkContext.Operation.ActionType == GarbeNia.BulkOperationActionType.Synchronize)
             {
-                if (bulkContext.Operation.Context.VariableLengthColumns.Count > 0)
+                if (bulkContext.Operation.Context.SynchronizeMatchedAndConditionColumns.Count > 0)
                 {
-                    JoinConditionSql = JoinConditionSql + " AND (" + string.Join(" AND ", bulkContext.Operation.Context.VariableLengthColumns.Select(ColumnSqlFormatters.Instance.EqualOrBothNullPredicate)) + ")";
+                    JoinConditionSql = JoinConditionSql + " AND (" + string.Join(" AND ", bulkContext.Operation.Context.SynchronizeMatchedAndConditionColumns.Select(ColumnSqlFormatters.Instance.EqualOrBothNullPredicate)) + ")";
                 }
 
-                if (bulkContext.Operation.Context.CustomSourceColumns.Count > 0)
+                if (bulkContext.Operation.Context.SynchronizeMatchedAndOneNotConditionColumns.Count > 0)
                 {
-                    JoinConditionSql = JoinConditionSql + " AND (" + string.Join(" OR ", bulkContext.Operation.Context.CustomSourceColumns.Select(ColumnSqlFormatters.Instance.NotEqualOrNullMismatchPredicate)) + ")";
+                    JoinConditionSql = JoinConditionSql + " AND (" + string.Join(" OR ", bulkContext.Operation.Context.SynchronizeMatchedAndOneNotConditionColumns.Select(ColumnSqlFormatters.Instance.NotEqualOrNullMismatchPredicate)) + ")";
                 }
 
                 if (!string.IsNullOrEmpty(bulkContext.Operation.SynchronizeMatchedAndFormula))
@@ -269,14 +269,14 @@ internal partial class BulkSqlBuilder2
                 }
             } else if (bulkContext.Operation.ActionType == GarbeNia.BulkOperationActionType.Delete)
             {
-                if (bulkContext.Operation.Context.HierarchyColumns.Count > 0)
+                if (bulkContext.Operation.Context.DeleteMatchedAndConditionColumns.Count > 0)
                 {
-                    JoinConditionSql = JoinConditionSql + " AND (" + string.Join(" AND ", bulkContext.Operation.Context.HierarchyColumns.Select(ColumnSqlFormatters.Instance.EqualOrBothNullTest)) + ")";
+                    JoinConditionSql = JoinConditionSql + " AND (" + string.Join(" AND ", bulkContext.Operation.Context.DeleteMatchedAndConditionColumns.Select(ColumnSqlFormatters.Instance.EqualOrBothNullTest)) + ")";
                 }
 
-                if (bulkContext.Operation.Context.FixedLengthColumns.Count > 0)
+                if (bulkContext.Operation.Context.DeleteMatchedAndOneNotConditionColumns.Count > 0)
                 {
-                    JoinConditionSql = JoinConditionSql + " AND (" + string.Join(" OR ", bulkContext.Operation.Context.FixedLengthColumns.Select(ColumnSqlFormatters.Instance.NotEqualOrNullMismatchTest)) + ")";
+                    JoinConditionSql = JoinConditionSql + " AND (" + string.Join(" OR ", bulkContext.Operation.Context.DeleteMatchedAndOneNotConditionColumns.Select(ColumnSqlFormatters.Instance.NotEqualOrNullMismatchTest)) + ")";
                 }
 
                 if (!string.IsNullOrEmpty(bulkContext.Operation.DeleteMatchedAndFormula))

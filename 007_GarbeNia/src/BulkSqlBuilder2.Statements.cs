@@ -444,13 +444,13 @@ internal partial class BulkSqlBuilder2
 			{
 				AdditionalJoinCondition = operation.ColumnSynchronizeDeleteKeySubsetFormula;
 			}
-			else if (operation.Context.HierarchyColumns.Count > 1)
+			else if (operation.Context.DeleteMatchedAndConditionColumns.Count > 1)
 			{
-				AdditionalJoinCondition = string.Join(" AND ", operation.Context.HierarchyColumns.Select(columnContext.RenderExpression));
+				AdditionalJoinCondition = string.Join(" AND ", operation.Context.DeleteMatchedAndConditionColumns.Select(columnContext.RenderExpression));
 			}
 			else
 			{
-				AdditionalJoinCondition = string.Join(" AND ", operation.Context.HierarchyColumns.Select(ColumnSqlFormatters.Instance.DestinationFixedValueAssignment));
+				AdditionalJoinCondition = string.Join(" AND ", operation.Context.DeleteMatchedAndConditionColumns.Select(ColumnSqlFormatters.Instance.DestinationFixedValueAssignment));
 			}
 		}
 		#endregion

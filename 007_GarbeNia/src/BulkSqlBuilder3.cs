@@ -178,18 +178,18 @@ internal class BulkSqlBuilder3
         // ScaledColumns equalities apply.
         if (bulk.ActionType == BulkOperationActionType.Merge)
         {
-            if (bulk.Context.TimestampColumns.Count > 0)
+            if (bulk.Context.MergeMatchedAndConditionColumns.Count > 0)
             {
                 // Treats two NULLs as equal, because in SQL "NULL = NULL" is not true and would
                 // never match.
-                condition = condition + " AND " + string.Join(" AND ", bulk.Context.TimestampColumns.Select(i => string.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} = StagingTable.{1})", i.DbTypeName, i.ColumnName)));
+                condition = condition + " AND " + string.Join(" AND ", bulk.Context.MergeMatchedAndConditionColumns.Select(i => string.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} = StagingTable.{1})", i.DbTypeName, i.ColumnName)));
             }
 
-            if (bulk.Context.RowVersionColumns.Count > 0)
+            if (bulk.Context.MergeMatchedAndOneNotConditionColumns.Count > 0)
             {
                 // NULL-safe "differs": exactly one side NULL, or both set and not equal. Any
                 // differing row-version column is enough to satisfy this group.
-                condition = condition + " AND (" + string.Join(" OR ", bulk.Context.RowVersionColumns.Select(i => string.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NOT NULL) OR (DestinationTable.{0} IS NOT NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} <> StagingTable.{1})", i.DbTypeName, i.ColumnName))) + ")";
+                condition = condition + " AND (" + string.Join(" OR ", bulk.Context.MergeMatchedAndOneNotConditionColumns.Select(i => string.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NOT NULL) OR (DestinationTable.{0} IS NOT NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} <> StagingTable.{1})", i.DbTypeName, i.ColumnName))) + ")";
             }
         }
 

@@ -914,13 +914,13 @@ internal class PostgreSqlBulkWriter : BulkExecutor
             {
                 bool hasCustomFilter;
                 if (bulk.ActionType == BulkOperationActionType.Merge &&
-                    (!string.IsNullOrEmpty(bulk.MergeMatchedAndFormula) || bulk.Context.RowVersionColumns.Count > 0 || bulk.Context.TimestampColumns.Count > 0))
+                    (!string.IsNullOrEmpty(bulk.MergeMatchedAndFormula) || bulk.Context.MergeMatchedAndOneNotConditionColumns.Count > 0 || bulk.Context.MergeMatchedAndConditionColumns.Count > 0))
                 {
                     hasCustomFilter = true;
                 }
                 else if (bulk.ActionType == BulkOperationActionType.Synchronize)
                 {
-                    hasCustomFilter = !string.IsNullOrEmpty(bulk.SynchronizeMatchedAndFormula) || bulk.Context.CustomSourceColumns.Count > 0 || bulk.Context.VariableLengthColumns.Count > 0;
+                    hasCustomFilter = !string.IsNullOrEmpty(bulk.SynchronizeMatchedAndFormula) || bulk.Context.SynchronizeMatchedAndOneNotConditionColumns.Count > 0 || bulk.Context.SynchronizeMatchedAndConditionColumns.Count > 0;
                 }
                 else
                 {

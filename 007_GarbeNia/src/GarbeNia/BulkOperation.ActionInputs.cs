@@ -140,7 +140,7 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Appends to HierarchyColumns without clearing it first. A repeated name, or a second
+        /// Appends to DeleteMatchedAndConditionColumns without clearing it first. A repeated name, or a second
         /// call, adds the same column again.
         /// </summary>
         void CollectDeleteMatchedRows()
@@ -149,13 +149,13 @@ namespace GarbeNia
             {
                 foreach (var column in Context.SizedColumns.Where(x => deleteMatchedAndConditionName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
-                    Context.HierarchyColumns.Add(column);
+                    Context.DeleteMatchedAndConditionColumns.Add(column);
                 }
             }
         }
 
         /// <summary>
-        /// Appends to FixedLengthColumns without clearing it first, so duplicates can build up just
+        /// Appends to DeleteMatchedAndOneNotConditionColumns without clearing it first, so duplicates can build up just
         /// as in CollectDeleteMatchedRows.
         /// </summary>
         void CollectDeleteMatchedNotRows()
@@ -164,7 +164,7 @@ namespace GarbeNia
             {
                 foreach (var column in Context.SizedColumns.Where(x => deleteMatchedAndOneNotConditionName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
-                    Context.FixedLengthColumns.Add(column);
+                    Context.DeleteMatchedAndOneNotConditionColumns.Add(column);
                 }
             }
         }
@@ -209,7 +209,7 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Resets HierarchyColumns to the primary-key columns minus any named in
+        /// Resets DeleteMatchedAndConditionColumns to the primary-key columns minus any named in
         /// IgnoreOnDeleteMatchedAndConditionNames.
         /// </summary>
         void RebuildIgnoreOnDeleteMatchedRows()
@@ -217,67 +217,67 @@ namespace GarbeNia
             var list = IgnoreOnDeleteMatchedAndConditionNames;
             // The clear must come before seeding, or keys from an earlier call would be added a
             // second time.
-            Context.HierarchyColumns.Clear();
+            Context.DeleteMatchedAndConditionColumns.Clear();
             // The keys are seeded before the removals so the named keys can be taken back out.
             // With keys Id and TenantId and the name "tenantid", only Id remains.
-            Context.HierarchyColumns.AddRange(Context.SizedColumns.Where(x => x.IsPrimaryKey));
+            Context.DeleteMatchedAndConditionColumns.AddRange(Context.SizedColumns.Where(x => x.IsPrimaryKey));
             // A name that matches a non-key column finds nothing to remove and changes nothing.
             foreach (var ignoreOnDeleteMatchedAndConditionName in list)
             {
                 foreach (var column in Context.SizedColumns.Where(x => ignoreOnDeleteMatchedAndConditionName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
-                    Context.HierarchyColumns.Remove(column);
+                    Context.DeleteMatchedAndConditionColumns.Remove(column);
                 }
             }
         }
 
         /// <summary>
-        /// Same rebuild as RebuildIgnoreOnDeleteMatchedRows, applied to TimestampColumns.
+        /// Same rebuild as RebuildIgnoreOnDeleteMatchedRows, applied to MergeMatchedAndConditionColumns.
         /// </summary>
         void RebuildIgnoreOnMergeMatchedRows()
         {
             var list = IgnoreOnMergeMatchedAndConditionNames;
-            Context.TimestampColumns.Clear();
-            Context.TimestampColumns.AddRange(Context.SizedColumns.Where(x => x.IsPrimaryKey));
+            Context.MergeMatchedAndConditionColumns.Clear();
+            Context.MergeMatchedAndConditionColumns.AddRange(Context.SizedColumns.Where(x => x.IsPrimaryKey));
             foreach (var ignoreOnMergeMatchedAndConditionName in list)
             {
                 foreach (var column in Context.SizedColumns.Where(x => ignoreOnMergeMatchedAndConditionName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
-                    Context.TimestampColumns.Remove(column);
+                    Context.MergeMatchedAndConditionColumns.Remove(column);
                 }
             }
         }
 
         /// <summary>
-        /// Same rebuild as RebuildIgnoreOnDeleteMatchedRows, applied to FixedLengthColumns.
+        /// Same rebuild as RebuildIgnoreOnDeleteMatchedRows, applied to DeleteMatchedAndOneNotConditionColumns.
         /// </summary>
         void RebuildIgnoreOnDeleteMatchedNotRows()
         {
             var list = IgnoreOnDeleteMatchedAndOneNotConditionNames;
-            Context.FixedLengthColumns.Clear();
-            Context.FixedLengthColumns.AddRange(Context.SizedColumns.Where(x => x.IsPrimaryKey));
+            Context.DeleteMatchedAndOneNotConditionColumns.Clear();
+            Context.DeleteMatchedAndOneNotConditionColumns.AddRange(Context.SizedColumns.Where(x => x.IsPrimaryKey));
             foreach (var ignoreOnDeleteMatchedAndOneNotConditionName in list)
             {
                 foreach (var column in Context.SizedColumns.Where(x => ignoreOnDeleteMatchedAndOneNotConditionName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
-                    Context.FixedLengthColumns.Remove(column);
+                    Context.DeleteMatchedAndOneNotConditionColumns.Remove(column);
                 }
             }
         }
 
         /// <summary>
-        /// Same rebuild as RebuildIgnoreOnDeleteMatchedRows, applied to RowVersionColumns.
+        /// Same rebuild as RebuildIgnoreOnDeleteMatchedRows, applied to MergeMatchedAndOneNotConditionColumns.
         /// </summary>
         void RebuildIgnoreOnMergeMatchedNotRows()
         {
             var list = IgnoreOnMergeMatchedAndOneNotConditionNames;
-            Context.RowVersionColumns.Clear();
-            Context.RowVersionColumns.AddRange(Context.SizedColumns.Where(x => x.IsPrimaryKey));
+            Context.MergeMatchedAndOneNotConditionColumns.Clear();
+            Context.MergeMatchedAndOneNotConditionColumns.AddRange(Context.SizedColumns.Where(x => x.IsPrimaryKey));
             foreach (var ignoreOnMergeMatchedAndOneNotConditionName in list)
             {
                 foreach (var column in Context.SizedColumns.Where(x => ignoreOnMergeMatchedAndOneNotConditionName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
-                    Context.RowVersionColumns.Remove(column);
+                    Context.MergeMatchedAndOneNotConditionColumns.Remove(column);
                 }
             }
         }

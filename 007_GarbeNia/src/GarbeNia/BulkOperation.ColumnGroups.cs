@@ -8,16 +8,16 @@ namespace GarbeNia
 	public partial class BulkOperation : IDisposable
 	{
 		/// <summary>
-		/// Rebuilds the hierarchy group from scratch: every sized column the attribute predicate
+		/// Rebuilds DeleteMatchedAndConditionColumns from scratch: every sized column the attribute predicate
 		/// accepts, minus those picked by IgnoreOnDeleteMatchedAndConditionExpressionValue. Clearing first keeps repeated calls
-		/// from stacking entries, but it also drops whatever AddHierarchyColumns appended, so AddHierarchyColumns has to run
+		/// from stacking entries, but it also drops whatever AddDeleteMatchedAndConditionColumns appended, so AddDeleteMatchedAndConditionColumns has to run
 		/// after this.
 		/// </summary>
-		private void RebuildHierarchyColumns()
+		private void RebuildDeleteMatchedAndConditionColumns()
 		{
 			var list = LambdaExpressionExtensions.GetMemberPaths(IgnoreOnDeleteMatchedAndConditionExpressionValue);
-			Context.HierarchyColumns.Clear();
-			Context.HierarchyColumns.AddRange(Context.SizedColumns.Where(ColumnMatchCache.AttributePredicates.IsHierarchyColumn));
+			Context.DeleteMatchedAndConditionColumns.Clear();
+			Context.DeleteMatchedAndConditionColumns.AddRange(Context.SizedColumns.Where(ColumnMatchCache.AttributePredicates.IsHierarchyColumn));
 
 			foreach (var name in list)
 			{
@@ -26,65 +26,65 @@ namespace GarbeNia
 				// paths the group keeps exactly the attribute defaults.
 				foreach (var columnMapping in Context.SizedColumns.Where(filter.MatchesKey))
 				{
-					Context.HierarchyColumns.Remove(columnMapping);
+					Context.DeleteMatchedAndConditionColumns.Remove(columnMapping);
 				}
 			}
 		}
 
 		/// <summary>
-		/// Same steps as RebuildHierarchyColumns for the fixed-length group; AddFixedLengthColumns must run after this or its
+		/// Same steps as RebuildDeleteMatchedAndConditionColumns for the DeleteMatchedAndOneNotConditionColumns list; AddDeleteMatchedAndOneNotConditionColumns must run after this or its
 		/// additions are cleared.
 		/// </summary>
-		private void RebuildFixedLengthColumns()
+		private void RebuildDeleteMatchedAndOneNotConditionColumns()
 		{
 			var list = LambdaExpressionExtensions.GetMemberPaths(IgnoreOnDeleteMatchedAndOneNotConditionExpressionValue);
-			Context.FixedLengthColumns.Clear();
-			Context.FixedLengthColumns.AddRange(Context.SizedColumns.Where(ColumnMatchCache.AttributePredicates.IsFixedLengthColumn));
+			Context.DeleteMatchedAndOneNotConditionColumns.Clear();
+			Context.DeleteMatchedAndOneNotConditionColumns.AddRange(Context.SizedColumns.Where(ColumnMatchCache.AttributePredicates.IsFixedLengthColumn));
 
 			foreach (var name in list)
 			{
 				var filter = new KeyPredicateB { Key = name };
 				foreach (var columnMapping in Context.SizedColumns.Where(filter.MatchesKey))
 				{
-					Context.FixedLengthColumns.Remove(columnMapping);
+					Context.DeleteMatchedAndOneNotConditionColumns.Remove(columnMapping);
 				}
 			}
 		}
 
 		/// <summary>
-		/// Same steps as RebuildHierarchyColumns for the encrypted group; AddEncryptedColumns must run after this.
+		/// Same steps as RebuildDeleteMatchedAndConditionColumns for the UpdateMatchedAndConditionColumns list; AddUpdateMatchedAndConditionColumns must run after this.
 		/// </summary>
-		private void RebuildEncryptedColumns()
+		private void RebuildUpdateMatchedAndConditionColumns()
 		{
 			var list = LambdaExpressionExtensions.GetMemberPaths(IgnoreOnUpdateMatchedAndConditionExpressionValue);
-			Context.EncryptedColumns.Clear();
-			Context.EncryptedColumns.AddRange(Context.SizedColumns.Where(ColumnMatchCache.AttributePredicates.IsEncryptedColumn));
+			Context.UpdateMatchedAndConditionColumns.Clear();
+			Context.UpdateMatchedAndConditionColumns.AddRange(Context.SizedColumns.Where(ColumnMatchCache.AttributePredicates.IsEncryptedColumn));
 
 			foreach (var name in list)
 			{
 				var filter = new KeyPredicateC { Key = name };
 				foreach (var columnMapping in Context.SizedColumns.Where(filter.MatchesKey))
 				{
-					Context.EncryptedColumns.Remove(columnMapping);
+					Context.UpdateMatchedAndConditionColumns.Remove(columnMapping);
 				}
 			}
 		}
 
 		/// <summary>
-		/// Same steps as RebuildHierarchyColumns for the spatial group; AddSpatialColumns must run after this.
+		/// Same steps as RebuildDeleteMatchedAndConditionColumns for the UpdateMatchedAndOneNotConditionColumns list; AddUpdateMatchedAndOneNotConditionColumns must run after this.
 		/// </summary>
-		private void RebuildSpatialColumns()
+		private void RebuildUpdateMatchedAndOneNotConditionColumns()
 		{
 			var list = LambdaExpressionExtensions.GetMemberPaths(IgnoreOnUpdateMatchedAndOneNotConditionExpressionValue);
-			Context.SpatialColumns.Clear();
-			Context.SpatialColumns.AddRange(Context.SizedColumns.Where(ColumnMatchCache.AttributePredicates.IsSpatialColumn));
+			Context.UpdateMatchedAndOneNotConditionColumns.Clear();
+			Context.UpdateMatchedAndOneNotConditionColumns.AddRange(Context.SizedColumns.Where(ColumnMatchCache.AttributePredicates.IsSpatialColumn));
 
 			foreach (var name in list)
 			{
 				var filter = new KeyPredicateD { Key = name };
 				foreach (var columnMapping in Context.SizedColumns.Where(filter.MatchesKey))
 				{
-					Context.SpatialColumns.Remove(columnMapping);
+					Context.UpdateMatchedAndOneNotConditionColumns.Remove(columnMapping);
 				}
 			}
 		}
@@ -93,7 +93,7 @@ namespace GarbeNia
 		/// Flags are only ever set to true here. Unmatched columns keep their value, and nothing
 		/// resets a flag set by an earlier call.
 		/// </summary>
-		private void SetIsForeignKeyFlags()
+		private void FlagIgnoreOnUpdateColumns()
 		{
 			foreach (var name in LambdaExpressionExtensions.GetMemberPaths(IgnoreOnUpdateExpressionValue))
 			{
@@ -106,9 +106,9 @@ namespace GarbeNia
 		}
 
 		/// <summary>
-		/// Same one-way rule as SetIsForeignKeyFlags: IsOutput is set, never cleared.
+		/// Same one-way rule as FlagIgnoreOnUpdateColumns: IsOutput is set, never cleared.
 		/// </summary>
-		private void SetIsOutputFlags()
+		private void FlagIgnoreOnSynchronizeInsertColumns()
 		{
 			foreach (var name in LambdaExpressionExtensions.GetMemberPaths(IgnoreOnSynchronizeInsertExpressionValue))
 			{
@@ -121,9 +121,9 @@ namespace GarbeNia
 		}
 
 		/// <summary>
-		/// Same one-way rule as SetIsForeignKeyFlags: IsInput is set, never cleared.
+		/// Same one-way rule as FlagIgnoreOnUpdateColumns: IsInput is set, never cleared.
 		/// </summary>
-		private void SetIsInputFlags()
+		private void FlagIgnoreOnSynchronizeUpdateColumns()
 		{
 			foreach (var name in LambdaExpressionExtensions.GetMemberPaths(IgnoreOnSynchronizeUpdateExpressionValue))
 			{
@@ -136,9 +136,9 @@ namespace GarbeNia
 		}
 
 		/// <summary>
-		/// Same one-way rule as SetIsForeignKeyFlags: HasCustomSource is set, never cleared.
+		/// Same one-way rule as FlagIgnoreOnUpdateColumns: HasCustomSource is set, never cleared.
 		/// </summary>
-		private void SetHasCustomSourceFlags()
+		private void FlagCoalesceDestinationOnMergeUpdateColumns()
 		{
 			foreach (var name in LambdaExpressionExtensions.GetMemberPaths(CoalesceDestinationOnMergeUpdateExpressionValue))
 			{
@@ -151,9 +151,9 @@ namespace GarbeNia
 		}
 
 		/// <summary>
-		/// Same one-way rule as SetIsForeignKeyFlags: IsRowVersion is set, never cleared.
+		/// Same one-way rule as FlagIgnoreOnUpdateColumns: IsRowVersion is set, never cleared.
 		/// </summary>
-		private void SetIsRowVersionFlags()
+		private void FlagCoalesceOnMergeUpdateColumns()
 		{
 			foreach (var name in LambdaExpressionExtensions.GetMemberPaths(CoalesceOnMergeUpdateExpressionValue))
 			{
@@ -166,59 +166,59 @@ namespace GarbeNia
 		}
 
 		/// <summary>
-		/// Same clear, refill and subtract steps as RebuildHierarchyColumns, for the timestamp group. No Add
+		/// Same clear, refill and subtract steps as RebuildDeleteMatchedAndConditionColumns, for the MergeMatchedAndConditionColumns list. No Add
 		/// method in this class extends this group.
 		/// </summary>
-		private void RebuildTimestampColumns()
+		private void RebuildMergeMatchedAndConditionColumns()
 		{
 			var list = LambdaExpressionExtensions.GetMemberPaths(IgnoreOnMergeMatchedAndConditionExpressionValue);
-			Context.TimestampColumns.Clear();
-			Context.TimestampColumns.AddRange(Context.SizedColumns.Where(ColumnMatchCache.AttributePredicates.IsTimestampColumn));
+			Context.MergeMatchedAndConditionColumns.Clear();
+			Context.MergeMatchedAndConditionColumns.AddRange(Context.SizedColumns.Where(ColumnMatchCache.AttributePredicates.IsTimestampColumn));
 
 			foreach (var name in list)
 			{
 				var filter = new KeyPredicateJ { Key = name };
 				foreach (var columnMapping in Context.SizedColumns.Where(filter.MatchesKey))
 				{
-					Context.TimestampColumns.Remove(columnMapping);
+					Context.MergeMatchedAndConditionColumns.Remove(columnMapping);
 				}
 			}
 		}
 
 		/// <summary>
-		/// Same steps as RebuildHierarchyColumns for the row-version group; AddRowVersionColumns must run after this.
+		/// Same steps as RebuildDeleteMatchedAndConditionColumns for the MergeMatchedAndOneNotConditionColumns list; AddMergeMatchedAndOneNotConditionColumns must run after this.
 		/// </summary>
-		private void RebuildRowVersionColumns()
+		private void RebuildMergeMatchedAndOneNotConditionColumns()
 		{
 			var list = LambdaExpressionExtensions.GetMemberPaths(IgnoreOnMergeMatchedAndOneNotConditionExpressionValue);
-			Context.RowVersionColumns.Clear();
-			Context.RowVersionColumns.AddRange(Context.SizedColumns.Where(ColumnMatchCache.AttributePredicates.IsRowVersionColumn));
+			Context.MergeMatchedAndOneNotConditionColumns.Clear();
+			Context.MergeMatchedAndOneNotConditionColumns.AddRange(Context.SizedColumns.Where(ColumnMatchCache.AttributePredicates.IsRowVersionColumn));
 
 			foreach (var name in list)
 			{
 				var filter = new KeyPredicateK { Key = name };
 				foreach (var columnMapping in Context.SizedColumns.Where(filter.MatchesKey))
 				{
-					Context.RowVersionColumns.Remove(columnMapping);
+					Context.MergeMatchedAndOneNotConditionColumns.Remove(columnMapping);
 				}
 			}
 		}
 
 		/// <summary>
-		/// Same steps as RebuildHierarchyColumns for the variable-length group; AddVariableLengthColumns must run after this.
+		/// Same steps as RebuildDeleteMatchedAndConditionColumns for the SynchronizeMatchedAndConditionColumns list; AddSynchronizeMatchedAndConditionColumns must run after this.
 		/// </summary>
-		private void RebuildVariableLengthColumns()
+		private void RebuildSynchronizeMatchedAndConditionColumns()
 		{
 			var list = LambdaExpressionExtensions.GetMemberPaths(IgnoreOnSynchronizeMatchedAndConditionExpressionValue);
-			Context.VariableLengthColumns.Clear();
-			Context.VariableLengthColumns.AddRange(Context.SizedColumns.Where(ColumnMatchCache.AttributePredicates.IsVariableLengthColumn));
+			Context.SynchronizeMatchedAndConditionColumns.Clear();
+			Context.SynchronizeMatchedAndConditionColumns.AddRange(Context.SizedColumns.Where(ColumnMatchCache.AttributePredicates.IsVariableLengthColumn));
 
 			foreach (var name in list)
 			{
 				var filter = new KeyPredicateL { Key = name };
 				foreach (var columnMapping in Context.SizedColumns.Where(filter.MatchesKey))
 				{
-					Context.VariableLengthColumns.Remove(columnMapping);
+					Context.SynchronizeMatchedAndConditionColumns.Remove(columnMapping);
 				}
 			}
 		}
@@ -227,105 +227,105 @@ namespace GarbeNia
 		/// Add is called even for a column the rebuild already placed in the group; no membership
 		/// check is made here.
 		/// </summary>
-		private void AddHierarchyColumns()
+		private void AddDeleteMatchedAndConditionColumns()
 		{
 			foreach (var name in LambdaExpressionExtensions.GetMemberPaths(DeleteMatchedAndConditionExpressionValue))
 			{
 				var filter = new KeyPredicateM { Key = name };
 				foreach (var columnMapping in Context.SizedColumns.Where(filter.MatchesKey))
 				{
-					Context.HierarchyColumns.Add(columnMapping);
+					Context.DeleteMatchedAndConditionColumns.Add(columnMapping);
 				}
 			}
 		}
 
-		private void AddEncryptedColumns()
+		private void AddUpdateMatchedAndConditionColumns()
 		{
 			foreach (var name in LambdaExpressionExtensions.GetMemberPaths(UpdateMatchedAndConditionExpressionValue))
 			{
 				var filter = new KeyPredicateN { Key = name };
 				foreach (var columnMapping in Context.SizedColumns.Where(filter.MatchesKey))
 				{
-					Context.EncryptedColumns.Add(columnMapping);
+					Context.UpdateMatchedAndConditionColumns.Add(columnMapping);
 				}
 			}
 		}
 
-		private void AddFixedLengthColumns()
+		private void AddDeleteMatchedAndOneNotConditionColumns()
 		{
 			foreach (var name in LambdaExpressionExtensions.GetMemberPaths(DeleteMatchedAndOneNotConditionExpressionValue))
 			{
 				var filter = new KeyPredicateO { Key = name };
 				foreach (var columnMapping in Context.SizedColumns.Where(filter.MatchesKey))
 				{
-					Context.FixedLengthColumns.Add(columnMapping);
+					Context.DeleteMatchedAndOneNotConditionColumns.Add(columnMapping);
 				}
 			}
 		}
 
-		private void AddSpatialColumns()
+		private void AddUpdateMatchedAndOneNotConditionColumns()
 		{
 			foreach (var name in LambdaExpressionExtensions.GetMemberPaths(UpdateMatchedAndOneNotConditionExpressionValue))
 			{
 				var filter = new KeyPredicateP { Key = name };
 				foreach (var columnMapping in Context.SizedColumns.Where(filter.MatchesKey))
 				{
-					Context.SpatialColumns.Add(columnMapping);
+					Context.UpdateMatchedAndOneNotConditionColumns.Add(columnMapping);
 				}
 			}
 		}
 
-		private void AddVariableLengthColumns()
+		private void AddSynchronizeMatchedAndConditionColumns()
 		{
 			foreach (var name in LambdaExpressionExtensions.GetMemberPaths(SynchronizeMatchedAndConditionExpressionValue))
 			{
 				var filter = new KeyPredicateQ { Key = name };
 				foreach (var columnMapping in Context.SizedColumns.Where(filter.MatchesKey))
 				{
-					Context.VariableLengthColumns.Add(columnMapping);
+					Context.SynchronizeMatchedAndConditionColumns.Add(columnMapping);
 				}
 			}
 		}
 
 		/// <summary>
-		/// Same steps as RebuildHierarchyColumns for the custom-source group; AddCustomSourceColumns must run after this.
+		/// Same steps as RebuildDeleteMatchedAndConditionColumns for the SynchronizeMatchedAndOneNotConditionColumns list; AddSynchronizeMatchedAndOneNotConditionColumns must run after this.
 		/// </summary>
-		private void RebuildCustomSourceColumns()
+		private void RebuildSynchronizeMatchedAndOneNotConditionColumns()
 		{
 			var list = LambdaExpressionExtensions.GetMemberPaths(IgnoreOnSynchronizeMatchedAndOneNotConditionExpressionValue);
-			Context.CustomSourceColumns.Clear();
-			Context.CustomSourceColumns.AddRange(Context.SizedColumns.Where(ColumnMatchCache.AttributePredicates.IsCustomSourceColumn));
+			Context.SynchronizeMatchedAndOneNotConditionColumns.Clear();
+			Context.SynchronizeMatchedAndOneNotConditionColumns.AddRange(Context.SizedColumns.Where(ColumnMatchCache.AttributePredicates.IsCustomSourceColumn));
 
 			foreach (var name in list)
 			{
 				var filter = new KeyPredicateR { Key = name };
 				foreach (var columnMapping in Context.SizedColumns.Where(filter.MatchesKey))
 				{
-					Context.CustomSourceColumns.Remove(columnMapping);
+					Context.SynchronizeMatchedAndOneNotConditionColumns.Remove(columnMapping);
 				}
 			}
 		}
 
-		private void AddCustomSourceColumns()
+		private void AddSynchronizeMatchedAndOneNotConditionColumns()
 		{
 			foreach (var name in LambdaExpressionExtensions.GetMemberPaths(SynchronizeMatchedAndOneNotConditionExpressionValue))
 			{
 				var filter = new KeyPredicateS { Key = name };
 				foreach (var columnMapping in Context.SizedColumns.Where(filter.MatchesKey))
 				{
-					Context.CustomSourceColumns.Add(columnMapping);
+					Context.SynchronizeMatchedAndOneNotConditionColumns.Add(columnMapping);
 				}
 			}
 		}
 
-		private void AddRowVersionColumns()
+		private void AddMergeMatchedAndOneNotConditionColumns()
 		{
 			foreach (var name in LambdaExpressionExtensions.GetMemberPaths(MergeMatchedAndOneNotConditionExpressionValue))
 			{
 				var filter = new KeyPredicateT { Key = name };
 				foreach (var columnMapping in Context.SizedColumns.Where(filter.MatchesKey))
 				{
-					Context.RowVersionColumns.Add(columnMapping);
+					Context.MergeMatchedAndOneNotConditionColumns.Add(columnMapping);
 				}
 			}
 		}

@@ -341,13 +341,13 @@ public partial class BulkOperation : IDisposable
         // A new AliasedColumns list is built only when one of these lists has entries or a delete
         // formula is set. It starts as a copy of ReorderedColumns, so BuildUpdateColumnSet has to
         // run first. When neither condition holds, AliasedColumns is left unchanged.
-        if (Context.HierarchyColumns.Count > 0 ||
-            Context.FixedLengthColumns.Count > 0 ||
+        if (Context.DeleteMatchedAndConditionColumns.Count > 0 ||
+            Context.DeleteMatchedAndOneNotConditionColumns.Count > 0 ||
             Context.ForeignKeyColumns.Count > 0)
         {
             Context.AliasedColumns = new List<ColumnMappingState>(Context.ReorderedColumns);
 
-            foreach (var columnMapping in Context.HierarchyColumns)
+            foreach (var columnMapping in Context.DeleteMatchedAndConditionColumns)
             {
                 if (Context.AliasedColumns.Contains(columnMapping) == false)
                 {
@@ -355,7 +355,7 @@ public partial class BulkOperation : IDisposable
                 }
             }
 
-            foreach (var columnMapping in Context.FixedLengthColumns)
+            foreach (var columnMapping in Context.DeleteMatchedAndOneNotConditionColumns)
             {
                 if (Context.AliasedColumns.Contains(columnMapping) == false)
                 {

@@ -15,57 +15,57 @@ namespace GarbeNia
             // Ignore on insert, update, merge insert/update and synchronize insert/update.
             if (HasIgnoreOnInsertExpression()) FlagIdentityColumns();
             if (HasIgnoreOnInsert()) MarkIgnoreOnInsertColumns();
-            if (HasIgnoreOnUpdateExpression()) SetIsForeignKeyFlags();
+            if (HasIgnoreOnUpdateExpression()) FlagIgnoreOnUpdateColumns();
             if (HasIgnoreOnUpdate()) ApplyIgnoreOnUpdate();
             if (HasIgnoreOnMergeInsertExpression()) MarkUpdateColumns();
             if (HasIgnoreOnMergeInsert()) MarkIgnoreOnMergeInsertColumns();
             if (HasIgnoreOnMergeUpdateExpression()) MarkOutputColumns();
             if (HasIgnoreOnMergeUpdate()) MarkIgnoreOnMergeUpdateColumns();
-            if (HasIgnoreOnSynchronizeInsertExpression()) SetIsOutputFlags();
+            if (HasIgnoreOnSynchronizeInsertExpression()) FlagIgnoreOnSynchronizeInsertColumns();
             if (HasIgnoreOnSynchronizeInsert()) ApplyIgnoreOnSynchronizeInsert();
-            if (HasIgnoreOnSynchronizeUpdateExpression()) SetIsInputFlags();
+            if (HasIgnoreOnSynchronizeUpdateExpression()) FlagIgnoreOnSynchronizeUpdateColumns();
             if (HasIgnoreOnSynchronizeUpdate()) ApplyIgnoreOnSynchronizeUpdate();
 
             // Ignore on ... matched and condition: these rebuild their list.
-            if (HasIgnoreOnMergeMatchedAndConditionExpression()) RebuildTimestampColumns();
+            if (HasIgnoreOnMergeMatchedAndConditionExpression()) RebuildMergeMatchedAndConditionColumns();
             if (HasIgnoreOnMergeMatchedAndCondition()) RebuildIgnoreOnMergeMatchedRows();
-            if (HasIgnoreOnMergeMatchedAndOneNotConditionExpression()) RebuildRowVersionColumns();
+            if (HasIgnoreOnMergeMatchedAndOneNotConditionExpression()) RebuildMergeMatchedAndOneNotConditionColumns();
             if (HasIgnoreOnMergeMatchedAndOneNotCondition()) RebuildIgnoreOnMergeMatchedNotRows();
-            if (HasIgnoreOnUpdateMatchedAndConditionExpression()) RebuildEncryptedColumns();
+            if (HasIgnoreOnUpdateMatchedAndConditionExpression()) RebuildUpdateMatchedAndConditionColumns();
             if (HasIgnoreOnUpdateMatchedAndCondition()) ResolveIgnoreOnUpdateMatchedAndCondition();
-            if (HasIgnoreOnUpdateMatchedAndOneNotConditionExpression()) RebuildSpatialColumns();
+            if (HasIgnoreOnUpdateMatchedAndOneNotConditionExpression()) RebuildUpdateMatchedAndOneNotConditionColumns();
             if (HasIgnoreOnUpdateMatchedAndOneNotCondition()) ResolveIgnoreOnUpdateMatchedAndOneNotCondition();
-            if (HasIgnoreOnDeleteMatchedAndConditionExpression()) RebuildHierarchyColumns();
+            if (HasIgnoreOnDeleteMatchedAndConditionExpression()) RebuildDeleteMatchedAndConditionColumns();
             if (HasIgnoreOnDeleteNames()) RebuildIgnoreOnDeleteMatchedRows();
-            if (HasIgnoreOnDeleteMatchedAndOneNotConditionExpression()) RebuildFixedLengthColumns();
+            if (HasIgnoreOnDeleteMatchedAndOneNotConditionExpression()) RebuildDeleteMatchedAndOneNotConditionColumns();
             if (HasDeleteMatchedNotNames()) RebuildIgnoreOnDeleteMatchedNotRows();
-            if (HasIgnoreOnSynchronizeMatchedAndConditionExpression()) RebuildVariableLengthColumns();
+            if (HasIgnoreOnSynchronizeMatchedAndConditionExpression()) RebuildSynchronizeMatchedAndConditionColumns();
             if (HasIgnoreOnSynchronizeMatchedAndCondition()) ResolveIgnoreOnSynchronizeMatchedAndCondition();
-            if (HasIgnoreOnSynchronizeMatchedAndOneNotConditionExpression()) RebuildCustomSourceColumns();
+            if (HasIgnoreOnSynchronizeMatchedAndOneNotConditionExpression()) RebuildSynchronizeMatchedAndOneNotConditionColumns();
             if (HasIgnoreOnSynchronizeMatchedAndOneNotCondition()) ResolveIgnoreOnSynchronizeMatchedAndOneNotCondition();
 
             // ... matched and condition: these add to the lists built above.
             if (HasMergeMatchedAndConditionExpression()) AddMatchingColumns();
             if (HasMergeMatchedAndCondition()) ResolveMergeMatchedAndCondition();
-            if (HasMergeMatchedAndOneNotConditionExpression()) AddRowVersionColumns();
+            if (HasMergeMatchedAndOneNotConditionExpression()) AddMergeMatchedAndOneNotConditionColumns();
             if (HasMergeMatchedAndOneNotCondition()) ResolveMergeMatchedAndOneNotCondition();
-            if (HasUpdateMatchedAndConditionExpression()) AddEncryptedColumns();
+            if (HasUpdateMatchedAndConditionExpression()) AddUpdateMatchedAndConditionColumns();
             if (HasUpdateMatchedAndCondition()) ResolveUpdateMatchedAndCondition();
-            if (HasUpdateMatchedAndOneNotConditionExpression()) AddSpatialColumns();
+            if (HasUpdateMatchedAndOneNotConditionExpression()) AddUpdateMatchedAndOneNotConditionColumns();
             if (HasUpdateMatchedAndOneNotCondition()) ResolveUpdateMatchedAndOneNotCondition();
-            if (HasDeleteMatchedAndConditionExpression()) AddHierarchyColumns();
+            if (HasDeleteMatchedAndConditionExpression()) AddDeleteMatchedAndConditionColumns();
             if (HasDeleteMatchedAndCondition()) CollectDeleteMatchedRows();
-            if (HasDeleteMatchedAndOneNotConditionExpression()) AddFixedLengthColumns();
+            if (HasDeleteMatchedAndOneNotConditionExpression()) AddDeleteMatchedAndOneNotConditionColumns();
             if (HasDeleteMatchedAndOneNotCondition()) CollectDeleteMatchedNotRows();
-            if (HasSynchronizeMatchedAndConditionExpression()) AddVariableLengthColumns();
+            if (HasSynchronizeMatchedAndConditionExpression()) AddSynchronizeMatchedAndConditionColumns();
             if (HasSynchronizeMatchedAndCondition()) ResolveSynchronizeMatchedAndCondition();
-            if (HasSynchronizeMatchedAndOneNotConditionExpression()) AddCustomSourceColumns();
+            if (HasSynchronizeMatchedAndOneNotConditionExpression()) AddSynchronizeMatchedAndOneNotConditionColumns();
             if (HasSynchronizeMatchedAndOneNotCondition()) ResolveSynchronizeMatchedAndOneNotCondition();
 
             // Coalesce on update, merge update and synchronize update (source and destination).
-            if (HasCoalesceOnMergeUpdateExpression()) SetIsRowVersionFlags();
+            if (HasCoalesceOnMergeUpdateExpression()) FlagCoalesceOnMergeUpdateColumns();
             if (HasCoalesceOnMergeUpdate()) ApplyMergeCoalesce();
-            if (HasCoalesceDestinationOnMergeUpdateExpression()) SetHasCustomSourceFlags();
+            if (HasCoalesceDestinationOnMergeUpdateExpression()) FlagCoalesceDestinationOnMergeUpdateColumns();
             if (HasCoalesceDestinationOnMergeUpdate()) ApplyMergeUpdateCoalesce();
             if (HasCoalesceOnSynchronizeUpdateExpression()) MarkMergeKeyColumns();
             if (HasCoalesceNames()) ApplySyncCoalesce();

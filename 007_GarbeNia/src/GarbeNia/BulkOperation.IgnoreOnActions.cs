@@ -31,26 +31,26 @@ namespace GarbeNia
 
 			// Clearing first makes repeated calls rebuild the list instead of adding the same
 			// columns again.
-			this.Context.VariableLengthColumns.Clear();
-			this.Context.VariableLengthColumns.AddRange(this.Context.SizedColumns.Where(q => !q.IsPrimaryKey));
+			this.Context.SynchronizeMatchedAndConditionColumns.Clear();
+			this.Context.SynchronizeMatchedAndConditionColumns.AddRange(this.Context.SizedColumns.Where(q => !q.IsPrimaryKey));
 
 			// List.Remove drops only the first occurrence. A named column that was never in the
 			// starting set is skipped without error.
 			foreach (string name in onSynchronizeMatchedAndConditionNames)
 				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Name == name))
-					this.Context.VariableLengthColumns.Remove(tableColumn);
+					this.Context.SynchronizeMatchedAndConditionColumns.Remove(tableColumn);
 		}
 
 		private void ResolveIgnoreOnSynchronizeMatchedAndOneNotCondition()
 		{
 			List<string> onSynchronizeMatchedAndOneNotConditionNames = this.IgnoreOnSynchronizeMatchedAndOneNotConditionNames;
 
-			this.Context.CustomSourceColumns.Clear();
-			this.Context.CustomSourceColumns.AddRange(this.Context.SizedColumns.Where(q => !q.IsPrimaryKey));
+			this.Context.SynchronizeMatchedAndOneNotConditionColumns.Clear();
+			this.Context.SynchronizeMatchedAndOneNotConditionColumns.AddRange(this.Context.SizedColumns.Where(q => !q.IsPrimaryKey));
 
 			foreach (string name in onSynchronizeMatchedAndOneNotConditionNames)
 				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Name == name))
-					this.Context.CustomSourceColumns.Remove(tableColumn);
+					this.Context.SynchronizeMatchedAndOneNotConditionColumns.Remove(tableColumn);
 		}
 
 		private void ApplyIgnoreOnSynchronizeUpdate()
@@ -71,24 +71,24 @@ namespace GarbeNia
 		{
 			List<string> onUpdateMatchedAndConditionNames = this.IgnoreOnUpdateMatchedAndConditionNames;
 
-			this.Context.EncryptedColumns.Clear();
-			this.Context.EncryptedColumns.AddRange(this.Context.SizedColumns.Where(q => !q.IsPrimaryKey));
+			this.Context.UpdateMatchedAndConditionColumns.Clear();
+			this.Context.UpdateMatchedAndConditionColumns.AddRange(this.Context.SizedColumns.Where(q => !q.IsPrimaryKey));
 
 			foreach (string name in onUpdateMatchedAndConditionNames)
 				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Name == name))
-					this.Context.EncryptedColumns.Remove(tableColumn);
+					this.Context.UpdateMatchedAndConditionColumns.Remove(tableColumn);
 		}
 
 		private void ResolveIgnoreOnUpdateMatchedAndOneNotCondition()
 		{
 			List<string> updateMatchedAndOneNotConditionNames = this.IgnoreOnUpdateMatchedAndOneNotConditionNames;
 
-			this.Context.SpatialColumns.Clear();
-			this.Context.SpatialColumns.AddRange(this.Context.SizedColumns.Where(q => !q.IsPrimaryKey));
+			this.Context.UpdateMatchedAndOneNotConditionColumns.Clear();
+			this.Context.UpdateMatchedAndOneNotConditionColumns.AddRange(this.Context.SizedColumns.Where(q => !q.IsPrimaryKey));
 
 			foreach (string name in updateMatchedAndOneNotConditionNames)
 				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Name == name))
-					this.Context.SpatialColumns.Remove(tableColumn);
+					this.Context.UpdateMatchedAndOneNotConditionColumns.Remove(tableColumn);
 		}
 
 		/// <summary>
@@ -98,14 +98,14 @@ namespace GarbeNia
 		{
 			foreach (string name in this.MergeMatchedAndConditionNames)
 				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Name == name))
-					this.Context.TimestampColumns.Add(tableColumn);
+					this.Context.MergeMatchedAndConditionColumns.Add(tableColumn);
 		}
 
 		private void ResolveMergeMatchedAndOneNotCondition()
 		{
 			foreach (string name in this.MergeMatchedAndOneNotConditionNames)
 				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Name == name))
-					this.Context.RowVersionColumns.Add(tableColumn);
+					this.Context.MergeMatchedAndOneNotConditionColumns.Add(tableColumn);
 		}
 
 		private void ValidateColumnInput()
@@ -187,47 +187,47 @@ namespace GarbeNia
 
 		/// <summary>
 		/// Appends without clearing, so a name listed twice adds its column twice.
-		/// ResolveIgnoreOnSynchronizeMatchedAndCondition clears VariableLengthColumns, so calling
+		/// ResolveIgnoreOnSynchronizeMatchedAndCondition clears SynchronizeMatchedAndConditionColumns, so calling
 		/// it after this method discards these entries.
 		/// </summary>
 		private void ResolveSynchronizeMatchedAndCondition()
 		{
 			foreach (string name in this.SynchronizeMatchedAndConditionNames)
 				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Name == name))
-					this.Context.VariableLengthColumns.Add(tableColumn);
+					this.Context.SynchronizeMatchedAndConditionColumns.Add(tableColumn);
 		}
 
 		/// <summary>
 		/// Appends without clearing. ResolveIgnoreOnSynchronizeMatchedAndOneNotCondition clears
-		/// CustomSourceColumns, so calling it after this method discards these entries.
+		/// SynchronizeMatchedAndOneNotConditionColumns, so calling it after this method discards these entries.
 		/// </summary>
 		private void ResolveSynchronizeMatchedAndOneNotCondition()
 		{
 			foreach (string name in this.SynchronizeMatchedAndOneNotConditionNames)
 				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Name == name))
-					this.Context.CustomSourceColumns.Add(tableColumn);
+					this.Context.SynchronizeMatchedAndOneNotConditionColumns.Add(tableColumn);
 		}
 
 		/// <summary>
 		/// Appends without clearing. ResolveIgnoreOnUpdateMatchedAndCondition clears
-		/// EncryptedColumns, so calling it after this method discards these entries.
+		/// UpdateMatchedAndConditionColumns, so calling it after this method discards these entries.
 		/// </summary>
 		private void ResolveUpdateMatchedAndCondition()
 		{
 			foreach (string name in this.UpdateMatchedAndConditionNames)
 				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Name == name))
-					this.Context.EncryptedColumns.Add(tableColumn);
+					this.Context.UpdateMatchedAndConditionColumns.Add(tableColumn);
 		}
 
 		/// <summary>
 		/// Appends without clearing. ResolveIgnoreOnUpdateMatchedAndOneNotCondition clears
-		/// SpatialColumns, so calling it after this method discards these entries.
+		/// UpdateMatchedAndOneNotConditionColumns, so calling it after this method discards these entries.
 		/// </summary>
 		private void ResolveUpdateMatchedAndOneNotCondition()
 		{
 			foreach (string name in this.UpdateMatchedAndOneNotConditionNames)
 				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Name == name))
-					this.Context.SpatialColumns.Add(tableColumn);
+					this.Context.UpdateMatchedAndOneNotConditionColumns.Add(tableColumn);
 		}
 
 		/// <summary>

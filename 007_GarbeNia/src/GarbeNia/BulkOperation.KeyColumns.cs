@@ -15,7 +15,7 @@ namespace GarbeNia
         : IDisposable
     {
         /// <summary>
-        /// Every column selected by the concurrency expression is added to TimestampColumns. A
+        /// Every column selected by the concurrency expression is added to MergeMatchedAndConditionColumns. A
         /// member that matches several columns adds each of them.
         /// </summary>
         private void AddMatchingColumns()
@@ -29,7 +29,7 @@ namespace GarbeNia
 
                 foreach (var column in columns)
                 {
-                    Context.TimestampColumns.Add(column);
+                    Context.MergeMatchedAndConditionColumns.Add(column);
                 }
             }
         }

@@ -461,7 +461,7 @@ namespace GarbeNia
                     // For MySQL, Synchronize throws if any of the listed items is present: a
                     // transactional context, variable-length or custom source columns, or either
                     // formula being non-empty.
-                    if (this.Context.IsTransactional == true || this.Context.VariableLengthColumns.Count > 0 || this.Context.CustomSourceColumns.Count > 0 ||
+                    if (this.Context.IsTransactional == true || this.Context.SynchronizeMatchedAndConditionColumns.Count > 0 || this.Context.SynchronizeMatchedAndOneNotConditionColumns.Count > 0 ||
                        !string.IsNullOrEmpty(this.SynchronizeMatchedAndFormula) || !string.IsNullOrEmpty(this.ColumnSynchronizeDeleteKeySubsetFormula))
                     {
                         throw new Exception("Oops! You are currently MySQL provider and using `BulkSynchronize` method with an unsupported options (AllowConcurrency, ColumnSynchronizeMatchedAnd, ColumnSynchronizeMatchedAndOneNot, SynchronizeMatchedAndFormula, ColumnSynchronizeDeleteKeySubsetFormula).");
