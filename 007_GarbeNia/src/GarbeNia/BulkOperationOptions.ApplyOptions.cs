@@ -45,7 +45,7 @@ namespace GarbeNia
         /// </summary>
         internal System.Collections.Generic.List<ColumnMapping> ColumnMappingList = new List<ColumnMapping>();
         internal bool AutoMapOutputDirectionValue = true;
-        internal bool EnableTransactionScope = true;
+        internal bool AllowConcurrencyValue = true;
         internal int ParallelBatchByTaskValue = 1;
         /// <summary>
         /// Each options instance gets its own result object from the start, so callers can read it

@@ -99,13 +99,13 @@ namespace GarbeNia
         /// </summary>
         public List<string> OnMergeUpdateInputNames
         {
-            get => ExtraColumnNames;
+            get => OnMergeUpdateInputNamesValue;
             set
             {
-                // The backing field is shared under the name ExtraColumnNames, so any code writing
+                // The backing field is shared under the name OnMergeUpdateInputNamesValue, so any code writing
                 // that field directly changes what this getter returns without queuing an action
                 // for the bulk operation.
-                ExtraColumnNames = value;
+                OnMergeUpdateInputNamesValue = value;
                 // Each assignment appends another action rather than replacing one, so setting the
                 // property twice queues both; the later action runs after the earlier one and its
                 // value wins.
@@ -160,14 +160,14 @@ namespace GarbeNia
         {
             set
             {
-                // The getter and setter share the SchemaColumnNames field, so this list and that
+                // The getter and setter share the ColumnStagingTableFormulaNamesValue field, so this list and that
                 // field always hold the same reference.
-                SchemaColumnNames = value;
+                ColumnStagingTableFormulaNamesValue = value;
                 // The lambda captures the list reference, not a copy; items added to the list
                 // after this assignment are still seen when the action runs.
                 PostOperationActions.Add(bulk => bulk.ColumnStagingTableFormulaNames = value);
             }
-            get => SchemaColumnNames;
+            get => ColumnStagingTableFormulaNamesValue;
         }
 
         /// <summary>

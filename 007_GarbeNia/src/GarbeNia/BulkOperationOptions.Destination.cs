@@ -151,8 +151,8 @@ namespace GarbeNia
         /// </summary>
         internal Dictionary<string, string> ColumnNameMap
         {
-            get { return this.ParameterMap; }
-            set { this.ParameterMap = value; }
+            get { return this.ColumnNameMapValue; }
+            set { this.ColumnNameMapValue = value; }
         }
 
         /// <summary>
@@ -235,16 +235,16 @@ namespace GarbeNia
         /// <value><c>true</c> if allow concurrency; otherwise, <c>false</c>.</value>
         public bool AllowConcurrency
         {
-            // The getter reports true only when EnableTransactionScope is set and IsReadOnly is
+            // The getter reports true only when AllowConcurrencyValue is set and IsReadOnly is
             // false, so reading it back can return false just after it was set to true; the
             // replayed action always passes the raw value set.
-            get { return this.EnableTransactionScope && !this.IsReadOnly; }
+            get { return this.AllowConcurrencyValue && !this.IsReadOnly; }
             set
             {
                 this.PostOperationActions.Add(operation => operation.AllowConcurrency = value);
-                // Only EnableTransactionScope is written, and IsReadOnly is left unchanged, which
+                // Only AllowConcurrencyValue is written, and IsReadOnly is left unchanged, which
                 // is why the getter can disagree with the value set.
-                this.EnableTransactionScope = value;
+                this.AllowConcurrencyValue = value;
             }
         }
 

@@ -57,21 +57,21 @@ namespace GarbeNia
         /// </summary>
         public int BatchTimeout
         {
-            // The value is reported back from RetryCount2, which is the same field the setter
+            // The value is reported back from BatchTimeoutValue, which is the same field the setter
             // writes.
-            get { return RetryCount2; }
+            get { return BatchTimeoutValue; }
             set
             { 
                 var holder = new BatchTimeoutHolder();
                 holder.BatchTimeout = value;
-                // The timeout is stored in RetryCount2, which is the field the getter reads back.
-                // Anything else that writes RetryCount2 also changes what BatchTimeout reports.
-                RetryCount2 = holder.BatchTimeout;
+                // The timeout is stored in BatchTimeoutValue, which is the field the getter reads back.
+                // Anything else that writes BatchTimeoutValue also changes what BatchTimeout reports.
+                BatchTimeoutValue = holder.BatchTimeout;
                 // Key validation is turned on only when the timeout is exactly zero, and turned
                 // off by any other value, including negative ones. This flag is recomputed on
                 // every assignment, so setting BatchTimeout after setting IsKeyValidationEnabled
                 // overwrites that earlier choice.
-                IsKeyValidationEnabled = RetryCount2 == 0;
+                IsKeyValidationEnabled = BatchTimeoutValue == 0;
                 PostOperationActions.Add(holder.ApplyBatchTimeout);
             }
         }

@@ -233,10 +233,10 @@ namespace GarbeNia
         /// </summary>
         internal bool ProcessingFlag
         {
-            get { return isTimeoutSet; }
+            get { return processingFlag; }
             // This setter only stores the flag. It queues nothing, unlike every public setting in
             // this class.
-            set { isTimeoutSet = value; }
+            set { processingFlag = value; }
         }
 
         /// <summary>

@@ -24,13 +24,13 @@ namespace GarbeNia
                 // A null field means the value was never set on this instance, so the getter falls
                 // back to the global BulkOperationManager value. Once the setter runs, the field
                 // is never null again, and later global changes no longer affect this instance.
-                if (IsAutoCommitEnabled == null)
+                if (ForceTriggerResolutionValue == null)
                 {
                     return BulkOperationManager.ForceTriggerResolution;
                 }
 
                 // The field is known to be non-null here, so GetValueOrDefault simply unwraps it.
-                return IsAutoCommitEnabled.GetValueOrDefault();
+                return ForceTriggerResolutionValue.GetValueOrDefault();
             }
             set
             {
@@ -38,7 +38,7 @@ namespace GarbeNia
                 // value from this assignment even if the property is changed again later.
                 var setter = new ForceTriggerResolutionSetter();
                 setter.ForceTriggerResolution = value;
-                IsAutoCommitEnabled = setter.ForceTriggerResolution;
+                ForceTriggerResolutionValue = setter.ForceTriggerResolution;
                 // Each assignment appends another action and never replaces an earlier one.
                 // Setting the property twice queues two actions, which run against the operation
                 // in the order they were added.

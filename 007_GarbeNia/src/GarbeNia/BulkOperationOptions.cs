@@ -29,7 +29,7 @@ namespace GarbeNia
 
         internal int BatchDelayIntervalValue;
         internal int BatchSize3;
-        internal int RetryCount2;
+        internal int BatchTimeoutValue;
 
         internal bool IsKeyValidationEnabled;
         internal bool IsIdentityInsertEnabled;
@@ -101,37 +101,37 @@ namespace GarbeNia
         internal List<string> ColumnSynchronizeDeleteKeySubsetNamesValue;
         internal List<string> IgnoreOnMergeInsertNamesValue;
         internal List<string> IgnoreOnMergeUpdateNamesValue;
-        internal List<string> InsertColumnNames;
-        internal List<string> DeleteColumnNames;
-        internal List<string> MatchColumnNames;
-        internal List<string> CompareColumnNames;
-        internal List<string> OutputColumnNames;
-        internal List<string> ResultColumnNames;
-        internal List<string> PartitionColumnNames;
-        internal List<string> OrderColumnNames;
-        internal List<string> FilterColumnNames;
-        internal List<string> ProjectionColumnNames;
-        internal List<string> GroupColumnNames;
-        internal List<string> ConditionColumnNames;
-        internal List<string> SourceColumnNames;
-        internal List<string> TargetColumnNames;
-        internal List<string> MappedColumnNames;
-        internal List<string> UnmappedColumnNames;
-        internal List<string> ExcludedColumnNames;
-        internal List<string> IncludedColumnNames;
-        internal List<string> AliasColumnNames;
-        internal List<string> PrefixColumnNames;
+        internal List<string> IgnoreOnSynchronizeInsertNamesValue;
+        internal List<string> IgnoreOnSynchronizeUpdateNamesValue;
+        internal List<string> IgnoreOnInsertNamesValue;
+        internal List<string> IgnoreOnUpdateNamesValue;
+        internal List<string> MergeMatchedAndConditionNamesValue;
+        internal List<string> MergeMatchedAndOneNotConditionNamesValue;
+        internal List<string> UpdateMatchedAndConditionNamesValue;
+        internal List<string> UpdateMatchedAndOneNotConditionNamesValue;
+        internal List<string> DeleteMatchedAndConditionNamesValue;
+        internal List<string> DeleteMatchedAndOneNotConditionNamesValue;
+        internal List<string> SynchronizeMatchedAndConditionNamesValue;
+        internal List<string> SynchronizeMatchedAndOneNotConditionNamesValue;
+        internal List<string> IgnoreOnMergeMatchedAndConditionNamesValue;
+        internal List<string> IgnoreOnMergeMatchedAndOneNotConditionNamesValue;
+        internal List<string> IgnoreOnDeleteMatchedAndConditionNamesValue;
+        internal List<string> IgnoreOnDeleteMatchedAndOneNotConditionNamesValue;
+        internal List<string> IgnoreOnUpdateMatchedAndConditionNamesValue;
+        internal List<string> IgnoreOnUpdateMatchedAndOneNotConditionNamesValue;
+        internal List<string> IgnoreOnSynchronizeMatchedAndConditionNamesValue;
+        internal List<string> IgnoreOnSynchronizeMatchedAndOneNotConditionNamesValue;
         internal List<string> CoalesceOnMergeUpdateNamesStore;
         internal List<string> CoalesceDestinationOnMergeUpdateNamesStore;
         internal List<string> CoalesceOnSynchronizeUpdateNamesStore;
         internal List<string> CoalesceDestinationOnSynchronizeUpdateNamesStore;
         internal List<string> CoalesceOnUpdateNamesStore;
         internal List<string> CoalesceDestinationOnUpdateNamesStore;
-        internal List<string> ExtraColumnNames;
+        internal List<string> OnMergeUpdateInputNamesValue;
         internal List<string> OnMergeInsertInputNamesStore;
         internal List<string> OnSynchronizeUpdateInputNamesStore;
         internal List<string> OnSynchronizeInsertInputNamesStore;
-        internal List<string> SchemaColumnNames;
+        internal List<string> ColumnStagingTableFormulaNamesValue;
         internal List<string> IgnoredColumnOutputNamesStore;
         internal List<string> BatchColumnNames;
 
@@ -175,7 +175,7 @@ namespace GarbeNia
 
         internal Action<BulkOperation> IncludeGraphOperationBuilderValue;
         internal bool UseLegacyBatchOperationValue;
-        private Dictionary<string, string> ParameterMap;
+        private Dictionary<string, string> ColumnNameMapValue;
         internal bool IsParameterBindingEnabled;
 
         internal Action<Z.EntityFramework.Extensions.BatchDelete> BatchDeleteBuilderValue;
@@ -253,7 +253,7 @@ namespace GarbeNia
         internal bool UsePostgreSqlInsertOverridingSystemValueValue;
         internal bool UsePostgreOnMergeSqlInsertOnConflictDoUpdateValue;
         internal bool UsePostgreSqlInsertOverridingUserValueValue;
-        private bool isTimeoutSet;
+        private bool processingFlag;
 
         internal bool AllowDuplicateKeysValue;
         internal bool AllowUpdatePrimaryKeysValue;
@@ -263,7 +263,7 @@ namespace GarbeNia
         internal ProviderType Provider2;
         internal System.Reflection.Assembly ProviderAssembly2;
         internal ResolutionType ResolutionMode;
-        internal bool? IsAutoCommitEnabled;
+        internal bool? ForceTriggerResolutionValue;
         internal bool DisableInformationSchemaCacheValue;
         internal bool UseRowsAffectedValue;
         internal bool? AutoTruncateValue;
