@@ -13,13 +13,13 @@ namespace GarbeNia
         private void ApplyColumnOptions()
         {
             // Ignore on insert, update, merge insert/update and synchronize insert/update.
-            if (HasIgnoreOnInsertExpression()) FlagIdentityColumns();
+            if (HasIgnoreOnInsertExpression()) FlagIgnoreOnInsertColumns();
             if (HasIgnoreOnInsert()) MarkIgnoreOnInsertColumns();
             if (HasIgnoreOnUpdateExpression()) FlagIgnoreOnUpdateColumns();
             if (HasIgnoreOnUpdate()) ApplyIgnoreOnUpdate();
-            if (HasIgnoreOnMergeInsertExpression()) MarkUpdateColumns();
+            if (HasIgnoreOnMergeInsertExpression()) FlagIgnoreOnMergeInsertColumns();
             if (HasIgnoreOnMergeInsert()) MarkIgnoreOnMergeInsertColumns();
-            if (HasIgnoreOnMergeUpdateExpression()) MarkOutputColumns();
+            if (HasIgnoreOnMergeUpdateExpression()) FlagIgnoreOnMergeUpdateColumns();
             if (HasIgnoreOnMergeUpdate()) MarkIgnoreOnMergeUpdateColumns();
             if (HasIgnoreOnSynchronizeInsertExpression()) FlagIgnoreOnSynchronizeInsertColumns();
             if (HasIgnoreOnSynchronizeInsert()) ApplyIgnoreOnSynchronizeInsert();
@@ -45,7 +45,7 @@ namespace GarbeNia
             if (HasIgnoreOnSynchronizeMatchedAndOneNotCondition()) ResolveIgnoreOnSynchronizeMatchedAndOneNotCondition();
 
             // ... matched and condition: these add to the lists built above.
-            if (HasMergeMatchedAndConditionExpression()) AddMatchingColumns();
+            if (HasMergeMatchedAndConditionExpression()) AddMergeMatchedAndConditionColumns();
             if (HasMergeMatchedAndCondition()) ResolveMergeMatchedAndCondition();
             if (HasMergeMatchedAndOneNotConditionExpression()) AddMergeMatchedAndOneNotConditionColumns();
             if (HasMergeMatchedAndOneNotCondition()) ResolveMergeMatchedAndOneNotCondition();
@@ -67,19 +67,19 @@ namespace GarbeNia
             if (HasCoalesceOnMergeUpdate()) ApplyMergeCoalesce();
             if (HasCoalesceDestinationOnMergeUpdateExpression()) FlagCoalesceDestinationOnMergeUpdateColumns();
             if (HasCoalesceDestinationOnMergeUpdate()) ApplyMergeUpdateCoalesce();
-            if (HasCoalesceOnSynchronizeUpdateExpression()) MarkMergeKeyColumns();
+            if (HasCoalesceOnSynchronizeUpdateExpression()) FlagCoalesceOnSynchronizeUpdateColumns();
             if (HasCoalesceNames()) ApplySyncCoalesce();
-            if (HasCoalesceDestinationOnSynchronizeUpdateExpression()) MarkKeyColumns();
+            if (HasCoalesceDestinationOnSynchronizeUpdateExpression()) FlagCoalesceDestinationOnSynchronizeUpdateColumns();
             if (HasCoalesceDestinationNames()) ApplySyncUpdateCoalesce();
-            if (HasCoalesceOnUpdateExpression()) MarkSyncUpdateKeyColumns();
+            if (HasCoalesceOnUpdateExpression()) FlagCoalesceOnUpdateColumns();
             if (HasCoalesceOnUpdate()) ApplyCoalesceOnUpdate();
-            if (HasCoalesceDestinationOnUpdateExpression()) MarkSyncKeyColumns();
+            if (HasCoalesceDestinationOnUpdateExpression()) FlagCoalesceDestinationOnUpdateColumns();
             if (HasCoalesceDestinationOnUpdate()) ApplyUpdateCoalesce();
 
             // Staging-table formula columns, ignored output columns and the "on ... input" lists.
             if (HasColumnStagingTableFormulaExpression()) ResolveColumnInputs();
             if (HasColumnStagingFormulas()) ResolveStagingColumnInputs();
-            if (HasMatchExpression()) RemoveMatchingColumns();
+            if (HasIgnoreColumnOutputExpression()) RemoveMatchingColumns();
             if (HasIgnoreColumnOutputNames()) RemoveIgnoreColumnOutputRows();
             if (HasOnMergeUpdateInputExpression()) FlagMergeUpdateColumns();
             if (HasOnMergeUpdateInputs()) MarkOnMergeUpdateInputs();

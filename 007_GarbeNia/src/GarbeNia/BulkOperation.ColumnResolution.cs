@@ -465,7 +465,7 @@ namespace GarbeNia
         #endregion
 
         #region Helpers
-        private bool HasMatchExpression()
+        private bool HasIgnoreColumnOutputExpression()
         {
             return IgnoreColumnOutputExpressionValue != null;
         }

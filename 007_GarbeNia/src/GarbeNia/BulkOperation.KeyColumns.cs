@@ -18,7 +18,7 @@ namespace GarbeNia
         /// Every column selected by the concurrency expression is added to MergeMatchedAndConditionColumns. A
         /// member that matches several columns adds each of them.
         /// </summary>
-        private void AddMatchingColumns()
+        private void AddMergeMatchedAndConditionColumns()
         {
             var itemList = LambdaExpressionExtensions.GetMemberPaths(MergeMatchedAndConditionExpressionValue);
 
@@ -38,7 +38,7 @@ namespace GarbeNia
         /// Columns selected by the ignore expression are marked read-only. Members that match
         /// nothing are silently skipped.
         /// </summary>
-        private void MarkUpdateColumns()
+        private void FlagIgnoreOnMergeInsertColumns()
         {
             var itemList = LambdaExpressionExtensions.GetMemberPaths(IgnoreOnMergeInsertExpressionValue);
 
@@ -57,7 +57,7 @@ namespace GarbeNia
         /// <summary>
         /// Columns selected by the read-only expression are marked as skipped.
         /// </summary>
-        private void MarkOutputColumns()
+        private void FlagIgnoreOnMergeUpdateColumns()
         {
             var itemList = LambdaExpressionExtensions.GetMemberPaths(IgnoreOnMergeUpdateExpressionValue);
 

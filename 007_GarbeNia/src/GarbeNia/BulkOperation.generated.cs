@@ -452,8 +452,8 @@ namespace GarbeNia
         }
 
 
-        // MarkKeyColumns
-        private void MarkKeyColumns()
+        // FlagCoalesceDestinationOnSynchronizeUpdateColumns
+        private void FlagCoalesceDestinationOnSynchronizeUpdateColumns()
         {
             // Each selected path sets the flag on every mapping that matches it. Mappings that
             // match nothing are left as they are, and the flag is only ever set, never cleared.
@@ -470,10 +470,10 @@ namespace GarbeNia
         }
 
 
-        // MarkSyncKeyColumns
-        private void MarkSyncKeyColumns()
+        // FlagCoalesceDestinationOnUpdateColumns
+        private void FlagCoalesceDestinationOnUpdateColumns()
         {
-            // Same pattern as MarkKeyColumns, applied to the paths in LambdaCoalesceDestinationOnUpdateExpression.
+            // Same pattern as FlagCoalesceDestinationOnSynchronizeUpdateColumns, applied to the paths in LambdaCoalesceDestinationOnUpdateExpression.
             foreach (var memberPath in LambdaExpressionExtensions.GetMemberPaths(LambdaCoalesceDestinationOnUpdateExpression))
             {
                 var closure = new KeyPredicateB();
@@ -487,10 +487,10 @@ namespace GarbeNia
         }
 
 
-        // MarkMergeKeyColumns
-        private void MarkMergeKeyColumns()
+        // FlagCoalesceOnSynchronizeUpdateColumns
+        private void FlagCoalesceOnSynchronizeUpdateColumns()
         {
-            // Same pattern as MarkKeyColumns, applied to the paths in LambdaCoalesceOnSynchronizeUpdateExpression.
+            // Same pattern as FlagCoalesceDestinationOnSynchronizeUpdateColumns, applied to the paths in LambdaCoalesceOnSynchronizeUpdateExpression.
             foreach (var memberPath in LambdaExpressionExtensions.GetMemberPaths(LambdaCoalesceOnSynchronizeUpdateExpression))
             {
                 var closure = new KeyPredicateC();
@@ -504,10 +504,10 @@ namespace GarbeNia
         }
 
 
-        // MarkSyncUpdateKeyColumns
-        private void MarkSyncUpdateKeyColumns()
+        // FlagCoalesceOnUpdateColumns
+        private void FlagCoalesceOnUpdateColumns()
         {
-            // Same pattern as MarkKeyColumns, applied to the paths in LambdaCoalesceOnUpdateExpression.
+            // Same pattern as FlagCoalesceDestinationOnSynchronizeUpdateColumns, applied to the paths in LambdaCoalesceOnUpdateExpression.
             foreach (var memberPath in LambdaExpressionExtensions.GetMemberPaths(LambdaCoalesceOnUpdateExpression))
             {
                 var closure = new KeyPredicateD();
@@ -541,8 +541,8 @@ namespace GarbeNia
         }
 
 
-        // FlagIdentityColumns
-        private void FlagIdentityColumns()
+        // FlagIgnoreOnInsertColumns
+        private void FlagIgnoreOnInsertColumns()
         {
             // Sets IsIndexed on every mapping matching a path in IgnoreOnInsertExpressionValue. A path
             // that matches nothing is ignored rather than reported.
