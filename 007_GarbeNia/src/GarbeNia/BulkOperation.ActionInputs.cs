@@ -12,7 +12,7 @@ namespace GarbeNia
         /// <returns>
         /// true if ignore on delete matched and one not condition names is not null and has items; otherwise, false.
         /// </returns>
-        private bool HasDeleteMatchedNotNames()
+        private bool HasIgnoreOnDeleteMatchedAndOneNotCondition()
         {
             return IgnoreOnDeleteMatchedAndOneNotConditionNames != null && IgnoreOnDeleteMatchedAndOneNotConditionNames.Count > 0;
         }
@@ -22,7 +22,7 @@ namespace GarbeNia
         /// that match no column are skipped silently, with no error. A null list throws when
         /// enumerated.
         /// </summary>
-        void ApplySyncUpdateCoalesce()
+        void ApplyCoalesceDestinationOnSynchronizeUpdate()
         {
             foreach (var coalesceDestinationOnSynchronizeUpdateName in CoalesceDestinationOnSynchronizeUpdateNames)
             {
@@ -84,7 +84,7 @@ namespace GarbeNia
         /// Uses the same case-insensitive matching as the other coalesce routines. Unknown names
         /// are ignored.
         /// </summary>
-        void ApplyMergeUpdateCoalesce()
+        void ApplyCoalesceDestinationOnMergeUpdate()
         {
             foreach (var coalesceDestinationOnMergeUpdateName in CoalesceDestinationOnMergeUpdateNames)
             {
@@ -95,7 +95,7 @@ namespace GarbeNia
             }
         }
 
-        void ApplyUpdateCoalesce()
+        void ApplyCoalesceDestinationOnUpdate()
         {
             foreach (var coalesceDestinationOnUpdateName in CoalesceDestinationOnUpdateNames)
             {

@@ -486,13 +486,13 @@ public partial class BulkOperation : IDisposable
         }
     }
 
-    private bool HasCoalesceDestinationNames()
+    private bool HasCoalesceDestinationOnSynchronizeUpdate()
     {
         // Both null and empty mean that no names were configured.
         return CoalesceDestinationOnSynchronizeUpdateNames != null && CoalesceDestinationOnSynchronizeUpdateNames.Count > 0;
     }
 
-    private bool HasCoalesceNames()
+    private bool HasCoalesceOnSynchronizeUpdate()
     {
         return CoalesceOnSynchronizeUpdateNames != null && CoalesceOnSynchronizeUpdateNames.Count > 0;
     }
@@ -578,7 +578,7 @@ public partial class BulkOperation : IDisposable
     }
 
     /// <summary>Check if the column mapping has delete matched list to ignore</summary>
-    private bool HasIgnoreOnDeleteNames()
+    private bool HasIgnoreOnDeleteMatchedAndCondition()
     {
         return IgnoreOnDeleteMatchedAndConditionNames != null && IgnoreOnDeleteMatchedAndConditionNames.Count > 0;
     }

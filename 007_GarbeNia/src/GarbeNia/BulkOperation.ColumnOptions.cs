@@ -36,9 +36,9 @@ namespace GarbeNia
             if (HasIgnoreOnUpdateMatchedAndOneNotConditionExpression()) RebuildUpdateMatchedAndOneNotConditionColumns();
             if (HasIgnoreOnUpdateMatchedAndOneNotCondition()) ResolveIgnoreOnUpdateMatchedAndOneNotCondition();
             if (HasIgnoreOnDeleteMatchedAndConditionExpression()) RebuildDeleteMatchedAndConditionColumns();
-            if (HasIgnoreOnDeleteNames()) RebuildIgnoreOnDeleteMatchedRows();
+            if (HasIgnoreOnDeleteMatchedAndCondition()) RebuildIgnoreOnDeleteMatchedRows();
             if (HasIgnoreOnDeleteMatchedAndOneNotConditionExpression()) RebuildDeleteMatchedAndOneNotConditionColumns();
-            if (HasDeleteMatchedNotNames()) RebuildIgnoreOnDeleteMatchedNotRows();
+            if (HasIgnoreOnDeleteMatchedAndOneNotCondition()) RebuildIgnoreOnDeleteMatchedNotRows();
             if (HasIgnoreOnSynchronizeMatchedAndConditionExpression()) RebuildSynchronizeMatchedAndConditionColumns();
             if (HasIgnoreOnSynchronizeMatchedAndCondition()) ResolveIgnoreOnSynchronizeMatchedAndCondition();
             if (HasIgnoreOnSynchronizeMatchedAndOneNotConditionExpression()) RebuildSynchronizeMatchedAndOneNotConditionColumns();
@@ -66,15 +66,15 @@ namespace GarbeNia
             if (HasCoalesceOnMergeUpdateExpression()) FlagCoalesceOnMergeUpdateColumns();
             if (HasCoalesceOnMergeUpdate()) ApplyMergeCoalesce();
             if (HasCoalesceDestinationOnMergeUpdateExpression()) FlagCoalesceDestinationOnMergeUpdateColumns();
-            if (HasCoalesceDestinationOnMergeUpdate()) ApplyMergeUpdateCoalesce();
+            if (HasCoalesceDestinationOnMergeUpdate()) ApplyCoalesceDestinationOnMergeUpdate();
             if (HasCoalesceOnSynchronizeUpdateExpression()) FlagCoalesceOnSynchronizeUpdateColumns();
-            if (HasCoalesceNames()) ApplySyncCoalesce();
+            if (HasCoalesceOnSynchronizeUpdate()) ApplySyncCoalesce();
             if (HasCoalesceDestinationOnSynchronizeUpdateExpression()) FlagCoalesceDestinationOnSynchronizeUpdateColumns();
-            if (HasCoalesceDestinationNames()) ApplySyncUpdateCoalesce();
+            if (HasCoalesceDestinationOnSynchronizeUpdate()) ApplyCoalesceDestinationOnSynchronizeUpdate();
             if (HasCoalesceOnUpdateExpression()) FlagCoalesceOnUpdateColumns();
             if (HasCoalesceOnUpdate()) ApplyCoalesceOnUpdate();
             if (HasCoalesceDestinationOnUpdateExpression()) FlagCoalesceDestinationOnUpdateColumns();
-            if (HasCoalesceDestinationOnUpdate()) ApplyUpdateCoalesce();
+            if (HasCoalesceDestinationOnUpdate()) ApplyCoalesceDestinationOnUpdate();
 
             // Staging-table formula columns, ignored output columns and the "on ... input" lists.
             if (HasColumnStagingTableFormulaExpression()) ResolveColumnInputs();
