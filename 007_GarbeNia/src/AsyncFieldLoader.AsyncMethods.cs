@@ -13,7 +13,7 @@ internal partial class AsyncFieldLoader
         /// </summary>
         internal async Task ReadResultAsync(DbDataReader reader)
         {
-            if (hasRowCountClause(getCommandTree(ItemType)))
+            if (hasReader(getCommandTree(ItemType)))
             {
                 var rowCount = 0;
 
@@ -21,7 +21,7 @@ internal partial class AsyncFieldLoader
                 {
                     rowCount++;
 
-                    dynamic entry = getEdmTypeValue(getStructuralType2(getUpdateCommandCurrentValues(ItemType)));
+                    dynamic entry = getAllStructuralMembers(getStructuralType2(getUpdateCommandCurrentValues(ItemType)));
 
                     // Read all columns of the current row
                     for (var i = 0; i < reader.FieldCount; i++)
@@ -47,7 +47,7 @@ internal partial class AsyncFieldLoader
                         var item = getMemberValue(getUpdateCommandCurrentValues(ItemType), index);
                         addGeneratedValue(Context.Source, item, value);
 
-                        var key = getIndexValue(item);
+                        var key = getIdentifier(item);
 
                         // Only keys that differ from the default count are recorded, so columns
                         // without a usable key still update the item but are not collected.

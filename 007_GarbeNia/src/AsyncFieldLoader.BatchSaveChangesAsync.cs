@@ -254,7 +254,7 @@ internal partial class AsyncFieldLoader
                                     // Each statement must return a row count so ReadRowsAsync can
                                     // record affected rows. The count is appended only when the
                                     // SQL does not already produce one.
-                                    if (!hasRowCountClause(getCommandTree(helpers.ItemType)))
+                                    if (!hasReader(getCommandTree(helpers.ItemType)))
                                     {
                                         // For example, "UPDATE ... WHERE ..." becomes that text
                                         // followed by a new line and "SELECT @@ROWCOUNT".

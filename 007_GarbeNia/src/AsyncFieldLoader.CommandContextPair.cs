@@ -10,7 +10,7 @@ internal partial class AsyncFieldLoader
    {
       internal void MapRow(System.Data.Common.DbDataReader i)
       {
-         if (AsyncFieldLoader.hasRowCountClause(AsyncFieldLoader.getCommandTree(ItemType)))
+         if (AsyncFieldLoader.hasReader(AsyncFieldLoader.getCommandTree(ItemType)))
          {
             var recordAffected = 0;
 
@@ -21,7 +21,7 @@ internal partial class AsyncFieldLoader
                // back and 0 otherwise.
                recordAffected++;
 
-               dynamic properties = AsyncFieldLoader.getEdmTypeValue(AsyncFieldLoader.getStructuralType2(AsyncFieldLoader.getUpdateCommandCurrentValues(ItemType)));
+               dynamic properties = AsyncFieldLoader.getAllStructuralMembers(AsyncFieldLoader.getStructuralType2(AsyncFieldLoader.getUpdateCommandCurrentValues(ItemType)));
 
                // read each result column
                for (var c = 0; c < i.FieldCount; c++)
@@ -42,7 +42,7 @@ internal partial class AsyncFieldLoader
 
                   AsyncFieldLoader.addGeneratedValue(Context.Results, indexedValue, value);
 
-                  dynamic index = AsyncFieldLoader.getIndexValue(indexedValue);
+                  dynamic index = AsyncFieldLoader.getIdentifier(indexedValue);
 
                   // Values whose index equals the default count are assigned to the entity but not
                   // stored by key.

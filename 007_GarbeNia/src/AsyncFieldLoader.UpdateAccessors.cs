@@ -175,7 +175,7 @@ internal partial class AsyncFieldLoader
         {
             var treeParameter = Expression.Parameter(typeof(DbModificationCommandTree));
             var property = typeof(DbModificationCommandTree).GetProperty("HasReader", instanceFlags);
-            hasRowCountClause = Expression.Lambda<Func<DbModificationCommandTree, bool>>(
+            hasReader = Expression.Lambda<Func<DbModificationCommandTree, bool>>(
                 Expression.Property(treeParameter, property),
                 treeParameter).Compile();
         }
@@ -208,7 +208,7 @@ internal partial class AsyncFieldLoader
             var method = typeHelpersType.GetMethod("GetAllStructuralMembers", staticFlags, null, new[] { typeof(EdmType) }, null);
             // The result stays typed as object because the member collection type returned here is
             // internal.
-            getEdmTypeValue = Expression.Lambda<Func<EdmType, object>>(
+            getAllStructuralMembers = Expression.Lambda<Func<EdmType, object>>(
                 Expression.Call(method, edmTypeParameter),
                 edmTypeParameter).Compile();
         }
@@ -293,7 +293,7 @@ internal partial class AsyncFieldLoader
         {
             var resultParameter = Expression.Parameter(typeof(object));
             var property = propagatorResultType.GetProperty("Identifier", instanceFlags);
-            getIndexValue = Expression.Lambda<Func<object, int>>(
+            getIdentifier = Expression.Lambda<Func<object, int>>(
                 Expression.Property(Expression.Convert(resultParameter, propagatorResultType), property),
                 resultParameter).Compile();
         }

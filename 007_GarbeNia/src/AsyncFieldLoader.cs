@@ -85,17 +85,17 @@ internal partial class AsyncFieldLoader
     private static System.Func<object, object> getUpdateCommandCurrentValues;
     private static System.Func<System.Data.Entity.Core.EntityClient.EntityConnection, System.Data.Entity.Core.EntityClient.EntityTransaction> getEntityTransaction;
     private static System.Func<System.Data.Entity.Core.EntityClient.EntityTransaction, System.Data.Common.DbTransaction> getDbTransaction;
-    private static System.Func<System.Data.Entity.Core.Common.CommandTrees.DbModificationCommandTree, bool> hasRowCountClause;
+    private static System.Func<System.Data.Entity.Core.Common.CommandTrees.DbModificationCommandTree, bool> hasReader;
     private static System.Func<object, System.Data.Common.DbCommand> getBaseCommand;
     private static System.Func<object, System.Data.Entity.Core.Metadata.Edm.MetadataWorkspace> getMetadataWorkspace;
-    private static System.Func<System.Data.Entity.Core.Metadata.Edm.EdmType, object> getEdmTypeValue;
+    private static System.Func<System.Data.Entity.Core.Metadata.Edm.EdmType, object> getAllStructuralMembers;
     private static System.Func<System.Data.Entity.Core.Metadata.Edm.TypeUsage, bool> isSpatialType;
     private static System.Func<System.Data.Entity.Core.Metadata.Edm.MetadataWorkspace, System.Data.Common.DbDataReader, System.Data.Entity.Core.Metadata.Edm.TypeUsage, int, object> getSpatialValue;
     private static System.Func<System.Data.Entity.Core.Metadata.Edm.MetadataWorkspace, System.Data.Common.DbDataReader, System.Data.Entity.Core.Metadata.Edm.TypeUsage, int, System.Threading.CancellationToken, System.Threading.Tasks.Task<object>> getSpatialValueAsync;
     private static System.Func<object, System.Data.Entity.Core.Metadata.Edm.StructuralType> getStructuralType2;
     private static System.Func<object, int, object> getMemberValue;
     private static System.Action<object, object, object> addGeneratedValue;
-    private static System.Func<object, int> getIndexValue;
+    private static System.Func<object, int> getIdentifier;
     private static System.Func<int> getNullIdentifier;
     internal static System.Func<object, System.Data.Entity.Infrastructure.Interception.DbInterceptionContext> InterceptionContextOf;
     internal static System.Func<object, System.Data.Entity.Infrastructure.Interception.DbDispatchers> DbDispatchersOf;
@@ -342,7 +342,7 @@ internal partial class AsyncFieldLoader
                                         cmdSet.OriginalCommand = command;
                                     }
 
-                                    if (!hasRowCountClause(getCommandTree(pair.ItemType)))
+                                    if (!hasReader(getCommandTree(pair.ItemType)))
                                     {
                                         // SELECT @@ROWCOUNT is appended only when the command tree
                                         // has no row-count clause of its own, so each batched
