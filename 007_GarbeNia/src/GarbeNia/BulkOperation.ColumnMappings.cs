@@ -97,37 +97,37 @@ public partial class BulkOperation : IDisposable
                 // Source mapping: where the value of the column is read
                 if (string.IsNullOrEmpty(columnMapping.SourceName) == false)
                 {
-                    Context.StagedColumns.Add(mapping);
+                    Context.SourceNameMappings.Add(mapping);
                 }
                 else if (columnMapping.SourceOrdinal != -1)
                 {
-                    Context.ValidatedColumns.Add(mapping);
+                    Context.SourceOrdinalMappings.Add(mapping);
                 }
                 else if (columnMapping.SourceExpression != null)
                 {
-                    Context.TargetColumns.Add(mapping);
+                    Context.SourceExpressionMappings.Add(mapping);
                 }
                 else if (columnMapping.ConstantValue != null)
                 {
-                    Context.RenamedColumns.Add(mapping);
+                    Context.ConstantValueMappings.Add(mapping);
                 }
                 else if (columnMapping.SourceValueFactory != null)
                 {
-                    Context.DroppedColumns.Add(mapping);
+                    Context.ValueFactoryMappings.Add(mapping);
                 }
 
                 // Destination mapping: which column of the table receives it
                 if (string.IsNullOrEmpty(columnMapping.DestinationName) == false)
                 {
-                    Context.UniqueColumns.Add(mapping);
+                    Context.DestinationNameMappings.Add(mapping);
                 }
                 else if (columnMapping.DestinationOrdinal != -1)
                 {
-                    Context.IndexedColumns.Add(mapping);
+                    Context.DestinationOrdinalMappings.Add(mapping);
                 }
                 else if (columnMapping.DestinationExpression != null)
                 {
-                    Context.NullableColumns.Add(mapping);
+                    Context.DestinationExpressionMappings.Add(mapping);
                 }
 
                 // Compare mapping
@@ -200,7 +200,7 @@ public partial class BulkOperation : IDisposable
                 mapping.IsNullable = isDestinationCaseSensitive;
 
                 // Each mapping goes into exactly one of SourceColumns or UnmatchedColumns, and
-                // into exactly one of ComputedColumns or IdentityColumns.
+                // into exactly one of CaseSensitiveMappings or CaseInsensitiveMappings.
                 if (isCaseSensitive)
                 {
                     Context.SourceColumns.Add(mapping);
@@ -212,11 +212,11 @@ public partial class BulkOperation : IDisposable
 
                 if (isDestinationCaseSensitive)
                 {
-                    Context.ComputedColumns.Add(mapping);
+                    Context.CaseSensitiveMappings.Add(mapping);
                 }
                 else
                 {
-                    Context.IdentityColumns.Add(mapping);
+                    Context.CaseInsensitiveMappings.Add(mapping);
                 }
             }
             isComplete = true;

@@ -153,7 +153,7 @@ namespace GarbeNia
 
             // An identity mapping makes the operation transactional. For Input direction it is
             // also added to DefaultColumns unless output is ignored or the state is already in
-            // DroppedColumns.
+            // ValueFactoryMappings.
             // A concurrency column makes the operation compare and read back its value.
             if (columnMapping.IsConcurrencyColumn)
             {
@@ -163,35 +163,35 @@ namespace GarbeNia
                 if (columnMapping.Direction == ColumnMappingDirectionType.Input)
                 {
                     Context.ForeignKeyColumns.Add(mappingState);
-                    if (!columnMapping.IgnoreOutput && !Context.DroppedColumns.Contains(mappingState))
+                    if (!columnMapping.IgnoreOutput && !Context.ValueFactoryMappings.Contains(mappingState))
                         Context.DefaultColumns.Add(mappingState);
                 }
             }
 
             // Source of the value
             if (!string.IsNullOrEmpty(columnMapping.SourceName))
-                Context.StagedColumns.Add(mappingState);
+                Context.SourceNameMappings.Add(mappingState);
             else if (columnMapping.SourceOrdinal != -1)
-                Context.ValidatedColumns.Add(mappingState);
+                Context.SourceOrdinalMappings.Add(mappingState);
             else if (columnMapping.SourceExpression != null)
-                Context.TargetColumns.Add(mappingState);
+                Context.SourceExpressionMappings.Add(mappingState);
             else if (columnMapping.ConstantValue != null)
-                Context.RenamedColumns.Add(mappingState);
+                Context.ConstantValueMappings.Add(mappingState);
             else if (columnMapping.SourceValueFactory != null)
             {
                 // The Contains check keeps the state from being added twice when ColumnValueGetter
                 // already registered it.
-                if (!Context.DroppedColumns.Contains(mappingState))
-                    Context.DroppedColumns.Add(mappingState);
+                if (!Context.ValueFactoryMappings.Contains(mappingState))
+                    Context.ValueFactoryMappings.Add(mappingState);
             }
 
             // Destination column
             if (!string.IsNullOrEmpty(columnMapping.DestinationName))
-                Context.UniqueColumns.Add(mappingState);
+                Context.DestinationNameMappings.Add(mappingState);
             else if (columnMapping.DestinationOrdinal != -1)
-                Context.IndexedColumns.Add(mappingState);
+                Context.DestinationOrdinalMappings.Add(mappingState);
             else if (columnMapping.DestinationExpression != null)
-                Context.NullableColumns.Add(mappingState);
+                Context.DestinationExpressionMappings.Add(mappingState);
 
             // AUDIT
             if (columnMapping.AuditMode == ColumnMappingAuditModeType.Exclude)
@@ -256,9 +256,9 @@ namespace GarbeNia
                 Context.UnmatchedColumns.Add(mappingState);
 
             if (destinationCaseSensitive)
-                Context.ComputedColumns.Add(mappingState);
+                Context.CaseSensitiveMappings.Add(mappingState);
             else
-                Context.IdentityColumns.Add(mappingState);
+                Context.CaseInsensitiveMappings.Add(mappingState);
         }
 
         private void ResolveByName()
@@ -304,9 +304,9 @@ namespace GarbeNia
                         if (ColumnValueGetter != null)
                         {
                             // The getter wraps the original accessor, which is passed in as the
-                            // fallback. The state is also recorded in DroppedColumns.
+                            // fallback. The state is also recorded in ValueFactoryMappings.
                             mappingState.Reference = new ComputedAccessor(sourceName, ColumnValueGetter, mappingState.Reference);
-                            Context.DroppedColumns.Add(mappingState);
+                            Context.ValueFactoryMappings.Add(mappingState);
                         }
 
                         // SOURCE - Key

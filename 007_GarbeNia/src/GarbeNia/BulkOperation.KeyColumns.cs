@@ -358,24 +358,24 @@ namespace GarbeNia
             }
         }
 
-        private bool HasInputColumns()
+        private bool HasDestinationExpressionMappings()
         {
-            return (Context.NullableColumns.Count > 0);
+            return (Context.DestinationExpressionMappings.Count > 0);
         }
 
-        private bool HasOutputColumns()
+        private bool HasDestinationNameMappings()
         {
-            return (Context.UniqueColumns.Count > 0);
+            return (Context.DestinationNameMappings.Count > 0);
         }
 
-        private bool HasIndexedColumns()
+        private bool HasDestinationOrdinalMappings()
         {
-            return (Context.IndexedColumns.Count > 0);
+            return (Context.DestinationOrdinalMappings.Count > 0);
         }
 
-        private bool HasNoMappedColumns()
+        private bool HasNoCaseInsensitiveMappings()
         {
-            return (Context.IdentityColumns.Count == 0);
+            return (Context.CaseInsensitiveMappings.Count == 0);
         }
 
         private void ResolveMappedColumns()
@@ -396,7 +396,7 @@ namespace GarbeNia
 
                 // Every mapping must name an existing column exactly, with case significant. The
                 // first miss stops the whole loop.
-                foreach (var mapping in Context.ComputedColumns)
+                foreach (var mapping in Context.CaseSensitiveMappings)
                 {
                     if (!columns.ContainsKey(mapping.CollationName))
                     {
@@ -446,7 +446,7 @@ namespace GarbeNia
                     }
                 }
 
-                foreach (var mapping in Context.IdentityColumns)
+                foreach (var mapping in Context.CaseInsensitiveMappings)
                 {
                     var columnNameLower = mapping.CollationName.ToLower_InvariantCulture_Core();
 
@@ -609,7 +609,7 @@ namespace GarbeNia
                 // A mapping attribute found on the type, or on the enum field for enum
                 // expressions, is tried first. If that lookup fails, the exception is swallowed
                 // and resolution falls back to the expression's member path.
-                foreach (var column in Context.NullableColumns)
+                foreach (var column in Context.DestinationExpressionMappings)
                 {
                     // When the source and destination expressions are the same object, the
                     // destination is used. Otherwise the source expression drives attribute
@@ -702,7 +702,7 @@ namespace GarbeNia
         private void HandleMissingColumn(ColumnMappingState column)
         {
             // An optional mapping whose column the table lacks takes no part in the operation.
-            foreach (var list in new[] { Context.SizedColumns, Context.ScaledColumns, Context.ForeignKeyColumns, Context.DefaultColumns, Context.StagedColumns, Context.ValidatedColumns, Context.TargetColumns, Context.RenamedColumns, Context.DroppedColumns, Context.UniqueColumns, Context.IndexedColumns, Context.NullableColumns, Context.FormulaColumns, Context.ConvertedColumns, Context.ReadOnlyColumns })
+            foreach (var list in new[] { Context.SizedColumns, Context.ScaledColumns, Context.ForeignKeyColumns, Context.DefaultColumns, Context.SourceNameMappings, Context.SourceOrdinalMappings, Context.SourceExpressionMappings, Context.ConstantValueMappings, Context.ValueFactoryMappings, Context.DestinationNameMappings, Context.DestinationOrdinalMappings, Context.DestinationExpressionMappings, Context.FormulaColumns, Context.ConvertedColumns, Context.ReadOnlyColumns })
             {
                 list.Remove(column);
             }
@@ -717,7 +717,7 @@ namespace GarbeNia
             {
                 var missingColumns = new List<ColumnMappingState>();
 
-                foreach (var column in Context.UniqueColumns)
+                foreach (var column in Context.DestinationNameMappings)
                 {
                     column.SchemaColumn = FindColumn(column.Mapping.DestinationName, column.IsNullable, CaseSensitive2, column.IsDefaultSet);
 

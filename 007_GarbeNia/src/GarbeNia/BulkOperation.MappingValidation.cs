@@ -25,7 +25,7 @@ namespace GarbeNia
             // this step.
             try
             {
-                foreach (ColumnMappingState item in Context.IndexedColumns)
+                foreach (ColumnMappingState item in Context.DestinationOrdinalMappings)
                 {
                     item.SchemaColumn = Context.SchemaTable.Columns[item.Mapping.DestinationOrdinal];
                     item.CollationName = item.SchemaColumn.Name;
@@ -148,7 +148,7 @@ namespace GarbeNia
             {
                 int tableColumnCount = Context.SchemaTable.Columns.Count;
 
-                foreach (ColumnMappingState item in Context.IndexedColumns)
+                foreach (ColumnMappingState item in Context.DestinationOrdinalMappings)
                 {
                     if (item.Mapping.DestinationOrdinal < 0 || item.Mapping.DestinationOrdinal >= tableColumnCount)
                     {
@@ -175,27 +175,27 @@ namespace GarbeNia
         /// </summary>
         private bool HasExpressionMappings()
         {
-            return Context.TargetColumns.Count > 0;
+            return Context.SourceExpressionMappings.Count > 0;
         }
 
         private bool HasNameMappings()
         {
-            return Context.StagedColumns.Count > 0;
+            return Context.SourceNameMappings.Count > 0;
         }
 
         private bool HasSourceOrdinalMappings()
         {
-            return Context.ValidatedColumns.Count > 0;
+            return Context.SourceOrdinalMappings.Count > 0;
         }
 
         private bool HasConstantMappings()
         {
-            return Context.RenamedColumns.Count > 0;
+            return Context.ConstantValueMappings.Count > 0;
         }
 
         private bool HasValueFactoryMappings()
         {
-            return Context.DroppedColumns.Count > 0;
+            return Context.ValueFactoryMappings.Count > 0;
         }
 
         private bool HasAnyColumnMappings()
@@ -283,7 +283,7 @@ namespace GarbeNia
 
             try
             {
-                foreach (ColumnMappingState item in Context.TargetColumns)
+                foreach (ColumnMappingState item in Context.SourceExpressionMappings)
                 {
                     MemberAccessor memberPath = LambdaExpressionExtensions.GetMemberPath(item.Mapping.SourceExpression);
                     item.Reference = Context.Metadata.CreateAccessor(memberPath);
@@ -347,7 +347,7 @@ namespace GarbeNia
                     }
                 }
 
-                foreach (ColumnMappingState item in Context.StagedColumns)
+                foreach (ColumnMappingState item in Context.SourceNameMappings)
                 {
                     string sourceName = item.Mapping.SourceName;
                     sourceColumnNameValue = sourceName;
@@ -437,7 +437,7 @@ namespace GarbeNia
 
             try
             {
-                foreach (ColumnMappingState item in Context.ValidatedColumns)
+                foreach (ColumnMappingState item in Context.SourceOrdinalMappings)
                 {
                     item.Reference = Context.Metadata.CreateIndexAccessor(item.Mapping.SourceOrdinal);
                 }
@@ -466,7 +466,7 @@ namespace GarbeNia
 
             try
             {
-                foreach (ColumnMappingState item in Context.RenamedColumns)
+                foreach (ColumnMappingState item in Context.ConstantValueMappings)
                 {
                     item.Reference = new ConstantAccessor(item.Mapping.ConstantValue);
                 }
@@ -492,7 +492,7 @@ namespace GarbeNia
 
             try
             {
-                foreach (ColumnMappingState item in Context.DroppedColumns)
+                foreach (ColumnMappingState item in Context.ValueFactoryMappings)
                 {
                     item.Reference = new ComputedAccessor(item.Mapping.SourceValueFactory);
                 }
@@ -557,7 +557,7 @@ namespace GarbeNia
                     : metadata is DataRowCursor dataRowCursor ? dataRowCursor.List[0].Table.Columns.Count
                     : -1;
 
-                foreach (ColumnMappingState item in Context.ValidatedColumns)
+                foreach (ColumnMappingState item in Context.SourceOrdinalMappings)
                 {
                     if (item.Mapping.SourceOrdinal < 0 || item.Mapping.SourceOrdinal >= dataRecordCount)
                     {

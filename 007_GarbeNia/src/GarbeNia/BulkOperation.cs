@@ -140,16 +140,16 @@ namespace GarbeNia
 				if (HasValueFactoryMappings())
 					ResolveValueFactories();
 
-				if (HasInputColumns())
+				if (HasDestinationExpressionMappings())
 					ResolveMappingsByAttributes();
 
-				if (HasIndexedColumns())
+				if (HasDestinationOrdinalMappings())
 				{
 					ValidateDestinationOrdinals();
 					ResolveMappingByOrdinal();
 				}
 
-				if (HasOutputColumns())
+				if (HasDestinationNameMappings())
 					ResolveMappingsByName();
 
 				ConfigureRowsAffectedValidation();
