@@ -312,7 +312,7 @@ internal class BulkCommandExecutor3 : BulkExecutor
 					// and those mapped to be ignored on merge update keep their stored values.
 					var updateColumns = bulkOperation.Context.TypedColumns
 						.Where(x => context.Operation.ActionType != BulkOperationActionType.Merge
-							|| (!x.IsSkipped && (x.Mapping == null || !x.Mapping.IgnoreOnMergeUpdate)))
+							|| (!x.IgnoreOnMergeUpdate && (x.Mapping == null || !x.Mapping.IgnoreOnMergeUpdate)))
 						.ToList();
 
 					foreach (var column in updateColumns)
@@ -355,7 +355,7 @@ internal class BulkCommandExecutor3 : BulkExecutor
 					// database to fill.
 					var insertColumns = bulkOperation.Context.SkippedColumns
 						.Where(x => context.Operation.ActionType != BulkOperationActionType.Merge
-							|| (!x.IsReadOnly && (x.Mapping == null || !x.Mapping.IgnoreOnMergeInsert)))
+							|| (!x.IgnoreOnMergeInsert && (x.Mapping == null || !x.Mapping.IgnoreOnMergeInsert)))
 						.ToList();
 
 					foreach (var column in insertColumns)

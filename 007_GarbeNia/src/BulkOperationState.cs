@@ -27,21 +27,21 @@ internal class ColumnMappingState
     internal bool IsComputed;
     internal ColumnValue Reference;
     internal bool IsUnique;
-    internal bool IsIndexed;
-    internal bool IsForeignKey;
-    internal bool IsReadOnly;
-    internal bool IsSkipped;
-    internal bool IsOutput;
-    internal bool IsInput;
+    internal bool IgnoreOnInsert;
+    internal bool IgnoreOnUpdate;
+    internal bool IgnoreOnMergeInsert;
+    internal bool IgnoreOnMergeUpdate;
+    internal bool IgnoreOnSynchronizeInsert;
+    internal bool IgnoreOnSynchronizeUpdate;
     internal bool IsFormula;
     internal bool IsDefaultSet;
     internal bool IsTimestamp;
-    internal bool IsRowVersion;
-    internal bool HasCustomSource;
-    internal bool IsEncrypted;
-    internal bool IsSpatial;
-    internal bool IsHierarchyId;
-    internal bool IsFixedLength;
+    internal bool CoalesceOnMergeUpdate;
+    internal bool CoalesceDestinationOnMergeUpdate;
+    internal bool CoalesceOnUpdate;
+    internal bool CoalesceDestinationOnUpdate;
+    internal bool CoalesceOnSynchronizeUpdate;
+    internal bool CoalesceDestinationOnSynchronizeUpdate;
     public int OrdinalPosition = -1;
 }
 

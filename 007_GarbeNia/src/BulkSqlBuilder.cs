@@ -1297,7 +1297,7 @@ internal class BulkSqlBuilder
 
         if (actionType == BulkOperationActionType.Insert)
         {
-            if (column.IsIndexed)
+            if (column.IgnoreOnInsert)
             {
                 return false;
             }
@@ -1310,7 +1310,7 @@ internal class BulkSqlBuilder
 
         if (actionType == BulkOperationActionType.Merge)
         {
-            if (column.IsReadOnly)
+            if (column.IgnoreOnMergeInsert)
             {
                 return false;
             }
@@ -1323,7 +1323,7 @@ internal class BulkSqlBuilder
 
         if (actionType == BulkOperationActionType.Synchronize)
         {
-            if (column.IsOutput)
+            if (column.IgnoreOnSynchronizeInsert)
             {
                 return false;
             }
@@ -1343,7 +1343,7 @@ internal class BulkSqlBuilder
 
         if (actionType == BulkOperationActionType.Update)
         {
-            if (column.IsForeignKey)
+            if (column.IgnoreOnUpdate)
             {
                 return false;
             }
@@ -1356,7 +1356,7 @@ internal class BulkSqlBuilder
 
         if (actionType == BulkOperationActionType.Merge)
         {
-            if (column.IsSkipped)
+            if (column.IgnoreOnMergeUpdate)
             {
                 return false;
             }
@@ -1369,7 +1369,7 @@ internal class BulkSqlBuilder
 
         if (actionType == BulkOperationActionType.Synchronize)
         {
-            if (column.IsInput)
+            if (column.IgnoreOnSynchronizeUpdate)
             {
                 return false;
             }

@@ -12,7 +12,7 @@ partial class BulkSqlBuilder2
 		{
 			// Each action type excludes columns by its own trait and its own ignore flag; a column
 			// excluded for one action type can still be inserted by another.
-			if (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Insert && (i.IsIndexed || i.Mapping != null && i.Mapping.IgnoreOnInsert) || Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Merge && (i.IsReadOnly || i.Mapping != null && i.Mapping.IgnoreOnMergeInsert) || Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Synchronize && (i.IsOutput || i.Mapping != null && i.Mapping.IgnoreOnSynchronizeInsert))
+			if (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Insert && (i.IgnoreOnInsert || i.Mapping != null && i.Mapping.IgnoreOnInsert) || Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Merge && (i.IgnoreOnMergeInsert || i.Mapping != null && i.Mapping.IgnoreOnMergeInsert) || Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Synchronize && (i.IgnoreOnSynchronizeInsert || i.Mapping != null && i.Mapping.IgnoreOnSynchronizeInsert))
 			{
 				return false;
 			}
@@ -138,7 +138,7 @@ partial class BulkSqlBuilder2
 		{
 			// This mirrors the insert rule: the exclusion applies only when the action type paired
 			// with the trait or ignore flag is the one running.
-			if (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Update && (i.IsForeignKey || i.Mapping != null && i.Mapping.IgnoreOnUpdate) || Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Merge && (i.IsSkipped || i.Mapping != null && i.Mapping.IgnoreOnMergeUpdate) || Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Synchronize && (i.IsInput || i.Mapping != null && i.Mapping.IgnoreOnSynchronizeUpdate))
+			if (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Update && (i.IgnoreOnUpdate || i.Mapping != null && i.Mapping.IgnoreOnUpdate) || Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Merge && (i.IgnoreOnMergeUpdate || i.Mapping != null && i.Mapping.IgnoreOnMergeUpdate) || Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Synchronize && (i.IgnoreOnSynchronizeUpdate || i.Mapping != null && i.Mapping.IgnoreOnSynchronizeUpdate))
 			{
 				return false;
 			}
@@ -153,13 +153,13 @@ partial class BulkSqlBuilder2
 			{
 				return i.DbTypeName + " = " + i.Mapping.FormulaUpdate;
 			}
-			else if ((i.Mapping != null && i.Mapping.FormulaType == GarbeNia.ColumnMappingFormulaType.UpdateIfNotNull) || ((Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Update && Context.Operation.OnUpdateUseCoalesce) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Merge && Context.Operation.OnMergeUpdateUseCoalesce) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Synchronize && Context.Operation.OnSynchronizeUpdateUseCoalesce) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Update && i.IsEncrypted) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Merge && i.IsRowVersion) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Synchronize && i.IsHierarchyId)))
+			else if ((i.Mapping != null && i.Mapping.FormulaType == GarbeNia.ColumnMappingFormulaType.UpdateIfNotNull) || ((Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Update && Context.Operation.OnUpdateUseCoalesce) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Merge && Context.Operation.OnMergeUpdateUseCoalesce) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Synchronize && Context.Operation.OnSynchronizeUpdateUseCoalesce) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Update && i.CoalesceOnUpdate) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Merge && i.CoalesceOnMergeUpdate) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Synchronize && i.CoalesceOnSynchronizeUpdate)))
 			{
 				// When the staging value is NULL the destination keeps its current value, so a
 				// null in the source never overwrites existing data.
 				return i.DbTypeName + " = ISNULL(StagingTable." + i.ColumnName + ", DestinationTable." + i.DbTypeName + ")";
 			}
-			else if ((Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Update && Context.Operation.OnUpdateUseCoalesceDestination) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Merge && Context.Operation.OnMergeUpdateUseCoalesceDestination) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Synchronize && Context.Operation.OnSynchronizeUpdateUseCoalesceDestination) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Update && i.IsSpatial) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Merge && i.HasCustomSource) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Synchronize && i.IsFixedLength))
+			else if ((Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Update && Context.Operation.OnUpdateUseCoalesceDestination) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Merge && Context.Operation.OnMergeUpdateUseCoalesceDestination) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Synchronize && Context.Operation.OnSynchronizeUpdateUseCoalesceDestination) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Update && i.CoalesceDestinationOnUpdate) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Merge && i.CoalesceDestinationOnMergeUpdate) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Synchronize && i.CoalesceDestinationOnSynchronizeUpdate))
 			{
 				// This reverses the coalesce order: the existing destination value wins, and the
 				// staging value is only written where the destination is NULL.

@@ -129,7 +129,7 @@ internal partial class BulkSqlBuilder2
     public string BuildOutputColumns(BulkContext i)
     {
         if (string.IsNullOrEmpty(OutputColumnList2))
-            OutputColumnList2 = string.Join(", ", i.Operation.Context.TypedColumns.Where(i => !i.IsSkipped).Select(i => "DestinationTable." + i.DbTypeName + " AS " + i.ColumnName));
+            OutputColumnList2 = string.Join(", ", i.Operation.Context.TypedColumns.Where(i => !i.IgnoreOnMergeUpdate).Select(i => "DestinationTable." + i.DbTypeName + " AS " + i.ColumnName));
 
         return OutputColumnList2;
     }

@@ -306,7 +306,7 @@ ON COMMIT PRESERVE DEFINITION";
         var insertCommand = command.Connection.CreateCommand();
         insertCommand.Transaction = command.Transaction;
 
-        var selectColumns = context.Operation.Context.SkippedColumns.Where(c => !c.IsIndexed && (c.Mapping == null || !c.Mapping.IgnoreOnInsert));
+        var selectColumns = context.Operation.Context.SkippedColumns.Where(c => !c.IgnoreOnInsert && (c.Mapping == null || !c.Mapping.IgnoreOnInsert));
         var selectColumnsQuery = string.Join(",", selectColumns.Select(c => c.DbTypeName));
 
         var joinWhere = Helper.OuptutParamQueryJoinWhere(context, tableName);

@@ -31,7 +31,7 @@ namespace GarbeNia
                 // name or column name throws here.
                 foreach (var column in Context.SizedColumns.Where(x => coalesceDestinationOnSynchronizeUpdateName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
-                    column.IsFixedLength = true;
+                    column.CoalesceDestinationOnSynchronizeUpdate = true;
                 }
             }
         }
@@ -90,7 +90,7 @@ namespace GarbeNia
             {
                 foreach (var column in Context.SizedColumns.Where(x => coalesceDestinationOnMergeUpdateName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
-                    column.HasCustomSource = true;
+                    column.CoalesceDestinationOnMergeUpdate = true;
                 }
             }
         }
@@ -101,7 +101,7 @@ namespace GarbeNia
             {
                 foreach (var column in Context.SizedColumns.Where(x => coalesceDestinationOnUpdateName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
-                    column.IsSpatial = true;
+                    column.CoalesceDestinationOnUpdate = true;
                 }
             }
         }
@@ -112,7 +112,7 @@ namespace GarbeNia
             {
                 foreach (var column in Context.SizedColumns.Where(x => coalesceOnSynchronizeUpdateName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
-                    column.IsHierarchyId = true;
+                    column.CoalesceOnSynchronizeUpdate = true;
                 }
             }
         }
@@ -123,7 +123,7 @@ namespace GarbeNia
             {
                 foreach (var column in Context.SizedColumns.Where(x => coalesceOnMergeUpdateName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
-                    column.IsRowVersion = true;
+                    column.CoalesceOnMergeUpdate = true;
                 }
             }
         }
@@ -134,7 +134,7 @@ namespace GarbeNia
             {
                 foreach (var column in Context.SizedColumns.Where(x => coalesceOnUpdateName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
-                    column.IsEncrypted = true;
+                    column.CoalesceOnUpdate = true;
                 }
             }
         }
@@ -192,7 +192,7 @@ namespace GarbeNia
             {
                 foreach (var column in Context.SizedColumns.Where(x => ignoreOnInsertName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
-                    column.IsIndexed = true;
+                    column.IgnoreOnInsert = true;
                 }
             }
         }
@@ -203,7 +203,7 @@ namespace GarbeNia
             {
                 foreach (var column in Context.SizedColumns.Where(x => ignoreOnMergeInsertName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
-                    column.IsReadOnly = true;
+                    column.IgnoreOnMergeInsert = true;
                 }
             }
         }
@@ -283,7 +283,7 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Names the columns to keep for the merge insert and sets IsReadOnly on every other sized
+        /// Names the columns to keep for the merge insert and sets IgnoreOnMergeInsert on every other sized
         /// column. Each name must match a sized column and an entry from GetExcludedEntities(), or
         /// the routine throws. With columns A, B, C and names ["b"], A and C are flagged. An empty
         /// list flags all columns.
@@ -322,13 +322,13 @@ namespace GarbeNia
             // named columns. Contains uses the default equality of ColumnMappingState.
             foreach (var ignoreOnMergeInsertName in Context.SizedColumns.Where(x => !columnTemps.Contains(x)))
             {
-                ignoreOnMergeInsertName.IsReadOnly = true;
+                ignoreOnMergeInsertName.IgnoreOnMergeInsert = true;
             }
         }
 
         /// <summary>
         /// Same pattern as MarkOnMergeInsertInputs, but names are checked against
-        /// GetIncludedEntities(). Every unnamed column gets IsInput set.
+        /// GetIncludedEntities(). Every unnamed column gets IgnoreOnSynchronizeUpdate set.
         /// </summary>
         void MarkOnSyncUpdateInputs()
         {
@@ -354,13 +354,13 @@ namespace GarbeNia
             }
             foreach (var ignoreOnSynchronizeUpdateName in Context.SizedColumns.Where(x => !columnTemps.Contains(x)))
             {
-                ignoreOnSynchronizeUpdateName.IsInput = true;
+                ignoreOnSynchronizeUpdateName.IgnoreOnSynchronizeUpdate = true;
             }
         }
 
         /// <summary>
         /// Same pattern as MarkOnMergeInsertInputs, checked against GetExcludedEntities(). Every
-        /// unnamed column gets IsOutput set.
+        /// unnamed column gets IgnoreOnSynchronizeInsert set.
         /// </summary>
         void MarkOnSyncInsertInputs()
         {
@@ -386,13 +386,13 @@ namespace GarbeNia
             }
             foreach (var ignoreOnSynchronizeInsertName in Context.SizedColumns.Where(x => !columnTemps.Contains(x)))
             {
-                ignoreOnSynchronizeInsertName.IsOutput = true;
+                ignoreOnSynchronizeInsertName.IgnoreOnSynchronizeInsert = true;
             }
         }
 
         /// <summary>
         /// Same pattern as MarkOnMergeInsertInputs, checked against GetIncludedEntities(). Every
-        /// unnamed column gets IsSkipped set.
+        /// unnamed column gets IgnoreOnMergeUpdate set.
         /// </summary>
         void MarkOnMergeUpdateInputs()
         {
@@ -418,12 +418,12 @@ namespace GarbeNia
             }
             foreach (var ignoreOnMergeUpdateName in Context.SizedColumns.Where(x => !columnTemps.Contains(x)))
             {
-                ignoreOnMergeUpdateName.IsSkipped = true;
+                ignoreOnMergeUpdateName.IgnoreOnMergeUpdate = true;
             }
         }
 
         /// <summary>
-        /// Sets IsSkipped, the same flag MarkOnMergeUpdateInputs sets, so flags from both routines
+        /// Sets IgnoreOnMergeUpdate, the same flag MarkOnMergeUpdateInputs sets, so flags from both routines
         /// add up on the same columns. Unknown names are ignored.
         /// </summary>
         void MarkIgnoreOnMergeUpdateColumns()
@@ -432,7 +432,7 @@ namespace GarbeNia
             {
                 foreach (var column in Context.SizedColumns.Where(x => ignoreOnMergeUpdateName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
-                    column.IsSkipped = true;
+                    column.IgnoreOnMergeUpdate = true;
                 }
             }
         }

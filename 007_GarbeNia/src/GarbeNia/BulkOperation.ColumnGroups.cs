@@ -100,13 +100,13 @@ namespace GarbeNia
 				var filter = new KeyPredicateE { Key = name };
 				foreach (var c in Context.SizedColumns.Where(filter.MatchesKey))
 				{
-					c.IsForeignKey = true;
+					c.IgnoreOnUpdate = true;
 				}
 			}
 		}
 
 		/// <summary>
-		/// Same one-way rule as FlagIgnoreOnUpdateColumns: IsOutput is set, never cleared.
+		/// Same one-way rule as FlagIgnoreOnUpdateColumns: IgnoreOnSynchronizeInsert is set, never cleared.
 		/// </summary>
 		private void FlagIgnoreOnSynchronizeInsertColumns()
 		{
@@ -115,13 +115,13 @@ namespace GarbeNia
 				var filter = new KeyPredicateF { Key = name };
 				foreach (var c in Context.SizedColumns.Where(filter.MatchesKey))
 				{
-					c.IsOutput = true;
+					c.IgnoreOnSynchronizeInsert = true;
 				}
 			}
 		}
 
 		/// <summary>
-		/// Same one-way rule as FlagIgnoreOnUpdateColumns: IsInput is set, never cleared.
+		/// Same one-way rule as FlagIgnoreOnUpdateColumns: IgnoreOnSynchronizeUpdate is set, never cleared.
 		/// </summary>
 		private void FlagIgnoreOnSynchronizeUpdateColumns()
 		{
@@ -130,13 +130,13 @@ namespace GarbeNia
 				var filter = new KeyPredicateG { Key = name };
 				foreach (var c in Context.SizedColumns.Where(filter.MatchesKey))
 				{
-					c.IsInput = true;
+					c.IgnoreOnSynchronizeUpdate = true;
 				}
 			}
 		}
 
 		/// <summary>
-		/// Same one-way rule as FlagIgnoreOnUpdateColumns: HasCustomSource is set, never cleared.
+		/// Same one-way rule as FlagIgnoreOnUpdateColumns: CoalesceDestinationOnMergeUpdate is set, never cleared.
 		/// </summary>
 		private void FlagCoalesceDestinationOnMergeUpdateColumns()
 		{
@@ -145,13 +145,13 @@ namespace GarbeNia
 				var filter = new KeyPredicateH { Key = name };
 				foreach (var c in Context.SizedColumns.Where(filter.MatchesKey))
 				{
-					c.HasCustomSource = true;
+					c.CoalesceDestinationOnMergeUpdate = true;
 				}
 			}
 		}
 
 		/// <summary>
-		/// Same one-way rule as FlagIgnoreOnUpdateColumns: IsRowVersion is set, never cleared.
+		/// Same one-way rule as FlagIgnoreOnUpdateColumns: CoalesceOnMergeUpdate is set, never cleared.
 		/// </summary>
 		private void FlagCoalesceOnMergeUpdateColumns()
 		{
@@ -160,7 +160,7 @@ namespace GarbeNia
 				var filter = new KeyPredicateI { Key = name };
 				foreach (var c in Context.SizedColumns.Where(filter.MatchesKey))
 				{
-					c.IsRowVersion = true;
+					c.CoalesceOnMergeUpdate = true;
 				}
 			}
 		}

@@ -169,10 +169,10 @@ public partial class BulkOperation : IDisposable
                 // These flags are set on the state object, not added to lists, so later steps read
                 // them from the mapping itself.
                 if (columnMapping.IsRowVersion)
-                    mapping.IsRowVersion = true;
+                    mapping.CoalesceOnMergeUpdate = true;
 
                 if (columnMapping.HasCustomSource)
-                    mapping.HasCustomSource = true;
+                    mapping.CoalesceDestinationOnMergeUpdate = true;
 
                 if (columnMapping.IsPrimaryKey)
                     Context.ConvertedColumns.Add(mapping);

@@ -218,10 +218,10 @@ namespace GarbeNia
             }
 
             if (columnMapping.IsRowVersion)
-                mappingState.IsRowVersion = true;
+                mappingState.CoalesceOnMergeUpdate = true;
 
             if (columnMapping.HasCustomSource)
-                mappingState.HasCustomSource = true;
+                mappingState.CoalesceDestinationOnMergeUpdate = true;
 
             if (columnMapping.IsPrimaryKey)
                 Context.ConvertedColumns.Add(mappingState);

@@ -18,7 +18,7 @@ namespace GarbeNia
 		{
 			foreach (string name in this.IgnoreOnSynchronizeInsertNames)
 				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Name == name))
-					tableColumn.IsOutput = true;
+					tableColumn.IgnoreOnSynchronizeInsert = true;
 		}
 
 		/// <summary>
@@ -57,14 +57,14 @@ namespace GarbeNia
 		{
 			foreach (string name in this.IgnoreOnSynchronizeUpdateNames)
 				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Name == name))
-					tableColumn.IsInput = true;
+					tableColumn.IgnoreOnSynchronizeUpdate = true;
 		}
 
 		private void ApplyIgnoreOnUpdate()
 		{
 			foreach (string name in this.IgnoreOnUpdateNames)
 				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Name == name))
-					tableColumn.IsForeignKey = true;
+					tableColumn.IgnoreOnUpdate = true;
 		}
 
 		private void ResolveIgnoreOnUpdateMatchedAndCondition()

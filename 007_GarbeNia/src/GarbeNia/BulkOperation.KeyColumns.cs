@@ -49,7 +49,7 @@ namespace GarbeNia
 
                 foreach (var column in columns)
                 {
-                    column.IsReadOnly = true;
+                    column.IgnoreOnMergeInsert = true;
                 }
             }
         }
@@ -68,7 +68,7 @@ namespace GarbeNia
 
                 foreach (var column in columns)
                 {
-                    column.IsSkipped = true;
+                    column.IgnoreOnMergeUpdate = true;
                 }
             }
         }

@@ -464,7 +464,7 @@ namespace GarbeNia
 
                 foreach (var columnMapping in Context.SizedColumns.Where(closure.MatchesKey))
                 {
-                    columnMapping.IsFixedLength = true;
+                    columnMapping.CoalesceDestinationOnSynchronizeUpdate = true;
                 }
             }
         }
@@ -481,7 +481,7 @@ namespace GarbeNia
 
                 foreach (var columnMapping in Context.SizedColumns.Where(closure.MatchesKey))
                 {
-                    columnMapping.IsSpatial = true;
+                    columnMapping.CoalesceDestinationOnUpdate = true;
                 }
             }
         }
@@ -498,7 +498,7 @@ namespace GarbeNia
 
                 foreach (var columnMapping in Context.SizedColumns.Where(closure.MatchesKey))
                 {
-                    columnMapping.IsHierarchyId = true;
+                    columnMapping.CoalesceOnSynchronizeUpdate = true;
                 }
             }
         }
@@ -515,7 +515,7 @@ namespace GarbeNia
 
                 foreach (var columnMapping in Context.SizedColumns.Where(closure.MatchesKey))
                 {
-                    columnMapping.IsEncrypted = true;
+                    columnMapping.CoalesceOnUpdate = true;
                 }
             }
         }
@@ -544,7 +544,7 @@ namespace GarbeNia
         // FlagIgnoreOnInsertColumns
         private void FlagIgnoreOnInsertColumns()
         {
-            // Sets IsIndexed on every mapping matching a path in IgnoreOnInsertExpressionValue. A path
+            // Sets IgnoreOnInsert on every mapping matching a path in IgnoreOnInsertExpressionValue. A path
             // that matches nothing is ignored rather than reported.
             foreach (var memberPath in LambdaExpressionExtensions.GetMemberPaths(IgnoreOnInsertExpressionValue))
             {
@@ -553,7 +553,7 @@ namespace GarbeNia
 
                 foreach (var columnMapping in Context.SizedColumns.Where(closure.MatchesKey))
                 {
-                    columnMapping.IsIndexed = true;
+                    columnMapping.IgnoreOnInsert = true;
                 }
             }
         }
@@ -602,7 +602,7 @@ namespace GarbeNia
             // collection.
             foreach (var columnMapping in Context.SizedColumns.Where(state.IsNotExcluded))
             {
-                columnMapping.IsReadOnly = true;
+                columnMapping.IgnoreOnMergeInsert = true;
             }
         }
 
@@ -644,7 +644,7 @@ namespace GarbeNia
             // IsNotExcluded against the collected list.
             foreach (var columnMapping in Context.SizedColumns.Where(filter.IsNotExcluded))
             {
-                columnMapping.IsInput = true;
+                columnMapping.IgnoreOnSynchronizeUpdate = true;
             }
         }
 
@@ -685,7 +685,7 @@ namespace GarbeNia
             // stays empty.
             foreach (var columnMapping in Context.SizedColumns.Where(filter.IsNotExcluded))
             {
-                columnMapping.IsOutput = true;
+                columnMapping.IgnoreOnSynchronizeInsert = true;
             }
         }
 
@@ -726,7 +726,7 @@ namespace GarbeNia
             // IsNotExcluded against the collected list.
             foreach (var columnMapping in Context.SizedColumns.Where(filter.IsNotExcluded))
             {
-                columnMapping.IsSkipped = true;
+                columnMapping.IgnoreOnMergeUpdate = true;
             }
         }
         #endregion

@@ -16,12 +16,12 @@ namespace GarbeNia
             internal static readonly Func<MemberAccessor, string> GetUpdateColumnName = x => x.ToString();
             internal static readonly Func<MemberAccessor, string> GetKeyColumnName = x => x.ToString();
 
-            internal static readonly Func<ColumnMappingState, bool> IsHierarchyColumn = x => x.IsHierarchyId;
-            internal static readonly Func<ColumnMappingState, bool> IsCustomSourceColumn = x => x.HasCustomSource;
-            internal static readonly Func<ColumnMappingState, bool> IsEncryptedColumn = x => x.IsEncrypted;
-            internal static readonly Func<ColumnMappingState, bool> IsFixedLengthColumn = x => x.IsFixedLength;
-            internal static readonly Func<ColumnMappingState, bool> IsRowVersionColumn = x => x.IsRowVersion;
-            internal static readonly Func<ColumnMappingState, bool> IsSpatialColumn = x => x.IsSpatial;
+            internal static readonly Func<ColumnMappingState, bool> IsHierarchyColumn = x => x.CoalesceOnSynchronizeUpdate;
+            internal static readonly Func<ColumnMappingState, bool> IsCustomSourceColumn = x => x.CoalesceDestinationOnMergeUpdate;
+            internal static readonly Func<ColumnMappingState, bool> IsEncryptedColumn = x => x.CoalesceOnUpdate;
+            internal static readonly Func<ColumnMappingState, bool> IsFixedLengthColumn = x => x.CoalesceDestinationOnSynchronizeUpdate;
+            internal static readonly Func<ColumnMappingState, bool> IsRowVersionColumn = x => x.CoalesceOnMergeUpdate;
+            internal static readonly Func<ColumnMappingState, bool> IsSpatialColumn = x => x.CoalesceDestinationOnUpdate;
             internal static readonly Func<ColumnMappingState, bool> IsTimestampColumn = x => x.IsTimestamp;
             internal static readonly Func<ColumnMappingState, bool> IsVariableLengthColumn = x => !x.IsPrimaryKey;
 
