@@ -17,7 +17,7 @@ namespace GarbeNia
 		{
 			var list = LambdaExpressionExtensions.GetMemberPaths(IgnoreOnDeleteMatchedAndConditionExpressionValue);
 			Context.DeleteMatchedAndConditionColumns.Clear();
-			Context.DeleteMatchedAndConditionColumns.AddRange(Context.SizedColumns.Where(ColumnMatchCache.AttributePredicates.IsHierarchyColumn));
+			Context.DeleteMatchedAndConditionColumns.AddRange(Context.SizedColumns.Where(ColumnMatchCache.AttributePredicates.IsCoalesceOnSynchronizeUpdateColumn));
 
 			foreach (var name in list)
 			{
@@ -39,7 +39,7 @@ namespace GarbeNia
 		{
 			var list = LambdaExpressionExtensions.GetMemberPaths(IgnoreOnDeleteMatchedAndOneNotConditionExpressionValue);
 			Context.DeleteMatchedAndOneNotConditionColumns.Clear();
-			Context.DeleteMatchedAndOneNotConditionColumns.AddRange(Context.SizedColumns.Where(ColumnMatchCache.AttributePredicates.IsFixedLengthColumn));
+			Context.DeleteMatchedAndOneNotConditionColumns.AddRange(Context.SizedColumns.Where(ColumnMatchCache.AttributePredicates.IsCoalesceDestinationOnSynchronizeUpdateColumn));
 
 			foreach (var name in list)
 			{
@@ -58,7 +58,7 @@ namespace GarbeNia
 		{
 			var list = LambdaExpressionExtensions.GetMemberPaths(IgnoreOnUpdateMatchedAndConditionExpressionValue);
 			Context.UpdateMatchedAndConditionColumns.Clear();
-			Context.UpdateMatchedAndConditionColumns.AddRange(Context.SizedColumns.Where(ColumnMatchCache.AttributePredicates.IsEncryptedColumn));
+			Context.UpdateMatchedAndConditionColumns.AddRange(Context.SizedColumns.Where(ColumnMatchCache.AttributePredicates.IsCoalesceOnUpdateColumn));
 
 			foreach (var name in list)
 			{
@@ -77,7 +77,7 @@ namespace GarbeNia
 		{
 			var list = LambdaExpressionExtensions.GetMemberPaths(IgnoreOnUpdateMatchedAndOneNotConditionExpressionValue);
 			Context.UpdateMatchedAndOneNotConditionColumns.Clear();
-			Context.UpdateMatchedAndOneNotConditionColumns.AddRange(Context.SizedColumns.Where(ColumnMatchCache.AttributePredicates.IsSpatialColumn));
+			Context.UpdateMatchedAndOneNotConditionColumns.AddRange(Context.SizedColumns.Where(ColumnMatchCache.AttributePredicates.IsCoalesceDestinationOnUpdateColumn));
 
 			foreach (var name in list)
 			{
@@ -192,7 +192,7 @@ namespace GarbeNia
 		{
 			var list = LambdaExpressionExtensions.GetMemberPaths(IgnoreOnMergeMatchedAndOneNotConditionExpressionValue);
 			Context.MergeMatchedAndOneNotConditionColumns.Clear();
-			Context.MergeMatchedAndOneNotConditionColumns.AddRange(Context.SizedColumns.Where(ColumnMatchCache.AttributePredicates.IsRowVersionColumn));
+			Context.MergeMatchedAndOneNotConditionColumns.AddRange(Context.SizedColumns.Where(ColumnMatchCache.AttributePredicates.IsCoalesceOnMergeUpdateColumn));
 
 			foreach (var name in list)
 			{
@@ -211,7 +211,7 @@ namespace GarbeNia
 		{
 			var list = LambdaExpressionExtensions.GetMemberPaths(IgnoreOnSynchronizeMatchedAndConditionExpressionValue);
 			Context.SynchronizeMatchedAndConditionColumns.Clear();
-			Context.SynchronizeMatchedAndConditionColumns.AddRange(Context.SizedColumns.Where(ColumnMatchCache.AttributePredicates.IsVariableLengthColumn));
+			Context.SynchronizeMatchedAndConditionColumns.AddRange(Context.SizedColumns.Where(ColumnMatchCache.AttributePredicates.IsNonKeyColumn));
 
 			foreach (var name in list)
 			{
@@ -294,7 +294,7 @@ namespace GarbeNia
 		{
 			var list = LambdaExpressionExtensions.GetMemberPaths(IgnoreOnSynchronizeMatchedAndOneNotConditionExpressionValue);
 			Context.SynchronizeMatchedAndOneNotConditionColumns.Clear();
-			Context.SynchronizeMatchedAndOneNotConditionColumns.AddRange(Context.SizedColumns.Where(ColumnMatchCache.AttributePredicates.IsCustomSourceColumn));
+			Context.SynchronizeMatchedAndOneNotConditionColumns.AddRange(Context.SizedColumns.Where(ColumnMatchCache.AttributePredicates.IsCoalesceDestinationOnMergeUpdateColumn));
 
 			foreach (var name in list)
 			{

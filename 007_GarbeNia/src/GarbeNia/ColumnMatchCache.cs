@@ -16,14 +16,14 @@ namespace GarbeNia
             internal static readonly Func<MemberAccessor, string> GetUpdateColumnName = x => x.ToString();
             internal static readonly Func<MemberAccessor, string> GetKeyColumnName = x => x.ToString();
 
-            internal static readonly Func<ColumnMappingState, bool> IsHierarchyColumn = x => x.CoalesceOnSynchronizeUpdate;
-            internal static readonly Func<ColumnMappingState, bool> IsCustomSourceColumn = x => x.CoalesceDestinationOnMergeUpdate;
-            internal static readonly Func<ColumnMappingState, bool> IsEncryptedColumn = x => x.CoalesceOnUpdate;
-            internal static readonly Func<ColumnMappingState, bool> IsFixedLengthColumn = x => x.CoalesceDestinationOnSynchronizeUpdate;
-            internal static readonly Func<ColumnMappingState, bool> IsRowVersionColumn = x => x.CoalesceOnMergeUpdate;
-            internal static readonly Func<ColumnMappingState, bool> IsSpatialColumn = x => x.CoalesceDestinationOnUpdate;
+            internal static readonly Func<ColumnMappingState, bool> IsCoalesceOnSynchronizeUpdateColumn = x => x.CoalesceOnSynchronizeUpdate;
+            internal static readonly Func<ColumnMappingState, bool> IsCoalesceDestinationOnMergeUpdateColumn = x => x.CoalesceDestinationOnMergeUpdate;
+            internal static readonly Func<ColumnMappingState, bool> IsCoalesceOnUpdateColumn = x => x.CoalesceOnUpdate;
+            internal static readonly Func<ColumnMappingState, bool> IsCoalesceDestinationOnSynchronizeUpdateColumn = x => x.CoalesceDestinationOnSynchronizeUpdate;
+            internal static readonly Func<ColumnMappingState, bool> IsCoalesceOnMergeUpdateColumn = x => x.CoalesceOnMergeUpdate;
+            internal static readonly Func<ColumnMappingState, bool> IsCoalesceDestinationOnUpdateColumn = x => x.CoalesceDestinationOnUpdate;
             internal static readonly Func<ColumnMappingState, bool> IsTimestampColumn = x => x.IsTimestamp;
-            internal static readonly Func<ColumnMappingState, bool> IsVariableLengthColumn = x => !x.IsPrimaryKey;
+            internal static readonly Func<ColumnMappingState, bool> IsNonKeyColumn = x => !x.IsPrimaryKey;
 
             /// <summary>A Column attribute naming the column a type or an enum field maps to.</summary>
             internal static readonly Func<object, bool> IsTypeMappingAttribute = x => x.GetType().Name == "ColumnAttribute";
