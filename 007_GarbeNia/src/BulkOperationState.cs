@@ -120,7 +120,7 @@ internal class BulkOperationState
     internal List<ColumnMappingState> AliasedColumns = new List<ColumnMappingState>();
     internal List<ColumnMappingState> TypedColumns = new List<ColumnMappingState>();
     internal List<ColumnMappingState> SizedColumns = new List<ColumnMappingState>();
-    internal List<ColumnMappingState> ScaledColumns = new List<ColumnMappingState>();
+    internal List<ColumnMappingState> ConcurrencyColumns = new List<ColumnMappingState>();
     /// <summary>
     /// Concurrent so lookups can be shared across threads.
     /// </summary>

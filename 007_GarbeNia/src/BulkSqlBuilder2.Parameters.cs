@@ -209,7 +209,7 @@ internal partial class BulkSqlBuilder2
     {
         if (string.IsNullOrEmpty(JoinConditionSql))
         {
-            JoinConditionSql = string.Join(" AND ", bulkContext.Operation.Context.ScaledColumns.Select(ColumnSqlFormatters.Instance.NullSafeEqualityClause));
+            JoinConditionSql = string.Join(" AND ", bulkContext.Operation.Context.ConcurrencyColumns.Select(ColumnSqlFormatters.Instance.NullSafeEqualityClause));
             if (!string.IsNullOrEmpty(JoinConditionSql))
             {
                 // The leading AND lets this be appended straight after the key join or the

@@ -168,14 +168,14 @@ internal class BulkSqlBuilder3
     {
         BulkOperation bulk = context.Operation;
 
-        var condition = string.Join(" AND ", bulk.Context.ScaledColumns.Select(i => "DestinationTable." + i.DbTypeName + " = StagingTable." + i.ColumnName));
+        var condition = string.Join(" AND ", bulk.Context.ConcurrencyColumns.Select(i => "DestinationTable." + i.DbTypeName + " = StagingTable." + i.ColumnName));
         if (!string.IsNullOrEmpty(condition))
         {
             condition = " AND " + condition;
         }
 
-        // Timestamp and row-version checks are added only for Merge; for Update only the
-        // ScaledColumns equalities apply.
+        // MergeMatchedAndConditionColumns and MergeMatchedAndOneNotConditionColumns checks are added only for Merge; for Update only the
+        // ConcurrencyColumns equalities apply.
         if (bulk.ActionType == BulkOperationActionType.Merge)
         {
             if (bulk.Context.MergeMatchedAndConditionColumns.Count > 0)
@@ -188,7 +188,7 @@ internal class BulkSqlBuilder3
             if (bulk.Context.MergeMatchedAndOneNotConditionColumns.Count > 0)
             {
                 // NULL-safe "differs": exactly one side NULL, or both set and not equal. Any
-                // differing row-version column is enough to satisfy this group.
+                // differing MergeMatchedAndOneNotConditionColumns column is enough to satisfy this group.
                 condition = condition + " AND (" + string.Join(" OR ", bulk.Context.MergeMatchedAndOneNotConditionColumns.Select(i => string.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NOT NULL) OR (DestinationTable.{0} IS NOT NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} <> StagingTable.{1})", i.DbTypeName, i.ColumnName))) + ")";
             }
         }

@@ -741,7 +741,7 @@ internal class BulkSqlBuilder4
     {
         if (string.IsNullOrEmpty(CachedConcurrencyCondition))
         {
-            CachedConcurrencyCondition = string.Join(", ", context.Operation.Context.ScaledColumns.Select(c => "DestinationTable." + c.DbTypeName + " = StagingTable." + c.ColumnName));
+            CachedConcurrencyCondition = string.Join(", ", context.Operation.Context.ConcurrencyColumns.Select(c => "DestinationTable." + c.DbTypeName + " = StagingTable." + c.ColumnName));
 
             if (!string.IsNullOrEmpty(CachedConcurrencyCondition))
                 CachedConcurrencyCondition = "AND " + CachedConcurrencyCondition;

@@ -81,7 +81,7 @@ public partial class BulkOperation : IDisposable
                 if (columnMapping.IsConcurrencyColumn)
                 {
                     Context.IsTransactional = true;
-                    Context.ScaledColumns.Add(mapping);
+                    Context.ConcurrencyColumns.Add(mapping);
 
                     if (columnMapping.Direction == ColumnMappingDirectionType.None)
                     {
@@ -393,7 +393,7 @@ public partial class BulkOperation : IDisposable
             Context.ReorderedColumns.Add(columnMapping);
         }
 
-        foreach (var columnMapping in Context.ScaledColumns)
+        foreach (var columnMapping in Context.ConcurrencyColumns)
         {
             Context.ReorderedColumns.Add(columnMapping);
         }

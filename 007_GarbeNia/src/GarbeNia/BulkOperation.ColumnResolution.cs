@@ -158,7 +158,7 @@ namespace GarbeNia
             if (columnMapping.IsConcurrencyColumn)
             {
                 Context.IsTransactional = true;
-                Context.ScaledColumns.Add(mappingState);
+                Context.ConcurrencyColumns.Add(mappingState);
 
                 if (columnMapping.Direction == ColumnMappingDirectionType.Input)
                 {

@@ -702,7 +702,7 @@ namespace GarbeNia
         private void HandleMissingColumn(ColumnMappingState column)
         {
             // An optional mapping whose column the table lacks takes no part in the operation.
-            foreach (var list in new[] { Context.SizedColumns, Context.ScaledColumns, Context.ForeignKeyColumns, Context.DefaultColumns, Context.SourceNameMappings, Context.SourceOrdinalMappings, Context.SourceExpressionMappings, Context.ConstantValueMappings, Context.ValueFactoryMappings, Context.DestinationNameMappings, Context.DestinationOrdinalMappings, Context.DestinationExpressionMappings, Context.FormulaColumns, Context.ConvertedColumns, Context.ReadOnlyColumns })
+            foreach (var list in new[] { Context.SizedColumns, Context.ConcurrencyColumns, Context.ForeignKeyColumns, Context.DefaultColumns, Context.SourceNameMappings, Context.SourceOrdinalMappings, Context.SourceExpressionMappings, Context.ConstantValueMappings, Context.ValueFactoryMappings, Context.DestinationNameMappings, Context.DestinationOrdinalMappings, Context.DestinationExpressionMappings, Context.FormulaColumns, Context.ConvertedColumns, Context.ReadOnlyColumns })
             {
                 list.Remove(column);
             }
