@@ -12,15 +12,15 @@ namespace GarbeNia
         /// (true, then false) leaves the operation at false, because the later action runs last.
         /// The getter reads the backing flag, not the operation.
         /// </summary>
-        public bool UnsafeMode { get { return IsTransactionScopeUsed; } set { IsTransactionScopeUsed = value; PostOperationActions.Add(delegate (BulkOperation bulkOperation) { bulkOperation.UnsafeMode = value; }); } }
+        public bool UnsafeMode { get { return UnsafeModeValue; } set { UnsafeModeValue = value; PostOperationActions.Add(delegate (BulkOperation bulkOperation) { bulkOperation.UnsafeMode = value; }); } }
 
         /// <summary>
         /// Works like UnsafeMode: the backing flag holds the latest value for the getter, and every
         /// assignment appends an action that is replayed later.
         /// </summary>
         public bool ValidateAllSourceMapped {
-            get { return IsDistributedTransaction; }
-            set { IsDistributedTransaction = value; PostOperationActions.Add(delegate (BulkOperation bulkOperation) { bulkOperation.CheckAllSourceMapped = value; }); }
+            get { return ValidateAllSourceMappedValue; }
+            set { ValidateAllSourceMappedValue = value; PostOperationActions.Add(delegate (BulkOperation bulkOperation) { bulkOperation.CheckAllSourceMapped = value; }); }
         }
 
         /// <summary>
@@ -28,8 +28,8 @@ namespace GarbeNia
         /// Only the last one decides the operation's final value.
         /// </summary>
         public bool ValidateAllDestinationMapped {
-            get { return IsTransactionCompleted; }
-            set { IsTransactionCompleted = value; PostOperationActions.Add(delegate (BulkOperation bulkOperation) { bulkOperation.CheckAllDestinationMapped = value; }); }
+            get { return ValidateAllDestinationMappedValue; }
+            set { ValidateAllDestinationMappedValue = value; PostOperationActions.Add(delegate (BulkOperation bulkOperation) { bulkOperation.CheckAllDestinationMapped = value; }); }
         }
 
         /// <summary>

@@ -305,10 +305,10 @@ namespace GarbeNia
         internal System.Data.IsolationLevel? IsolationLevel;
         internal int RetryCountValue;
         internal TimeSpan RetryIntervalValue;
-        internal bool IsTransactionScopeUsed;
+        internal bool UnsafeModeValue;
         internal bool IsAmbientTransactionUsed;
-        internal bool IsDistributedTransaction;
-        internal bool IsTransactionCompleted;
+        internal bool ValidateAllSourceMappedValue;
+        internal bool ValidateAllDestinationMappedValue;
 
         #endregion
 
