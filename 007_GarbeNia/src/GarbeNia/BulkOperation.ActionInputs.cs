@@ -12,7 +12,7 @@ namespace GarbeNia
         /// <returns>
         /// true if ignore on delete matched and one not condition names is not null and has items; otherwise, false.
         /// </returns>
-        private bool HasDeleteMatchedNotNames()
+        private bool HasIgnoreOnDeleteMatchedAndOneNotCondition()
         {
             return IgnoreOnDeleteMatchedAndOneNotConditionNames != null && IgnoreOnDeleteMatchedAndOneNotConditionNames.Count > 0;
         }
@@ -22,7 +22,7 @@ namespace GarbeNia
         /// that match no column are skipped silently, with no error. A null list throws when
         /// enumerated.
         /// </summary>
-        void ApplySyncUpdateCoalesce()
+        void ApplyCoalesceDestinationOnSynchronizeUpdate()
         {
             foreach (var coalesceDestinationOnSynchronizeUpdateName in CoalesceDestinationOnSynchronizeUpdateNames)
             {
@@ -31,7 +31,7 @@ namespace GarbeNia
                 // name or column name throws here.
                 foreach (var column in Context.SizedColumns.Where(x => coalesceDestinationOnSynchronizeUpdateName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
-                    column.IsFixedLength = true;
+                    column.CoalesceDestinationOnSynchronizeUpdate = true;
                 }
             }
         }
@@ -84,24 +84,24 @@ namespace GarbeNia
         /// Uses the same case-insensitive matching as the other coalesce routines. Unknown names
         /// are ignored.
         /// </summary>
-        void ApplyMergeUpdateCoalesce()
+        void ApplyCoalesceDestinationOnMergeUpdate()
         {
             foreach (var coalesceDestinationOnMergeUpdateName in CoalesceDestinationOnMergeUpdateNames)
             {
                 foreach (var column in Context.SizedColumns.Where(x => coalesceDestinationOnMergeUpdateName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
-                    column.HasCustomSource = true;
+                    column.CoalesceDestinationOnMergeUpdate = true;
                 }
             }
         }
 
-        void ApplyUpdateCoalesce()
+        void ApplyCoalesceDestinationOnUpdate()
         {
             foreach (var coalesceDestinationOnUpdateName in CoalesceDestinationOnUpdateNames)
             {
                 foreach (var column in Context.SizedColumns.Where(x => coalesceDestinationOnUpdateName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
-                    column.IsSpatial = true;
+                    column.CoalesceDestinationOnUpdate = true;
                 }
             }
         }
@@ -112,7 +112,7 @@ namespace GarbeNia
             {
                 foreach (var column in Context.SizedColumns.Where(x => coalesceOnSynchronizeUpdateName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
-                    column.IsHierarchyId = true;
+                    column.CoalesceOnSynchronizeUpdate = true;
                 }
             }
         }
@@ -123,7 +123,7 @@ namespace GarbeNia
             {
                 foreach (var column in Context.SizedColumns.Where(x => coalesceOnMergeUpdateName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
-                    column.IsRowVersion = true;
+                    column.CoalesceOnMergeUpdate = true;
                 }
             }
         }
@@ -134,13 +134,13 @@ namespace GarbeNia
             {
                 foreach (var column in Context.SizedColumns.Where(x => coalesceOnUpdateName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
-                    column.IsEncrypted = true;
+                    column.CoalesceOnUpdate = true;
                 }
             }
         }
 
         /// <summary>
-        /// Appends to HierarchyColumns without clearing it first. A repeated name, or a second
+        /// Appends to DeleteMatchedAndConditionColumns without clearing it first. A repeated name, or a second
         /// call, adds the same column again.
         /// </summary>
         void CollectDeleteMatchedRows()
@@ -149,13 +149,13 @@ namespace GarbeNia
             {
                 foreach (var column in Context.SizedColumns.Where(x => deleteMatchedAndConditionName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
-                    Context.HierarchyColumns.Add(column);
+                    Context.DeleteMatchedAndConditionColumns.Add(column);
                 }
             }
         }
 
         /// <summary>
-        /// Appends to FixedLengthColumns without clearing it first, so duplicates can build up just
+        /// Appends to DeleteMatchedAndOneNotConditionColumns without clearing it first, so duplicates can build up just
         /// as in CollectDeleteMatchedRows.
         /// </summary>
         void CollectDeleteMatchedNotRows()
@@ -164,7 +164,7 @@ namespace GarbeNia
             {
                 foreach (var column in Context.SizedColumns.Where(x => deleteMatchedAndOneNotConditionName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
-                    Context.FixedLengthColumns.Add(column);
+                    Context.DeleteMatchedAndOneNotConditionColumns.Add(column);
                 }
             }
         }
@@ -192,7 +192,7 @@ namespace GarbeNia
             {
                 foreach (var column in Context.SizedColumns.Where(x => ignoreOnInsertName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
-                    column.IsIndexed = true;
+                    column.IgnoreOnInsert = true;
                 }
             }
         }
@@ -203,13 +203,13 @@ namespace GarbeNia
             {
                 foreach (var column in Context.SizedColumns.Where(x => ignoreOnMergeInsertName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
-                    column.IsReadOnly = true;
+                    column.IgnoreOnMergeInsert = true;
                 }
             }
         }
 
         /// <summary>
-        /// Resets HierarchyColumns to the primary-key columns minus any named in
+        /// Resets DeleteMatchedAndConditionColumns to the primary-key columns minus any named in
         /// IgnoreOnDeleteMatchedAndConditionNames.
         /// </summary>
         void RebuildIgnoreOnDeleteMatchedRows()
@@ -217,73 +217,73 @@ namespace GarbeNia
             var list = IgnoreOnDeleteMatchedAndConditionNames;
             // The clear must come before seeding, or keys from an earlier call would be added a
             // second time.
-            Context.HierarchyColumns.Clear();
+            Context.DeleteMatchedAndConditionColumns.Clear();
             // The keys are seeded before the removals so the named keys can be taken back out.
             // With keys Id and TenantId and the name "tenantid", only Id remains.
-            Context.HierarchyColumns.AddRange(Context.SizedColumns.Where(x => x.IsPrimaryKey));
+            Context.DeleteMatchedAndConditionColumns.AddRange(Context.SizedColumns.Where(x => x.IsPrimaryKey));
             // A name that matches a non-key column finds nothing to remove and changes nothing.
             foreach (var ignoreOnDeleteMatchedAndConditionName in list)
             {
                 foreach (var column in Context.SizedColumns.Where(x => ignoreOnDeleteMatchedAndConditionName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
-                    Context.HierarchyColumns.Remove(column);
+                    Context.DeleteMatchedAndConditionColumns.Remove(column);
                 }
             }
         }
 
         /// <summary>
-        /// Same rebuild as RebuildIgnoreOnDeleteMatchedRows, applied to TimestampColumns.
+        /// Same rebuild as RebuildIgnoreOnDeleteMatchedRows, applied to MergeMatchedAndConditionColumns.
         /// </summary>
         void RebuildIgnoreOnMergeMatchedRows()
         {
             var list = IgnoreOnMergeMatchedAndConditionNames;
-            Context.TimestampColumns.Clear();
-            Context.TimestampColumns.AddRange(Context.SizedColumns.Where(x => x.IsPrimaryKey));
+            Context.MergeMatchedAndConditionColumns.Clear();
+            Context.MergeMatchedAndConditionColumns.AddRange(Context.SizedColumns.Where(x => x.IsPrimaryKey));
             foreach (var ignoreOnMergeMatchedAndConditionName in list)
             {
                 foreach (var column in Context.SizedColumns.Where(x => ignoreOnMergeMatchedAndConditionName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
-                    Context.TimestampColumns.Remove(column);
+                    Context.MergeMatchedAndConditionColumns.Remove(column);
                 }
             }
         }
 
         /// <summary>
-        /// Same rebuild as RebuildIgnoreOnDeleteMatchedRows, applied to FixedLengthColumns.
+        /// Same rebuild as RebuildIgnoreOnDeleteMatchedRows, applied to DeleteMatchedAndOneNotConditionColumns.
         /// </summary>
         void RebuildIgnoreOnDeleteMatchedNotRows()
         {
             var list = IgnoreOnDeleteMatchedAndOneNotConditionNames;
-            Context.FixedLengthColumns.Clear();
-            Context.FixedLengthColumns.AddRange(Context.SizedColumns.Where(x => x.IsPrimaryKey));
+            Context.DeleteMatchedAndOneNotConditionColumns.Clear();
+            Context.DeleteMatchedAndOneNotConditionColumns.AddRange(Context.SizedColumns.Where(x => x.IsPrimaryKey));
             foreach (var ignoreOnDeleteMatchedAndOneNotConditionName in list)
             {
                 foreach (var column in Context.SizedColumns.Where(x => ignoreOnDeleteMatchedAndOneNotConditionName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
-                    Context.FixedLengthColumns.Remove(column);
+                    Context.DeleteMatchedAndOneNotConditionColumns.Remove(column);
                 }
             }
         }
 
         /// <summary>
-        /// Same rebuild as RebuildIgnoreOnDeleteMatchedRows, applied to RowVersionColumns.
+        /// Same rebuild as RebuildIgnoreOnDeleteMatchedRows, applied to MergeMatchedAndOneNotConditionColumns.
         /// </summary>
         void RebuildIgnoreOnMergeMatchedNotRows()
         {
             var list = IgnoreOnMergeMatchedAndOneNotConditionNames;
-            Context.RowVersionColumns.Clear();
-            Context.RowVersionColumns.AddRange(Context.SizedColumns.Where(x => x.IsPrimaryKey));
+            Context.MergeMatchedAndOneNotConditionColumns.Clear();
+            Context.MergeMatchedAndOneNotConditionColumns.AddRange(Context.SizedColumns.Where(x => x.IsPrimaryKey));
             foreach (var ignoreOnMergeMatchedAndOneNotConditionName in list)
             {
                 foreach (var column in Context.SizedColumns.Where(x => ignoreOnMergeMatchedAndOneNotConditionName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
-                    Context.RowVersionColumns.Remove(column);
+                    Context.MergeMatchedAndOneNotConditionColumns.Remove(column);
                 }
             }
         }
 
         /// <summary>
-        /// Names the columns to keep for the merge insert and sets IsReadOnly on every other sized
+        /// Names the columns to keep for the merge insert and sets IgnoreOnMergeInsert on every other sized
         /// column. Each name must match a sized column and an entry from GetExcludedEntities(), or
         /// the routine throws. With columns A, B, C and names ["b"], A and C are flagged. An empty
         /// list flags all columns.
@@ -322,13 +322,13 @@ namespace GarbeNia
             // named columns. Contains uses the default equality of ColumnMappingState.
             foreach (var ignoreOnMergeInsertName in Context.SizedColumns.Where(x => !columnTemps.Contains(x)))
             {
-                ignoreOnMergeInsertName.IsReadOnly = true;
+                ignoreOnMergeInsertName.IgnoreOnMergeInsert = true;
             }
         }
 
         /// <summary>
         /// Same pattern as MarkOnMergeInsertInputs, but names are checked against
-        /// GetIncludedEntities(). Every unnamed column gets IsInput set.
+        /// GetIncludedEntities(). Every unnamed column gets IgnoreOnSynchronizeUpdate set.
         /// </summary>
         void MarkOnSyncUpdateInputs()
         {
@@ -354,13 +354,13 @@ namespace GarbeNia
             }
             foreach (var ignoreOnSynchronizeUpdateName in Context.SizedColumns.Where(x => !columnTemps.Contains(x)))
             {
-                ignoreOnSynchronizeUpdateName.IsInput = true;
+                ignoreOnSynchronizeUpdateName.IgnoreOnSynchronizeUpdate = true;
             }
         }
 
         /// <summary>
         /// Same pattern as MarkOnMergeInsertInputs, checked against GetExcludedEntities(). Every
-        /// unnamed column gets IsOutput set.
+        /// unnamed column gets IgnoreOnSynchronizeInsert set.
         /// </summary>
         void MarkOnSyncInsertInputs()
         {
@@ -386,13 +386,13 @@ namespace GarbeNia
             }
             foreach (var ignoreOnSynchronizeInsertName in Context.SizedColumns.Where(x => !columnTemps.Contains(x)))
             {
-                ignoreOnSynchronizeInsertName.IsOutput = true;
+                ignoreOnSynchronizeInsertName.IgnoreOnSynchronizeInsert = true;
             }
         }
 
         /// <summary>
         /// Same pattern as MarkOnMergeInsertInputs, checked against GetIncludedEntities(). Every
-        /// unnamed column gets IsSkipped set.
+        /// unnamed column gets IgnoreOnMergeUpdate set.
         /// </summary>
         void MarkOnMergeUpdateInputs()
         {
@@ -418,12 +418,12 @@ namespace GarbeNia
             }
             foreach (var ignoreOnMergeUpdateName in Context.SizedColumns.Where(x => !columnTemps.Contains(x)))
             {
-                ignoreOnMergeUpdateName.IsSkipped = true;
+                ignoreOnMergeUpdateName.IgnoreOnMergeUpdate = true;
             }
         }
 
         /// <summary>
-        /// Sets IsSkipped, the same flag MarkOnMergeUpdateInputs sets, so flags from both routines
+        /// Sets IgnoreOnMergeUpdate, the same flag MarkOnMergeUpdateInputs sets, so flags from both routines
         /// add up on the same columns. Unknown names are ignored.
         /// </summary>
         void MarkIgnoreOnMergeUpdateColumns()
@@ -432,7 +432,7 @@ namespace GarbeNia
             {
                 foreach (var column in Context.SizedColumns.Where(x => ignoreOnMergeUpdateName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
-                    column.IsSkipped = true;
+                    column.IgnoreOnMergeUpdate = true;
                 }
             }
         }

@@ -81,7 +81,7 @@ public partial class BulkOperation : IDisposable
                 if (columnMapping.IsConcurrencyColumn)
                 {
                     Context.IsTransactional = true;
-                    Context.ScaledColumns.Add(mapping);
+                    Context.ConcurrencyColumns.Add(mapping);
 
                     if (columnMapping.Direction == ColumnMappingDirectionType.None)
                     {
@@ -97,37 +97,37 @@ public partial class BulkOperation : IDisposable
                 // Source mapping: where the value of the column is read
                 if (string.IsNullOrEmpty(columnMapping.SourceName) == false)
                 {
-                    Context.StagedColumns.Add(mapping);
+                    Context.SourceNameMappings.Add(mapping);
                 }
                 else if (columnMapping.SourceOrdinal != -1)
                 {
-                    Context.ValidatedColumns.Add(mapping);
+                    Context.SourceOrdinalMappings.Add(mapping);
                 }
                 else if (columnMapping.SourceExpression != null)
                 {
-                    Context.TargetColumns.Add(mapping);
+                    Context.SourceExpressionMappings.Add(mapping);
                 }
                 else if (columnMapping.ConstantValue != null)
                 {
-                    Context.RenamedColumns.Add(mapping);
+                    Context.ConstantValueMappings.Add(mapping);
                 }
                 else if (columnMapping.SourceValueFactory != null)
                 {
-                    Context.DroppedColumns.Add(mapping);
+                    Context.ValueFactoryMappings.Add(mapping);
                 }
 
                 // Destination mapping: which column of the table receives it
                 if (string.IsNullOrEmpty(columnMapping.DestinationName) == false)
                 {
-                    Context.UniqueColumns.Add(mapping);
+                    Context.DestinationNameMappings.Add(mapping);
                 }
                 else if (columnMapping.DestinationOrdinal != -1)
                 {
-                    Context.IndexedColumns.Add(mapping);
+                    Context.DestinationOrdinalMappings.Add(mapping);
                 }
                 else if (columnMapping.DestinationExpression != null)
                 {
-                    Context.NullableColumns.Add(mapping);
+                    Context.DestinationExpressionMappings.Add(mapping);
                 }
 
                 // Compare mapping
@@ -169,10 +169,10 @@ public partial class BulkOperation : IDisposable
                 // These flags are set on the state object, not added to lists, so later steps read
                 // them from the mapping itself.
                 if (columnMapping.IsRowVersion)
-                    mapping.IsRowVersion = true;
+                    mapping.CoalesceOnMergeUpdate = true;
 
                 if (columnMapping.HasCustomSource)
-                    mapping.HasCustomSource = true;
+                    mapping.CoalesceDestinationOnMergeUpdate = true;
 
                 if (columnMapping.IsPrimaryKey)
                     Context.ConvertedColumns.Add(mapping);
@@ -200,7 +200,7 @@ public partial class BulkOperation : IDisposable
                 mapping.IsNullable = isDestinationCaseSensitive;
 
                 // Each mapping goes into exactly one of SourceColumns or UnmatchedColumns, and
-                // into exactly one of ComputedColumns or IdentityColumns.
+                // into exactly one of CaseSensitiveMappings or CaseInsensitiveMappings.
                 if (isCaseSensitive)
                 {
                     Context.SourceColumns.Add(mapping);
@@ -212,11 +212,11 @@ public partial class BulkOperation : IDisposable
 
                 if (isDestinationCaseSensitive)
                 {
-                    Context.ComputedColumns.Add(mapping);
+                    Context.CaseSensitiveMappings.Add(mapping);
                 }
                 else
                 {
-                    Context.IdentityColumns.Add(mapping);
+                    Context.CaseInsensitiveMappings.Add(mapping);
                 }
             }
             isComplete = true;
@@ -341,13 +341,13 @@ public partial class BulkOperation : IDisposable
         // A new AliasedColumns list is built only when one of these lists has entries or a delete
         // formula is set. It starts as a copy of ReorderedColumns, so BuildUpdateColumnSet has to
         // run first. When neither condition holds, AliasedColumns is left unchanged.
-        if (Context.HierarchyColumns.Count > 0 ||
-            Context.FixedLengthColumns.Count > 0 ||
+        if (Context.DeleteMatchedAndConditionColumns.Count > 0 ||
+            Context.DeleteMatchedAndOneNotConditionColumns.Count > 0 ||
             Context.ForeignKeyColumns.Count > 0)
         {
             Context.AliasedColumns = new List<ColumnMappingState>(Context.ReorderedColumns);
 
-            foreach (var columnMapping in Context.HierarchyColumns)
+            foreach (var columnMapping in Context.DeleteMatchedAndConditionColumns)
             {
                 if (Context.AliasedColumns.Contains(columnMapping) == false)
                 {
@@ -355,7 +355,7 @@ public partial class BulkOperation : IDisposable
                 }
             }
 
-            foreach (var columnMapping in Context.FixedLengthColumns)
+            foreach (var columnMapping in Context.DeleteMatchedAndOneNotConditionColumns)
             {
                 if (Context.AliasedColumns.Contains(columnMapping) == false)
                 {
@@ -393,7 +393,7 @@ public partial class BulkOperation : IDisposable
             Context.ReorderedColumns.Add(columnMapping);
         }
 
-        foreach (var columnMapping in Context.ScaledColumns)
+        foreach (var columnMapping in Context.ConcurrencyColumns)
         {
             Context.ReorderedColumns.Add(columnMapping);
         }
@@ -486,13 +486,13 @@ public partial class BulkOperation : IDisposable
         }
     }
 
-    private bool HasCoalesceDestinationNames()
+    private bool HasCoalesceDestinationOnSynchronizeUpdate()
     {
         // Both null and empty mean that no names were configured.
         return CoalesceDestinationOnSynchronizeUpdateNames != null && CoalesceDestinationOnSynchronizeUpdateNames.Count > 0;
     }
 
-    private bool HasCoalesceNames()
+    private bool HasCoalesceOnSynchronizeUpdate()
     {
         return CoalesceOnSynchronizeUpdateNames != null && CoalesceOnSynchronizeUpdateNames.Count > 0;
     }
@@ -578,7 +578,7 @@ public partial class BulkOperation : IDisposable
     }
 
     /// <summary>Check if the column mapping has delete matched list to ignore</summary>
-    private bool HasIgnoreOnDeleteNames()
+    private bool HasIgnoreOnDeleteMatchedAndCondition()
     {
         return IgnoreOnDeleteMatchedAndConditionNames != null && IgnoreOnDeleteMatchedAndConditionNames.Count > 0;
     }

@@ -452,8 +452,8 @@ namespace GarbeNia
         }
 
 
-        // MarkKeyColumns
-        private void MarkKeyColumns()
+        // FlagCoalesceDestinationOnSynchronizeUpdateColumns
+        private void FlagCoalesceDestinationOnSynchronizeUpdateColumns()
         {
             // Each selected path sets the flag on every mapping that matches it. Mappings that
             // match nothing are left as they are, and the flag is only ever set, never cleared.
@@ -464,16 +464,16 @@ namespace GarbeNia
 
                 foreach (var columnMapping in Context.SizedColumns.Where(closure.MatchesKey))
                 {
-                    columnMapping.IsFixedLength = true;
+                    columnMapping.CoalesceDestinationOnSynchronizeUpdate = true;
                 }
             }
         }
 
 
-        // MarkSyncKeyColumns
-        private void MarkSyncKeyColumns()
+        // FlagCoalesceDestinationOnUpdateColumns
+        private void FlagCoalesceDestinationOnUpdateColumns()
         {
-            // Same pattern as MarkKeyColumns, applied to the paths in LambdaCoalesceDestinationOnUpdateExpression.
+            // Same pattern as FlagCoalesceDestinationOnSynchronizeUpdateColumns, applied to the paths in LambdaCoalesceDestinationOnUpdateExpression.
             foreach (var memberPath in LambdaExpressionExtensions.GetMemberPaths(LambdaCoalesceDestinationOnUpdateExpression))
             {
                 var closure = new KeyPredicateB();
@@ -481,16 +481,16 @@ namespace GarbeNia
 
                 foreach (var columnMapping in Context.SizedColumns.Where(closure.MatchesKey))
                 {
-                    columnMapping.IsSpatial = true;
+                    columnMapping.CoalesceDestinationOnUpdate = true;
                 }
             }
         }
 
 
-        // MarkMergeKeyColumns
-        private void MarkMergeKeyColumns()
+        // FlagCoalesceOnSynchronizeUpdateColumns
+        private void FlagCoalesceOnSynchronizeUpdateColumns()
         {
-            // Same pattern as MarkKeyColumns, applied to the paths in LambdaCoalesceOnSynchronizeUpdateExpression.
+            // Same pattern as FlagCoalesceDestinationOnSynchronizeUpdateColumns, applied to the paths in LambdaCoalesceOnSynchronizeUpdateExpression.
             foreach (var memberPath in LambdaExpressionExtensions.GetMemberPaths(LambdaCoalesceOnSynchronizeUpdateExpression))
             {
                 var closure = new KeyPredicateC();
@@ -498,16 +498,16 @@ namespace GarbeNia
 
                 foreach (var columnMapping in Context.SizedColumns.Where(closure.MatchesKey))
                 {
-                    columnMapping.IsHierarchyId = true;
+                    columnMapping.CoalesceOnSynchronizeUpdate = true;
                 }
             }
         }
 
 
-        // MarkSyncUpdateKeyColumns
-        private void MarkSyncUpdateKeyColumns()
+        // FlagCoalesceOnUpdateColumns
+        private void FlagCoalesceOnUpdateColumns()
         {
-            // Same pattern as MarkKeyColumns, applied to the paths in LambdaCoalesceOnUpdateExpression.
+            // Same pattern as FlagCoalesceDestinationOnSynchronizeUpdateColumns, applied to the paths in LambdaCoalesceOnUpdateExpression.
             foreach (var memberPath in LambdaExpressionExtensions.GetMemberPaths(LambdaCoalesceOnUpdateExpression))
             {
                 var closure = new KeyPredicateD();
@@ -515,7 +515,7 @@ namespace GarbeNia
 
                 foreach (var columnMapping in Context.SizedColumns.Where(closure.MatchesKey))
                 {
-                    columnMapping.IsEncrypted = true;
+                    columnMapping.CoalesceOnUpdate = true;
                 }
             }
         }
@@ -541,10 +541,10 @@ namespace GarbeNia
         }
 
 
-        // FlagIdentityColumns
-        private void FlagIdentityColumns()
+        // FlagIgnoreOnInsertColumns
+        private void FlagIgnoreOnInsertColumns()
         {
-            // Sets IsIndexed on every mapping matching a path in IgnoreOnInsertExpressionValue. A path
+            // Sets IgnoreOnInsert on every mapping matching a path in IgnoreOnInsertExpressionValue. A path
             // that matches nothing is ignored rather than reported.
             foreach (var memberPath in LambdaExpressionExtensions.GetMemberPaths(IgnoreOnInsertExpressionValue))
             {
@@ -553,7 +553,7 @@ namespace GarbeNia
 
                 foreach (var columnMapping in Context.SizedColumns.Where(closure.MatchesKey))
                 {
-                    columnMapping.IsIndexed = true;
+                    columnMapping.IgnoreOnInsert = true;
                 }
             }
         }
@@ -602,7 +602,7 @@ namespace GarbeNia
             // collection.
             foreach (var columnMapping in Context.SizedColumns.Where(state.IsNotExcluded))
             {
-                columnMapping.IsReadOnly = true;
+                columnMapping.IgnoreOnMergeInsert = true;
             }
         }
 
@@ -644,7 +644,7 @@ namespace GarbeNia
             // IsNotExcluded against the collected list.
             foreach (var columnMapping in Context.SizedColumns.Where(filter.IsNotExcluded))
             {
-                columnMapping.IsInput = true;
+                columnMapping.IgnoreOnSynchronizeUpdate = true;
             }
         }
 
@@ -685,7 +685,7 @@ namespace GarbeNia
             // stays empty.
             foreach (var columnMapping in Context.SizedColumns.Where(filter.IsNotExcluded))
             {
-                columnMapping.IsOutput = true;
+                columnMapping.IgnoreOnSynchronizeInsert = true;
             }
         }
 
@@ -726,7 +726,7 @@ namespace GarbeNia
             // IsNotExcluded against the collected list.
             foreach (var columnMapping in Context.SizedColumns.Where(filter.IsNotExcluded))
             {
-                columnMapping.IsSkipped = true;
+                columnMapping.IgnoreOnMergeUpdate = true;
             }
         }
         #endregion
