@@ -207,7 +207,7 @@ internal static partial class BulkOperationDispatcher
                 var executor = new SqlBulkOperationExecutor();
                 var batchGroups = new List<List<BulkBatch>>() { new List<BulkBatch>() };
 
-                // Kinds nine and eight cannot be combined, and they are rejected before any SQL is
+                // Group and Chunk batches cannot be combined, and they are rejected before any SQL is
                 // run.
                 if (batches.Any(DelegateCache.Instance.IsGroupOrChunk))
                 {
@@ -219,7 +219,7 @@ internal static partial class BulkOperationDispatcher
                     batchGroups[0].Add(batch);
                 }
 
-                // Group 0 holds the kind four and seven batches. A new slot is opened only if that
+                // Group 0 holds the CopyToTemporaryTable and CreateTemporaryTable batches. A new slot is opened only if that
                 // group is non-empty, otherwise later batches reuse slot 0.
                 var groupIndex = 0;
                 if (batchGroups[0].Count > 0)

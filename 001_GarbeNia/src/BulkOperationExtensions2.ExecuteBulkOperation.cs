@@ -52,11 +52,11 @@ internal static partial class BulkOperationExtensions2
 
 		bulkContext.HasOwnedNavigation = false;
 		bulkContext.IsResolved = false;
-		bool hasKindThreeOrSix = false;
+		bool hasKeyValueOrIfHeaderInsert = false;
 		bulkContext.IsInitialized = false;
 
-		// Only the first matching kind in this chain is recorded. A kind-one resolver is ignored
-		// when a kind-ten or kind-two resolver is present.
+		// Only the first matching kind in this chain is recorded. An EntryValue resolver is ignored
+		// when an OwnedEntryValue or UpdateValues resolver is present.
 		if (bulkContext.Operation.PropertyResolvers.Any(KeyValueKindFilters<T>.Instance.IsOwnedEntryOrUpdateValues))
 		{
 			bulkContext.HasOwnedNavigation = true;
@@ -67,7 +67,7 @@ internal static partial class BulkOperationExtensions2
 		}
 		else if (bulkContext.Operation.PropertyResolvers.Any(KeyValueKindFilters<T>.Instance.IsKeyValueOrIfHeaderInsert))
 		{
-			hasKindThreeOrSix = true;
+			hasKeyValueOrIfHeaderInsert = true;
 		}
 
 		// This check is separate from the chain above, so it can be true together with any of
@@ -90,7 +90,7 @@ internal static partial class BulkOperationExtensions2
 		{
 			bulkContext.StateManagerCache = (StateManager)bulkContext.Context.Database.GetService<IStateManager>();
 		}
-		else if (bulkContext.HasOwnedNavigation | bulkContext.IsResolved | hasKindThreeOrSix)
+		else if (bulkContext.HasOwnedNavigation | bulkContext.IsResolved | hasKeyValueOrIfHeaderInsert)
 		{
 			var stateManager = (StateManager)bulkContext.Context.Database.GetService<IStateManager>();
 			// In the other cases a detached StateManager built from the same dependencies is used,
