@@ -11,7 +11,7 @@ namespace GarbeNia
         /// <value>
         /// A list of the column names instead.
         /// </value>
-        public List<string> IgnoreOnDeleteMatchedAndOneNotConditionNames { get { return DeleteMatchedOneNotConditions; } set { IgnoreOnDeleteMatchedAndOneNotConditionNamesBinder binder = new IgnoreOnDeleteMatchedAndOneNotConditionNamesBinder(); binder.IgnoreOnDeleteMatchedAndOneNotConditionNames2 = value; DeleteMatchedOneNotConditions = binder.IgnoreOnDeleteMatchedAndOneNotConditionNames2; Callbacks.Add(binder.AssignIgnoreOnDeleteMatchedAndOneNotConditionNames); } }
+        public List<string> IgnoreOnDeleteMatchedAndOneNotConditionNames { get { return IgnoreOnDeleteMatchedAndOneNotConditionNamesValue; } set { IgnoreOnDeleteMatchedAndOneNotConditionNamesBinder binder = new IgnoreOnDeleteMatchedAndOneNotConditionNamesBinder(); binder.IgnoreOnDeleteMatchedAndOneNotConditionNames2 = value; IgnoreOnDeleteMatchedAndOneNotConditionNamesValue = binder.IgnoreOnDeleteMatchedAndOneNotConditionNames2; Callbacks.Add(binder.AssignIgnoreOnDeleteMatchedAndOneNotConditionNames); } }
 
         /// <summary>
         /// Gets or sets a list of column names used by the ignore-on-update "matched and" condition.

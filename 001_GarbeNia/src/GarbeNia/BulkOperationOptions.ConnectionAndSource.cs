@@ -82,15 +82,15 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// The value is kept in DisposableResource, so whatever object is given here is held
+        /// The value is kept in DataSourceValue, so whatever object is given here is held
         /// alongside the resources this disposable options object owns.
         /// </summary>
         public object DataSource
         {
-            get => DisposableResource;
+            get => DataSourceValue;
             set
             {
-                DisposableResource = value;
+                DataSourceValue = value;
                 Callbacks.Add(bulk => bulk.DataSource = value);
             }
         }
@@ -167,10 +167,10 @@ namespace GarbeNia
 
         public Action<BulkOperation> IncludeGraphOperationBuilder
         {
-            get => BulkOperationCallback;
+            get => IncludeGraphOperationBuilderValue;
             set
             {
-                BulkOperationCallback = value;
+                IncludeGraphOperationBuilderValue = value;
                 Callbacks.Add(bulk => bulk.IncludeGraphOperationBuilder = value);
             }
         }
@@ -224,15 +224,14 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// The property name and its backing field differ; the stored flag is whatever this setter
-        /// received.
+        /// The stored flag is whatever this setter received.
         /// </summary>
         public bool AutoMapOutputDirection
         {
-            get => autoGenerateKeys;
+            get => AutoMapOutputDirectionValue;
             set
             {
-                autoGenerateKeys = value;
+                AutoMapOutputDirectionValue = value;
                 Callbacks.Add(bulk => bulk.AutoMapOutputDirection = value);
             }
         }

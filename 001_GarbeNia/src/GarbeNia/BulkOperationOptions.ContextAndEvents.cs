@@ -186,10 +186,10 @@ namespace GarbeNia
             {
                 var binder = new PostConfigurationBinder();
                 binder.PostConfiguration2 = value;
-                SyncRoot = binder.PostConfiguration2;
+                PostConfigurationValue = binder.PostConfiguration2;
                 Callbacks.Add(new Action<BulkOperation>(binder.AssignPostConfiguration));
             }
-            get => (Action<BulkOperation>)SyncRoot;
+            get => (Action<BulkOperation>)PostConfigurationValue;
         }
 
         /// <summary>
@@ -217,12 +217,12 @@ namespace GarbeNia
         /// <value>The stream size used to control the number of items held in memory.</value>
         public int StreamSize
         {
-            get => batchCapacity;
+            get => StreamSizeValue;
             set
             {
                 var binder = new StreamSizeBinder();
                 binder.StreamSize2 = value;
-                batchCapacity = binder.StreamSize2;
+                StreamSizeValue = binder.StreamSize2;
                 Callbacks.Add(new Action<BulkOperation>(binder.AssignStreamSize));
             }
         }
@@ -298,12 +298,12 @@ namespace GarbeNia
         /// <value>The action to execute just after the bulk operation.</value>
         public Action<BulkOperation> BulkOperationExecuted
         {
-            get => PreOperationCallback;
+            get => BulkOperationExecutedValue;
             set
             {
                 var binder = new BulkOperationExecutedBinder();
                 binder.BulkOperationExecuted2 = value;
-                PreOperationCallback = binder.BulkOperationExecuted2;
+                BulkOperationExecutedValue = binder.BulkOperationExecuted2;
                 Callbacks.Add(new Action<BulkOperation>(binder.AssignBulkOperationExecuted));
             }
         }
@@ -314,12 +314,12 @@ namespace GarbeNia
         /// <value>The action to execute after the delete from query operation.</value>
         public Action<BulkOperation> DeleteFromQueryExecuted
         {
-            get => FinalOperationCallback;
+            get => DeleteFromQueryExecutedValue;
             set
             {
                 var binder = new DeleteFromQueryExecutedBinder();
                 binder.DeleteFromQueryExecuted2 = value;
-                FinalOperationCallback = binder.DeleteFromQueryExecuted2;
+                DeleteFromQueryExecutedValue = binder.DeleteFromQueryExecuted2;
                 Callbacks.Add(new Action<BulkOperation>(binder.AssignDeleteFromQueryExecuted));
             }
         }

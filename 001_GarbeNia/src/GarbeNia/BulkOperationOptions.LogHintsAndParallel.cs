@@ -262,10 +262,10 @@ namespace GarbeNia
         /// <value>The force select output.</value>
         public bool ForceSelectOutput
         {
-            get { return errorFlagTwo; }
+            get { return ForceSelectOutputValue; }
             set
             {
-                errorFlagTwo = value;
+                ForceSelectOutputValue = value;
                 Callbacks.Add(x => x.ForceSelectOutput = value);
             }
         }
@@ -292,10 +292,10 @@ namespace GarbeNia
         /// <value>The parallel minimum batch.</value>
         public int ParallelMinBatch
         {
-            get { return CounterA; }
+            get { return ParallelMinBatchValue; }
             set
             {
-                CounterA = value;
+                ParallelMinBatchValue = value;
                 // No check is made here against ParallelBatchByTask or ParallelMinRecord. Each
                 // parallel setting is forwarded on its own.
                 Callbacks.Add(x => x.ParallelMinBatch = value);
@@ -308,10 +308,10 @@ namespace GarbeNia
         /// <value>The parallel minimum record.</value>
         public int ParallelMinRecord
         {
-            get { return CounterB; }
+            get { return ParallelMinRecordValue; }
             set
             {
-                CounterB = value;
+                ParallelMinRecordValue = value;
                 Callbacks.Add(x => x.ParallelMinRecord = value);
             }
         }

@@ -49,7 +49,7 @@ namespace GarbeNia
         /// <summary>
         /// Add the SqlBulkCopyOptions for the insert
         /// </summary>
-        public int? SqlBulkCopyOptions { get { return NullableCount; } set { var setter = new SqlBulkCopyOptionsSetter(); setter.SqlBulkCopyOptionsValue = value; NullableCount = setter.SqlBulkCopyOptionsValue; Callbacks.Add(setter.Apply); } }
+        public int? SqlBulkCopyOptions { get { return SqlBulkCopyOptionsValue; } set { var setter = new SqlBulkCopyOptionsSetter(); setter.SqlBulkCopyOptionsValue = value; SqlBulkCopyOptionsValue = setter.SqlBulkCopyOptionsValue; Callbacks.Add(setter.Apply); } }
 
         /// <summary>
         /// Control the KeepIdentity flag for the Merge.
@@ -102,24 +102,24 @@ namespace GarbeNia
         /// <summary>
         /// No range check is made here, so zero or a negative value is stored and queued unchanged.
         /// </summary>
-        public int TemporaryTableBatchByTable { get { return CounterC; } set { var setter = new TemporaryTableBatchByTableSetter(); setter.TemporaryTableBatchByTableValue = value; CounterC = setter.TemporaryTableBatchByTableValue; Callbacks.Add(setter.Apply); } }
+        public int TemporaryTableBatchByTable { get { return TemporaryTableBatchByTableValue; } set { var setter = new TemporaryTableBatchByTableSetter(); setter.TemporaryTableBatchByTableValue = value; TemporaryTableBatchByTableValue = setter.TemporaryTableBatchByTableValue; Callbacks.Add(setter.Apply); } }
 
         /// <summary>
         /// Like the property above, any int is accepted as is, including zero and negatives.
         /// </summary>
-        public int TemporaryTableInsertBatchSize { get { return CounterD; } set { var setter = new TemporaryTableInsertBatchSizeSetter(); setter.TemporaryTableInsertBatchSizeValue = value; CounterD = setter.TemporaryTableInsertBatchSizeValue; Callbacks.Add(setter.Apply); } }
+        public int TemporaryTableInsertBatchSize { get { return TemporaryTableInsertBatchSizeValue; } set { var setter = new TemporaryTableInsertBatchSizeSetter(); setter.TemporaryTableInsertBatchSizeValue = value; TemporaryTableInsertBatchSizeValue = setter.TemporaryTableInsertBatchSizeValue; Callbacks.Add(setter.Apply); } }
 
         /// <summary>
-        /// Stored in the field named commandTimeout, so reading that field yields this
+        /// Stored in the field named TemporaryTableMinRecordValue, so reading that field yields this
         /// minimum-record value and writing it changes what this property returns.
         /// </summary>
-        public int TemporaryTableMinRecord { get { return commandTimeout; } set { var setter = new TemporaryTableMinRecordSetter(); setter.TemporaryTableMinRecordValue = value; commandTimeout = setter.TemporaryTableMinRecordValue; Callbacks.Add(setter.Apply); } }
+        public int TemporaryTableMinRecord { get { return TemporaryTableMinRecordValue; } set { var setter = new TemporaryTableMinRecordSetter(); setter.TemporaryTableMinRecordValue = value; TemporaryTableMinRecordValue = setter.TemporaryTableMinRecordValue; Callbacks.Add(setter.Apply); } }
 
         /// <summary>
-        /// Stored in the field named logEnabled; the getter and setter share it, so anything else
-        /// that writes logEnabled also changes this property.
+        /// Stored in the field named TemporaryTableUseTableLockValue; the getter and setter share it, so anything else
+        /// that writes TemporaryTableUseTableLockValue also changes this property.
         /// </summary>
-        public bool TemporaryTableUseTableLock { get { return logEnabled; } set { var setter = new TemporaryTableUseTableLockSetter(); setter.TemporaryTableUseTableLockValue = value; logEnabled = setter.TemporaryTableUseTableLockValue; Callbacks.Add(setter.Apply); } }
+        public bool TemporaryTableUseTableLock { get { return TemporaryTableUseTableLockValue; } set { var setter = new TemporaryTableUseTableLockSetter(); setter.TemporaryTableUseTableLockValue = value; TemporaryTableUseTableLockValue = setter.TemporaryTableUseTableLockValue; Callbacks.Add(setter.Apply); } }
 
         /// <summary>
         /// Kept apart from TemporaryTableUseTableLock; each flag has its own field and its own

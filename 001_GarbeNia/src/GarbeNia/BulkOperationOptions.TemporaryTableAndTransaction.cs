@@ -275,7 +275,7 @@ namespace GarbeNia
         internal int CombineMaxCommandValue = 25;
         internal List<ColumnMapping> columnMappings = new List<ColumnMapping>();
         internal DefaultValueResolutionType defaultValueResolution = DefaultValueResolutionType.None;
-        internal bool autoGenerateKeys = true;
+        internal bool AutoMapOutputDirectionValue = true;
         private HashSet<PropertyAccessor> primaryKeys = new HashSet<PropertyAccessor>();
         private HashSet<PropertyAccessor> foreignKeys = new HashSet<PropertyAccessor>();
         private HashSet<PropertyAccessor> alternateKeys = new HashSet<PropertyAccessor>();
@@ -287,7 +287,7 @@ namespace GarbeNia
         /// <summary>
         /// Default batch capacity of 100000 rows per batch.
         /// </summary>
-        internal int batchCapacity = 100000;
+        internal int StreamSizeValue = 100000;
         /// <summary>
         /// Default of 1, a single task per batch.
         /// </summary>
@@ -299,8 +299,8 @@ namespace GarbeNia
         /// <summary>
         /// Default command timeout of 11.
         /// </summary>
-        internal int commandTimeout = 11;
-        internal bool logEnabled = true;
+        internal int TemporaryTableMinRecordValue = 11;
+        internal bool TemporaryTableUseTableLockValue = true;
 
         /// <summary>
         /// Bulk options, available for all bulk operations.

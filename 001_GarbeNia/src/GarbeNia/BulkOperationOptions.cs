@@ -136,7 +136,7 @@ namespace GarbeNia
         internal List<string> IgnoreOnMergeMatchedAndConditionNamesValue;
         internal List<string> IgnoreOnMergeMatchedAndOneNotConditionNamesValue;
         internal List<string> IgnoreOnDeleteMatchedAndConditionNamesValue;
-        internal List<string> DeleteMatchedOneNotConditions;
+        internal List<string> IgnoreOnDeleteMatchedAndOneNotConditionNamesValue;
         internal List<string> IgnoreOnUpdateMatchedAndConditionNamesValue;
         internal List<string> IgnoreOnUpdateMatchedAndOneNotConditionNamesValue;
         internal List<string> IgnoreOnSynchronizeMatchedAndConditionNamesValue;
@@ -166,7 +166,7 @@ namespace GarbeNia
         internal string ConnectionNameValue;
         internal string ConnectionStringValue;
         internal CustomProvider CustomProviderValue;
-        internal object DisposableResource;
+        internal object DataSourceValue;
         internal bool Debug1Value;
         internal bool OptionFlag15;
         internal bool DisableDotCheckForEscapeTableNameValue;
@@ -189,7 +189,7 @@ namespace GarbeNia
         internal bool OptionFlag31;
         internal bool OptionFlag32;
         internal bool IncludeGraphValue;
-        internal Action<BulkOperation> BulkOperationCallback;
+        internal Action<BulkOperation> IncludeGraphOperationBuilderValue;
         internal bool LoadLazyNavigationsValue;
         internal bool UseLegacyBatchOperationValue;
         internal bool LegacyIncludeGraphValue;
@@ -213,13 +213,13 @@ namespace GarbeNia
         internal List<ModificationCommand> InsertCommands;
         internal List<ModificationCommand> UpdateCommands;
         internal Func<DbContext, DbContext> ContextFactoryValue;
-        internal object SyncRoot;
+        internal object PostConfigurationValue;
         internal bool UseStreamValue;
         internal ErrorModeType ErrorModeValue;
         internal List<BulkOperationError> ErrorList;
-        internal Action<BulkOperation> PreOperationCallback;
+        internal Action<BulkOperation> BulkOperationExecutedValue;
         internal Action<BulkOperation> PostOperationCallback;
-        internal Action<BulkOperation> FinalOperationCallback;
+        internal Action<BulkOperation> DeleteFromQueryExecutedValue;
         internal bool ForceRowsAffectedValidationValue;
         private bool errorFlag;
         internal string InsertNotMatchedAndFormulaValue;
@@ -264,9 +264,9 @@ namespace GarbeNia
         internal string OracleSelectInsertHintSql;
         internal string OracleMergeInsertHintSql;
         internal string OracleMergeUpdateHintSql;
-        private bool errorFlagTwo;
-        internal int CounterA;
-        internal int CounterB;
+        private bool ForceSelectOutputValue;
+        internal int ParallelMinBatchValue;
+        internal int ParallelMinRecordValue;
         internal bool UseParallelValue;
         internal bool DisableSpecializedCastFlag;
         internal bool ConflictDoNothingFlag;
@@ -305,10 +305,10 @@ namespace GarbeNia
         internal bool ClusteredIndexFlag;
         internal string TemporaryTableAppendSqlValue;
         internal string QueryHintValue;
-        internal int? NullableCount;
+        internal int? SqlBulkCopyOptionsValue;
         internal bool? NullableFlag03;
-        internal int CounterC;
-        internal int CounterD;
+        internal int TemporaryTableBatchByTableValue;
+        internal int TemporaryTableInsertBatchSizeValue;
         internal string SettingText36;
         internal string TableHintSqlValue;
         internal bool UseTableLockValue;
@@ -415,10 +415,10 @@ namespace GarbeNia
         /// </remarks>
         public void Dispose()
         {
-            // This only drops the reference held in DisposableResource. It does not dispose that
+            // This only drops the reference held in DataSourceValue. It does not dispose that
             // object or touch the connection, transaction or contexts, and calling it more than
             // once has the same effect as calling it once.
-            DisposableResource = null;
+            DataSourceValue = null;
         }
 
         /// <summary>

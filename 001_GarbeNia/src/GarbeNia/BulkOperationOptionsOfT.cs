@@ -713,14 +713,14 @@ namespace GarbeNia
         /// <value>The post configuration action.</value>
         public Action<BulkOperation<TEntity>>? PostConfiguration
         {
-            // The post-configuration action is kept in the inherited SyncRoot member and cast back
-            // on read. The getter works only while SyncRoot holds null or an
+            // The post-configuration action is kept in the inherited PostConfigurationValue member and cast back
+            // on read. The getter works only while PostConfigurationValue holds null or an
             // Action<BulkOperation<TEntity>>. Any other object placed there through the base type
             // makes this getter throw InvalidCastException.
-            get => (Action<BulkOperation<TEntity>>?)SyncRoot;
+            get => (Action<BulkOperation<TEntity>>?)PostConfigurationValue;
             set
             {
-                SyncRoot = value;
+                PostConfigurationValue = value;
                 // The action itself is handed to the operation. It is not invoked at this point.
                 Callbacks.Add(x => ((BulkOperation<TEntity>)x).PostConfiguration = value);
             }
