@@ -51,7 +51,7 @@ namespace GarbeNia
         /// <value>
         /// A list of the column names instead.
         /// </value>
-        public List<string> CoalesceOnMergeUpdateNames { get { return CoalesceOnMergeUpdate; } set { CoalesceOnMergeUpdateNamesBinder binder = new CoalesceOnMergeUpdateNamesBinder(); binder.CoalesceOnMergeUpdateNames2 = value; CoalesceOnMergeUpdate = binder.CoalesceOnMergeUpdateNames2; Callbacks.Add(binder.AssignCoalesceOnMergeUpdateNames); } }
+        public List<string> CoalesceOnMergeUpdateNames { get { return CoalesceOnMergeUpdateNamesValue; } set { CoalesceOnMergeUpdateNamesBinder binder = new CoalesceOnMergeUpdateNamesBinder(); binder.CoalesceOnMergeUpdateNames2 = value; CoalesceOnMergeUpdateNamesValue = binder.CoalesceOnMergeUpdateNames2; Callbacks.Add(binder.AssignCoalesceOnMergeUpdateNames); } }
 
         /// <summary>
         /// Gets or sets a list of destination column names to coalesce on merge update.
@@ -59,7 +59,7 @@ namespace GarbeNia
         /// <value>
         /// A list of the column names instead.
         /// </value>
-        public List<string> CoalesceDestinationOnMergeUpdateNames { get { return CoalesceDestinationOnMergeUpdate; } set { CoalesceDestinationOnMergeUpdateNamesBinder binder = new CoalesceDestinationOnMergeUpdateNamesBinder(); binder.CoalesceDestinationOnMergeUpdateNames2 = value; CoalesceDestinationOnMergeUpdate = binder.CoalesceDestinationOnMergeUpdateNames2; Callbacks.Add(binder.AssignCoalesceDestinationOnMergeUpdateNames); } }
+        public List<string> CoalesceDestinationOnMergeUpdateNames { get { return CoalesceDestinationOnMergeUpdateNamesValue; } set { CoalesceDestinationOnMergeUpdateNamesBinder binder = new CoalesceDestinationOnMergeUpdateNamesBinder(); binder.CoalesceDestinationOnMergeUpdateNames2 = value; CoalesceDestinationOnMergeUpdateNamesValue = binder.CoalesceDestinationOnMergeUpdateNames2; Callbacks.Add(binder.AssignCoalesceDestinationOnMergeUpdateNames); } }
 
         /// <summary>
         /// Gets or sets a list of column names to coalesce on synchronize update.
@@ -67,7 +67,7 @@ namespace GarbeNia
         /// <value>
         /// A list of the column names instead.
         /// </value>
-        public List<string> CoalesceOnSynchronizeUpdateNames { get { return CoalesceOnSynchronizeUpdate; } set { CoalesceOnSynchronizeUpdateNamesBinder binder = new CoalesceOnSynchronizeUpdateNamesBinder(); binder.CoalesceOnSynchronizeUpdateNames2 = value; CoalesceOnSynchronizeUpdate = binder.CoalesceOnSynchronizeUpdateNames2; Callbacks.Add(binder.AssignCoalesceOnSynchronizeUpdateNames); } }
+        public List<string> CoalesceOnSynchronizeUpdateNames { get { return CoalesceOnSynchronizeUpdateNamesValue; } set { CoalesceOnSynchronizeUpdateNamesBinder binder = new CoalesceOnSynchronizeUpdateNamesBinder(); binder.CoalesceOnSynchronizeUpdateNames2 = value; CoalesceOnSynchronizeUpdateNamesValue = binder.CoalesceOnSynchronizeUpdateNames2; Callbacks.Add(binder.AssignCoalesceOnSynchronizeUpdateNames); } }
 
         /// <summary>
         /// Gets or sets a list of destination column names to coalesce on synchronize update.
@@ -75,7 +75,7 @@ namespace GarbeNia
         /// <value>
         /// A list of the column names instead.
         /// </value>
-        public List<string> CoalesceDestinationOnSynchronizeUpdateNames { get { return CoalesceDestinationOnSynchronizeUpdate; } set { CoalesceDestinationOnSynchronizeUpdateNamesBinder binder = new CoalesceDestinationOnSynchronizeUpdateNamesBinder(); binder.CoalesceDestinationOnSynchronizeUpdateNames2 = value; CoalesceDestinationOnSynchronizeUpdate = binder.CoalesceDestinationOnSynchronizeUpdateNames2; Callbacks.Add(binder.AssignCoalesceDestinationOnSynchronizeUpdateNames); } }
+        public List<string> CoalesceDestinationOnSynchronizeUpdateNames { get { return CoalesceDestinationOnSynchronizeUpdateNamesValue; } set { CoalesceDestinationOnSynchronizeUpdateNamesBinder binder = new CoalesceDestinationOnSynchronizeUpdateNamesBinder(); binder.CoalesceDestinationOnSynchronizeUpdateNames2 = value; CoalesceDestinationOnSynchronizeUpdateNamesValue = binder.CoalesceDestinationOnSynchronizeUpdateNames2; Callbacks.Add(binder.AssignCoalesceDestinationOnSynchronizeUpdateNames); } }
 
         /// <summary>
         /// Gets or sets a list of column names to coalesce on update.
@@ -83,7 +83,7 @@ namespace GarbeNia
         /// <value>
         /// A list of the column names instead.
         /// </value>
-        public List<string> CoalesceOnUpdateNames { get { return CoalesceOnUpdate; } set { CoalesceOnUpdateNamesBinder binder = new CoalesceOnUpdateNamesBinder(); binder.CoalesceOnUpdateNames2 = value; CoalesceOnUpdate = binder.CoalesceOnUpdateNames2; Callbacks.Add(binder.AssignCoalesceOnUpdateNames); } }
+        public List<string> CoalesceOnUpdateNames { get { return CoalesceOnUpdateNamesValue; } set { CoalesceOnUpdateNamesBinder binder = new CoalesceOnUpdateNamesBinder(); binder.CoalesceOnUpdateNames2 = value; CoalesceOnUpdateNamesValue = binder.CoalesceOnUpdateNames2; Callbacks.Add(binder.AssignCoalesceOnUpdateNames); } }
 
         /// <summary>
         /// Gets or sets a list of destination column names to coalesce on update.
@@ -91,7 +91,7 @@ namespace GarbeNia
         /// <value>
         /// A list of the column names instead.
         /// </value>
-        public List<string> CoalesceDestinationOnUpdateNames { get { return CoalesceDestinationOnUpdate; } set { CoalesceDestinationOnUpdateNamesBinder binder = new CoalesceDestinationOnUpdateNamesBinder(); binder.CoalesceDestinationOnUpdateNames2 = value; CoalesceDestinationOnUpdate = binder.CoalesceDestinationOnUpdateNames2; Callbacks.Add(binder.AssignCoalesceDestinationOnUpdateNames); } }
+        public List<string> CoalesceDestinationOnUpdateNames { get { return CoalesceDestinationOnUpdateNamesValue; } set { CoalesceDestinationOnUpdateNamesBinder binder = new CoalesceDestinationOnUpdateNamesBinder(); binder.CoalesceDestinationOnUpdateNames2 = value; CoalesceDestinationOnUpdateNamesValue = binder.CoalesceDestinationOnUpdateNames2; Callbacks.Add(binder.AssignCoalesceDestinationOnUpdateNames); } }
 
         /// <summary>
         /// Gets or sets a list of the column names to use when merge matched input.
@@ -131,7 +131,7 @@ namespace GarbeNia
         /// <value>
         /// A list of the column names instead.
         /// </value>
-        public List<string> ColumnStagingTableFormulaNames { get { return ColumnStagingTableFormula; } set { ColumnStagingTableFormulaNamesBinder binder = new ColumnStagingTableFormulaNamesBinder(); binder.ColumnStagingTableFormulaNames2 = value; ColumnStagingTableFormula = binder.ColumnStagingTableFormulaNames2; Callbacks.Add(binder.AssignColumnStagingTableFormulaNames); } }
+        public List<string> ColumnStagingTableFormulaNames { get { return ColumnStagingTableFormulaNamesValue; } set { ColumnStagingTableFormulaNamesBinder binder = new ColumnStagingTableFormulaNamesBinder(); binder.ColumnStagingTableFormulaNames2 = value; ColumnStagingTableFormulaNamesValue = binder.ColumnStagingTableFormulaNames2; Callbacks.Add(binder.AssignColumnStagingTableFormulaNames); } }
 
         /// <summary>
         /// Gets or sets a list of column names to exclude from the output.
@@ -139,7 +139,7 @@ namespace GarbeNia
         /// <value>
         /// A list of the column names instead.
         /// </value>
-        public List<string> IgnoreColumnOutputNames { get { return IgnoreColumnOutput; } set { IgnoreColumnOutputNamesBinder binder = new IgnoreColumnOutputNamesBinder(); binder.IgnoreColumnOutputNames2 = value; IgnoreColumnOutput = binder.IgnoreColumnOutputNames2; Callbacks.Add(binder.AssignIgnoreColumnOutputNames); } }
+        public List<string> IgnoreColumnOutputNames { get { return IgnoreColumnOutputNamesValue; } set { IgnoreColumnOutputNamesBinder binder = new IgnoreColumnOutputNamesBinder(); binder.IgnoreColumnOutputNames2 = value; IgnoreColumnOutputNamesValue = binder.IgnoreColumnOutputNames2; Callbacks.Add(binder.AssignIgnoreColumnOutputNames); } }
 
         /// <summary>
         /// Gets or sets a value indicating whether BulkOperation must add or not a parameter for the row index.

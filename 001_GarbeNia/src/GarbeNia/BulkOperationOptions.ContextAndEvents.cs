@@ -143,9 +143,9 @@ namespace GarbeNia
                 Callbacks.Add(new Action<BulkOperation>(binder.AssignInMemoryContext));
             }
         }
-        internal bool StagingEnabled { get => contextFlag; set => contextFlag = value; }
-        internal DbContext StagingContext { get => ContextPrimary; set => ContextPrimary = value; }
-        internal DbContext TransactionContext { get => ContextSecondary; set => ContextSecondary = value; }
+        internal bool StagingEnabled { get => StagingEnabledValue; set => StagingEnabledValue = value; }
+        internal DbContext StagingContext { get => StagingContextValue; set => StagingContextValue = value; }
+        internal DbContext TransactionContext { get => TransactionContextValue; set => TransactionContextValue = value; }
         internal global::SavingSelector SelectorForSaving { get => SavingSelectorValue; set => SavingSelectorValue = value; }
 
         internal List<ModificationCommand> ModificationCommands
@@ -286,10 +286,10 @@ namespace GarbeNia
             {
                 var binder = new BulkOperationExecutingBinder();
                 binder.BulkOperationExecuting2 = value;
-                PostOperationCallback = binder.BulkOperationExecuting2;
+                BulkOperationExecutingValue = binder.BulkOperationExecuting2;
                 Callbacks.Add(new Action<BulkOperation>(binder.AssignBulkOperationExecuting));
             }
-            get => PostOperationCallback;
+            get => BulkOperationExecutingValue;
         }
 
         /// <summary>
@@ -325,7 +325,7 @@ namespace GarbeNia
         }
 #endif
 
-        internal bool SkipRowsAffectedCheck { get => errorFlag; set => errorFlag = value; }
+        internal bool SkipRowsAffectedCheck { get => SkipRowsAffectedCheckValue; set => SkipRowsAffectedCheckValue = value; }
 
         /// <summary>
         /// Gets or sets a value indicating whether force the validation of the rows affected by a SQL statement.

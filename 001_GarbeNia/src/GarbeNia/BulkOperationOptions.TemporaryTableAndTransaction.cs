@@ -187,14 +187,14 @@ namespace GarbeNia
         {
             // Stored as set, with no range check; a negative or zero value reaches the operation
             // unchanged.
-            get { return CounterE; }
+            get { return RetryCountValue; }
             set
             {
                 Callbacks.Add(operation =>
                 {
                     operation.RetryCount = value;
                 });
-                CounterE = value;
+                RetryCountValue = value;
             }
         }
 
@@ -204,14 +204,14 @@ namespace GarbeNia
         public TimeSpan RetryInterval
         {
             // Stored as set, with no check; a zero or negative interval is passed on unchanged.
-            get { return Delay; }
+            get { return RetryIntervalValue; }
             set
             {
                 Callbacks.Add(operation =>
                 {
                     operation.RetryInterval = value;
                 });
-                Delay = value;
+                RetryIntervalValue = value;
             }
         }
 

@@ -141,18 +141,18 @@ namespace GarbeNia
         internal List<string> IgnoreOnUpdateMatchedAndOneNotConditionNamesValue;
         internal List<string> IgnoreOnSynchronizeMatchedAndConditionNamesValue;
         internal List<string> IgnoreOnSynchronizeMatchedAndOneNotConditionNamesValue;
-        internal List<string> CoalesceOnMergeUpdate;
-        internal List<string> CoalesceDestinationOnMergeUpdate;
-        internal List<string> CoalesceOnSynchronizeUpdate;
-        internal List<string> CoalesceDestinationOnSynchronizeUpdate;
-        internal List<string> CoalesceOnUpdate;
-        internal List<string> CoalesceDestinationOnUpdate;
+        internal List<string> CoalesceOnMergeUpdateNamesValue;
+        internal List<string> CoalesceDestinationOnMergeUpdateNamesValue;
+        internal List<string> CoalesceOnSynchronizeUpdateNamesValue;
+        internal List<string> CoalesceDestinationOnSynchronizeUpdateNamesValue;
+        internal List<string> CoalesceOnUpdateNamesValue;
+        internal List<string> CoalesceDestinationOnUpdateNamesValue;
         internal List<string> OnMergeUpdateInputNamesValue;
         internal List<string> OnMergeInsertInputNamesValue;
         internal List<string> OnSynchronizeUpdateInputNamesValue;
         internal List<string> OnSynchronizeInsertInputNamesValue;
-        internal List<string> ColumnStagingTableFormula;
-        internal List<string> IgnoreColumnOutput;
+        internal List<string> ColumnStagingTableFormulaNamesValue;
+        internal List<string> IgnoreColumnOutputNamesValue;
         internal List<string> NameList44;
         internal bool OptionFlag09;
         internal bool AddRowIndexEnabled;
@@ -206,9 +206,9 @@ namespace GarbeNia
         internal Action<BatchUpdate> BatchUpdateCallback;
         internal bool IsEFCoreInMemoryValue;
         internal DbContext ContextForBulk;
-        private bool contextFlag;
-        private DbContext ContextPrimary;
-        private DbContext ContextSecondary;
+        private bool StagingEnabledValue;
+        private DbContext StagingContextValue;
+        private DbContext TransactionContextValue;
         private SavingSelector SavingSelectorValue;
         internal List<ModificationCommand> InsertCommands;
         internal List<ModificationCommand> UpdateCommands;
@@ -218,10 +218,10 @@ namespace GarbeNia
         internal ErrorModeType ErrorModeValue;
         internal List<BulkOperationError> ErrorList;
         internal Action<BulkOperation> BulkOperationExecutedValue;
-        internal Action<BulkOperation> PostOperationCallback;
+        internal Action<BulkOperation> BulkOperationExecutingValue;
         internal Action<BulkOperation> DeleteFromQueryExecutedValue;
         internal bool ForceRowsAffectedValidationValue;
-        private bool errorFlag;
+        private bool SkipRowsAffectedCheckValue;
         internal string InsertNotMatchedAndFormulaValue;
         internal string MergeNotMatchedAndFormulaValue;
         internal string SynchronizeNotMatchedAndFormulaValue;
@@ -329,8 +329,8 @@ namespace GarbeNia
         /// which transaction the operation actually used.
         /// </summary>
         internal DbTransaction ActiveTransaction;
-        internal int CounterE;
-        internal TimeSpan Delay;
+        internal int RetryCountValue;
+        internal TimeSpan RetryIntervalValue;
         internal bool UnsafeModeValue;
         internal bool OptionFlag90;
         internal bool ValidateAllSourceMappedValue;
