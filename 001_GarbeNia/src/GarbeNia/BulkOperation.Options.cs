@@ -48,11 +48,11 @@ namespace GarbeNia
         public LambdaExpression CoalesceOnMergeUpdateExpression { get { return CoalesceOnMergeUpdateExpressionValue; } set { CoalesceOnMergeUpdateExpressionValue = value; } }
         public LambdaExpression CoalesceOnSynchronizeUpdateExpression { get { return CoalesceOnSynchronizeUpdateExpressionValue; } set { CoalesceOnSynchronizeUpdateExpressionValue = value; } }
         public LambdaExpression CoalesceOnUpdateExpression { get { return CoalesceOnUpdateExpressionValue; } set { CoalesceOnUpdateExpressionValue = value; } }
-        public LambdaExpression ColumnAddOrUpdateInputExpression { get { return ColumnAddOrUpdateInputNameExpression; } set { ColumnAddOrUpdateInputNameExpression = value; } }
+        public LambdaExpression ColumnAddOrUpdateInputExpression { get { return ColumnAddOrUpdateInputExpressionValue; } set { ColumnAddOrUpdateInputExpressionValue = value; } }
         public List<string> ColumnAddOrUpdateInputNames { get; set; }
-        public LambdaExpression ColumnAddOrUpdateInputOutputExpression { get { return ColumnAddOrUpdateInputOutputNameExpression; } set { ColumnAddOrUpdateInputOutputNameExpression = value; } }
+        public LambdaExpression ColumnAddOrUpdateInputOutputExpression { get { return ColumnAddOrUpdateInputOutputExpressionValue; } set { ColumnAddOrUpdateInputOutputExpressionValue = value; } }
         public List<string> ColumnAddOrUpdateInputOutputNames { get; set; }
-        public LambdaExpression ColumnAddOrUpdateOutputExpression { get { return ColumnAddOrUpdateOutputNameExpression; } set { ColumnAddOrUpdateOutputNameExpression = value; } }
+        public LambdaExpression ColumnAddOrUpdateOutputExpression { get { return ColumnAddOrUpdateOutputExpressionValue; } set { ColumnAddOrUpdateOutputExpressionValue = value; } }
         public List<string> ColumnAddOrUpdateOutputNames { get; set; }
         public LambdaExpression ColumnInputExpression { get { return ColumnInputExpressionValue; } set { ColumnInputExpressionValue = value; } }
         public List<string> ColumnInputNames { get; set; }
@@ -142,9 +142,9 @@ namespace GarbeNia
         public bool IsCheckConstraintOnInsertDisabled { get; set; }
         public bool IsEFCoreInMemory { get; set; }
         public bool IsReadOnly { get; set; }
-        public LambdaExpression LambdaAddOrUpdateInputExpression { get { return ColumnAddOrUpdateInputNameExpression; } set { ColumnAddOrUpdateInputNameExpression = value; } }
-        public LambdaExpression LambdaAddOrUpdateInputOutputExpression { get { return ColumnAddOrUpdateInputOutputNameExpression; } set { ColumnAddOrUpdateInputOutputNameExpression = value; } }
-        public LambdaExpression LambdaAddOrUpdateOutputExpression { get { return ColumnAddOrUpdateOutputNameExpression; } set { ColumnAddOrUpdateOutputNameExpression = value; } }
+        public LambdaExpression LambdaAddOrUpdateInputExpression { get { return ColumnAddOrUpdateInputExpressionValue; } set { ColumnAddOrUpdateInputExpressionValue = value; } }
+        public LambdaExpression LambdaAddOrUpdateInputOutputExpression { get { return ColumnAddOrUpdateInputOutputExpressionValue; } set { ColumnAddOrUpdateInputOutputExpressionValue = value; } }
+        public LambdaExpression LambdaAddOrUpdateOutputExpression { get { return ColumnAddOrUpdateOutputExpressionValue; } set { ColumnAddOrUpdateOutputExpressionValue = value; } }
         public LambdaExpression LambdaCoalesceDestinationOnMergeUpdateExpression { get { return CoalesceDestinationOnMergeUpdateExpressionValue; } set { CoalesceDestinationOnMergeUpdateExpressionValue = value; } }
         public LambdaExpression LambdaCoalesceDestinationOnSynchronizeUpdateExpression { get { return CoalesceDestinationOnSynchronizeUpdateExpressionValue; } set { CoalesceDestinationOnSynchronizeUpdateExpressionValue = value; } }
         public LambdaExpression LambdaCoalesceDestinationOnUpdateExpression { get { return CoalesceDestinationOnUpdateExpressionValue; } set { CoalesceDestinationOnUpdateExpressionValue = value; } }
@@ -375,11 +375,11 @@ namespace GarbeNia
 
         internal List<string> _addOrUpdateOutputNames;
 
-        internal LambdaExpression ColumnAddOrUpdateInputNameExpression;
+        internal LambdaExpression ColumnAddOrUpdateInputExpressionValue;
 
-        internal LambdaExpression ColumnAddOrUpdateInputOutputNameExpression;
+        internal LambdaExpression ColumnAddOrUpdateInputOutputExpressionValue;
 
-        internal LambdaExpression ColumnAddOrUpdateOutputNameExpression;
+        internal LambdaExpression ColumnAddOrUpdateOutputExpressionValue;
 
         internal LambdaExpression AutoMapKeyExpressionValue;
 
@@ -622,11 +622,11 @@ namespace GarbeNia
         internal bool HasIncludeGraphOperationBuilder => IncludeGraphOperationBuilder != null;
 
         /// <summary>The members ColumnAddOrUpdateInputExpression selects.</summary>
-        internal IEnumerable<PropertyAccessor> ColumnAddOrUpdateInputMembers => ExpressionExtensions2.ToMemberPaths(ColumnAddOrUpdateInputNameExpression);
+        internal IEnumerable<PropertyAccessor> ColumnAddOrUpdateInputMembers => ExpressionExtensions2.ToMemberPaths(ColumnAddOrUpdateInputExpressionValue);
 
-        internal IEnumerable<PropertyAccessor> ColumnAddOrUpdateInputOutputMembers => ExpressionExtensions2.ToMemberPaths(ColumnAddOrUpdateInputOutputNameExpression);
+        internal IEnumerable<PropertyAccessor> ColumnAddOrUpdateInputOutputMembers => ExpressionExtensions2.ToMemberPaths(ColumnAddOrUpdateInputOutputExpressionValue);
 
-        internal IEnumerable<PropertyAccessor> ColumnAddOrUpdateOutputMembers => ExpressionExtensions2.ToMemberPaths(ColumnAddOrUpdateOutputNameExpression);
+        internal IEnumerable<PropertyAccessor> ColumnAddOrUpdateOutputMembers => ExpressionExtensions2.ToMemberPaths(ColumnAddOrUpdateOutputExpressionValue);
 
         /// <summary>Values are read as the entities hold them, none made by a value generator.</summary>
         internal bool RequiresValueGeneration()

@@ -96,17 +96,17 @@ namespace GarbeNia
         /// <summary>
         /// Input used for AddOrUpdate (Create or Update)
         /// </summary>
-        public Expression<Func<TEntity, object>> ColumnAddOrUpdateInputExpression { get { return (Expression<Func<TEntity, object>>)ColumnAddOrUpdateInputNameExpression; } set { ColumnAddOrUpdateInputNameExpression = value; } } // input
+        public Expression<Func<TEntity, object>> ColumnAddOrUpdateInputExpression { get { return (Expression<Func<TEntity, object>>)ColumnAddOrUpdateInputExpressionValue; } set { ColumnAddOrUpdateInputExpressionValue = value; } } // input
 
         /// <summary>
         /// Output used for AddOrUpdate (Create or Update)
         /// </summary>
-        public Expression<Func<TEntity, object>> ColumnAddOrUpdateOutputExpression { get { return (Expression<Func<TEntity, object>>)ColumnAddOrUpdateOutputNameExpression; } set { ColumnAddOrUpdateOutputNameExpression = value; } }
+        public Expression<Func<TEntity, object>> ColumnAddOrUpdateOutputExpression { get { return (Expression<Func<TEntity, object>>)ColumnAddOrUpdateOutputExpressionValue; } set { ColumnAddOrUpdateOutputExpressionValue = value; } }
 
         /// <summary>
         /// Input and output used for AddOrUpdate (Create or Update)
         /// </summary>
-        public Expression<Func<TEntity, object>> ColumnAddOrUpdateInputOutputExpression { get { return (Expression<Func<TEntity, object>>)ColumnAddOrUpdateInputOutputNameExpression; } set { ColumnAddOrUpdateInputOutputNameExpression = value; } }
+        public Expression<Func<TEntity, object>> ColumnAddOrUpdateInputOutputExpression { get { return (Expression<Func<TEntity, object>>)ColumnAddOrUpdateInputOutputExpressionValue; } set { ColumnAddOrUpdateInputOutputExpressionValue = value; } }
 
         /// <summary>
         /// Primary key used for the query filter.

@@ -398,7 +398,7 @@ namespace GarbeNia
 
             internal void Apply(BulkOperation operation)
             {
-                operation.ColumnAddOrUpdateInputNameExpression = ColumnAddOrUpdateInputExpressionValue;
+                operation.ColumnAddOrUpdateInputExpressionValue = ColumnAddOrUpdateInputExpressionValue;
             }
         }
 
@@ -408,7 +408,7 @@ namespace GarbeNia
 
             internal void Apply(BulkOperation operation)
             {
-                operation.ColumnAddOrUpdateInputOutputNameExpression = ColumnAddOrUpdateInputOutputExpressionValue;
+                operation.ColumnAddOrUpdateInputOutputExpressionValue = ColumnAddOrUpdateInputOutputExpressionValue;
             }
         }
 
@@ -418,7 +418,7 @@ namespace GarbeNia
 
             internal void Apply(BulkOperation operation)
             {
-                operation.ColumnAddOrUpdateOutputNameExpression = ColumnAddOrUpdateOutputExpressionValue;
+                operation.ColumnAddOrUpdateOutputExpressionValue = ColumnAddOrUpdateOutputExpressionValue;
             }
         }
 
