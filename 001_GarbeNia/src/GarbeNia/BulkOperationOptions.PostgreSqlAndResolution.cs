@@ -170,7 +170,7 @@ namespace GarbeNia
         /// Unlike the public options, this setter queues no callback, so the value lives only on
         /// this instance.
         /// </summary>
-        internal bool BulkModeEnabled { get => flagSixtyOne; set => flagSixtyOne = value; }
+        internal bool BulkModeEnabled { get => BulkModeEnabledValue; set => BulkModeEnabledValue = value; }
 
         /// <summary>
         /// <para>Allow to insert duplicate keys.</para>

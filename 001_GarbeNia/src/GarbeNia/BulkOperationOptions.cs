@@ -277,7 +277,7 @@ namespace GarbeNia
         internal bool UsePostgreSqlInsertOverridingSystemValueValue;
         internal bool MergeUpdateFlag;
         internal bool UsePostgreSqlInsertOverridingUserValueValue;
-        private bool flagSixtyOne;
+        private bool BulkModeEnabledValue;
         internal bool DuplicateKeysFlag;
         internal bool AllowUpdatePrimaryKeysValue;
         internal bool InsertIfNotExistsFlag;
