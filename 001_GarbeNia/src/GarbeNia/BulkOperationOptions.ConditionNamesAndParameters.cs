@@ -11,7 +11,7 @@ namespace GarbeNia
         /// <value>
         /// A list of the column names instead.
         /// </value>
-        public List<string> IgnoreOnDeleteMatchedAndOneNotConditionNames { get { return IgnoreOnDeleteMatchedAndOneNotConditionNamesValue; } set { IgnoreOnDeleteMatchedAndOneNotConditionNamesBinder binder = new IgnoreOnDeleteMatchedAndOneNotConditionNamesBinder(); binder.IgnoreOnDeleteMatchedAndOneNotConditionNames2 = value; IgnoreOnDeleteMatchedAndOneNotConditionNamesValue = binder.IgnoreOnDeleteMatchedAndOneNotConditionNames2; Callbacks.Add(binder.AssignIgnoreOnDeleteMatchedAndOneNotConditionNames); } }
+        public List<string> IgnoreOnDeleteMatchedAndOneNotConditionNames { get { return IgnoreOnDeleteMatchedAndOneNotConditionNamesValue; } set { IgnoreOnDeleteMatchedAndOneNotConditionNamesBinder binder = new IgnoreOnDeleteMatchedAndOneNotConditionNamesBinder(); binder.IgnoreOnDeleteMatchedAndOneNotConditionNamesValue = value; IgnoreOnDeleteMatchedAndOneNotConditionNamesValue = binder.IgnoreOnDeleteMatchedAndOneNotConditionNamesValue; Callbacks.Add(binder.AssignIgnoreOnDeleteMatchedAndOneNotConditionNames); } }
 
         /// <summary>
         /// Gets or sets a list of column names used by the ignore-on-update "matched and" condition.
@@ -19,7 +19,7 @@ namespace GarbeNia
         /// <value>
         /// A list of the column names instead.
         /// </value>
-        public List<string> IgnoreOnUpdateMatchedAndConditionNames { get { return IgnoreOnUpdateMatchedAndConditionNamesValue; } set { IgnoreOnUpdateMatchedAndConditionNamesBinder binder = new IgnoreOnUpdateMatchedAndConditionNamesBinder(); binder.IgnoreOnUpdateMatchedAndConditionNames2 = value; IgnoreOnUpdateMatchedAndConditionNamesValue = binder.IgnoreOnUpdateMatchedAndConditionNames2; Callbacks.Add(binder.AssignIgnoreOnUpdateMatchedAndConditionNames); } }
+        public List<string> IgnoreOnUpdateMatchedAndConditionNames { get { return IgnoreOnUpdateMatchedAndConditionNamesValue; } set { IgnoreOnUpdateMatchedAndConditionNamesBinder binder = new IgnoreOnUpdateMatchedAndConditionNamesBinder(); binder.IgnoreOnUpdateMatchedAndConditionNamesValue = value; IgnoreOnUpdateMatchedAndConditionNamesValue = binder.IgnoreOnUpdateMatchedAndConditionNamesValue; Callbacks.Add(binder.AssignIgnoreOnUpdateMatchedAndConditionNames); } }
 
         /// <summary>
         /// Gets or sets a list of column names used by the ignore-on-update "matched and one not" condition.
@@ -27,7 +27,7 @@ namespace GarbeNia
         /// <value>
         /// A list of the column names instead.
         /// </value>
-        public List<string> IgnoreOnUpdateMatchedAndOneNotConditionNames { get { return IgnoreOnUpdateMatchedAndOneNotConditionNamesValue; } set { IgnoreOnUpdateMatchedAndOneNotConditionNamesBinder binder = new IgnoreOnUpdateMatchedAndOneNotConditionNamesBinder(); binder.IgnoreOnUpdateMatchedAndOneNotConditionNames2 = value; IgnoreOnUpdateMatchedAndOneNotConditionNamesValue = binder.IgnoreOnUpdateMatchedAndOneNotConditionNames2; Callbacks.Add(binder.AssignIgnoreOnUpdateMatchedAndOneNotConditionNames); } }
+        public List<string> IgnoreOnUpdateMatchedAndOneNotConditionNames { get { return IgnoreOnUpdateMatchedAndOneNotConditionNamesValue; } set { IgnoreOnUpdateMatchedAndOneNotConditionNamesBinder binder = new IgnoreOnUpdateMatchedAndOneNotConditionNamesBinder(); binder.IgnoreOnUpdateMatchedAndOneNotConditionNamesValue = value; IgnoreOnUpdateMatchedAndOneNotConditionNamesValue = binder.IgnoreOnUpdateMatchedAndOneNotConditionNamesValue; Callbacks.Add(binder.AssignIgnoreOnUpdateMatchedAndOneNotConditionNames); } }
 
         /// <summary>
         /// Gets or sets a list of column names used by the ignore-on-synchronize "matched and" condition.
@@ -35,7 +35,7 @@ namespace GarbeNia
         /// <value>
         /// A list of the column names instead.
         /// </value>
-        public List<string> IgnoreOnSynchronizeMatchedAndConditionNames { get { return IgnoreOnSynchronizeMatchedAndConditionNamesValue; } set { IgnoreOnSynchronizeMatchedAndConditionNamesBinder binder = new IgnoreOnSynchronizeMatchedAndConditionNamesBinder(); binder.IgnoreOnSynchronizeMatchedAndConditionNames2 = value; IgnoreOnSynchronizeMatchedAndConditionNamesValue = binder.IgnoreOnSynchronizeMatchedAndConditionNames2; Callbacks.Add(binder.AssignIgnoreOnSynchronizeMatchedAndConditionNames); } }
+        public List<string> IgnoreOnSynchronizeMatchedAndConditionNames { get { return IgnoreOnSynchronizeMatchedAndConditionNamesValue; } set { IgnoreOnSynchronizeMatchedAndConditionNamesBinder binder = new IgnoreOnSynchronizeMatchedAndConditionNamesBinder(); binder.IgnoreOnSynchronizeMatchedAndConditionNamesValue = value; IgnoreOnSynchronizeMatchedAndConditionNamesValue = binder.IgnoreOnSynchronizeMatchedAndConditionNamesValue; Callbacks.Add(binder.AssignIgnoreOnSynchronizeMatchedAndConditionNames); } }
 
         /// <summary>
         /// Gets or sets a list of column names used by the ignore-on-synchronize "matched and one not" condition.
@@ -43,7 +43,7 @@ namespace GarbeNia
         /// <value>
         /// A list of the column names instead.
         /// </value>
-        public List<string> IgnoreOnSynchronizeMatchedAndOneNotConditionNames { get { return IgnoreOnSynchronizeMatchedAndOneNotConditionNamesValue; } set { IgnoreOnSynchronizeMatchedAndOneNotConditionNamesBinder binder = new IgnoreOnSynchronizeMatchedAndOneNotConditionNamesBinder(); binder.IgnoreOnSynchronizeMatchedAndOneNotConditionNames2 = value; IgnoreOnSynchronizeMatchedAndOneNotConditionNamesValue = binder.IgnoreOnSynchronizeMatchedAndOneNotConditionNames2; Callbacks.Add(binder.AssignIgnoreOnSynchronizeMatchedAndOneNotConditionNames); } }
+        public List<string> IgnoreOnSynchronizeMatchedAndOneNotConditionNames { get { return IgnoreOnSynchronizeMatchedAndOneNotConditionNamesValue; } set { IgnoreOnSynchronizeMatchedAndOneNotConditionNamesBinder binder = new IgnoreOnSynchronizeMatchedAndOneNotConditionNamesBinder(); binder.IgnoreOnSynchronizeMatchedAndOneNotConditionNamesValue = value; IgnoreOnSynchronizeMatchedAndOneNotConditionNamesValue = binder.IgnoreOnSynchronizeMatchedAndOneNotConditionNamesValue; Callbacks.Add(binder.AssignIgnoreOnSynchronizeMatchedAndOneNotConditionNames); } }
 
         /// <summary>
         /// Gets or sets a list of column names to coalesce on merge update.
@@ -51,7 +51,7 @@ namespace GarbeNia
         /// <value>
         /// A list of the column names instead.
         /// </value>
-        public List<string> CoalesceOnMergeUpdateNames { get { return CoalesceOnMergeUpdateNamesValue; } set { CoalesceOnMergeUpdateNamesBinder binder = new CoalesceOnMergeUpdateNamesBinder(); binder.CoalesceOnMergeUpdateNames2 = value; CoalesceOnMergeUpdateNamesValue = binder.CoalesceOnMergeUpdateNames2; Callbacks.Add(binder.AssignCoalesceOnMergeUpdateNames); } }
+        public List<string> CoalesceOnMergeUpdateNames { get { return CoalesceOnMergeUpdateNamesValue; } set { CoalesceOnMergeUpdateNamesBinder binder = new CoalesceOnMergeUpdateNamesBinder(); binder.CoalesceOnMergeUpdateNamesValue = value; CoalesceOnMergeUpdateNamesValue = binder.CoalesceOnMergeUpdateNamesValue; Callbacks.Add(binder.AssignCoalesceOnMergeUpdateNames); } }
 
         /// <summary>
         /// Gets or sets a list of destination column names to coalesce on merge update.
@@ -59,7 +59,7 @@ namespace GarbeNia
         /// <value>
         /// A list of the column names instead.
         /// </value>
-        public List<string> CoalesceDestinationOnMergeUpdateNames { get { return CoalesceDestinationOnMergeUpdateNamesValue; } set { CoalesceDestinationOnMergeUpdateNamesBinder binder = new CoalesceDestinationOnMergeUpdateNamesBinder(); binder.CoalesceDestinationOnMergeUpdateNames2 = value; CoalesceDestinationOnMergeUpdateNamesValue = binder.CoalesceDestinationOnMergeUpdateNames2; Callbacks.Add(binder.AssignCoalesceDestinationOnMergeUpdateNames); } }
+        public List<string> CoalesceDestinationOnMergeUpdateNames { get { return CoalesceDestinationOnMergeUpdateNamesValue; } set { CoalesceDestinationOnMergeUpdateNamesBinder binder = new CoalesceDestinationOnMergeUpdateNamesBinder(); binder.CoalesceDestinationOnMergeUpdateNamesValue = value; CoalesceDestinationOnMergeUpdateNamesValue = binder.CoalesceDestinationOnMergeUpdateNamesValue; Callbacks.Add(binder.AssignCoalesceDestinationOnMergeUpdateNames); } }
 
         /// <summary>
         /// Gets or sets a list of column names to coalesce on synchronize update.
@@ -67,7 +67,7 @@ namespace GarbeNia
         /// <value>
         /// A list of the column names instead.
         /// </value>
-        public List<string> CoalesceOnSynchronizeUpdateNames { get { return CoalesceOnSynchronizeUpdateNamesValue; } set { CoalesceOnSynchronizeUpdateNamesBinder binder = new CoalesceOnSynchronizeUpdateNamesBinder(); binder.CoalesceOnSynchronizeUpdateNames2 = value; CoalesceOnSynchronizeUpdateNamesValue = binder.CoalesceOnSynchronizeUpdateNames2; Callbacks.Add(binder.AssignCoalesceOnSynchronizeUpdateNames); } }
+        public List<string> CoalesceOnSynchronizeUpdateNames { get { return CoalesceOnSynchronizeUpdateNamesValue; } set { CoalesceOnSynchronizeUpdateNamesBinder binder = new CoalesceOnSynchronizeUpdateNamesBinder(); binder.CoalesceOnSynchronizeUpdateNamesValue = value; CoalesceOnSynchronizeUpdateNamesValue = binder.CoalesceOnSynchronizeUpdateNamesValue; Callbacks.Add(binder.AssignCoalesceOnSynchronizeUpdateNames); } }
 
         /// <summary>
         /// Gets or sets a list of destination column names to coalesce on synchronize update.
@@ -75,7 +75,7 @@ namespace GarbeNia
         /// <value>
         /// A list of the column names instead.
         /// </value>
-        public List<string> CoalesceDestinationOnSynchronizeUpdateNames { get { return CoalesceDestinationOnSynchronizeUpdateNamesValue; } set { CoalesceDestinationOnSynchronizeUpdateNamesBinder binder = new CoalesceDestinationOnSynchronizeUpdateNamesBinder(); binder.CoalesceDestinationOnSynchronizeUpdateNames2 = value; CoalesceDestinationOnSynchronizeUpdateNamesValue = binder.CoalesceDestinationOnSynchronizeUpdateNames2; Callbacks.Add(binder.AssignCoalesceDestinationOnSynchronizeUpdateNames); } }
+        public List<string> CoalesceDestinationOnSynchronizeUpdateNames { get { return CoalesceDestinationOnSynchronizeUpdateNamesValue; } set { CoalesceDestinationOnSynchronizeUpdateNamesBinder binder = new CoalesceDestinationOnSynchronizeUpdateNamesBinder(); binder.CoalesceDestinationOnSynchronizeUpdateNamesValue = value; CoalesceDestinationOnSynchronizeUpdateNamesValue = binder.CoalesceDestinationOnSynchronizeUpdateNamesValue; Callbacks.Add(binder.AssignCoalesceDestinationOnSynchronizeUpdateNames); } }
 
         /// <summary>
         /// Gets or sets a list of column names to coalesce on update.
@@ -83,7 +83,7 @@ namespace GarbeNia
         /// <value>
         /// A list of the column names instead.
         /// </value>
-        public List<string> CoalesceOnUpdateNames { get { return CoalesceOnUpdateNamesValue; } set { CoalesceOnUpdateNamesBinder binder = new CoalesceOnUpdateNamesBinder(); binder.CoalesceOnUpdateNames2 = value; CoalesceOnUpdateNamesValue = binder.CoalesceOnUpdateNames2; Callbacks.Add(binder.AssignCoalesceOnUpdateNames); } }
+        public List<string> CoalesceOnUpdateNames { get { return CoalesceOnUpdateNamesValue; } set { CoalesceOnUpdateNamesBinder binder = new CoalesceOnUpdateNamesBinder(); binder.CoalesceOnUpdateNamesValue = value; CoalesceOnUpdateNamesValue = binder.CoalesceOnUpdateNamesValue; Callbacks.Add(binder.AssignCoalesceOnUpdateNames); } }
 
         /// <summary>
         /// Gets or sets a list of destination column names to coalesce on update.
@@ -91,7 +91,7 @@ namespace GarbeNia
         /// <value>
         /// A list of the column names instead.
         /// </value>
-        public List<string> CoalesceDestinationOnUpdateNames { get { return CoalesceDestinationOnUpdateNamesValue; } set { CoalesceDestinationOnUpdateNamesBinder binder = new CoalesceDestinationOnUpdateNamesBinder(); binder.CoalesceDestinationOnUpdateNames2 = value; CoalesceDestinationOnUpdateNamesValue = binder.CoalesceDestinationOnUpdateNames2; Callbacks.Add(binder.AssignCoalesceDestinationOnUpdateNames); } }
+        public List<string> CoalesceDestinationOnUpdateNames { get { return CoalesceDestinationOnUpdateNamesValue; } set { CoalesceDestinationOnUpdateNamesBinder binder = new CoalesceDestinationOnUpdateNamesBinder(); binder.CoalesceDestinationOnUpdateNamesValue = value; CoalesceDestinationOnUpdateNamesValue = binder.CoalesceDestinationOnUpdateNamesValue; Callbacks.Add(binder.AssignCoalesceDestinationOnUpdateNames); } }
 
         /// <summary>
         /// Gets or sets a list of the column names to use when merge matched input.
@@ -99,7 +99,7 @@ namespace GarbeNia
         /// <value>
         /// A list of the column names instead.
         /// </value>
-        public List<string> OnMergeUpdateInputNames { get { return OnMergeUpdateInputNamesValue; } set { OnMergeUpdateInputNamesBinder binder = new OnMergeUpdateInputNamesBinder(); binder.OnMergeUpdateInputNames2 = value; OnMergeUpdateInputNamesValue = binder.OnMergeUpdateInputNames2; Callbacks.Add(binder.AssignOnMergeUpdateInputNames); } }
+        public List<string> OnMergeUpdateInputNames { get { return OnMergeUpdateInputNamesValue; } set { OnMergeUpdateInputNamesBinder binder = new OnMergeUpdateInputNamesBinder(); binder.OnMergeUpdateInputNamesValue = value; OnMergeUpdateInputNamesValue = binder.OnMergeUpdateInputNamesValue; Callbacks.Add(binder.AssignOnMergeUpdateInputNames); } }
 
         /// <summary>
         /// Gets or sets a list of the column names to use when merge not matched by target input.
@@ -107,7 +107,7 @@ namespace GarbeNia
         /// <value>
         /// A list of the column names instead.
         /// </value>
-        public List<string> OnMergeInsertInputNames { get { return OnMergeInsertInputNamesValue; } set { OnMergeInsertInputNamesBinder binder = new OnMergeInsertInputNamesBinder(); binder.OnMergeInsertInputNames2 = value; OnMergeInsertInputNamesValue = binder.OnMergeInsertInputNames2; Callbacks.Add(binder.AssignOnMergeInsertInputNames); } }
+        public List<string> OnMergeInsertInputNames { get { return OnMergeInsertInputNamesValue; } set { OnMergeInsertInputNamesBinder binder = new OnMergeInsertInputNamesBinder(); binder.OnMergeInsertInputNamesValue = value; OnMergeInsertInputNamesValue = binder.OnMergeInsertInputNamesValue; Callbacks.Add(binder.AssignOnMergeInsertInputNames); } }
 
         /// <summary>
         /// Gets or sets a list of the column names to use when update matched.
@@ -115,7 +115,7 @@ namespace GarbeNia
         /// <value>
         /// A list of the column names instead.
         /// </value>
-        public List<string> OnSynchronizeUpdateInputNames { get { return OnSynchronizeUpdateInputNamesValue; } set { OnSynchronizeUpdateInputNamesBinder binder = new OnSynchronizeUpdateInputNamesBinder(); binder.OnSynchronizeUpdateInputNames2 = value; OnSynchronizeUpdateInputNamesValue = binder.OnSynchronizeUpdateInputNames2; Callbacks.Add(binder.AssignOnSynchronizeUpdateInputNames); } }
+        public List<string> OnSynchronizeUpdateInputNames { get { return OnSynchronizeUpdateInputNamesValue; } set { OnSynchronizeUpdateInputNamesBinder binder = new OnSynchronizeUpdateInputNamesBinder(); binder.OnSynchronizeUpdateInputNamesValue = value; OnSynchronizeUpdateInputNamesValue = binder.OnSynchronizeUpdateInputNamesValue; Callbacks.Add(binder.AssignOnSynchronizeUpdateInputNames); } }
 
         /// <summary>
         /// Gets or sets a list of the column names to use when insert not matched by target.
@@ -123,7 +123,7 @@ namespace GarbeNia
         /// <value>
         /// A list of the column names instead.
         /// </value>
-        public List<string> OnSynchronizeInsertInputNames { get { return OnSynchronizeInsertInputNamesValue; } set { OnSynchronizeInsertInputNamesBinder binder = new OnSynchronizeInsertInputNamesBinder(); binder.OnSynchronizeInsertInputNames2 = value; OnSynchronizeInsertInputNamesValue = binder.OnSynchronizeInsertInputNames2; Callbacks.Add(binder.AssignOnSynchronizeInsertInputNames); } }
+        public List<string> OnSynchronizeInsertInputNames { get { return OnSynchronizeInsertInputNamesValue; } set { OnSynchronizeInsertInputNamesBinder binder = new OnSynchronizeInsertInputNamesBinder(); binder.OnSynchronizeInsertInputNamesValue = value; OnSynchronizeInsertInputNamesValue = binder.OnSynchronizeInsertInputNamesValue; Callbacks.Add(binder.AssignOnSynchronizeInsertInputNames); } }
 
         /// <summary>
         /// Gets or sets a list of the column names that use a staging table formula.
@@ -131,7 +131,7 @@ namespace GarbeNia
         /// <value>
         /// A list of the column names instead.
         /// </value>
-        public List<string> ColumnStagingTableFormulaNames { get { return ColumnStagingTableFormulaNamesValue; } set { ColumnStagingTableFormulaNamesBinder binder = new ColumnStagingTableFormulaNamesBinder(); binder.ColumnStagingTableFormulaNames2 = value; ColumnStagingTableFormulaNamesValue = binder.ColumnStagingTableFormulaNames2; Callbacks.Add(binder.AssignColumnStagingTableFormulaNames); } }
+        public List<string> ColumnStagingTableFormulaNames { get { return ColumnStagingTableFormulaNamesValue; } set { ColumnStagingTableFormulaNamesBinder binder = new ColumnStagingTableFormulaNamesBinder(); binder.ColumnStagingTableFormulaNamesValue = value; ColumnStagingTableFormulaNamesValue = binder.ColumnStagingTableFormulaNamesValue; Callbacks.Add(binder.AssignColumnStagingTableFormulaNames); } }
 
         /// <summary>
         /// Gets or sets a list of column names to exclude from the output.
@@ -139,7 +139,7 @@ namespace GarbeNia
         /// <value>
         /// A list of the column names instead.
         /// </value>
-        public List<string> IgnoreColumnOutputNames { get { return IgnoreColumnOutputNamesValue; } set { IgnoreColumnOutputNamesBinder binder = new IgnoreColumnOutputNamesBinder(); binder.IgnoreColumnOutputNames2 = value; IgnoreColumnOutputNamesValue = binder.IgnoreColumnOutputNames2; Callbacks.Add(binder.AssignIgnoreColumnOutputNames); } }
+        public List<string> IgnoreColumnOutputNames { get { return IgnoreColumnOutputNamesValue; } set { IgnoreColumnOutputNamesBinder binder = new IgnoreColumnOutputNamesBinder(); binder.IgnoreColumnOutputNamesValue = value; IgnoreColumnOutputNamesValue = binder.IgnoreColumnOutputNamesValue; Callbacks.Add(binder.AssignIgnoreColumnOutputNames); } }
 
         /// <summary>
         /// Gets or sets a value indicating whether BulkOperation must add or not a parameter for the row index.
@@ -147,7 +147,7 @@ namespace GarbeNia
         /// <value>
         /// <c>true</c> if a parameter must be add for the row index; otherwise, <c>false</c>.
         /// </value>
-        public bool CommandParameterAddRowIndex { get { return AddRowIndexEnabled; } set { CommandParameterAddRowIndexBinder binder = new CommandParameterAddRowIndexBinder(); binder.CommandParameterAddRowIndex2 = value; AddRowIndexEnabled = binder.CommandParameterAddRowIndex2; Callbacks.Add(binder.AssignCommandParameterAddRowIndex); } }
+        public bool CommandParameterAddRowIndex { get { return AddRowIndexEnabled; } set { CommandParameterAddRowIndexBinder binder = new CommandParameterAddRowIndexBinder(); binder.CommandParameterAddRowIndexValue = value; AddRowIndexEnabled = binder.CommandParameterAddRowIndexValue; Callbacks.Add(binder.AssignCommandParameterAddRowIndex); } }
 
         /// <summary>
         /// Gets or sets the prefix to use for the parameter name of a command.
@@ -155,7 +155,7 @@ namespace GarbeNia
         /// <value>
         /// The prefix of the parameter instead.
         /// </value>
-        public string CommandParameterPrefix { get { return CommandPrefixText; } set { CommandParameterPrefixBinder binder = new CommandParameterPrefixBinder(); binder.CommandParameterPrefix2 = value; CommandPrefixText = binder.CommandParameterPrefix2; Callbacks.Add(binder.AssignCommandParameterPrefix); } }
+        public string CommandParameterPrefix { get { return CommandPrefixText; } set { CommandParameterPrefixBinder binder = new CommandParameterPrefixBinder(); binder.CommandParameterPrefixValue = value; CommandPrefixText = binder.CommandParameterPrefixValue; Callbacks.Add(binder.AssignCommandParameterPrefix); } }
 
         /// <summary>
         /// Gets or sets the suffix to use for the parameter name of a command.
@@ -163,7 +163,7 @@ namespace GarbeNia
         /// <value>
         /// The suffix of the parameter instead.
         /// </value>
-        public string CommandParameterSuffix { get { return CommandSuffixText; } set { CommandParameterSuffixBinder binder = new CommandParameterSuffixBinder(); binder.CommandParameterSuffix2 = value; CommandSuffixText = binder.CommandParameterSuffix2; Callbacks.Add(binder.AssignCommandParameterSuffix); } }
+        public string CommandParameterSuffix { get { return CommandSuffixText; } set { CommandParameterSuffixBinder binder = new CommandParameterSuffixBinder(); binder.CommandParameterSuffixValue = value; CommandSuffixText = binder.CommandParameterSuffixValue; Callbacks.Add(binder.AssignCommandParameterSuffix); } }
 
         /// <summary>
         /// Gets or sets a value indicating whether to compile or not.
@@ -171,217 +171,217 @@ namespace GarbeNia
         /// <value>
         /// <c>true</c> if compile; otherwise, <c>false</c>.
         /// </value>
-        public bool UseCompile { get { return UseCompileValue; } set { UseCompileBinder binder = new UseCompileBinder(); binder.UseCompile2 = value; UseCompileValue = binder.UseCompile2; Callbacks.Add(binder.AssignUseCompile); } }
+        public bool UseCompile { get { return UseCompileValue; } set { UseCompileBinder binder = new UseCompileBinder(); binder.UseCompileValue = value; UseCompileValue = binder.UseCompileValue; Callbacks.Add(binder.AssignUseCompile); } }
 
         // Each capture class below holds one option value and copies it onto the BulkOperation
         // when the callback it was added as runs.
         private sealed class IgnoreOnDeleteMatchedAndOneNotConditionNamesBinder
         {
-            public List<string> IgnoreOnDeleteMatchedAndOneNotConditionNames2;
+            public List<string> IgnoreOnDeleteMatchedAndOneNotConditionNamesValue;
 
             internal void AssignIgnoreOnDeleteMatchedAndOneNotConditionNames(BulkOperation operation)
             {
-                operation.IgnoreOnDeleteMatchedAndOneNotConditionNames = IgnoreOnDeleteMatchedAndOneNotConditionNames2;
+                operation.IgnoreOnDeleteMatchedAndOneNotConditionNames = IgnoreOnDeleteMatchedAndOneNotConditionNamesValue;
             }
         }
 
         private sealed class IgnoreOnUpdateMatchedAndConditionNamesBinder
         {
-            public List<string> IgnoreOnUpdateMatchedAndConditionNames2;
+            public List<string> IgnoreOnUpdateMatchedAndConditionNamesValue;
 
             internal void AssignIgnoreOnUpdateMatchedAndConditionNames(BulkOperation operation)
             {
-                operation.IgnoreOnUpdateMatchedAndConditionNames = IgnoreOnUpdateMatchedAndConditionNames2;
+                operation.IgnoreOnUpdateMatchedAndConditionNames = IgnoreOnUpdateMatchedAndConditionNamesValue;
             }
         }
 
         private sealed class IgnoreOnUpdateMatchedAndOneNotConditionNamesBinder
         {
-            public List<string> IgnoreOnUpdateMatchedAndOneNotConditionNames2;
+            public List<string> IgnoreOnUpdateMatchedAndOneNotConditionNamesValue;
 
             internal void AssignIgnoreOnUpdateMatchedAndOneNotConditionNames(BulkOperation operation)
             {
-                operation.IgnoreOnUpdateMatchedAndOneNotConditionNames = IgnoreOnUpdateMatchedAndOneNotConditionNames2;
+                operation.IgnoreOnUpdateMatchedAndOneNotConditionNames = IgnoreOnUpdateMatchedAndOneNotConditionNamesValue;
             }
         }
 
         private sealed class IgnoreOnSynchronizeMatchedAndConditionNamesBinder
         {
-            public List<string> IgnoreOnSynchronizeMatchedAndConditionNames2;
+            public List<string> IgnoreOnSynchronizeMatchedAndConditionNamesValue;
 
             internal void AssignIgnoreOnSynchronizeMatchedAndConditionNames(BulkOperation operation)
             {
-                operation.IgnoreOnSynchronizeMatchedAndConditionNames = IgnoreOnSynchronizeMatchedAndConditionNames2;
+                operation.IgnoreOnSynchronizeMatchedAndConditionNames = IgnoreOnSynchronizeMatchedAndConditionNamesValue;
             }
         }
 
         private sealed class IgnoreOnSynchronizeMatchedAndOneNotConditionNamesBinder
         {
-            public List<string> IgnoreOnSynchronizeMatchedAndOneNotConditionNames2;
+            public List<string> IgnoreOnSynchronizeMatchedAndOneNotConditionNamesValue;
 
             internal void AssignIgnoreOnSynchronizeMatchedAndOneNotConditionNames(BulkOperation operation)
             {
-                operation.IgnoreOnSynchronizeMatchedAndOneNotConditionNames = IgnoreOnSynchronizeMatchedAndOneNotConditionNames2;
+                operation.IgnoreOnSynchronizeMatchedAndOneNotConditionNames = IgnoreOnSynchronizeMatchedAndOneNotConditionNamesValue;
             }
         }
 
         private sealed class CoalesceOnMergeUpdateNamesBinder
         {
-            public List<string> CoalesceOnMergeUpdateNames2;
+            public List<string> CoalesceOnMergeUpdateNamesValue;
 
             internal void AssignCoalesceOnMergeUpdateNames(BulkOperation operation)
             {
-                operation.CoalesceOnMergeUpdateNames = CoalesceOnMergeUpdateNames2;
+                operation.CoalesceOnMergeUpdateNames = CoalesceOnMergeUpdateNamesValue;
             }
         }
 
         private sealed class CoalesceDestinationOnMergeUpdateNamesBinder
         {
-            public List<string> CoalesceDestinationOnMergeUpdateNames2;
+            public List<string> CoalesceDestinationOnMergeUpdateNamesValue;
 
             internal void AssignCoalesceDestinationOnMergeUpdateNames(BulkOperation operation)
             {
-                operation.CoalesceDestinationOnMergeUpdateNames = CoalesceDestinationOnMergeUpdateNames2;
+                operation.CoalesceDestinationOnMergeUpdateNames = CoalesceDestinationOnMergeUpdateNamesValue;
             }
         }
 
         private sealed class CoalesceOnSynchronizeUpdateNamesBinder
         {
-            public List<string> CoalesceOnSynchronizeUpdateNames2;
+            public List<string> CoalesceOnSynchronizeUpdateNamesValue;
 
             internal void AssignCoalesceOnSynchronizeUpdateNames(BulkOperation operation)
             {
-                operation.CoalesceOnSynchronizeUpdateNames = CoalesceOnSynchronizeUpdateNames2;
+                operation.CoalesceOnSynchronizeUpdateNames = CoalesceOnSynchronizeUpdateNamesValue;
             }
         }
 
         private sealed class CoalesceDestinationOnSynchronizeUpdateNamesBinder
         {
-            public List<string> CoalesceDestinationOnSynchronizeUpdateNames2;
+            public List<string> CoalesceDestinationOnSynchronizeUpdateNamesValue;
 
             internal void AssignCoalesceDestinationOnSynchronizeUpdateNames(BulkOperation operation)
             {
-                operation.CoalesceDestinationOnSynchronizeUpdateNames = CoalesceDestinationOnSynchronizeUpdateNames2;
+                operation.CoalesceDestinationOnSynchronizeUpdateNames = CoalesceDestinationOnSynchronizeUpdateNamesValue;
             }
         }
 
         private sealed class CoalesceOnUpdateNamesBinder
         {
-            public List<string> CoalesceOnUpdateNames2;
+            public List<string> CoalesceOnUpdateNamesValue;
 
             internal void AssignCoalesceOnUpdateNames(BulkOperation operation)
             {
-                operation.CoalesceOnUpdateNames = CoalesceOnUpdateNames2;
+                operation.CoalesceOnUpdateNames = CoalesceOnUpdateNamesValue;
             }
         }
 
         private sealed class CoalesceDestinationOnUpdateNamesBinder
         {
-            public List<string> CoalesceDestinationOnUpdateNames2;
+            public List<string> CoalesceDestinationOnUpdateNamesValue;
 
             internal void AssignCoalesceDestinationOnUpdateNames(BulkOperation operation)
             {
-                operation.CoalesceDestinationOnUpdateNames = CoalesceDestinationOnUpdateNames2;
+                operation.CoalesceDestinationOnUpdateNames = CoalesceDestinationOnUpdateNamesValue;
             }
         }
 
         private sealed class OnMergeUpdateInputNamesBinder
         {
-            public List<string> OnMergeUpdateInputNames2;
+            public List<string> OnMergeUpdateInputNamesValue;
 
             internal void AssignOnMergeUpdateInputNames(BulkOperation operation)
             {
-                operation.OnMergeUpdateInputNames = OnMergeUpdateInputNames2;
+                operation.OnMergeUpdateInputNames = OnMergeUpdateInputNamesValue;
             }
         }
 
         private sealed class OnMergeInsertInputNamesBinder
         {
-            public List<string> OnMergeInsertInputNames2;
+            public List<string> OnMergeInsertInputNamesValue;
 
             internal void AssignOnMergeInsertInputNames(BulkOperation operation)
             {
-                operation.OnMergeInsertInputNames = OnMergeInsertInputNames2;
+                operation.OnMergeInsertInputNames = OnMergeInsertInputNamesValue;
             }
         }
 
         private sealed class OnSynchronizeUpdateInputNamesBinder
         {
-            public List<string> OnSynchronizeUpdateInputNames2;
+            public List<string> OnSynchronizeUpdateInputNamesValue;
 
             internal void AssignOnSynchronizeUpdateInputNames(BulkOperation operation)
             {
-                operation.OnSynchronizeUpdateInputNames = OnSynchronizeUpdateInputNames2;
+                operation.OnSynchronizeUpdateInputNames = OnSynchronizeUpdateInputNamesValue;
             }
         }
 
         private sealed class OnSynchronizeInsertInputNamesBinder
         {
-            public List<string> OnSynchronizeInsertInputNames2;
+            public List<string> OnSynchronizeInsertInputNamesValue;
 
             internal void AssignOnSynchronizeInsertInputNames(BulkOperation operation)
             {
-                operation.OnSynchronizeInsertInputNames = OnSynchronizeInsertInputNames2;
+                operation.OnSynchronizeInsertInputNames = OnSynchronizeInsertInputNamesValue;
             }
         }
 
         private sealed class ColumnStagingTableFormulaNamesBinder
         {
-            public List<string> ColumnStagingTableFormulaNames2;
+            public List<string> ColumnStagingTableFormulaNamesValue;
 
             internal void AssignColumnStagingTableFormulaNames(BulkOperation operation)
             {
-                operation.ColumnStagingTableFormulaNames = ColumnStagingTableFormulaNames2;
+                operation.ColumnStagingTableFormulaNames = ColumnStagingTableFormulaNamesValue;
             }
         }
 
         private sealed class IgnoreColumnOutputNamesBinder
         {
-            public List<string> IgnoreColumnOutputNames2;
+            public List<string> IgnoreColumnOutputNamesValue;
 
             internal void AssignIgnoreColumnOutputNames(BulkOperation operation)
             {
-                operation.IgnoreColumnOutputNames = IgnoreColumnOutputNames2;
+                operation.IgnoreColumnOutputNames = IgnoreColumnOutputNamesValue;
             }
         }
 
         private sealed class CommandParameterAddRowIndexBinder
         {
-            public bool CommandParameterAddRowIndex2;
+            public bool CommandParameterAddRowIndexValue;
 
             internal void AssignCommandParameterAddRowIndex(BulkOperation operation)
             {
-                operation.CommandParameterAddRowIndex = CommandParameterAddRowIndex2;
+                operation.CommandParameterAddRowIndex = CommandParameterAddRowIndexValue;
             }
         }
 
         private sealed class CommandParameterPrefixBinder
         {
-            public string CommandParameterPrefix2;
+            public string CommandParameterPrefixValue;
 
             internal void AssignCommandParameterPrefix(BulkOperation operation)
             {
-                operation.CommandParameterPrefix = CommandParameterPrefix2;
+                operation.CommandParameterPrefix = CommandParameterPrefixValue;
             }
         }
 
         private sealed class CommandParameterSuffixBinder
         {
-            public string CommandParameterSuffix2;
+            public string CommandParameterSuffixValue;
 
             internal void AssignCommandParameterSuffix(BulkOperation operation)
             {
-                operation.CommandParameterSuffix = CommandParameterSuffix2;
+                operation.CommandParameterSuffix = CommandParameterSuffixValue;
             }
         }
 
         private sealed class UseCompileBinder
         {
-            public bool UseCompile2;
+            public bool UseCompileValue;
 
             internal void AssignUseCompile(BulkOperation operation)
             {
-                operation.UseCompile = UseCompile2;
+                operation.UseCompile = UseCompileValue;
             }
         }
     }

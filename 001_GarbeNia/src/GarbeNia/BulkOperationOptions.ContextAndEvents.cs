@@ -24,8 +24,8 @@ namespace GarbeNia
             set
             {
                 var binder = new InternalDisableSetUsedValueForForeignKeyBinder();
-                binder.InternalDisableSetUsedValueForForeignKey2 = value;
-                InternalDisableSetUsedValueForForeignKeyValue = binder.InternalDisableSetUsedValueForForeignKey2;
+                binder.InternalDisableSetUsedValueForForeignKeyValue = value;
+                InternalDisableSetUsedValueForForeignKeyValue = binder.InternalDisableSetUsedValueForForeignKeyValue;
                 Callbacks.Add(new Action<BulkOperation>(binder.AssignInternalDisableSetUsedValueForForeignKey));
             }
         }
@@ -40,8 +40,8 @@ namespace GarbeNia
             set
             {
                 var binder = new ExplicitResolutionState();
-                binder.ExplicitValueResolutionMode2 = value;
-                ExplicitValueMode = binder.ExplicitValueResolutionMode2;
+                binder.ExplicitValueResolutionModeValue = value;
+                ExplicitValueMode = binder.ExplicitValueResolutionModeValue;
                 Callbacks.Add(new Action<BulkOperation>(binder.AssignExplicitValueResolutionMode));
             }
         }
@@ -56,8 +56,8 @@ namespace GarbeNia
             set
             {
                 var binder = new DisableValueGeneratedBinder();
-                binder.DisableValueGenerated2 = value;
-                DisableValueGeneratedValue = binder.DisableValueGenerated2;
+                binder.DisableValueGeneratedValue = value;
+                DisableValueGeneratedValue = binder.DisableValueGeneratedValue;
                 Callbacks.Add(new Action<BulkOperation>(binder.AssignDisableValueGenerated));
             }
         }
@@ -72,8 +72,8 @@ namespace GarbeNia
             set
             {
                 var binder = new AcceptAllChangesOnSuccessBinder();
-                binder.AcceptAllChangesOnSuccess2 = value;
-                acceptAllChanges = binder.AcceptAllChangesOnSuccess2;
+                binder.AcceptAllChangesOnSuccessValue = value;
+                acceptAllChanges = binder.AcceptAllChangesOnSuccessValue;
                 Callbacks.Add(new Action<BulkOperation>(binder.AssignAcceptAllChangesOnSuccess));
             }
         }
@@ -88,8 +88,8 @@ namespace GarbeNia
             set
             {
                 var binder = new BatchDeleteBuilderBinder();
-                binder.BatchDeleteBuilder2 = value;
-                BatchDeleteCallback = binder.BatchDeleteBuilder2;
+                binder.BatchDeleteBuilderValue = value;
+                BatchDeleteCallback = binder.BatchDeleteBuilderValue;
                 Callbacks.Add(new Action<BulkOperation>(binder.AssignBatchDeleteBuilder));
             }
         }
@@ -104,8 +104,8 @@ namespace GarbeNia
             set
             {
                 var binder = new BatchUpdateBuilderBinder();
-                binder.BatchUpdateBuilder2 = value;
-                BatchUpdateCallback = binder.BatchUpdateBuilder2;
+                binder.BatchUpdateBuilderValue = value;
+                BatchUpdateCallback = binder.BatchUpdateBuilderValue;
                 Callbacks.Add(new Action<BulkOperation>(binder.AssignBatchUpdateBuilder));
             }
         }
@@ -121,8 +121,8 @@ namespace GarbeNia
             set
             {
                 var binder = new InMemoryFlagState();
-                binder.IsEFCoreInMemory2 = value;
-                IsEFCoreInMemoryValue = binder.IsEFCoreInMemory2;
+                binder.IsEFCoreInMemoryValue = value;
+                IsEFCoreInMemoryValue = binder.IsEFCoreInMemoryValue;
                 Callbacks.Add(new Action<BulkOperation>(binder.AssignIsEFCoreInMemory));
             }
         }
@@ -138,8 +138,8 @@ namespace GarbeNia
             set
             {
                 var binder = new InMemoryContextBinder();
-                binder.InMemoryContext2 = value;
-                ContextForBulk = binder.InMemoryContext2;
+                binder.InMemoryContextValue = value;
+                ContextForBulk = binder.InMemoryContextValue;
                 Callbacks.Add(new Action<BulkOperation>(binder.AssignInMemoryContext));
             }
         }
@@ -185,8 +185,8 @@ namespace GarbeNia
             set
             {
                 var binder = new PostConfigurationBinder();
-                binder.PostConfiguration2 = value;
-                PostConfigurationValue = binder.PostConfiguration2;
+                binder.PostConfigurationValue = value;
+                PostConfigurationValue = binder.PostConfigurationValue;
                 Callbacks.Add(new Action<BulkOperation>(binder.AssignPostConfiguration));
             }
             get => (Action<BulkOperation>)PostConfigurationValue;
@@ -202,8 +202,8 @@ namespace GarbeNia
             set
             {
                 var binder = new AllowConcurrencyBinder();
-                binder.AllowConcurrency2 = value;
-                concurrencyDisabled = binder.AllowConcurrency2;
+                binder.AllowConcurrencyValue = value;
+                concurrencyDisabled = binder.AllowConcurrencyValue;
                 Callbacks.Add(new Action<BulkOperation>(binder.AssignAllowConcurrency));
             }
             get => concurrencyDisabled && !IsReadOnly;
@@ -221,8 +221,8 @@ namespace GarbeNia
             set
             {
                 var binder = new StreamSizeBinder();
-                binder.StreamSize2 = value;
-                StreamSizeValue = binder.StreamSize2;
+                binder.StreamSizeValue = value;
+                StreamSizeValue = binder.StreamSizeValue;
                 Callbacks.Add(new Action<BulkOperation>(binder.AssignStreamSize));
             }
         }
@@ -237,8 +237,8 @@ namespace GarbeNia
             set
             {
                 var binder = new UseStreamBinder();
-                binder.UseStream2 = value;
-                UseStreamValue = binder.UseStream2;
+                binder.UseStreamValue = value;
+                UseStreamValue = binder.UseStreamValue;
                 Callbacks.Add(new Action<BulkOperation>(binder.AssignUseStream));
             }
         }
@@ -253,8 +253,8 @@ namespace GarbeNia
             set
             {
                 var binder = new ErrorModeBinder();
-                binder.ErrorMode2 = value;
-                ErrorModeValue = binder.ErrorMode2;
+                binder.ErrorModeValue = value;
+                ErrorModeValue = binder.ErrorModeValue;
                 Callbacks.Add(new Action<BulkOperation>(binder.AssignErrorMode));
             }
         }
@@ -270,8 +270,8 @@ namespace GarbeNia
             set
             {
                 var binder = new ErrorsBinder();
-                binder.Errors2 = value;
-                ErrorList = binder.Errors2;
+                binder.ErrorsValue = value;
+                ErrorList = binder.ErrorsValue;
                 Callbacks.Add(new Action<BulkOperation>(binder.AssignErrors));
             }
         }
@@ -285,8 +285,8 @@ namespace GarbeNia
             set
             {
                 var binder = new BulkOperationExecutingBinder();
-                binder.BulkOperationExecuting2 = value;
-                BulkOperationExecutingValue = binder.BulkOperationExecuting2;
+                binder.BulkOperationExecutingValue = value;
+                BulkOperationExecutingValue = binder.BulkOperationExecutingValue;
                 Callbacks.Add(new Action<BulkOperation>(binder.AssignBulkOperationExecuting));
             }
             get => BulkOperationExecutingValue;
@@ -302,8 +302,8 @@ namespace GarbeNia
             set
             {
                 var binder = new BulkOperationExecutedBinder();
-                binder.BulkOperationExecuted2 = value;
-                BulkOperationExecutedValue = binder.BulkOperationExecuted2;
+                binder.BulkOperationExecutedValue = value;
+                BulkOperationExecutedValue = binder.BulkOperationExecutedValue;
                 Callbacks.Add(new Action<BulkOperation>(binder.AssignBulkOperationExecuted));
             }
         }
@@ -318,8 +318,8 @@ namespace GarbeNia
             set
             {
                 var binder = new DeleteFromQueryExecutedBinder();
-                binder.DeleteFromQueryExecuted2 = value;
-                DeleteFromQueryExecutedValue = binder.DeleteFromQueryExecuted2;
+                binder.DeleteFromQueryExecutedValue = value;
+                DeleteFromQueryExecutedValue = binder.DeleteFromQueryExecutedValue;
                 Callbacks.Add(new Action<BulkOperation>(binder.AssignDeleteFromQueryExecuted));
             }
         }
@@ -336,8 +336,8 @@ namespace GarbeNia
             set
             {
                 var binder = new ForceRowsAffectedValidationBinder();
-                binder.ForceRowsAffectedValidation2 = value;
-                ForceRowsAffectedValidationValue = binder.ForceRowsAffectedValidation2;
+                binder.ForceRowsAffectedValidationValue = value;
+                ForceRowsAffectedValidationValue = binder.ForceRowsAffectedValidationValue;
                 Callbacks.Add(new Action<BulkOperation>(binder.AssignForceRowsAffectedValidation));
             }
             get => ForceRowsAffectedValidationValue;
@@ -352,8 +352,8 @@ namespace GarbeNia
             set
             {
                 var binder = new MergeFilterFormulaState();
-                binder.MergeStagingTableFilterFormula2 = value;
-                MergeStagingTableFilterFormulaValue = binder.MergeStagingTableFilterFormula2;
+                binder.MergeStagingTableFilterFormulaValue = value;
+                MergeStagingTableFilterFormulaValue = binder.MergeStagingTableFilterFormulaValue;
                 Callbacks.Add(new Action<BulkOperation>(binder.AssignMergeStagingTableFilterFormula));
             }
             get => MergeStagingTableFilterFormulaValue;
@@ -368,8 +368,8 @@ namespace GarbeNia
             set
             {
                 var binder = new InsertFilterFormulaState();
-                binder.InsertStagingTableFilterFormula2 = value;
-                InsertStagingTableFilterFormulaValue = binder.InsertStagingTableFilterFormula2;
+                binder.InsertStagingTableFilterFormulaValue = value;
+                InsertStagingTableFilterFormulaValue = binder.InsertStagingTableFilterFormulaValue;
                 Callbacks.Add(new Action<BulkOperation>(binder.AssignInsertStagingTableFilterFormula));
             }
             get => InsertStagingTableFilterFormulaValue;
@@ -379,81 +379,81 @@ namespace GarbeNia
         // when the callback it was added as runs.
         private sealed class InternalDisableSetUsedValueForForeignKeyBinder
         {
-            public bool InternalDisableSetUsedValueForForeignKey2;
+            public bool InternalDisableSetUsedValueForForeignKeyValue;
 
             internal void AssignInternalDisableSetUsedValueForForeignKey(BulkOperation operation)
             {
-                operation.InternalDisableSetUsedValueForForeignKey = InternalDisableSetUsedValueForForeignKey2;
+                operation.InternalDisableSetUsedValueForForeignKey = InternalDisableSetUsedValueForForeignKeyValue;
             }
         }
 
         private sealed class ExplicitResolutionState
         {
-            public Z.EntityFramework.Extensions.ExplicitValueResolutionMode ExplicitValueResolutionMode2;
+            public Z.EntityFramework.Extensions.ExplicitValueResolutionMode ExplicitValueResolutionModeValue;
 
             internal void AssignExplicitValueResolutionMode(BulkOperation operation)
             {
-                operation.ExplicitValueResolutionMode = ExplicitValueResolutionMode2;
+                operation.ExplicitValueResolutionMode = ExplicitValueResolutionModeValue;
             }
         }
 
         private sealed class DisableValueGeneratedBinder
         {
-            public bool DisableValueGenerated2;
+            public bool DisableValueGeneratedValue;
 
             internal void AssignDisableValueGenerated(BulkOperation operation)
             {
-                operation.DisableValueGenerated = DisableValueGenerated2;
+                operation.DisableValueGenerated = DisableValueGeneratedValue;
             }
         }
 
         private sealed class AcceptAllChangesOnSuccessBinder
         {
-            public bool AcceptAllChangesOnSuccess2;
+            public bool AcceptAllChangesOnSuccessValue;
 
             internal void AssignAcceptAllChangesOnSuccess(BulkOperation operation)
             {
-                operation.AcceptAllChangesOnSuccess = AcceptAllChangesOnSuccess2;
+                operation.AcceptAllChangesOnSuccess = AcceptAllChangesOnSuccessValue;
             }
         }
 
         private sealed class BatchDeleteBuilderBinder
         {
-            public Action<global::Z.EntityFramework.Extensions.BatchDelete> BatchDeleteBuilder2;
+            public Action<global::Z.EntityFramework.Extensions.BatchDelete> BatchDeleteBuilderValue;
 
             internal void AssignBatchDeleteBuilder(BulkOperation operation)
             {
-                operation.BatchDeleteBuilder = BatchDeleteBuilder2;
+                operation.BatchDeleteBuilder = BatchDeleteBuilderValue;
             }
         }
 
         private sealed class BatchUpdateBuilderBinder
         {
-            public Action<global::Z.EntityFramework.Extensions.BatchUpdate> BatchUpdateBuilder2;
+            public Action<global::Z.EntityFramework.Extensions.BatchUpdate> BatchUpdateBuilderValue;
 
             internal void AssignBatchUpdateBuilder(BulkOperation operation)
             {
-                operation.BatchUpdateBuilder = BatchUpdateBuilder2;
+                operation.BatchUpdateBuilder = BatchUpdateBuilderValue;
             }
         }
 
         private sealed class InMemoryFlagState
         {
-            public bool IsEFCoreInMemory2;
+            public bool IsEFCoreInMemoryValue;
 
             internal void AssignIsEFCoreInMemory(BulkOperation operation)
             {
-                operation.IsEFCoreInMemory = IsEFCoreInMemory2;
+                operation.IsEFCoreInMemory = IsEFCoreInMemoryValue;
             }
         }
 
         private sealed class InMemoryContextBinder
         {
-            public DbContext InMemoryContext2;
+            public DbContext InMemoryContextValue;
 
             internal void AssignInMemoryContext(BulkOperation operation)
             {
-                operation.InMemoryContext = InMemoryContext2;
+                operation.InMemoryContext = InMemoryContextValue;
             }
         }
 
@@ -469,121 +469,121 @@ namespace GarbeNia
 
         private sealed class PostConfigurationBinder
         {
-            public Action<BulkOperation> PostConfiguration2;
+            public Action<BulkOperation> PostConfigurationValue;
 
             internal void AssignPostConfiguration(BulkOperation operation)
             {
-                operation._postConfiguration = PostConfiguration2;
+                operation._postConfiguration = PostConfigurationValue;
             }
         }
 
         private sealed class AllowConcurrencyBinder
         {
-            public bool AllowConcurrency2;
+            public bool AllowConcurrencyValue;
 
             internal void AssignAllowConcurrency(BulkOperation operation)
             {
-                operation.AllowConcurrency = AllowConcurrency2;
+                operation.AllowConcurrency = AllowConcurrencyValue;
             }
         }
 
         private sealed class StreamSizeBinder
         {
-            public int StreamSize2;
+            public int StreamSizeValue;
 
             internal void AssignStreamSize(BulkOperation operation)
             {
-                operation.StreamSize = StreamSize2;
+                operation.StreamSize = StreamSizeValue;
             }
         }
 
         private sealed class UseStreamBinder
         {
-            public bool UseStream2;
+            public bool UseStreamValue;
 
             internal void AssignUseStream(BulkOperation operation)
             {
-                operation.UseStream = UseStream2;
+                operation.UseStream = UseStreamValue;
             }
         }
 
         private sealed class ErrorModeBinder
         {
-            public ErrorModeType ErrorMode2;
+            public ErrorModeType ErrorModeValue;
 
             internal void AssignErrorMode(BulkOperation operation)
             {
-                operation.ErrorMode = ErrorMode2;
+                operation.ErrorMode = ErrorModeValue;
             }
         }
 
         private sealed class ErrorsBinder
         {
-            public List<BulkOperationError> Errors2;
+            public List<BulkOperationError> ErrorsValue;
 
             internal void AssignErrors(BulkOperation operation)
             {
-                operation.Errors = Errors2;
+                operation.Errors = ErrorsValue;
             }
         }
 
         private sealed class BulkOperationExecutingBinder
         {
-            public Action<BulkOperation> BulkOperationExecuting2;
+            public Action<BulkOperation> BulkOperationExecutingValue;
 
             internal void AssignBulkOperationExecuting(BulkOperation operation)
             {
-                operation.BulkOperationExecuting = BulkOperationExecuting2;
+                operation.BulkOperationExecuting = BulkOperationExecutingValue;
             }
         }
 
         private sealed class BulkOperationExecutedBinder
         {
-            public Action<BulkOperation> BulkOperationExecuted2;
+            public Action<BulkOperation> BulkOperationExecutedValue;
 
             internal void AssignBulkOperationExecuted(BulkOperation operation)
             {
-                operation.BulkOperationExecuted = BulkOperationExecuted2;
+                operation.BulkOperationExecuted = BulkOperationExecutedValue;
             }
         }
 
         private sealed class DeleteFromQueryExecutedBinder
         {
-            public Action<BulkOperation> DeleteFromQueryExecuted2;
+            public Action<BulkOperation> DeleteFromQueryExecutedValue;
 
             internal void AssignDeleteFromQueryExecuted(BulkOperation operation)
             {
-                operation.DeleteFromQueryExecuted = DeleteFromQueryExecuted2;
+                operation.DeleteFromQueryExecuted = DeleteFromQueryExecutedValue;
             }
         }
 
         private sealed class ForceRowsAffectedValidationBinder
         {
-            public bool ForceRowsAffectedValidation2;
+            public bool ForceRowsAffectedValidationValue;
 
             internal void AssignForceRowsAffectedValidation(BulkOperation operation)
             {
-                operation.ForceRowsAffectedValidation = ForceRowsAffectedValidation2;
+                operation.ForceRowsAffectedValidation = ForceRowsAffectedValidationValue;
             }
         }
 
         private sealed class MergeFilterFormulaState
         {
-            public string MergeStagingTableFilterFormula2;
+            public string MergeStagingTableFilterFormulaValue;
 
             internal void AssignMergeStagingTableFilterFormula(BulkOperation operation)
             {
-                operation.MergeStagingTableFilterFormula = MergeStagingTableFilterFormula2;
+                operation.MergeStagingTableFilterFormula = MergeStagingTableFilterFormulaValue;
             }
         }
 
         private sealed class InsertFilterFormulaState
         {
-            public string InsertStagingTableFilterFormula2;
+            public string InsertStagingTableFilterFormulaValue;
 
             internal void AssignInsertStagingTableFilterFormula(BulkOperation operation)
             {
-                operation.InsertStagingTableFilterFormula = InsertStagingTableFilterFormula2;
+                operation.InsertStagingTableFilterFormula = InsertStagingTableFilterFormulaValue;
             }
         }
     }

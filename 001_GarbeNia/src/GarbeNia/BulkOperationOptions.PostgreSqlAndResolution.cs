@@ -68,8 +68,8 @@ namespace GarbeNia
                 var state = new BinaryImportTimeoutState();
                 // The TimeSpan is stored as given; no range check happens here, so zero or
                 // negative values reach the COPY import unchanged.
-                state.PostgreSqlBinaryImportTimeout2 = value;
-                BinaryImportTimeoutValue = state.PostgreSqlBinaryImportTimeout2;
+                state.PostgreSqlBinaryImportTimeoutValue = value;
+                BinaryImportTimeoutValue = state.PostgreSqlBinaryImportTimeoutValue;
                 Callbacks.Add(state.ApplyPostgreSqlBinaryImportTimeout);
             }
         }
@@ -181,8 +181,8 @@ namespace GarbeNia
             set
             {
                 var state = new AllowDuplicateKeysCapture();
-                state.AllowDuplicateKeys2 = value;
-                DuplicateKeysFlag = state.AllowDuplicateKeys2;
+                state.AllowDuplicateKeysValue = value;
+                DuplicateKeysFlag = state.AllowDuplicateKeysValue;
                 Callbacks.Add(state.ApplyAllowDuplicateKeys);
             }
         }
@@ -196,8 +196,8 @@ namespace GarbeNia
             set
             {
                 var state = new AllowUpdatePrimaryKeysCapture();
-                state.AllowUpdatePrimaryKeys2 = value;
-                AllowUpdatePrimaryKeysValue = state.AllowUpdatePrimaryKeys2;
+                state.AllowUpdatePrimaryKeysValue = value;
+                AllowUpdatePrimaryKeysValue = state.AllowUpdatePrimaryKeysValue;
                 Callbacks.Add(state.ApplyAllowUpdatePrimaryKeys);
             }
         }
@@ -211,8 +211,8 @@ namespace GarbeNia
             set
             {
                 var state = new InsertIfNotExistsCapture();
-                state.InsertIfNotExists2 = value;
-                InsertIfNotExistsFlag = state.InsertIfNotExists2;
+                state.InsertIfNotExistsValue = value;
+                InsertIfNotExistsFlag = state.InsertIfNotExistsValue;
                 // As with the other options, InsertIfNotExists and AllowDuplicateKeys are not
                 // checked against each other when set.
                 Callbacks.Add(state.ApplyInsertIfNotExists);
@@ -228,8 +228,8 @@ namespace GarbeNia
             set
             {
                 var state = new PrimaryKeyNullCheckCapture();
-                state.DisablePrimaryKeyNullCheck2 = value;
-                DisablePrimaryKeyNullCheckValue = state.DisablePrimaryKeyNullCheck2;
+                state.DisablePrimaryKeyNullCheckValue = value;
+                DisablePrimaryKeyNullCheckValue = state.DisablePrimaryKeyNullCheckValue;
                 Callbacks.Add(state.ApplyDisablePrimaryKeyNullCheck);
             }
         }
@@ -243,8 +243,8 @@ namespace GarbeNia
             set
             {
                 var state = new ProviderCapture();
-                state.Provider2 = value;
-                ProviderKind = state.Provider2;
+                state.ProviderValue = value;
+                ProviderKind = state.ProviderValue;
                 Callbacks.Add(state.ApplyProvider);
             }
         }
@@ -259,8 +259,8 @@ namespace GarbeNia
             {
                 var state = new ProviderAssemblyCapture();
                 // A null assembly is accepted and queued like any other value.
-                state.ProviderAssembly3 = value;
-                ProviderAssemblyValue = state.ProviderAssembly3;
+                state.ProviderAssemblyValue = value;
+                ProviderAssemblyValue = state.ProviderAssemblyValue;
                 Callbacks.Add(state.ApplyProviderAssembly);
             }
         }
@@ -274,8 +274,8 @@ namespace GarbeNia
             set
             {
                 var state = new ResolutionCapture();
-                state.Resolution2 = value;
-                ResolutionKind = state.Resolution2;
+                state.ResolutionValue = value;
+                ResolutionKind = state.ResolutionValue;
                 Callbacks.Add(state.ApplyResolution);
             }
         }
@@ -292,10 +292,10 @@ namespace GarbeNia
             set
             {
                 var state = new ForceTriggerResolutionCapture();
-                state.ForceTriggerResolution2 = value;
+                state.ForceTriggerResolutionValue = value;
                 // Once assigned, even with false, the nullable field is no longer null and the
                 // global setting stops applying to this instance.
-                ForceTriggerResolutionValue = state.ForceTriggerResolution2;
+                ForceTriggerResolutionValue = state.ForceTriggerResolutionValue;
                 Callbacks.Add(state.ApplyForceTriggerResolution);
             }
         }
@@ -309,8 +309,8 @@ namespace GarbeNia
             set
             {
                 var state = new InformationSchemaCacheCapture();
-                state.DisableInformationSchemaCache2 = value;
-                InformationSchemaCacheFlag = state.DisableInformationSchemaCache2;
+                state.DisableInformationSchemaCacheValue = value;
+                InformationSchemaCacheFlag = state.DisableInformationSchemaCacheValue;
                 Callbacks.Add(state.ApplyDisableInformationSchemaCache);
             }
         }
@@ -326,8 +326,8 @@ namespace GarbeNia
                 var state = new ResultInfoCapture();
                 // The same ResultInfo reference is stored in the capture and in this instance, so
                 // the queued callback hands on that reference rather than a snapshot.
-                state.ResultInfo2 = value;
-                ResultInfoStore = state.ResultInfo2;
+                state.ResultInfoValue = value;
+                ResultInfoStore = state.ResultInfoValue;
                 Callbacks.Add(state.ApplyResultInfo);
             }
         }
@@ -343,10 +343,10 @@ namespace GarbeNia
             set
             {
                 var state = new RowsAffectedCapture();
-                state.RowsAffected2 = value;
+                state.RowsAffectedValue = value;
                 // The value is written into the current ResultInfo object, not a copy; assigning
                 // ResultInfo afterwards replaces that object and drops this count.
-                ResultInfoStore.RowsAffected = state.RowsAffected2;
+                ResultInfoStore.RowsAffected = state.RowsAffectedValue;
                 Callbacks.Add(state.ApplyRowsAffected);
             }
         }
@@ -360,8 +360,8 @@ namespace GarbeNia
             set
             {
                 var state = new UseRowsAffectedCapture();
-                state.UseRowsAffected2 = value;
-                UseRowsAffectedValue = state.UseRowsAffected2;
+                state.UseRowsAffectedValue = value;
+                UseRowsAffectedValue = state.UseRowsAffectedValue;
                 Callbacks.Add(state.ApplyUseRowsAffected);
             }
         }
@@ -375,8 +375,8 @@ namespace GarbeNia
             set
             {
                 var state = new NoDuplicateKeyState();
-                state.ValidateNoDuplicateKey2 = value;
-                NoDuplicateKeyFlag = state.ValidateNoDuplicateKey2;
+                state.ValidateNoDuplicateKeyValue = value;
+                NoDuplicateKeyFlag = state.ValidateNoDuplicateKeyValue;
                 Callbacks.Add(state.ApplyValidateNoDuplicateKey);
             }
         }
@@ -390,8 +390,8 @@ namespace GarbeNia
             set
             {
                 var state = new ClusteredIndexState();
-                state.DisableTemporaryTableClusteredIndex2 = value;
-                ClusteredIndexFlag = state.DisableTemporaryTableClusteredIndex2;
+                state.DisableTemporaryTableClusteredIndexValue = value;
+                ClusteredIndexFlag = state.DisableTemporaryTableClusteredIndexValue;
                 Callbacks.Add(state.ApplyDisableTemporaryTableClusteredIndex);
             }
         }

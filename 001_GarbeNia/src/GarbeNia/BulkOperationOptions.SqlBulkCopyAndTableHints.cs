@@ -17,19 +17,19 @@ namespace GarbeNia
         /// Each assignment queues a new callback and never removes earlier ones. Setting this twice
         /// queues two appliers, run in the order added, so the last assignment is applied last.
         /// </summary>
-        public string TemporaryTableAppendSql { get { return TemporaryTableAppendSqlValue; } set { var capture = new TemporaryTableAppendSqlCapture(); capture.TemporaryTableAppendSql2 = value; TemporaryTableAppendSqlValue = capture.TemporaryTableAppendSql2; Callbacks.Add(capture.ApplyTemporaryTableAppendSql); } }
+        public string TemporaryTableAppendSql { get { return TemporaryTableAppendSqlValue; } set { var capture = new TemporaryTableAppendSqlCapture(); capture.TemporaryTableAppendSqlValue = value; TemporaryTableAppendSqlValue = capture.TemporaryTableAppendSqlValue; Callbacks.Add(capture.ApplyTemporaryTableAppendSql); } }
 
         /// <summary>
         /// The setter stores the value and queues an applier holding its own copy. Changing the
         /// property again queues another applier and leaves the first one queued.
         /// </summary>
-        public bool DisableSqlBulkCopyDirect { get { return DisableSqlBulkCopyDirectValue; } set { var state = new DisableSqlBulkCopyDirectState(); state.DisableSqlBulkCopyDirect2 = value; DisableSqlBulkCopyDirectValue = state.DisableSqlBulkCopyDirect2; Callbacks.Add(state.ApplyDisableSqlBulkCopyDirect); } }
+        public bool DisableSqlBulkCopyDirect { get { return DisableSqlBulkCopyDirectValue; } set { var state = new DisableSqlBulkCopyDirectState(); state.DisableSqlBulkCopyDirectValue = value; DisableSqlBulkCopyDirectValue = state.DisableSqlBulkCopyDirectValue; Callbacks.Add(state.ApplyDisableSqlBulkCopyDirect); } }
 
         /// <summary>
         /// Like every setter here, assigning false still queues a callback, so resetting to the
         /// default is recorded as a step too.
         /// </summary>
-        public bool ForceOutputFromUnmodifiedRow { get { return ForceOutputFromUnmodifiedRowValue; } set { var state = new ForceOutputUnmodifiedState(); state.ForceOutputFromUnmodifiedRow2 = value; ForceOutputFromUnmodifiedRowValue = state.ForceOutputFromUnmodifiedRow2; Callbacks.Add(state.ApplyForceOutputFromUnmodifiedRow); } }
+        public bool ForceOutputFromUnmodifiedRow { get { return ForceOutputFromUnmodifiedRowValue; } set { var state = new ForceOutputUnmodifiedState(); state.ForceOutputFromUnmodifiedRowValue = value; ForceOutputFromUnmodifiedRowValue = state.ForceOutputFromUnmodifiedRowValue; Callbacks.Add(state.ApplyForceOutputFromUnmodifiedRow); } }
 
         /// <summary>
         /// Add the AutoTruncate

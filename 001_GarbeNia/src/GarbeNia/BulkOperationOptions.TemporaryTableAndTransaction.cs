@@ -388,11 +388,11 @@ namespace GarbeNia
 
         private sealed class ForceSelectOutputCapture
         {
-            public bool ForceSelectOutput2;
+            public bool ForceSelectOutputValue;
 
             internal void ApplyForceSelectOutput(BulkOperation operation)
             {
-                operation.ForceSelectOutput = ForceSelectOutput2;
+                operation.ForceSelectOutput = ForceSelectOutputValue;
             }
         }
 
@@ -402,41 +402,41 @@ namespace GarbeNia
         /// </summary>
         private sealed class BatchByTaskState
         {
-            public int ParallelBatchByTask2;
+            public int ParallelBatchByTaskValue;
 
             internal void ApplyParallelBatchByTask(BulkOperation operation)
             {
-                operation.ParallelBatchByTask = ParallelBatchByTask2;
+                operation.ParallelBatchByTask = ParallelBatchByTaskValue;
             }
         }
 
         private sealed class MinBatchState
         {
-            public int ParallelMinBatch2;
+            public int ParallelMinBatchValue;
 
             internal void ApplyParallelMinBatch(BulkOperation operation)
             {
-                operation.ParallelMinBatch = ParallelMinBatch2;
+                operation.ParallelMinBatch = ParallelMinBatchValue;
             }
         }
 
         private sealed class MinRecordState
         {
-            public int ParallelMinRecord2;
+            public int ParallelMinRecordValue;
 
             internal void ApplyParallelMinRecord(BulkOperation operation)
             {
-                operation.ParallelMinRecord = ParallelMinRecord2;
+                operation.ParallelMinRecord = ParallelMinRecordValue;
             }
         }
 
         private sealed class ParallelState
         {
-            public bool UseParallel2;
+            public bool UseParallelValue;
 
             internal void ApplyUseParallel(BulkOperation operation)
             {
-                operation.UseParallel = UseParallel2;
+                operation.UseParallel = UseParallelValue;
             }
         }
 
@@ -480,11 +480,11 @@ namespace GarbeNia
         /// </summary>
         private sealed class BinaryImportTimeoutState
         {
-            public TimeSpan PostgreSqlBinaryImportTimeout2;
+            public TimeSpan PostgreSqlBinaryImportTimeoutValue;
 
             internal void ApplyPostgreSqlBinaryImportTimeout(BulkOperation operation)
             {
-                operation.PostgreSqlBinaryImportTimeout = PostgreSqlBinaryImportTimeout2;
+                operation.PostgreSqlBinaryImportTimeout = PostgreSqlBinaryImportTimeoutValue;
             }
         }
 
@@ -540,41 +540,41 @@ namespace GarbeNia
 
         private sealed class AllowDuplicateKeysCapture
         {
-            public bool AllowDuplicateKeys2;
+            public bool AllowDuplicateKeysValue;
 
             internal void ApplyAllowDuplicateKeys(BulkOperation operation)
             {
-                operation.AllowDuplicateKeys = AllowDuplicateKeys2;
+                operation.AllowDuplicateKeys = AllowDuplicateKeysValue;
             }
         }
 
         private sealed class AllowUpdatePrimaryKeysCapture
         {
-            public bool AllowUpdatePrimaryKeys2;
+            public bool AllowUpdatePrimaryKeysValue;
 
             internal void ApplyAllowUpdatePrimaryKeys(BulkOperation operation)
             {
-                operation.AllowUpdatePrimaryKeys = AllowUpdatePrimaryKeys2;
+                operation.AllowUpdatePrimaryKeys = AllowUpdatePrimaryKeysValue;
             }
         }
 
         private sealed class InsertIfNotExistsCapture
         {
-            public bool InsertIfNotExists2;
+            public bool InsertIfNotExistsValue;
 
             internal void ApplyInsertIfNotExists(BulkOperation operation)
             {
-                operation.InsertIfNotExists = InsertIfNotExists2;
+                operation.InsertIfNotExists = InsertIfNotExistsValue;
             }
         }
 
         private sealed class PrimaryKeyNullCheckCapture
         {
-            public bool DisablePrimaryKeyNullCheck2;
+            public bool DisablePrimaryKeyNullCheckValue;
 
             internal void ApplyDisablePrimaryKeyNullCheck(BulkOperation operation)
             {
-                operation.DisablePrimaryKeyNullCheck = DisablePrimaryKeyNullCheck2;
+                operation.DisablePrimaryKeyNullCheck = DisablePrimaryKeyNullCheckValue;
             }
         }
 
@@ -584,11 +584,11 @@ namespace GarbeNia
         /// </summary>
         private sealed class ProviderCapture
         {
-            public ProviderType Provider2;
+            public ProviderType ProviderValue;
 
             internal void ApplyProvider(BulkOperation operation)
             {
-                operation.Provider = Provider2;
+                operation.Provider = ProviderValue;
             }
         }
 
@@ -598,41 +598,41 @@ namespace GarbeNia
         /// </summary>
         private sealed class ProviderAssemblyCapture
         {
-            public Assembly ProviderAssembly3;
+            public Assembly ProviderAssemblyValue;
 
             internal void ApplyProviderAssembly(BulkOperation operation)
             {
-                operation.ProviderAssembly = ProviderAssembly3;
+                operation.ProviderAssembly = ProviderAssemblyValue;
             }
         }
 
         private sealed class ResolutionCapture
         {
-            public ResolutionType Resolution2;
+            public ResolutionType ResolutionValue;
 
             internal void ApplyResolution(BulkOperation operation)
             {
-                operation.Resolution = Resolution2;
+                operation.Resolution = ResolutionValue;
             }
         }
 
         private sealed class ForceTriggerResolutionCapture
         {
-            public bool ForceTriggerResolution2;
+            public bool ForceTriggerResolutionValue;
 
             internal void ApplyForceTriggerResolution(BulkOperation operation)
             {
-                operation.ForceTriggerResolution = ForceTriggerResolution2;
+                operation.ForceTriggerResolution = ForceTriggerResolutionValue;
             }
         }
 
         private sealed class InformationSchemaCacheCapture
         {
-            public bool DisableInformationSchemaCache2;
+            public bool DisableInformationSchemaCacheValue;
 
             internal void ApplyDisableInformationSchemaCache(BulkOperation operation)
             {
-                operation.DisableInformationSchemaCache = DisableInformationSchemaCache2;
+                operation.DisableInformationSchemaCache = DisableInformationSchemaCacheValue;
             }
         }
 
@@ -642,11 +642,11 @@ namespace GarbeNia
         /// </summary>
         private sealed class ResultInfoCapture
         {
-            public ResultInfo ResultInfo2;
+            public ResultInfo ResultInfoValue;
 
             internal void ApplyResultInfo(BulkOperation operation)
             {
-                operation.ResultInfo = ResultInfo2;
+                operation.ResultInfo = ResultInfoValue;
             }
         }
 
@@ -655,41 +655,41 @@ namespace GarbeNia
         /// </summary>
         private sealed class RowsAffectedCapture
         {
-            public int RowsAffected2;
+            public int RowsAffectedValue;
 
             internal void ApplyRowsAffected(BulkOperation operation)
             {
-                operation.RowsAffected = RowsAffected2;
+                operation.RowsAffected = RowsAffectedValue;
             }
         }
 
         private sealed class UseRowsAffectedCapture
         {
-            public bool UseRowsAffected2;
+            public bool UseRowsAffectedValue;
 
             internal void ApplyUseRowsAffected(BulkOperation operation)
             {
-                operation.UseRowsAffected = UseRowsAffected2;
+                operation.UseRowsAffected = UseRowsAffectedValue;
             }
         }
 
         private sealed class NoDuplicateKeyState
         {
-            public bool ValidateNoDuplicateKey2;
+            public bool ValidateNoDuplicateKeyValue;
 
             internal void ApplyValidateNoDuplicateKey(BulkOperation operation)
             {
-                operation.ValidateNoDuplicateKey = ValidateNoDuplicateKey2;
+                operation.ValidateNoDuplicateKey = ValidateNoDuplicateKeyValue;
             }
         }
 
         private sealed class ClusteredIndexState
         {
-            public bool DisableTemporaryTableClusteredIndex2;
+            public bool DisableTemporaryTableClusteredIndexValue;
 
             internal void ApplyDisableTemporaryTableClusteredIndex(BulkOperation operation)
             {
-                operation.DisableTemporaryTableClusteredIndex = DisableTemporaryTableClusteredIndex2;
+                operation.DisableTemporaryTableClusteredIndex = DisableTemporaryTableClusteredIndexValue;
             }
         }
 
@@ -698,31 +698,31 @@ namespace GarbeNia
         /// </summary>
         private sealed class TemporaryTableAppendSqlCapture
         {
-            public string TemporaryTableAppendSql2;
+            public string TemporaryTableAppendSqlValue;
 
             internal void ApplyTemporaryTableAppendSql(BulkOperation operation)
             {
-                operation.TemporaryTableAppendSql = TemporaryTableAppendSql2;
+                operation.TemporaryTableAppendSql = TemporaryTableAppendSqlValue;
             }
         }
 
         private sealed class DisableSqlBulkCopyDirectState
         {
-            public bool DisableSqlBulkCopyDirect2;
+            public bool DisableSqlBulkCopyDirectValue;
 
             internal void ApplyDisableSqlBulkCopyDirect(BulkOperation operation)
             {
-                operation.DisableSqlBulkCopyDirect = DisableSqlBulkCopyDirect2;
+                operation.DisableSqlBulkCopyDirect = DisableSqlBulkCopyDirectValue;
             }
         }
 
         private sealed class ForceOutputUnmodifiedState
         {
-            public bool ForceOutputFromUnmodifiedRow2;
+            public bool ForceOutputFromUnmodifiedRowValue;
 
             internal void ApplyForceOutputFromUnmodifiedRow(BulkOperation operation)
             {
-                operation.ForceOutputFromUnmodifiedRow = ForceOutputFromUnmodifiedRow2;
+                operation.ForceOutputFromUnmodifiedRow = ForceOutputFromUnmodifiedRowValue;
             }
         }
 
