@@ -375,8 +375,8 @@ internal static partial class BulkOperationExtensions2
             // The command logger is taken from the Database facade through an accessor, and
             // logging is hooked only when its logger accepts Information level, so commands are
             // not formatted for nothing.
-            commandLogger.CommandLogger2 = (DiagnosticsLogger<DbLoggerCategory.Database.Command>)BulkOperationDispatcher.CommandLoggerAccessor.Invoke(context.Database);
-            if (commandLogger.CommandLogger2.Logger != null && commandLogger.CommandLogger2.Logger.IsEnabled(LogLevel.Information))
+            commandLogger.DbCommandLogger = (DiagnosticsLogger<DbLoggerCategory.Database.Command>)BulkOperationDispatcher.CommandLoggerAccessor.Invoke(context.Database);
+            if (commandLogger.DbCommandLogger.Logger != null && commandLogger.DbCommandLogger.Logger.IsEnabled(LogLevel.Information))
                 @this.Log = commandLogger.LogCommand;
         }
     }

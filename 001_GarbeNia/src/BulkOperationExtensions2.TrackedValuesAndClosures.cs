@@ -428,71 +428,71 @@ internal static partial class BulkOperationExtensions2
 
     private sealed class ColumnMappingHolder<T> where T : class
     {
-        public string FirstExpectedName;
+        public string ExpectedName;
 
         internal bool MatchesFirstSource(ColumnMapping<T> mapping)
         {
-            return mapping.SourceName == FirstExpectedName;
+            return mapping.SourceName == ExpectedName;
         }
     }
 
     private sealed class OutputNameHolder<T> where T : class
     {
-        public string SecondExpectedName;
+        public string ExpectedName;
 
         internal bool MatchesSecondSource(ColumnMapping<T> mapping)
         {
-            return mapping.SourceName == SecondExpectedName;
+            return mapping.SourceName == ExpectedName;
         }
     }
 
     private sealed class InputNameHolder<T> where T : class
     {
-        public string ThirdExpectedName;
+        public string ExpectedName;
 
         internal bool MatchesThirdSource(ColumnMapping<T> mapping)
         {
-            return mapping.SourceName == ThirdExpectedName;
+            return mapping.SourceName == ExpectedName;
         }
     }
 
     private sealed class FourthSourceNameMatcher<T> where T : class
     {
-        public string FourthExpectedName;
+        public string ExpectedName;
 
         internal bool MatchesFourthSource(ColumnMapping<T> mapping)
         {
-            return mapping.SourceName == FourthExpectedName;
+            return mapping.SourceName == ExpectedName;
         }
     }
 
     private sealed class ColumnNameFilter<T> where T : class
     {
-        public string FifthExpectedName;
+        public string ExpectedName;
 
         internal bool MatchesFifthSource(ColumnMapping<T> mapping)
         {
-            return mapping.SourceName == FifthExpectedName;
+            return mapping.SourceName == ExpectedName;
         }
     }
 
     private sealed class OutputColumnState<T> where T : class
     {
-        public string SixthExpectedName;
+        public string ExpectedName;
 
         internal bool MatchesSixthSource(ColumnMapping<T> mapping)
         {
-            return mapping.SourceName == SixthExpectedName;
+            return mapping.SourceName == ExpectedName;
         }
     }
 
     private sealed class CommandLogger
     {
-        public DiagnosticsLogger<DbLoggerCategory.Database.Command> CommandLogger2;
+        public DiagnosticsLogger<DbLoggerCategory.Database.Command> DbCommandLogger;
 
         internal void LogCommand(string message)
         {
-            CommandLogger2.Logger.Log(LogLevel.Information, message);
+            DbCommandLogger.Logger.Log(LogLevel.Information, message);
         }
     }
 

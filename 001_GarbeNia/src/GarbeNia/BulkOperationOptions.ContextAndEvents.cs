@@ -169,8 +169,8 @@ namespace GarbeNia
             set
             {
                 var binder = new ContextFactoryBinder();
-                binder.ContextFactory3 = value;
-                ContextFactoryValue = binder.ContextFactory3;
+                binder.ContextFactoryValue = value;
+                ContextFactoryValue = binder.ContextFactoryValue;
                 Callbacks.Add(new Action<BulkOperation>(binder.AssignContextFactory));
             }
         }
@@ -459,11 +459,11 @@ namespace GarbeNia
 
         private sealed class ContextFactoryBinder
         {
-            public Func<DbContext, DbContext> ContextFactory3;
+            public Func<DbContext, DbContext> ContextFactoryValue;
 
             internal void AssignContextFactory(BulkOperation operation)
             {
-                operation.ContextFactory = ContextFactory3;
+                operation.ContextFactory = ContextFactoryValue;
             }
         }
 
