@@ -350,7 +350,7 @@ internal class BulkSqlGenerator
 
     #endregion
 
-    public Action<DbParameter, object> ParameterBinder2;
+    public Action<DbParameter, object> ParameterValueSetter;
     public string InsertColumnNames;
     public string InsertStagingNames;
     public string OutputDeletedColumns;
@@ -368,7 +368,7 @@ internal class BulkSqlGenerator
     {
         // Binder that applies a column DbType to a created parameter; used for every staging
         // parameter.
-        ParameterBinder2 = ParameterBinding.SetDbType;
+        ParameterValueSetter = ParameterBinding.SetDbType;
     }
 
     #region Method Abstract
@@ -989,7 +989,7 @@ internal class BulkSqlGenerator
                 DbParameter parameter = command.CreateParameter();
 
                 parameter.ParameterName = parameterName;
-                ParameterBinder2(parameter, columnMapping.Column.DbType);
+                ParameterValueSetter(parameter, columnMapping.Column.DbType);
                 parameter.Size = columnMapping.Column.Size;
                 command.Parameters.Add(parameter);
             }

@@ -7,6 +7,6 @@ internal class ParameterBinder3 : BulkSqlGenerator
 {
     public ParameterBinder3()
     {
-        ParameterBinder2 = ParameterBinding.SetDbType;
+        ParameterValueSetter = ParameterBinding.SetDbType;
     }
 }
