@@ -95,8 +95,8 @@ internal class BulkSqlBuilder {
 
         for (int j = 0; j < uis.Count; j++) {
             ColumnMapping2 columnInfo = uis[j];
-            // The column index comes from OperationColumns, not from the key list. That matches
-            // the numbering of staging parameters built over OperationColumns for Update and
+            // The column index comes from AllColumns, not from the key list. That matches
+            // the numbering of staging parameters built over AllColumns for Update and
             // Merge.
             var indexOf = bulkOperation.Context.AllColumns.IndexOf(columnInfo);
 
@@ -129,7 +129,7 @@ internal class BulkSqlBuilder {
 
         int i = 0;
         for (int j = 0; j < values.Count; j++) {
-            // i stays 0, so every column gets row index 0, or -RowCount when UseAbsoluteIndex is
+            // i stays 0, so every column gets row index 0, or -RowCount when UseAbsoluteParameterIndex is
             // false. The values map to the first row's staging parameters only. The column index
             // is the position in AllColumns, as in the staging numbering.
             string columnName = $"@{bulkOperation.CommandParameterPrefix}{(bulkOperation.UseAbsoluteParameterIndex ? i : i - batch.RowCount)}_{bulkOperation.Context.AllColumns.IndexOf(values[j])}{bulkOperation.CommandParameterSuffix}";
@@ -201,7 +201,7 @@ internal class BulkSqlBuilder {
         List<string> keyParts = new();
 
         for (int j = 0; j < keys.Count; j++) {
-            // i is fixed at 0, so with UseAbsoluteIndex false the row part is -RowCount. It is 0
+            // i is fixed at 0, so with UseAbsoluteParameterIndex false the row part is -RowCount. It is 0
             // only for the first batch.
             int i = 0;
             ColumnMapping2 columnInfo = keys[j];

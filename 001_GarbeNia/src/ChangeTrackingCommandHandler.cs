@@ -522,7 +522,7 @@ internal class ChangeTrackingCommandHandler : BulkExecutor4
             {
                 if (!column.IgnoreOnUpdate)
                 {
-                    // A column with no mapping is always included, unless ExcludeFromUpdate is
+                    // A column with no mapping is always included, unless IgnoreOnUpdate is
                     // set.
                     return column.Mapping == null || !column.Mapping.IgnoreOnMergeUpdate;
                 }
@@ -539,7 +539,7 @@ internal class ChangeTrackingCommandHandler : BulkExecutor4
 
         internal bool IsInsertColumn(ColumnMapping2 column)
         {
-            // The insert counterpart of IsUpdateColumn: ExcludeFromInsert and IgnoreOnMergeInsert
+            // The insert counterpart of IsUpdateColumn: IgnoreOnInsert and IgnoreOnMergeInsert
             // apply only under Merge.
             if (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Merge)
             {

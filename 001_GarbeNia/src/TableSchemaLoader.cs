@@ -41,8 +41,8 @@ internal class TableSchemaLoader : PostgreSqlSchemaProvider
 
             foreach (var i in t.Columns)
             {
-                // Dictionary.Add throws on a repeated column name here, whereas CachedColumnByName
-                // below records repeats in CachedColumnByNameContainsDuplicateKeys instead.
+                // Dictionary.Add throws on a repeated column name here, whereas ColumnsByNameInsensitive
+                // below records repeats in DuplicateInsensitiveColumnNames instead.
                 t.ColumnsByName.Add(i.Name, i);
 
                 if (t.ColumnsByNameInsensitive.ContainsKey(i.Name))

@@ -280,7 +280,7 @@ namespace GarbeNia
         /// <summary>
         /// Flags the input columns whose property path text equals a path in
         /// CoalesceDestinationOnSynchronizeUpdateExpressionValue. Paths with no descriptor are ignored silently. This must run after
-        /// ColumnInputList is filled.
+        /// InputColumns is filled.
         /// </summary>
         void FlagCoalesceDestinationOnSynchronizeUpdateColumns()
         {
@@ -342,7 +342,7 @@ namespace GarbeNia
         }
         /// <summary>
         /// Drops the descriptors named by IgnoreColumnOutputExpressionValue from SelectedColumnList only.
-        /// ColumnInputList keeps them, so the flags set by the other passes still apply.
+        /// InputColumns keeps them, so the flags set by the other passes still apply.
         /// </summary>
         void RemoveExcludedColumns()
         {
@@ -381,7 +381,7 @@ namespace GarbeNia
 
             foreach (var columnName in ExpressionExtensions2.ToMemberPaths(OnMergeInsertInputExpressionValue))
             {
-                // Every descriptor in ColumnInputList needs a non-null PropertyInfo here, because
+                // Every descriptor in InputColumns needs a non-null PropertyInfo here, because
                 // this filter calls ToString on it without a check.
                 var listGivenColumns = Context.InputColumns.Where(c => c.PropertyInfo.ToString() == columnName.ToString()).ToList();
                 // Validity is checked against the insert input columns by last member only. Any
