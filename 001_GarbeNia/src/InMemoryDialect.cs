@@ -80,8 +80,8 @@ internal class InMemoryDialect : BulkOperationBase
         {
             schemaTable.ColumnsByName.Add(column.Name, column);
             // A name that has already been seen, for example a column shared by an owner and an
-            // owned type, goes into ColumnNotUser instead of being added twice;
-            // ColumnDictionary.Add runs first and would throw on a duplicate.
+            // owned type, goes into DuplicateInsensitiveColumnNames instead of being added twice;
+            // ColumnsByName.Add runs first and would throw on a duplicate.
             if (schemaTable.ColumnsByNameInsensitive.ContainsKey(column.Name))
             {
                 schemaTable.DuplicateInsensitiveColumnNames.Add(column.Name);

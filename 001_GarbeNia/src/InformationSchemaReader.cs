@@ -106,7 +106,7 @@ internal class InformationSchemaReader : SchemaLoaderBase
 			{
 				ti.ColumnsByName.Add(column.Name, column);
 
-				// A name seen again goes into CacheCaseInsensitive instead of being added twice;
+				// A name seen again goes into DuplicateInsensitiveColumnNames instead of being added twice;
 				// ColumnsByName.Add itself throws on an exact duplicate.
 				if (ti.ColumnsByNameInsensitive.ContainsKey(column.Name))
 				{

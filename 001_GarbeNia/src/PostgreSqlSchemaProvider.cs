@@ -147,7 +147,7 @@ internal class PostgreSqlSchemaProvider : BulkOperationBase
             {
                 table.ColumnsByName.Add(column.Name, column);
                 // ColumnsByName is case-sensitive and throws on an exact duplicate. Names that
-                // differ only by case are recorded in DuplicateColumnNames, and the first one
+                // differ only by case are recorded in DuplicateInsensitiveColumnNames, and the first one
                 // stays in the case-insensitive map.
                 if (table.ColumnsByNameInsensitive.ContainsKey(column.Name))
                     table.DuplicateInsensitiveColumnNames.Add(column.Name);

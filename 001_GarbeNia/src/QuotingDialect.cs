@@ -114,8 +114,8 @@ internal class QuotingDialect : BulkOperationBase
 
         foreach (var tableColumn in table.Columns)
         {
-            // ColumnByName.Add throws on an exact duplicate name. The case-insensitive map keeps
-            // the first column and records later matches in AnyDuplicateInsensitiveColumns.
+            // ColumnsByName.Add throws on an exact duplicate name. The case-insensitive map keeps
+            // the first column and records later matches in DuplicateInsensitiveColumnNames.
             table.ColumnsByName.Add(tableColumn.Name, tableColumn);
 
             if (table.ColumnsByNameInsensitive.ContainsKey(tableColumn.Name))

@@ -150,7 +150,7 @@ internal class BulkSchemaProvider : BulkOperationBase
             {
                 tableInfo.Value.ColumnsByName.Add(column.Name, column);
 
-                // Names that differ only by case go into DescriptorsAmbiguous; the first column
+                // Names that differ only by case go into DuplicateInsensitiveColumnNames; the first column
                 // keeps the case-insensitive slot.
                 if (tableInfo.Value.ColumnsByNameInsensitive.ContainsKey(column.Name))
                 {

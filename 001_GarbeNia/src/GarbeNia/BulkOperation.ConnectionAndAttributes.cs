@@ -23,7 +23,7 @@ namespace GarbeNia
         internal void ProbeSqlServerProvider()
         {
             bool i = false;
-            // ConnectionStringValue wins over Context.ConnectionString whenever it is non-empty.
+            // ConnectionString wins over Context.ConnectionString whenever it is non-empty.
             string s = ((!string.IsNullOrEmpty(ConnectionString)) ? ConnectionString : Context.ConnectionString);
             Context.IsProviderResolvedDynamically = true;
             try
@@ -119,7 +119,7 @@ namespace GarbeNia
 
         private void ResolveProviderByName()
         {
-            // Throws if NamedConnection is not configured or its ProviderName is null, so
+            // Throws if ConnectionName is not configured or its ProviderName is null, so
             // ValidateConnectionName should run first. The name is trimmed and lowercased, so
             // matching ignores case and surrounding spaces.
             string s = ConfigurationManager.ConnectionStrings[ConnectionName].ProviderName.Trim().ToLower_InvariantCulture_Core();
@@ -209,7 +209,7 @@ namespace GarbeNia
         private void ValidateConnectionSource()
         {
             // Passes if any one of the connection string, the connection name or the factory is
-            // set. An existing _connection alone is not enough here.
+            // set. An existing Connection alone is not enough here.
             if (!string.IsNullOrEmpty(ConnectionString) || (!string.IsNullOrEmpty(ConnectionName) || ConnectionFactory != null))
             {
                 return;
@@ -218,8 +218,8 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Throws when more than one of _connection, ConnectionStringValue, NamedConnection and
-        /// DynamicConnectionFactory is set. flag2 records whether a source has already been seen,
+        /// Throws when more than one of Connection, ConnectionString, ConnectionName and
+        /// ConnectionFactory is set. flag2 records whether a source has already been seen,
         /// and flag turns false on the second one. For example, a connection plus a name gives flag
         /// = false, and it throws. When none are set, it does not throw; that case is left to
         /// ValidateConnectionPresent.
@@ -267,7 +267,7 @@ namespace GarbeNia
 
         private void ValidateConnectionOpen()
         {
-            // Dereferences _connection, so it only suits the path where a connection object was
+            // Dereferences Connection, so it only suits the path where a connection object was
             // supplied.
             if (Connection.State != ConnectionState.Open)
             {

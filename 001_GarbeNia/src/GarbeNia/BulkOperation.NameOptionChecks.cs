@@ -517,7 +517,7 @@ public partial class BulkOperation : IDisposable
     }
 
     /// <summary>
-    /// Precondition: an entry named NamedConnection must exist. ConnectionStrings returns null for
+    /// Precondition: an entry named ConnectionName must exist. ConnectionStrings returns null for
     /// an unknown name, so ProviderName would then be read from null.
     /// </summary>
     private bool HasConnectionProviderName()

@@ -12,19 +12,19 @@ namespace GarbeNia
 
         /// <summary>
         /// Resolves Provider and records the client library's assembly on AssemblyLoader, reading
-        /// _connection when set, otherwise one built by DynamicConnectionFactory. Throws when no
+        /// Connection when set, otherwise one built by ConnectionFactory. Throws when no
         /// engine matches and IsEFCoreInMemory is false; calling it again repeats the work.
         /// </summary>
         void ResolveProvider()
         {
             // Holds the real connection found behind a wrapper, or the connection built on demand
-            // when _connection is null.
+            // when Connection is null.
             DbConnection innerConnection;
 
             var isProviderSet = false;
 
-            // A given connection always wins over DynamicConnectionFactory, so the factory is only
-            // called when _connection is null.
+            // A given connection always wins over ConnectionFactory, so the factory is only
+            // called when Connection is null.
             if (Connection != null)
             {
                 // Checked before CustomProvider and before the name switch, so any type matching
@@ -164,7 +164,7 @@ namespace GarbeNia
                         break;
                     case var name when name.StartsWith("Devart.Data.Oracle.Entity."):
                         // The command's Connection is taken as the real client connection; it
-                        // replaces _connection, so every later step of the operation uses that
+                        // replaces Connection, so every later step of the operation uses that
                         // connection instead of the wrapper.
                         innerConnection = Connection.CreateCommand().Connection;
                         Connection = innerConnection;
@@ -260,7 +260,7 @@ namespace GarbeNia
             {
 
                 // The factory is called once just to read the connection type. The connection is
-                // kept only in this local, and _connection is left null.
+                // kept only in this local, and Connection is left null.
                 innerConnection = ConnectionFactory();
 
                 // The same precedence as the branch above, except no CustomProvider is consulted
@@ -425,8 +425,8 @@ namespace GarbeNia
             }
 
             // Reached when a wrapper hides an unsupported connection, when an unknown type is used
-            // without the in-memory store, or when _connection is null and no
-            // DynamicConnectionFactory is set.
+            // without the in-memory store, or when Connection is null and no
+            // ConnectionFactory is set.
             if (!isProviderSet)
             {
                 throw new Exception("The Provider could not be resolved. You must explicitly set the Provider.");
