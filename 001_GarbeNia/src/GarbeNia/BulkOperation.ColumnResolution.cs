@@ -183,7 +183,7 @@ namespace GarbeNia
                     property = path.Members.Last();
                     columnName = null;
 
-                    // The column name is chosen in this order: an exact MergeColumnMappingBy key,
+                    // The column name is chosen in this order: an exact ColumnNameMappings key,
                     // then the one key that matches loosely, then a mapping attribute name that
                     // resolves to a column, and finally the member path itself.
                     if (ColumnNameMappings != null && ColumnNameMappings.ContainsKey(lookup.Name))
@@ -292,7 +292,7 @@ namespace GarbeNia
                     property = item.Members.Last();
                     columnName = null;
 
-                    // Unlike the primary key, only an exact MergeColumnMappingBy key is used here.
+                    // Unlike the primary key, only an exact ColumnNameMappings key is used here.
                     // There is no loose key match.
                     if (ColumnNameMappings != null && ColumnNameMappings.ContainsKey(itemName))
                     {

@@ -410,7 +410,7 @@ namespace GarbeNia
             {
                 string value = mapping;
 
-                // ColumnNameMap renames the destination lookup only. SourceKey is still built from
+                // ColumnNameMappings renames the destination lookup only. SourceKey is still built from
                 // the original source name.
                 if (ColumnNameMappings != null && ColumnNameMappings.ContainsKey(value))
                     value = ColumnNameMappings[value];
@@ -426,7 +426,7 @@ namespace GarbeNia
                     columnMapping.TypeDeclaration = columnMapping.Column.TypeDeclaration;
 
                     // A duplicate name, compared case-insensitively, is skipped, so the first
-                    // mapping wins. InputMappings and AllMappings are always updated together.
+                    // mapping wins. InputColumns and AllColumns are always updated together.
                     if (!Context.AllColumns.Any(q => string.Equals(q.Name, columnMapping.Name, StringComparison.OrdinalIgnoreCase)))
                     {
                         Context.InputColumns.Add(columnMapping);

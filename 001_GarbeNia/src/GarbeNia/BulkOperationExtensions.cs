@@ -146,7 +146,7 @@ namespace GarbeNia
                     {
                         string defaultColumnName = columnName;
 
-                        // MappedColumnNames only redirects the schema lookup. The Member below is
+                        // ColumnNameMappings only redirects the schema lookup. The Member below is
                         // still resolved from the name as given.
                         if (ColumnNameMappings != null && ColumnNameMappings.ContainsKey(defaultColumnName))
                         {
@@ -172,7 +172,7 @@ namespace GarbeNia
                             columnInput.TypeDeclaration = columnInput.Column.TypeDeclaration;
 
                             // Two entries can resolve to the same database column, for example
-                            // through MappedColumnNames. The second one is then not registered
+                            // through ColumnNameMappings. The second one is then not registered
                             // again.
                             if (!Context.AllColumns.Any(column => column.Name == columnInput.Name))
                             {

@@ -70,7 +70,7 @@ namespace GarbeNia
                     continue;
                 }
 
-                // The check keeps OutputMappings free of duplicates when the column was already
+                // The check keeps OutputColumns free of duplicates when the column was already
                 // added as a key or by its direction.
                 if (!Context.OutputColumns.Contains(mapping))
                 {
@@ -409,7 +409,7 @@ namespace GarbeNia
                                 Context.InputColumns.Add(columnOrigin);
                             }
 
-                            // The mapping is added to AllMappings before any filtering. A column
+                            // The mapping is added to AllColumns before any filtering. A column
                             // skipped below therefore still counts for output and identity
                             // handling.
                             Context.AllColumns.Add(columnOrigin);
