@@ -82,8 +82,7 @@ internal class BulkOperationProvider : BulkExecutor4
             if (row["$action"].ToString() == "INSERT") {
                 entry = new GarbeNia.AuditEntry() { TableName = operation.Context.TableName, RawTableName = operation.GetRawTableName(), Date = System.DateTime.Now, Action = GarbeNia.AuditActionType.Insert, Values = new System.Collections.Generic.List<GarbeNia.AuditEntryItem>() };
                 foreach (ColumnMapping2 column in operation.Context.AuditColumns) {
-                    // Insert audits use InsertAuditColumns, while update and delete audits use
-                    // AuditColumns.
+                    // Insert audits read AuditColumns, the same list as update and delete audits.
                     object newValue = row[column.Name + "_zzzinserted"];
                     entry.Values.Add(new GarbeNia.AuditEntryItem() { ColumnName = column.Name, NewValue = newValue });
                 }

@@ -24,8 +24,7 @@ internal class ChangeTrackingCommandHandler : BulkExecutor4
             {
                 entry = new GarbeNia.AuditEntry()
                 {TableName = operation.Context.TableName, RawTableName = operation.GetRawTableName(), Date = System.DateTime.Now, Action = GarbeNia.AuditActionType.Insert, Values = new System.Collections.Generic.List<GarbeNia.AuditEntryItem>()};
-                // Inserts use AuditInsertColumns, while updates and deletes use AuditColumns, so
-                // the two lists may differ.
+                // Inserts read AuditColumns, the same list as updates and deletes.
                 foreach (var column in operation.Context.AuditColumns)
                 {
                     var newValue = row[column.Name + "_zzzinserted"];
