@@ -12,7 +12,7 @@ public partial class BulkOperation : IDisposable
     /// several columns. A name with no match adds nothing and raises no error. Nothing is
     /// deduplicated.
     /// </summary>
-    private void AddMergeMatchedOneNotConditionRows()
+    private void AddMergeMatchedOrColumns()
     {
         foreach (string name in MergeMatchedAndOneNotConditionNames)
         {
@@ -155,10 +155,10 @@ public partial class BulkOperation : IDisposable
     }
 
     /// <summary>
-    /// Follows the same matching rules as AddMergeMatchedOneNotConditionRows, applied to the
+    /// Follows the same matching rules as AddMergeMatchedOrColumns, applied to the
     /// synchronize matched-and-condition list.
     /// </summary>
-    private void AddSynchronizeMatchedRows()
+    private void AddSynchronizeMatchedAndColumns()
     {
         foreach (string name in SynchronizeMatchedAndConditionNames)
         {
@@ -172,7 +172,7 @@ public partial class BulkOperation : IDisposable
     /// Reads SynchronizeMatchedAndOneNotConditionNames, so the result lands in the
     /// one-not-condition list.
     /// </summary>
-    private void AddSynchronizeUnmatchedRows()
+    private void AddSynchronizeMatchedOrColumns()
     {
         foreach (string name in SynchronizeMatchedAndOneNotConditionNames)
         {
@@ -182,7 +182,7 @@ public partial class BulkOperation : IDisposable
         }
     }
 
-    private void AddUpdateMatchedRows()
+    private void AddUpdateMatchedAndColumns()
     {
         foreach (string name in UpdateMatchedAndConditionNames)
         {
@@ -192,7 +192,7 @@ public partial class BulkOperation : IDisposable
         }
     }
 
-    private void AddUpdateUnmatchedRows()
+    private void AddUpdateMatchedOrColumns()
     {
         foreach (string name in UpdateMatchedAndOneNotConditionNames)
         {

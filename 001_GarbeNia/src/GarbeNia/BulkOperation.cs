@@ -635,11 +635,11 @@ namespace GarbeNia
             if (HasOnSynchronizeInsertInputNames()) ResolveOnSynchronizeInsertInputs();
             if (HasOnSynchronizeUpdateInputNames()) ResolveOnSynchronizeUpdateInputs();
             if (HasMergeMatchedAndConditionNames()) CollectMergeMatchedConditionColumns();
-            if (HasMergeMatchedAndOneNotConditionNames()) AddMergeMatchedOneNotConditionRows();
-            if (HasUpdateMatchedAndConditionNames()) AddUpdateMatchedRows();
-            if (HasUpdateMatchedAndOneNotConditionNames()) AddUpdateUnmatchedRows();
-            if (HasSynchronizeMatchedAndConditionNames()) AddSynchronizeMatchedRows();
-            if (HasSynchronizeMatchedAndOneNotConditionNames()) AddSynchronizeUnmatchedRows();
+            if (HasMergeMatchedAndOneNotConditionNames()) AddMergeMatchedOrColumns();
+            if (HasUpdateMatchedAndConditionNames()) AddUpdateMatchedAndColumns();
+            if (HasUpdateMatchedAndOneNotConditionNames()) AddUpdateMatchedOrColumns();
+            if (HasSynchronizeMatchedAndConditionNames()) AddSynchronizeMatchedAndColumns();
+            if (HasSynchronizeMatchedAndOneNotConditionNames()) AddSynchronizeMatchedOrColumns();
             if (HasDeleteMatchedAndConditionNames()) CollectDeleteMatchedAndConditions();
             if (HasDeleteMatchedAndOneNotConditionNames()) CollectDeleteMatchedAndOneNotConditions();
             if (HasIgnoreOnMergeMatchedAndConditionNames()) BuildMergeMatchedConditionColumns();
