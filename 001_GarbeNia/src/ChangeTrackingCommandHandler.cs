@@ -24,8 +24,7 @@ internal class ChangeTrackingCommandHandler : BulkExecutor4
             {
                 entry = new GarbeNia.AuditEntry()
                 {TableName = operation.Context.TableName, RawTableName = operation.GetRawTableName(), Date = System.DateTime.Now, Action = GarbeNia.AuditActionType.Insert, Values = new System.Collections.Generic.List<GarbeNia.AuditEntryItem>()};
-                // Inserts use AuditInsertColumns, while updates and deletes use AuditColumns, so
-                // the two lists may differ.
+                // Inserts read AuditColumns, the same list as updates and deletes.
                 foreach (var column in operation.Context.AuditColumns)
                 {
                     var newValue = row[column.Name + "_zzzinserted"];
@@ -522,7 +521,7 @@ internal class ChangeTrackingCommandHandler : BulkExecutor4
             {
                 if (!column.IgnoreOnUpdate)
                 {
-                    // A column with no mapping is always included, unless ExcludeFromUpdate is
+                    // A column with no mapping is always included, unless IgnoreOnUpdate is
                     // set.
                     return column.Mapping == null || !column.Mapping.IgnoreOnMergeUpdate;
                 }
@@ -539,7 +538,7 @@ internal class ChangeTrackingCommandHandler : BulkExecutor4
 
         internal bool IsInsertColumn(ColumnMapping2 column)
         {
-            // The insert counterpart of IsUpdateColumn: ExcludeFromInsert and IgnoreOnMergeInsert
+            // The insert counterpart of IsUpdateColumn: IgnoreOnInsert and IgnoreOnMergeInsert
             // apply only under Merge.
             if (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Merge)
             {

@@ -17,19 +17,19 @@ namespace GarbeNia
         /// Each assignment queues a new callback and never removes earlier ones. Setting this twice
         /// queues two appliers, run in the order added, so the last assignment is applied last.
         /// </summary>
-        public string TemporaryTableAppendSql { get { return TemporaryTableAppendSqlValue; } set { var capture = new TemporaryTableAppendSqlCapture(); capture.TemporaryTableAppendSql2 = value; TemporaryTableAppendSqlValue = capture.TemporaryTableAppendSql2; Callbacks.Add(capture.ApplyTemporaryTableAppendSql); } }
+        public string TemporaryTableAppendSql { get { return TemporaryTableAppendSqlValue; } set { var capture = new TemporaryTableAppendSqlCapture(); capture.TemporaryTableAppendSqlValue = value; TemporaryTableAppendSqlValue = capture.TemporaryTableAppendSqlValue; Callbacks.Add(capture.ApplyTemporaryTableAppendSql); } }
 
         /// <summary>
         /// The setter stores the value and queues an applier holding its own copy. Changing the
         /// property again queues another applier and leaves the first one queued.
         /// </summary>
-        public bool DisableSqlBulkCopyDirect { get { return DisableSqlBulkCopyDirectValue; } set { var state = new DisableSqlBulkCopyDirectState(); state.DisableSqlBulkCopyDirect2 = value; DisableSqlBulkCopyDirectValue = state.DisableSqlBulkCopyDirect2; Callbacks.Add(state.ApplyDisableSqlBulkCopyDirect); } }
+        public bool DisableSqlBulkCopyDirect { get { return DisableSqlBulkCopyDirectValue; } set { var state = new DisableSqlBulkCopyDirectState(); state.DisableSqlBulkCopyDirectValue = value; DisableSqlBulkCopyDirectValue = state.DisableSqlBulkCopyDirectValue; Callbacks.Add(state.ApplyDisableSqlBulkCopyDirect); } }
 
         /// <summary>
         /// Like every setter here, assigning false still queues a callback, so resetting to the
         /// default is recorded as a step too.
         /// </summary>
-        public bool ForceOutputFromUnmodifiedRow { get { return ForceOutputFromUnmodifiedRowValue; } set { var state = new ForceOutputUnmodifiedState(); state.ForceOutputFromUnmodifiedRow2 = value; ForceOutputFromUnmodifiedRowValue = state.ForceOutputFromUnmodifiedRow2; Callbacks.Add(state.ApplyForceOutputFromUnmodifiedRow); } }
+        public bool ForceOutputFromUnmodifiedRow { get { return ForceOutputFromUnmodifiedRowValue; } set { var state = new ForceOutputUnmodifiedState(); state.ForceOutputFromUnmodifiedRowValue = value; ForceOutputFromUnmodifiedRowValue = state.ForceOutputFromUnmodifiedRowValue; Callbacks.Add(state.ApplyForceOutputFromUnmodifiedRow); } }
 
         /// <summary>
         /// Add the AutoTruncate
@@ -49,7 +49,7 @@ namespace GarbeNia
         /// <summary>
         /// Add the SqlBulkCopyOptions for the insert
         /// </summary>
-        public int? SqlBulkCopyOptions { get { return NullableCount; } set { var setter = new SqlBulkCopyOptionsSetter(); setter.SqlBulkCopyOptionsValue = value; NullableCount = setter.SqlBulkCopyOptionsValue; Callbacks.Add(setter.Apply); } }
+        public int? SqlBulkCopyOptions { get { return SqlBulkCopyOptionsValue; } set { var setter = new SqlBulkCopyOptionsSetter(); setter.SqlBulkCopyOptionsValue = value; SqlBulkCopyOptionsValue = setter.SqlBulkCopyOptionsValue; Callbacks.Add(setter.Apply); } }
 
         /// <summary>
         /// Control the KeepIdentity flag for the Merge.
@@ -102,24 +102,24 @@ namespace GarbeNia
         /// <summary>
         /// No range check is made here, so zero or a negative value is stored and queued unchanged.
         /// </summary>
-        public int TemporaryTableBatchByTable { get { return CounterC; } set { var setter = new TemporaryTableBatchByTableSetter(); setter.TemporaryTableBatchByTableValue = value; CounterC = setter.TemporaryTableBatchByTableValue; Callbacks.Add(setter.Apply); } }
+        public int TemporaryTableBatchByTable { get { return TemporaryTableBatchByTableValue; } set { var setter = new TemporaryTableBatchByTableSetter(); setter.TemporaryTableBatchByTableValue = value; TemporaryTableBatchByTableValue = setter.TemporaryTableBatchByTableValue; Callbacks.Add(setter.Apply); } }
 
         /// <summary>
         /// Like the property above, any int is accepted as is, including zero and negatives.
         /// </summary>
-        public int TemporaryTableInsertBatchSize { get { return CounterD; } set { var setter = new TemporaryTableInsertBatchSizeSetter(); setter.TemporaryTableInsertBatchSizeValue = value; CounterD = setter.TemporaryTableInsertBatchSizeValue; Callbacks.Add(setter.Apply); } }
+        public int TemporaryTableInsertBatchSize { get { return TemporaryTableInsertBatchSizeValue; } set { var setter = new TemporaryTableInsertBatchSizeSetter(); setter.TemporaryTableInsertBatchSizeValue = value; TemporaryTableInsertBatchSizeValue = setter.TemporaryTableInsertBatchSizeValue; Callbacks.Add(setter.Apply); } }
 
         /// <summary>
-        /// Stored in the field named commandTimeout, so reading that field yields this
+        /// Stored in the field named TemporaryTableMinRecordValue, so reading that field yields this
         /// minimum-record value and writing it changes what this property returns.
         /// </summary>
-        public int TemporaryTableMinRecord { get { return commandTimeout; } set { var setter = new TemporaryTableMinRecordSetter(); setter.TemporaryTableMinRecordValue = value; commandTimeout = setter.TemporaryTableMinRecordValue; Callbacks.Add(setter.Apply); } }
+        public int TemporaryTableMinRecord { get { return TemporaryTableMinRecordValue; } set { var setter = new TemporaryTableMinRecordSetter(); setter.TemporaryTableMinRecordValue = value; TemporaryTableMinRecordValue = setter.TemporaryTableMinRecordValue; Callbacks.Add(setter.Apply); } }
 
         /// <summary>
-        /// Stored in the field named logEnabled; the getter and setter share it, so anything else
-        /// that writes logEnabled also changes this property.
+        /// Stored in the field named TemporaryTableUseTableLockValue; the getter and setter share it, so anything else
+        /// that writes TemporaryTableUseTableLockValue also changes this property.
         /// </summary>
-        public bool TemporaryTableUseTableLock { get { return logEnabled; } set { var setter = new TemporaryTableUseTableLockSetter(); setter.TemporaryTableUseTableLockValue = value; logEnabled = setter.TemporaryTableUseTableLockValue; Callbacks.Add(setter.Apply); } }
+        public bool TemporaryTableUseTableLock { get { return TemporaryTableUseTableLockValue; } set { var setter = new TemporaryTableUseTableLockSetter(); setter.TemporaryTableUseTableLockValue = value; TemporaryTableUseTableLockValue = setter.TemporaryTableUseTableLockValue; Callbacks.Add(setter.Apply); } }
 
         /// <summary>
         /// Kept apart from TemporaryTableUseTableLock; each flag has its own field and its own

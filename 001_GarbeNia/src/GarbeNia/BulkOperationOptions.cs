@@ -136,23 +136,23 @@ namespace GarbeNia
         internal List<string> IgnoreOnMergeMatchedAndConditionNamesValue;
         internal List<string> IgnoreOnMergeMatchedAndOneNotConditionNamesValue;
         internal List<string> IgnoreOnDeleteMatchedAndConditionNamesValue;
-        internal List<string> DeleteMatchedOneNotConditions;
+        internal List<string> IgnoreOnDeleteMatchedAndOneNotConditionNamesValue;
         internal List<string> IgnoreOnUpdateMatchedAndConditionNamesValue;
         internal List<string> IgnoreOnUpdateMatchedAndOneNotConditionNamesValue;
         internal List<string> IgnoreOnSynchronizeMatchedAndConditionNamesValue;
         internal List<string> IgnoreOnSynchronizeMatchedAndOneNotConditionNamesValue;
-        internal List<string> CoalesceOnMergeUpdate;
-        internal List<string> CoalesceDestinationOnMergeUpdate;
-        internal List<string> CoalesceOnSynchronizeUpdate;
-        internal List<string> CoalesceDestinationOnSynchronizeUpdate;
-        internal List<string> CoalesceOnUpdate;
-        internal List<string> CoalesceDestinationOnUpdate;
+        internal List<string> CoalesceOnMergeUpdateNamesValue;
+        internal List<string> CoalesceDestinationOnMergeUpdateNamesValue;
+        internal List<string> CoalesceOnSynchronizeUpdateNamesValue;
+        internal List<string> CoalesceDestinationOnSynchronizeUpdateNamesValue;
+        internal List<string> CoalesceOnUpdateNamesValue;
+        internal List<string> CoalesceDestinationOnUpdateNamesValue;
         internal List<string> OnMergeUpdateInputNamesValue;
         internal List<string> OnMergeInsertInputNamesValue;
         internal List<string> OnSynchronizeUpdateInputNamesValue;
         internal List<string> OnSynchronizeInsertInputNamesValue;
-        internal List<string> ColumnStagingTableFormula;
-        internal List<string> IgnoreColumnOutput;
+        internal List<string> ColumnStagingTableFormulaNamesValue;
+        internal List<string> IgnoreColumnOutputNamesValue;
         internal List<string> NameList44;
         internal bool OptionFlag09;
         internal bool AddRowIndexEnabled;
@@ -166,7 +166,7 @@ namespace GarbeNia
         internal string ConnectionNameValue;
         internal string ConnectionStringValue;
         internal CustomProvider CustomProviderValue;
-        internal object DisposableResource;
+        internal object DataSourceValue;
         internal bool Debug1Value;
         internal bool OptionFlag15;
         internal bool DisableDotCheckForEscapeTableNameValue;
@@ -189,7 +189,7 @@ namespace GarbeNia
         internal bool OptionFlag31;
         internal bool OptionFlag32;
         internal bool IncludeGraphValue;
-        internal Action<BulkOperation> BulkOperationCallback;
+        internal Action<BulkOperation> IncludeGraphOperationBuilderValue;
         internal bool LoadLazyNavigationsValue;
         internal bool UseLegacyBatchOperationValue;
         internal bool LegacyIncludeGraphValue;
@@ -206,22 +206,22 @@ namespace GarbeNia
         internal Action<BatchUpdate> BatchUpdateCallback;
         internal bool IsEFCoreInMemoryValue;
         internal DbContext ContextForBulk;
-        private bool contextFlag;
-        private DbContext ContextPrimary;
-        private DbContext ContextSecondary;
+        private bool StagingEnabledValue;
+        private DbContext StagingContextValue;
+        private DbContext TransactionContextValue;
         private SavingSelector SavingSelectorValue;
         internal List<ModificationCommand> InsertCommands;
         internal List<ModificationCommand> UpdateCommands;
         internal Func<DbContext, DbContext> ContextFactoryValue;
-        internal object SyncRoot;
+        internal object PostConfigurationValue;
         internal bool UseStreamValue;
         internal ErrorModeType ErrorModeValue;
         internal List<BulkOperationError> ErrorList;
-        internal Action<BulkOperation> PreOperationCallback;
-        internal Action<BulkOperation> PostOperationCallback;
-        internal Action<BulkOperation> FinalOperationCallback;
+        internal Action<BulkOperation> BulkOperationExecutedValue;
+        internal Action<BulkOperation> BulkOperationExecutingValue;
+        internal Action<BulkOperation> DeleteFromQueryExecutedValue;
         internal bool ForceRowsAffectedValidationValue;
-        private bool errorFlag;
+        private bool SkipRowsAffectedCheckValue;
         internal string InsertNotMatchedAndFormulaValue;
         internal string MergeNotMatchedAndFormulaValue;
         internal string SynchronizeNotMatchedAndFormulaValue;
@@ -264,9 +264,9 @@ namespace GarbeNia
         internal string OracleSelectInsertHintSql;
         internal string OracleMergeInsertHintSql;
         internal string OracleMergeUpdateHintSql;
-        private bool errorFlagTwo;
-        internal int CounterA;
-        internal int CounterB;
+        private bool ForceSelectOutputValue;
+        internal int ParallelMinBatchValue;
+        internal int ParallelMinRecordValue;
         internal bool UseParallelValue;
         internal bool DisableSpecializedCastFlag;
         internal bool ConflictDoNothingFlag;
@@ -277,7 +277,7 @@ namespace GarbeNia
         internal bool UsePostgreSqlInsertOverridingSystemValueValue;
         internal bool MergeUpdateFlag;
         internal bool UsePostgreSqlInsertOverridingUserValueValue;
-        private bool flagSixtyOne;
+        private bool BulkModeEnabledValue;
         internal bool DuplicateKeysFlag;
         internal bool AllowUpdatePrimaryKeysValue;
         internal bool InsertIfNotExistsFlag;
@@ -305,10 +305,10 @@ namespace GarbeNia
         internal bool ClusteredIndexFlag;
         internal string TemporaryTableAppendSqlValue;
         internal string QueryHintValue;
-        internal int? NullableCount;
+        internal int? SqlBulkCopyOptionsValue;
         internal bool? NullableFlag03;
-        internal int CounterC;
-        internal int CounterD;
+        internal int TemporaryTableBatchByTableValue;
+        internal int TemporaryTableInsertBatchSizeValue;
         internal string SettingText36;
         internal string TableHintSqlValue;
         internal bool UseTableLockValue;
@@ -329,8 +329,8 @@ namespace GarbeNia
         /// which transaction the operation actually used.
         /// </summary>
         internal DbTransaction ActiveTransaction;
-        internal int CounterE;
-        internal TimeSpan Delay;
+        internal int RetryCountValue;
+        internal TimeSpan RetryIntervalValue;
         internal bool UnsafeModeValue;
         internal bool OptionFlag90;
         internal bool ValidateAllSourceMappedValue;
@@ -415,10 +415,10 @@ namespace GarbeNia
         /// </remarks>
         public void Dispose()
         {
-            // This only drops the reference held in DisposableResource. It does not dispose that
+            // This only drops the reference held in DataSourceValue. It does not dispose that
             // object or touch the connection, transaction or contexts, and calling it more than
             // once has the same effect as calling it once.
-            DisposableResource = null;
+            DataSourceValue = null;
         }
 
         /// <summary>
