@@ -1990,9 +1990,9 @@ namespace GarbeNia
         /// </value>
         public bool DisableStoredProcedure
         {
-            // Kept in AllowConcurrencySetting.
-            get { return AllowConcurrencySetting; }
-            set { AllowConcurrencySetting = value; }
+            // Kept in DisableStoredProcedureSetting.
+            get { return DisableStoredProcedureSetting; }
+            set { DisableStoredProcedureSetting = value; }
         }
 
         /// <summary>

@@ -190,7 +190,7 @@ namespace GarbeNia
         internal Action<Z.EntityFramework.Extensions.BatchUpdate> BatchUpdateConfigurator;
         internal Func<DbContext, DbContext> _ContextFactory;
         public object _postConfiguration;
-        internal bool AllowConcurrencySetting;
+        internal bool DisableStoredProcedureSetting;
         internal bool? ForceUpdateUnmodifiedValuesSetting;
         public int _StreamSize;
         private Type targetType;

@@ -886,7 +886,7 @@ namespace GarbeNia
             bulkOperation.ForceUpdateUnmodifiedValuesSetting = this.ForceUpdateUnmodifiedValuesSetting;
             bulkOperation.IncludeJunctionTableSetting = this.IncludeJunctionTableSetting;
             bulkOperation.SkipPropagationAndAcceptChangesSetting = this.SkipPropagationAndAcceptChangesSetting;
-            bulkOperation.AllowConcurrencySetting = this.AllowConcurrencySetting;
+            bulkOperation.DisableStoredProcedureSetting = this.DisableStoredProcedureSetting;
             bulkOperation._isLinqToSql = this._isLinqToSql;
             bulkOperation.IsolationLevel = this.IsolationLevel;
             bulkOperation.ContextFactory = this.ContextFactory;
