@@ -1980,7 +1980,7 @@ namespace GarbeNia
         /// <value>
         ///   <c>true</c> indicating whether update should include concurrency check; otherwise, <c>false</c>.
         /// </value>
-        public bool AllowConcurrency { get { return isDefaultEnabledAlt && !IsReadOnly; } set { isDefaultEnabledAlt = value; } }
+        public bool AllowConcurrency { get { return AllowConcurrencySetting && !IsReadOnly; } set { AllowConcurrencySetting = value; } }
 
         /// <summary>
         /// (Preview feature) Gets or sets a value indicating whether disable database stored procedure.

@@ -272,7 +272,7 @@ namespace GarbeNia
         /// </summary>
         internal int CombineMaxCommandSetting = 25;
         internal bool AutoMapOutputDirectionSetting = true;
-        internal bool isDefaultEnabledAlt = true;
+        internal bool AllowConcurrencySetting = true;
         /// <summary>
         /// No default value resolution is applied unless the builder or caller sets one.
         /// </summary>

@@ -15,7 +15,7 @@ namespace GarbeNia
         internal int CommandTimeout2 = 11;
 
         internal bool AutoMapOutputDirectionSetting = true;
-        internal bool UseInternalTransaction2 = true;
+        internal bool AllowConcurrencySetting = true;
         internal bool UseBulkCopy = true;
         internal int ParallelBatchTaskCount = 1;
 

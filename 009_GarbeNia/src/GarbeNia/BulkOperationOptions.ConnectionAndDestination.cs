@@ -407,12 +407,12 @@ namespace GarbeNia
             // The getter can return false after true was assigned, because IsReadOnly also gates
             // it. For example, set true with IsReadOnly true and it reads false. The queued action
             // still applies the raw value true to the operation.
-            get { return UseInternalTransaction2 && !IsReadOnly; }
+            get { return AllowConcurrencySetting && !IsReadOnly; }
             set
             {
                 // Only the stored flag changes here; IsReadOnly is left untouched and is combined
                 // with it only when read.
-                UseInternalTransaction2 = value;
+                AllowConcurrencySetting = value;
                 PostOperationActions.Add(new Action<BulkOperation>(x => x.AllowConcurrency = value));
             }
         }
