@@ -1337,8 +1337,8 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<object, object>> IgnoreOnUpdateMatchedAndConditionExpression
         {
-            get { return (Expression<Func<object, object>>)ConstraintColumnsExpression; }
-            set { ConstraintColumnsExpression = value; }
+            get { return (Expression<Func<object, object>>)IgnoreOnUpdateMatchedAndConditionLambda; }
+            set { IgnoreOnUpdateMatchedAndConditionLambda = value; }
         }
 
         /// <summary>
@@ -1349,8 +1349,8 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<object, object>> IgnoreOnUpdateMatchedAndOneNotConditionExpression
         {
-            get { return (Expression<Func<object, object>>)DefaultColumnsExpression; }
-            set { DefaultColumnsExpression = value; }
+            get { return (Expression<Func<object, object>>)IgnoreOnUpdateMatchedAndOneNotConditionLambda; }
+            set { IgnoreOnUpdateMatchedAndOneNotConditionLambda = value; }
         }
 
         /// <summary>

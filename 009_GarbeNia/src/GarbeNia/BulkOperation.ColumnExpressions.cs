@@ -236,12 +236,12 @@ namespace GarbeNia
 
         private bool HasConstraintColumnsExpression()
         {
-            return this.ConstraintColumnsExpression != null;
+            return this.IgnoreOnUpdateMatchedAndConditionLambda != null;
         }
 
         private bool HasDefaultColumnsExpression()
         {
-            return this.DefaultColumnsExpression != null;
+            return this.IgnoreOnUpdateMatchedAndOneNotConditionLambda != null;
         }
 
         private bool HasIgnoreOnUpdateLambda()

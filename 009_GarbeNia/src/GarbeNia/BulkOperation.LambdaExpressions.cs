@@ -26,8 +26,8 @@ namespace GarbeNia
         internal LambdaExpression IgnoreOnMergeMatchedAndOneNotConditionLambda;
         internal LambdaExpression IgnoreOnDeleteMatchedAndConditionLambda;
         internal LambdaExpression IgnoreOnDeleteMatchedAndOneNotConditionLambda;
-        internal LambdaExpression ConstraintColumnsExpression;
-        internal LambdaExpression DefaultColumnsExpression;
+        internal LambdaExpression IgnoreOnUpdateMatchedAndConditionLambda;
+        internal LambdaExpression IgnoreOnUpdateMatchedAndOneNotConditionLambda;
         internal LambdaExpression IgnoreOnSynchronizeMatchedAndConditionLambda;
         internal LambdaExpression IgnoreOnSynchronizeMatchedAndOneNotConditionLambda;
         internal LambdaExpression CoalesceOnMergeUpdateLambda;
@@ -79,11 +79,11 @@ namespace GarbeNia
 
         /// <summary>
         /// Same rebuild for Context.Groupings, using IsNotOutputForMerge and
-        /// ConstraintColumnsExpression. ApplyUpdateMatchedAndConditionLambda must run afterwards.
+        /// IgnoreOnUpdateMatchedAndConditionLambda. ApplyUpdateMatchedAndConditionLambda must run afterwards.
         /// </summary>
         private void ResetSetC()
         {
-            IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(ConstraintColumnsExpression);
+            IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(IgnoreOnUpdateMatchedAndConditionLambda);
             Context.Groupings.Clear();
             Context.Groupings.AddRange(Context.Chunks.Where(x => !x.IsComputed));
 
@@ -99,11 +99,11 @@ namespace GarbeNia
 
         /// <summary>
         /// Same rebuild for Context.Orderings, using IsNotOutputForSynchronize and
-        /// DefaultColumnsExpression. ApplyUpdateMatchedAndOneNotConditionLambda must run afterwards.
+        /// IgnoreOnUpdateMatchedAndOneNotConditionLambda. ApplyUpdateMatchedAndOneNotConditionLambda must run afterwards.
         /// </summary>
         private void ResetSetD()
         {
-            IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(DefaultColumnsExpression);
+            IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(IgnoreOnUpdateMatchedAndOneNotConditionLambda);
             Context.Orderings.Clear();
             Context.Orderings.AddRange(Context.Chunks.Where(x => !x.IsComputed));
 

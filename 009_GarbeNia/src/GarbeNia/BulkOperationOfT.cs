@@ -610,8 +610,8 @@ namespace GarbeNia
         /// <value>The ignore on update matched and condition expression.</value>
         public Expression<Func<TEntity, object>> IgnoreOnUpdateMatchedAndConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)base.ConstraintColumnsExpression; }
-            set { base.ConstraintColumnsExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)base.IgnoreOnUpdateMatchedAndConditionLambda; }
+            set { base.IgnoreOnUpdateMatchedAndConditionLambda = value; }
         }
 
         /// <summary>
@@ -620,8 +620,8 @@ namespace GarbeNia
         /// <value>The ignore on update matched and condition NOT expression.</value>
         public Expression<Func<TEntity, object>> IgnoreOnUpdateMatchedAndOneNotConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)base.DefaultColumnsExpression; }
-            set { base.DefaultColumnsExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)base.IgnoreOnUpdateMatchedAndOneNotConditionLambda; }
+            set { base.IgnoreOnUpdateMatchedAndOneNotConditionLambda = value; }
         }
 
         /// <summary>
