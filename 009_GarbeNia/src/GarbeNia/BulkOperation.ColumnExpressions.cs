@@ -234,12 +234,12 @@ namespace GarbeNia
             return this.OnMergeUpdateInputLambda != null;
         }
 
-        private bool HasConstraintColumnsExpression()
+        private bool HasIgnoreOnUpdateMatchedAndConditionLambda()
         {
             return this.IgnoreOnUpdateMatchedAndConditionLambda != null;
         }
 
-        private bool HasDefaultColumnsExpression()
+        private bool HasIgnoreOnUpdateMatchedAndOneNotConditionLambda()
         {
             return this.IgnoreOnUpdateMatchedAndOneNotConditionLambda != null;
         }

@@ -562,18 +562,18 @@ namespace GarbeNia
                     ResetIgnoreOnMergeMatchedAndOneNotCondition();
                 }
 
-                if (HasConstraintColumnsExpression())
+                if (HasIgnoreOnUpdateMatchedAndConditionLambda())
                 {
-                    ResetSetC();
+                    ApplyIgnoreOnUpdateMatchedAndConditionLambda();
                 }
                 if (HasIgnoreOnUpdateMatchedAndConditionNames())
                 {
                     RebuildUpdateMatchedIgnoreList();
                 }
 
-                if (HasDefaultColumnsExpression())
+                if (HasIgnoreOnUpdateMatchedAndOneNotConditionLambda())
                 {
-                    ResetSetD();
+                    ApplyIgnoreOnUpdateMatchedAndOneNotConditionLambda();
                 }
                 if (HasIgnoreOnUpdateMatchedAndOneNotConditionNames())
                 {

@@ -81,7 +81,7 @@ namespace GarbeNia
         /// Same rebuild for Context.Groupings, using IsNotOutputForMerge and
         /// IgnoreOnUpdateMatchedAndConditionLambda. ApplyUpdateMatchedAndConditionLambda must run afterwards.
         /// </summary>
-        private void ResetSetC()
+        private void ApplyIgnoreOnUpdateMatchedAndConditionLambda()
         {
             IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(IgnoreOnUpdateMatchedAndConditionLambda);
             Context.Groupings.Clear();
@@ -101,7 +101,7 @@ namespace GarbeNia
         /// Same rebuild for Context.Orderings, using IsNotOutputForSynchronize and
         /// IgnoreOnUpdateMatchedAndOneNotConditionLambda. ApplyUpdateMatchedAndOneNotConditionLambda must run afterwards.
         /// </summary>
-        private void ResetSetD()
+        private void ApplyIgnoreOnUpdateMatchedAndOneNotConditionLambda()
         {
             IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(IgnoreOnUpdateMatchedAndOneNotConditionLambda);
             Context.Orderings.Clear();
@@ -271,7 +271,7 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Appends to Context.Groupings the same way; it follows ResetSetC.
+        /// Appends to Context.Groupings the same way; it follows ApplyIgnoreOnUpdateMatchedAndConditionLambda.
         /// </summary>
         private void ApplyUpdateMatchedAndConditionLambda()
         {
@@ -301,7 +301,7 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Appends to Context.Orderings the same way; it follows ResetSetD.
+        /// Appends to Context.Orderings the same way; it follows ApplyIgnoreOnUpdateMatchedAndOneNotConditionLambda.
         /// </summary>
         private void ApplyUpdateMatchedAndOneNotConditionLambda()
         {
