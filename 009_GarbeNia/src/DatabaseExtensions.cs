@@ -16,27 +16,27 @@ public static partial class DatabaseExtensions
 		/// </summary>
 		public static Task<T> ExecuteEntityAsync<T>(this Database @this, string cmdText, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken)) where T : new()
 		{
-			return ExecuteEntityAsync<T>(@this, cmdText, (DbParameter[])null, CommandType.Text, (DbTransaction)null, cancellationToken);
+			return ExecuteEntityAsync<T>(@this, cmdText, null, CommandType.Text, null, cancellationToken);
 		}
 
 		public static Task<T> ExecuteEntityAsync<T>(this Database @this, string cmdText, DbTransaction transaction, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken)) where T : new()
 		{
-			return ExecuteEntityAsync<T>(@this, cmdText, (DbParameter[])null, CommandType.Text, transaction, cancellationToken);
+			return ExecuteEntityAsync<T>(@this, cmdText, null, CommandType.Text, transaction, cancellationToken);
 		}
 
 		public static Task<T> ExecuteEntityAsync<T>(this Database @this, string cmdText, CommandType commandType, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken)) where T : new()
 		{
-			return ExecuteEntityAsync<T>(@this, cmdText, (DbParameter[])null, commandType, (DbTransaction)null, cancellationToken);
+			return ExecuteEntityAsync<T>(@this, cmdText, null, commandType, null, cancellationToken);
 		}
 
 		public static Task<T> ExecuteEntityAsync<T>(this Database @this, string cmdText, CommandType commandType, DbTransaction transaction, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken)) where T : new()
 		{
-			return ExecuteEntityAsync<T>(@this, cmdText, (DbParameter[])null, commandType, transaction, cancellationToken);
+			return ExecuteEntityAsync<T>(@this, cmdText, null, commandType, transaction, cancellationToken);
 		}
 
 		public static Task<T> ExecuteEntityAsync<T>(this Database @this, string cmdText, DbParameter[] parameters, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken)) where T : new()
 		{
-			return ExecuteEntityAsync<T>(@this, cmdText, parameters, CommandType.Text, (DbTransaction)null, cancellationToken);
+			return ExecuteEntityAsync<T>(@this, cmdText, parameters, CommandType.Text, null, cancellationToken);
 		}
 
 		public static Task<T> ExecuteEntityAsync<T>(this Database @this, string cmdText, DbParameter[] parameters, DbTransaction transaction, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken)) where T : new()
@@ -46,7 +46,7 @@ public static partial class DatabaseExtensions
 
 		public static Task<T> ExecuteEntityAsync<T>(this Database @this, string cmdText, DbParameter[] parameters, CommandType commandType, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken)) where T : new()
 		{
-			return ExecuteEntityAsync<T>(@this, cmdText, parameters, commandType, (DbTransaction)null, cancellationToken);
+			return ExecuteEntityAsync<T>(@this, cmdText, parameters, commandType, null, cancellationToken);
 		}
 
 		/// <summary>
@@ -63,7 +63,7 @@ public static partial class DatabaseExtensions
 			// Every string-based overload of this family ends here, turning its arguments into a
 			// command-configuring delegate so the state machine only has to deal with one shape of
 			// input.
-			return @this.ExecuteEntityWithMappingAsync<T>((Action<DbCommand>)((DbCommand command) =>
+			return @this.ExecuteEntityWithMappingAsync<T>((DbCommand command) =>
 			{
 				command.CommandText = cmdText;
 				command.CommandType = commandType;
@@ -85,32 +85,32 @@ public static partial class DatabaseExtensions
 						command.Parameters.Add(dbp);
 					}
 				}
-			}), cancellationToken);
+			}, cancellationToken);
 		}
 
 		public static Task<T> ExecuteEntityWithMappingAsync<T>(this Database @this, string cmdText, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken)) where T : new()
 		{
-			return ExecuteEntityWithMappingAsync<T>(@this, cmdText, (DbParameter[])null, CommandType.Text, (DbTransaction)null, cancellationToken);
+			return ExecuteEntityWithMappingAsync<T>(@this, cmdText, null, CommandType.Text, null, cancellationToken);
 		}
 
 		public static Task<T> ExecuteEntityWithMappingAsync<T>(this Database @this, string cmdText, DbTransaction transaction, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken)) where T : new()
 		{
-			return ExecuteEntityWithMappingAsync<T>(@this, cmdText, (DbParameter[])null, CommandType.Text, transaction, cancellationToken);
+			return ExecuteEntityWithMappingAsync<T>(@this, cmdText, null, CommandType.Text, transaction, cancellationToken);
 		}
 
 		public static Task<T> ExecuteEntityWithMappingAsync<T>(this Database @this, string cmdText, CommandType commandType, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken)) where T : new()
 		{
-			return ExecuteEntityWithMappingAsync<T>(@this, cmdText, (DbParameter[])null, commandType, (DbTransaction)null, cancellationToken);
+			return ExecuteEntityWithMappingAsync<T>(@this, cmdText, null, commandType, null, cancellationToken);
 		}
 
 		public static Task<T> ExecuteEntityWithMappingAsync<T>(this Database @this, string cmdText, CommandType commandType, DbTransaction transaction, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken)) where T : new()
 		{
-			return ExecuteEntityWithMappingAsync<T>(@this, cmdText, (DbParameter[])null, commandType, transaction, cancellationToken);
+			return ExecuteEntityWithMappingAsync<T>(@this, cmdText, null, commandType, transaction, cancellationToken);
 		}
 
 		public static Task<T> ExecuteEntityWithMappingAsync<T>(this Database @this, string cmdText, DbParameter[] parameters, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken)) where T : new()
 		{
-			return ExecuteEntityWithMappingAsync<T>(@this, cmdText, parameters, CommandType.Text, (DbTransaction)null, cancellationToken);
+			return ExecuteEntityWithMappingAsync<T>(@this, cmdText, parameters, CommandType.Text, null, cancellationToken);
 		}
 
 		public static Task<T> ExecuteEntityWithMappingAsync<T>(this Database @this, string cmdText, DbParameter[] parameters, DbTransaction transaction, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken)) where T : new()
@@ -120,7 +120,7 @@ public static partial class DatabaseExtensions
 
 		public static Task<T> ExecuteEntityWithMappingAsync<T>(this Database @this, string cmdText, DbParameter[] parameters, CommandType commandType, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken)) where T : new()
 		{
-			return ExecuteEntityWithMappingAsync<T>(@this, cmdText, parameters, commandType, (DbTransaction)null, cancellationToken);
+			return ExecuteEntityWithMappingAsync<T>(@this, cmdText, parameters, commandType, null, cancellationToken);
 		}
 
 		/// <summary>
@@ -136,7 +136,7 @@ public static partial class DatabaseExtensions
 		{
 			// The delegate captures cmdText, commandType, transaction and parameters; it runs
 			// later against the command the state machine creates, not at the time of this call.
-			return @this.ExecuteExpandoObjectAsync((Action<DbCommand>)((DbCommand command) =>
+			return @this.ExecuteExpandoObjectAsync((DbCommand command) =>
 			{
 				command.CommandText = cmdText;
 				command.CommandType = commandType;
@@ -152,32 +152,32 @@ public static partial class DatabaseExtensions
 						command.Parameters.Add(dbp);
 					}
 				}
-			}), cancellationToken);
+			}, cancellationToken);
 		}
 
 		public static Task<object> ExecuteExpandoObjectAsync(this Database @this, string cmdText, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
 		{
-			return ExecuteExpandoObjectAsync(@this, cmdText, (DbParameter[])null, CommandType.Text, (DbTransaction)null, cancellationToken);
+			return ExecuteExpandoObjectAsync(@this, cmdText, null, CommandType.Text, null, cancellationToken);
 		}
 
 		public static Task<object> ExecuteExpandoObjectAsync(this Database @this, string cmdText, DbTransaction transaction, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
 		{
-			return ExecuteExpandoObjectAsync(@this, cmdText, (DbParameter[])null, CommandType.Text, transaction, cancellationToken);
+			return ExecuteExpandoObjectAsync(@this, cmdText, null, CommandType.Text, transaction, cancellationToken);
 		}
 
 		public static Task<object> ExecuteExpandoObjectAsync(this Database @this, string cmdText, CommandType commandType, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
 		{
-			return ExecuteExpandoObjectAsync(@this, cmdText, (DbParameter[])null, commandType, (DbTransaction)null, cancellationToken);
+			return ExecuteExpandoObjectAsync(@this, cmdText, null, commandType, null, cancellationToken);
 		}
 
 		public static Task<object> ExecuteExpandoObjectAsync(this Database @this, string cmdText, CommandType commandType, DbTransaction transaction, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
 		{
-			return ExecuteExpandoObjectAsync(@this, cmdText, (DbParameter[])null, commandType, transaction, cancellationToken);
+			return ExecuteExpandoObjectAsync(@this, cmdText, null, commandType, transaction, cancellationToken);
 		}
 
 		public static Task<object> ExecuteExpandoObjectAsync(this Database @this, string cmdText, DbParameter[] parameters, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
 		{
-			return ExecuteExpandoObjectAsync(@this, cmdText, parameters, CommandType.Text, (DbTransaction)null, cancellationToken);
+			return ExecuteExpandoObjectAsync(@this, cmdText, parameters, CommandType.Text, null, cancellationToken);
 		}
 
 		public static Task<object> ExecuteExpandoObjectAsync(this Database @this, string cmdText, DbParameter[] parameters, DbTransaction transaction, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
@@ -187,7 +187,7 @@ public static partial class DatabaseExtensions
 
 		public static Task<object> ExecuteExpandoObjectAsync(this Database @this, string cmdText, DbParameter[] parameters, CommandType commandType, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
 		{
-			return ExecuteExpandoObjectAsync(@this, cmdText, parameters, commandType, (DbTransaction)null, cancellationToken);
+			return ExecuteExpandoObjectAsync(@this, cmdText, parameters, commandType, null, cancellationToken);
 		}
 
 		/// <summary>
@@ -203,7 +203,7 @@ public static partial class DatabaseExtensions
 		{
 			// This overload builds the configuration delegate; the CommandText, CommandType,
 			// Transaction and parameter rules are the same as for the single-object form.
-			return @this.ExecuteExpandoObjectsAsync((Action<DbCommand>)((DbCommand command) =>
+			return @this.ExecuteExpandoObjectsAsync((DbCommand command) =>
 			{
 				command.CommandText = cmdText;
 				command.CommandType = commandType;
@@ -219,32 +219,32 @@ public static partial class DatabaseExtensions
 						command.Parameters.Add(dbp);
 					}
 				}
-			}), cancellationToken);
+			}, cancellationToken);
 		}
 
 		public static Task<IEnumerable<object>> ExecuteExpandoObjectsAsync(this Database @this, string cmdText, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
 		{
-			return ExecuteExpandoObjectsAsync(@this, cmdText, (DbParameter[])null, CommandType.Text, (DbTransaction)null, cancellationToken);
+			return ExecuteExpandoObjectsAsync(@this, cmdText, null, CommandType.Text, null, cancellationToken);
 		}
 
 		public static Task<IEnumerable<object>> ExecuteExpandoObjectsAsync(this Database @this, string cmdText, DbTransaction transaction, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
 		{
-			return ExecuteExpandoObjectsAsync(@this, cmdText, (DbParameter[])null, CommandType.Text, transaction, cancellationToken);
+			return ExecuteExpandoObjectsAsync(@this, cmdText, null, CommandType.Text, transaction, cancellationToken);
 		}
 
 		public static Task<IEnumerable<object>> ExecuteExpandoObjectsAsync(this Database @this, string cmdText, CommandType commandType, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
 		{
-			return ExecuteExpandoObjectsAsync(@this, cmdText, (DbParameter[])null, commandType, (DbTransaction)null, cancellationToken);
+			return ExecuteExpandoObjectsAsync(@this, cmdText, null, commandType, null, cancellationToken);
 		}
 
 		public static Task<IEnumerable<object>> ExecuteExpandoObjectsAsync(this Database @this, string cmdText, CommandType commandType, DbTransaction transaction, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
 		{
-			return ExecuteExpandoObjectsAsync(@this, cmdText, (DbParameter[])null, commandType, transaction, cancellationToken);
+			return ExecuteExpandoObjectsAsync(@this, cmdText, null, commandType, transaction, cancellationToken);
 		}
 
 		public static Task<IEnumerable<object>> ExecuteExpandoObjectsAsync(this Database @this, string cmdText, DbParameter[] parameters, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
 		{
-			return ExecuteExpandoObjectsAsync(@this, cmdText, parameters, CommandType.Text, (DbTransaction)null, cancellationToken);
+			return ExecuteExpandoObjectsAsync(@this, cmdText, parameters, CommandType.Text, null, cancellationToken);
 		}
 
 		public static Task<IEnumerable<object>> ExecuteExpandoObjectsAsync(this Database @this, string cmdText, DbParameter[] parameters, DbTransaction transaction, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
@@ -254,7 +254,7 @@ public static partial class DatabaseExtensions
 
 		public static Task<IEnumerable<object>> ExecuteExpandoObjectsAsync(this Database @this, string cmdText, DbParameter[] parameters, CommandType commandType, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
 		{
-			return ExecuteExpandoObjectsAsync(@this, cmdText, parameters, commandType, (DbTransaction)null, cancellationToken);
+			return ExecuteExpandoObjectsAsync(@this, cmdText, parameters, commandType, null, cancellationToken);
 		}
 
 		/// <summary>
@@ -269,7 +269,7 @@ public static partial class DatabaseExtensions
 		{
 			// Builds the same configuration delegate as the other families, so a change to how
 			// commands are set up has to be made in each of the four copies.
-			return @this.ExecuteNonQueryAsync((Action<DbCommand>)((DbCommand command) =>
+			return @this.ExecuteNonQueryAsync((DbCommand command) =>
 			{
 				command.CommandText = cmdText;
 				command.CommandType = commandType;
@@ -285,32 +285,32 @@ public static partial class DatabaseExtensions
 						command.Parameters.Add(dbp);
 					}
 				}
-			}), cancellationToken);
+			}, cancellationToken);
 		}
 
 		public static Task<int> ExecuteNonQueryAsync(this Database @this, string cmdText, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
 		{
-			return ExecuteNonQueryAsync(@this, cmdText, (DbParameter[])null, CommandType.Text, (DbTransaction)null, cancellationToken);
+			return ExecuteNonQueryAsync(@this, cmdText, null, CommandType.Text, null, cancellationToken);
 		}
 
 		public static Task<int> ExecuteNonQueryAsync(this Database @this, string cmdText, DbTransaction transaction, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
 		{
-			return ExecuteNonQueryAsync(@this, cmdText, (DbParameter[])null, CommandType.Text, transaction, cancellationToken);
+			return ExecuteNonQueryAsync(@this, cmdText, null, CommandType.Text, transaction, cancellationToken);
 		}
 
 		public static Task<int> ExecuteNonQueryAsync(this Database @this, string cmdText, CommandType commandType, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
 		{
-			return ExecuteNonQueryAsync(@this, cmdText, (DbParameter[])null, commandType, (DbTransaction)null, cancellationToken);
+			return ExecuteNonQueryAsync(@this, cmdText, null, commandType, null, cancellationToken);
 		}
 
 		public static Task<int> ExecuteNonQueryAsync(this Database @this, string cmdText, CommandType commandType, DbTransaction transaction, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
 		{
-			return ExecuteNonQueryAsync(@this, cmdText, (DbParameter[])null, commandType, transaction, cancellationToken);
+			return ExecuteNonQueryAsync(@this, cmdText, null, commandType, transaction, cancellationToken);
 		}
 
 		public static Task<int> ExecuteNonQueryAsync(this Database @this, string cmdText, DbParameter[] parameters, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
 		{
-			return ExecuteNonQueryAsync(@this, cmdText, parameters, CommandType.Text, (DbTransaction)null, cancellationToken);
+			return ExecuteNonQueryAsync(@this, cmdText, parameters, CommandType.Text, null, cancellationToken);
 		}
 
 		public static Task<int> ExecuteNonQueryAsync(this Database @this, string cmdText, DbParameter[] parameters, DbTransaction transaction, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
@@ -320,7 +320,7 @@ public static partial class DatabaseExtensions
 
 		public static Task<int> ExecuteNonQueryAsync(this Database @this, string cmdText, DbParameter[] parameters, CommandType commandType, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
 		{
-			return ExecuteNonQueryAsync(@this, cmdText, parameters, commandType, (DbTransaction)null, cancellationToken);
+			return ExecuteNonQueryAsync(@this, cmdText, parameters, commandType, null, cancellationToken);
 		}
 
 		/// <summary>

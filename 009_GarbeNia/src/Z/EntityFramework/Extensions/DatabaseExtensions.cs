@@ -126,7 +126,7 @@ namespace Z.EntityFramework.Extensions {
 		/// </summary>
 		public static Task<DataSet> ExecuteDataSetAsync(this Database @this, string cmdText, CancellationToken cancellationToken = default(CancellationToken)) {
 			// The shortest form uses plain SQL text, no parameters and no transaction.
-			return @this.ExecuteDataSetAsync(cmdText, (DbParameter[])null, CommandType.Text, (DbTransaction)null, cancellationToken);
+			return @this.ExecuteDataSetAsync(cmdText, null, CommandType.Text, null, cancellationToken);
 		}
 		
 		/// <summary>
@@ -134,7 +134,7 @@ namespace Z.EntityFramework.Extensions {
 		/// </summary>
 		public static Task<DataSet> ExecuteDataSetAsync(this Database @this, string cmdText, DbTransaction transaction, CancellationToken cancellationToken = default(CancellationToken)) {
 			// Runs as plain SQL text inside the given transaction, with no parameters.
-			return @this.ExecuteDataSetAsync(cmdText, (DbParameter[])null, CommandType.Text, transaction, cancellationToken);
+			return @this.ExecuteDataSetAsync(cmdText, null, CommandType.Text, transaction, cancellationToken);
 		}
 		
 		/// <summary>
@@ -143,14 +143,14 @@ namespace Z.EntityFramework.Extensions {
 		public static Task<DataSet> ExecuteDataSetAsync(this Database @this, string cmdText, CommandType commandType, CancellationToken cancellationToken = default(CancellationToken)) {
 			// Keeps the caller's command type, for example a stored procedure name, and uses no
 			// parameters and no transaction.
-			return @this.ExecuteDataSetAsync(cmdText, (DbParameter[])null, commandType, (DbTransaction)null, cancellationToken);
+			return @this.ExecuteDataSetAsync(cmdText, null, commandType, null, cancellationToken);
 		}
 		
 		/// <summary>
 		/// Execute the query.
 		/// </summary>
 		public static Task<DataSet> ExecuteDataSetAsync(this Database @this, string cmdText, CommandType commandType, DbTransaction transaction, CancellationToken cancellationToken = default(CancellationToken)) {
-			return @this.ExecuteDataSetAsync(cmdText, (DbParameter[])null, commandType, transaction, cancellationToken);
+			return @this.ExecuteDataSetAsync(cmdText, null, commandType, transaction, cancellationToken);
 		}
 		
 		/// <summary>
@@ -158,7 +158,7 @@ namespace Z.EntityFramework.Extensions {
 		/// </summary>
 		public static Task<DataSet> ExecuteDataSetAsync(this Database @this, string cmdText, DbParameter[] parameters, CancellationToken cancellationToken = default(CancellationToken)) {
 			// Runs as plain SQL text with parameters and no transaction.
-			return @this.ExecuteDataSetAsync(cmdText, parameters, CommandType.Text, (DbTransaction)null, cancellationToken);
+			return @this.ExecuteDataSetAsync(cmdText, parameters, CommandType.Text, null, cancellationToken);
 		}
 		
 		/// <summary>
@@ -173,7 +173,7 @@ namespace Z.EntityFramework.Extensions {
 		/// </summary>
 		public static Task<DataSet> ExecuteDataSetAsync(this Database @this, string cmdText, DbParameter[] parameters, CommandType commandType, CancellationToken cancellationToken = default(CancellationToken)) {
 			// Keeps the caller's command type and parameters, with no explicit transaction.
-			return @this.ExecuteDataSetAsync(cmdText, parameters, commandType, (DbTransaction)null, cancellationToken);
+			return @this.ExecuteDataSetAsync(cmdText, parameters, commandType, null, cancellationToken);
 		}
 		
 		#endregion
@@ -226,35 +226,35 @@ namespace Z.EntityFramework.Extensions {
 		/// </summary>
 		public static Task<DataTable> ExecuteDataTableAsync(this Database @this, string cmdText, CancellationToken cancellationToken = default(CancellationToken)) {
 			// Defaults: CommandType.Text, no parameters, no transaction.
-			return @this.ExecuteDataTableAsync(cmdText, (DbParameter[])null, CommandType.Text, (DbTransaction)null, cancellationToken);
+			return @this.ExecuteDataTableAsync(cmdText, null, CommandType.Text, null, cancellationToken);
 		}
 		
 		/// <summary>
 		/// Execute the query.
 		/// </summary>
 		public static Task<DataTable> ExecuteDataTableAsync(this Database @this, string cmdText, DbTransaction transaction, CancellationToken cancellationToken = default(CancellationToken)) {
-			return @this.ExecuteDataTableAsync(cmdText, (DbParameter[])null, CommandType.Text, transaction, cancellationToken);
+			return @this.ExecuteDataTableAsync(cmdText, null, CommandType.Text, transaction, cancellationToken);
 		}
 		
 		/// <summary>
 		/// Execute the query.
 		/// </summary>
 		public static Task<DataTable> ExecuteDataTableAsync(this Database @this, string cmdText, CommandType commandType, CancellationToken cancellationToken = default(CancellationToken)) {
-			return @this.ExecuteDataTableAsync(cmdText, (DbParameter[])null, commandType, (DbTransaction)null, cancellationToken);
+			return @this.ExecuteDataTableAsync(cmdText, null, commandType, null, cancellationToken);
 		}
 		
 		/// <summary>
 		/// Execute the query.
 		/// </summary>
 		public static Task<DataTable> ExecuteDataTableAsync(this Database @this, string cmdText, CommandType commandType, DbTransaction transaction, CancellationToken cancellationToken = default(CancellationToken)) {
-			return @this.ExecuteDataTableAsync(cmdText, (DbParameter[])null, commandType, transaction, cancellationToken);
+			return @this.ExecuteDataTableAsync(cmdText, null, commandType, transaction, cancellationToken);
 		}
 		
 		/// <summary>
 		/// Execute the query.
 		/// </summary>
 		public static Task<DataTable> ExecuteDataTableAsync(this Database @this, string cmdText, DbParameter[] parameters, CancellationToken cancellationToken = default(CancellationToken)) {
-			return @this.ExecuteDataTableAsync(cmdText, parameters, CommandType.Text, (DbTransaction)null, cancellationToken);
+			return @this.ExecuteDataTableAsync(cmdText, parameters, CommandType.Text, null, cancellationToken);
 		}
 		
 		/// <summary>
@@ -268,7 +268,7 @@ namespace Z.EntityFramework.Extensions {
 		/// Execute the query.
 		/// </summary>
 		public static Task<DataTable> ExecuteDataTableAsync(this Database @this, string cmdText, DbParameter[] parameters, CommandType commandType, CancellationToken cancellationToken = default(CancellationToken)) {
-			return @this.ExecuteDataTableAsync(cmdText, parameters, commandType, (DbTransaction)null, cancellationToken);
+			return @this.ExecuteDataTableAsync(cmdText, parameters, commandType, null, cancellationToken);
 		}
 		
 		#endregion
@@ -320,35 +320,35 @@ namespace Z.EntityFramework.Extensions {
 		/// </summary>
 		public static Task<IEnumerable<T>> ExecuteEntitiesAsync<T>(this Database @this, string cmdText, CancellationToken cancellationToken = default(CancellationToken)) where T : new() {
 			// Defaults: CommandType.Text, no parameters, no transaction.
-			return @this.ExecuteEntitiesAsync<T>(cmdText, (DbParameter[])null, CommandType.Text, (DbTransaction)null, cancellationToken);
+			return @this.ExecuteEntitiesAsync<T>(cmdText, null, CommandType.Text, null, cancellationToken);
 		}
 		
 		/// <summary>
 		/// Execute the query.
 		/// </summary>
 		public static Task<IEnumerable<T>> ExecuteEntitiesAsync<T>(this Database @this, string cmdText, DbTransaction transaction, CancellationToken cancellationToken = default(CancellationToken)) where T : new() {
-			return @this.ExecuteEntitiesAsync<T>(cmdText, (DbParameter[])null, CommandType.Text, transaction, cancellationToken);
+			return @this.ExecuteEntitiesAsync<T>(cmdText, null, CommandType.Text, transaction, cancellationToken);
 		}
 		
 		/// <summary>
 		/// Execute the query.
 		/// </summary>
 		public static Task<IEnumerable<T>> ExecuteEntitiesAsync<T>(this Database @this, string cmdText, CommandType commandType, CancellationToken cancellationToken = default(CancellationToken)) where T : new() {
-			return @this.ExecuteEntitiesAsync<T>(cmdText, (DbParameter[])null, commandType, (DbTransaction)null, cancellationToken);
+			return @this.ExecuteEntitiesAsync<T>(cmdText, null, commandType, null, cancellationToken);
 		}
 		
 		/// <summary>
 		/// Execute the query.
 		/// </summary>
 		public static Task<IEnumerable<T>> ExecuteEntitiesAsync<T>(this Database @this, string cmdText, CommandType commandType, DbTransaction transaction, CancellationToken cancellationToken = default(CancellationToken)) where T : new() {
-			return @this.ExecuteEntitiesAsync<T>(cmdText, (DbParameter[])null, commandType, transaction, cancellationToken);
+			return @this.ExecuteEntitiesAsync<T>(cmdText, null, commandType, transaction, cancellationToken);
 		}
 		
 		/// <summary>
 		/// Execute the query.
 		/// </summary>
 		public static Task<IEnumerable<T>> ExecuteEntitiesAsync<T>(this Database @this, string cmdText, DbParameter[] parameters, CancellationToken cancellationToken = default(CancellationToken)) where T : new() {
-			return @this.ExecuteEntitiesAsync<T>(cmdText, parameters, CommandType.Text, (DbTransaction)null, cancellationToken);
+			return @this.ExecuteEntitiesAsync<T>(cmdText, parameters, CommandType.Text, null, cancellationToken);
 		}
 		
 		/// <summary>
@@ -362,7 +362,7 @@ namespace Z.EntityFramework.Extensions {
 		/// Execute the query.
 		/// </summary>
 		public static Task<IEnumerable<T>> ExecuteEntitiesAsync<T>(this Database @this, string cmdText, DbParameter[] parameters, CommandType commandType, CancellationToken cancellationToken = default(CancellationToken)) where T : new() {
-			return @this.ExecuteEntitiesAsync<T>(cmdText, parameters, commandType, (DbTransaction)null, cancellationToken);
+			return @this.ExecuteEntitiesAsync<T>(cmdText, parameters, commandType, null, cancellationToken);
 		}
 		
 		#endregion
@@ -415,35 +415,35 @@ namespace Z.EntityFramework.Extensions {
 		/// </summary>
 		public static Task<IEnumerable<T>> ExecuteEntitiesWithMappingAsync<T>(this Database @this, string cmdText, CancellationToken cancellationToken = default(CancellationToken)) where T : new() {
 			// Defaults: CommandType.Text, no parameters, no transaction.
-			return @this.ExecuteEntitiesWithMappingAsync<T>(cmdText, (DbParameter[])null, CommandType.Text, (DbTransaction)null, cancellationToken);
+			return @this.ExecuteEntitiesWithMappingAsync<T>(cmdText, null, CommandType.Text, null, cancellationToken);
 		}
 		
 		/// <summary>
 		/// Execute the query.
 		/// </summary>
 		public static Task<IEnumerable<T>> ExecuteEntitiesWithMappingAsync<T>(this Database @this, string cmdText, DbTransaction transaction, CancellationToken cancellationToken = default(CancellationToken)) where T : new() {
-			return @this.ExecuteEntitiesWithMappingAsync<T>(cmdText, (DbParameter[])null, CommandType.Text, transaction, cancellationToken);
+			return @this.ExecuteEntitiesWithMappingAsync<T>(cmdText, null, CommandType.Text, transaction, cancellationToken);
 		}
 		
 		/// <summary>
 		/// Execute the query.
 		/// </summary>
 		public static Task<IEnumerable<T>> ExecuteEntitiesWithMappingAsync<T>(this Database @this, string cmdText, CommandType commandType, CancellationToken cancellationToken = default(CancellationToken)) where T : new() {
-			return @this.ExecuteEntitiesWithMappingAsync<T>(cmdText, (DbParameter[])null, commandType, (DbTransaction)null, cancellationToken);
+			return @this.ExecuteEntitiesWithMappingAsync<T>(cmdText, null, commandType, null, cancellationToken);
 		}
 		
 		/// <summary>
 		/// Execute the query.
 		/// </summary>
 		public static Task<IEnumerable<T>> ExecuteEntitiesWithMappingAsync<T>(this Database @this, string cmdText, CommandType commandType, DbTransaction transaction, CancellationToken cancellationToken = default(CancellationToken)) where T : new() {
-			return @this.ExecuteEntitiesWithMappingAsync<T>(cmdText, (DbParameter[])null, commandType, transaction, cancellationToken);
+			return @this.ExecuteEntitiesWithMappingAsync<T>(cmdText, null, commandType, transaction, cancellationToken);
 		}
 		
 		/// <summary>
 		/// Execute the query.
 		/// </summary>
 		public static Task<IEnumerable<T>> ExecuteEntitiesWithMappingAsync<T>(this Database @this, string cmdText, DbParameter[] parameters, CancellationToken cancellationToken = default(CancellationToken)) where T : new() {
-			return @this.ExecuteEntitiesWithMappingAsync<T>(cmdText, parameters, CommandType.Text, (DbTransaction)null, cancellationToken);
+			return @this.ExecuteEntitiesWithMappingAsync<T>(cmdText, parameters, CommandType.Text, null, cancellationToken);
 		}
 		
 		/// <summary>
@@ -457,7 +457,7 @@ namespace Z.EntityFramework.Extensions {
 		/// Execute the query.
 		/// </summary>
 		public static Task<IEnumerable<T>> ExecuteEntitiesWithMappingAsync<T>(this Database @this, string cmdText, DbParameter[] parameters, CommandType commandType, CancellationToken cancellationToken = default(CancellationToken)) where T : new() {
-			return @this.ExecuteEntitiesWithMappingAsync<T>(cmdText, parameters, commandType, (DbTransaction)null, cancellationToken);
+			return @this.ExecuteEntitiesWithMappingAsync<T>(cmdText, parameters, commandType, null, cancellationToken);
 		}
 		
 		#endregion
