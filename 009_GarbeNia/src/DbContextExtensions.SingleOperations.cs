@@ -164,7 +164,7 @@ public static partial class DbContextExtensions
 		// The options object is turned into a setup delegate and cast to the entity-typed form so
 		// it goes through the same wrapping path. Passing null options fails here, before any
 		// database work.
-		@this.SingleDelete(entity, (Action<EntityBulkOperation<T>>)options.GetOperationDelegate());
+		@this.SingleDelete(entity, options.GetOperationDelegate());
 	}
 
 	/// <summary>
@@ -216,7 +216,7 @@ public static partial class DbContextExtensions
 	{
 		// The options delegate is built on the calling thread before the task starts. A failure in
 		// the options conversion therefore throws directly instead of faulting the returned task.
-		return @this.SingleDeleteAsync(entity, (Action<EntityBulkOperation<T>>)options.GetOperationDelegate(), CancellationToken.None);
+		return @this.SingleDeleteAsync(entity, options.GetOperationDelegate(), CancellationToken.None);
 	}
 
 	/// <summary>
@@ -225,7 +225,7 @@ public static partial class DbContextExtensions
 	public static Task SingleDeleteAsync<T>(this DbContext @this, T entity, BulkOperationOptions options,
 	                                        CancellationToken cancellationToken) where T : class
 	{
-		return @this.SingleDeleteAsync(entity, (Action<EntityBulkOperation<T>>)options.GetOperationDelegate(), cancellationToken);
+		return @this.SingleDeleteAsync(entity, options.GetOperationDelegate(), cancellationToken);
 	}
 
 	/// <summary>
@@ -253,7 +253,7 @@ public static partial class DbContextExtensions
 	/// </summary>
 	public static void SingleInsert<T>(this DbContext @this, T entity, BulkOperationOptions options) where T : class
 	{
-		@this.SingleInsert(entity, (Action<EntityBulkOperation<T>>)options.GetOperationDelegate());
+		@this.SingleInsert(entity, options.GetOperationDelegate());
 	}
 
 	/// <summary>
@@ -299,7 +299,7 @@ public static partial class DbContextExtensions
 	/// </summary>
 	public static Task SingleInsertAsync<T>(this DbContext @this, T entity, BulkOperationOptions options) where T : class
 	{
-		return @this.SingleInsertAsync(entity, (Action<EntityBulkOperation<T>>)options.GetOperationDelegate(), CancellationToken.None);
+		return @this.SingleInsertAsync(entity, options.GetOperationDelegate(), CancellationToken.None);
 	}
 
 	/// <summary>
@@ -308,7 +308,7 @@ public static partial class DbContextExtensions
 	public static Task SingleInsertAsync<T>(this DbContext @this, T entity, BulkOperationOptions options,
 	                                        CancellationToken cancellationToken) where T : class
 	{
-		return @this.SingleInsertAsync(entity, (Action<EntityBulkOperation<T>>)options.GetOperationDelegate(), cancellationToken);
+		return @this.SingleInsertAsync(entity, options.GetOperationDelegate(), cancellationToken);
 	}
 
 	/// <summary>
@@ -336,7 +336,7 @@ public static partial class DbContextExtensions
 	/// </summary>
 	public static void SingleMerge<T>(this DbContext @this, T entity, BulkOperationOptions options) where T : class
 	{
-		@this.SingleMerge(entity, (Action<EntityBulkOperation<T>>)options.GetOperationDelegate());
+		@this.SingleMerge(entity, options.GetOperationDelegate());
 	}
 
 	/// <summary>
@@ -380,7 +380,7 @@ public static partial class DbContextExtensions
 	/// </summary>
 	public static Task SingleMergeAsync<T>(this DbContext @this, T entity, BulkOperationOptions options) where T : class
 	{
-		return @this.SingleMergeAsync(entity, (Action<EntityBulkOperation<T>>)options.GetOperationDelegate(), CancellationToken.None);
+		return @this.SingleMergeAsync(entity, options.GetOperationDelegate(), CancellationToken.None);
 	}
 
 	/// <summary>
@@ -389,7 +389,7 @@ public static partial class DbContextExtensions
 	public static Task SingleMergeAsync<T>(this DbContext @this, T entity, BulkOperationOptions options,
 	                                       CancellationToken cancellationToken) where T : class
 	{
-		return @this.SingleMergeAsync(entity, (Action<EntityBulkOperation<T>>)options.GetOperationDelegate(), cancellationToken);
+		return @this.SingleMergeAsync(entity, options.GetOperationDelegate(), cancellationToken);
 	}
 
 	/// <summary>
@@ -417,7 +417,7 @@ public static partial class DbContextExtensions
 	/// </summary>
 	public static void SingleSynchronize<T>(this DbContext @this, T entity, BulkOperationOptions options) where T : class
 	{
-		@this.SingleSynchronize(entity, (Action<EntityBulkOperation<T>>)options.GetOperationDelegate());
+		@this.SingleSynchronize(entity, options.GetOperationDelegate());
 	}
 
 	/// <summary>

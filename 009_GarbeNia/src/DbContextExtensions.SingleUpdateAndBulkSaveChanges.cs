@@ -48,7 +48,7 @@ public static partial class DbContextExtensions
     {
         // The delegate from the options is cast to the typed action. The options must have been
         // built for this same T.
-        return @this.SingleSynchronizeAsync<T>(entity, (Action<EntityBulkOperation<T>>)options.GetOperationDelegate(), CancellationToken.None);
+        return @this.SingleSynchronizeAsync<T>(entity, options.GetOperationDelegate(), CancellationToken.None);
     }
 
     /// <summary>
@@ -61,7 +61,7 @@ public static partial class DbContextExtensions
     /// <param name="options">The bulk operation options.</param>
     public static Task SingleSynchronizeAsync<T>(this DbContext @this, T entity, BulkOperationOptions options, CancellationToken cancellationToken) where T : class
     {
-        return @this.SingleSynchronizeAsync<T>(entity, (Action<EntityBulkOperation<T>>)options.GetOperationDelegate(), cancellationToken);
+        return @this.SingleSynchronizeAsync<T>(entity, options.GetOperationDelegate(), cancellationToken);
     }
 
     #endregion
@@ -105,7 +105,7 @@ public static partial class DbContextExtensions
     /// <param name="options">The bulk operation options.</param>
     public static void SingleUpdate<T>(this DbContext @this, T entity, BulkOperationOptions options) where T : class
     {
-        @this.SingleUpdate<T>(entity, (Action<EntityBulkOperation<T>>)options.GetOperationDelegate());
+        @this.SingleUpdate<T>(entity, options.GetOperationDelegate());
     }
 
     /// <summary>
@@ -181,7 +181,7 @@ public static partial class DbContextExtensions
     /// </returns>
     public static Task SingleUpdateAsync<T>(this DbContext @this, T entity, BulkOperationOptions options) where T : class
     {
-        return @this.SingleUpdateAsync<T>(entity, (Action<EntityBulkOperation<T>>)options.GetOperationDelegate(), CancellationToken.None);
+        return @this.SingleUpdateAsync<T>(entity, options.GetOperationDelegate(), CancellationToken.None);
     }
 
     /// <summary>
@@ -197,7 +197,7 @@ public static partial class DbContextExtensions
     /// </returns>
     public static Task SingleUpdateAsync<T>(this DbContext @this, T entity, BulkOperationOptions options, CancellationToken cancellationToken) where T : class
     {
-        return @this.SingleUpdateAsync<T>(entity, (Action<EntityBulkOperation<T>>)options.GetOperationDelegate(), cancellationToken);
+        return @this.SingleUpdateAsync<T>(entity, options.GetOperationDelegate(), cancellationToken);
     }
     #endregion
     #endregion

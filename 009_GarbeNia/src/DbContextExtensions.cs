@@ -27,12 +27,12 @@ public static partial class DbContextExtensions
   {
     // The options object is converted into the same configuration delegate that the factory
     // overloads take, so both paths share a single implementation.
-    return DbContextExtensions.BulkMergeAsync<T>(@this, entities, (Action<EntityBulkOperation<T>>) options.GetOperationDelegate(), CancellationToken.None);
+    return DbContextExtensions.BulkMergeAsync<T>(@this, entities, options.GetOperationDelegate(), CancellationToken.None);
   }
 
   public static Task BulkMergeAsync<T>(this DbContext @this, IEnumerable<T> entities, BulkOperationOptions options, CancellationToken cancellationToken) where T : class
   {
-    return DbContextExtensions.BulkMergeAsync<T>(@this, entities, (Action<EntityBulkOperation<T>>) options.GetOperationDelegate(), cancellationToken);
+    return DbContextExtensions.BulkMergeAsync<T>(@this, entities, options.GetOperationDelegate(), cancellationToken);
   }
 
   public static void BulkSynchronize<T>(this DbContext @this, IEnumerable<T> entities, Action<EntityBulkOperation<T>> bulkOperationFactory) where T : class
@@ -40,7 +40,7 @@ public static partial class DbContextExtensions
     // The pre hook receives the context and the original enumerable before any batching, and the
     // post hook receives the same enumerable only after the operation is disposed.
     if (EntityFrameworkManager.PreBulkSynchronize != null)
-      EntityFrameworkManager.PreBulkSynchronize(@this, (object) entities);
+      EntityFrameworkManager.PreBulkSynchronize(@this, entities);
     // The ObjectContext obtained here is not used further in this method.
     ObjectContext objectContext = ((IObjectContextAdapter) @this).ObjectContext;
     using (EntityBulkOperation<T> bulkOperation = DbContextExtensions.CreateBulkOperationWithFactory<T>(@this, bulkOperationFactory))
@@ -55,7 +55,7 @@ public static partial class DbContextExtensions
     }
     if (EntityFrameworkManager.PostBulkSynchronize == null)
       return;
-    EntityFrameworkManager.PostBulkSynchronize(@this, (object) entities);
+    EntityFrameworkManager.PostBulkSynchronize(@this, entities);
   }
 
   public static void BulkSynchronize<T>(this DbContext @this, IEnumerable<T> entities) where T : class
@@ -65,7 +65,7 @@ public static partial class DbContextExtensions
 
   public static void BulkSynchronize<T>(this DbContext @this, IEnumerable<T> entities, BulkOperationOptions options) where T : class
   {
-    DbContextExtensions.BulkSynchronize<T>(@this, entities, (Action<EntityBulkOperation<T>>) options.GetOperationDelegate());
+    DbContextExtensions.BulkSynchronize<T>(@this, entities, options.GetOperationDelegate());
   }
 
   public static Task BulkSynchronizeAsync<T>(this DbContext @this, IEnumerable<T> entities, Action<EntityBulkOperation<T>> bulkOperationFactory) where T : class
@@ -85,18 +85,18 @@ public static partial class DbContextExtensions
 
   public static Task BulkSynchronizeAsync<T>(this DbContext @this, IEnumerable<T> entities, BulkOperationOptions options) where T : class
   {
-    return DbContextExtensions.BulkSynchronizeAsync<T>(@this, entities, (Action<EntityBulkOperation<T>>) options.GetOperationDelegate(), CancellationToken.None);
+    return DbContextExtensions.BulkSynchronizeAsync<T>(@this, entities, options.GetOperationDelegate(), CancellationToken.None);
   }
 
   public static Task BulkSynchronizeAsync<T>(this DbContext @this, IEnumerable<T> entities, BulkOperationOptions options, CancellationToken cancellationToken) where T : class
   {
-    return DbContextExtensions.BulkSynchronizeAsync<T>(@this, entities, (Action<EntityBulkOperation<T>>) options.GetOperationDelegate(), cancellationToken);
+    return DbContextExtensions.BulkSynchronizeAsync<T>(@this, entities, options.GetOperationDelegate(), cancellationToken);
   }
 
   public static void BulkUpdate<T>(this DbContext @this, IEnumerable<T> entities, Action<EntityBulkOperation<T>> bulkOperationFactory) where T : class
   {
     if (EntityFrameworkManager.PreBulkUpdate != null)
-      EntityFrameworkManager.PreBulkUpdate(@this, (object) entities);
+      EntityFrameworkManager.PreBulkUpdate(@this, entities);
     // The ObjectContext obtained here is not used further in this method.
     ObjectContext objectContext = ((IObjectContextAdapter) @this).ObjectContext;
     using (EntityBulkOperation<T> bulkOperation = DbContextExtensions.CreateBulkOperationWithFactory<T>(@this, bulkOperationFactory))
@@ -115,13 +115,13 @@ public static partial class DbContextExtensions
       if (bulkOperation.IncludeGraph)
       {
         bool shouldDispose;
-        DbContext context = EntityFrameworkManager.InsertEntitiesWithFallback(@this, bulkOperation, (IEnumerable<T>) entities, bulkOperation.UnsafeMode, out shouldDispose);
+        DbContext context = EntityFrameworkManager.InsertEntitiesWithFallback(@this, bulkOperation, entities, bulkOperation.UnsafeMode, out shouldDispose);
         Action<BulkOperation> includeGraphOperation = bulkOperation.IncludeGraphOperationBuilder;
-        context.BulkSaveChanges(false, (Action<BulkOperation>) (x1 =>
+        context.BulkSaveChanges(false, x1 =>
         {
           if (includeGraphOperation != null)
             includeGraphOperation(x1);
-        }));
+        });
         // GetContext reports through shouldDispose whether the context it returned must be
         // released here; the caller's own context is handed to CallDispose along with it.
         if (shouldDispose)
@@ -136,7 +136,7 @@ public static partial class DbContextExtensions
         List<T> list = ObjectExtensions.ToOptimizedList<T>(entities, 0);
         for (int index = 0; index < list.Count; index += bulkOperation.DataTableBatchSize)
         {
-          IEnumerable<T> entities1 = (IEnumerable<T>) list.Skip<T>(index).Take<T>(bulkOperation.DataTableBatchSize);
+          IEnumerable<T> entities1 = list.Skip<T>(index).Take<T>(bulkOperation.DataTableBatchSize);
           BulkWriteHelper.InvokeBulkUpdate<T>(bulkOperation, @this, entities1);
         }
       }
@@ -145,7 +145,7 @@ public static partial class DbContextExtensions
     }
     if (EntityFrameworkManager.PostBulkUpdate == null)
       return;
-    EntityFrameworkManager.PostBulkUpdate(@this, (object) entities);
+    EntityFrameworkManager.PostBulkUpdate(@this, entities);
   }
 
   public static void BulkUpdate<T>(this DbContext @this, IEnumerable<T> entities) where T : class
@@ -155,7 +155,7 @@ public static partial class DbContextExtensions
 
   public static void BulkUpdate<T>(this DbContext @this, IEnumerable<T> entities, BulkOperationOptions options) where T : class
   {
-    DbContextExtensions.BulkUpdate<T>(@this, entities, (Action<EntityBulkOperation<T>>) options.GetOperationDelegate());
+    DbContextExtensions.BulkUpdate<T>(@this, entities, options.GetOperationDelegate());
   }
 
   public static Task BulkUpdateAsync<T>(
@@ -179,17 +179,17 @@ public static partial class DbContextExtensions
 
   public static Task BulkUpdateAsync<T>(this DbContext @this, IEnumerable<T> entities, BulkOperationOptions options) where T : class
   {
-    return DbContextExtensions.BulkUpdateAsync<T>(@this, entities, (Action<EntityBulkOperation<T>>) options.GetOperationDelegate(), CancellationToken.None);
+    return DbContextExtensions.BulkUpdateAsync<T>(@this, entities, options.GetOperationDelegate(), CancellationToken.None);
   }
 
   public static Task BulkUpdateAsync<T>(this DbContext @this, IEnumerable<T> entities, BulkOperationOptions options, CancellationToken cancellationToken) where T : class
   {
-    return DbContextExtensions.BulkUpdateAsync<T>(@this, entities, (Action<EntityBulkOperation<T>>) options.GetOperationDelegate(), cancellationToken);
+    return DbContextExtensions.BulkUpdateAsync<T>(@this, entities, options.GetOperationDelegate(), cancellationToken);
   }
 
   public static int DeleteFromQuery<TEntity>(this IQueryable<TEntity> query) where TEntity : class
   {
-    return DbContextExtensions.DeleteFromQuery<TEntity>(query, (Action<BulkOperation>) null);
+    return DbContextExtensions.DeleteFromQuery<TEntity>(query, null);
   }
 
   public static int DeleteFromQuery<TEntity>(this IQueryable<TEntity> query, Action<BulkOperation> bulkOperationFactory) where TEntity : class
@@ -203,7 +203,7 @@ public static partial class DbContextExtensions
   /// </summary>
   private static int ExecuteDeleteFromQuery<TSource>(IQueryable<TSource> query, Action<BulkOperation> bulkOperationFactory, CancellationToken cancellationToken) where TSource : class
   {
-    BulkOperation bulkOperation = (BulkOperation) null;
+    BulkOperation bulkOperation = null;
     BatchDelete batchDelete = new BatchDelete();
     if (bulkOperationFactory != null)
     {
@@ -233,7 +233,7 @@ public static partial class DbContextExtensions
 
   public static Task<int> DeleteFromQueryAsync<TEntity>(this IQueryable<TEntity> query, CancellationToken cancellationToken) where TEntity : class
   {
-    return DbContextExtensions.DeleteFromQueryAsync<TEntity>(query, (Action<BulkOperation>) null, cancellationToken);
+    return DbContextExtensions.DeleteFromQueryAsync<TEntity>(query, null, cancellationToken);
   }
 
   public static Task<int> DeleteFromQueryAsync<TEntity>(this IQueryable<TEntity> query, Action<BulkOperation> bulkOperationFactory) where TEntity : class
@@ -250,7 +250,7 @@ public static partial class DbContextExtensions
 
   public static int UpdateFromQuery<TEntity>(this IQueryable<TEntity> query, Expression<Func<TEntity, TEntity>> updateExpression) where TEntity : class
   {
-    return DbContextExtensions.UpdateFromQuery<TEntity>(query, updateExpression, (Action<BulkOperation>) null);
+    return DbContextExtensions.UpdateFromQuery<TEntity>(query, updateExpression, null);
   }
 
   public static int UpdateFromQuery<TEntity>(this IQueryable<TEntity> query, Expression<Func<TEntity, TEntity>> updateExpression, Action<BulkOperation> bulkOperationFactory) where TEntity : class

@@ -82,7 +82,7 @@ namespace Z.EntityFramework.Extensions
         public static void BulkDelete<T>(this DbContext @this, IEnumerable<T> entities, BulkOperationOptions options) where T : class
         {
             // options is dereferenced here, so a null options throws before any hook runs.
-            BulkDelete(@this, entities, (Action<EntityBulkOperation<T>>)options.GetOperationDelegate());
+            BulkDelete(@this, entities, options.GetOperationDelegate());
         }
 
         /// <summary>
@@ -395,7 +395,7 @@ namespace Z.EntityFramework.Extensions
         /// <param name="options">The options parameter allow to configure for the BulkInsert. The <see cref="BulkOperationOptions"/> provide properties to specify what to configure.</param>
         public static void BulkInsert<T>(this DbContext @this, IEnumerable<T> entities, BulkOperationOptions options) where T : class
         {
-            BulkInsert<T>(@this, entities, (Action<EntityBulkOperation<T>>)options.GetOperationDelegate());
+            BulkInsert<T>(@this, entities, options.GetOperationDelegate());
         }
 
         /// <summary>
@@ -647,7 +647,7 @@ namespace Z.EntityFramework.Extensions
         /// <param name="options">The options parameter allow to configure for the BulkMerge. The <see cref="BulkOperationOptions"/> provide properties to specify what to configure.</param>
         public static void BulkMerge<T>(this DbContext @this, IEnumerable<T> entities, BulkOperationOptions options) where T : class
         {
-            BulkMerge<T>(@this, entities, (Action<EntityBulkOperation<T>>)options.GetOperationDelegate());
+            BulkMerge<T>(@this, entities, options.GetOperationDelegate());
         }
         /// <summary>
         /// <para>BulkMerge entities into database.</para>

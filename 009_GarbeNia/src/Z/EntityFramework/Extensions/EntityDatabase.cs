@@ -36,7 +36,7 @@ namespace Z.EntityFramework.Extensions
             // The options delegate is passed to the constructor here instead of being invoked on a
             // built operation. The explicit cast throws InvalidCastException if the delegate is
             // not an Action<EntityBulkOperation<T>>.
-            new EntityBulkOperation<T>(Context, (Action<EntityBulkOperation<T>>)options.GetOperationDelegate(), entities).BulkDelete();
+            new EntityBulkOperation<T>(Context, options.GetOperationDelegate(), entities).BulkDelete();
         }
 
         public void BulkInsert<T>(IEnumerable<T> entities) where T : class
@@ -146,7 +146,7 @@ namespace Z.EntityFramework.Extensions
         {
             // The cast keeps the same delegate, so the factory still receives the created
             // operation.
-            return new EntityBulkOperation<T>(Context, (Action<EntityBulkOperation<T>>)bulkOperationFactory);
+            return new EntityBulkOperation<T>(Context, bulkOperationFactory);
         }
 
         internal EntityBulkOperation<T> CreateOperationForEntities<T>(IEnumerable<T> entities) where T : class
@@ -157,7 +157,7 @@ namespace Z.EntityFramework.Extensions
         internal EntityBulkOperation<T> CreateOperationWithFactoryForEntities<T>(Action<BulkOperation<T>> bulkOperationFactory, IEnumerable<T> entities) where T : class
         {
             // Combines the factory and entity overloads, with both handed to the constructor.
-            return new EntityBulkOperation<T>(Context, (Action<EntityBulkOperation<T>>)bulkOperationFactory, entities);
+            return new EntityBulkOperation<T>(Context, bulkOperationFactory, entities);
         }
 
         #endregion
