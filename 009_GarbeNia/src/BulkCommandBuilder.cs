@@ -964,7 +964,7 @@ internal class BulkCommandBuilder
                         {
                             command.Parameters[parameterName].Size = size;
                         }
-                        else if (value == null || value == (object)DBNull.Value)
+                        else if (value == null || value == DBNull.Value)
                         {
                             command.Parameters[parameterName].Size = size;
                         }

@@ -8,7 +8,7 @@ using System.Data.Linq.Mapping;
 /// </summary>
 internal class BulkDataContext : DataContext
 {
-    internal BulkDataContext(DbConnection connection, MappingSource mappingSource) : base((IDbConnection)connection, mappingSource)
+    internal BulkDataContext(DbConnection connection, MappingSource mappingSource) : base(connection, mappingSource)
     {
     }
 }

@@ -43,7 +43,7 @@ internal class BulkMappingBuilder
                         // BaseType up to the type that has no base.
                         SchemaObjectModel.SchemaEntityType entityType = entitySchemaType;
                         while (entityType.BaseType != null)
-                            entityType = (SchemaObjectModel.SchemaEntityType)entityType.BaseType;
+                            entityType = entityType.BaseType;
 
                         // The names of the root type's key properties are stored in
                         // WarningMessages, replacing whatever list it held.
@@ -129,7 +129,7 @@ internal class BulkMappingBuilder
                     {
                         var entityType = entitySchemaType;
                         while (entityType.BaseType != null)
-                            entityType = (SchemaObjectModel.SchemaEntityType)entityType.BaseType;
+                            entityType = entityType.BaseType;
 
                         // Primary-key flags are set only if every root key property already has a
                         // mapping. Otherwise none are set, so the Find below never returns null.

@@ -991,7 +991,7 @@ internal class BulkOperationProvider : BulkOperationExecutor
 					// The generated select names the entity table [Extent1]. Renaming it lets the
 					// expression refer to the MERGE target alias.
 					valueSql = valueSql.Replace("[Extent1]", "DestinationTable");
-					assignments.Add(column.DefaultExpression, (object)valueSql);
+					assignments.Add(column.DefaultExpression, valueSql);
 				}
 				else
 				{
@@ -1003,7 +1003,7 @@ internal class BulkOperationProvider : BulkOperationExecutor
 					valueParameter.ParameterName = "@zzzupdate_" + parameterIndex.ToString();
 					valueParameter.Value = assignment.Value ?? System.DBNull.Value;
 					parameters.Add(valueParameter);
-					assignments.Add(column.DefaultExpression, (object)valueParameter.ParameterName);
+					assignments.Add(column.DefaultExpression, valueParameter.ParameterName);
 				}
 			}
 			// Dictionary order decides the order of the SET items. A column assigned twice would
@@ -1105,7 +1105,7 @@ internal class BulkOperationProvider : BulkOperationExecutor
 					// The select built from the mapping source names its table [t0]. This rename
 					// plays the same role as the [Extent1] rename in the cached branch.
 					valueSql = valueSql.Replace("[t0]", "DestinationTable");
-					assignments.Add(column.DefaultExpression, (object)valueSql);
+					assignments.Add(column.DefaultExpression, valueSql);
 				}
 				else
 				{
@@ -1114,7 +1114,7 @@ internal class BulkOperationProvider : BulkOperationExecutor
 					valueParameter.ParameterName = "@zzzupdate_" + parameterIndex.ToString();
 					valueParameter.Value = assignment.Value ?? System.DBNull.Value;
 					parameters.Add(valueParameter);
-					assignments.Add(column.DefaultExpression, (object)valueParameter.ParameterName);
+					assignments.Add(column.DefaultExpression, valueParameter.ParameterName);
 				}
 			}
 			string setClause = string.Join(", ", assignments.Select(x => string.Format("{0} = {1}", x.Key, x.Value)));

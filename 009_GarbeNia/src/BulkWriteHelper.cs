@@ -1454,7 +1454,7 @@ internal class BulkWriteHelper
     {
         // The concrete CLR type of each item is unwrapped through GetObjectType, so proxy
         // subclasses group with the entity type they wrap.
-        var entityTypes = ObjectExtensions.ToOptimizedList<Type>(items.Select(x => ObjectContext.GetObjectType(((object)x).GetType())).Distinct(), items.Capacity);
+        var entityTypes = ObjectExtensions.ToOptimizedList<Type>(items.Select(x => ObjectContext.GetObjectType(x.GetType())).Distinct(), items.Capacity);
         var model = DbContextExtensions.GetModel(context);
         var hierarchy = new List<Tuple<Type, SchemaEntityType>>();
         var addedTypes = new HashSet<Type>();

@@ -243,7 +243,7 @@ internal class DataAdapterFactory
 	{
 		// Expression.New(Type) needs a public parameterless constructor. A null parameter array is
 		// treated as no parameters.
-		return Expression.Lambda<Func<DbDataAdapter>>(Expression.New(adapterType), (ParameterExpression[])null).Compile();
+		return Expression.Lambda<Func<DbDataAdapter>>(Expression.New(adapterType), null).Compile();
 	}
 
 	private static Func<DbDataAdapter, DbDataAdapter> CompileWrapper(Type wrapperType)

@@ -9,7 +9,7 @@ internal static class DerivedEntityTypeCollector
     public static void AddDerivedEntityTypes(List<SchemaEntityType> derivedTypes, DbModel model, SchemaEntityType baseEntityType)
     {
         List<SchemaEntityType> directSubtypes = model.ConceptualModel.EntityTypes
-            .Where(x => (object)x.BaseType == (object)baseEntityType)
+            .Where(x => x.BaseType == baseEntityType)
             .ToList();
 
         derivedTypes.AddRange(directSubtypes);

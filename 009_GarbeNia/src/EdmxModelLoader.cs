@@ -90,7 +90,7 @@ internal partial class EdmxModelLoader {
                         while (end2.BaseType is { }) end2 = end2.BaseType;
                         // Reference comparison: the roots must be the same schema object, not just
                         // equal by value.
-                        if ((object)end1 == (object)end2)
+                        if (end1 == end2)
                         {
                             relationships.Add(rel);
                         }

@@ -183,8 +183,8 @@ internal class InformationSchemaReader : SchemaTableLoader
 
                             var type = (int) column["ProviderType"];
                             var size = Convert.ToInt32(column["ColumnSize"]);
-                            int? numericPrecision = (column["NumericPrecision"] != DBNull.Value) ? Convert.ToInt32(column["NumericPrecision"]) : (int?) null;
-                            int? numericScale = (column["NumericScale"] != DBNull.Value) ? Convert.ToInt32(column["NumericScale"]) : (int?) null;
+                            int? numericPrecision = (column["NumericPrecision"] != DBNull.Value) ? Convert.ToInt32(column["NumericPrecision"]) : null;
+                            int? numericScale = (column["NumericScale"] != DBNull.Value) ? Convert.ToInt32(column["NumericScale"]) : null;
                             var typeName = column["TypeName"].ToString();
 
                             if (type == 19 && numericPrecision == 0 && (numericScale == 0 || numericScale == -127))
@@ -250,7 +250,7 @@ internal class InformationSchemaReader : SchemaTableLoader
                     // resolves it.
                     var ownerParameter = command.CreateParameter();
                     ownerParameter.ParameterName = "owner";
-                    ownerParameter.Value = tableName.Contains(".") ? (object)tableName.Replace("\"", "").Split('.')[0] : DBNull.Value;
+                    ownerParameter.Value = tableName.Contains(".") ? tableName.Replace("\"", "").Split('.')[0] : DBNull.Value;
                     command.Parameters.Add(ownerParameter);
 
                     command.CommandText = string.Format(@"

@@ -531,7 +531,7 @@ internal class ObjectStateBulkWriter
                             bulkOperation.CaseSensitiveLookup = true;
                             // Unlike the other deletes, this call passes the callback through to
                             // BulkDelete as well.
-                            bulkOperation.BulkDelete((object)action);
+                            bulkOperation.BulkDelete(action);
                         }
 
                         objectStateEntryList.ForEach(i => objectStateEntries.Remove(i));

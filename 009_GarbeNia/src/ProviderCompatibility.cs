@@ -110,7 +110,7 @@ internal class ProviderCompatibility
 				// GetProperty returns null rather than throwing when the property is absent, so
 				// the catch does not cover that case; a null result falls back to doing nothing.
 				var prop = cmd.GetType().GetProperty("UnpreparedExecute", BindingFlags.Public | BindingFlags.Instance);
-				_UnpreparedExecute = prop == null ? (Action<DbCommand>)DoNothing : (cmd2) => prop.SetValue(cmd2, true, null);
+				_UnpreparedExecute = prop == null ? DoNothing : (cmd2) => prop.SetValue(cmd2, true, null);
 			}
 			catch (Exception)
 			{
@@ -132,7 +132,7 @@ internal class ProviderCompatibility
 				// As with the property lookup, a missing method yields null here and falls back
 				// to doing nothing.
 				var method = cmd.GetType().GetMethod("Unprepare", BindingFlags.Public | BindingFlags.Instance);
-				_Unprepare = method == null ? (Action<DbCommand>)DoNothing : (cmd2) => method.Invoke(cmd2, null);
+				_Unprepare = method == null ? DoNothing : (cmd2) => method.Invoke(cmd2, null);
 			}
 			catch (Exception)
 			{

@@ -301,7 +301,7 @@ internal class ScalarMappingBuilder
 	{
 		foreach (var column in reader.nonStringColumns)
 		{
-			if (row[column] == (object)DBNull.Value)
+			if (row[column] == DBNull.Value)
 			{
 				continue;
 			}

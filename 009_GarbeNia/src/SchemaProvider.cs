@@ -146,8 +146,8 @@ internal class SchemaProvider : OracleSchemaReader {
                                 IsIdentity = System.Convert.ToInt32(dataRow["IdentityType"]) == 3 || System.Convert.ToInt32(dataRow["IdentityType"]) == 2 || System.Convert.ToInt32(dataRow["IdentityType"]) == 1,
                                 DbType = (int) dataRow["ProviderType"]
                             };
-                            int? precision = dataRow["NumericPrecision"] != DBNull.Value ? System.Convert.ToInt32(dataRow["NumericPrecision"]) : (int?) null;
-                            int? scale = dataRow["NumericScale"] != DBNull.Value ? System.Convert.ToInt32(dataRow["NumericScale"]) : (int?) null;
+                            int? precision = dataRow["NumericPrecision"] != DBNull.Value ? System.Convert.ToInt32(dataRow["NumericPrecision"]) : null;
+                            int? scale = dataRow["NumericScale"] != DBNull.Value ? System.Convert.ToInt32(dataRow["NumericScale"]) : null;
                             string dataType = dataRow["TypeName"].ToString();
                             // A DBNull precision or scale is stored as 0.
                             column.Precision = precision != null ? precision.Value : 0;

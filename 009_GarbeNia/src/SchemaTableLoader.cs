@@ -214,8 +214,8 @@ internal class SchemaTableLoader : BulkSubsetOperationBase
 
                             dbType = (int)col["ProviderType"];
 
-                            int? NumericPrecision = (col["NumericPrecision"] != DBNull.Value) ? (int?)Convert.ToInt32(col["NumericPrecision"]) : null;
-                            int? NumericScale = (col["NumericScale"] != DBNull.Value) ? (int?)Convert.ToInt32(col["NumericScale"]) : null;
+                            int? NumericPrecision = (col["NumericPrecision"] != DBNull.Value) ? Convert.ToInt32(col["NumericPrecision"]) : null;
+                            int? NumericScale = (col["NumericScale"] != DBNull.Value) ? Convert.ToInt32(col["NumericScale"]) : null;
 
                             int ColumnSize = Convert.ToInt32(col["ColumnSize"]);
 
@@ -363,7 +363,7 @@ internal class SchemaTableLoader : BulkSubsetOperationBase
                     // resolves it.
                     DbParameter ownerParameter = com.CreateParameter();
                     ownerParameter.ParameterName = "owner";
-                    ownerParameter.Value = entityName.Contains(".") ? (object)entityName.Replace(@"""", "").Split('.')[0] : DBNull.Value;
+                    ownerParameter.Value = entityName.Contains(".") ? entityName.Replace(@"""", "").Split('.')[0] : DBNull.Value;
                     com.Parameters.Add(ownerParameter);
                     com.CommandText = string.Format(@"
 select  '""' || s.owner || '""' || '.""' || s.object_name sequence_name

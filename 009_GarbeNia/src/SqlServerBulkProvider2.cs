@@ -105,7 +105,7 @@ internal class SqlServerBulkProvider2 : BulkSubsetOperationBase
             return action(numberOfTry);
         }
 
-        var exa = new Exception(string.Format("The number of retry (RetryCount property) allowed for transient error is exceeded: {0}. See the inner exception for details.", (object)bulkOperation.RetryCount), ex);
+        var exa = new Exception(string.Format("The number of retry (RetryCount property) allowed for transient error is exceeded: {0}. See the inner exception for details.", bulkOperation.RetryCount), ex);
 
         if (bulkOperation.IsSqlTimingEnabled())
         {

@@ -244,7 +244,7 @@ internal class SqlServerBulkProvider3 : BulkOperationExecutor
         {
             // The adapter is disposed even when Fill throws, but the command is not, because the
             // caller owns it.
-            if ((object) da != null)
+            if (da != null)
             {
                 ((IDisposable) da).Dispose();
             }
@@ -294,7 +294,7 @@ internal class SqlServerBulkProvider3 : BulkOperationExecutor
         }
         finally
         {
-            if ((object) da != null)
+            if (da != null)
             {
                 ((IDisposable) da).Dispose();
             }
@@ -684,7 +684,7 @@ internal class SqlServerBulkProvider3 : BulkOperationExecutor
             // column. A DBNull column contributes an empty value.
             foreach (DataColumn column in destinationTable.Columns)
             {
-                var part = row[column] != (object) DBNull.Value ? row[column].ToString() : "";
+                var part = row[column] != DBNull.Value ? row[column].ToString() : "";
                 key += part.Length + ":" + part + ";";
             }
 
@@ -701,7 +701,7 @@ internal class SqlServerBulkProvider3 : BulkOperationExecutor
 
             foreach (DataColumn column in sourceTable.Columns)
             {
-                var part = row[column] != (object) DBNull.Value ? row[column].ToString() : "";
+                var part = row[column] != DBNull.Value ? row[column].ToString() : "";
                 key += part.Length + ":" + part + ";";
             }
 

@@ -113,7 +113,7 @@ internal static class SqlTypeExtensions
         case 244:
           return SqlDbType.NVarChar;
         default:
-          throw new Exception(string.Format("Unsupported Type: {0}. Please let us know about this type and we will support it: support@bulkvendor.example", (object) @this));
+          throw new Exception(string.Format("Unsupported Type: {0}. Please let us know about this type and we will support it: support@bulkvendor.example", @this));
       }
     }
 
@@ -199,7 +199,7 @@ internal static class SqlTypeExtensions
           return SqlDbType.NVarChar;
         // Any other name throws, with the name as given rather than lowercased.
         default:
-          throw new Exception(string.Format("Unsupported Type: {0}. Please let us know about this type and we will support it: support@bulkvendor.example", (object) @this));
+          throw new Exception(string.Format("Unsupported Type: {0}. Please let us know about this type and we will support it: support@bulkvendor.example", @this));
       }
     }
   }

@@ -53,7 +53,7 @@ namespace GarbeNia
             // The adapter wraps the typed converter, so it can be stored under the non-generic
             // interface and keyed by typeof(T).
             var converter = new BulkValueConverterAdapter<T>() { Converter = valueConverter };
-            AddValueConverter(typeof(T), (IBulkValueConverter)converter);
+            AddValueConverter(typeof(T), converter);
         }
 
         public static bool IsCommunity { get; set; }

@@ -245,7 +245,7 @@ namespace GarbeNia
             // The cast to IEnumerable makes AsQueryable resolve to Queryable.AsQueryable. That
             // call returns the table itself when it already is an IQueryable<TEntity>, so the
             // query stays translatable by the data context.
-            IQueryable<TEntity> source = ((IEnumerable<TEntity>)context.GetTable<TEntity>()).AsQueryable();
+            IQueryable<TEntity> source = context.GetTable<TEntity>().AsQueryable();
             // If the user function returns a plain in-memory sequence, AsQueryable wraps it as an
             // in-memory query instead of a provider query.
             source = query(source).AsQueryable();
@@ -260,7 +260,7 @@ namespace GarbeNia
         internal override DbCommand BuildSelectCommand(BulkDataContext context, Type[] typeArguments, LambdaExpression selector)
         {
             var query = (Func<IQueryable<TEntity>, IEnumerable<TEntity>>)CachedValue;
-            IQueryable<TEntity> source = ((IEnumerable<TEntity>)context.GetTable<TEntity>()).AsQueryable();
+            IQueryable<TEntity> source = context.GetTable<TEntity>().AsQueryable();
             source = query(source).AsQueryable();
 
             var selectCall = Expression.Call(typeof(Queryable), "Select", typeArguments, Expression.Constant(source), selector);

@@ -190,7 +190,7 @@ namespace GarbeNia
             try
             {
                 // works fine for empty list
-                this.Context.Options = RawDataSource == null ? (DataSource2) new AccessorIterator() : AccessorIterator.Wrap(RawDataSource);
+                this.Context.Options = RawDataSource == null ? new AccessorIterator() : AccessorIterator.Wrap(RawDataSource);
 
                 isSucess = true;
             }

@@ -520,7 +520,7 @@ namespace Z.EntityFramework.Extensions
                     var value = fieldInfo.GetValue(objectStateManager);
                     // The old value is saved first. While the flag is true, the source context's
                     // state manager reports itself as disposed during the adds to dbContext2.
-                    fieldInfo.SetValue(objectStateManager, (object)true);
+                    fieldInfo.SetValue(objectStateManager, true);
                     try
                     {
                         var list = ObjectExtensions.ToOptimizedList<T0>(entities, 0);

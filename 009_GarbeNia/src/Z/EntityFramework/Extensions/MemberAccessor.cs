@@ -530,7 +530,7 @@ namespace Z.EntityFramework.Extensions
             // never stores the reader, so with a name it keeps looking up on each call until
             // ResolveOrdinal has run for that reader.
             var ordinal = Ordinal;
-            if (!HasResolvedOrdinal || ((object)Reader != (object)reader && ColumnName != null))
+            if (!HasResolvedOrdinal || (Reader != reader && ColumnName != null))
             {
                 ordinal = reader.GetOrdinal(ColumnName);
             }
@@ -542,7 +542,7 @@ namespace Z.EntityFramework.Extensions
         {
             // An accessor built from an ordinal has no column name, so its ordinal is kept for
             // every reader; a named column is resolved once per reader instance.
-            if (HasResolvedOrdinal && ((object)Reader == (object)reader || ColumnName == null))
+            if (HasResolvedOrdinal && (Reader == reader || ColumnName == null))
             {
                 return Ordinal;
             }
