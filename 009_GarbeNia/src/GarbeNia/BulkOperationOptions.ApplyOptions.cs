@@ -12,7 +12,7 @@ namespace GarbeNia
 
         internal bool UseInternalTransactionSetting = true;
         internal int CombineMaxCommandSetting = 25;
-        internal int CommandTimeout2 = 11;
+        internal int TemporaryTableMinRecordSetting = 11;
 
         internal bool AutoMapOutputDirectionSetting = true;
         internal bool AllowConcurrencySetting = true;

@@ -95,11 +95,11 @@ namespace GarbeNia
         /// <remarks>An update or a delete between 1 and 9 will not use a temporaryTable as it is not needed.</remarks>
         public int TemporaryTableMinRecord
         {
-            get => CommandTimeout2;
+            get => TemporaryTableMinRecordSetting;
 
             set
             {
-                CommandTimeout2 = value;
+                TemporaryTableMinRecordSetting = value;
                 // With the value 10, an operation on 1 to 9 rows skips the temporary table. Zero
                 // is forwarded as is and disables the threshold.
                 PostOperationActions.Add(delegate(BulkOperation bulk) { bulk.TemporaryTableMinRecord = value; });
