@@ -106,9 +106,9 @@ internal class BulkActionBuilder
                 try
                 {
                     // Checked multiplication makes an overflow throw; the empty catch then keeps
-                    // the plain BatchSize. For example, BatchSize 5000 and MaxDegree 4 give 20000,
+                    // the plain BatchSize. For example, BatchSize 5000 and TemporaryTableBatchByTableSetting 4 give 20000,
                     // but a product above int.MaxValue falls back to 5000.
-                    actualBatchSize = checked(Operation.Context.BatchSize * Operation.MaxDegree);
+                    actualBatchSize = checked(Operation.Context.BatchSize * Operation.TemporaryTableBatchByTableSetting);
                 }
                 catch (Exception)
                 {
@@ -266,7 +266,7 @@ internal class BulkActionBuilder
     public bool CanInsertDirect()
     {
         // With cascades the related-table test counts SortKeys, otherwise ChildTables.
-        bool hasRelatedTables = (Operation.UseCascades ? Operation.Context.SortKeys : Operation.Context.ChildTables).Count > 0;
+        bool hasRelatedTables = (Operation.InsertKeepIdentitySetting ? Operation.Context.SortKeys : Operation.Context.ChildTables).Count > 0;
 
         bool bulkCopyAllowed = (IsBulkCopyDisabled && Operation.DisableSqlBulkCopyDirect == false) & hasRelatedTables;
         bool canUseBulkCopy = bulkCopyAllowed && Operation.InternalOptions.SkipInsertForInternalFeatures == false;
@@ -277,7 +277,7 @@ internal class BulkActionBuilder
             Operation.Provider == ProviderType.HibernatingRhinosAppenderSqlServer ||
             Operation.Provider == ProviderType.MiniProfilerSqlServer);
 
-        bool hasCommandTimeout = Operation.SuppressErrors == false && Operation.CommandTimeout.HasValue;
+        bool hasCommandTimeout = Operation.SuppressErrors == false && Operation.SqlBulkCopyOptionsSetting.HasValue;
 
         bool insertStagingTableNotUsedOptions = false;
         if (Operation.Resolution == ResolutionType.None)
@@ -290,7 +290,7 @@ internal class BulkActionBuilder
             {
                 insertStagingTableNotUsedOptions = Operation.Context.Filters.Count == 0 &&
                     Operation.RequiresRowsAffected == false &&
-                    Operation.IsSplit == false &&
+                    Operation.InsertIfNotExistsSetting == false &&
                     Operation.AllowDuplicateKeys == false &&
                     Operation.UsePostgreSqlInsertOverridingSystemValue == false &&
                     Operation.UsePostgreSqlInsertOverridingUserValue == false &&
@@ -311,7 +311,7 @@ internal class BulkActionBuilder
         {
             result = (hasCommandTimeout | insertStagingTableNotUsedOptions) &&
                 Operation.ErrorMode == ErrorModeType.ThrowException &&
-                Operation.IsOptimized == false;
+                Operation.IsReadOnlySetting == false;
         }
 
         return result;
@@ -485,12 +485,12 @@ internal class BulkActionBuilder
     #region Split
 
     /// <summary>
-    /// Parallel runs need ParallelEnabled and IsDone, enough records unless ParallelMinRecord is 0,
+    /// Parallel runs need ParallelEnabled and UseParallelSetting, enough records unless ParallelMinRecord is 0,
     /// and enough batches unless ParallelBatchByTask is 0. Synchronize always stays sequential.
     /// </summary>
     public bool ShouldRunInParallel()
     {
-        if (ParallelEnabled && Operation.IsDone)
+        if (ParallelEnabled && Operation.UseParallelSetting)
         {
             if (Operation.ParallelMinRecord == 0 || Operation.Context.Options.Count > Operation.ParallelMinRecord)
             {
@@ -557,7 +557,7 @@ internal class BulkActionBuilder
     public bool ShouldSplitBatches()
     {
         // Synchronize is never split into batches.
-        return Operation.MaxDegree > 1 && Operation.ActionType != BulkOperationActionType.Synchronize;
+        return Operation.TemporaryTableBatchByTableSetting > 1 && Operation.ActionType != BulkOperationActionType.Synchronize;
     }
 
     public List<List<DataSource2>> SplitBatchesIfNeeded(List<List<DataSource2>> dataSourcesList)
@@ -579,7 +579,7 @@ internal class BulkActionBuilder
         int batchSize = 1000000;
         try
         {
-            batchSize = checked(Operation.Context.BatchSize * Operation.MaxDegree);
+            batchSize = checked(Operation.Context.BatchSize * Operation.TemporaryTableBatchByTableSetting);
         }
         catch (Exception)
         {

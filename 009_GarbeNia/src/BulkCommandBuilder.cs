@@ -116,9 +116,9 @@ internal class BulkCommandBuilder
             // The other builders test Filters.Count instead.
             var needOutputTable = operation.RequiresRowsAffected || operation.Context.IsTableResolved;
 
-            if (operation.IsOptimized)
+            if (operation.IsReadOnlySetting)
             {
-                // In the IsOptimized path without an output table nothing is built, and the call
+                // In the IsReadOnlySetting path without an output table nothing is built, and the call
                 // always throws.
                 if (!needOutputTable)
                 {
@@ -142,8 +142,8 @@ internal class BulkCommandBuilder
                 var sql = needOutputTable ? MergeDeleteOutputTemplate : operation.Context.TargetTable.UseMergeStatement ? MergeDeleteTemplate : DeleteJoinTemplate;
                 sql = sql.Replace("@(Model.PrimaryKeyStagingJoin)", GetPrimaryKeyStagingJoin(batch))
                     .Replace("@(Model.ConcurrencyCondition)", BuildConcurrencyCondition(batch))
-                    .Replace("@(Model.RowNumberCondition)", operation.IsPooled ? "AND ZZZ_Row_Number = 1 " : "")
-                    .Replace("@(Model.QueryHint)", operation.LastParameters ?? "");
+                    .Replace("@(Model.RowNumberCondition)", operation.AllowDuplicateKeysSetting ? "AND ZZZ_Row_Number = 1 " : "")
+                    .Replace("@(Model.QueryHint)", operation.QueryHintSetting ?? "");
 
                 if (needOutputTable)
                 {
@@ -186,7 +186,7 @@ internal class BulkCommandBuilder
             var operation = batch.Operation;
             var needOutputTable = operation.RequiresRowsAffected || operation.Context.Filters.Count > 0;
 
-            if (operation.IsOptimized)
+            if (operation.IsReadOnlySetting)
             {
                 var sqlSelect = OutputSelectTemplate.Replace("@(Model.Action)", "'INSERT'")
                     .Replace("@(Model.Output)", needOutputTable ? GetOutputInsertedColumns(batch) : "1")
@@ -196,9 +196,9 @@ internal class BulkCommandBuilder
             }
             else
             {
-                // Force output applies only when a row is both IsJoined and IsSplit. Its MERGE
+                // Force output applies only when a row is both ForceOutputFromUnmodifiedRowSetting and InsertIfNotExistsSetting. Its MERGE
                 // sets a variable on matched rows so that they still produce output.
-                var forceOutput = operation.IsJoined && operation.IsSplit;
+                var forceOutput = operation.ForceOutputFromUnmodifiedRowSetting && operation.InsertIfNotExistsSetting;
                 var insertStagingNames = GetInsertStagingNames(batch);
                 var notMatchedAnd = GetInsertNotMatchedAnd(batch);
 
@@ -209,7 +209,7 @@ internal class BulkCommandBuilder
                     // ON 1 = 2 never matches, so every staging row inserts one default row.
                     if (string.IsNullOrEmpty(insertStagingNames))
                     {
-                        sql = operation.IsSplit ? MergeInsertDefaultNotExistsOutputTemplate : MergeInsertDefaultOutputTemplate;
+                        sql = operation.InsertIfNotExistsSetting ? MergeInsertDefaultNotExistsOutputTemplate : MergeInsertDefaultOutputTemplate;
                     }
                     else
                     {
@@ -220,13 +220,13 @@ internal class BulkCommandBuilder
                 {
                     if (string.IsNullOrEmpty(insertStagingNames))
                     {
-                        sql = operation.IsSplit ? MergeInsertDefaultNotExistsTemplate : MergeInsertDefaultTemplate;
+                        sql = operation.InsertIfNotExistsSetting ? MergeInsertDefaultNotExistsTemplate : MergeInsertDefaultTemplate;
                     }
                     else if (operation.Context.TargetTable.UseMergeStatement || !string.IsNullOrEmpty(batch.Operation.InsertNotMatchedAndFormula))
                     {
                         sql = MergeInsertTemplate;
                     }
-                    else if (operation.IsSplit)
+                    else if (operation.InsertIfNotExistsSetting)
                     {
                         sql = InsertNotExistsTemplate;
                     }
@@ -240,7 +240,7 @@ internal class BulkCommandBuilder
                     }
                 }
 
-                // Without IsSplit the join placeholder becomes "1 = 2", unless
+                // Without InsertIfNotExistsSetting the join placeholder becomes "1 = 2", unless
                 // InsertPrimaryKeyAndFormula is set. This makes a MERGE treat every staging row as
                 // not matched.
                 var primaryKeyAndFormula = "1 = 2";
@@ -250,10 +250,10 @@ internal class BulkCommandBuilder
                 }
 
                 sql = sql.Replace("@(Model.InsertColumnNames)", GetInsertColumnNames(batch))
-                    .Replace("@(Model.PrimaryKeyStagingJoin)", operation.IsSplit ? GetPrimaryKeyStagingJoin(batch) : primaryKeyAndFormula)
+                    .Replace("@(Model.PrimaryKeyStagingJoin)", operation.InsertIfNotExistsSetting ? GetPrimaryKeyStagingJoin(batch) : primaryKeyAndFormula)
                     .Replace("@(Model.InsertStagingNames)", insertStagingNames)
                     .Replace("@(Model.NotMatchedAnd)", notMatchedAnd)
-                    .Replace("@(Model.QueryHint)", operation.LastParameters ?? "");
+                    .Replace("@(Model.QueryHint)", operation.QueryHintSetting ?? "");
 
                 if (needOutputTable)
                 {
@@ -261,10 +261,10 @@ internal class BulkCommandBuilder
                     sql = ApplyOutputClause(batch, sql, false, true, false);
                 }
 
-                // With UseCascades and an identity column, explicit identity values are inserted
+                // With InsertKeepIdentitySetting and an identity column, explicit identity values are inserted
                 // between IDENTITY_INSERT ON and OFF. The batch is flagged IsExternalConnection
                 // alongside that.
-                if (batch.Operation.UseCascades)
+                if (batch.Operation.InsertKeepIdentitySetting)
                 {
                     if (batch.Operation.Context.TargetTable.IdentityColumn != null)
                     {
@@ -314,7 +314,7 @@ internal class BulkCommandBuilder
                 }
             }
 
-            if (operation.IsOptimized)
+            if (operation.IsReadOnlySetting)
             {
                 var sqlSelect = OutputSelectTemplate.Replace("@(Model.Action)", "'INSERT'")
                     .Replace("@(Model.Output)", needOutputTable ? GetOutputInsertedColumns(batch) : "1")
@@ -351,7 +351,7 @@ internal class BulkCommandBuilder
                 if (operation.ForceOutputFromUnmodifiedRow & noWhenMatched)
                 {
                     sql = sql.Replace("@(Model.ConcurrencyCondition)", BuildConcurrencyCondition(batch))
-                        .Replace("@(Model.RowNumberCondition)", operation.IsPooled ? "AND ZZZ_Row_Number = 1 " : "");
+                        .Replace("@(Model.RowNumberCondition)", operation.AllowDuplicateKeysSetting ? "AND ZZZ_Row_Number = 1 " : "");
                 }
 
                 if (!noWhenMatched)
@@ -369,7 +369,7 @@ internal class BulkCommandBuilder
                         sql = sql.Replace("@Model.WhenMatched", WhenMatchedUpdateClause)
                             .Replace("@(Model.ConcurrencyCondition)", BuildConcurrencyCondition(batch))
                             .Replace("@(Model.UpdateSetStagingNames)", updateSetStagingNames)
-                            .Replace("@(Model.RowNumberCondition)", operation.IsPooled ? "AND ZZZ_Row_Number = 1 " : "");
+                            .Replace("@(Model.RowNumberCondition)", operation.AllowDuplicateKeysSetting ? "AND ZZZ_Row_Number = 1 " : "");
                     }
                 }
 
@@ -401,7 +401,7 @@ internal class BulkCommandBuilder
                 }
 
                 sql = sql.Replace("@(Model.PrimaryKeyStagingJoin)", primaryKeyJoin)
-                    .Replace("@(Model.QueryHint)", operation.LastParameters ?? "");
+                    .Replace("@(Model.QueryHint)", operation.QueryHintSetting ?? "");
 
                 if (needOutputTable)
                 {
@@ -418,8 +418,8 @@ internal class BulkCommandBuilder
 
                 // Identity values are inserted explicitly for a deferred Merge or a recursive
                 // Synchronize, matching the SortKeys column choice in GetInsertColumnNames.
-                if ((batch.Operation.ActionType == BulkOperationActionType.Merge && batch.Operation.IsDeferred) ||
-                    (batch.Operation.ActionType == BulkOperationActionType.Synchronize && batch.Operation.IsRecursive))
+                if ((batch.Operation.ActionType == BulkOperationActionType.Merge && batch.Operation.MergeKeepIdentitySetting) ||
+                    (batch.Operation.ActionType == BulkOperationActionType.Synchronize && batch.Operation.SynchronizeKeepidentitySetting))
                 {
                     if (batch.Operation.Context.TargetTable.IdentityColumn != null)
                     {
@@ -598,9 +598,9 @@ internal class BulkCommandBuilder
         // kept. Every row keeps its own ZZZ_Index.
         var stagingTable = string.Join(Environment.NewLine + "UNION ALL ", selects);
 
-        // When IsPooled is set, rows are numbered per Warnings key with the highest ZZZ_Index
+        // When AllowDuplicateKeysSetting is set, rows are numbered per Warnings key with the highest ZZZ_Index
         // first. The "ZZZ_Row_Number = 1" conditions then pick only the last row for each key.
-        if (batch.Operation.IsPooled && batch.Operation.Context.Warnings.Count > 0)
+        if (batch.Operation.AllowDuplicateKeysSetting && batch.Operation.Context.Warnings.Count > 0)
         {
             stagingTable = RowNumberSelectTemplate.Replace("@(Model.StagingTableTemplate)", stagingTable)
                 .Replace("@(Model.PrimaryKeysName)", string.Join(",", batch.Operation.Context.Warnings.Select(x => x.SourceName)));
@@ -625,7 +625,7 @@ internal class BulkCommandBuilder
         var sqlTemporaryTableIndex_End = "@" + batch.Operation.CommandParameterPrefixSetting + (batch.Operation.CommandParameterAddRowIndexSetting ? batch.EndIndex.ToString() + "_" : "") + "IndexEnd" + batch.Operation.CommandParameterSuffix;
 
         var stagingTable = IndexRangeSelectTemplate;
-        if (batch.Operation.IsPooled && batch.Operation.Context.Warnings.Count > 0)
+        if (batch.Operation.AllowDuplicateKeysSetting && batch.Operation.Context.Warnings.Count > 0)
         {
             stagingTable = RowNumberSelectTemplate.Replace("@(Model.StagingTableTemplate)", stagingTable)
                 .Replace("@(Model.PrimaryKeysName)", string.Join(",", batch.Operation.Context.Warnings.Select(x => x.SourceName)));
@@ -655,9 +655,9 @@ internal class BulkCommandBuilder
     public void BuildSynchronizeDeleteCommand(BulkBatch batch, DbCommand command)
     {
         var operation = batch.Operation;
-        // A subset restriction applies when Notices has columns or SqlTempTableName is set. The
+        // A subset restriction applies when Notices has columns or ColumnSynchronizeDeleteKeySubsetFormulaSetting is set. The
         // templates then also require a matching row through the subset join.
-        var useSubset = operation.Context.Notices.Count > 0 || !string.IsNullOrEmpty(operation.SqlTempTableName);
+        var useSubset = operation.Context.Notices.Count > 0 || !string.IsNullOrEmpty(operation.ColumnSynchronizeDeleteKeySubsetFormulaSetting);
 
         var sql = useSubset ? SelectDeletedSubsetTemplate : SelectDeletedTemplate;
         sql = sql.Replace("@(Model.DestinationTableName)", operation.Context.MappedName)
@@ -687,7 +687,7 @@ internal class BulkCommandBuilder
         // false. ApplyOutputClause is then called with skipOutputTable true, so no output table is
         // created.
         var needOutputTable = operation.RequiresRowsAffected && !operation.Context.IsLoaded;
-        var useSubset = operation.Context.Notices.Count > 0 || !string.IsNullOrEmpty(operation.SqlTempTableName);
+        var useSubset = operation.Context.Notices.Count > 0 || !string.IsNullOrEmpty(operation.ColumnSynchronizeDeleteKeySubsetFormulaSetting);
 
         string sql;
         if (hasSoftDelete)
@@ -727,7 +727,7 @@ internal class BulkCommandBuilder
             .Replace("@(Model.DestinationTableFilterFormula)", string.IsNullOrEmpty(operation.SynchronizeDeleteDestinationTableFilterFormula)
                 ? ""
                 : " AND ( " + operation.SynchronizeDeleteDestinationTableFilterFormula + " )")
-            .Replace("@(Model.QueryHint)", operation.LastParameters ?? "");
+            .Replace("@(Model.QueryHint)", operation.QueryHintSetting ?? "");
 
         if (useSubset)
         {
@@ -824,7 +824,7 @@ internal class BulkCommandBuilder
             var operation = batch.Operation;
             var needOutputTable = operation.RequiresRowsAffected || operation.Context.Filters.Count > 0;
 
-            if (operation.IsOptimized)
+            if (operation.IsReadOnlySetting)
             {
                 var sqlSelect = OutputSelectTemplate.Replace("@(Model.Action)", "'INSERT'")
                     .Replace("@(Model.Output)", needOutputTable ? GetOutputInsertedColumns(batch) : "1")
@@ -838,8 +838,8 @@ internal class BulkCommandBuilder
                 sql = sql.Replace("@(Model.PrimaryKeyStagingJoin)", GetPrimaryKeyStagingJoin(batch))
                     .Replace("@(Model.ConcurrencyCondition)", BuildConcurrencyCondition(batch))
                     .Replace("@(Model.UpdateSetStagingNames)", GetUpdateSetStagingNames(batch))
-                    .Replace("@(Model.RowNumberCondition)", operation.IsPooled ? "AND ZZZ_Row_Number = 1 " : "")
-                    .Replace("@(Model.QueryHint)", operation.LastParameters ?? "");
+                    .Replace("@(Model.RowNumberCondition)", operation.AllowDuplicateKeysSetting ? "AND ZZZ_Row_Number = 1 " : "")
+                    .Replace("@(Model.QueryHint)", operation.QueryHintSetting ?? "");
 
                 if (needOutputTable)
                 {
@@ -1060,9 +1060,9 @@ internal class BulkCommandBuilder
                     cachedConcurrencyCondition = cachedConcurrencyCondition + " AND (" + string.Join(" OR ", context.Orderings.Select(x => string.Format(mismatchFormat, x.Collation, x.SourceName))) + ")";
                 }
 
-                if (!string.IsNullOrEmpty(operation.SqlInsertStatement))
+                if (!string.IsNullOrEmpty(operation.UpdateMatchedAndFormulaSetting))
                 {
-                    cachedConcurrencyCondition = cachedConcurrencyCondition + " AND ( " + operation.SqlInsertStatement + " ) ";
+                    cachedConcurrencyCondition = cachedConcurrencyCondition + " AND ( " + operation.UpdateMatchedAndFormulaSetting + " ) ";
                 }
             }
             else if (operation.ActionType == BulkOperationActionType.Merge)
@@ -1077,9 +1077,9 @@ internal class BulkCommandBuilder
                     cachedConcurrencyCondition = cachedConcurrencyCondition + " AND (" + string.Join(" OR ", context.Joins.Select(x => string.Format(mismatchFormat, x.Collation, x.SourceName))) + ")";
                 }
 
-                if (!string.IsNullOrEmpty(operation.SqlCreateTable))
+                if (!string.IsNullOrEmpty(operation.MergeMatchedAndFormulaSetting))
                 {
-                    cachedConcurrencyCondition = cachedConcurrencyCondition + " AND ( " + operation.SqlCreateTable + " ) ";
+                    cachedConcurrencyCondition = cachedConcurrencyCondition + " AND ( " + operation.MergeMatchedAndFormulaSetting + " ) ";
                 }
             }
             else if (operation.ActionType == BulkOperationActionType.Synchronize)
@@ -1094,9 +1094,9 @@ internal class BulkCommandBuilder
                     cachedConcurrencyCondition = cachedConcurrencyCondition + " AND (" + string.Join(" OR ", context.Errors.Select(x => string.Format(mismatchFormat, x.Collation, x.SourceName))) + ")";
                 }
 
-                if (!string.IsNullOrEmpty(operation.SqlDropTable))
+                if (!string.IsNullOrEmpty(operation.SynchronizeMatchedAndFormulaSetting))
                 {
-                    cachedConcurrencyCondition = cachedConcurrencyCondition + " AND ( " + operation.SqlDropTable + " ) ";
+                    cachedConcurrencyCondition = cachedConcurrencyCondition + " AND ( " + operation.SynchronizeMatchedAndFormulaSetting + " ) ";
                 }
             }
             else if (operation.ActionType == BulkOperationActionType.Delete)
@@ -1111,9 +1111,9 @@ internal class BulkCommandBuilder
                     cachedConcurrencyCondition = cachedConcurrencyCondition + " AND (" + string.Join(" OR ", context.Commands.Select(x => string.Format(mismatchFormat, x.Collation, x.SourceName))) + ")";
                 }
 
-                if (!string.IsNullOrEmpty(operation.SqlUpdateStatement))
+                if (!string.IsNullOrEmpty(operation.DeleteMatchedAndFormulaSetting))
                 {
-                    cachedConcurrencyCondition = cachedConcurrencyCondition + " AND ( " + operation.SqlUpdateStatement + " ) ";
+                    cachedConcurrencyCondition = cachedConcurrencyCondition + " AND ( " + operation.DeleteMatchedAndFormulaSetting + " ) ";
                 }
             }
         }
@@ -1162,9 +1162,9 @@ internal class BulkCommandBuilder
 
             // This choice of SortKeys or ChildTables must match GetInsertStagingNames, so that
             // column names and values line up one to one.
-            if ((operation.ActionType == BulkOperationActionType.Merge && operation.IsDeferred) ||
-                (operation.ActionType == BulkOperationActionType.Synchronize && operation.IsRecursive) ||
-                (operation.ActionType == BulkOperationActionType.Insert && operation.UseCascades))
+            if ((operation.ActionType == BulkOperationActionType.Merge && operation.MergeKeepIdentitySetting) ||
+                (operation.ActionType == BulkOperationActionType.Synchronize && operation.SynchronizeKeepidentitySetting) ||
+                (operation.ActionType == BulkOperationActionType.Insert && operation.InsertKeepIdentitySetting))
             {
                 cachedInsertColumnNames = string.Join(", ", operation.Context.SortKeys.Where(shouldInsertColumn).Select(x => x.Collation));
             }
@@ -1184,9 +1184,9 @@ internal class BulkCommandBuilder
             var operation = batch.Operation;
 
             List<BulkColumnInfo> columns;
-            if ((operation.ActionType == BulkOperationActionType.Merge && operation.IsDeferred) ||
-                (operation.ActionType == BulkOperationActionType.Synchronize && operation.IsRecursive) ||
-                (operation.ActionType == BulkOperationActionType.Insert && operation.UseCascades))
+            if ((operation.ActionType == BulkOperationActionType.Merge && operation.MergeKeepIdentitySetting) ||
+                (operation.ActionType == BulkOperationActionType.Synchronize && operation.SynchronizeKeepidentitySetting) ||
+                (operation.ActionType == BulkOperationActionType.Insert && operation.InsertKeepIdentitySetting))
             {
                 columns = operation.Context.SortKeys;
             }
@@ -1657,10 +1657,10 @@ internal class BulkCommandBuilder
 
         if (string.IsNullOrEmpty(cachedPrimaryKeySubsetJoin))
         {
-            // SqlTempTableName, when set, is used verbatim as the subset condition.
-            if (!string.IsNullOrEmpty(operation.SqlTempTableName))
+            // ColumnSynchronizeDeleteKeySubsetFormulaSetting, when set, is used verbatim as the subset condition.
+            if (!string.IsNullOrEmpty(operation.ColumnSynchronizeDeleteKeySubsetFormulaSetting))
             {
-                cachedPrimaryKeySubsetJoin = operation.SqlTempTableName;
+                cachedPrimaryKeySubsetJoin = operation.ColumnSynchronizeDeleteKeySubsetFormulaSetting;
             }
             else if (operation.Context.Notices.Count > 1)
             {
@@ -1764,9 +1764,9 @@ internal class BulkCommandBuilder
             // The null check, rather than an empty check, makes an empty result count as cached.
             if (cachedInsertNotMatchedAnd == null)
             {
-                if (operation.IsPooled && context.Warnings.Count > 0)
+                if (operation.AllowDuplicateKeysSetting && context.Warnings.Count > 0)
                 {
-                    var columns = operation.ActionType != BulkOperationActionType.Insert || !operation.UseCascades ? context.ChildTables : context.SortKeys;
+                    var columns = operation.ActionType != BulkOperationActionType.Insert || !operation.InsertKeepIdentitySetting ? context.ChildTables : context.SortKeys;
                     // The row-number filter is added only if every Warnings column is also
                     // inserted. Rows with all keys NULL are kept, because they never join.
                     if (context.Warnings.All(x => columns.Exists(y => ReferenceEquals(x.SchemaColumn, y.SchemaColumn))))
@@ -1796,9 +1796,9 @@ internal class BulkCommandBuilder
         {
             if (cachedMergeNotMatchedAnd == null)
             {
-                if (operation.IsPooled && context.Warnings.Count > 0)
+                if (operation.AllowDuplicateKeysSetting && context.Warnings.Count > 0)
                 {
-                    var columns = operation.ActionType != BulkOperationActionType.Merge || !operation.IsDeferred ? context.ChildTables : context.SortKeys;
+                    var columns = operation.ActionType != BulkOperationActionType.Merge || !operation.MergeKeepIdentitySetting ? context.ChildTables : context.SortKeys;
                     if (context.Warnings.All(x => columns.Exists(y => ReferenceEquals(x.SchemaColumn, y.SchemaColumn))))
                     {
                         var sb = new StringBuilder();
@@ -1826,9 +1826,9 @@ internal class BulkCommandBuilder
         {
             if (cachedSynchronizeNotMatchedAnd == null)
             {
-                if (operation.IsPooled && context.Warnings.Count > 0)
+                if (operation.AllowDuplicateKeysSetting && context.Warnings.Count > 0)
                 {
-                    var columns = operation.ActionType != BulkOperationActionType.Synchronize || !operation.IsRecursive ? context.ChildTables : context.SortKeys;
+                    var columns = operation.ActionType != BulkOperationActionType.Synchronize || !operation.SynchronizeKeepidentitySetting ? context.ChildTables : context.SortKeys;
                     if (context.Warnings.All(x => columns.Exists(y => ReferenceEquals(x.SchemaColumn, y.SchemaColumn))))
                     {
                         var sb = new StringBuilder();

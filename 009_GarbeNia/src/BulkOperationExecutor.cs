@@ -427,9 +427,9 @@ internal class BulkOperationExecutor
 			operation.AuditEntryList.AddRange(operation.AuditBag.ToList());
 		}
 
-		if (operation.AfterExecute != null)
+		if (operation.BulkOperationExecutedSetting != null)
 		{
-			operation.AfterExecute(operation);
+			operation.BulkOperationExecutedSetting(operation);
 		}
 
 		if (operation.Completed != null)
@@ -853,7 +853,7 @@ internal class BulkOperationExecutor
 							// A counted synchronize on a SQL Server provider is fully handled by
 							// PrepareSynchronizeOperation, so the batching loop and the rest of
 							// this action are skipped.
-							if (action.Operation.IsCounted && (action.Operation.Provider == ProviderType.SqlServer || action.Operation.Provider == ProviderType.GlimpseSqlServer || action.Operation.Provider == ProviderType.HibernatingRhinosAppenderSqlServer || action.Operation.Provider == ProviderType.MiniProfilerSqlServer))
+							if (action.Operation.SynchronizeOnlyDeleteSetting && (action.Operation.Provider == ProviderType.SqlServer || action.Operation.Provider == ProviderType.GlimpseSqlServer || action.Operation.Provider == ProviderType.HibernatingRhinosAppenderSqlServer || action.Operation.Provider == ProviderType.MiniProfilerSqlServer))
 							{
 								continue;
 							}

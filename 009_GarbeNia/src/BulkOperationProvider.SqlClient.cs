@@ -165,16 +165,16 @@ internal class SqlServerBulkProvider : BulkOperationExecutor
         if (connection == null)
             connection = batch.Adapter.Connection;
 
-        // When CommandTimeout is set, its value is passed as the bulk copy option flags, and the
+        // When SqlBulkCopyOptionsSetting is set, its value is passed as the bulk copy option flags, and the
         // computed flags are ignored. Otherwise the flags combine bits 16 and 2, and add 1 when
         // cascades are used, giving 16, 17, 18 or 19.
-        int copyOptions = operation.CommandTimeout.HasValue
-            ? operation.CommandTimeout.Value
+        int copyOptions = operation.SqlBulkCopyOptionsSetting.HasValue
+            ? operation.SqlBulkCopyOptionsSetting.Value
             : operation.IsCheckConstraintOnInsertDisabled
-                ? (operation.UseCascades ? 17 : 16)
-                : (operation.UseCascades ? 19 : 18);
+                ? (operation.InsertKeepIdentitySetting ? 17 : 16)
+                : (operation.InsertKeepIdentitySetting ? 19 : 18);
 
-        if (operation.UseCascades && operation.Context.TargetTable.ExternalConnection != null)
+        if (operation.InsertKeepIdentitySetting && operation.Context.TargetTable.ExternalConnection != null)
             batch.IsExternalConnection = true;
 
         dynamic bulkCopy = BulkCopyCompiler.InvokeSqlBulkCopyFactory(operation, connection, copyOptions, transaction);
@@ -184,7 +184,7 @@ internal class SqlServerBulkProvider : BulkOperationExecutor
             bulkCopy.BulkCopyTimeout = operation.Context.Timeout;
             bulkCopy.DestinationTableName = operation.Context.MappedName;
 
-            List<BulkColumnInfo> columns = batch.Operation.UseCascades ? operation.Context.SortKeys : operation.Context.ChildTables;
+            List<BulkColumnInfo> columns = batch.Operation.InsertKeepIdentitySetting ? operation.Context.SortKeys : operation.Context.ChildTables;
             for (int index = 0; index < columns.Count; index++)
             {
                 BulkColumnInfo column = columns[index];

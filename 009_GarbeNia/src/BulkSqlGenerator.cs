@@ -146,7 +146,7 @@ internal class BulkSqlGenerator
             string sql2 = DeleteExistsTemplate
                 .Replace("@(Model.PrimaryKeyStagingJoin)", GetPrimaryKeyStagingJoin(batch))
                 .Replace("@(Model.ConcurrencyCondition)", GetConcurrencyCondition(batch))
-                .Replace("@(Model.RowNumberCondition)", operation.IsPooled ? "AND DRALAVEL_Row_Number = 1 " : "");
+                .Replace("@(Model.RowNumberCondition)", operation.AllowDuplicateKeysSetting ? "AND DRALAVEL_Row_Number = 1 " : "");
 
             if (isOutput)
             {
@@ -217,7 +217,7 @@ internal class BulkSqlGenerator
             }
 
             sql2 = sql2.Replace("@(Model.InsertColumnNames)", GetInsertColumnNames(batch))
-                .Replace("@(Model.PrimaryKeyStagingJoin)", operation.IsSplit ? GetPrimaryKeyStagingJoin(batch) : "1 = 2")
+                .Replace("@(Model.PrimaryKeyStagingJoin)", operation.InsertIfNotExistsSetting ? GetPrimaryKeyStagingJoin(batch) : "1 = 2")
                 .Replace("@(Model.InsertStagingNames)", GetInsertStagingNames(batch));
 
             if (isOutput)
@@ -454,7 +454,7 @@ internal class BulkSqlGenerator
         // key columns and ordered by index descending. Row number 1 is therefore the last
         // occurrence of each key in the batch, and the "DRALAVEL_Row_Number = 1" condition keeps
         // only that row.
-        if (operation.IsPooled && operation.ActionType != BulkOperationActionType.Insert)
+        if (operation.AllowDuplicateKeysSetting && operation.ActionType != BulkOperationActionType.Insert)
         {
             stagingTable = RowNumberStagingTemplate
                 .Replace("@(Model.StagingTableTemplate)", stagingTable)
@@ -474,7 +474,7 @@ internal class BulkSqlGenerator
 
         // This applies the same last-occurrence wrapping as the value path, here to the range
         // select from the temporary table.
-        if (operation.IsPooled && operation.ActionType != BulkOperationActionType.Insert)
+        if (operation.AllowDuplicateKeysSetting && operation.ActionType != BulkOperationActionType.Insert)
         {
             stagingTable = RowNumberStagingTemplate
                 .Replace("@(Model.StagingTableTemplate)", stagingTable)
@@ -574,7 +574,7 @@ internal class BulkSqlGenerator
                 .Replace("@(Model.ConcurrencyCondition)", GetConcurrencyCondition(batch))
                 .Replace("@(Model.UpdateSetFields)", GetUpdateSetFields(batch))
                 .Replace("@(Model.UpdateSetValues)", GetUpdateSetValues(batch))
-                .Replace("@(Model.RowNumberCondition)", operation.IsPooled ? "AND DRALAVEL_Row_Number = 1 " : "");
+                .Replace("@(Model.RowNumberCondition)", operation.AllowDuplicateKeysSetting ? "AND DRALAVEL_Row_Number = 1 " : "");
 
             if (isOutput)
             {
@@ -1027,9 +1027,9 @@ internal class BulkSqlGenerator
     private static bool UseSortKeys(BulkOperation operation)
     {
         // Only these three action and flag combinations switch the insert columns to SortKeys.
-        return (operation.ActionType == BulkOperationActionType.Merge && operation.IsDeferred)
-            || (operation.ActionType == BulkOperationActionType.Synchronize && operation.IsRecursive)
-            || (operation.ActionType == BulkOperationActionType.Insert && operation.UseCascades);
+        return (operation.ActionType == BulkOperationActionType.Merge && operation.MergeKeepIdentitySetting)
+            || (operation.ActionType == BulkOperationActionType.Synchronize && operation.SynchronizeKeepidentitySetting)
+            || (operation.ActionType == BulkOperationActionType.Insert && operation.InsertKeepIdentitySetting);
     }
 
     private static string GetRowParameterName(BulkBatch batch, int rowIndex, int columnIndex)

@@ -55,9 +55,9 @@ internal class BulkStatementBuilder
     {
         List<BulkColumnInfo> list;
 
-        if ((batch.Operation.ActionType == BulkOperationActionType.Merge && batch.Operation.IsDeferred) ||
-            (batch.Operation.ActionType == BulkOperationActionType.Synchronize && batch.Operation.IsRecursive) ||
-            (batch.Operation.ActionType == BulkOperationActionType.Insert && batch.Operation.UseCascades))
+        if ((batch.Operation.ActionType == BulkOperationActionType.Merge && batch.Operation.MergeKeepIdentitySetting) ||
+            (batch.Operation.ActionType == BulkOperationActionType.Synchronize && batch.Operation.SynchronizeKeepidentitySetting) ||
+            (batch.Operation.ActionType == BulkOperationActionType.Insert && batch.Operation.InsertKeepIdentitySetting))
         {
             list = batch.Operation.Context.SortKeys;
         }
@@ -252,10 +252,10 @@ internal class BulkStatementBuilder
             bool hasPostOutput = operation.Context.Filters.Count > 0;
             bool hasColumns = columns != null && columns.Count > 0;
 
-            // IsSplit uses INSERT ... SELECT ... WHERE NOT EXISTS, so a row whose key already
+            // InsertIfNotExistsSetting uses INSERT ... SELECT ... WHERE NOT EXISTS, so a row whose key already
             // exists is skipped. With no insertable columns at all, DEFAULT VALUES is the only
             // valid INSERT form.
-            string insertSql = operation.IsSplit ? InsertIfNotExistsTemplate : hasColumns ? InsertValuesTemplate : InsertDefaultValuesTemplate;
+            string insertSql = operation.InsertIfNotExistsSetting ? InsertIfNotExistsTemplate : hasColumns ? InsertValuesTemplate : InsertDefaultValuesTemplate;
             // This holds only when there is exactly one output column and the schema marks it as
             // identity. In that case its value equals last_insert_rowid() and can be read without
             // querying the table again.
@@ -265,9 +265,9 @@ internal class BulkStatementBuilder
 
             if (hasPreOutput || hasPostOutput)
             {
-                if (operation.IsSplit)
+                if (operation.InsertIfNotExistsSetting)
                 {
-                    // With IsSplit the row may have been skipped, so the output SELECT matches
+                    // With InsertIfNotExistsSetting the row may have been skipped, so the output SELECT matches
                     // either the key of an existing row or the row just inserted.
                     sql = insertSql + InsertedMergeOrRowIdSql;
                 }
@@ -321,10 +321,10 @@ internal class BulkStatementBuilder
                 parameterNames.Add(parameterName);
             }
 
-            // Key parameters are created only for IsSplit, because only the NOT EXISTS and output
+            // Key parameters are created only for InsertIfNotExistsSetting, because only the NOT EXISTS and output
             // conditions use them. AssignInsertParameterValues fills them under the same
             // condition.
-            if (batch.Operation.IsSplit)
+            if (batch.Operation.InsertIfNotExistsSetting)
             {
                 var items = new List<string>();
                 List<BulkColumnInfo> keys = batch.Operation.Context.Warnings;
@@ -758,8 +758,8 @@ internal class BulkStatementBuilder
             command.Parameters["@ZZZ_Index_" + (index - batch.EndIndex)].Value = index;
 
             // Key values are read only when BuildInsertCommand created the pk_ parameters, which
-            // happens only for IsSplit.
-            if (batch.Operation.IsSplit)
+            // happens only for InsertIfNotExistsSetting.
+            if (batch.Operation.InsertIfNotExistsSetting)
             {
                 for (int k = 0; k < keys.Count; k++)
                 {
@@ -926,9 +926,9 @@ internal class BulkStatementBuilder
     {
         if (string.IsNullOrEmpty(InsertColumnNamesCache))
         {
-            if ((batch.Operation.ActionType == BulkOperationActionType.Merge && batch.Operation.IsDeferred) ||
-                (batch.Operation.ActionType == BulkOperationActionType.Synchronize && batch.Operation.IsRecursive) ||
-                (batch.Operation.ActionType == BulkOperationActionType.Insert && batch.Operation.UseCascades))
+            if ((batch.Operation.ActionType == BulkOperationActionType.Merge && batch.Operation.MergeKeepIdentitySetting) ||
+                (batch.Operation.ActionType == BulkOperationActionType.Synchronize && batch.Operation.SynchronizeKeepidentitySetting) ||
+                (batch.Operation.ActionType == BulkOperationActionType.Insert && batch.Operation.InsertKeepIdentitySetting))
             {
                 InsertColumnNamesCache = string.Join(", ", batch.Operation.Context.SortKeys.Where(x =>
                 {
@@ -1009,9 +1009,9 @@ internal class BulkStatementBuilder
         {
             List<BulkColumnInfo> list;
 
-            if ((batch.Operation.ActionType == BulkOperationActionType.Merge && batch.Operation.IsDeferred) ||
-                (batch.Operation.ActionType == BulkOperationActionType.Synchronize && batch.Operation.IsRecursive) ||
-                (batch.Operation.ActionType == BulkOperationActionType.Insert && batch.Operation.UseCascades))
+            if ((batch.Operation.ActionType == BulkOperationActionType.Merge && batch.Operation.MergeKeepIdentitySetting) ||
+                (batch.Operation.ActionType == BulkOperationActionType.Synchronize && batch.Operation.SynchronizeKeepidentitySetting) ||
+                (batch.Operation.ActionType == BulkOperationActionType.Insert && batch.Operation.InsertKeepIdentitySetting))
             {
                 list = batch.Operation.Context.SortKeys;
             }
@@ -1062,7 +1062,7 @@ internal class BulkStatementBuilder
         bool hasIdentitySingle = batch.Operation.Context.Identities.Count == 1 && batch.Operation.Context.Identities[0].SchemaColumn.IsIdentity;
 
         // Optimized
-        if (batch.Operation.ActionType == BulkOperationActionType.Insert && hasIdentitySingle && !batch.Operation.IsSplit)
+        if (batch.Operation.ActionType == BulkOperationActionType.Insert && hasIdentitySingle && !batch.Operation.InsertIfNotExistsSetting)
         {
             // This returns only the source name, meant as the alias for last_insert_rowid() in
             // InsertedLastRowIdSql. In any other template it would not work as a column list.

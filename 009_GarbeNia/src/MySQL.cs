@@ -60,7 +60,7 @@ internal class MySqlBulkCopyOperation : MySqlBulkProvider
 
         // Column mappings are added by position, so the order of this list must match the
         // converter order given to the data reader below.
-        var tableMappings = bulkOperationInfos.Operation.UseCascades ? bulkOperation.Context.SortKeys : bulkOperation.Context.ChildTables;
+        var tableMappings = bulkOperationInfos.Operation.InsertKeepIdentitySetting ? bulkOperation.Context.SortKeys : bulkOperation.Context.ChildTables;
         for (var i = 0; i < tableMappings.Count; ++i)
         {
             var tableMapping = tableMappings[i];

@@ -145,7 +145,7 @@ internal class OracleBulkCommandBuilder
         if (string.IsNullOrEmpty(DeleteSql))
         {
             string sql = DeleteCommandTemplate;
-            sql = sql.Replace("@(Model.PrimaryKeyStagingJoin)", BuildPrimaryKeyStagingJoin(batch)).Replace("@(Model.OracleDeleteTableHint)", batch.Operation.ProcedureName);
+            sql = sql.Replace("@(Model.PrimaryKeyStagingJoin)", BuildPrimaryKeyStagingJoin(batch)).Replace("@(Model.OracleDeleteTableHint)", batch.Operation.OracleDeleteTableHintSqlSetting);
             DeleteSql = sql;
         }
 
@@ -189,7 +189,7 @@ internal class OracleBulkCommandBuilder
                 sql = sql.Replace("@(Model.FirstColumn)", firstColumn.EscapedName);
             }
 
-            sql = sql.Replace("@(Model.InsertColumnNames)", BuildInsertColumnNames(batch)).Replace("@(Model.ParameterNames)", BuildParameterNames(batch)).Replace("@(Model.OracleInsertTableHint)", batch.Operation.OwnerName);
+            sql = sql.Replace("@(Model.InsertColumnNames)", BuildInsertColumnNames(batch)).Replace("@(Model.ParameterNames)", BuildParameterNames(batch)).Replace("@(Model.OracleInsertTableHint)", batch.Operation.OracleInsertTableHintSqlSetting);
             if (hasReturning)
             {
                 sql = sql.Replace("@(Model.ReturningName)", BuildReturningClause(batch, false));
@@ -224,8 +224,8 @@ internal class OracleBulkCommandBuilder
                 .Replace("@(Model.UpdateSetNameAndParameter)", BuildUpdateSetClause(batch))
                 .Replace("@(Model.InsertColumnNames)", BuildInsertColumnNames(batch))
                 .Replace("@(Model.ParameterNames)", BuildParameterNames(batch))
-                .Replace("@(Model.OracleInsertTableHint)", batch.Operation.SequenceName)
-                .Replace("@(Model.OracleUpdateTableHint)", batch.Operation.IndexName);
+                .Replace("@(Model.OracleInsertTableHint)", batch.Operation.OracleMergeInsertTableHintSqlSetting)
+                .Replace("@(Model.OracleUpdateTableHint)", batch.Operation.OracleMergeUpdateTableHintSqlSetting);
 
             if (hasReturning)
             {
@@ -263,7 +263,7 @@ internal class OracleBulkCommandBuilder
             string sql = hasReturning ? UpdateReturningCommandTemplate : UpdateCommandTemplate;
             sql = sql.Replace("@(Model.PrimaryKeyStagingJoin)", BuildPrimaryKeyStagingJoin(batch))
                 .Replace("@(Model.UpdateSetNameAndParameter)", BuildUpdateSetClause(batch))
-                .Replace("@(Model.OracleUpdateTableHint)", batch.Operation.OwnerSchema);
+                .Replace("@(Model.OracleUpdateTableHint)", batch.Operation.OracleUpdateTableHintSqlSetting);
 
             if (hasReturning)
             {

@@ -206,7 +206,7 @@ internal class PostgresBulkProvider : BulkOperationExecutor
         BulkOperation operation = batch.Operation;
         // The column list's order defines both the COPY column order and the reader's field order.
         // Values are matched to columns by position.
-        List<BulkColumnInfo> columns = (operation.UseCascades ? operation.Context.SortKeys : operation.Context.ChildTables);
+        List<BulkColumnInfo> columns = (operation.InsertKeepIdentitySetting ? operation.Context.SortKeys : operation.Context.ChildTables);
         MethodInfo beginBinaryImport = CoreExtensions.GetMethodCore(connection.GetType(), "BeginBinaryImport");
         string tableName = operation.Context.MappedName;
         string columnNames = string.Join(",", columns.Select(x => x.SchemaColumn.EscapedName));
@@ -803,11 +803,11 @@ internal class PostgresBulkProvider : BulkOperationExecutor
                 bool useIndexSet;
                 if (batch.Operation.ActionType == BulkOperationActionType.Merge)
                 {
-                    useIndexSet = !string.IsNullOrEmpty(batch.Operation.SqlCreateTable) || batch.Operation.Context.Joins.Count > 0 || batch.Operation.Context.Projections.Count > 0;
+                    useIndexSet = !string.IsNullOrEmpty(batch.Operation.MergeMatchedAndFormulaSetting) || batch.Operation.Context.Joins.Count > 0 || batch.Operation.Context.Projections.Count > 0;
                 }
                 else if (batch.Operation.ActionType == BulkOperationActionType.Synchronize)
                 {
-                    useIndexSet = !string.IsNullOrEmpty(batch.Operation.SqlDropTable) || batch.Operation.Context.Errors.Count > 0 || batch.Operation.Context.Results.Count > 0;
+                    useIndexSet = !string.IsNullOrEmpty(batch.Operation.SynchronizeMatchedAndFormulaSetting) || batch.Operation.Context.Errors.Count > 0 || batch.Operation.Context.Results.Count > 0;
                 }
                 else
                 {

@@ -70,9 +70,9 @@ partial class SqlStatementBuilder
 
         // The same three conditions pick the source list in BuildInsertStagingNames; changing one
         // without the other misaligns columns and values.
-        if ((operation.ActionType == BulkOperationActionType.Merge && operation.IsDeferred)
-            || (operation.ActionType == BulkOperationActionType.Synchronize && operation.IsRecursive)
-            || (operation.ActionType == BulkOperationActionType.Insert && operation.UseCascades))
+        if ((operation.ActionType == BulkOperationActionType.Merge && operation.MergeKeepIdentitySetting)
+            || (operation.ActionType == BulkOperationActionType.Synchronize && operation.SynchronizeKeepidentitySetting)
+            || (operation.ActionType == BulkOperationActionType.Insert && operation.InsertKeepIdentitySetting))
         {
             list = operation.Context.SortKeys.Where(isInsertable).ToList();
         }
@@ -152,7 +152,7 @@ partial class SqlStatementBuilder
 
                 // The empty VALUES form cannot express NOT EXISTS, so split inserts without
                 // columns are rejected.
-                if (operation.IsSplit)
+                if (operation.InsertIfNotExistsSetting)
                 {
                     throw new Exception("Oops! The option `InsertIfNotExists` cannot be used if there is no columns to insert and our library need to output values.");
                 }
@@ -160,7 +160,7 @@ partial class SqlStatementBuilder
 
             // Prepends a NOACTION select so existing rows still appear in the output even though
             // the insert skips them.
-            if (operation.IsSplit && hasValueToOutput && !hasNoInsertColumns)
+            if (operation.InsertIfNotExistsSetting && hasValueToOutput && !hasNoInsertColumns)
             {
                 operation.HasNoActionOutput = true;
 
@@ -340,7 +340,7 @@ partial class SqlStatementBuilder
             if (!outputWithoutUpdate)
             {
                 if (operation.RequiresRowsAffected
-                    || (hasValueToOutput && (!string.IsNullOrEmpty(operation.SqlCreateTable) || operation.Context.Joins.Count > 0 || operation.Context.Projections.Count > 0)))
+                    || (hasValueToOutput && (!string.IsNullOrEmpty(operation.MergeMatchedAndFormulaSetting) || operation.Context.Joins.Count > 0 || operation.Context.Projections.Count > 0)))
                 {
                     // The pre-update snapshot runs first so its values reflect the state before
                     // the UPDATE.
@@ -614,8 +614,8 @@ partial class SqlStatementBuilder
                 if (context.Projections.Count > 0)
                     CachedJoinCondition += " AND (" + string.Join(" AND ", context.Projections.Select(i => $"((DestinationTable.{i.Collation} IS NULL AND StagingTable.{i.SourceName} IS NULL) OR DestinationTable.{i.Collation} = StagingTable.{i.SourceName})")) + ")";
 
-                if (!string.IsNullOrEmpty(batch.Operation.SqlCreateTable))
-                    CachedJoinCondition = CachedJoinCondition + " AND ( " + batch.Operation.SqlCreateTable + " ) ";
+                if (!string.IsNullOrEmpty(batch.Operation.MergeMatchedAndFormulaSetting))
+                    CachedJoinCondition = CachedJoinCondition + " AND ( " + batch.Operation.MergeMatchedAndFormulaSetting + " ) ";
             }
             else if (batch.Operation.ActionType == BulkOperationActionType.Update)
             {
@@ -625,8 +625,8 @@ partial class SqlStatementBuilder
                 if (context.Groupings.Count > 0)
                     CachedJoinCondition += " AND (" + string.Join(" AND ", context.Groupings.Select(i => $"((DestinationTable.{i.Collation} IS NULL AND StagingTable.{i.SourceName} IS NULL) OR DestinationTable.{i.Collation} = StagingTable.{i.SourceName})")) + ")";
 
-                if (!string.IsNullOrEmpty(batch.Operation.SqlInsertStatement))
-                    CachedJoinCondition = CachedJoinCondition + " AND ( " + batch.Operation.SqlInsertStatement + " ) ";
+                if (!string.IsNullOrEmpty(batch.Operation.UpdateMatchedAndFormulaSetting))
+                    CachedJoinCondition = CachedJoinCondition + " AND ( " + batch.Operation.UpdateMatchedAndFormulaSetting + " ) ";
             }
             else if (batch.Operation.ActionType == BulkOperationActionType.Delete)
             {
@@ -636,8 +636,8 @@ partial class SqlStatementBuilder
                 if (context.Parameters.Count > 0)
                     CachedJoinCondition += " AND (" + string.Join(" AND ", context.Parameters.Select(i => $"((DestinationTable.{i.Collation} IS NULL AND StagingTable.{i.SourceName} IS NULL) OR DestinationTable.{i.Collation} = StagingTable.{i.SourceName})")) + ")";
 
-                if (!string.IsNullOrEmpty(batch.Operation.SqlUpdateStatement))
-                    CachedJoinCondition = CachedJoinCondition + " AND ( " + batch.Operation.SqlUpdateStatement + " ) ";
+                if (!string.IsNullOrEmpty(batch.Operation.DeleteMatchedAndFormulaSetting))
+                    CachedJoinCondition = CachedJoinCondition + " AND ( " + batch.Operation.DeleteMatchedAndFormulaSetting + " ) ";
             }
             else if (batch.Operation.ActionType == BulkOperationActionType.Synchronize)
             {
@@ -647,8 +647,8 @@ partial class SqlStatementBuilder
                 if (context.Results.Count > 0)
                     CachedJoinCondition += " AND (" + string.Join(" AND ", context.Results.Select(i => $"((DestinationTable.{i.Collation} IS NULL AND StagingTable.{i.SourceName} IS NULL) OR DestinationTable.{i.Collation} = StagingTable.{i.SourceName})")) + ")";
 
-                if (!string.IsNullOrEmpty(batch.Operation.SqlDropTable))
-                    CachedJoinCondition = CachedJoinCondition + " AND ( " + batch.Operation.SqlDropTable + " ) ";
+                if (!string.IsNullOrEmpty(batch.Operation.SynchronizeMatchedAndFormulaSetting))
+                    CachedJoinCondition = CachedJoinCondition + " AND ( " + batch.Operation.SynchronizeMatchedAndFormulaSetting + " ) ";
             }
         }
 
@@ -732,9 +732,9 @@ partial class SqlStatementBuilder
 
         // Plain inserts skip dedupe; every other action, and inserts with not-exists or output
         // options, dedupe by key so a row never matches twice.
-        if (operation.ActionType != BulkOperationActionType.Insert || operation.InsertIfNotExists || !string.IsNullOrEmpty(operation.SqlSelectStatement) || !string.IsNullOrEmpty(operation.SqlOutputClause))
+        if (operation.ActionType != BulkOperationActionType.Insert || operation.InsertIfNotExists || !string.IsNullOrEmpty(operation.InsertPrimaryKeyAndFormulaSetting) || !string.IsNullOrEmpty(operation.InsertStagingTableFilterFormulaSetting))
         {
-            if (operation.IsPooled && operation.Context.Warnings.Count > 0)
+            if (operation.AllowDuplicateKeysSetting && operation.Context.Warnings.Count > 0)
             {
                 select1 = RowNumberDedupeTemplate.Replace("@(Model.StagingTableTemplate)", select1)
                     .Replace("@(Model.PrimaryKeysName)", string.Join(",", operation.Context.Warnings.Select(c => c.SourceName)));
@@ -753,9 +753,9 @@ partial class SqlStatementBuilder
 
         var select = SelectIndexRangeTemplate;
 
-        if (operation.ActionType != BulkOperationActionType.Insert || operation.InsertIfNotExists || !string.IsNullOrEmpty(operation.SqlSelectStatement) || !string.IsNullOrEmpty(operation.SqlOutputClause))
+        if (operation.ActionType != BulkOperationActionType.Insert || operation.InsertIfNotExists || !string.IsNullOrEmpty(operation.InsertPrimaryKeyAndFormulaSetting) || !string.IsNullOrEmpty(operation.InsertStagingTableFilterFormulaSetting))
         {
-            if (operation.IsPooled && operation.Context.Warnings.Count > 0)
+            if (operation.AllowDuplicateKeysSetting && operation.Context.Warnings.Count > 0)
             {
                 select = RowNumberDedupeTemplate.Replace("@(Model.StagingTableTemplate)", select)
                     .Replace("@(Model.PrimaryKeysName)", string.Join(",", operation.Context.Warnings.Select(c => c.SourceName)));
@@ -789,7 +789,7 @@ partial class SqlStatementBuilder
         var operation = batch.Operation;
         var isSoftDelete = !string.IsNullOrEmpty(batch.Operation.SynchronizeSoftDeleteFormula);
         var deleteAsOutput = operation.RequiresRowsAffected;
-        var hasAnotherDeleteSubset = operation.Context.Notices.Count > 0 || !string.IsNullOrEmpty(operation.SqlTempTableName);
+        var hasAnotherDeleteSubset = operation.Context.Notices.Count > 0 || !string.IsNullOrEmpty(operation.ColumnSynchronizeDeleteKeySubsetFormulaSetting);
 
         // The soft-delete templates have no RETURNING, so rows-affected output cannot be produced.
         if (isSoftDelete && deleteAsOutput)

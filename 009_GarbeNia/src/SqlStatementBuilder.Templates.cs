@@ -44,14 +44,14 @@ partial class SqlStatementBuilder
     /// </summary>
     public string BuildInsertConflictClause(BulkBatch batch)
     {
-        if (batch.Operation.IsSplit && !batch.Operation.UsePostgreSqlInsertOnConflictDoNothing)
+        if (batch.Operation.InsertIfNotExistsSetting && !batch.Operation.UsePostgreSqlInsertOnConflictDoNothing)
         {
             var primaryKey = BuildPrimaryKeyJoin(batch);
 
             return Environment.NewLine + "WHERE NOT EXISTS (SELECT 1 FROM @(Model.DestinationTableName) AS DestinationTable WHERE " + primaryKey + ")";
         }
 
-        if (batch.Operation.IsSplit && batch.Operation.UsePostgreSqlInsertOnConflictDoNothing)
+        if (batch.Operation.InsertIfNotExistsSetting && batch.Operation.UsePostgreSqlInsertOnConflictDoNothing)
         {
             var primaryKey = BuildPrimaryKeyJoin(batch);
 
@@ -63,7 +63,7 @@ partial class SqlStatementBuilder
 
     /// <summary>
     /// Scope condition limiting synchronize deletes to the subset; a raw SQL formula in
-    /// SqlTempTableName takes priority over column conditions.
+    /// ColumnSynchronizeDeleteKeySubsetFormulaSetting takes priority over column conditions.
     /// </summary>
     public string BuildSubsetFilter(BulkBatch batch)
     {
@@ -76,9 +76,9 @@ partial class SqlStatementBuilder
 
         if (string.IsNullOrEmpty(CachedWhereFilter))
         {
-            if (!string.IsNullOrEmpty(operation.SqlTempTableName))
+            if (!string.IsNullOrEmpty(operation.ColumnSynchronizeDeleteKeySubsetFormulaSetting))
             {
-                CachedWhereFilter = operation.SqlTempTableName;
+                CachedWhereFilter = operation.ColumnSynchronizeDeleteKeySubsetFormulaSetting;
             }
             else if (operation.Context.Notices.Count > 1)
             {
@@ -384,9 +384,9 @@ partial class SqlStatementBuilder
             var operation = batch.Operation;
             List<BulkColumnInfo> listColumns;
 
-            if ((operation.ActionType == BulkOperationActionType.Merge && operation.IsDeferred)
-                || (operation.ActionType == BulkOperationActionType.Synchronize && operation.IsRecursive)
-                || (operation.ActionType == BulkOperationActionType.Insert && operation.UseCascades))
+            if ((operation.ActionType == BulkOperationActionType.Merge && operation.MergeKeepIdentitySetting)
+                || (operation.ActionType == BulkOperationActionType.Synchronize && operation.SynchronizeKeepidentitySetting)
+                || (operation.ActionType == BulkOperationActionType.Insert && operation.InsertKeepIdentitySetting))
             {
                 listColumns = operation.Context.SortKeys;
             }

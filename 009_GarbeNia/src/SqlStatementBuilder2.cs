@@ -494,9 +494,9 @@ OUTPUT
                     })) + ")";
                 }
 
-                if (!string.IsNullOrEmpty(operation.SqlInsertStatement))
+                if (!string.IsNullOrEmpty(operation.UpdateMatchedAndFormulaSetting))
                 {
-                    MatchedCondition = MatchedCondition + " AND ( " + operation.SqlInsertStatement + " ) ";
+                    MatchedCondition = MatchedCondition + " AND ( " + operation.UpdateMatchedAndFormulaSetting + " ) ";
                 }
             }
             else if (operation.ActionType == BulkOperationActionType.Merge)
@@ -516,9 +516,9 @@ OUTPUT
                     })) + ")";
                 }
 
-                if (!string.IsNullOrEmpty(operation.SqlCreateTable))
+                if (!string.IsNullOrEmpty(operation.MergeMatchedAndFormulaSetting))
                 {
-                    MatchedCondition = MatchedCondition + " AND ( " + operation.SqlCreateTable + " ) ";
+                    MatchedCondition = MatchedCondition + " AND ( " + operation.MergeMatchedAndFormulaSetting + " ) ";
                 }
             }
             else if (operation.ActionType == BulkOperationActionType.Delete)
@@ -538,9 +538,9 @@ OUTPUT
                     })) + ")";
                 }
 
-                if (!string.IsNullOrEmpty(operation.SqlUpdateStatement))
+                if (!string.IsNullOrEmpty(operation.DeleteMatchedAndFormulaSetting))
                 {
-                    MatchedCondition = MatchedCondition + " AND ( " + operation.SqlUpdateStatement + " ) ";
+                    MatchedCondition = MatchedCondition + " AND ( " + operation.DeleteMatchedAndFormulaSetting + " ) ";
                 }
             }
         }
@@ -571,9 +571,9 @@ OUTPUT
                     })) + ")";
                 }
 
-                if (!string.IsNullOrEmpty(operation.SqlInsertStatement))
+                if (!string.IsNullOrEmpty(operation.UpdateMatchedAndFormulaSetting))
                 {
-                    NotMatchedCondition = NotMatchedCondition + " AND ( " + operation.SqlInsertStatement + " ) ";
+                    NotMatchedCondition = NotMatchedCondition + " AND ( " + operation.UpdateMatchedAndFormulaSetting + " ) ";
                 }
             }
             else if (operation.ActionType == BulkOperationActionType.Merge)
@@ -593,9 +593,9 @@ OUTPUT
                     })) + ")";
                 }
 
-                if (!string.IsNullOrEmpty(operation.SqlCreateTable))
+                if (!string.IsNullOrEmpty(operation.MergeMatchedAndFormulaSetting))
                 {
-                    NotMatchedCondition = NotMatchedCondition + " AND ( " + operation.SqlCreateTable + " ) ";
+                    NotMatchedCondition = NotMatchedCondition + " AND ( " + operation.MergeMatchedAndFormulaSetting + " ) ";
                 }
             }
             else if (operation.ActionType == BulkOperationActionType.Delete)
@@ -615,9 +615,9 @@ OUTPUT
                     })) + ")";
                 }
 
-                if (!string.IsNullOrEmpty(operation.SqlUpdateStatement))
+                if (!string.IsNullOrEmpty(operation.DeleteMatchedAndFormulaSetting))
                 {
-                    NotMatchedCondition = NotMatchedCondition + " AND ( " + operation.SqlUpdateStatement + " ) ";
+                    NotMatchedCondition = NotMatchedCondition + " AND ( " + operation.DeleteMatchedAndFormulaSetting + " ) ";
                 }
             }
         }
@@ -637,9 +637,9 @@ OUTPUT
         // For deferred merge, recursive synchronize and cascading insert, key matching is needed
         // only for an identity primary key, a non-empty key condition and exactly one key column
         // in Warnings.
-        if ((operation.ActionType == BulkOperationActionType.Merge && operation.IsDeferred)
-            || (operation.ActionType == BulkOperationActionType.Synchronize && operation.IsRecursive)
-            || (operation.ActionType == BulkOperationActionType.Insert && operation.UseCascades))
+        if ((operation.ActionType == BulkOperationActionType.Merge && operation.MergeKeepIdentitySetting)
+            || (operation.ActionType == BulkOperationActionType.Synchronize && operation.SynchronizeKeepidentitySetting)
+            || (operation.ActionType == BulkOperationActionType.Insert && operation.InsertKeepIdentitySetting))
         {
             if (operation.Context.TargetTable.IdentityColumn != null
                 && operation.Context.TargetTable.IdentityColumn.IsPrimaryKey
@@ -684,7 +684,7 @@ OUTPUT
 
         sql = sql.Replace("@(Model.DestinationTableName)", operation.Context.MappedName)
             .Replace("@(Model.PrimaryKeyStagingJoin)", BuildKeyCondition(batch))
-            .Replace("@(Model.RowNumberCondition)", operation.IsPooled ? "AND ZZZ_Row_Number = 1 " : "")
+            .Replace("@(Model.RowNumberCondition)", operation.AllowDuplicateKeysSetting ? "AND ZZZ_Row_Number = 1 " : "")
             .Replace("@(Model.WhereMatched)", whereMatched);
 
         sql = ApplyStagingSource(batch, command, sql);
@@ -757,7 +757,7 @@ OUTPUT
         {
             // The not-exists filter needs staging columns to compare against. A column-less insert
             // cannot carry it, so this combination is rejected.
-            if (batch.Operation.IsSplit)
+            if (batch.Operation.InsertIfNotExistsSetting)
             {
                 throw new Exception("Oops! You cannot perform an insert with no columns when using the InsertIfNotExists option. At least one column must be included in the insert.");
             }
@@ -917,7 +917,7 @@ OUTPUT
             .Replace("@(Model.UpdateSetStagingNames)", updateSetNames)
             .Replace("@(Model.InsertColumnNames)", BuildInsertColumnNames(batch))
             .Replace("@(Model.InsertStagingNames)", insertStagingNames)
-            .Replace("@(Model.RowNumberCondition)", operation.IsPooled ? "AND ZZZ_Row_Number = 1 " : "")
+            .Replace("@(Model.RowNumberCondition)", operation.AllowDuplicateKeysSetting ? "AND ZZZ_Row_Number = 1 " : "")
             .Replace("@(Model.ResolveSqlMergeMatchedAndColumn)", ResolveMatchedCondition(batch, true))
             .Replace("@(Model.ResolveSqlMergeMatchedAnd2Column)", ResolveMatchedCondition(batch, false));
 
@@ -1032,7 +1032,7 @@ OUTPUT
             .Replace("@(Model.UpdateSetStagingNames)", BuildUpdateSetNames(batch))
             .Replace("@(Model.ResolveSqlMergeMatchedAndColumn)", ResolveMatchedCondition(batch, true))
             .Replace("@(Model.ResolveSqlMergeMatchedAnd2Column)", ResolveMatchedCondition(batch, false))
-            .Replace("@(Model.RowNumberCondition)", operation.IsPooled ? "AND ZZZ_Row_Number = 1 " : "");
+            .Replace("@(Model.RowNumberCondition)", operation.AllowDuplicateKeysSetting ? "AND ZZZ_Row_Number = 1 " : "");
 
         sql = ApplyStagingSource(batch, command, sql);
 
@@ -1184,7 +1184,7 @@ OUTPUT
 
     public string BuildNotExistsClause(BulkBatch batch)
     {
-        if (batch.Operation.IsSplit)
+        if (batch.Operation.InsertIfNotExistsSetting)
         {
             string condition;
 
@@ -1225,9 +1225,9 @@ OUTPUT
             // These three modes take their insert columns from SortKeys rather than ChildTables.
             // This rule must be kept identical in BuildInsertStagingNames so that column names and
             // values stay aligned.
-            if ((operation.ActionType == BulkOperationActionType.Merge && operation.IsDeferred)
-                || (operation.ActionType == BulkOperationActionType.Synchronize && operation.IsRecursive)
-                || (operation.ActionType == BulkOperationActionType.Insert && operation.UseCascades))
+            if ((operation.ActionType == BulkOperationActionType.Merge && operation.MergeKeepIdentitySetting)
+                || (operation.ActionType == BulkOperationActionType.Synchronize && operation.SynchronizeKeepidentitySetting)
+                || (operation.ActionType == BulkOperationActionType.Insert && operation.InsertKeepIdentitySetting))
             {
                 columns = operation.Context.SortKeys;
             }
@@ -1281,9 +1281,9 @@ OUTPUT
 
             List<BulkColumnInfo> columns;
 
-            if ((operation.ActionType == BulkOperationActionType.Merge && operation.IsDeferred)
-                || (operation.ActionType == BulkOperationActionType.Synchronize && operation.IsRecursive)
-                || (operation.ActionType == BulkOperationActionType.Insert && operation.UseCascades))
+            if ((operation.ActionType == BulkOperationActionType.Merge && operation.MergeKeepIdentitySetting)
+                || (operation.ActionType == BulkOperationActionType.Synchronize && operation.SynchronizeKeepidentitySetting)
+                || (operation.ActionType == BulkOperationActionType.Insert && operation.InsertKeepIdentitySetting))
             {
                 columns = operation.Context.SortKeys;
             }

@@ -20,7 +20,7 @@ internal class TempTableOperationRunner
         // Global temporary names are used only off Azure, outside an import, and either without
         // Always Encrypted or with tempdb allowed for encrypted columns; otherwise the default
         // naming applies.
-        if (!bulkOperation.Context.TargetTable.IsSqlAzure && !bulkOperation.IsImporting && (!bulkOperation.IsAlwaysEncrypted || bulkOperation.UseTempDbForColumnEncrypted))
+        if (!bulkOperation.Context.TargetTable.IsSqlAzure && !bulkOperation.UsePermanentTableSetting && (!bulkOperation.HasColumnEncryptedSetting || bulkOperation.UseTempDbForColumnEncrypted))
             bulkActionBuilder.TemporaryTableNameMode = TemporaryTableNameGenerationType.GlobalTemporary;
         else
             bulkActionBuilder.TemporaryTableNameMode = TemporaryTableNameGenerationType.Default;

@@ -59,8 +59,8 @@ namespace GarbeNia
             // The explicit cast returns null for a null stored value. Any stored object that is
             // not an Expression<Func<object, object>> makes this getter throw
             // InvalidCastException.
-            get { return (Expression<Func<object, object>>)IdentityPredicate; }
-            set { IdentityPredicate = value; }
+            get { return (Expression<Func<object, object>>)AutoMapKeyLambda; }
+            set { AutoMapKeyLambda = value; }
         }
 
         /// <summary>
@@ -71,9 +71,9 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<object, object>> AutoMapIdentityExpression
         {
-            // Same cast rule as AutoMapKeyExpression, applied to KeyPredicate.
-            get { return (Expression<Func<object, object>>)KeyPredicate; }
-            set { KeyPredicate = value; }
+            // Same cast rule as AutoMapKeyExpression, applied to AutoMapIdentityLambda.
+            get { return (Expression<Func<object, object>>)AutoMapIdentityLambda; }
+            set { AutoMapIdentityLambda = value; }
         }
 
         /// <summary>
@@ -1755,8 +1755,8 @@ namespace GarbeNia
         public string ConnectionName
         {
             // The connection name is kept in Collation.
-            get { return Collation; }
-            set { Collation = value; }
+            get { return ConnectionNameSetting; }
+            set { ConnectionNameSetting = value; }
         }
 
         /// <summary>
@@ -1765,8 +1765,8 @@ namespace GarbeNia
         public string ConnectionString
         {
             // The connection string is kept in Schema.
-            get { return Schema; }
-            set { Schema = value; }
+            get { return ConnectionStringSetting; }
+            set { ConnectionStringSetting = value; }
         }
 
         /// <summary>
@@ -1823,12 +1823,12 @@ namespace GarbeNia
         {
             get
             {
-                // The table name is kept in IdentityColumnName.
-                return IdentityColumnName;
+                // The table name is kept in DestinationTableNameSetting.
+                return DestinationTableNameSetting;
             }
             set
             {
-                IdentityColumnName = value;
+                DestinationTableNameSetting = value;
             }
         }
 
@@ -1842,12 +1842,12 @@ namespace GarbeNia
         {
             get
             {
-                // The schema name is kept in RowVersionColumnName.
-                return RowVersionColumnName;
+                // The schema name is kept in DestinationSchemaNameSetting.
+                return DestinationSchemaNameSetting;
             }
             set
             {
-                RowVersionColumnName = value;
+                DestinationSchemaNameSetting = value;
             }
         }
 

@@ -76,9 +76,9 @@ namespace GarbeNia
             {
                 result = AutoMapIdentityNameSetting.Split(new [] { ";" }, StringSplitOptions.RemoveEmptyEntries).ToList();
             }
-            else if (KeyPredicate != null)
+            else if (AutoMapIdentityLambda != null)
             {
-                result = LambdaMemberExtensions.GetAccessors(KeyPredicate).Select(x => x.ToString()).ToList();
+                result = LambdaMemberExtensions.GetAccessors(AutoMapIdentityLambda).Select(x => x.ToString()).ToList();
             }
 
             return result;
@@ -135,9 +135,9 @@ namespace GarbeNia
             {
                 result = AutoMapKeyNameSetting.Split(new [] { ";" }, StringSplitOptions.RemoveEmptyEntries).ToList();
             }
-            else if (IdentityPredicate != null)
+            else if (AutoMapKeyLambda != null)
             {
-                result = LambdaMemberExtensions.GetAccessors(IdentityPredicate).Select(x => x.ToString()).ToList();
+                result = LambdaMemberExtensions.GetAccessors(AutoMapKeyLambda).Select(x => x.ToString()).ToList();
             }
 
             return result;

@@ -19,7 +19,7 @@ namespace GarbeNia{
         /// </summary>
         internal void ResolveProvider2(){
             var connectionType = false;
-            var connectionString = string.IsNullOrEmpty(Schema) ? Context.SchemaName : Schema;
+            var connectionString = string.IsNullOrEmpty(ConnectionStringSetting) ? Context.SchemaName : ConnectionStringSetting;
             Context.IsReadOnly = true;
             try{
                 // The builder is created by reflection and used through dynamic, so the chosen
@@ -85,7 +85,7 @@ namespace GarbeNia{
             // Assumes that a connection string named Collation exists and has a non-null
             // ProviderName; otherwise this line throws. ValidateConnectionName checks the first of
             // these.
-            var name = CoreExtensions.ToLower_InvariantCulture_Core(ConfigurationManager.ConnectionStrings[Collation].ProviderName.Trim());
+            var name = CoreExtensions.ToLower_InvariantCulture_Core(ConfigurationManager.ConnectionStrings[ConnectionNameSetting].ProviderName.Trim());
             // The two SqlClient names use exact equality, while the others use prefix matching.
             // This allows suffixes such as version-qualified names.
             if (name == "system.data.sqlclient"){
@@ -143,7 +143,7 @@ namespace GarbeNia{
         /// Collation or ConnectionFactory2. An existing Connection2 alone does not count.
         /// </summary>
         private void ValidateConnectionSource(){
-            if (string.IsNullOrEmpty(Schema) == false || string.IsNullOrEmpty(Collation) == false || ConnectionFactory2 != null){
+            if (string.IsNullOrEmpty(ConnectionStringSetting) == false || string.IsNullOrEmpty(ConnectionNameSetting) == false || ConnectionFactory2 != null){
                 return;
             }
 
@@ -159,14 +159,14 @@ namespace GarbeNia{
         private void ValidateExclusiveConnection(){
             var ok = true;
             var hasCon = Connection2 != null;
-            if (string.IsNullOrEmpty(Schema) == false){
+            if (string.IsNullOrEmpty(ConnectionStringSetting) == false){
                 ok = hasCon == false;
                 hasCon = true;
             }
 
             // Once a conflict is found, the remaining checks are skipped; ok stays false.
             if (ok){
-                if (string.IsNullOrEmpty(Collation) == false){
+                if (string.IsNullOrEmpty(ConnectionNameSetting) == false){
                     ok = hasCon == false;
                     hasCon = true;
                 }
@@ -188,7 +188,7 @@ namespace GarbeNia{
         /// configuration.
         /// </summary>
         private void ValidateConnectionName(){
-            if (ConfigurationManager.ConnectionStrings[Collation] != null){
+            if (ConfigurationManager.ConnectionStrings[ConnectionNameSetting] != null){
                 return;
             }
 
@@ -199,7 +199,7 @@ namespace GarbeNia{
         /// Passes when any connection source is set, including an existing Connection2.
         /// </summary>
         private void ValidateConnectionPresent(){
-            if (!(Connection2 != null || string.IsNullOrEmpty(Schema) == false || string.IsNullOrEmpty(Collation) == false || ConnectionFactory2 != null)){
+            if (!(Connection2 != null || string.IsNullOrEmpty(ConnectionStringSetting) == false || string.IsNullOrEmpty(ConnectionNameSetting) == false || ConnectionFactory2 != null)){
                 throw new Exception("The Connection cannot be null. You must specify a valid Connection, _connectionString, ConnectionName or ConnectionFactory.");
             }
         }

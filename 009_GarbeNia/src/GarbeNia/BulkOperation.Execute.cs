@@ -107,7 +107,7 @@ namespace GarbeNia
                 if (ShouldSkipEmpty())
                 {
                     // An empty source can end the operation here, before any validation,
-                    // connection work or callback. In that case BeforeBulkCopy and Completed are
+                    // connection work or callback. In that case BulkOperationExecutingSetting and Completed are
                     // not raised.
                     return false;
                 }
@@ -833,7 +833,7 @@ namespace GarbeNia
         /// <summary>Runs the prepared operation: the callbacks, the checks and the execution.</summary>
         internal void Run()
         {
-            BeforeBulkCopy?.Invoke(this);
+            BulkOperationExecutingSetting?.Invoke(this);
 
             if (Debug1)
             {
@@ -895,9 +895,9 @@ namespace GarbeNia
                 AuditEntryList.AddRange(AuditBag.ToList());
             }
 
-            // AfterExecute is raised before Completed. Both run only when execution reaches this
+            // BulkOperationExecutedSetting is raised before Completed. Both run only when execution reaches this
             // point without returning early or throwing.
-            AfterExecute?.Invoke(this);
+            BulkOperationExecutedSetting?.Invoke(this);
 
             Completed?.Invoke(this);
         }

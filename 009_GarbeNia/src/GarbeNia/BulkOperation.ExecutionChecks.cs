@@ -211,7 +211,7 @@ namespace GarbeNia {
         }
 
         private bool IsParallelProcessing() {
-            return IsDone;
+            return UseParallelSetting;
         }
 
         private void ValidateParallelBatchByTask() {
@@ -243,7 +243,7 @@ namespace GarbeNia {
         private bool CanUseBulkUpdate() {
             if (this.ActionType == BulkOperationActionType.Update) {
                 if (Context.ParentTables.All(x => x.IsComputed)) {
-                    if (this.IsBatched == false) {
+                    if (this.AllowUpdatePrimaryKeysSetting == false) {
                         return InternalOptions.IsBulkUpdateFromSynchronizeSoftDelete;
                     }
                 }

@@ -106,53 +106,53 @@ namespace GarbeNia
 
         #region Ignore
         /// <summary>Gets or sets a value indicating whether the update part of a merge should be ignored.</summary>
-        public bool IgnoreOnMergeUpdate { get { return IsVerbose; } set { IsVerbose = value; } }
+        public bool IgnoreOnMergeUpdate { get { return IgnoreOnMergeUpdateSetting; } set { IgnoreOnMergeUpdateSetting = value; } }
 
         /// <summary>Gets or sets a value indicating whether the insert part of a merge should be ignored.</summary>
-        public bool IgnoreOnMergeInsert { get { return IsSilent; } set { IsSilent = value; } }
+        public bool IgnoreOnMergeInsert { get { return IgnoreOnMergeInsertSetting; } set { IgnoreOnMergeInsertSetting = value; } }
         #endregion
 
         #region Oracle
         /// <summary>Gets or sets a hint appended insert sql.</summary>
-        public string OracleInsertTableHintSql { get { return OwnerName; } set { OwnerName = value; } }
+        public string OracleInsertTableHintSql { get { return OracleInsertTableHintSqlSetting; } set { OracleInsertTableHintSqlSetting = value; } }
 
         /// <summary>Gets or sets a hint appended update sql.</summary>
-        public string OracleUpdateTableHintSql { get { return OwnerSchema; } set { OwnerSchema = value; } }
+        public string OracleUpdateTableHintSql { get { return OracleUpdateTableHintSqlSetting; } set { OracleUpdateTableHintSqlSetting = value; } }
 
         /// <summary>Gets or sets a hint appended delete sql.</summary>
-        public string OracleDeleteTableHintSql { get { return ProcedureName; } set { ProcedureName = value; } }
+        public string OracleDeleteTableHintSql { get { return OracleDeleteTableHintSqlSetting; } set { OracleDeleteTableHintSqlSetting = value; } }
 
         /// <summary>Gets or sets a hint appended to SELECT NOT EXISTS sql.</summary>
-        public string OracleSelectInsertIfNotExistsTableHintSql { get { return ViewName; } set { ViewName = value; } }
+        public string OracleSelectInsertIfNotExistsTableHintSql { get { return OracleSelectInsertIfNotExistsTableHintSqlSetting; } set { OracleSelectInsertIfNotExistsTableHintSqlSetting = value; } }
 
         /// <summary>Gets or sets a hint appended merge insert sql.</summary>
-        public string OracleMergeInsertTableHintSql { get { return SequenceName; } set { SequenceName = value; } }
+        public string OracleMergeInsertTableHintSql { get { return OracleMergeInsertTableHintSqlSetting; } set { OracleMergeInsertTableHintSqlSetting = value; } }
 
         /// <summary>Gets or sets a hint appended merge update sql.</summary>
-        public string OracleMergeUpdateTableHintSql { get { return IndexName; } set { IndexName = value; } }
+        public string OracleMergeUpdateTableHintSql { get { return OracleMergeUpdateTableHintSqlSetting; } set { OracleMergeUpdateTableHintSqlSetting = value; } }
 
         /// <summary>Gets or sets GLOBAL_SEQU_PK_NAME the global sequence index in table.</summary>
-        public bool UseOracleGlobalSequenceIndexTable { get { return IsDryRun; } set { IsDryRun = value; } }
+        public bool UseOracleGlobalSequenceIndexTable { get { return UseOracleGlobalSequenceIndexTableSetting; } set { UseOracleGlobalSequenceIndexTableSetting = value; } }
         #endregion
 
         #region SQL Query
         /// <summary>Gets or sets the filter formula applied to the staging table on merge.</summary>
-        public string MergeStagingTableFilterFormula { get { return SqlIdentityColumn; } set { SqlIdentityColumn = value; } }
+        public string MergeStagingTableFilterFormula { get { return MergeStagingTableFilterFormulaSetting; } set { MergeStagingTableFilterFormulaSetting = value; } }
 
         /// <summary>Gets or sets the filter formula applied to the staging table on insert.</summary>
-        public string InsertStagingTableFilterFormula { get { return SqlOutputClause; } set { SqlOutputClause = value; } }
+        public string InsertStagingTableFilterFormula { get { return InsertStagingTableFilterFormulaSetting; } set { InsertStagingTableFilterFormulaSetting = value; } }
 
         /// <summary>Gets or sets the filter formula applied to the staging table on update.</summary>
-        public string UpdateStagingTableFilterFormula { get { return SqlOnClause; } set { SqlOnClause = value; } }
+        public string UpdateStagingTableFilterFormula { get { return UpdateStagingTableFilterFormulaSetting; } set { UpdateStagingTableFilterFormulaSetting = value; } }
 
         /// <summary>Gets or sets the filter formula applied to the staging table on delete.</summary>
-        public string DeleteStagingTableFilterFormula { get { return SqlValuesClause; } set { SqlValuesClause = value; } }
+        public string DeleteStagingTableFilterFormula { get { return DeleteStagingTableFilterFormulaSetting; } set { DeleteStagingTableFilterFormulaSetting = value; } }
 
         /// <summary>Gets or sets the filter formula applied to the destination table on the delete part of a synchronize.</summary>
-        public string SynchronizeDeleteDestinationTableFilterFormula { get { return SqlSetClause; } set { SqlSetClause = value; } }
+        public string SynchronizeDeleteDestinationTableFilterFormula { get { return SynchronizeDeleteDestinationTableFilterFormulaSetting; } set { SynchronizeDeleteDestinationTableFilterFormulaSetting = value; } }
 
         /// <summary>Gets or sets the soft delete formula used by synchronize.</summary>
-        public string SynchronizeSoftDeleteFormula { get { return SqlFromClause; } set { SqlFromClause = value; } }
+        public string SynchronizeSoftDeleteFormula { get { return SynchronizeSoftDeleteFormulaSetting; } set { SynchronizeSoftDeleteFormulaSetting = value; } }
 
         /// <summary>Gets or sets the buffer size of the internal lo Stream.</summary>
         public int StreamSize { get { return _StreamSize; } set { _StreamSize = value; } }
@@ -165,72 +165,72 @@ namespace GarbeNia
         public List<BulkOperationError> Errors { get { return _Errors; } set { _Errors = value; } }
 
         /// <summary>Gets or sets an Action executed while the operation, Delete, Insert, Merge, Synchronize or Update, is executing.</summary>
-        public Action<BulkOperation> BulkOperationExecuting { get { return BeforeBulkCopy; } set { BeforeBulkCopy = value; } }
+        public Action<BulkOperation> BulkOperationExecuting { get { return BulkOperationExecutingSetting; } set { BulkOperationExecutingSetting = value; } }
 
         /// <summary>Gets or sets an Action executed once the operation is done, Delete, Insert, Merge, Synchronize or Update.</summary>
-        public Action<BulkOperation> BulkOperationExecuted { get { return AfterExecute; } set { AfterExecute = value; } }
+        public Action<BulkOperation> BulkOperationExecuted { get { return BulkOperationExecutedSetting; } set { BulkOperationExecutedSetting = value; } }
 
         /// <summary>Gets or sets an Action executed once the operation started by the method DeleteFromQuery() has been executed.</summary>
-        public Action<BulkOperation> DeleteFromQueryExecuted { get { return AfterBulkCopy; } set { AfterBulkCopy = value; } }
+        public Action<BulkOperation> DeleteFromQueryExecuted { get { return DeleteFromQueryExecutedSetting; } set { DeleteFromQueryExecutedSetting = value; } }
 
         /// <summary>Gets or sets the insert not matched and clause.</summary>
         /// <value>A sql boolean formula for WHEN NOT MATCHED AND predicate THEN (insert or ignore).</value>
-        public string InsertNotMatchedAndFormula { get { return SqlPrefix; } set { SqlPrefix = value; } }
+        public string InsertNotMatchedAndFormula { get { return InsertNotMatchedAndFormulaSetting; } set { InsertNotMatchedAndFormulaSetting = value; } }
 
         /// <summary>Gets or sets the merge insert not matched and clause.</summary>
         /// <value>A sql boolean formula for WHEN NOT MATCHED AND predicate THEN (insert or ignore).</value>
-        public string MergeNotMatchedAndFormula { get { return SqlSuffix; } set { SqlSuffix = value; } }
+        public string MergeNotMatchedAndFormula { get { return MergeNotMatchedAndFormulaSetting; } set { MergeNotMatchedAndFormulaSetting = value; } }
 
         /// <summary>Gets or sets the synchronize insert not matched and clause.</summary>
         /// <value>A sql boolean formula for WHEN NOT MATCHED AND predicate THEN (insert or ignore).</value>
-        public string SynchronizeNotMatchedAndFormula { get { return SqlSeparator; } set { SqlSeparator = value; } }
+        public string SynchronizeNotMatchedAndFormula { get { return SynchronizeNotMatchedAndFormulaSetting; } set { SynchronizeNotMatchedAndFormulaSetting = value; } }
 
         /// <summary>Gets or sets the merge update matched and clause.</summary>
         /// <value>A sql boolean formula for WHEN MATCHED AND predicate THEN (update or ignore).</value>
-        public string MergeMatchedAndFormula { get { return SqlCreateTable; } set { SqlCreateTable = value; } }
+        public string MergeMatchedAndFormula { get { return MergeMatchedAndFormulaSetting; } set { MergeMatchedAndFormulaSetting = value; } }
 
         /// <summary>Gets or sets the synchronize update matched and clause.</summary>
         /// <value>A sql boolean formula for WHEN MATCHED AND predicate THEN (update or ignore).</value>
-        public string SynchronizeMatchedAndFormula { get { return SqlDropTable; } set { SqlDropTable = value; } }
+        public string SynchronizeMatchedAndFormula { get { return SynchronizeMatchedAndFormulaSetting; } set { SynchronizeMatchedAndFormulaSetting = value; } }
 
         /// <summary>Gets or sets the bulk update and clause.</summary>
         /// <value>A sql boolean formula for WHEN MATCHED AND predicate THEN (update or ignore).</value>
-        public string UpdateMatchedAndFormula { get { return SqlInsertStatement; } set { SqlInsertStatement = value; } }
+        public string UpdateMatchedAndFormula { get { return UpdateMatchedAndFormulaSetting; } set { UpdateMatchedAndFormulaSetting = value; } }
 
         /// <summary>Gets or sets the delete and clause.</summary>
         /// <value>A sql boolean formula that will be apply to a clause WHERE to limit the match</value>
-        public string DeleteMatchedAndFormula { get { return SqlUpdateStatement; } set { SqlUpdateStatement = value; } }
+        public string DeleteMatchedAndFormula { get { return DeleteMatchedAndFormulaSetting; } set { DeleteMatchedAndFormulaSetting = value; } }
 
         /// <summary>Gets or sets the update primary key and clause.</summary>
         /// <value>A sql boolean formula that will be apply to a clause WHERE to limit the match</value>
-        public string UpdatePrimaryKeyAndFormula { get { return SqlDeleteStatement; } set { SqlDeleteStatement = value; } }
+        public string UpdatePrimaryKeyAndFormula { get { return UpdatePrimaryKeyAndFormulaSetting; } set { UpdatePrimaryKeyAndFormulaSetting = value; } }
 
         /// <summary>Gets or sets the merge primary key and clause.</summary>
         /// <value>A sql boolean formula that will be apply to a clause WHERE to limit the match</value>
-        public string MergePrimaryKeyAndFormula { get { return SqlMergeStatement; } set { SqlMergeStatement = value; } }
+        public string MergePrimaryKeyAndFormula { get { return MergePrimaryKeyAndFormulaSetting; } set { MergePrimaryKeyAndFormulaSetting = value; } }
 
         /// <summary>Gets or sets the insert primary key and clause.</summary>
         /// <value>A sql boolean formula that will be apply to limit the match.</value>
-        public string InsertPrimaryKeyAndFormula { get { return SqlSelectStatement; } set { SqlSelectStatement = value; } }
+        public string InsertPrimaryKeyAndFormula { get { return InsertPrimaryKeyAndFormulaSetting; } set { InsertPrimaryKeyAndFormulaSetting = value; } }
 
         /// <summary>Gets or sets the delete primary key and clause.</summary>
         /// <value> A sql boolean formula that will be apply to a clause WHERE to limit the match.</value>
-        public string DeletePrimaryKeyAndFormula { get { return SqlWhereStatement; } set { SqlWhereStatement = value; } }
+        public string DeletePrimaryKeyAndFormula { get { return DeletePrimaryKeyAndFormulaSetting; } set { DeletePrimaryKeyAndFormulaSetting = value; } }
 
         /// <summary>Gets or sets the synchronize delete primary key and clause.</summary>
         /// <value>A sql boolean formula that will be apply to a clause WHERE to limit the match</value>
-        public string SynchronizePrimaryKeyAndFormulaDelete { get { return SqlJoinStatement; } set { SqlJoinStatement = value; } }
+        public string SynchronizePrimaryKeyAndFormulaDelete { get { return SynchronizePrimaryKeyAndFormulaDeleteSetting; } set { SynchronizePrimaryKeyAndFormulaDeleteSetting = value; } }
 
         /// <summary>Gets or sets the synchronize merge primary key and clause.</summary>
         /// <value>A sql boolean formula that will be apply to a clause WHERE to limit the match</value>
-        public string SynchronizePrimaryKeyAndFormulaMerge { get { return SqlIndexStatement; } set { SqlIndexStatement = value; } }
+        public string SynchronizePrimaryKeyAndFormulaMerge { get { return SynchronizePrimaryKeyAndFormulaMergeSetting; } set { SynchronizePrimaryKeyAndFormulaMergeSetting = value; } }
         #endregion
 
         #region StreamSize
 
         /// <summary>Gets or sets the and clause for primary key.</summary>
         /// <value>A sql boolean formula that will be apply to a clause WHERE to limit the match</value>
-        public string ColumnSynchronizeDeleteKeySubsetFormula { get { return SqlTempTableName; } set { SqlTempTableName = value; } }
+        public string ColumnSynchronizeDeleteKeySubsetFormula { get { return ColumnSynchronizeDeleteKeySubsetFormulaSetting; } set { ColumnSynchronizeDeleteKeySubsetFormulaSetting = value; } }
         #endregion
 
         #region BulkInsertBatching
@@ -247,7 +247,7 @@ namespace GarbeNia
         public int ParallelMinRecord { get { return ParallelMinRecordValue; } set { ParallelMinRecordValue = value; } }
 
         /// <summary>Gets or sets a value indicating whether bulk insert record should be split.</summary>
-        public bool UseParallel { get { return IsDone; } set { IsDone = value; } }
+        public bool UseParallel { get { return UseParallelSetting; } set { UseParallelSetting = value; } }
 
         /// <summary>
         /// Defaults to one batch per parallel task. It is exposed as ParallelBatchByTask and can be
@@ -258,10 +258,10 @@ namespace GarbeNia
 
         #region SQlQuery
         /// <summary>Gets or sets a value indicating whether identity keys are not checked for duplicate entries.</summary>
-        public bool AllowDuplicateKeys { get { return IsPooled; } set { IsPooled = value; } }
+        public bool AllowDuplicateKeys { get { return AllowDuplicateKeysSetting; } set { AllowDuplicateKeysSetting = value; } }
 
         /// <summary>Gets or sets a value indicating whether Allow Update Primary Keys.</summary>
-        public bool AllowUpdatePrimaryKeys { get { return IsBatched; } set { IsBatched = value; } }
+        public bool AllowUpdatePrimaryKeys { get { return AllowUpdatePrimaryKeysSetting; } set { AllowUpdatePrimaryKeysSetting = value; } }
         #endregion
 
         #region Bulk Operation
@@ -282,7 +282,7 @@ namespace GarbeNia
         #region BulkInsert
 
         /// <summary>Gets or sets a value indicating whether Insert Or Ignore should use a If Not Exist statement for detecting new rows.</summary>
-        public bool InsertIfNotExists { get { return IsSplit; } set { IsSplit = value; } }
+        public bool InsertIfNotExists { get { return InsertIfNotExistsSetting; } set { InsertIfNotExistsSetting = value; } }
         #endregion
 
         #region Bulk Operation
@@ -298,10 +298,10 @@ namespace GarbeNia
         public int RowsAffected { get { return ResultInfoValue.RowsAffected; } set { ResultInfoValue.RowsAffected = value; } }
 
         /// <summary>Indicate if the rows affected should be hold by the local instance.</summary>
-        public bool UseRowsAffected { get { return IsLocked; } set { IsLocked = value; } }
+        public bool UseRowsAffected { get { return UseRowsAffectedSetting; } set { UseRowsAffectedSetting = value; } }
 
         /// <summary>Gets or sets a disable the check primary key null.</summary>
-        public bool DisablePrimaryKeyNullCheck { get { return IsMerged; } set { IsMerged = value; } }
+        public bool DisablePrimaryKeyNullCheck { get { return DisablePrimaryKeyNullCheckSetting; } set { DisablePrimaryKeyNullCheckSetting = value; } }
 
 
         /// <summary>Gets or sets the database provider used to connect to the database.</summary>
@@ -318,97 +318,97 @@ namespace GarbeNia
         public bool ForceTriggerResolution { get { return ForceSync ?? BulkOperationManager.ForceTriggerResolution; } set { ForceSync = value; } }
 
         /// <summary>Gets or sets a value indicating whether the cache for Information Schema is disabled.</summary>
-        public bool DisableInformationSchemaCache { get { return IsSealed; } set { IsSealed = value; } }
+        public bool DisableInformationSchemaCache { get { return DisableInformationSchemaCacheSetting; } set { DisableInformationSchemaCacheSetting = value; } }
 
         /// <summary>Gets or sets information about the current operation.</summary>
         public ResultInfo ResultInfo { get { return ResultInfoValue; } set { ResultInfoValue = value; } }
 
         /// <summary>Gets or sets a value indicating whether validate no duplicate key.</summary>
-        public bool ValidateNoDuplicateKey { get { return IsAggregated; } set { IsAggregated = value; } }
+        public bool ValidateNoDuplicateKey { get { return ValidateNoDuplicateKeySetting; } set { ValidateNoDuplicateKeySetting = value; } }
 
         /// <summary>Disable added Clustered Index on temporary table.</summary>
-        public bool DisableTemporaryTableClusteredIndex { get { return IsDistinct; } set { IsDistinct = value; } }
+        public bool DisableTemporaryTableClusteredIndex { get { return DisableTemporaryTableClusteredIndexSetting; } set { DisableTemporaryTableClusteredIndexSetting = value; } }
         #endregion
 
         #region Bulk Operation
         /// <summary>Gets or sets an append sql on creation of the temporary table.</summary>
         /// <remarks>This is used when you want to add specific sql on creation of the temporary table. <example>TemporaryTableAppendSql = " on [default]"</example>.</remarks>
-        public string TemporaryTableAppendSql { get { return LastSql; } set { LastSql = value; } }
+        public string TemporaryTableAppendSql { get { return TemporaryTableAppendSqlSetting; } set { TemporaryTableAppendSqlSetting = value; } }
 
         /// <summary>Gets or sets a disable sql bulk copy direct.</summary>
-        public bool DisableSqlBulkCopyDirect { get { return IsUnioned; } set { IsUnioned = value; } }
+        public bool DisableSqlBulkCopyDirect { get { return DisableSqlBulkCopyDirectSetting; } set { DisableSqlBulkCopyDirectSetting = value; } }
 
         /// <summary>Indicate if the UPDATED/INSERTED result virtual table should be fill with data coming from the destination table.</summary>
-        public bool ForceOutputFromUnmodifiedRow { get { return IsJoined; } set { IsJoined = value; } }
+        public bool ForceOutputFromUnmodifiedRow { get { return ForceOutputFromUnmodifiedRowSetting; } set { ForceOutputFromUnmodifiedRowSetting = value; } }
         #endregion
         #region SQlQuery
         /// <summary>Gets or sets the truncate the temporary table before insert new data.</summary>
-        public bool? AutoTruncate { get { return UseNullCheck; } set { UseNullCheck = value; } }
+        public bool? AutoTruncate { get { return AutoTruncateSetting; } set { AutoTruncateSetting = value; } }
 
         /// <summary>Gets or sets a value indicating whether SQL operations should not be executed for loading EntityMap or a ObjectDataReader.</summary>
-        public bool IsReadOnly { get { return IsOptimized; } set { IsOptimized = value; } }
+        public bool IsReadOnly { get { return IsReadOnlySetting; } set { IsReadOnlySetting = value; } }
 
         /// <summary>Gets or sets a value indicating whether check contraint should be disabled when inserting into destination table  (SQL Server Only).</summary>
-        public bool IsCheckConstraintOnInsertDisabled { get { return IsGrouped; } set { IsGrouped = value; } }
+        public bool IsCheckConstraintOnInsertDisabled { get { return IsCheckConstraintOnInsertDisabledSetting; } set { IsCheckConstraintOnInsertDisabledSetting = value; } }
 
         /// <summary>Gets or sets a value indicating SqlBulkCopyOptions pass to the SQLBulkCopy.</summary>
-        public int? SqlBulkCopyOptions { get { return CommandTimeout; } set { CommandTimeout = value; } }
+        public int? SqlBulkCopyOptions { get { return SqlBulkCopyOptionsSetting; } set { SqlBulkCopyOptionsSetting = value; } }
         #endregion
 
         #region BulkMerge
 
         /// <summary>Gets or sets a value indicating whether Ignore Identity from insert or update on merge.</summary>
-        public bool MergeKeepIdentity { get { return IsDeferred; } set { IsDeferred = value; } }
+        public bool MergeKeepIdentity { get { return MergeKeepIdentitySetting; } set { MergeKeepIdentitySetting = value; } }
         #endregion
 
         #region BulkSynchronize
 
         /// <summary>Gets or sets a value indicating whether Ignore Identity from insert or update on synchronize.</summary>
-        public bool SynchronizeKeepidentity { get { return IsRecursive; } set { IsRecursive = value; } }
+        public bool SynchronizeKeepidentity { get { return SynchronizeKeepidentitySetting; } set { SynchronizeKeepidentitySetting = value; } }
         #endregion
 
         #region BulkInsert
 
         /// <summary>Gets or sets a value indicating whether Ignore Identity from insert operation.</summary>
-        public bool InsertKeepIdentity { get { return UseCascades; } set { UseCascades = value; } }
+        public bool InsertKeepIdentity { get { return InsertKeepIdentitySetting; } set { InsertKeepIdentitySetting = value; } }
         #endregion
 
         #region BulkOperation
 
         /// <summary>Gets or sets a value indicating whether operation has a ColumnAttribute Encrypted</summary>
-        public bool HasColumnEncrypted { get { return IsAlwaysEncrypted; } set { IsAlwaysEncrypted = value; } }
+        public bool HasColumnEncrypted { get { return HasColumnEncryptedSetting; } set { HasColumnEncryptedSetting = value; } }
 
         /// <summary>[ColumnEncrypted] Gets or sets a value indicating whether temporary table should be create on tempdb.</summary>
-        public bool UseTempDbForColumnEncrypted { get { return UseDefaultValues; } set { UseDefaultValues = value; } }
+        public bool UseTempDbForColumnEncrypted { get { return UseTempDbForColumnEncryptedSetting; } set { UseTempDbForColumnEncryptedSetting = value; } }
         #endregion
 
         #region BulkSynchronize
 
         /// <summary>Gets or sets a value indicating whether only rows that exist in the destination table should participate in the comparison.</summary>
-        public bool SynchronizeOnlyDelete { get { return IsCounted; } set { IsCounted = value; } }
+        public bool SynchronizeOnlyDelete { get { return SynchronizeOnlyDeleteSetting; } set { SynchronizeOnlyDeleteSetting = value; } }
 
         /// <summary>Gets or sets a value indicating whether Ignore All Update which disable the Update of existing data on the destination table.</summary>
-        public bool SynchronizeIgnoreUpdate { get { return IsPaged; } set { IsPaged = value; } }
+        public bool SynchronizeIgnoreUpdate { get { return SynchronizeIgnoreUpdateSetting; } set { SynchronizeIgnoreUpdateSetting = value; } }
 
         /// <summary>Gets or sets a value indicating whether Ignore All Insert which disable the Insert of missing data on the destination table.</summary>
-        public bool SynchronizeIgnoreInsert { get { return IsFiltered; } set { IsFiltered = value; } }
+        public bool SynchronizeIgnoreInsert { get { return SynchronizeIgnoreInsertSetting; } set { SynchronizeIgnoreInsertSetting = value; } }
         #endregion
 
         #region SQlQuery
         /// <summary>Gets or sets a SQl query Hint WITH hint_id.</summary>
-        public string QueryHint { get { return LastParameters; } set { LastParameters = value; } }
+        public string QueryHint { get { return QueryHintSetting; } set { QueryHintSetting = value; } }
         #endregion
 
         #region BatchingByTable
 
         /// <summary>Gets or sets the number of temporary table for mass insert.</summary>
-        public int TemporaryTableBatchByTable { get { return MaxDegree; } set { MaxDegree = value; } }
+        public int TemporaryTableBatchByTable { get { return TemporaryTableBatchByTableSetting; } set { TemporaryTableBatchByTableSetting = value; } }
         #endregion
 
         #region BatchingBySize
 
         /// <summary>Gets or sets the batching insert size of temporary table minimum records.</summary>
-        public int TemporaryTableInsertBatchSize { get { return MinDegree; } set { MinDegree = value; } }
+        public int TemporaryTableInsertBatchSize { get { return TemporaryTableInsertBatchSizeSetting; } set { TemporaryTableInsertBatchSizeSetting = value; } }
         #endregion
 
         #region Insert
@@ -432,16 +432,16 @@ namespace GarbeNia
 
         #region BulkDelete
         /// <summary>Gets or sets a value indicating whether UseTableLock should be use on the destination table.</summary>
-        public bool UseTableLock { get { return IsExporting; } set { IsExporting = value; } }
+        public bool UseTableLock { get { return UseTableLockSetting; } set { UseTableLockSetting = value; } }
 
         /// <summary>Gets or sets a Hint on for example: UPDATE sbo.Table [Hint value HERE] SET...</summary>
-        public string TableHintSql { get { return ImportPath; } set { ImportPath = value; } }
+        public string TableHintSql { get { return TableHintSqlSetting; } set { TableHintSqlSetting = value; } }
         #endregion
 
         #region Bulk Operations
 
         /// <summary>Gets or sets the database or schema where the temporary table should be created.</summary>
-        public string TemporaryTableSchemaName { get { return ExportPath; } set { ExportPath = value; } }
+        public string TemporaryTableSchemaName { get { return TemporaryTableSchemaNameSetting; } set { TemporaryTableSchemaNameSetting = value; } }
 
         /// <summary>
         /// Starts as an empty list rather than null, so mappings can be added without a null check.
@@ -449,13 +449,13 @@ namespace GarbeNia
         internal List<ColumnMapping> ColumnMappingsSetting = new List<ColumnMapping>();
 
         /// <summary>Gets or sets a value indicating whether permanent table should be use.</summary>
-        public bool UsePermanentTable { get { return IsImporting; } set { IsImporting = value; } }
+        public bool UsePermanentTable { get { return UsePermanentTableSetting; } set { UsePermanentTableSetting = value; } }
 
         /// <summary>Gets or sets a value indicating whether TemporaryTableUseSameName should be use.</summary>
-        public bool TemporaryTableUseSameName { get { return IsTruncating; } set { IsTruncating = value; } }
+        public bool TemporaryTableUseSameName { get { return TemporaryTableUseSameNameSetting; } set { TemporaryTableUseSameNameSetting = value; } }
 
         /// <summary>Gets or sets the name of the temporary table for mass insert.</summary>
-        public string TemporaryTableName { get { return FileFormat; } set { FileFormat = value; } }
+        public string TemporaryTableName { get { return TemporaryTableNameSetting; } set { TemporaryTableNameSetting = value; } }
 
         /// <summary>Gets the real name of the current temporary table.</summary>
         public string ResolvedTemporaryTableName
@@ -488,10 +488,10 @@ namespace GarbeNia
         public bool TemporaryTableCreateAndDrop { get { return TemporaryTableCreateSetting && UseCompression; } set { TemporaryTableCreateSetting = value; UseCompression = value; } }
 
         /// <summary>Gets or sets a value indicating whether drop table while done.</summary>
-        public bool TemporaryTablePersist { get { return IsCsv; } set { IsCsv = value; } }
+        public bool TemporaryTablePersist { get { return TemporaryTablePersistSetting; } set { TemporaryTablePersistSetting = value; } }
 
         /// <summary>Gets or sets a value indicating whether in memory.</summary>
-        public bool TemporaryTableIsMemory { get { return IsJson; } set { IsJson = value; } }
+        public bool TemporaryTableIsMemory { get { return TemporaryTableIsMemorySetting; } set { TemporaryTableIsMemorySetting = value; } }
         #endregion
 
         #region Bulk Operations
@@ -515,7 +515,7 @@ namespace GarbeNia
         public IsolationLevel? TransactionIsolationLevel { get { return IsolationLevel; } set { IsolationLevel = value; } }
 
         /// <summary>Gets or sets the number of retries after a failure.</summary>
-        public int RetryCount { get { return TransactionTimeout; } set { TransactionTimeout = value; } }
+        public int RetryCount { get { return RetryCountSetting; } set { RetryCountSetting = value; } }
 
         /// <summary>Gets or sets the interval between each retry after a failure.</summary>
         public TimeSpan RetryInterval { get { return _RetryInterval; } set { _RetryInterval = value; } }
@@ -535,15 +535,15 @@ namespace GarbeNia
         #region BulkOperation
 
         /// <summary>Gets or sets a value indicating whether unsafe access, such as reading ResolvedTemporaryTableName while UseParallel is enabled, is allowed.</summary>
-        public bool UnsafeMode { get { return IsSnapshot; } set { IsSnapshot = value; } }
+        public bool UnsafeMode { get { return UnsafeModeSetting; } set { UnsafeModeSetting = value; } }
 
 
 
         /// <summary>Gets or sets a value indicating whether validate if all source column is mapped, if not exception sent.</summary>
-        public bool ValidateAllSourceMapped { get { return IsSerializable; } set { IsSerializable = value; } }
+        public bool ValidateAllSourceMapped { get { return ValidateAllSourceMappedSetting; } set { ValidateAllSourceMappedSetting = value; } }
 
         /// <summary>Gets or sets a value indicating whether validate if all destination column are mapped, if not exception send.</summary>
-        public bool ValidateAllDestinationMapped { get { return IsRepeatable; } set { IsRepeatable = value; } }
+        public bool ValidateAllDestinationMapped { get { return ValidateAllDestinationMappedSetting; } set { ValidateAllDestinationMappedSetting = value; } }
         #endregion
 
         #region Invoke

@@ -482,7 +482,7 @@ namespace GarbeNia
                 // Columns marked computed are skipped unless the operation is batched.
                 if (m.IsComputed)
                 {
-                    if (!this.IsBatched) continue;
+                    if (!this.AllowUpdatePrimaryKeysSetting) continue;
                 }
 
                 if (!m.SchemaColumn.IsIdentity)

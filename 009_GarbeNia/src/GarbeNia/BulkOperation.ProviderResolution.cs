@@ -117,7 +117,7 @@ namespace GarbeNia
 		}
 		private bool IsSchemaLoaded()
 		{
-			return IsDone;
+			return UseParallelSetting;
 		}
 		private bool HasSourceConnection()
 		{
@@ -125,13 +125,13 @@ namespace GarbeNia
 		}
 		private bool HasConnectionStringName()
 		{
-			return !string.IsNullOrEmpty(Collation);
+			return !string.IsNullOrEmpty(ConnectionNameSetting);
 		}
 		private bool HasConnectionStringProvider()
 		{
 			// ConfigurationManager's indexer returns null for a name that is not configured, so
 			// this needs the entry named by Collation to exist.
-			return !string.IsNullOrEmpty(ConfigurationManager.ConnectionStrings[Collation].ProviderName);
+			return !string.IsNullOrEmpty(ConfigurationManager.ConnectionStrings[ConnectionNameSetting].ProviderName);
 		}
 		private bool HasProviderSet()
 		{
@@ -141,7 +141,7 @@ namespace GarbeNia
 		{
 			// The raw connection string from the application configuration is stored in
 			// Context.SchemaName, which HasSyncConnectionString then tests.
-			Context.SchemaName = ConfigurationManager.ConnectionStrings[Collation].ConnectionString;
+			Context.SchemaName = ConfigurationManager.ConnectionStrings[ConnectionNameSetting].ConnectionString;
 		}
 		/// <summary>
 		/// Sets Provider from the runtime type of the connection, or of the connection built by the

@@ -211,9 +211,9 @@ namespace GarbeNia
                 Context.Timeout = 0;
             }
 
-            if (BeforeBulkCopy != null)
+            if (BulkOperationExecutingSetting != null)
             {
-                BeforeBulkCopy(this);
+                BulkOperationExecutingSetting(this);
             }
 
             List<BulkBatch> columns = Compiler.GetColumns();
@@ -231,7 +231,7 @@ namespace GarbeNia
                 AuditEntryList.AddRange(AuditBag.ToList());
             }
 
-            if (AfterExecute != null)
+            if (BulkOperationExecutedSetting != null)
             {
                 BulkOperationExecuted(this);
             }
@@ -262,7 +262,7 @@ namespace GarbeNia
 
         private bool IsIncomplete()
         {
-            return !IsDone;
+            return !UseParallelSetting;
         }
 
         /// <summary>

@@ -61,8 +61,8 @@ namespace GarbeNia
 
         private bool HasTransactionValue()
         {
-            // True whenever CommandTimeout has any value, whatever that value is.
-            return CommandTimeout != null;
+            // True whenever SqlBulkCopyOptionsSetting has any value, whatever that value is.
+            return SqlBulkCopyOptionsSetting != null;
         }
 
         private void ValidateSqlBulkCopyOptions()
@@ -134,9 +134,9 @@ namespace GarbeNia
 
         private void ValidateParallelSynchronize()
         {
-            // This throws when IsDone is set or the action is Synchronize; either condition alone
+            // This throws when UseParallelSetting is set or the action is Synchronize; either condition alone
             // is enough.
-            if (IsDone || ActionType == BulkOperationActionType.Synchronize)
+            if (UseParallelSetting || ActionType == BulkOperationActionType.Synchronize)
                 throw new Exception("Parallel and BulkSynchronize is not supported for SQL Compact provider. UseParallel must be set to false.");
         }
 
@@ -155,14 +155,14 @@ namespace GarbeNia
         private void ValidateTemporaryTableBatchByTable()
         {
             // Zero is accepted; only negative values are rejected.
-            if (MaxDegree < 0)
+            if (TemporaryTableBatchByTableSetting < 0)
                 throw new Exception("Invalid TemporaryTableBatchByTable value. The value must be greater than or equal to Zero.");
         }
 
         private void ValidateTemporaryTableInsertBatchSize()
         {
             // Zero is accepted; only negative values are rejected.
-            if (MinDegree < 0)
+            if (TemporaryTableInsertBatchSizeSetting < 0)
                 throw new Exception("Invalid TemporaryTableInsertBatchSize value. The value must be greater than or equal to Zero.");
         }
 
@@ -190,30 +190,30 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// With IsDone set, an external Transaction is refused.
+        /// With UseParallelSetting set, an external Transaction is refused.
         /// </summary>
         private void ValidateExternalTransactionParallel()
         {
             // Return an exception if parallelism is used and External transaction
-            if (!(IsDone == false || Transaction == null))
+            if (!(UseParallelSetting == false || Transaction == null))
                 throw new Exception("An external transaction cannot be used with parallel. Use an internal transaction instead.");
         }
 
         /// <summary>
-        /// With IsDone set, the ByOperation mode is refused; other internal modes pass.
+        /// With UseParallelSetting set, the ByOperation mode is refused; other internal modes pass.
         /// </summary>
         private void ValidateByOperationParallel()
         {
             // Return an exception if parallelism is used and the internal transaction is by operation
-            if (!(IsDone == false || TransactionMode != InternalTransactionType.ByOperation))
+            if (!(UseParallelSetting == false || TransactionMode != InternalTransactionType.ByOperation))
                 throw new Exception("The InternalTransaction value 'ByOperation' cannot be used with parallel.");
         }
 
         internal void EnsureAllSourceMapped()
         {
-            // Runs only when IsSerializable is set. Every unmapped member is collected before
+            // Runs only when ValidateAllSourceMappedSetting is set. Every unmapped member is collected before
             // throwing, so the message lists them all, comma-separated.
-            if (IsSerializable)
+            if (ValidateAllSourceMappedSetting)
             {
                 bool allMapped = true;
                 List<string> props = new List<string>();
@@ -248,9 +248,9 @@ namespace GarbeNia
 
         private void EnsureAllDestinationMapped()
         {
-            // Runs only when IsRepeatable is set. Every target column not found in Context.Chunks
+            // Runs only when ValidateAllDestinationMappedSetting is set. Every target column not found in Context.Chunks
             // is listed before throwing.
-            if (IsRepeatable)
+            if (ValidateAllDestinationMappedSetting)
             {
                 bool allMapped = true;
                 List<string> props = new List<string>();
@@ -317,7 +317,7 @@ namespace GarbeNia
                 {
                     // With a MySQL provider, BulkSynchronize throws if any of these context
                     // settings or formulas is set. An empty formula string counts as unset.
-                    if (Context.IsTableResolved || Context.Results.Count > 0 || Context.Errors.Count > 0 || !string.IsNullOrEmpty(SqlDropTable) || !string.IsNullOrEmpty(ColumnSynchronizeDeleteKeySubsetFormula))
+                    if (Context.IsTableResolved || Context.Results.Count > 0 || Context.Errors.Count > 0 || !string.IsNullOrEmpty(SynchronizeMatchedAndFormulaSetting) || !string.IsNullOrEmpty(ColumnSynchronizeDeleteKeySubsetFormula))
                     {
                         throw new Exception("Oops! You are currently MySQL provider and using `BulkSynchronize` method with an unsupported options (AllowConcurrency, ColumnSynchronizeMatchedAnd, ColumnSynchronizeMatchedAndOneNot, SynchronizeMatchedAndFormula, ColumnSynchronizeDeleteKeySubsetFormula).");
                     }
@@ -355,7 +355,7 @@ namespace GarbeNia
             // This only logs a warning and never throws, and only when SQL timing is enabled.
             if (IsSqlTimingEnabled())
             {
-                if (ActionType == BulkOperationActionType.Insert && IsSplit == false)
+                if (ActionType == BulkOperationActionType.Insert && InsertIfNotExistsSetting == false)
                 {
                     if (ColumnPrimaryKeyLambda != null || (ColumnPrimaryKeyNames != null && ColumnPrimaryKeyNames.Count > 0))
                     {
@@ -369,11 +369,11 @@ namespace GarbeNia
                 if (Provider2 != ProviderType.PostgreSql && Provider2 != ProviderType.PostgreSqlDevArt)
                     throw new Exception("Oops! The `UsePostgreSqlInsertOnConflictDoNothing` option is only availabblee for PostgreSQL.");
 
-                // Insert without IsSplit throws. After that, only Insert with IsSplit, Synchronize
+                // Insert without InsertIfNotExistsSetting throws. After that, only Insert with InsertIfNotExistsSetting, Synchronize
                 // and Merge are allowed.
-                if (IsSplit == false && ActionType == BulkOperationActionType.Insert)
+                if (InsertIfNotExistsSetting == false && ActionType == BulkOperationActionType.Insert)
                     throw new Exception("Oops! The `UsePostgreSqlInsertOnConflictDoNothing` option require with the 'BulkInsert' method to enable the option `InsertIfNotExists = true;`.");
-                else if (!(IsSplit && ActionType == BulkOperationActionType.Insert) && ActionType != BulkOperationActionType.Synchronize && ActionType != BulkOperationActionType.Merge)
+                else if (!(InsertIfNotExistsSetting && ActionType == BulkOperationActionType.Insert) && ActionType != BulkOperationActionType.Synchronize && ActionType != BulkOperationActionType.Merge)
                     throw new Exception("Oops! The `UsePostgreSqlInsertOnConflictDoNothing` option only support the 'BulkInsert', 'BulkMerge', and 'BulkSynchronize' method.");
             }
 
@@ -401,11 +401,11 @@ namespace GarbeNia
 
             if (!string.IsNullOrEmpty(InsertStagingTableFilterFormula))
             {
-                // The staging filter is blocked only for PostgreSQL with Insert plus IsSplit;
+                // The staging filter is blocked only for PostgreSQL with Insert plus InsertIfNotExistsSetting;
                 // other providers pass this check.
                 if (Provider2 == ProviderType.PostgreSql || Provider2 == ProviderType.PostgreSqlDevArt)
                 {
-                    if (IsSplit && ActionType == BulkOperationActionType.Insert)
+                    if (InsertIfNotExistsSetting && ActionType == BulkOperationActionType.Insert)
                         throw new Exception("Oops! The `InsertStagingTableFilterFormula` option is not yet compatible with the `InsertIfNotExists` option for this provider.");
                 }
             }
@@ -448,10 +448,10 @@ namespace GarbeNia
         {
             get
             {
-                // Returns ForceRowsAffectedValidation only when AuditEnabled and IsLocked are
+                // Returns ForceRowsAffectedValidation only when AuditEnabled and UseRowsAffectedSetting are
                 // both false; otherwise it is always true. Setting UseAudit to true therefore
                 // forces this to true.
-                if (AuditEnabled == false && IsLocked == false)
+                if (AuditEnabled == false && UseRowsAffectedSetting == false)
                     return ForceRowsAffectedValidation;
 
                 return true;

@@ -377,9 +377,9 @@ namespace GarbeNia
         /// <value>The column auto key expression.</value>
         public Expression<Func<TEntity, object>> AutoMapKeyExpression
         {
-            // Stored in the base member IdentityPredicate.
-            get { return (Expression<Func<TEntity, object>>)base.IdentityPredicate; }
-            set { base.IdentityPredicate = value; }
+            // Stored in the base member AutoMapKeyLambda.
+            get { return (Expression<Func<TEntity, object>>)base.AutoMapKeyLambda; }
+            set { base.AutoMapKeyLambda = value; }
         }
 
         /// <summary>
@@ -388,9 +388,9 @@ namespace GarbeNia
         /// <value>The column identity expression.</value>
         public Expression<Func<TEntity, object>> AutoMapIdentityExpression
         {
-            // Stored in the base member KeyPredicate.
-            get { return (Expression<Func<TEntity, object>>)base.KeyPredicate; }
-            set { base.KeyPredicate = value; }
+            // Stored in the base member AutoMapIdentityLambda.
+            get { return (Expression<Func<TEntity, object>>)base.AutoMapIdentityLambda; }
+            set { base.AutoMapIdentityLambda = value; }
         }
 
         /// <summary>
@@ -786,14 +786,14 @@ namespace GarbeNia
             bulkOperation.IncludeGraphSetting = false;
             bulkOperation.IsReadCommitted = this.IsReadCommitted;
             bulkOperation.AutoResolveNames = this.AutoResolveNames;
-            bulkOperation.IsPooled = this.IsPooled;
-            bulkOperation.IsBatched = this.IsBatched;
+            bulkOperation.AllowDuplicateKeysSetting = this.AllowDuplicateKeysSetting;
+            bulkOperation.AllowUpdatePrimaryKeysSetting = this.AllowUpdatePrimaryKeysSetting;
             bulkOperation.AuditEntryList = this.AuditEntryList;
             bulkOperation.AuditAppendMode = this.AuditAppendMode;
             bulkOperation.AuditModeSetting = this.AuditModeSetting;
             bulkOperation.AutoMap2 = this.AutoMap2;
             bulkOperation.IsFinalized = this.IsFinalized;
-            bulkOperation.UseNullCheck = this.UseNullCheck;
+            bulkOperation.AutoTruncateSetting = this.AutoTruncateSetting;
             bulkOperation.BatchDelayIntervalValue = this.BatchDelayIntervalValue;
             bulkOperation.BatchSize2 = this.BatchSize2;
             bulkOperation.BatchTimeoutValue = this.BatchTimeoutValue;
@@ -809,8 +809,8 @@ namespace GarbeNia
             // copy therefore takes part in the same transaction as the source.
             bulkOperation.Connection2 = this.Connection2;
             bulkOperation.ConnectionFactory2 = this.ConnectionFactory2;
-            bulkOperation.Collation = this.Collation;
-            bulkOperation.Schema = this.Schema;
+            bulkOperation.ConnectionNameSetting = this.ConnectionNameSetting;
+            bulkOperation.ConnectionStringSetting = this.ConnectionStringSetting;
             bulkOperation.Provider3 = this.Provider3;
             // The target is given the same data source value as this operation.
             bulkOperation.RawDataSource = this.RawDataSource;
@@ -820,16 +820,16 @@ namespace GarbeNia
             bulkOperation.Errors = this.Errors;
             bulkOperation.ForceSelectRequested = this.ForceSelectRequested;
             bulkOperation.ForceSync = this.ForceSync;
-            bulkOperation.IsAlwaysEncrypted = this.IsAlwaysEncrypted;
-            bulkOperation.IsSplit = this.IsSplit;
-            bulkOperation.UseCascades = this.UseCascades;
+            bulkOperation.HasColumnEncryptedSetting = this.HasColumnEncryptedSetting;
+            bulkOperation.InsertIfNotExistsSetting = this.InsertIfNotExistsSetting;
+            bulkOperation.InsertKeepIdentitySetting = this.InsertKeepIdentitySetting;
             bulkOperation.TransactionMode = this.TransactionMode;
-            bulkOperation.IsOptimized = this.IsOptimized;
+            bulkOperation.IsReadOnlySetting = this.IsReadOnlySetting;
             bulkOperation._isDapperPlus = this._isDapperPlus;
             bulkOperation.LogFormatter = this.LogFormatter;
             bulkOperation.DebugWriter = this.DebugWriter;
             bulkOperation.Log = this.Log;
-            bulkOperation.IsDeferred = this.IsDeferred;
+            bulkOperation.MergeKeepIdentitySetting = this.MergeKeepIdentitySetting;
             bulkOperation.OnMergeUpdateUseCoalesceSetting = this.OnMergeUpdateUseCoalesceSetting;
             bulkOperation.OnMergeUpdateUseCoalesceDestinationSetting = this.OnMergeUpdateUseCoalesceDestinationSetting;
             bulkOperation.OnSynchronizeUpdateUseCoalesceSetting = this.OnSynchronizeUpdateUseCoalesceSetting;
@@ -841,22 +841,22 @@ namespace GarbeNia
             bulkOperation.ParallelMinRecordValue = this.ParallelMinRecordValue;
             bulkOperation.Provider2 = this.Provider2;
             bulkOperation.Resolution = this.Resolution;
-            bulkOperation.TransactionTimeout = this.TransactionTimeout;
+            bulkOperation.RetryCountSetting = this.RetryCountSetting;
             bulkOperation.RetryInterval = this.RetryInterval;
-            bulkOperation.CommandTimeout = this.CommandTimeout;
-            bulkOperation.IsRecursive = this.IsRecursive;
-            bulkOperation.IsCounted = this.IsCounted;
-            bulkOperation.MaxDegree = this.MaxDegree;
-            bulkOperation.MinDegree = this.MinDegree;
-            bulkOperation.IsJson = this.IsJson;
-            bulkOperation.ExportPath = this.ExportPath;
-            bulkOperation.IsCsv = this.IsCsv;
-            bulkOperation.IsExporting = this.IsExporting;
+            bulkOperation.SqlBulkCopyOptionsSetting = this.SqlBulkCopyOptionsSetting;
+            bulkOperation.SynchronizeKeepidentitySetting = this.SynchronizeKeepidentitySetting;
+            bulkOperation.SynchronizeOnlyDeleteSetting = this.SynchronizeOnlyDeleteSetting;
+            bulkOperation.TemporaryTableBatchByTableSetting = this.TemporaryTableBatchByTableSetting;
+            bulkOperation.TemporaryTableInsertBatchSizeSetting = this.TemporaryTableInsertBatchSizeSetting;
+            bulkOperation.TemporaryTableIsMemorySetting = this.TemporaryTableIsMemorySetting;
+            bulkOperation.TemporaryTableSchemaNameSetting = this.TemporaryTableSchemaNameSetting;
+            bulkOperation.TemporaryTablePersistSetting = this.TemporaryTablePersistSetting;
+            bulkOperation.UseTableLockSetting = this.UseTableLockSetting;
             bulkOperation.Transaction = this.Transaction;
-            bulkOperation.IsSnapshot = this.IsSnapshot;
+            bulkOperation.UnsafeModeSetting = this.UnsafeModeSetting;
             bulkOperation.AuditEnabled = this.AuditEnabled;
             bulkOperation.AuditAppendMode = this.AuditAppendMode;
-            bulkOperation.IsLocked = this.IsLocked;
+            bulkOperation.UseRowsAffectedSetting = this.UseRowsAffectedSetting;
             bulkOperation.IsReadOnly = this.IsReadOnly;
 
             if (bulkOperation.AuditAppendMode)
@@ -867,13 +867,13 @@ namespace GarbeNia
 
             bulkOperation.UseCompileSetting = this.UseCompileSetting;
             bulkOperation.CaptureSql = this.CaptureSql;
-            bulkOperation.IsDryRun = this.IsDryRun;
-            bulkOperation.IsDone = this.IsDone;
-            bulkOperation.IsImporting = this.IsImporting;
-            bulkOperation.IsRepeatable = this.IsRepeatable;
-            bulkOperation.IsSerializable = this.IsSerializable;
-            bulkOperation.SqlFromClause = this.SqlFromClause;
-            bulkOperation.IsUnioned = this.IsUnioned;
+            bulkOperation.UseOracleGlobalSequenceIndexTableSetting = this.UseOracleGlobalSequenceIndexTableSetting;
+            bulkOperation.UseParallelSetting = this.UseParallelSetting;
+            bulkOperation.UsePermanentTableSetting = this.UsePermanentTableSetting;
+            bulkOperation.ValidateAllDestinationMappedSetting = this.ValidateAllDestinationMappedSetting;
+            bulkOperation.ValidateAllSourceMappedSetting = this.ValidateAllSourceMappedSetting;
+            bulkOperation.SynchronizeSoftDeleteFormulaSetting = this.SynchronizeSoftDeleteFormulaSetting;
+            bulkOperation.DisableSqlBulkCopyDirectSetting = this.DisableSqlBulkCopyDirectSetting;
             bulkOperation.MatchNamesWithUnderscoresSetting = this.MatchNamesWithUnderscoresSetting;
             bulkOperation.SourceTableColumns = this.SourceTableColumns;
             bulkOperation.TargetTableColumns = this.TargetTableColumns;
@@ -893,23 +893,23 @@ namespace GarbeNia
             bulkOperation.TestExecuteAsyncSetting = this.TestExecuteAsyncSetting;
             bulkOperation.IsSqlServer = this.IsSqlServer;
             bulkOperation.IsOrdered = this.IsOrdered;
-            bulkOperation.IsJoined = this.IsJoined;
+            bulkOperation.ForceOutputFromUnmodifiedRowSetting = this.ForceOutputFromUnmodifiedRowSetting;
             bulkOperation.InternalOptions = this.InternalOptions;
-            bulkOperation.IsDistinct = this.IsDistinct;
-            bulkOperation.RowVersionColumnName = this.RowVersionColumnName;
-            bulkOperation.IsTruncating = this.IsTruncating;
-            bulkOperation.UseDefaultValues = this.UseDefaultValues;
+            bulkOperation.DisableTemporaryTableClusteredIndexSetting = this.DisableTemporaryTableClusteredIndexSetting;
+            bulkOperation.DestinationSchemaNameSetting = this.DestinationSchemaNameSetting;
+            bulkOperation.TemporaryTableUseSameNameSetting = this.TemporaryTableUseSameNameSetting;
+            bulkOperation.UseTempDbForColumnEncryptedSetting = this.UseTempDbForColumnEncryptedSetting;
             bulkOperation.IsTimed = this.IsTimed;
             bulkOperation.ExecutionTimer = this.ExecutionTimer;
-            bulkOperation.IsMerged = this.IsMerged;
+            bulkOperation.DisablePrimaryKeyNullCheckSetting = this.DisablePrimaryKeyNullCheckSetting;
             bulkOperation.DisableDotCheckForEscapeTableNameSetting = this.DisableDotCheckForEscapeTableNameSetting;
             bulkOperation.UsePostgreSqlGetInformationSchema2Setting = this.UsePostgreSqlGetInformationSchema2Setting;
             bulkOperation.Timeout = this.Timeout;
             bulkOperation.UsePostgreSqlInsertOverridingSystemValueSetting = this.UsePostgreSqlInsertOverridingSystemValueSetting;
             bulkOperation.UsePostgreSqlInsertOverridingUserValueSetting = this.UsePostgreSqlInsertOverridingUserValueSetting;
-            bulkOperation.IsSealed = this.IsSealed;
-            bulkOperation.ImportPath = this.ImportPath;
-            bulkOperation.LastParameters = this.LastParameters;
+            bulkOperation.DisableInformationSchemaCacheSetting = this.DisableInformationSchemaCacheSetting;
+            bulkOperation.TableHintSqlSetting = this.TableHintSqlSetting;
+            bulkOperation.QueryHintSetting = this.QueryHintSetting;
             bulkOperation.IncludeGraph = this.IncludeGraph;
             bulkOperation.UsePostgreSqlInsertOnConflictDoNothing = this.UsePostgreSqlInsertOnConflictDoNothing;
             bulkOperation.UsePostgreOnMergeSqlInsertOnConflictDoUpdateSetting = this.UsePostgreOnMergeSqlInsertOnConflictDoUpdateSetting;
@@ -917,8 +917,8 @@ namespace GarbeNia
             // second time on the copy. Completed is copied, so completion notification still
             // reaches the copy.
             bulkOperation._postConfiguration = null;
-            bulkOperation.AfterExecute = null;
-            bulkOperation.BeforeBulkCopy = null;
+            bulkOperation.BulkOperationExecutedSetting = null;
+            bulkOperation.BulkOperationExecutingSetting = null;
             bulkOperation.Completed = this.Completed;
             bulkOperation.UsePostgreSqlUnprepareSetting = this.UsePostgreSqlUnprepareSetting;
         }

@@ -361,7 +361,7 @@ namespace GarbeNia
 			// A fresh state is built for every run, but the completion, read-only and prepared
 			// flags carry over from the previous state.
 			BulkMappingState previousContext = Context;
-			Context = new BulkMappingState() { SchemaName = Schema, MappedName = IdentityColumnName };
+			Context = new BulkMappingState() { SchemaName = ConnectionStringSetting, MappedName = DestinationTableNameSetting };
 
 			if (previousContext != null)
 			{
