@@ -16,7 +16,7 @@ namespace GarbeNia
 
         internal bool AutoMapOutputDirectionSetting = true;
         internal bool AllowConcurrencySetting = true;
-        internal bool UseBulkCopy = true;
+        internal bool TemporaryTableUseTableLockSetting = true;
         internal int ParallelBatchTaskCount = 1;
 
         internal ResultInfo Result = new ResultInfo();

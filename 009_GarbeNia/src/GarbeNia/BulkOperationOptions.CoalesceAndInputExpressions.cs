@@ -40,17 +40,17 @@ namespace GarbeNia
 		/// apply: direct writes skip the queue, and it must hold an Expression&lt;Func&lt;object,
 		/// object&gt;&gt; or null.
 		/// </summary>
-		internal System.Linq.Expressions.LambdaExpression ExtractLambda;
+		internal System.Linq.Expressions.LambdaExpression IgnoreOnUpdateMatchedAndOneNotConditionExpressionValue;
 		/// <summary>
 		/// Gets or sets an expression that specifiec the do not update columns when rows are matched and one of the condition is true.
 		/// </summary>
 		/// <value>The expression for the on update do not update column.</value>
 		public System.Linq.Expressions.Expression<Func<object, object>> IgnoreOnUpdateMatchedAndOneNotConditionExpression
 		{
-			get { return (System.Linq.Expressions.Expression<Func<object, object>>)this.ExtractLambda; }
+			get { return (System.Linq.Expressions.Expression<Func<object, object>>)this.IgnoreOnUpdateMatchedAndOneNotConditionExpressionValue; }
 			set
 			{
-				this.ExtractLambda = value;
+				this.IgnoreOnUpdateMatchedAndOneNotConditionExpressionValue = value;
 				this.PostOperationActions.Add(o => o.IgnoreOnUpdateMatchedAndOneNotConditionExpression = value);
 			}
 		}

@@ -468,12 +468,12 @@ PostOperationActions.Add(i =>
 {
 get
 {
-// Backed by ExtractLambda.
-return (Expression<Func<TEntity, object>>)ExtractLambda;
+// Backed by IgnoreOnUpdateMatchedAndOneNotConditionExpressionValue.
+return (Expression<Func<TEntity, object>>)IgnoreOnUpdateMatchedAndOneNotConditionExpressionValue;
 }
 set
 {
-ExtractLambda = value;
+IgnoreOnUpdateMatchedAndOneNotConditionExpressionValue = value;
 
 PostOperationActions.Add(i =>
 {
@@ -683,16 +683,16 @@ PostOperationActions.Add(i =>
 }public Action<BulkOperation<TEntity>> PostConfiguration
 {
 // This holds a delegate, not an expression. The cast throws InvalidCastException if
-// ContextOverride holds a delegate of any other type.
+// PostConfigurationSetting holds a delegate of any other type.
 get
 {
-return (Action<BulkOperation<TEntity>>)ContextOverride;
+return (Action<BulkOperation<TEntity>>)PostConfigurationSetting;
 }
 set
 {
 // Every assignment adds another queued action, and the actions are never deduplicated. Setting
 // this property in a loop grows PostOperationActions by one entry per assignment.
-ContextOverride = value;
+PostConfigurationSetting = value;
 
 // This action only assigns the delegate to the operation's PostConfiguration. It does not invoke
 // the delegate here.

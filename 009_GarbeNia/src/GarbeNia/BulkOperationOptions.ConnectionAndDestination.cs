@@ -385,12 +385,12 @@ namespace GarbeNia
         {
             // The backing field is stored untyped and cast on read. If anything other than an
             // Action<BulkOperation> is placed in the field, this cast throws InvalidCastException.
-            get { return (Action<BulkOperation>)ContextOverride; }
+            get { return (Action<BulkOperation>)PostConfigurationSetting; }
             set
             {
                 // The assignment needs no cast because an Action<BulkOperation> converts
                 // implicitly to the field's type.
-                ContextOverride = value;
+                PostConfigurationSetting = value;
                 PostOperationActions.Add(new Action<BulkOperation>(x => x.PostConfiguration = value));
             }
         }

@@ -12,11 +12,11 @@ namespace GarbeNia
         {
             // The getter returns the stored field, not the state of the operation. It shows the
             // last assigned value even before any queued action has run.
-            get => UseHoldLock;
+            get => SynchronizeIgnoreUpdateSetting;
 
             set
             {
-                UseHoldLock = value;
+                SynchronizeIgnoreUpdateSetting = value;
                 // Each assignment appends another action and never replaces an earlier one.
                 // Setting this twice queues two calls, and the lambda captures the value given to
                 // that particular set. Any later value wins only if the actions run in the order
@@ -28,11 +28,11 @@ namespace GarbeNia
         /// <summary>Gets or sets a value indicating whether this [synchronize ignore insert]. Default is False.</summary>
         public bool SynchronizeIgnoreInsert
         {
-            get => UseRowLock;
+            get => SynchronizeIgnoreInsertSetting;
 
             set
             {
-                UseRowLock = value;
+                SynchronizeIgnoreInsertSetting = value;
                 PostOperationActions.Add(delegate(BulkOperation bulk) { bulk.SynchronizeIgnoreInsert = value; });
             }
         }
@@ -41,11 +41,11 @@ namespace GarbeNia
         /// <value>The query hint.</value>
         public string QueryHint
         {
-            get => TargetSchema;
+            get => QueryHintSetting;
 
             set
             {
-                TargetSchema = value;
+                QueryHintSetting = value;
                 // An empty string is passed to the operation as null, so "" and null both mean no
                 // hint. The getter still returns the raw value as assigned, so it can report ""
                 // while the operation receives null.
@@ -58,11 +58,11 @@ namespace GarbeNia
         /// <remarks>This is how many rows we want to send to the database between each iteration. If we did not do this, we would send all rows to the database and make the tables huge. This could have many exceptions (for example, the log file can grow incredibly).</remarks>
         public int TemporaryTableBatchByTable
         {
-            get => MinBatchSize;
+            get => TemporaryTableBatchByTableSetting;
 
             set
             {
-                MinBatchSize = value;
+                TemporaryTableBatchByTableSetting = value;
                 PostOperationActions.Add(delegate(BulkOperation bulk)
                 {
                     // Zero is passed through unchanged. Per the summary, 0 disables per-table
@@ -76,11 +76,11 @@ namespace GarbeNia
         /// <value>The value indicating the "TemporaryTableInsertBatchSize" flag.</value>
         public int TemporaryTableInsertBatchSize
         {
-            get => MaxBatchSize;
+            get => TemporaryTableInsertBatchSizeSetting;
 
             set
             {
-                MaxBatchSize = value;
+                TemporaryTableInsertBatchSizeSetting = value;
                 PostOperationActions.Add(delegate(BulkOperation bulk)
                 {
                     // Zero is passed through unchanged and means disabled, per the summary. With
@@ -110,11 +110,11 @@ namespace GarbeNia
         /// <value><c>true</c> if [temporary table use table lock]; otherwise, <c>false</c>.</value>
         public bool TemporaryTableUseTableLock
         {
-            get => UseBulkCopy;
+            get => TemporaryTableUseTableLockSetting;
 
             set
             {
-                UseBulkCopy = value;
+                TemporaryTableUseTableLockSetting = value;
                 PostOperationActions.Add(delegate(BulkOperation bulk)
                 {
                     bulk.TemporaryTableUseTableLock = value;
@@ -126,11 +126,11 @@ namespace GarbeNia
         /// <value><c>true</c> if [use table lock]; otherwise, <c>false</c>.</value>
         public bool UseTableLock
         {
-            get => IsNested;
+            get => UseTableLockSetting;
 
             set
             {
-                IsNested = value;
+                UseTableLockSetting = value;
                 // The documented default of True is not applied by this setter. A setting only
                 // reaches the operation once it has been assigned.
                 PostOperationActions.Add(delegate(BulkOperation bulk) { bulk.UseTableLock = value; });
@@ -141,11 +141,11 @@ namespace GarbeNia
         /// <value>The table hint SQL.</value>
         public string TableHintSql
         {
-            get => TargetTable;
+            get => TableHintSqlSetting;
 
             set
             {
-                TargetTable = value;
+                TableHintSqlSetting = value;
                 // As with QueryHint, an empty string reaches the operation as null, but the getter
                 // keeps returning the unnormalized value.
                 PostOperationActions.Add(delegate(BulkOperation bulk) { bulk.TableHintSql = string.IsNullOrEmpty(value) ? null : value; });
@@ -156,11 +156,11 @@ namespace GarbeNia
         /// <value>The name of the schema used for the temporary table.</value>
         public string TemporaryTableSchemaName
         {
-            get => SourceTable;
+            get => TemporaryTableSchemaNameSetting;
 
             set
             {
-                SourceTable = value;
+                TemporaryTableSchemaNameSetting = value;
                 // An empty schema name is sent as null. The stored value that the getter reads is
                 // not normalized.
                 PostOperationActions.Add(delegate(BulkOperation bulk) { bulk.TemporaryTableSchemaName = string.IsNullOrEmpty(value) ? null : value; });
@@ -171,11 +171,11 @@ namespace GarbeNia
         /// <value>The value indicating to use a permanent table instead of a temporary or memory table.</value>
         public bool UsePermanentTable
         {
-            get => IsTemporary;
+            get => UsePermanentTableSetting;
 
             set
             {
-                IsTemporary = value;
+                UsePermanentTableSetting = value;
                 // This flag and TemporaryTableIsMemory are forwarded independently. Setting both
                 // queues two actions, and nothing here resolves the conflict between them.
                 PostOperationActions.Add(delegate(BulkOperation bulk) { bulk.UsePermanentTable = value; });
@@ -186,11 +186,11 @@ namespace GarbeNia
         /// <value>The value indicating whether to uses the same tame for the temporary table.</value>
         public bool TemporaryTableUseSameName
         {
-            get => IsPersistent;
+            get => TemporaryTableUseSameNameSetting;
 
             set
             {
-                IsPersistent = value;
+                TemporaryTableUseSameNameSetting = value;
                 PostOperationActions.Add(delegate(BulkOperation bulk) { bulk.TemporaryTableUseSameName = value; });
             }
         }
@@ -199,11 +199,11 @@ namespace GarbeNia
         /// <value>The value indicating the name for the temporary table name.</value>
         public string TemporaryTableName
         {
-            get => DefaultSchemaName;
+            get => TemporaryTableNameSetting;
 
             set
             {
-                DefaultSchemaName = value;
+                TemporaryTableNameSetting = value;
                 // An empty name becomes null for the operation. The getter returns whatever was
                 // assigned, including "".
                 PostOperationActions.Add(delegate(BulkOperation bulk) { bulk.TemporaryTableName = string.IsNullOrEmpty(value) ? null : value; });
@@ -214,11 +214,11 @@ namespace GarbeNia
         /// <value><c>true</c> if [temporary table create]; otherwise, <c>false</c>.</value>
         public bool TemporaryTableCreate
         {
-            get => AllowMerge;
+            get => TemporaryTableCreateSetting;
 
             set
             {
-                AllowMerge = value;
+                TemporaryTableCreateSetting = value;
                 // This is forwarded on its own, separately from TemporaryTableCreateAndDrop. Each
                 // setter queues its own action.
                 PostOperationActions.Add(delegate(BulkOperation bulk) { bulk.TemporaryTableCreate = value; });
@@ -229,11 +229,11 @@ namespace GarbeNia
         /// <value><c>true</c> if [temporary table create and drop]; otherwise, <c>false</c>.</value>
         public bool TemporaryTableCreateAndDrop
         {
-            get => AllowReplace;
+            get => TemporaryTableCreateAndDropSetting;
 
             set
             {
-                AllowReplace = value;
+                TemporaryTableCreateAndDropSetting = value;
                 PostOperationActions.Add(delegate(BulkOperation bulk) { bulk.TemporaryTableCreateAndDrop = value; });
             }
         }
@@ -242,11 +242,11 @@ namespace GarbeNia
         /// <value><c>true</c> if [temporary table persist]; otherwise, <c>false</c>.</value>
         public bool TemporaryTablePersist
         {
-            get => AllowEmptySet;
+            get => TemporaryTablePersistSetting;
 
             set
             {
-                AllowEmptySet = value;
+                TemporaryTablePersistSetting = value;
                 // This is forwarded unchanged. It works alongside TemporaryTableCreateAndDrop and
                 // UsePermanentTable, which are queued separately.
                 PostOperationActions.Add(delegate(BulkOperation bulk) { bulk.TemporaryTablePersist = value; });
@@ -257,11 +257,11 @@ namespace GarbeNia
         /// <value>The value indicating if we want to use a memory table instead of a temporary table.</value>
         public bool TemporaryTableIsMemory
         {
-            get => UseSequence;
+            get => TemporaryTableIsMemorySetting;
 
             set
             {
-                UseSequence = value;
+                TemporaryTableIsMemorySetting = value;
                 // Only the flag is forwarded here. Which table kind wins when other table options
                 // are also set is decided when the operation runs the queued actions.
                 PostOperationActions.Add(delegate(BulkOperation bulk) { bulk.TemporaryTableIsMemory = value; });
@@ -319,11 +319,11 @@ namespace GarbeNia
         /// <value>The RetryCount.</value>
         public int RetryCount
         {
-            get => TransactionTimeout;
+            get => RetryCountSetting;
 
             set
             {
-                TransactionTimeout = value;
+                RetryCountSetting = value;
                 // No range check is done here. Negative values are stored and forwarded exactly as
                 // given.
                 PostOperationActions.Add(delegate(BulkOperation bulk) { bulk.RetryCount = value; });
@@ -334,11 +334,11 @@ namespace GarbeNia
         /// <value>The RetryInterval.</value>
         public TimeSpan RetryInterval
         {
-            get => TransactionDelay;
+            get => RetryIntervalSetting;
 
             set
             {
-                TransactionDelay = value;
+                RetryIntervalSetting = value;
                 // The TimeSpan is forwarded unchanged, including TimeSpan.Zero or negative spans.
                 // This setting only matters when RetryCount allows a retry.
                 PostOperationActions.Add(delegate(BulkOperation bulk) { bulk.RetryInterval = value; });
@@ -349,11 +349,11 @@ namespace GarbeNia
         /// <value><c>true</c> if [unsafe mode]; otherwise, <c>false</c>.</value>
         public bool UnsafeMode
         {
-            get => CommitOnSuccess;
+            get => UnsafeModeSetting;
 
             set
             {
-                CommitOnSuccess = value;
+                UnsafeModeSetting = value;
                 // This is forwarded as a plain flag. Like every other setter, it queues a new
                 // action on each assignment, even when the value is unchanged.
                 PostOperationActions.Add(delegate(BulkOperation bulk) { bulk.UnsafeMode = value; });

@@ -169,7 +169,7 @@ namespace GarbeNia
         /// </summary>
         internal Func<System.Data.Entity.DbContext, System.Data.Entity.DbContext> ContextFactorySetting;
 
-        internal object ContextOverride;
+        internal object PostConfigurationSetting;
         internal bool DisableStoredProcedureValue;
         internal bool? ForceUpdateUnmodifiedValuesSetting;
         internal int StreamSizeSetting;
@@ -259,29 +259,29 @@ namespace GarbeNia
         internal bool SynchronizeKeepidentitySetting;
         internal bool IsReadOnlySetting;
         internal bool SynchronizeOnlyDeleteSetting;
-        internal bool UseHoldLock;
-        internal bool UseRowLock;
+        internal bool SynchronizeIgnoreUpdateSetting;
+        internal bool SynchronizeIgnoreInsertSetting;
         internal bool IsCheckConstraintOnInsertDisabledSetting;
         internal bool ForceOutputFromUnmodifiedRowSetting;
         internal bool DisableSqlBulkCopyDirectSetting;
         internal bool ValidateNoDuplicateKeySetting;
         internal bool DisableTemporaryTableClusteredIndexSetting;
         internal string TemporaryTableAppendSqlSetting;
-        internal string TargetSchema;
+        internal string QueryHintSetting;
         internal int? SqlBulkCopyOptionsSetting;
         internal bool? ParallelEnabled;
-        internal int MinBatchSize;
-        internal int MaxBatchSize;
-        internal string SourceTable;
-        internal string TargetTable;
-        internal bool IsNested;
-        internal bool IsTemporary;
-        internal bool IsPersistent;
-        internal string DefaultSchemaName;
-        internal bool AllowEmptySet;
-        internal bool UseSequence;
-        internal bool AllowMerge;
-        internal bool AllowReplace;
+        internal int TemporaryTableBatchByTableSetting;
+        internal int TemporaryTableInsertBatchSizeSetting;
+        internal string TemporaryTableSchemaNameSetting;
+        internal string TableHintSqlSetting;
+        internal bool UseTableLockSetting;
+        internal bool UsePermanentTableSetting;
+        internal bool TemporaryTableUseSameNameSetting;
+        internal string TemporaryTableNameSetting;
+        internal bool TemporaryTablePersistSetting;
+        internal bool TemporaryTableIsMemorySetting;
+        internal bool TemporaryTableCreateSetting;
+        internal bool TemporaryTableCreateAndDropSetting;
 
         /// <summary>
         /// Represents a TransactionType affecting the way a transaction is managed.
@@ -298,9 +298,9 @@ namespace GarbeNia
         /// </summary>
         internal IsolationLevel? IsolationLevelSetting;
 
-        internal int TransactionTimeout;
-        internal TimeSpan TransactionDelay;
-        internal bool CommitOnSuccess;
+        internal int RetryCountSetting;
+        internal TimeSpan RetryIntervalSetting;
+        internal bool UnsafeModeSetting;
         internal bool RollbackOnError;
         internal bool ValidateAllSourceMappedSetting;
         internal bool ValidateAllDestinationMappedSetting;
