@@ -1706,7 +1706,7 @@ namespace GarbeNia
         /// </value>
         public string CommandParameterPrefix
         {
-            // Kept in CommandParameterPrefixSetting, which is separate from the Collation member that holds
+            // Kept in CommandParameterPrefixSetting, which is separate from the ConnectionNameSetting member that holds
             // ConnectionName.
             get { return CommandParameterPrefixSetting; }
             set { CommandParameterPrefixSetting = value; }
@@ -1754,7 +1754,7 @@ namespace GarbeNia
         /// </summary>
         public string ConnectionName
         {
-            // The connection name is kept in Collation.
+            // The connection name is kept in ConnectionNameSetting.
             get { return ConnectionNameSetting; }
             set { ConnectionNameSetting = value; }
         }
@@ -1764,7 +1764,7 @@ namespace GarbeNia
         /// </summary>
         public string ConnectionString
         {
-            // The connection string is kept in Schema.
+            // The connection string is kept in ConnectionStringSetting.
             get { return ConnectionStringSetting; }
             set { ConnectionStringSetting = value; }
         }

@@ -82,7 +82,7 @@ namespace GarbeNia{
         /// Provider unchanged and does not throw.
         /// </summary>
         private void ResolveProviderFromConfig(){
-            // Assumes that a connection string named Collation exists and has a non-null
+            // Assumes that a connection string named by ConnectionNameSetting exists and has a non-null
             // ProviderName; otherwise this line throws. ValidateConnectionName checks the first of
             // these.
             var name = CoreExtensions.ToLower_InvariantCulture_Core(ConfigurationManager.ConnectionStrings[ConnectionNameSetting].ProviderName.Trim());
@@ -139,8 +139,8 @@ namespace GarbeNia{
         }
 
         /// <summary>
-        /// Passes when at least one source is present that lets a connection be created: Schema,
-        /// Collation or ConnectionFactory2. An existing Connection2 alone does not count.
+        /// Passes when at least one source is present that lets a connection be created: ConnectionStringSetting,
+        /// ConnectionNameSetting or ConnectionFactory2. An existing Connection2 alone does not count.
         /// </summary>
         private void ValidateConnectionSource(){
             if (string.IsNullOrEmpty(ConnectionStringSetting) == false || string.IsNullOrEmpty(ConnectionNameSetting) == false || ConnectionFactory2 != null){
@@ -151,9 +151,9 @@ namespace GarbeNia{
         }
 
         /// <summary>
-        /// At most one of Connection2, Schema, Collation and ConnectionFactory2 may be set. hasCon
+        /// At most one of Connection2, ConnectionStringSetting, ConnectionNameSetting and ConnectionFactory2 may be set. hasCon
         /// records whether an earlier source was seen; each later source fails if one already was.
-        /// For example, Connection2 plus Collation fails, and Schema alone passes. Having none set
+        /// For example, Connection2 plus ConnectionNameSetting fails, and ConnectionStringSetting alone passes. Having none set
         /// passes this check.
         /// </summary>
         private void ValidateExclusiveConnection(){
@@ -184,7 +184,7 @@ namespace GarbeNia{
         }
 
         /// <summary>
-        /// Requires Collation to name an entry in the application's connectionStrings
+        /// Requires ConnectionNameSetting to name an entry in the application's connectionStrings
         /// configuration.
         /// </summary>
         private void ValidateConnectionName(){

@@ -130,7 +130,7 @@ namespace GarbeNia
 		private bool HasConnectionStringProvider()
 		{
 			// ConfigurationManager's indexer returns null for a name that is not configured, so
-			// this needs the entry named by Collation to exist.
+			// this needs the entry named by ConnectionNameSetting to exist.
 			return !string.IsNullOrEmpty(ConfigurationManager.ConnectionStrings[ConnectionNameSetting].ProviderName);
 		}
 		private bool HasProviderSet()
