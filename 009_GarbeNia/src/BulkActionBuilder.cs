@@ -277,7 +277,7 @@ internal class BulkActionBuilder
             Operation.Provider == ProviderType.HibernatingRhinosAppenderSqlServer ||
             Operation.Provider == ProviderType.MiniProfilerSqlServer);
 
-        bool hasCommandTimeout = Operation.SuppressErrors == false && Operation.SqlBulkCopyOptionsSetting.HasValue;
+        bool hasSqlBulkCopyOptions = Operation.SuppressErrors == false && Operation.SqlBulkCopyOptionsSetting.HasValue;
 
         bool insertStagingTableNotUsedOptions = false;
         if (Operation.Resolution == ResolutionType.None)
@@ -309,7 +309,7 @@ internal class BulkActionBuilder
         // also need a timeout or no staging-only option, throw-on-error mode, and no optimization.
         if (result && providerCompatible == false)
         {
-            result = (hasCommandTimeout | insertStagingTableNotUsedOptions) &&
+            result = (hasSqlBulkCopyOptions | insertStagingTableNotUsedOptions) &&
                 Operation.ErrorMode == ErrorModeType.ThrowException &&
                 Operation.IsReadOnlySetting == false;
         }

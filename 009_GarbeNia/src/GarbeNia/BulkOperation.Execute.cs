@@ -751,9 +751,9 @@ namespace GarbeNia
                         Context.Timeout = 0;
                     }
                     // The SQL Server default is 10000 rows per batch. This branch also runs the
-                    // SqlBulkCopy option check, but only when a transaction value is present.
+                    // SqlBulkCopy option check, but only when SqlBulkCopyOptions has a value.
                     Context.BatchSize = BatchSize2 == 0 ? 10000 : BatchSize2;
-                    if (HasTransactionValue())
+                    if (HasSqlBulkCopyOptions())
                     {
                         ValidateSqlBulkCopyOptions();
                     }

@@ -59,7 +59,7 @@ namespace GarbeNia
             else throw new Exception("A general error occured. Unsupported Provider.");
         }
 
-        private bool HasTransactionValue()
+        private bool HasSqlBulkCopyOptions()
         {
             // True whenever SqlBulkCopyOptionsSetting has any value, whatever that value is.
             return SqlBulkCopyOptionsSetting != null;
