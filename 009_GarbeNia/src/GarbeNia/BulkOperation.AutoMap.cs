@@ -1786,11 +1786,11 @@ namespace GarbeNia
         /// </value>
         public CustomProvider CustomProvider
         {
-            // When Provider3 is null, the getter falls back to the shared
+            // When CustomProviderInstance is null, the getter falls back to the shared
             // BulkOperationManager.CustomProvider. Assigning null therefore restores that default
             // instead of clearing it, and the getter returns null only when both are null.
-            get { return Provider3 ?? BulkOperationManager.CustomProvider; }
-            set { Provider3 = value; }
+            get { return CustomProviderInstance ?? BulkOperationManager.CustomProvider; }
+            set { CustomProviderInstance = value; }
         }
 
         /// <summary>

@@ -157,7 +157,7 @@ namespace GarbeNia
         internal Func<DbConnection> ConnectionFactory2;
         internal string ConnectionNameSetting;
         internal string ConnectionStringSetting;
-        internal CustomProvider Provider3;
+        internal CustomProvider CustomProviderInstance;
         internal object RawDataSource;
         internal bool Debug1Setting;
         internal bool AutoResolveNames;

@@ -811,7 +811,7 @@ namespace GarbeNia
             bulkOperation.ConnectionFactory2 = this.ConnectionFactory2;
             bulkOperation.ConnectionNameSetting = this.ConnectionNameSetting;
             bulkOperation.ConnectionStringSetting = this.ConnectionStringSetting;
-            bulkOperation.Provider3 = this.Provider3;
+            bulkOperation.CustomProviderInstance = this.CustomProviderInstance;
             // The target is given the same data source value as this operation.
             bulkOperation.RawDataSource = this.RawDataSource;
             bulkOperation.Debug1Setting = this.Debug1Setting;
