@@ -59,8 +59,8 @@ namespace GarbeNia
             // The explicit cast returns null for a null stored value. Any stored object that is
             // not an Expression<Func<object, object>> makes this getter throw
             // InvalidCastException.
-            get { return (Expression<Func<object, object>>)IdentityPredicate; }
-            set { IdentityPredicate = value; }
+            get { return (Expression<Func<object, object>>)AutoMapKeyLambda; }
+            set { AutoMapKeyLambda = value; }
         }
 
         /// <summary>
@@ -71,9 +71,9 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<object, object>> AutoMapIdentityExpression
         {
-            // Same cast rule as AutoMapKeyExpression, applied to KeyPredicate.
-            get { return (Expression<Func<object, object>>)KeyPredicate; }
-            set { KeyPredicate = value; }
+            // Same cast rule as AutoMapKeyExpression, applied to AutoMapIdentityLambda.
+            get { return (Expression<Func<object, object>>)AutoMapIdentityLambda; }
+            set { AutoMapIdentityLambda = value; }
         }
 
         /// <summary>
@@ -1337,8 +1337,8 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<object, object>> IgnoreOnUpdateMatchedAndConditionExpression
         {
-            get { return (Expression<Func<object, object>>)ConstraintColumnsExpression; }
-            set { ConstraintColumnsExpression = value; }
+            get { return (Expression<Func<object, object>>)IgnoreOnUpdateMatchedAndConditionLambda; }
+            set { IgnoreOnUpdateMatchedAndConditionLambda = value; }
         }
 
         /// <summary>
@@ -1349,8 +1349,8 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<object, object>> IgnoreOnUpdateMatchedAndOneNotConditionExpression
         {
-            get { return (Expression<Func<object, object>>)DefaultColumnsExpression; }
-            set { DefaultColumnsExpression = value; }
+            get { return (Expression<Func<object, object>>)IgnoreOnUpdateMatchedAndOneNotConditionLambda; }
+            set { IgnoreOnUpdateMatchedAndOneNotConditionLambda = value; }
         }
 
         /// <summary>
@@ -1706,7 +1706,7 @@ namespace GarbeNia
         /// </value>
         public string CommandParameterPrefix
         {
-            // Kept in CommandParameterPrefixSetting, which is separate from the Collation member that holds
+            // Kept in CommandParameterPrefixSetting, which is separate from the ConnectionNameSetting member that holds
             // ConnectionName.
             get { return CommandParameterPrefixSetting; }
             set { CommandParameterPrefixSetting = value; }
@@ -1754,9 +1754,9 @@ namespace GarbeNia
         /// </summary>
         public string ConnectionName
         {
-            // The connection name is kept in Collation.
-            get { return Collation; }
-            set { Collation = value; }
+            // The connection name is kept in ConnectionNameSetting.
+            get { return ConnectionNameSetting; }
+            set { ConnectionNameSetting = value; }
         }
 
         /// <summary>
@@ -1764,9 +1764,9 @@ namespace GarbeNia
         /// </summary>
         public string ConnectionString
         {
-            // The connection string is kept in Schema.
-            get { return Schema; }
-            set { Schema = value; }
+            // The connection string is kept in ConnectionStringSetting.
+            get { return ConnectionStringSetting; }
+            set { ConnectionStringSetting = value; }
         }
 
         /// <summary>
@@ -1786,11 +1786,11 @@ namespace GarbeNia
         /// </value>
         public CustomProvider CustomProvider
         {
-            // When Provider3 is null, the getter falls back to the shared
+            // When CustomProviderInstance is null, the getter falls back to the shared
             // BulkOperationManager.CustomProvider. Assigning null therefore restores that default
             // instead of clearing it, and the getter returns null only when both are null.
-            get { return Provider3 ?? BulkOperationManager.CustomProvider; }
-            set { Provider3 = value; }
+            get { return CustomProviderInstance ?? BulkOperationManager.CustomProvider; }
+            set { CustomProviderInstance = value; }
         }
 
         /// <summary>
@@ -1823,12 +1823,12 @@ namespace GarbeNia
         {
             get
             {
-                // The table name is kept in IdentityColumnName.
-                return IdentityColumnName;
+                // The table name is kept in DestinationTableNameSetting.
+                return DestinationTableNameSetting;
             }
             set
             {
-                IdentityColumnName = value;
+                DestinationTableNameSetting = value;
             }
         }
 
@@ -1842,12 +1842,12 @@ namespace GarbeNia
         {
             get
             {
-                // The schema name is kept in RowVersionColumnName.
-                return RowVersionColumnName;
+                // The schema name is kept in DestinationSchemaNameSetting.
+                return DestinationSchemaNameSetting;
             }
             set
             {
-                RowVersionColumnName = value;
+                DestinationSchemaNameSetting = value;
             }
         }
 
@@ -1980,7 +1980,7 @@ namespace GarbeNia
         /// <value>
         ///   <c>true</c> indicating whether update should include concurrency check; otherwise, <c>false</c>.
         /// </value>
-        public bool AllowConcurrency { get { return isDefaultEnabledAlt && !IsReadOnly; } set { isDefaultEnabledAlt = value; } }
+        public bool AllowConcurrency { get { return AllowConcurrencySetting && !IsReadOnly; } set { AllowConcurrencySetting = value; } }
 
         /// <summary>
         /// (Preview feature) Gets or sets a value indicating whether disable database stored procedure.
@@ -1990,9 +1990,9 @@ namespace GarbeNia
         /// </value>
         public bool DisableStoredProcedure
         {
-            // Kept in AllowConcurrencySetting.
-            get { return AllowConcurrencySetting; }
-            set { AllowConcurrencySetting = value; }
+            // Kept in DisableStoredProcedureSetting.
+            get { return DisableStoredProcedureSetting; }
+            set { DisableStoredProcedureSetting = value; }
         }
 
         /// <summary>

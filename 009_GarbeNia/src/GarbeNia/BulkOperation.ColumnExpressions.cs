@@ -234,14 +234,14 @@ namespace GarbeNia
             return this.OnMergeUpdateInputLambda != null;
         }
 
-        private bool HasConstraintColumnsExpression()
+        private bool HasIgnoreOnUpdateMatchedAndConditionLambda()
         {
-            return this.ConstraintColumnsExpression != null;
+            return this.IgnoreOnUpdateMatchedAndConditionLambda != null;
         }
 
-        private bool HasDefaultColumnsExpression()
+        private bool HasIgnoreOnUpdateMatchedAndOneNotConditionLambda()
         {
-            return this.DefaultColumnsExpression != null;
+            return this.IgnoreOnUpdateMatchedAndOneNotConditionLambda != null;
         }
 
         private bool HasIgnoreOnUpdateLambda()

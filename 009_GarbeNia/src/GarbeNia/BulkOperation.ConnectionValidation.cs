@@ -19,7 +19,7 @@ namespace GarbeNia{
         /// </summary>
         internal void ResolveProvider2(){
             var connectionType = false;
-            var connectionString = string.IsNullOrEmpty(Schema) ? Context.SchemaName : Schema;
+            var connectionString = string.IsNullOrEmpty(ConnectionStringSetting) ? Context.SchemaName : ConnectionStringSetting;
             Context.IsReadOnly = true;
             try{
                 // The builder is created by reflection and used through dynamic, so the chosen
@@ -82,10 +82,10 @@ namespace GarbeNia{
         /// Provider unchanged and does not throw.
         /// </summary>
         private void ResolveProviderFromConfig(){
-            // Assumes that a connection string named Collation exists and has a non-null
+            // Assumes that a connection string named by ConnectionNameSetting exists and has a non-null
             // ProviderName; otherwise this line throws. ValidateConnectionName checks the first of
             // these.
-            var name = CoreExtensions.ToLower_InvariantCulture_Core(ConfigurationManager.ConnectionStrings[Collation].ProviderName.Trim());
+            var name = CoreExtensions.ToLower_InvariantCulture_Core(ConfigurationManager.ConnectionStrings[ConnectionNameSetting].ProviderName.Trim());
             // The two SqlClient names use exact equality, while the others use prefix matching.
             // This allows suffixes such as version-qualified names.
             if (name == "system.data.sqlclient"){
@@ -139,11 +139,11 @@ namespace GarbeNia{
         }
 
         /// <summary>
-        /// Passes when at least one source is present that lets a connection be created: Schema,
-        /// Collation or ConnectionFactory2. An existing Connection2 alone does not count.
+        /// Passes when at least one source is present that lets a connection be created: ConnectionStringSetting,
+        /// ConnectionNameSetting or ConnectionFactory2. An existing Connection2 alone does not count.
         /// </summary>
         private void ValidateConnectionSource(){
-            if (string.IsNullOrEmpty(Schema) == false || string.IsNullOrEmpty(Collation) == false || ConnectionFactory2 != null){
+            if (string.IsNullOrEmpty(ConnectionStringSetting) == false || string.IsNullOrEmpty(ConnectionNameSetting) == false || ConnectionFactory2 != null){
                 return;
             }
 
@@ -151,22 +151,22 @@ namespace GarbeNia{
         }
 
         /// <summary>
-        /// At most one of Connection2, Schema, Collation and ConnectionFactory2 may be set. hasCon
+        /// At most one of Connection2, ConnectionStringSetting, ConnectionNameSetting and ConnectionFactory2 may be set. hasCon
         /// records whether an earlier source was seen; each later source fails if one already was.
-        /// For example, Connection2 plus Collation fails, and Schema alone passes. Having none set
+        /// For example, Connection2 plus ConnectionNameSetting fails, and ConnectionStringSetting alone passes. Having none set
         /// passes this check.
         /// </summary>
         private void ValidateExclusiveConnection(){
             var ok = true;
             var hasCon = Connection2 != null;
-            if (string.IsNullOrEmpty(Schema) == false){
+            if (string.IsNullOrEmpty(ConnectionStringSetting) == false){
                 ok = hasCon == false;
                 hasCon = true;
             }
 
             // Once a conflict is found, the remaining checks are skipped; ok stays false.
             if (ok){
-                if (string.IsNullOrEmpty(Collation) == false){
+                if (string.IsNullOrEmpty(ConnectionNameSetting) == false){
                     ok = hasCon == false;
                     hasCon = true;
                 }
@@ -184,11 +184,11 @@ namespace GarbeNia{
         }
 
         /// <summary>
-        /// Requires Collation to name an entry in the application's connectionStrings
+        /// Requires ConnectionNameSetting to name an entry in the application's connectionStrings
         /// configuration.
         /// </summary>
         private void ValidateConnectionName(){
-            if (ConfigurationManager.ConnectionStrings[Collation] != null){
+            if (ConfigurationManager.ConnectionStrings[ConnectionNameSetting] != null){
                 return;
             }
 
@@ -199,7 +199,7 @@ namespace GarbeNia{
         /// Passes when any connection source is set, including an existing Connection2.
         /// </summary>
         private void ValidateConnectionPresent(){
-            if (!(Connection2 != null || string.IsNullOrEmpty(Schema) == false || string.IsNullOrEmpty(Collation) == false || ConnectionFactory2 != null)){
+            if (!(Connection2 != null || string.IsNullOrEmpty(ConnectionStringSetting) == false || string.IsNullOrEmpty(ConnectionNameSetting) == false || ConnectionFactory2 != null)){
                 throw new Exception("The Connection cannot be null. You must specify a valid Connection, _connectionString, ConnectionName or ConnectionFactory.");
             }
         }

@@ -12,11 +12,11 @@ namespace GarbeNia
 
         internal bool UseInternalTransactionSetting = true;
         internal int CombineMaxCommandSetting = 25;
-        internal int CommandTimeout2 = 11;
+        internal int TemporaryTableMinRecordSetting = 11;
 
         internal bool AutoMapOutputDirectionSetting = true;
-        internal bool UseInternalTransaction2 = true;
-        internal bool UseBulkCopy = true;
+        internal bool AllowConcurrencySetting = true;
+        internal bool TemporaryTableUseTableLockSetting = true;
         internal int ParallelBatchTaskCount = 1;
 
         internal ResultInfo Result = new ResultInfo();
