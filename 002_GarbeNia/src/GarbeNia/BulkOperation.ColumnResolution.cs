@@ -458,11 +458,11 @@ public partial class BulkOperation : IDisposable
     /// Never throws. Any failure inside FindColumn, including an ambiguous match, is reported as
     /// false so callers can fall back to the member path.
     /// </summary>
-    private bool TryResolveColumn(string expression, bool isDestinationCaseSensitive, bool isCaseSensitive, bool doNotThrow)
+    private bool TryResolveColumn(string expression, bool matchCase, bool isCaseSensitive, bool doNotThrow)
     {
         try
         {
-            return FindColumn(expression, isDestinationCaseSensitive, isCaseSensitive, doNotThrow) is not null;
+            return FindColumn(expression, matchCase, isCaseSensitive, doNotThrow) is not null;
         }
         catch
         {
@@ -474,11 +474,11 @@ public partial class BulkOperation : IDisposable
     /// Looks up a table column for a member path, trying the exact name first and then a normalized
     /// form. With UseSmartMatchNames, dots, underscores and spaces are stripped, so
     /// "Address.City_Name" becomes "AddressCityName". Otherwise only dots become underscores, so
-    /// "Address.City" becomes "Address_City". isDestinationCaseSensitive selects which lookup
+    /// "Address.City" becomes "Address_City". matchCase selects which lookup
     /// set is searched first. When doNotThrow is false a miss throws with a message naming the
     /// entity and table. Otherwise a miss returns null.
     /// </summary>
-    private Column? FindColumn(string expression, bool isDestinationCaseSensitive, bool isCaseSensitive, bool doNotThrow)
+    private Column? FindColumn(string expression, bool matchCase, bool isCaseSensitive, bool doNotThrow)
     {
         // smart replace
         var smartExpression = UseSmartMatchNames
@@ -489,7 +489,7 @@ public partial class BulkOperation : IDisposable
         var columnsByNameIgnoreCase = context.DestinationTable.GetColumnsByNameIgnoreCase(this);
         var duplicateColumnNames = context.DestinationTable.GetDuplicateColumnNames(this);
 
-        if (isDestinationCaseSensitive)
+        if (matchCase)
         {
             if (columnsByName.ContainsKey(expression))
                 return columnsByName[expression];
