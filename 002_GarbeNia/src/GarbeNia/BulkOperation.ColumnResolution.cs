@@ -458,11 +458,11 @@ public partial class BulkOperation : IDisposable
     /// Never throws. Any failure inside FindColumn, including an ambiguous match, is reported as
     /// false so callers can fall back to the member path.
     /// </summary>
-    private bool TryResolveColumn(string expression, bool matchCase, bool isCaseSensitive, bool doNotThrow)
+    private bool TryResolveColumn(string expression, bool matchCase, bool allowIgnoreCaseFallback, bool doNotThrow)
     {
         try
         {
-            return FindColumn(expression, matchCase, isCaseSensitive, doNotThrow) is not null;
+            return FindColumn(expression, matchCase, allowIgnoreCaseFallback, doNotThrow) is not null;
         }
         catch
         {
@@ -478,7 +478,7 @@ public partial class BulkOperation : IDisposable
     /// set is searched first. When doNotThrow is false a miss throws with a message naming the
     /// entity and table. Otherwise a miss returns null.
     /// </summary>
-    private Column? FindColumn(string expression, bool matchCase, bool isCaseSensitive, bool doNotThrow)
+    private Column? FindColumn(string expression, bool matchCase, bool allowIgnoreCaseFallback, bool doNotThrow)
     {
         // smart replace
         var smartExpression = UseSmartMatchNames
@@ -497,9 +497,9 @@ public partial class BulkOperation : IDisposable
             if (columnsByName.ContainsKey(smartExpression))
                 return columnsByName[smartExpression];
 
-            // In this branch a non-case-sensitive lookup never falls back to the second
+            // In this branch a lookup without allowIgnoreCaseFallback never falls back to the second
             // dictionary; it always throws.
-            if (isCaseSensitive)
+            if (allowIgnoreCaseFallback)
             {
                 if (duplicateColumnNames.Contains(smartExpression))
                     throw new Exception(BuildMissingColumnMessage(expression));
