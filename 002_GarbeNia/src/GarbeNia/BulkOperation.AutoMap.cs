@@ -91,7 +91,7 @@ public partial class BulkOperation : IDisposable
                     // columns are ignored without an error.
                     if (columns.ContainsKey(columnName))
                     {
-                        Internal.InformationSchema.Column column = FindColumn(columnName, context.DestinationCaseSensitive, CaseSensitive2, false);
+                        Internal.InformationSchema.Column column = FindColumn(columnName, context.DestinationCaseSensitive, AllowIgnoreCaseFallback, false);
 
                         ColumnMapping2 mapping = new ColumnMapping2
                         {
@@ -259,7 +259,7 @@ public partial class BulkOperation : IDisposable
                 {
                     if (columns.ContainsKey(columnName) == false) continue;
 
-                    var column = FindColumn(columnName, context.DestinationCaseSensitive, CaseSensitive2, false);
+                    var column = FindColumn(columnName, context.DestinationCaseSensitive, AllowIgnoreCaseFallback, false);
 
                     ColumnMapping2 mapping = new ColumnMapping2
                     {

@@ -50,7 +50,7 @@ namespace GarbeNia
                     {
                         inspectorName = this.PropertyToColumnNames[expression];
                     }
-                    else if (!TryGetNameAttributeValue(member, out inspectorName) || !TryResolveColumn(inspectorName, this.context.DestinationCaseSensitive, this.CaseSensitive2, false))
+                    else if (!TryGetNameAttributeValue(member, out inspectorName) || !TryResolveColumn(inspectorName, this.context.DestinationCaseSensitive, this.AllowIgnoreCaseFallback, false))
                     {
                         inspectorName = expression;
                     }
@@ -59,7 +59,7 @@ namespace GarbeNia
                     // tries the member as a nested object before giving up.
                     try
                     {
-                        var columnInformation = FindColumn(inspectorName, this.context.DestinationCaseSensitive, this.CaseSensitive2, false);
+                        var columnInformation = FindColumn(inspectorName, this.context.DestinationCaseSensitive, this.AllowIgnoreCaseFallback, false);
 
                         var mapping = new ColumnMapping2
                         {
@@ -112,7 +112,7 @@ namespace GarbeNia
                                 {
                                     deepInspectorName = this.PropertyToColumnNames[deepExpression];
                                 }
-                                else if (!TryGetNameAttributeValue(deepProperty, out deepInspectorName) || !TryResolveColumn(deepInspectorName, this.context.DestinationCaseSensitive, this.CaseSensitive2, false))
+                                else if (!TryGetNameAttributeValue(deepProperty, out deepInspectorName) || !TryResolveColumn(deepInspectorName, this.context.DestinationCaseSensitive, this.AllowIgnoreCaseFallback, false))
                                 {
                                     // If the override and the name attribute give nothing, the
                                     // nested name is the parent path plus the property name. For
@@ -123,14 +123,14 @@ namespace GarbeNia
                                     // Nested properties with no matching column are skipped
                                     // silently. Only properties that resolve to a column produce a
                                     // mapping.
-                                    if (!TryResolveColumn(deepInspectorName, this.context.DestinationCaseSensitive, this.CaseSensitive2, false))
+                                    if (!TryResolveColumn(deepInspectorName, this.context.DestinationCaseSensitive, this.AllowIgnoreCaseFallback, false))
                                         continue;
                                 }
 
                                 var deepMapping = new ColumnMapping2
                                 {
                                     Accessor = this.context.Source.CreateAccessor(deepExpression),
-                                    DestinationColumn = FindColumn(deepInspectorName, this.context.DestinationCaseSensitive, this.CaseSensitive2, false),
+                                    DestinationColumn = FindColumn(deepInspectorName, this.context.DestinationCaseSensitive, this.AllowIgnoreCaseFallback, false),
                                     Direction = ColumnMappingDirectionType.None
                                 };
                                 deepMapping.Name = deepMapping.DestinationColumn.Name;

@@ -737,8 +737,8 @@ namespace GarbeNia
 
                     Accessor expressionInfos = context.Source.CreateAccessor(columnPrimaryKeyName);
 
-                    // CaseSensitive2 controls whether the table lookup compares case.
-                    column = FindColumn(variable, context.DestinationCaseSensitive, CaseSensitive2, false);
+                    // AllowIgnoreCaseFallback lets the table lookup fall back to ignoring case.
+                    column = FindColumn(variable, context.DestinationCaseSensitive, AllowIgnoreCaseFallback, false);
 
                     found = false;
 

@@ -180,7 +180,7 @@ public partial class BulkOperation : IDisposable
                     columnPath = PropertyToColumnNames[foreignKeyPath];
                 }
                 else if (!TryGetNameAttributeValue(memberInfo, out columnPath)
-                    || !TryResolveColumn(columnPath, context.DestinationCaseSensitive, CaseSensitive2, false))
+                    || !TryResolveColumn(columnPath, context.DestinationCaseSensitive, AllowIgnoreCaseFallback, false))
                 {
                     // use default
                     columnPath = memberKey;
@@ -188,7 +188,7 @@ public partial class BulkOperation : IDisposable
 
                 // resolve mapping name by class
                 var columnName = context.Source.CreateAccessor(exp);
-                Column? column = FindColumn(columnPath, context.DestinationCaseSensitive, CaseSensitive2, false);
+                Column? column = FindColumn(columnPath, context.DestinationCaseSensitive, AllowIgnoreCaseFallback, false);
                 var isMappingAlreadyDefined = false;
 
                 // Check if mapped column name has already been defined
@@ -280,7 +280,7 @@ public partial class BulkOperation : IDisposable
                     columnPath = PropertyToColumnNames[memberKey];
                 }
                 else if (!TryGetNameAttributeValue(memberInfo, out columnPath)
-                    || !TryResolveColumn(columnPath, context.DestinationCaseSensitive, CaseSensitive2, false))
+                    || !TryResolveColumn(columnPath, context.DestinationCaseSensitive, AllowIgnoreCaseFallback, false))
                 {
                     // use default
                     columnPath = memberKey;
@@ -288,7 +288,7 @@ public partial class BulkOperation : IDisposable
 
                 // resolve mapping name by class
                 var columnName = context.Source.CreateAccessor(exp);
-                Column? column = FindColumn(columnPath, context.DestinationCaseSensitive, CaseSensitive2, false);
+                Column? column = FindColumn(columnPath, context.DestinationCaseSensitive, AllowIgnoreCaseFallback, false);
                 var isMappingAlreadyDefined = false;
 
                 // Check if mapped column name has already been defined
@@ -618,7 +618,7 @@ public partial class BulkOperation : IDisposable
                                 // try to use the Display.Name to resolve the column mapping
                                 try
                                 {
-                                    item.DestinationColumn = FindColumn(name, item.CaseSensitiveDestination, CaseSensitive2, false);
+                                    item.DestinationColumn = FindColumn(name, item.CaseSensitiveDestination, AllowIgnoreCaseFallback, false);
                                     item.Name = item.DestinationColumn.Name;
                                     item.DestinationName = item.DestinationColumn.EscapedName;
                                     // An explicit destination name in ColumnMapping.DestinationName takes precedence over
@@ -646,7 +646,7 @@ public partial class BulkOperation : IDisposable
                 {
                     // use the entity property name to resolve the column mapping
                     default:
-                        item.DestinationColumn = FindColumn(expression, item.CaseSensitiveDestination, CaseSensitive2, false);
+                        item.DestinationColumn = FindColumn(expression, item.CaseSensitiveDestination, AllowIgnoreCaseFallback, false);
                         item.Name = item.DestinationColumn.Name;
                         item.DestinationName = item.DestinationColumn.EscapedName;
                         item.StagingName = string.IsNullOrEmpty(item.ColumnMapping.DestinationName) ? item.DestinationName : item.ColumnMapping.DestinationName;

@@ -420,7 +420,7 @@ namespace GarbeNia
                 }
                 try
                 {
-                    column = FindColumn(key, context.DestinationCaseSensitive, CaseSensitive2, false);
+                    column = FindColumn(key, context.DestinationCaseSensitive, AllowIgnoreCaseFallback, false);
                     var mapping = new ColumnMapping2() { Accessor = context.Source.CreateAccessor(name), DestinationColumn = column, Direction = ColumnMappingDirectionType.Input };
                     mapping.Name = mapping.DestinationColumn.Name;
                     mapping.DestinationName = mapping.DestinationColumn.EscapedName;

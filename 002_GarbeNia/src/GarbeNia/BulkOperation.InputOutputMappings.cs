@@ -11,7 +11,7 @@ namespace GarbeNia;
 
 public partial class BulkOperation : IDisposable
 {
-	internal bool CaseSensitive2;
+	internal bool AllowIgnoreCaseFallback;
 
 	internal bool UseTransaction;
 
@@ -38,7 +38,7 @@ public partial class BulkOperation : IDisposable
 			{
 				name2 = PropertyToColumnNames[path];
 			}
-			else if (!TryGetNameAttributeValue(memberInfo, out name2) || !TryResolveColumn(name2, context.DestinationCaseSensitive, CaseSensitive2, false))
+			else if (!TryGetNameAttributeValue(memberInfo, out name2) || !TryResolveColumn(name2, context.DestinationCaseSensitive, AllowIgnoreCaseFallback, false))
 			{
 				name2 = path;
 			}
@@ -46,7 +46,7 @@ public partial class BulkOperation : IDisposable
 			try
 			{
 				InputMappingState state = new InputMappingState();
-				Column column = FindColumn(name2, context.DestinationCaseSensitive, CaseSensitive2, false);
+				Column column = FindColumn(name2, context.DestinationCaseSensitive, AllowIgnoreCaseFallback, false);
 				state.Mapping = new ColumnMapping2
 				{
 					Accessor = context.Source.CreateAccessor(accessor),
@@ -93,14 +93,14 @@ public partial class BulkOperation : IDisposable
 							{
 								name = PropertyToColumnNames[key];
 							}
-							else if (!TryGetNameAttributeValue(pi, out name) || !TryResolveColumn(name, context.DestinationCaseSensitive, CaseSensitive2, false))
+							else if (!TryGetNameAttributeValue(pi, out name) || !TryResolveColumn(name, context.DestinationCaseSensitive, AllowIgnoreCaseFallback, false))
 							{
 								// Fallback to the dotted path. For example, member "Address" with
 								// sub-property "City" gives the column name "Address.City". A
 								// sub-property that resolves to no column is skipped silently
 								// rather than failing the whole expansion.
 								name = path + "." + pi.Name;
-								if (!TryResolveColumn(name, context.DestinationCaseSensitive, CaseSensitive2, false))
+								if (!TryResolveColumn(name, context.DestinationCaseSensitive, AllowIgnoreCaseFallback, false))
 								{
 									continue;
 								}
@@ -109,7 +109,7 @@ public partial class BulkOperation : IDisposable
 							memberState.Mapping = new ColumnMapping2
 							{
 								Accessor = context.Source.CreateAccessor(key),
-								DestinationColumn = FindColumn(name, context.DestinationCaseSensitive, CaseSensitive2, false),
+								DestinationColumn = FindColumn(name, context.DestinationCaseSensitive, AllowIgnoreCaseFallback, false),
 								Direction = ColumnMappingDirectionType.Input
 							};
 							memberState.Mapping.Name = memberState.Mapping.DestinationColumn.Name;
@@ -153,7 +153,7 @@ public partial class BulkOperation : IDisposable
 
 			try
 			{
-				Column column = FindColumn(customMappedName, context.DestinationCaseSensitive, CaseSensitive2, false);
+				Column column = FindColumn(customMappedName, context.DestinationCaseSensitive, AllowIgnoreCaseFallback, false);
 				ColumnMapping2 columnMapping = new() { Accessor = context.Source.CreateAccessor(item), DestinationColumn = column, Direction = ColumnMappingDirectionType.Output };
 				columnMapping.Name = columnMapping.DestinationColumn.Name;
 				columnMapping.DestinationName = columnMapping.DestinationColumn.EscapedName;
@@ -194,14 +194,14 @@ public partial class BulkOperation : IDisposable
 			{
 				name2 = PropertyToColumnNames[path];
 			}
-			else if (!TryGetNameAttributeValue(memberInfo, out name2) || !TryResolveColumn(name2, context.DestinationCaseSensitive, CaseSensitive2, false))
+			else if (!TryGetNameAttributeValue(memberInfo, out name2) || !TryResolveColumn(name2, context.DestinationCaseSensitive, AllowIgnoreCaseFallback, false))
 			{
 				name2 = path;
 			}
 
 			try
 			{
-				Column column = FindColumn(name2, context.DestinationCaseSensitive, CaseSensitive2, false);
+				Column column = FindColumn(name2, context.DestinationCaseSensitive, AllowIgnoreCaseFallback, false);
 				ColumnMapping2 item = new()
 				{
 					Accessor = context.Source.CreateAccessor(accessor),
@@ -238,10 +238,10 @@ public partial class BulkOperation : IDisposable
 							{
 								name = PropertyToColumnNames[key];
 							}
-							else if (!TryGetNameAttributeValue(pi, out name) || !TryResolveColumn(name, context.DestinationCaseSensitive, CaseSensitive2, false))
+							else if (!TryGetNameAttributeValue(pi, out name) || !TryResolveColumn(name, context.DestinationCaseSensitive, AllowIgnoreCaseFallback, false))
 							{
 								name = path + "." + pi.Name;
-								if (!TryResolveColumn(name, context.DestinationCaseSensitive, CaseSensitive2, false))
+								if (!TryResolveColumn(name, context.DestinationCaseSensitive, AllowIgnoreCaseFallback, false))
 								{
 									continue;
 								}
@@ -250,7 +250,7 @@ public partial class BulkOperation : IDisposable
 							ColumnMapping2 item2 = new()
 							{
 								Accessor = context.Source.CreateAccessor(key),
-								DestinationColumn = FindColumn(name, context.DestinationCaseSensitive, CaseSensitive2, false),
+								DestinationColumn = FindColumn(name, context.DestinationCaseSensitive, AllowIgnoreCaseFallback, false),
 								Direction = ColumnMappingDirectionType.Output
 							};
 							item2.Name = item2.DestinationColumn.Name;
@@ -292,7 +292,7 @@ public partial class BulkOperation : IDisposable
 			try
 			{
 				InputNameMappingState state = new InputNameMappingState();
-				Column column = FindColumn(customMappedName, context.DestinationCaseSensitive, CaseSensitive2, false);
+				Column column = FindColumn(customMappedName, context.DestinationCaseSensitive, AllowIgnoreCaseFallback, false);
 				state.Mapping = new ColumnMapping2 { Accessor = context.Source.CreateAccessor(item), DestinationColumn = column, Direction = ColumnMappingDirectionType.Input };
 				state.Mapping.Name = state.Mapping.DestinationColumn.Name;
 				state.Mapping.DestinationName = state.Mapping.DestinationColumn.EscapedName;
@@ -333,7 +333,7 @@ public partial class BulkOperation : IDisposable
 			try
 			{
 				OutputNameMappingState state = new OutputNameMappingState();
-				Column column = FindColumn(customMappedName, context.DestinationCaseSensitive, CaseSensitive2, false);
+				Column column = FindColumn(customMappedName, context.DestinationCaseSensitive, AllowIgnoreCaseFallback, false);
 				state.Mapping = new ColumnMapping2 { Accessor = context.Source.CreateAccessor(item), DestinationColumn = column, Direction = ColumnMappingDirectionType.Output };
 				state.Mapping.Name = state.Mapping.DestinationColumn.Name;
 				state.Mapping.DestinationName = state.Mapping.DestinationColumn.EscapedName;

@@ -36,7 +36,7 @@ namespace GarbeNia
                 {
                     item.DestinationColumn =
                         FindColumn(item.ColumnMapping.DestinationName, item.CaseSensitiveDestination,
-                            CaseSensitive2, item.IsOptional);
+                            AllowIgnoreCaseFallback, item.IsOptional);
 
                     // Only optional mappings may come back without a column. A required mapping
                     // with a null Column falls through, and the member access below throws, which

@@ -32,14 +32,14 @@ namespace GarbeNia
                 {
                     j = PropertyToColumnNames[l];
                 }
-                else if (!TryGetNameAttributeValue(member, out j) || !TryResolveColumn(j, context.IsSourceCaseInsensitive, CaseSensitive2, false))
+                else if (!TryGetNameAttributeValue(member, out j) || !TryResolveColumn(j, context.IsSourceCaseInsensitive, AllowIgnoreCaseFallback, false))
                 {
                     j = l;
                 }
 
                 try
                 {
-                    Column destinationColumn = FindColumn(j, context.IsSourceCaseInsensitive, CaseSensitive2, false);
+                    Column destinationColumn = FindColumn(j, context.IsSourceCaseInsensitive, AllowIgnoreCaseFallback, false);
 
                     var newMapping = new ColumnMapping2
                     {
@@ -85,19 +85,19 @@ namespace GarbeNia
                                 {
                                     destination = PropertyToColumnNames[myMemberKey];
                                 }
-                                else if (!TryGetNameAttributeValue(property, out destination) || !TryResolveColumn(destination, context.IsSourceCaseInsensitive, CaseSensitive2, false))
+                                else if (!TryGetNameAttributeValue(property, out destination) || !TryResolveColumn(destination, context.IsSourceCaseInsensitive, AllowIgnoreCaseFallback, false))
                                 {
                                     destination = ss.ToString() + "." + property.Name;
                                     // Nested properties with no matching column are skipped rather
                                     // than thrown, so a partially mapped nested class still
                                     // succeeds.
-                                    if (!TryResolveColumn(destination, context.IsSourceCaseInsensitive, CaseSensitive2, false)) continue;
+                                    if (!TryResolveColumn(destination, context.IsSourceCaseInsensitive, AllowIgnoreCaseFallback, false)) continue;
                                 }
 
                                 var newMapping = new ColumnMapping2
                                 {
                                     Accessor = context.Source.CreateAccessor(myMemberKey),
-                                    DestinationColumn = FindColumn(destination, context.IsSourceCaseInsensitive, CaseSensitive2, false),
+                                    DestinationColumn = FindColumn(destination, context.IsSourceCaseInsensitive, AllowIgnoreCaseFallback, false),
                                     Direction = ColumnMappingDirectionType.Input
                                 };
                                 newMapping.Name = newMapping.DestinationColumn.Name;
@@ -143,14 +143,14 @@ namespace GarbeNia
                 {
                     j = PropertyToColumnNames[l];
                 }
-                else if (!TryGetNameAttributeValue(member, out j) || !TryResolveColumn(j, context.IsSourceCaseInsensitive, CaseSensitive2, false))
+                else if (!TryGetNameAttributeValue(member, out j) || !TryResolveColumn(j, context.IsSourceCaseInsensitive, AllowIgnoreCaseFallback, false))
                 {
                     j = l;
                 }
 
                 try
                 {
-                    Column destinationColumn = FindColumn(j, context.IsSourceCaseInsensitive, CaseSensitive2, false);
+                    Column destinationColumn = FindColumn(j, context.IsSourceCaseInsensitive, AllowIgnoreCaseFallback, false);
 
                     var newMapping = new ColumnMapping2
                     {
@@ -188,16 +188,16 @@ namespace GarbeNia
                                 {
                                     destination = PropertyToColumnNames[myMemberKey];
                                 }
-                                else if (!TryGetNameAttributeValue(property, out destination) || !TryResolveColumn(destination, context.IsSourceCaseInsensitive, CaseSensitive2, false))
+                                else if (!TryGetNameAttributeValue(property, out destination) || !TryResolveColumn(destination, context.IsSourceCaseInsensitive, AllowIgnoreCaseFallback, false))
                                 {
                                     destination = ss.ToString() + "." + property.Name;
-                                    if (!TryResolveColumn(destination, context.IsSourceCaseInsensitive, CaseSensitive2, false)) continue;
+                                    if (!TryResolveColumn(destination, context.IsSourceCaseInsensitive, AllowIgnoreCaseFallback, false)) continue;
                                 }
 
                                 var newMapping = new ColumnMapping2
                                 {
                                     Accessor = context.Source.CreateAccessor(myMemberKey),
-                                    DestinationColumn = FindColumn(destination, context.IsSourceCaseInsensitive, CaseSensitive2, false),
+                                    DestinationColumn = FindColumn(destination, context.IsSourceCaseInsensitive, AllowIgnoreCaseFallback, false),
                                     Direction = ColumnMappingDirectionType.Output
                                 };
                                 newMapping.Name = newMapping.DestinationColumn.Name;

@@ -497,7 +497,7 @@ namespace GarbeNia
                     {
                         // The lookup follows the operation's column-name and case-sensitivity
                         // settings, so it matches the same way the mappings were built.
-                        var column = FindColumn(sourceMapping, context.DestinationCaseSensitive, CaseSensitive2, false);
+                        var column = FindColumn(sourceMapping, context.DestinationCaseSensitive, AllowIgnoreCaseFallback, false);
 
                         // The column exists, but no mapping writes to it, so the member is still
                         // reported.

@@ -48,7 +48,7 @@ namespace GarbeNia
                     Accessor name = context.Source.CreateAccessor(columnName);
 
                     // Try to find the destination column
-                    column = FindColumn(sourceColumnName, context.DestinationCaseSensitive, CaseSensitive2, false);
+                    column = FindColumn(sourceColumnName, context.DestinationCaseSensitive, AllowIgnoreCaseFallback, false);
 
                     // Check if the column is found on destination
                     columnIsFound = false;

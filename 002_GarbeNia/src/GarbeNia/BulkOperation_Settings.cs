@@ -551,7 +551,7 @@ public partial class BulkOperation
 
                     try
                     {
-                        var column = FindColumn(strname, context.DestinationCaseSensitive, CaseSensitive2, false);
+                        var column = FindColumn(strname, context.DestinationCaseSensitive, AllowIgnoreCaseFallback, false);
                         var mapping = new ColumnMapping2
                         {
                             Accessor = context.Source.CreateAccessor(str),
