@@ -328,7 +328,7 @@ namespace GarbeNia
             {
                 if (DataSource is IBulkValueSource)
                 {
-                    ((IBulkValueSource)DataSource).__nd3bff2f46df9d97c71c9e1e2(context.StagingColumns);
+                    ((IBulkValueSource)DataSource).ConvertColumns(context.StagingColumns);
                     // The value source converts its own columns, so the DataTable path below is
                     // not run for it.
                     return;

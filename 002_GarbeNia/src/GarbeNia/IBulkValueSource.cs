@@ -12,6 +12,6 @@ namespace GarbeNia
         object GetItem(int position);
 
         /// <summary>Converts the values of the given mapped columns in place before they are written.</summary>
-        void __nd3bff2f46df9d97c71c9e1e2(List<ColumnMapping2> columns);
+        void ConvertColumns(List<ColumnMapping2> columns);
     }
 }
