@@ -20,30 +20,30 @@ namespace GarbeNia
         /// resolves, else the accessor's own string. Always returns true; a column that cannot be
         /// found rethrows unless the flattening path below applies.
         /// </summary>
-        private bool AddInsertMappings(IEnumerable<MemberAccessor> i)
+        private bool AddInsertMappings(IEnumerable<MemberAccessor> accessors)
         {
-            foreach (var ss in i)
+            foreach (var accessor in accessors)
             {
-                string l = ss.ToString();
-                MemberInfo member = Enumerable.Last(ss.Members);
-                string j = null;
+                string memberPath = accessor.ToString();
+                MemberInfo member = Enumerable.Last(accessor.Members);
+                string columnName = null;
 
-                if (PropertyToColumnNames != null && PropertyToColumnNames.ContainsKey(l))
+                if (PropertyToColumnNames != null && PropertyToColumnNames.ContainsKey(memberPath))
                 {
-                    j = PropertyToColumnNames[l];
+                    columnName = PropertyToColumnNames[memberPath];
                 }
-                else if (!TryGetNameAttributeValue(member, out j) || !TryResolveColumn(j, context.IsSourceCaseInsensitive, AllowIgnoreCaseFallback, false))
+                else if (!TryGetNameAttributeValue(member, out columnName) || !TryResolveColumn(columnName, context.IsSourceCaseInsensitive, AllowIgnoreCaseFallback, false))
                 {
-                    j = l;
+                    columnName = memberPath;
                 }
 
                 try
                 {
-                    Column destinationColumn = FindColumn(j, context.IsSourceCaseInsensitive, AllowIgnoreCaseFallback, false);
+                    Column destinationColumn = FindColumn(columnName, context.IsSourceCaseInsensitive, AllowIgnoreCaseFallback, false);
 
                     var newMapping = new ColumnMapping2
                     {
-                        Accessor = context.Source.CreateAccessor(ss),
+                        Accessor = context.Source.CreateAccessor(accessor),
                         DestinationColumn = destinationColumn,
                         Direction = ColumnMappingDirectionType.Input
                     };
@@ -66,11 +66,11 @@ namespace GarbeNia
                     // When cpu is set and the last member is a class-typed property other than
                     // string, a failed lookup is not an error. The property is flattened into its
                     // own properties, each tried as a column named "Parent.Child".
-                    if (cpu && ss.Members != null && ss.Members.Length > 0 && Enumerable.Last(ss.Members) is PropertyInfo
-                        && CoreExtensions.IsClassCore(((PropertyInfo)Enumerable.Last(ss.Members)).PropertyType)
-                        && ((PropertyInfo)Enumerable.Last(ss.Members)).PropertyType != typeof(string))
+                    if (cpu && accessor.Members != null && accessor.Members.Length > 0 && Enumerable.Last(accessor.Members) is PropertyInfo
+                        && CoreExtensions.IsClassCore(((PropertyInfo)Enumerable.Last(accessor.Members)).PropertyType)
+                        && ((PropertyInfo)Enumerable.Last(accessor.Members)).PropertyType != typeof(string))
                     {
-                        var props = ((PropertyInfo)Enumerable.Last(ss.Members)).PropertyType.GetProperties();
+                        var props = ((PropertyInfo)Enumerable.Last(accessor.Members)).PropertyType.GetProperties();
                         for (int i2 = 0; i2 < props.Length; i2++)
                         {
                             PropertyInfo property = props[i2];
@@ -80,14 +80,14 @@ namespace GarbeNia
                                 // The key takes the form "Address.City", built from the accessor
                                 // string and the nested property name, and is used both for
                                 // explicit mapping lookup and for source-name resolution.
-                                string myMemberKey = ss.ToString() + "." + property.Name;
+                                string myMemberKey = accessor.ToString() + "." + property.Name;
                                 if (PropertyToColumnNames != null && PropertyToColumnNames.ContainsKey(myMemberKey))
                                 {
                                     destination = PropertyToColumnNames[myMemberKey];
                                 }
                                 else if (!TryGetNameAttributeValue(property, out destination) || !TryResolveColumn(destination, context.IsSourceCaseInsensitive, AllowIgnoreCaseFallback, false))
                                 {
-                                    destination = ss.ToString() + "." + property.Name;
+                                    destination = accessor.ToString() + "." + property.Name;
                                     // Nested properties with no matching column are skipped rather
                                     // than thrown, so a partially mapped nested class still
                                     // succeeds.
@@ -131,30 +131,30 @@ namespace GarbeNia
         /// mappings and dedupes against OutputMappings. A column can therefore appear once as input
         /// and once as output in context.ColumnMappings.
         /// </summary>
-        private bool AddOutputMappings(IEnumerable<MemberAccessor> i)
+        private bool AddOutputMappings(IEnumerable<MemberAccessor> accessors)
         {
-            foreach (var ss in i)
+            foreach (var accessor in accessors)
             {
-                string l = ss.ToString();
-                MemberInfo member = Enumerable.Last(ss.Members);
-                string j = null;
+                string memberPath = accessor.ToString();
+                MemberInfo member = Enumerable.Last(accessor.Members);
+                string columnName = null;
 
-                if (PropertyToColumnNames != null && PropertyToColumnNames.ContainsKey(l))
+                if (PropertyToColumnNames != null && PropertyToColumnNames.ContainsKey(memberPath))
                 {
-                    j = PropertyToColumnNames[l];
+                    columnName = PropertyToColumnNames[memberPath];
                 }
-                else if (!TryGetNameAttributeValue(member, out j) || !TryResolveColumn(j, context.IsSourceCaseInsensitive, AllowIgnoreCaseFallback, false))
+                else if (!TryGetNameAttributeValue(member, out columnName) || !TryResolveColumn(columnName, context.IsSourceCaseInsensitive, AllowIgnoreCaseFallback, false))
                 {
-                    j = l;
+                    columnName = memberPath;
                 }
 
                 try
                 {
-                    Column destinationColumn = FindColumn(j, context.IsSourceCaseInsensitive, AllowIgnoreCaseFallback, false);
+                    Column destinationColumn = FindColumn(columnName, context.IsSourceCaseInsensitive, AllowIgnoreCaseFallback, false);
 
                     var newMapping = new ColumnMapping2
                     {
-                        Accessor = context.Source.CreateAccessor(ss),
+                        Accessor = context.Source.CreateAccessor(accessor),
                         DestinationColumn = destinationColumn,
                         Direction = ColumnMappingDirectionType.Output
                     };
@@ -171,11 +171,11 @@ namespace GarbeNia
                 }
                 catch
                 {
-                    if (cpu && ss.Members != null && ss.Members.Length > 0 && Enumerable.Last(ss.Members) is PropertyInfo
-                        && CoreExtensions.IsClassCore(((PropertyInfo)Enumerable.Last(ss.Members)).PropertyType)
-                        && ((PropertyInfo)Enumerable.Last(ss.Members)).PropertyType != typeof(string))
+                    if (cpu && accessor.Members != null && accessor.Members.Length > 0 && Enumerable.Last(accessor.Members) is PropertyInfo
+                        && CoreExtensions.IsClassCore(((PropertyInfo)Enumerable.Last(accessor.Members)).PropertyType)
+                        && ((PropertyInfo)Enumerable.Last(accessor.Members)).PropertyType != typeof(string))
                     {
-                        var props = ((PropertyInfo)Enumerable.Last(ss.Members)).PropertyType.GetProperties();
+                        var props = ((PropertyInfo)Enumerable.Last(accessor.Members)).PropertyType.GetProperties();
                         for (int i2 = 0; i2 < props.Length; i2++)
                         {
                             PropertyInfo property = props[i2];
@@ -183,14 +183,14 @@ namespace GarbeNia
                             if (!HasSingleAttribute(property))
                             {
                                 string destination = "";
-                                string myMemberKey = ss.ToString() + "." + property.Name;
+                                string myMemberKey = accessor.ToString() + "." + property.Name;
                                 if (PropertyToColumnNames != null && PropertyToColumnNames.ContainsKey(myMemberKey))
                                 {
                                     destination = PropertyToColumnNames[myMemberKey];
                                 }
                                 else if (!TryGetNameAttributeValue(property, out destination) || !TryResolveColumn(destination, context.IsSourceCaseInsensitive, AllowIgnoreCaseFallback, false))
                                 {
-                                    destination = ss.ToString() + "." + property.Name;
+                                    destination = accessor.ToString() + "." + property.Name;
                                     if (!TryResolveColumn(destination, context.IsSourceCaseInsensitive, AllowIgnoreCaseFallback, false)) continue;
                                 }
 
