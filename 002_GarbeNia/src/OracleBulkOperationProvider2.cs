@@ -133,7 +133,7 @@ internal class OracleBulkOperationProvider2 : BulkOperationExecutor2
                     if (columnMapping.DestinationColumn != null && object.Equals(columnMapping.DestinationColumn.DbType, 19) && value is decimal
                         && columnMapping.Accessor != null && columnMapping.Accessor.GetType() == typeof(MemberAccessor))
                     {
-                        var memberAccessor = (object)columnMapping.Accessor as MemberAccessor;
+                        var memberAccessor = columnMapping.Accessor as MemberAccessor;
                         if (memberAccessor.Members is { Length: > 0 })
                         {
                             var value3 = memberAccessor.Members[memberAccessor.Members.Length - 1];
