@@ -209,7 +209,7 @@ namespace GarbeNia
         /// <summary>
         /// Synchronizes the column input names.
         /// </summary>
-        private void ResolveColumnInput2()
+        private void ResolveColumnInputNames()
         {
             bool result = false;
             Exception exception = null;
@@ -236,7 +236,7 @@ namespace GarbeNia
         /// <summary>
         /// Synchronizes the column input output names.
         /// </summary>
-        private void ResolveColumnInputOutput2()
+        private void ResolveColumnInputOutputNames()
         {
             bool result = false;
             Exception exception = null;
@@ -280,7 +280,7 @@ namespace GarbeNia
         /// <summary>
         /// Synchronizes the column output names.
         /// </summary>
-        private void ResolveColumnOutput2()
+        private void ResolveColumnOutputNames()
         {
             bool result = false;
             Exception exception = null;
