@@ -886,7 +886,7 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
         // are shared with the parent operation so that their totals accumulate.
         if (!string.IsNullOrEmpty(action.BulkOperation.SynchronizeSoftDeleteFormula))
         {
-            var ibodelete = new BulkOperation
+            var softDeleteOperation = new BulkOperation
             {
                 Transaction = action.Transaction,
                 DestinationTableName = action.BulkOperation.context.DestinationTableName,
@@ -902,22 +902,22 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
 
             if (action.BulkOperation.UseAudit)
             {
-                ibodelete.UseAudit = true;
-                ibodelete.AuditEntries = action.BulkOperation.AuditEntries;
+                softDeleteOperation.UseAudit = true;
+                softDeleteOperation.AuditEntries = action.BulkOperation.AuditEntries;
             }
             if (action.BulkOperation.UseRowsAffected)
             {
-                ibodelete.UseRowsAffected = true;
-                ibodelete.ResultInfo = action.BulkOperation.ResultInfo;
+                softDeleteOperation.UseRowsAffected = true;
+                softDeleteOperation.ResultInfo = action.BulkOperation.ResultInfo;
             }
             if (action.BulkOperation.NotificationsEnabled)
             {
-                ibodelete.NotificationsEnabled = true;
-                ibodelete._internalExecutionPerformedStringBuilder = action.BulkOperation._internalExecutionPerformedStringBuilder;
+                softDeleteOperation.NotificationsEnabled = true;
+                softDeleteOperation._internalExecutionPerformedStringBuilder = action.BulkOperation._internalExecutionPerformedStringBuilder;
             }
             if (action.BulkOperation.ProgressHandler != null)
             {
-                ibodelete.ProgressHandler = action.BulkOperation.ProgressHandler;
+                softDeleteOperation.ProgressHandler = action.BulkOperation.ProgressHandler;
             }
 
             // The child operation is keyed on the destination table's columns. With a subset, only
@@ -929,11 +929,11 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
                     continue;
                 }
 
-                ibodelete.ColumnMappings.Add(col.ColumnName, true);
+                softDeleteOperation.ColumnMappings.Add(col.ColumnName, true);
             }
 
             // use soft delete
-            ibodelete.BulkUpdate();
+            softDeleteOperation.BulkUpdate();
             return;
         }
 
