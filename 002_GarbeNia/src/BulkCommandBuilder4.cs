@@ -95,7 +95,7 @@ internal class BulkCommandBuilder4
     public string BuildAuditKeyFilter(OperationContext context)
     {
         List<ColumnMapping2> columnMappingList = context.BulkOperation.context.PrimaryKeyColumns;
-        List<string> winList = new List<string>();
+        List<string> andList = new List<string>();
         int index = 0;
 
         while (index < columnMappingList.Count)
@@ -107,13 +107,13 @@ internal class BulkCommandBuilder4
             if (columnMapping.Name != "ZZZ_Index")
             {
                 string parameterName = "@" + context.BulkOperation.CommandParameterPrefix + "0_" + columnMappingIndex + context.BulkOperation.CommandParameterSuffix;
-                winList.Add("DestinationTable." + columnMapping.DestinationName + " = " + parameterName);
+                andList.Add("DestinationTable." + columnMapping.DestinationName + " = " + parameterName);
             }
 
             ++index;
         }
 
-        string where = String.Join(" AND ", winList);
+        string where = String.Join(" AND ", andList);
         return where;
     }
 
