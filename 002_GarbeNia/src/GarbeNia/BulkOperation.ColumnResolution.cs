@@ -375,7 +375,7 @@ public partial class BulkOperation : IDisposable
                 tableColumns.Add(column.Name, column);
             }
 
-            // Update ExpColCritTemp
+            // Update DestinationSensitiveMappings
             foreach (var item in context.DestinationSensitiveMappings)
             {
                 if (!tableColumns.ContainsKey(item.Name))
@@ -424,7 +424,7 @@ public partial class BulkOperation : IDisposable
                     duplicateKeys.Add(columnName);
             }
 
-            // Update ExpColTemp
+            // Update DestinationInsensitiveMappings
             foreach (var item in context.DestinationInsensitiveMappings)
             {
                 var columnName = item.Name.ToLower_InvariantCulture_Core();

@@ -16,7 +16,7 @@ namespace GarbeNia
 
         /// <summary>
         /// Maps each accessor to a destination column as an input mapping. Name lookup order is an
-        /// explicit entry in _columnMappingNames, then the member's name attribute if that column
+        /// explicit entry in PropertyToColumnNames, then the member's name attribute if that column
         /// resolves, else the accessor's own string. Always returns true; a column that cannot be
         /// found rethrows unless the flattening path below applies.
         /// </summary>
