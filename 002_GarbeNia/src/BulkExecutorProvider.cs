@@ -9,6 +9,6 @@ internal class BulkExecutorProvider : SchemaLoader
     public BulkExecutorProvider()
     {
         RowWriter = new BulkQueryExecutor();
-        RowReader = new BulkExecutorDefaults();
+        ActionPlanner = new BulkExecutorDefaults();
     }
 }

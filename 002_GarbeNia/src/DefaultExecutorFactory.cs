@@ -6,6 +6,6 @@ internal class DefaultExecutorFactory : SchemaLoader
     public DefaultExecutorFactory()
     {
         RowWriter = new BulkCommandExecutor();
-        RowReader = new DefaultBulkContext();
+        ActionPlanner = new DefaultBulkContext();
     }
 }

@@ -461,11 +461,11 @@ end;
             return WriteExecutor;
         }
     }
-    internal DefaultBulkExecutor ReadExecutor = new DefaultBulkExecutor();
+    internal DefaultBulkExecutor ActionPlanner = new DefaultBulkExecutor();
 
     internal override List<OperationContext> PlanActions()
     {
-        return ReadExecutor.Execute(Operation);
+        return ActionPlanner.Execute(Operation);
     }
 
     internal override void RunActions(List<OperationContext> actions)

@@ -29,7 +29,7 @@ internal class MySqlSchemaProvider : BulkTableProvider
     };
 
     internal MySqlBulkProcessor EntityWriter = new MySqlBulkProcessor();
-    internal MappingBulkExecutor EntityReader = new MappingBulkExecutor();
+    internal MappingBulkExecutor ActionPlanner = new MappingBulkExecutor();
 
     internal override string QualifyName(string name)
     {
@@ -251,7 +251,7 @@ AND table_name = @tableName
 
     internal override List<OperationContext> PlanActions()
     {
-        return EntityReader.Execute(Operation);
+        return ActionPlanner.Execute(Operation);
     }
     internal override void RunActions(List<OperationContext> actions)
     {

@@ -9,6 +9,6 @@ internal class OleDbExecutorProvider : SchemaLoader
     public OleDbExecutorProvider()
     {
         RowWriter = new OleDbBulkExecutor();
-        RowReader = new OleDbExecutorDefaults();
+        ActionPlanner = new OleDbExecutorDefaults();
     }
 }

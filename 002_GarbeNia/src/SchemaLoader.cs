@@ -754,7 +754,7 @@ internal class SchemaLoader : BulkTableProvider
 
     internal override List<OperationContext> PlanActions()
     {
-        return RowReader.Execute(Operation);
+        return ActionPlanner.Execute(Operation);
     }
 
     internal override void RunActions(List<OperationContext> actions)
@@ -787,5 +787,5 @@ internal class SchemaLoader : BulkTableProvider
 
     internal BulkOperationProvider RowWriter = new BulkOperationProvider();
 
-    internal BulkOperationExecutor RowReader = new BulkOperationExecutor();
+    internal BulkOperationExecutor ActionPlanner = new BulkOperationExecutor();
 }

@@ -12,7 +12,7 @@ internal class SchemaReader2 : InformationSchemaReader
     public SchemaReader2()
     {
         WriteExecutor = new BulkWriter();
-        ReadExecutor = new ProviderSettings();
+        ActionPlanner = new ProviderSettings();
     }
 
     /// <summary>

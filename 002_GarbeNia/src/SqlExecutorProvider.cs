@@ -9,6 +9,6 @@ internal class SqlExecutorProvider : MySqlSchemaProvider
     public SqlExecutorProvider()
     {
         EntityWriter = new BulkSqlExecutor();
-        EntityReader = new SqlOptions();
+        ActionPlanner = new SqlOptions();
     }
 }
