@@ -311,7 +311,7 @@ internal static class AccessorFactory
         {
             // Only Member sections take part in the path; sections with any other context are
             // skipped.
-            if (section.Context == ExecutionPhase.Member)
+            if (section.Kind == ExecutionPhase.Member)
             {
                 // Objects implementing IDictionary<string, object> are read through their string
                 // indexer, so section names act as keys, e.g. "Name" becomes dict["Name"].

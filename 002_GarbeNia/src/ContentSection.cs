@@ -2,5 +2,5 @@
 internal class ContentSection
 {
     public string Name;
-    public ExecutionPhase Context;
+    public ExecutionPhase Kind;
 }

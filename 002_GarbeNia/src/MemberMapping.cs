@@ -21,7 +21,7 @@ internal class MemberMapping
         && (BulkOperationManager.ForceExpandoAsDictionaryEntryName
         || (memberName.Contains(".") && memberName.Contains(" "))))
         {
-            SegmentList.Add(new ContentSection() { Name = memberName, Context = ExecutionPhase.Member });
+            SegmentList.Add(new ContentSection() { Name = memberName, Kind = ExecutionPhase.Member });
             return;
         }
         // The result of this call is discarded.
@@ -32,7 +32,7 @@ internal class MemberMapping
         for (var index = 0; index < parts.Length; index++)
         {
             var part = parts[index];
-            SegmentList.Add(new ContentSection() { Name = part, Context = ExecutionPhase.Member });
+            SegmentList.Add(new ContentSection() { Name = part, Kind = ExecutionPhase.Member });
         }
     }
     public List<ContentSection> Segments
