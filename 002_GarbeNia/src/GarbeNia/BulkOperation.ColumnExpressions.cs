@@ -251,7 +251,7 @@ namespace GarbeNia
 
         private bool HasCollationExpression()
         {
-            return this.cnt != null;
+            return this.CollationExpression != null;
         }
 
         private bool HasIgnoreOnUpdateMatchedAndOneNotConditionLambda()

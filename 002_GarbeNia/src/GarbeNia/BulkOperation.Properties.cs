@@ -1221,7 +1221,7 @@ namespace GarbeNia
         internal CaseSensitiveType CaseSensitivity;
         internal LambdaExpression CoalesceDestinationOnMergeUpdateLambda;
         internal LambdaExpression IgnoreOnMergeMatchedAndOneNotConditionLambda;
-        internal LambdaExpression cnt;
+        internal LambdaExpression CollationExpression;
         internal LambdaExpression ColumnStagingTableFormulaLambda;
         internal LambdaExpression ColumnInputLambda;
         internal LambdaExpression ColumnInputOutputLambda;
