@@ -65,7 +65,7 @@ internal partial class BulkSqlBuilder
                     // Inside the Insert branch the action-type test is always false, so the choice
                     // rests only on InsertUseCustomKeys; the same holds for the Merge and
                     // Synchronize branches below.
-                    keyContext.rows = bulkOperation.ActionType != BulkOperationActionType.Insert || !bulkOperation.InsertUseCustomKeys
+                    keyContext.keyColumns = bulkOperation.ActionType != BulkOperationActionType.Insert || !bulkOperation.InsertUseCustomKeys
                         ? bulkOperation.context.DeleteKeyColumns
                         : bulkOperation.context.KeyMappings;
 
@@ -112,7 +112,7 @@ internal partial class BulkSqlBuilder
                 if (bulkOperation.AllowDuplicateKeys && bulkOperation.context.FilterColumns.Count > 0)
                 {
                     var matchFinder = new MatchColumnFinder();
-                    matchFinder.rows = bulkOperation.ActionType != BulkOperationActionType.Merge || !bulkOperation.MergeUseCustomKeys
+                    matchFinder.keyColumns = bulkOperation.ActionType != BulkOperationActionType.Merge || !bulkOperation.MergeUseCustomKeys
                         ? bulkOperation.context.DeleteKeyColumns
                         : bulkOperation.context.KeyMappings;
 
@@ -148,7 +148,7 @@ internal partial class BulkSqlBuilder
                 if (bulkOperation.AllowDuplicateKeys && bulkOperation.context.FilterColumns.Count > 0)
                 {
                     var synchronizeContext = new SynchronizeClauseContext();
-                    synchronizeContext.rows = bulkOperation.ActionType != BulkOperationActionType.Synchronize || !bulkOperation.SynchronizeUseCustomKeys
+                    synchronizeContext.keyColumns = bulkOperation.ActionType != BulkOperationActionType.Synchronize || !bulkOperation.SynchronizeUseCustomKeys
                         ? bulkOperation.context.DeleteKeyColumns
                         : bulkOperation.context.KeyMappings;
 

@@ -116,17 +116,17 @@ internal partial class BulkSqlBuilder
 
     private sealed class AndClauseContext
     {
-        public List<ColumnMapping2> rows;
+        public List<ColumnMapping2> keyColumns;
 
         /// <summary>
-        /// Returns true when any row maps to the same column as i. An empty list always gives
+        /// Returns true when any key column maps to the same column as i. An empty list always gives
         /// false.
         /// </summary>
         internal bool ContainsKeyColumn(ColumnMapping2 i)
         {
             var predicate = new KeyMatchPredicate();
             predicate.target = i;
-            return rows.Exists(predicate.MatchesKeyColumn);
+            return keyColumns.Exists(predicate.MatchesKeyColumn);
         }
     }
 
@@ -144,13 +144,13 @@ internal partial class BulkSqlBuilder
 
     private sealed class MatchColumnFinder
     {
-        public List<ColumnMapping2> rows;
+        public List<ColumnMapping2> keyColumns;
 
         internal bool ContainsMatchColumn(ColumnMapping2 i)
         {
             var predicate = new MatchColumnPredicate();
             predicate.target = i;
-            return rows.Exists(predicate.MatchesMatchColumn);
+            return keyColumns.Exists(predicate.MatchesMatchColumn);
         }
     }
 
@@ -166,13 +166,13 @@ internal partial class BulkSqlBuilder
 
     private sealed class SynchronizeClauseContext
     {
-        public List<ColumnMapping2> rows;
+        public List<ColumnMapping2> keyColumns;
 
         internal bool ContainsUniqueColumn(ColumnMapping2 i)
         {
             var predicate = new UniqueColumnPredicate();
             predicate.target = i;
-            return rows.Exists(predicate.MatchesUniqueColumn);
+            return keyColumns.Exists(predicate.MatchesUniqueColumn);
         }
     }
 
