@@ -73,7 +73,6 @@ internal class ColumnAccessor : MemberAccessor
 
             if (Path != null)
             {
-                MemberAccessor variable = this;
                 int num;
                 if (PathTypes != null)
                 {
@@ -84,7 +83,7 @@ internal class ColumnAccessor : MemberAccessor
                     num = 1;
                 }
 
-                variable.DisplayText = num != 0 ? Path : Path + string.Join(".", PathTypes.AsEnumerable());
+                DisplayText = num != 0 ? Path : Path + string.Join(".", PathTypes.AsEnumerable());
             }
             else
             {

@@ -286,7 +286,6 @@ internal class MemberAccessor : Accessor
         {
             if (Path != null)
             {
-                MemberAccessor variable = this;
                 int num;
                 if (PathTypes != null)
                 {
@@ -299,7 +298,7 @@ internal class MemberAccessor : Accessor
 
                 // num is 1 when PathTypes is null, giving Path alone. Otherwise the type names are
                 // appended directly after Path with no separator.
-                variable.DisplayText = num != 0 ? Path : Path + string.Join(".", PathTypes.AsEnumerable());
+                DisplayText = num != 0 ? Path : Path + string.Join(".", PathTypes.AsEnumerable());
             }
             else
             {
