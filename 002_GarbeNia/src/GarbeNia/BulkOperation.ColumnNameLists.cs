@@ -726,19 +726,19 @@ namespace GarbeNia
                     // Only the column lookup goes through the property-to-column rename. The
                     // expression infos below are built from the name exactly as the caller gave
                     // it.
-                    string variable = columnPrimaryKeyName;
+                    string columnName = columnPrimaryKeyName;
 
                     // Without a rename entry, the caller's name is used as the column name
                     // directly.
-                    if(PropertyToColumnNames != null && PropertyToColumnNames.ContainsKey(variable))
+                    if(PropertyToColumnNames != null && PropertyToColumnNames.ContainsKey(columnName))
                     {
-                        variable = PropertyToColumnNames[variable];
+                        columnName = PropertyToColumnNames[columnName];
                     }
 
                     Accessor expressionInfos = context.Source.CreateAccessor(columnPrimaryKeyName);
 
                     // AllowIgnoreCaseFallback lets the table lookup fall back to ignoring case.
-                    column = FindColumn(variable, context.DestinationCaseSensitive, AllowIgnoreCaseFallback, false);
+                    column = FindColumn(columnName, context.DestinationCaseSensitive, AllowIgnoreCaseFallback, false);
 
                     found = false;
 
