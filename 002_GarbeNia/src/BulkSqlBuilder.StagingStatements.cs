@@ -11,9 +11,9 @@ using GarbeNia.Internal;
 
 internal partial class BulkSqlBuilder
 {
-	public string BuildStagingSelect(OperationContext bulkOperation, DbCommand command, string sql)
+	public string BuildStagingSelect(OperationContext operationContext, DbCommand command, string sql)
 	{
-		var bulk = bulkOperation.BulkOperation;
+		var bulk = operationContext.BulkOperation;
 		// Deletes use the delete key columns when any are set and fall back to the delete staging
 		// columns. All other actions use StagingColumns.
 		List<ColumnMapping2> columns = bulk.ActionType == BulkOperationActionType.Delete
@@ -24,7 +24,7 @@ internal partial class BulkSqlBuilder
 
 		var sqlArray = new List<string>();
 
-		for (int i = bulkOperation.StartIndex; i <= bulkOperation.EndIndex; i++)
+		for (int i = operationContext.StartIndex; i <= operationContext.EndIndex; i++)
 		{
 			var fields = new List<string>();
 			for (var j = 0; j < columns.Count; j++)
@@ -36,7 +36,7 @@ internal partial class BulkSqlBuilder
 				// IndexStart 100, row 102 and column 3, the name is "@p2_3", or "@p102_3" with
 				// absolute indexing. Absolute names differ between ranges that start at different
 				// indexes.
-				parameter.ParameterName = $"@{bulk.CommandParameterPrefix}{(bulk.UseAbsoluteParameterIndex ? $"{i}_" : $"{(i - bulkOperation.StartIndex)}_")}{j}{bulk.CommandParameterSuffix}";
+				parameter.ParameterName = $"@{bulk.CommandParameterPrefix}{(bulk.UseAbsoluteParameterIndex ? $"{i}_" : $"{(i - operationContext.StartIndex)}_")}{j}{bulk.CommandParameterSuffix}";
 				var columnName = $"{parameter.ParameterName} AS {column.DestinationName}";
 				fields.Add(columnName);
 
@@ -96,12 +96,12 @@ internal partial class BulkSqlBuilder
 		return sql;
 	}
 
-	public string BuildBatchSelect(OperationContext bulkOperation, DbCommand command, string sql)
+	public string BuildBatchSelect(OperationContext operationContext, DbCommand command, string sql)
 	{
-		var bulk = bulkOperation.BulkOperation;
+		var bulk = operationContext.BulkOperation;
 		// The row prefix is added only with absolute indexing, so the two range parameters from
 		// different batches get different names, e.g. "@p100_IndexStart".
-		var rowPrefix = bulk.UseAbsoluteParameterIndex ? bulkOperation.StartIndex.ToString() + "_" : "";
+		var rowPrefix = bulk.UseAbsoluteParameterIndex ? operationContext.StartIndex.ToString() + "_" : "";
 		var indexStartName = $"@{bulk.CommandParameterPrefix}{rowPrefix}IndexStart{bulk.CommandParameterSuffix}";
 		var indexEndName = $"@{bulk.CommandParameterPrefix}{rowPrefix}IndexEnd{bulk.CommandParameterSuffix}";
 
@@ -121,7 +121,7 @@ WHERE ZZZ_Index >= @(Model.IndexStart) AND ZZZ_Index <= @(Model.IndexEnd) ORDER 
 		// IndexStart/IndexEnd placeholders. The later replacements fill those in.
 		sql = sql
 			.Replace("@(Model.StagingTable)", staging)
-			.Replace("@(Model.TemporaryTableName)", bulkOperation.TemporaryTableName)
+			.Replace("@(Model.TemporaryTableName)", operationContext.TemporaryTableName)
 			.Replace("@(Model.IndexStart)", indexStartName)
 			.Replace("@(Model.IndexEnd)", indexEndName);
 
@@ -141,9 +141,9 @@ WHERE ZZZ_Index >= @(Model.IndexStart) AND ZZZ_Index <= @(Model.IndexEnd) ORDER 
 		return sql;
 	}
 
-	public void BuildDeleteStatement(OperationContext bulkOperation, DbCommand command)
+	public void BuildDeleteStatement(OperationContext operationContext, DbCommand command)
 	{
-		var bulk = bulkOperation.BulkOperation;
+		var bulk = operationContext.BulkOperation;
 		// A subset is present when delete key columns exist or a subset formula is given. Then
 		// only destination rows that also match the subset condition can be deleted.
 		var synchronizeDelete = bulk.context.SynchronizeDeleteKeyColumns.Count > 0 || !string.IsNullOrEmpty(bulk.SynchronizeDeleteSubsetFormula);
@@ -152,25 +152,25 @@ WHERE ZZZ_Index >= @(Model.IndexStart) AND ZZZ_Index <= @(Model.IndexEnd) ORDER 
 			: "SELECT\r\n    'DELETE' AS [$action],\r\n    -1 AS ZZZ_Index,\r\n    @(Model.OutputDeleted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable @(IsLock)\r\nWHERE NOT EXISTS (SELECT 1 FROM (\r\n@(Model.StagingTable)\r\n) AS StagingTable \r\nWHERE @(Model.PrimaryKeyStagingJoin))\r\n@(Model.DestinationTableFilterFormula)\r\n;";
 
 		string sql = query.Replace("@(Model.DestinationTableName)", bulk.context.DestinationTableName)
-			.Replace("@(Model.PrimaryKeyStagingJoin)", this.BuildPrimaryKeyJoin(bulkOperation))
+			.Replace("@(Model.PrimaryKeyStagingJoin)", this.BuildPrimaryKeyJoin(operationContext))
 			.Replace("@(Model.BatchSize)", bulk.context.BatchSize.ToString())
-			.Replace("@(IsLock)", !string.IsNullOrEmpty(bulkOperation.BulkOperation.TableHintSql) ? bulkOperation.BulkOperation.TableHintSql : (bulkOperation.BulkOperation.UseTableLock ? "WITH (HOLDLOCK)" : ""))
+			.Replace("@(IsLock)", !string.IsNullOrEmpty(operationContext.BulkOperation.TableHintSql) ? operationContext.BulkOperation.TableHintSql : (operationContext.BulkOperation.UseTableLock ? "WITH (HOLDLOCK)" : ""))
 			.Replace("@(Model.DestinationTableFilterFormula)", string.IsNullOrEmpty(bulk.SynchronizeDeleteDestinationTableFilterFormula) ? "" : " AND ( " + bulk.SynchronizeDeleteDestinationTableFilterFormula + " )");
 
 		if (synchronizeDelete)
-			sql = sql.Replace("@(Model.PrimaryKeyStagingJoinSubset)", this.BuildUpdateJoinCondition(bulkOperation));
+			sql = sql.Replace("@(Model.PrimaryKeyStagingJoinSubset)", this.BuildUpdateJoinCondition(operationContext));
 
 		// OutputDeleted is still a placeholder when FormatCommandText runs. It is filled in
 		// afterwards.
-		sql = this.FormatCommandText(bulkOperation, command, sql);
+		sql = this.FormatCommandText(operationContext, command, sql);
 
-		command.CommandText += sql.Replace("@(Model.OutputDeleted)", this.BuildOutputColumns(bulkOperation));
+		command.CommandText += sql.Replace("@(Model.OutputDeleted)", this.BuildOutputColumns(operationContext));
 	}
 
-	public void BuildMergeStatement(OperationContext bulkOperation, DbCommand command)
+	public void BuildMergeStatement(OperationContext operationContext, DbCommand command)
 	{
-		var bulk = bulkOperation.BulkOperation;
-		var softDelete = !string.IsNullOrEmpty(bulkOperation.BulkOperation.SynchronizeSoftDeleteFormula);
+		var bulk = operationContext.BulkOperation;
+		var softDelete = !string.IsNullOrEmpty(operationContext.BulkOperation.SynchronizeSoftDeleteFormula);
 		// The MERGE/OUTPUT forms are used only when merge output is requested and the merge table
 		// is not disabled. Otherwise plain UPDATE or DELETE forms are used.
 		var useMerge = bulk.UseMergeOutput && !bulk.context.DisableMergeTable;
@@ -296,55 +296,55 @@ WHERE @(Model.PrimaryKeyStagingJoin))
 
 		// The extra key condition applies only to Synchronize, and is ANDed in parentheses to the
 		// staging join.
-		var primaryKeyFormula = this.BuildPrimaryKeyJoin(bulkOperation);
+		var primaryKeyFormula = this.BuildPrimaryKeyJoin(operationContext);
 		if (bulk.ActionType == BulkOperationActionType.Synchronize &&
-			!string.IsNullOrEmpty(bulkOperation.BulkOperation.SynchronizePrimaryKeyAndFormulaDelete))
+			!string.IsNullOrEmpty(operationContext.BulkOperation.SynchronizePrimaryKeyAndFormulaDelete))
 		{
-			primaryKeyFormula += " AND ( " + bulkOperation.BulkOperation.SynchronizePrimaryKeyAndFormulaDelete + " )";
+			primaryKeyFormula += " AND ( " + operationContext.BulkOperation.SynchronizePrimaryKeyAndFormulaDelete + " )";
 		}
 
 		// The soft-delete formula goes in before the other replacements, so any placeholders
 		// inside it are expanded as well.
 		if (softDelete)
-			query = query.Replace("@(Model.Formula)", bulkOperation.BulkOperation.SynchronizeSoftDeleteFormula);
+			query = query.Replace("@(Model.Formula)", operationContext.BulkOperation.SynchronizeSoftDeleteFormula);
 
 		string sql = query.Replace("@(Model.DestinationTableName)", bulk.context.DestinationTableName)
 			.Replace("@(Model.PrimaryKeyStagingJoin)", primaryKeyFormula)
 			.Replace("@(Model.BatchSize)", bulk.context.BatchSize.ToString())
-			.Replace("@(IsLock)", !string.IsNullOrEmpty(bulkOperation.BulkOperation.TableHintSql) ? bulkOperation.BulkOperation.TableHintSql : (bulkOperation.BulkOperation.UseTableLock ? "WITH (HOLDLOCK)" : ""))
+			.Replace("@(IsLock)", !string.IsNullOrEmpty(operationContext.BulkOperation.TableHintSql) ? operationContext.BulkOperation.TableHintSql : (operationContext.BulkOperation.UseTableLock ? "WITH (HOLDLOCK)" : ""))
 			.Replace("@(Model.DestinationTableFilterFormula)", string.IsNullOrEmpty(bulk.SynchronizeDeleteDestinationTableFilterFormula) ? "" : " AND ( " + bulk.SynchronizeDeleteDestinationTableFilterFormula + " )")
 			.Replace("@(Model.QueryHint)", bulk.QueryHint ?? "");
 
 		if (synchronizeDeletePredicate)
-			sql = sql.Replace("@(Model.PrimaryKeyStagingJoinSubset)", this.BuildUpdateJoinCondition(bulkOperation));
+			sql = sql.Replace("@(Model.PrimaryKeyStagingJoinSubset)", this.BuildUpdateJoinCondition(operationContext));
 
-		sql = this.FormatCommandText(bulkOperation, command, sql);
+		sql = this.FormatCommandText(operationContext, command, sql);
 
 		// The output columns and the output clause are applied only to the MERGE/OUTPUT forms,
 		// after formatting.
 		if (useMerge)
 		{
-			sql = sql.Replace("@(Model.OutputDeleted)", this.BuildOutputColumnsIfEnabled(bulkOperation));
+			sql = sql.Replace("@(Model.OutputDeleted)", this.BuildOutputColumnsIfEnabled(operationContext));
 
 			if (softDelete)
-				sql = sql.Replace("@(Model.OutputInserted)", this.BuildOutputColumns2(bulkOperation));
+				sql = sql.Replace("@(Model.OutputInserted)", this.BuildOutputColumns2(operationContext));
 
-			sql = this.ApplyOutputClause(bulkOperation, sql, true, false, true);
+			sql = this.ApplyOutputClause(operationContext, sql, true, false, true);
 		}
 
 		command.CommandText += sql;
 	}
 
-	public void BuildCreateTemporaryTable(OperationContext bulkOperation, DbCommand command)
+	public void BuildCreateTemporaryTable(OperationContext operationContext, DbCommand command)
 	{
-		var bulk = bulkOperation.BulkOperation;
+		var bulk = operationContext.BulkOperation;
 		if (bulk.HasColumnEncrypted)
 		{
 			// SELECT TOP 0 INTO over a join that never matches (1 = 2) creates the table with the
 			// destination's column types but no rows.
 			string sql = @"SELECT TOP 0 @(Model.TemporaryColumnNames) INTO @(Model.TemporaryTableName) FROM (SELECT 1 AS ZZZ_Index) AS A LEFT JOIN @(Model.DestinationTableName) AS B ON 1 = 2;";
-			command.CommandText += sql.Replace("@(Model.TemporaryTableName)", bulkOperation.TemporaryTableName)
-				.Replace("@(Model.TemporaryColumnNames)", this.BuildOutputColumnList(bulkOperation))
+			command.CommandText += sql.Replace("@(Model.TemporaryTableName)", operationContext.TemporaryTableName)
+				.Replace("@(Model.TemporaryColumnNames)", this.BuildOutputColumnList(operationContext))
 				.Replace("@(Model.DestinationTableName)", bulk.context.DestinationTableName);
 		}
 		else
@@ -357,7 +357,7 @@ WHERE @(Model.PrimaryKeyStagingJoin))
 				? @"CREATE TABLE @(Model.TemporaryTableName) ( @(Model.TemporaryTableColumnCreate) CONSTRAINT [PK_@(Model.TemporaryTableNamePK)] PRIMARY KEY CLUSTERED ( ZZZ_Index ASC) );"
 				: bulk.context.DestinationTable.IsSqlServer2008
 				? @"DECLARE @@(Model.TemporaryTableName) TABLE ( @(Model.TemporaryTableColumnCreate) ); SELECT * INTO @(Model.TemporaryTableName) FROM @@(Model.TemporaryTableName);"
-					: bulkOperation.BulkOperation.DisableTemporaryTableClusteredIndex
+					: operationContext.BulkOperation.DisableTemporaryTableClusteredIndex
 						? @"CREATE TABLE @(Model.TemporaryTableName) ( @(Model.TemporaryTableColumnCreate) );"
 											: (command.Transaction == null || command.Transaction.IsolationLevel != System.Data.IsolationLevel.Snapshot) &&
 															(Transaction.Current == null || Transaction.Current.IsolationLevel != System.Transactions.IsolationLevel.Snapshot)
@@ -370,13 +370,13 @@ CREATE CLUSTERED INDEX [INDEX_@(Model.IndexName)] ON @(Model.TemporaryTableName)
 
 			// Dots and brackets are removed to build the constraint and index name. For example,
 			// "[dbo].[#T]" becomes "dbo#T".
-			string temporaryTableNamePK = bulkOperation.TemporaryTableName
+			string temporaryTableNamePK = operationContext.TemporaryTableName
 				.Replace(".", "").Replace("[", "").Replace("]", "");
 
 			string sql = query
-				.Replace("@(Model.TemporaryTableName)", bulkOperation.TemporaryTableName)
+				.Replace("@(Model.TemporaryTableName)", operationContext.TemporaryTableName)
 				.Replace("@(Model.TemporaryTableNamePK)", temporaryTableNamePK)
-				.Replace("@(Model.TemporaryTableColumnCreate)", this.BuildActionColumnList(bulkOperation))
+				.Replace("@(Model.TemporaryTableColumnCreate)", this.BuildActionColumnList(operationContext))
 				.Replace("@(Model.IndexName)", temporaryTableNamePK);
 
 			command.CommandText += sql;
@@ -388,19 +388,19 @@ CREATE CLUSTERED INDEX [INDEX_@(Model.IndexName)] ON @(Model.TemporaryTableName)
 		{
 			command.CommandText += Environment.NewLine;
 			command.CommandText += Environment.NewLine;
-			command.CommandText += bulk.TemporaryTableAppendSql.Replace("@(Model.TemporaryTableName)", bulkOperation.TemporaryTableName);
+			command.CommandText += bulk.TemporaryTableAppendSql.Replace("@(Model.TemporaryTableName)", operationContext.TemporaryTableName);
 		}
 	}
 
-	public void BuildCleanupTemporaryTable(OperationContext bulkOperation, DbCommand command)
+	public void BuildCleanupTemporaryTable(OperationContext operationContext, DbCommand command)
 	{
 		// A named temporary table is emptied rather than dropped unless DropTemporaryTable is set.
 		// An unnamed one is always dropped.
-		string query = !string.IsNullOrEmpty(bulkOperation.BulkOperation.TemporaryTableName)
-			&& !bulkOperation.BulkOperation.DropTemporaryTable
+		string query = !string.IsNullOrEmpty(operationContext.BulkOperation.TemporaryTableName)
+			&& !operationContext.BulkOperation.DropTemporaryTable
 				? "DELETE FROM @(Model.TemporaryTableName);"
 				: "DROP TABLE @(Model.TemporaryTableName);";
-		string sql = query.Replace("@(Model.TemporaryTableName)", bulkOperation.TemporaryTableName);
+		string sql = query.Replace("@(Model.TemporaryTableName)", operationContext.TemporaryTableName);
 		command.CommandText += sql;
 	}
 }
