@@ -173,12 +173,11 @@ WHERE @(Model.FormulaWhereFilter)".Replace("@(Model.FormulaWhereFilter)", bulk.U
             {
                 var column = keys[j];
 
-                var cp = bulk.CommandParameterSuffix;
                 // Names must match the parameters created for the command. With
                 // UseAbsoluteParameterIndex the absolute row index is used, so several batches can
                 // share one command; otherwise the index restarts at 0 per batch. Example: start
                 // index 100, row 102, column 3 gives 102_3 or 2_3.
-                var parameterName = $"@{bulk.CommandParameterPrefix}{(bulk.UseAbsoluteParameterIndex ? i : i - context.StartIndex)}_{j}{cp}";
+                var parameterName = $"@{bulk.CommandParameterPrefix}{(bulk.UseAbsoluteParameterIndex ? i : i - context.StartIndex)}_{j}{bulk.CommandParameterSuffix}";
                 var value = context.Source.GetValue(column.Accessor);
 
                 // Spatial values are sent as binary, so the parameter type is switched to
