@@ -107,10 +107,10 @@ namespace SelnoRen.Plus
         /// <returns>A DapperPlusActionSet.</returns>
         public static DapperPlusActionSet<T> BulkUpdate<T>(this IDbTransaction transaction, string mapperKey, params T[] items)
         {
-            // The cast makes the array bind as a collection of items to the constructor that takes
-            // an IEnumerable<T>. Keep it, so the call does not move to the overload that takes a
-            // single item. A call with no items passes an empty array, not null. A null array
-            // passed explicitly reaches the constructor as null.
+            // The array binds as a collection of items to the constructor that takes an
+            // IEnumerable<T>, not to the overload that takes a single item. A call with no items
+            // passes an empty array, not null. A null array passed explicitly reaches the
+            // constructor as null.
             return new DapperPlusActionSet<T>(DapperPlusManager.DefaultContext, transaction, mapperKey, DapperPlusActionKind.Update, items);
         }
 
@@ -742,7 +742,7 @@ namespace SelnoRen.Plus
         {
             // The sync delete builds the action set directly, with no root. The async delete goes
             // through UseBulkOptions. Changes to how the context or mapping key is passed must be
-            // made on both paths. The cast keeps the array bound to the collection constructor.
+            // made on both paths. The array binds to the collection constructor.
             return new DapperPlusActionSet<T>(context, transaction, mapperKey, DapperPlusActionKind.Delete, items);
         }
 
@@ -958,7 +958,7 @@ namespace SelnoRen.Plus
         public static DapperPlusActionSet<T> BulkInsert<T>(this IDbTransaction transaction, DapperPlusContext context,
             string mapperKey, params T[] items)
         {
-            // The cast keeps the array bound to the collection constructor. An empty params call
+            // The array binds to the collection constructor. An empty params call
             // yields zero items, not null.
             return new DapperPlusActionSet<T>(context, transaction, mapperKey, DapperPlusActionKind.Insert, items);
         }
@@ -1174,7 +1174,7 @@ namespace SelnoRen.Plus
         public static DapperPlusActionSet<T> BulkMerge<T>(this IDbTransaction transaction, DapperPlusContext context,
             string mapperKey, params T[] items)
         {
-            // The cast keeps the array bound to the collection constructor.
+            // The array binds to the collection constructor.
             return new DapperPlusActionSet<T>(context, transaction, mapperKey, DapperPlusActionKind.Merge, items);
         }
 

@@ -479,7 +479,7 @@ public static partial class DapperPlusExtensions
 		/// <returns>An action set for this operation type.</returns>
 		public static DapperPlusActionSet<T> BulkDelete<T>(this IDbConnection connection, DapperPlusContext context, string? mapperKey, params T[] items)
     {
-        // The cast binds the array to the constructor that takes a sequence, so the array's
+        // The array binds to the constructor that takes a sequence, so the array's
         // elements, not the array itself, are the items. An empty params array gives an empty
         // sequence.
         return new DapperPlusActionSet<T>(context, connection, mapperKey, DapperPlusActionKind.Delete, items);
@@ -636,7 +636,7 @@ public static partial class DapperPlusExtensions
 		/// <returns>An action set for this operation type.</returns>
 		public static DapperPlusActionSet<T> BulkInsert<T>(this IDbConnection connection, DapperPlusContext context, string? mapperKey, params T[] items)
     {
-        // Same cast as in BulkDelete. Only the action kind differs, Insert here, so the elements
+        // Same binding as in BulkDelete. Only the action kind differs, Insert here, so the elements
         // of the array are the items.
         return new DapperPlusActionSet<T>(context, connection, mapperKey, DapperPlusActionKind.Insert, items);
     }
@@ -791,7 +791,7 @@ public static partial class DapperPlusExtensions
 		/// <returns>An action set for this operation type.</returns>
 		public static DapperPlusActionSet<T> BulkMerge<T>(this IDbConnection connection, DapperPlusContext context, string? mapperKey, params T[] items)
     {
-        // Same cast as in BulkDelete and BulkInsert, with the Merge kind.
+        // Same binding as in BulkDelete and BulkInsert, with the Merge kind.
         return new DapperPlusActionSet<T>(context, connection, mapperKey, DapperPlusActionKind.Merge, items);
     }
 

@@ -21,8 +21,8 @@ namespace SelnoRen.Plus
             if (string.IsNullOrEmpty(tableName))
                 throw new System.Exception("Oops! The table name cannot be null or empty.");
 
-            // The cast makes the null bind to the items-collection overload. Without it the call
-            // can be ambiguous or resolve to another overload. A null collection here means the
+            // The null binds to the items-collection overload, the one that also takes the name
+            // and the CreateTableType. A null collection here means the
             // table comes from T alone.
             return CreateTable<T>(connection, null, tableName,
                 CreateTableType.Permanent);
@@ -58,8 +58,8 @@ namespace SelnoRen.Plus
         public static string CreateTable<T>(this System.Data.IDbConnection connection,
             CreateTableType createTableType) where T : class
         {
-            // Both casts pin the four-argument overload. A bare null for the name could otherwise
-            // match other candidates.
+            // Both nulls go to the four-argument overload, as its items and its name.
+            // The table comes from T alone.
             return CreateTable<T>(connection, null, null,
                 createTableType);
         }
@@ -360,8 +360,8 @@ namespace SelnoRen.Plus
         public static DapperPlusActionSet<T> BulkDelete<T>(this System.Data.IDbTransaction transaction, string? mapperKey,
             params T[] items)
         {
-            // The cast selects the constructor that takes a collection. An array passed uncast
-            // could otherwise bind to the single-item constructor and be treated as one element.
+            // The array binds to the constructor that takes a collection, so each element is an
+            // item; the single-item constructor does not apply to an array of T.
             return new DapperPlusActionSet<T>(DapperPlusManager.DefaultContext,
                 transaction, mapperKey, DapperPlusActionKind.Delete, items);
         }
@@ -567,7 +567,7 @@ namespace SelnoRen.Plus
         public static DapperPlusActionSet<T> BulkInsert<T>(this System.Data.IDbTransaction transaction, string? mapperKey,
             params T[] items)
         {
-            // The cast selects the collection constructor, so the array is not taken as a single
+            // The array binds to the collection constructor, so it is not taken as a single
             // item.
             return new DapperPlusActionSet<T>(DapperPlusManager.DefaultContext,
                 transaction, mapperKey, DapperPlusActionKind.Insert, items);
@@ -770,7 +770,7 @@ namespace SelnoRen.Plus
         public static DapperPlusActionSet<T> BulkMerge<T>(this System.Data.IDbTransaction transaction, string? mapperKey,
             params T[] items)
         {
-            // The cast selects the collection constructor rather than the single-item one.
+            // The array binds to the collection constructor rather than the single-item one.
             return new DapperPlusActionSet<T>(DapperPlusManager.DefaultContext,
                 transaction, mapperKey, DapperPlusActionKind.Merge, items);
         }
@@ -972,7 +972,7 @@ namespace SelnoRen.Plus
         public static DapperPlusActionSet<T> BulkSynchronize<T>(this System.Data.IDbTransaction transaction, string? mapperKey,
             params T[] items)
         {
-            // The cast selects the collection constructor, so the array is not taken as a single
+            // The array binds to the collection constructor, so it is not taken as a single
             // item.
             return new DapperPlusActionSet<T>(DapperPlusManager.DefaultContext,
                 transaction, mapperKey, DapperPlusActionKind.Synchronize, items);
