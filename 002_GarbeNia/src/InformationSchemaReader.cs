@@ -14,14 +14,14 @@ internal class InformationSchemaReader : BulkTableProvider
     /// Runs the reader and retries only transient DbExceptions, and only while RetryCount is above
     /// zero. Other errors are reported to the timing hooks and rethrown unchanged.
     /// </summary>
-    public virtual DbDataReader ExecuteReaderWithRetry(DbCommand command, CommandBehavior commandBehavior, BulkOperation context, int attempt = 0)
+    public virtual DbDataReader ExecuteReaderWithRetry(DbCommand command, CommandBehavior commandBehavior, BulkOperation bulkOperation, int attempt = 0)
     {
         try
         {
-            if (context.ShouldUseStopwatchTiming()) context.Log_AddLogExecutingSqlCommand(command);
+            if (bulkOperation.ShouldUseStopwatchTiming()) bulkOperation.Log_AddLogExecutingSqlCommand(command);
             DbDataReader dataReader = command.ExecuteReader(commandBehavior);
 
-            if (context.ShouldUseStopwatchTiming()) context.Log_AddLogExecutedSqlCommand(command, "SqlDataReader");
+            if (bulkOperation.ShouldUseStopwatchTiming()) bulkOperation.Log_AddLogExecutedSqlCommand(command, "SqlDataReader");
 
             return dataReader;
         }
@@ -29,13 +29,13 @@ internal class InformationSchemaReader : BulkTableProvider
         {
             if (DbExceptionExtensions.IsTransientError(ex))
             {
-                if (context.RetryCount > 0)
+                if (bulkOperation.RetryCount > 0)
                 {
-                    return RetryTransientError(context, attempt, ex, (i) => ExecuteReaderWithRetry(command, commandBehavior, context, i));
+                    return RetryTransientError(bulkOperation, attempt, ex, (i) => ExecuteReaderWithRetry(command, commandBehavior, bulkOperation, i));
                 }
             }
 
-            if (context.ShouldUseStopwatchTiming()) context.Log_AddLogExecutedSqlCommandException(ex);
+            if (bulkOperation.ShouldUseStopwatchTiming()) bulkOperation.Log_AddLogExecutedSqlCommandException(ex);
 
             throw;
         }
@@ -44,28 +44,28 @@ internal class InformationSchemaReader : BulkTableProvider
     /// attempt counts the retries already made. Once it reaches RetryCount, the last DbException is
     /// wrapped as the inner exception and thrown, so at most RetryCount + 1 executions happen.
     /// </summary>
-    public static T RetryTransientError<T>(BulkOperation context, int attempt, DbException ex, Func<int, T> callback)
+    public static T RetryTransientError<T>(BulkOperation bulkOperation, int attempt, DbException ex, Func<int, T> callback)
     {
-        if (attempt < context.RetryCount)
+        if (attempt < bulkOperation.RetryCount)
         {
             // A zero interval still raises the retry event but retries straight away without
             // sleeping.
-            if (context.RetryInterval != TimeSpan.Zero)
+            if (bulkOperation.RetryInterval != TimeSpan.Zero)
             {
-                if (context.ShouldUseStopwatchTiming()) context.LogTransientRetry(ex, context.RetryInterval);
-                System.Threading.Thread.Sleep(context.RetryInterval);
+                if (bulkOperation.ShouldUseStopwatchTiming()) bulkOperation.LogTransientRetry(ex, bulkOperation.RetryInterval);
+                System.Threading.Thread.Sleep(bulkOperation.RetryInterval);
             }
             else
             {
-                if (context.ShouldUseStopwatchTiming()) context.LogTransientRetry(ex, context.RetryInterval);
+                if (bulkOperation.ShouldUseStopwatchTiming()) bulkOperation.LogTransientRetry(ex, bulkOperation.RetryInterval);
             }
             attempt++;
             return callback(attempt);
         }
         else
         {
-            Exception e = new Exception(string.Format("The number of retry (RetryCount property) allowed for transient error is exceeded: {0}. See the inner exception for details.", context.RetryCount), ex);
-            if (context.ShouldUseStopwatchTiming()) context.Log_AddLogExecutedSqlCommandException(e);
+            Exception e = new Exception(string.Format("The number of retry (RetryCount property) allowed for transient error is exceeded: {0}. See the inner exception for details.", bulkOperation.RetryCount), ex);
+            if (bulkOperation.ShouldUseStopwatchTiming()) bulkOperation.Log_AddLogExecutedSqlCommandException(e);
             throw e;
         }
     }

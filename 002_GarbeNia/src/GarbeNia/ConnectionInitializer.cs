@@ -14,19 +14,19 @@ namespace GarbeNia;
 
 internal class ConnectionInitializer : DisposableConnectionBase
 {
-    public ConnectionInitializer(BulkOperation context)
+    public ConnectionInitializer(BulkOperation bulkOperation)
     {
         // take connection sent in first
-        if (context.Connection != null)
+        if (bulkOperation.Connection != null)
         {
-            Connection = context.Connection;
+            Connection = bulkOperation.Connection;
             return;
         }
 
         // take connection factory
-        if (context.ConnectionFactory != null)
+        if (bulkOperation.ConnectionFactory != null)
         {
-            Connection = context.ConnectionFactory();
+            Connection = bulkOperation.ConnectionFactory();
 
             if (Connection.State != ConnectionState.Open)
             {
@@ -38,10 +38,10 @@ internal class ConnectionInitializer : DisposableConnectionBase
         }
 
         // create connection from configuration
-        if (!string.IsNullOrEmpty(context.context.ConnectionString))
+        if (!string.IsNullOrEmpty(bulkOperation.context.ConnectionString))
         {
-            Connection = ConnectionBuilder.CreateConnection(context);
-            Connection.ConnectionString = context.context.ConnectionString;
+            Connection = ConnectionBuilder.CreateConnection(bulkOperation);
+            Connection.ConnectionString = bulkOperation.context.ConnectionString;
             Connection.Open();
 
             IsDisposed = true;

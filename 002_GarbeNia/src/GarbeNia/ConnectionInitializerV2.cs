@@ -13,18 +13,18 @@ namespace GarbeNia;
 
 internal class ConnectionInitializerV2 : DisposableConnectionBase
 {
-    public ConnectionInitializerV2(BulkOperation context)
+    public ConnectionInitializerV2(BulkOperation bulkOperation)
     {
         // take connection sent in first
-        if (context.Connection != null)
+        if (bulkOperation.Connection != null)
         {
-            Connection = context.Connection;
+            Connection = bulkOperation.Connection;
             return;
         }
 
-        if (context.ConnectionFactory != null)
+        if (bulkOperation.ConnectionFactory != null)
         {
-            Connection = context.ConnectionFactory();
+            Connection = bulkOperation.ConnectionFactory();
 
             if (Connection.State != ConnectionState.Open)
             {
@@ -36,10 +36,10 @@ internal class ConnectionInitializerV2 : DisposableConnectionBase
         }
 
         // create connection from configuration
-        if (!string.IsNullOrEmpty(context.context.ConnectionString))
+        if (!string.IsNullOrEmpty(bulkOperation.context.ConnectionString))
         {
-            Connection = ConnectionBuilder.CreateConnection(context);
-            Connection.ConnectionString = context.context.ConnectionString;
+            Connection = ConnectionBuilder.CreateConnection(bulkOperation);
+            Connection.ConnectionString = bulkOperation.context.ConnectionString;
             Connection.Open();
 
             IsDisposed = true;
