@@ -438,18 +438,18 @@ namespace GarbeNia
         /// </summary>
         private void InitializeContext()
         {
-            MappingContext test = context;
+            MappingContext previousContext = context;
             context = new MappingContext
             {
                 SchemaName = this.DestinationSchemaName,
                 DestinationTableName = this.DestinationTableName
             };
 
-            if (test != null)
+            if (previousContext != null)
             {
-                context.SharedMappings = test.SharedMappings;
-                context.SharedOptions = test.SharedOptions;
-                context.SharedState = test.SharedState;
+                context.SharedMappings = previousContext.SharedMappings;
+                context.SharedOptions = previousContext.SharedOptions;
+                context.SharedState = previousContext.SharedState;
             }
 
             // Insensitive applies to both sides. The Destination and Source variants each set only
