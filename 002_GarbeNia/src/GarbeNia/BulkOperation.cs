@@ -393,7 +393,7 @@ public partial class BulkOperation : IDisposable
     {
         var success = false;
 
-        Exception temp = null;
+        Exception exception = null;
 
         // Every failure here, including the unsupported-type throw, is rethrown below as one
         // wrapper exception with the cause kept as the inner exception.
@@ -413,18 +413,18 @@ public partial class BulkOperation : IDisposable
         }
         catch (Exception ex)
         {
-            temp = ex;
+            exception = ex;
         }
 
         if (success == false)
-            throw new Exception("An error occured while converting the IEnumerable DataSource to a List. Enumerable are not supported yet unless it can be converted to a list. See the inner exception for details.", temp);
+            throw new Exception("An error occured while converting the IEnumerable DataSource to a List. Enumerable are not supported yet unless it can be converted to a list. See the inner exception for details.", exception);
     }
 
     private void ConvertDataSourceToMemory()
     {
         var success = false;
 
-        Exception temp = null;
+        Exception exception = null;
 
         try
         {
@@ -451,11 +451,11 @@ public partial class BulkOperation : IDisposable
         }
         catch (Exception ex)
         {
-            temp = ex;
+            exception = ex;
         }
 
         if (success == false)
-            throw new Exception("An error occured while converting the DataSource to a Memory DataSource. A Memory DataSource is required when using parallel operation or limiting the temporary table size. See the inner exception for details.", temp);
+            throw new Exception("An error occured while converting the DataSource to a Memory DataSource. A Memory DataSource is required when using parallel operation or limiting the temporary table size. See the inner exception for details.", exception);
     }
 
     #endregion
