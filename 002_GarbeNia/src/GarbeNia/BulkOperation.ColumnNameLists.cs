@@ -209,7 +209,7 @@ namespace GarbeNia
         /// <summary>
         /// Synchronizes the column input names.
         /// </summary>
-        private void ResolveColumnInput2()
+        private void ResolveColumnInputNames()
         {
             bool result = false;
             Exception exception = null;
@@ -236,7 +236,7 @@ namespace GarbeNia
         /// <summary>
         /// Synchronizes the column input output names.
         /// </summary>
-        private void ResolveColumnInputOutput2()
+        private void ResolveColumnInputOutputNames()
         {
             bool result = false;
             Exception exception = null;
@@ -280,7 +280,7 @@ namespace GarbeNia
         /// <summary>
         /// Synchronizes the column output names.
         /// </summary>
-        private void ResolveColumnOutput2()
+        private void ResolveColumnOutputNames()
         {
             bool result = false;
             Exception exception = null;
@@ -726,19 +726,19 @@ namespace GarbeNia
                     // Only the column lookup goes through the property-to-column rename. The
                     // expression infos below are built from the name exactly as the caller gave
                     // it.
-                    string variable = columnPrimaryKeyName;
+                    string columnName = columnPrimaryKeyName;
 
                     // Without a rename entry, the caller's name is used as the column name
                     // directly.
-                    if(PropertyToColumnNames != null && PropertyToColumnNames.ContainsKey(variable))
+                    if(PropertyToColumnNames != null && PropertyToColumnNames.ContainsKey(columnName))
                     {
-                        variable = PropertyToColumnNames[variable];
+                        columnName = PropertyToColumnNames[columnName];
                     }
 
                     Accessor expressionInfos = context.Source.CreateAccessor(columnPrimaryKeyName);
 
-                    // CaseSensitive2 controls whether the table lookup compares case.
-                    column = FindColumn(variable, context.DestinationCaseSensitive, CaseSensitive2, false);
+                    // AllowIgnoreCaseFallback lets the table lookup fall back to ignoring case.
+                    column = FindColumn(columnName, context.DestinationCaseSensitive, AllowIgnoreCaseFallback, false);
 
                     found = false;
 

@@ -180,7 +180,7 @@ public partial class BulkOperation : IDisposable
                     columnPath = PropertyToColumnNames[foreignKeyPath];
                 }
                 else if (!TryGetNameAttributeValue(memberInfo, out columnPath)
-                    || !TryResolveColumn(columnPath, context.DestinationCaseSensitive, CaseSensitive2, false))
+                    || !TryResolveColumn(columnPath, context.DestinationCaseSensitive, AllowIgnoreCaseFallback, false))
                 {
                     // use default
                     columnPath = memberKey;
@@ -188,7 +188,7 @@ public partial class BulkOperation : IDisposable
 
                 // resolve mapping name by class
                 var columnName = context.Source.CreateAccessor(exp);
-                Column? column = FindColumn(columnPath, context.DestinationCaseSensitive, CaseSensitive2, false);
+                Column? column = FindColumn(columnPath, context.DestinationCaseSensitive, AllowIgnoreCaseFallback, false);
                 var isMappingAlreadyDefined = false;
 
                 // Check if mapped column name has already been defined
@@ -280,7 +280,7 @@ public partial class BulkOperation : IDisposable
                     columnPath = PropertyToColumnNames[memberKey];
                 }
                 else if (!TryGetNameAttributeValue(memberInfo, out columnPath)
-                    || !TryResolveColumn(columnPath, context.DestinationCaseSensitive, CaseSensitive2, false))
+                    || !TryResolveColumn(columnPath, context.DestinationCaseSensitive, AllowIgnoreCaseFallback, false))
                 {
                     // use default
                     columnPath = memberKey;
@@ -288,7 +288,7 @@ public partial class BulkOperation : IDisposable
 
                 // resolve mapping name by class
                 var columnName = context.Source.CreateAccessor(exp);
-                Column? column = FindColumn(columnPath, context.DestinationCaseSensitive, CaseSensitive2, false);
+                Column? column = FindColumn(columnPath, context.DestinationCaseSensitive, AllowIgnoreCaseFallback, false);
                 var isMappingAlreadyDefined = false;
 
                 // Check if mapped column name has already been defined
@@ -375,7 +375,7 @@ public partial class BulkOperation : IDisposable
                 tableColumns.Add(column.Name, column);
             }
 
-            // Update ExpColCritTemp
+            // Update DestinationSensitiveMappings
             foreach (var item in context.DestinationSensitiveMappings)
             {
                 if (!tableColumns.ContainsKey(item.Name))
@@ -424,7 +424,7 @@ public partial class BulkOperation : IDisposable
                     duplicateKeys.Add(columnName);
             }
 
-            // Update ExpColTemp
+            // Update DestinationInsensitiveMappings
             foreach (var item in context.DestinationInsensitiveMappings)
             {
                 var columnName = item.Name.ToLower_InvariantCulture_Core();
@@ -458,11 +458,11 @@ public partial class BulkOperation : IDisposable
     /// Never throws. Any failure inside FindColumn, including an ambiguous match, is reported as
     /// false so callers can fall back to the member path.
     /// </summary>
-    private bool TryResolveColumn(string expression, bool isDestinationCaseSensitive, bool isCaseSensitive, bool doNotThrow)
+    private bool TryResolveColumn(string expression, bool matchCase, bool allowIgnoreCaseFallback, bool doNotThrow)
     {
         try
         {
-            return FindColumn(expression, isDestinationCaseSensitive, isCaseSensitive, doNotThrow) is not null;
+            return FindColumn(expression, matchCase, allowIgnoreCaseFallback, doNotThrow) is not null;
         }
         catch
         {
@@ -474,11 +474,11 @@ public partial class BulkOperation : IDisposable
     /// Looks up a table column for a member path, trying the exact name first and then a normalized
     /// form. With UseSmartMatchNames, dots, underscores and spaces are stripped, so
     /// "Address.City_Name" becomes "AddressCityName". Otherwise only dots become underscores, so
-    /// "Address.City" becomes "Address_City". isDestinationCaseSensitive selects which lookup
+    /// "Address.City" becomes "Address_City". matchCase selects which lookup
     /// set is searched first. When doNotThrow is false a miss throws with a message naming the
     /// entity and table. Otherwise a miss returns null.
     /// </summary>
-    private Column? FindColumn(string expression, bool isDestinationCaseSensitive, bool isCaseSensitive, bool doNotThrow)
+    private Column? FindColumn(string expression, bool matchCase, bool allowIgnoreCaseFallback, bool doNotThrow)
     {
         // smart replace
         var smartExpression = UseSmartMatchNames
@@ -489,7 +489,7 @@ public partial class BulkOperation : IDisposable
         var columnsByNameIgnoreCase = context.DestinationTable.GetColumnsByNameIgnoreCase(this);
         var duplicateColumnNames = context.DestinationTable.GetDuplicateColumnNames(this);
 
-        if (isDestinationCaseSensitive)
+        if (matchCase)
         {
             if (columnsByName.ContainsKey(expression))
                 return columnsByName[expression];
@@ -497,9 +497,9 @@ public partial class BulkOperation : IDisposable
             if (columnsByName.ContainsKey(smartExpression))
                 return columnsByName[smartExpression];
 
-            // In this branch a non-case-sensitive lookup never falls back to the second
+            // In this branch a lookup without allowIgnoreCaseFallback never falls back to the second
             // dictionary; it always throws.
-            if (isCaseSensitive)
+            if (allowIgnoreCaseFallback)
             {
                 if (duplicateColumnNames.Contains(smartExpression))
                     throw new Exception(BuildMissingColumnMessage(expression));
@@ -618,7 +618,7 @@ public partial class BulkOperation : IDisposable
                                 // try to use the Display.Name to resolve the column mapping
                                 try
                                 {
-                                    item.DestinationColumn = FindColumn(name, item.CaseSensitiveDestination, CaseSensitive2, false);
+                                    item.DestinationColumn = FindColumn(name, item.CaseSensitiveDestination, AllowIgnoreCaseFallback, false);
                                     item.Name = item.DestinationColumn.Name;
                                     item.DestinationName = item.DestinationColumn.EscapedName;
                                     // An explicit destination name in ColumnMapping.DestinationName takes precedence over
@@ -646,7 +646,7 @@ public partial class BulkOperation : IDisposable
                 {
                     // use the entity property name to resolve the column mapping
                     default:
-                        item.DestinationColumn = FindColumn(expression, item.CaseSensitiveDestination, CaseSensitive2, false);
+                        item.DestinationColumn = FindColumn(expression, item.CaseSensitiveDestination, AllowIgnoreCaseFallback, false);
                         item.Name = item.DestinationColumn.Name;
                         item.DestinationName = item.DestinationColumn.EscapedName;
                         item.StagingName = string.IsNullOrEmpty(item.ColumnMapping.DestinationName) ? item.DestinationName : item.ColumnMapping.DestinationName;

@@ -328,7 +328,7 @@ namespace GarbeNia
             {
                 if (DataSource is IBulkValueSource)
                 {
-                    ((IBulkValueSource)DataSource).__nd3bff2f46df9d97c71c9e1e2(context.StagingColumns);
+                    ((IBulkValueSource)DataSource).ConvertColumns(context.StagingColumns);
                     // The value source converts its own columns, so the DataTable path below is
                     // not run for it.
                     return;
@@ -420,7 +420,7 @@ namespace GarbeNia
                 }
                 try
                 {
-                    column = FindColumn(key, context.DestinationCaseSensitive, CaseSensitive2, false);
+                    column = FindColumn(key, context.DestinationCaseSensitive, AllowIgnoreCaseFallback, false);
                     var mapping = new ColumnMapping2() { Accessor = context.Source.CreateAccessor(name), DestinationColumn = column, Direction = ColumnMappingDirectionType.Input };
                     mapping.Name = mapping.DestinationColumn.Name;
                     mapping.DestinationName = mapping.DestinationColumn.EscapedName;
