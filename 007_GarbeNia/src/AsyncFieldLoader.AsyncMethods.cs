@@ -1,7 +1,6 @@
 using Z.EntityFramework.Extensions;
 using System;
 using System.Data.Common;
-using System.Data.Entity.Core.Metadata.Edm;
 using System.Threading.Tasks;
 
 internal partial class AsyncFieldLoader

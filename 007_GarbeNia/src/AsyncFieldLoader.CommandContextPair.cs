@@ -1,7 +1,6 @@
 using Z.EntityFramework.Extensions;
 using System;
 using System.Collections.Generic;
-using System.Data.Entity.Core.Metadata.Edm;
 using System.Threading;
 
 internal partial class AsyncFieldLoader
