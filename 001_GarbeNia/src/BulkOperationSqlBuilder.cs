@@ -763,8 +763,8 @@ end;
 
     public void BindIndexRangeParameters(BulkBatch batch, DbCommand command)
     {
-        string indexStartName = "@" + GetIndexParameterName(batch, "IndexStart");
-        string indexEndName = "@" + GetIndexParameterName(batch, "IndexEnd");
+        string indexStartName = ParameterPrefix + GetIndexParameterName(batch, "IndexStart");
+        string indexEndName = ParameterPrefix + GetIndexParameterName(batch, "IndexEnd");
         command.Parameters[indexStartName].Value = 0;
         command.Parameters[indexEndName].Value = int.MaxValue;
     }

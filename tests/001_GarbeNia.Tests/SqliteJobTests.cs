@@ -206,6 +206,20 @@ namespace GarbeNia.Tests
             Assert.Equal("Ann 30", context.Customers.AsNoTracking().Select(x => x.Name + " " + x.Age).Single());
         }
 
+        /// <summary>The index range is bound on the parameters the builder made, under its parameter prefix.</summary>
+        [Fact]
+        public void BindIndexRangeParameters_binds_the_index_parameters_of_the_command()
+        {
+            using var command = new Microsoft.Data.Sqlite.SqliteCommand();
+            var batch = new BulkBatch { Operation = new BulkOperation<Customer>() { ActionType = BulkOperationActionType.Update, Context = new MappingContext() }, TableName = "t" };
+            var builder = new BulkOperationSqlBuilder();
+            builder.BuildIndexRangeStaging(batch, command, "", true);
+
+            builder.BindIndexRangeParameters(batch, command);
+
+            Assert.Equal(new object[] { 0, int.MaxValue }, command.Parameters.Cast<DbParameter>().Select(x => x.Value));
+        }
+
         /// <summary>The options' after-execution hook writes into each command's completion entry.</summary>
         [Fact]
         public void AddLogExecuted_writes_into_the_completion_entry_of_the_log()
