@@ -518,7 +518,7 @@ internal class BulkOperationExecutor2
                     Execute(action.GroupActions);
                 }
             }
-            while (recordsBuffered.Position >= action.BatchSize - 1);
+            while (recordsBuffered != null && recordsBuffered.Position >= action.BatchSize - 1);
         }
         else if (action.Source.Count > action.BatchSize)
         {

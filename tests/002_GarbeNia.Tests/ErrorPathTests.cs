@@ -53,6 +53,17 @@ public class ErrorPathTests
         Assert.Empty(Db.Customers(connection));
     }
 
+    [Fact]
+    public void A_chunked_action_stops_when_its_stream_has_no_batch_left()
+    {
+        using var reader = new DataTable().CreateDataReader();
+        var source = new DataReaderSource(reader);
+        source.MoveNext();
+        var chunked = new OperationContext { Stage = StageKind.Chunked, Source = source, BatchSize = 10, GroupActions = new() };
+
+        Assert.True(new BulkOperationExecutor2().TryExecuteBatched(new() { chunked }));
+    }
+
     /// <summary>An open connection of a type no provider matches; it runs no command.</summary>
     private sealed class p002_UnknownConnection : DbConnection
     {
