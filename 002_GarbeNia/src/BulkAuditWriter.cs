@@ -622,7 +622,7 @@ internal class BulkAuditWriter : BulkOperationExecutor2
         bulkDelete.BatchSize = execute.BulkOperation.BatchSize;
         bulkDelete.DestinationTableName = execute.BulkOperation.context.DestinationTableName;
         bulkDelete.Connection = execute.ConnectionScope.Connection;
-        bulkDelete.Transaction = execute.BulkOperation.Transaction;
+        bulkDelete.Transaction = execute.Transaction;
         foreach (DataColumn col in tableTarget.Columns)
         {
             // Every destination column is mapped with the flag set to true, so the whole row is

@@ -750,10 +750,10 @@ internal class BulkOperationProvider : BulkOperationExecutor2
         if (currentBulkOperation.UseRowsAffected && currentBulkOperation.context.HasOutputValues)
         {
             using var deleteCommand = operationContext.ConnectionScope.Connection.CreateCommand();
-            // These commands take the external transaction, not the operation context's
-            // transaction. Both statements must share it so the delete pass and the merge rounds
-            // commit together.
-            deleteCommand.Transaction = currentBulkOperation.Transaction;
+            // These commands take the operation context's transaction, the external one or the
+            // one the library began. Both statements must share it so the delete pass and the
+            // merge rounds commit together.
+            deleteCommand.Transaction = operationContext.Transaction;
             deleteCommand.CommandTimeout = currentBulkOperation.context.CommandTimeout;
             sqlBuilder.BuildDeleteStatement(operationContext, deleteCommand);
             sqlBuilder.BindIndexRangeSorted(operationContext, deleteCommand);
@@ -766,7 +766,7 @@ internal class BulkOperationProvider : BulkOperationExecutor2
 
         using (var dbCommand = operationContext.ConnectionScope.Connection.CreateCommand())
         {
-            dbCommand.Transaction = currentBulkOperation.Transaction;
+            dbCommand.Transaction = operationContext.Transaction;
             dbCommand.CommandTimeout = currentBulkOperation.context.CommandTimeout;
             sqlBuilder.BuildMergeStatement(operationContext, dbCommand);
             sqlBuilder.BindIndexRangeSorted(operationContext, dbCommand);

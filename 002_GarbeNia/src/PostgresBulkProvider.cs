@@ -961,9 +961,8 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
         var command = context.ConnectionScope.Connection.CreateCommand();
         try
         {
-            // This command uses the external transaction, while the other builders use
-            // context.Transaction.
-            command.Transaction = context.BulkOperation.Transaction;
+            // Like the other builders, this command uses context.Transaction.
+            command.Transaction = context.Transaction;
             command.CommandTimeout = context.BulkOperation.context.CommandTimeout;
 
             Commands.AppendSynchronizeCommand(context, command);
