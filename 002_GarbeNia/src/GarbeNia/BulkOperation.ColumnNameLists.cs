@@ -756,14 +756,14 @@ namespace GarbeNia
                                 // A mapping already flagged is neither flagged again nor added to
                                 // MappingPrimaryKeys again. So a key name listed twice is recorded
                                 // only once.
-                                if(mapping.IgnoreOnMergeInsert)
+                                if(mapping.IsPrimaryKey)
                                 {
                                     break;
                                 }
 
-                                // A matched key column is flagged IgnoreOnMergeInsert before it
-                                // is added to the key list.
-                                mapping.IgnoreOnMergeInsert = true;
+                                // A matched key column is flagged IsPrimaryKey before it is added
+                                // to the key list.
+                                mapping.IsPrimaryKey = true;
                                 context.MappingPrimaryKeys.Add(mapping);
                                 break;
                             }
