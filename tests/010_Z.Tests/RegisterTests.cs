@@ -126,6 +126,18 @@ public class RegisterTests
     }
 
     [Fact]
+    public void TheSafeAliasSetLeavesTypeMembersToTheUnsafeSet()
+    {
+        var safe = new EvalContext { UseCache = false, SafeMode = true };
+        safe.UnregisterAll();
+        safe.RegisterDefaultAliasSafe();
+        Assert.Throws<EvalException>(() => safe.Execute("X.GetType().IsValueType", new { X = 1 }));
+
+        var full = new EvalContext { UseCache = false, SafeMode = true };
+        Assert.Equal(true, full.Execute("X.GetType().IsValueType", new { X = 1 }));
+    }
+
+    [Fact]
     public void CloneCopiesRegistrationsAndUnregisterAllClearsThem()
     {
         var context = new EvalContext { UseCache = false };

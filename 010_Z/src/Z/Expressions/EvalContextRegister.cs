@@ -52,7 +52,6 @@ public partial class EvalContext
         RegisterType(typeof(System.Dynamic.ExpandoObject));
         RegisterType(typeof(System.Math));
         RegisterType(typeof(System.TimeZoneInfo));
-        RegisterType(typeof(System.Type));
         RegisterType(typeof(System.Collections.ArrayList));
         RegisterType(typeof(System.Collections.Hashtable));
         RegisterType(typeof(System.Collections.IEnumerable));
@@ -117,6 +116,7 @@ public partial class EvalContext
         RegisterType(typeof(System.IO.StreamReader));
         RegisterType(typeof(System.IO.StreamWriter));
         RegisterType(typeof(System.IO.Compression.GZipStream));
+        RegisterType(typeof(System.Type));
         RegisterType(typeof(System.Reflection.Assembly));
         RegisterType(typeof(System.Reflection.ConstructorInfo));
         RegisterType(typeof(System.Reflection.FieldInfo));
