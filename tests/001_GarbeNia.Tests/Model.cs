@@ -28,6 +28,14 @@ namespace GarbeNia.Tests
         public string Label { get; set; }
     }
 
+    /// <summary>A context whose constructor takes its typed options, as a registered context's does.</summary>
+    public class TypedOptionsContext : DbContext
+    {
+        public TypedOptionsContext(DbContextOptions<TypedOptionsContext> options) : base(options)
+        {
+        }
+    }
+
     /// <summary>The test model, on SQLite (a temporary file), PostgreSQL or MariaDB.</summary>
     public class TestContext : DbContext
     {

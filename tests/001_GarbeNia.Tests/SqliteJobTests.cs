@@ -245,6 +245,18 @@ namespace GarbeNia.Tests
             Assert.Equal(new[] { "Opening", "Opened", "Started", "NonQueryExecuting", "NonQueryExecuted", "Committed", "Closing", "Closed", "Disposed" }, log);
         }
 
+        /// <summary>The default ContextFactory makes a new context through the constructor that takes the typed options.</summary>
+        [Fact]
+        public void ContextFactory_creates_a_context_whose_constructor_takes_typed_options()
+        {
+            using var context = new TypedOptionsContext(new DbContextOptionsBuilder<TypedOptionsContext>().UseSqlite("Data Source=" + path).Options);
+
+            using var created = EFCoreConfig.ContextFactory(context);
+
+            Assert.IsType<TypedOptionsContext>(created);
+            Assert.NotSame(context, created);
+        }
+
         private sealed class CommandLog(List<string> log) : Z.EntityFramework.Extensions.DbCommandInterceptor
         {
             public override void NonQueryExecuting(DbCommand command, DbCommandInterceptionContext interceptionContext) => log.Add("NonQueryExecuting");

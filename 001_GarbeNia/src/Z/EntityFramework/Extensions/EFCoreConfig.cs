@@ -33,9 +33,9 @@ namespace Z.EntityFramework.Extensions
                     foreach (var parameterInfo in constructorInfo.GetParameters())
                     {
                         // Matches parameters that can hold a plain DbContextOptions, such as
-                        // DbContextOptions or object, but not DbContextOptions<TContext>. This
+                        // DbContextOptions or object, and the typed DbContextOptions<TContext>. This
                         // test runs before the DbContext test for each parameter.
-                        if (parameterInfo.ParameterType.IsAssignableFrom(typeof(DbContextOptions)))
+                        if (parameterInfo.ParameterType.IsAssignableFrom(typeof(DbContextOptions)) || typeof(DbContextOptions).IsAssignableFrom(parameterInfo.ParameterType))
                         {
                             // Reuses the existing context's configured options.
                             options = (DbContextOptions)Microsoft.EntityFrameworkCore.Infrastructure.AccessorExtensions.GetService<Microsoft.EntityFrameworkCore.Infrastructure.IDbContextOptions>(context);
