@@ -631,7 +631,8 @@ WHERE {0} TABLE_NAME = @TableName
         for (var index = 0; index < tableNames.Length; index++)
         {
             var escapedName = tableNames[index];
-            var schemaFilter = "";
+            // An unqualified name keeps only the table the search path finds, as the query itself would.
+            var schemaFilter = "to_regclass(quote_ident(TABLE_SCHEMA) || '.' || quote_ident(TABLE_NAME)) = to_regclass(quote_ident(TABLE_NAME)) AND ";
             var schemaPrefix = "";
             string schemaName = null;
             var tableName = escapedName.Replace("\"", "");

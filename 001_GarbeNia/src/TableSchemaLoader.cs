@@ -355,7 +355,8 @@ internal class TableSchemaLoader : PostgreSqlSchemaProvider
             // Quotes are stripped so the name can be split into schema and table and compared with
             // information_schema values, which are stored unquoted.
             s4 = tableName.Replace("\"", "");
-            s2 = "";
+            // An unqualified name keeps only the table the search path finds, as the query itself would.
+            s2 = "to_regclass(quote_ident(TABLE_SCHEMA) || '.' || quote_ident(TABLE_NAME)) = to_regclass(quote_ident(TABLE_NAME)) AND ";
             s3 = "";
 
             // Only the first dot counts: with "a.b.c", the schema is "a" and the table is "b".

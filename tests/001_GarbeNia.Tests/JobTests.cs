@@ -442,6 +442,29 @@ namespace GarbeNia.Tests
             var matched = BehindGate.FilterList(context, context.Customers.Where(x => x.Age < 45), customers.Cast<object>().ToList());
             Assert.Equal(new[] { 0, 1 }, matched.OrderBy(x => x).ToArray());
         }
+
+        /// <summary>
+        /// Read from the information schema, an unqualified table name stands for the table the
+        /// search path finds, not for its namesake in another schema too.
+        /// </summary>
+        [Fact]
+        public void BulkInsert_reads_only_the_search_path_table_from_the_information_schema()
+        {
+            using var context = CreateTables();
+            context.Database.ExecuteSqlRaw("DROP SCHEMA IF EXISTS p001_other CASCADE; CREATE SCHEMA p001_other; CREATE TABLE p001_other.p001_customer (LIKE public.p001_customer)");
+            var customers = new[] { new Customer { Name = "Ann", Age = 30 } };
+
+            try
+            {
+                BehindGate.Run(context, customers, BulkOperationActionType.Insert, o => { o.UsePostgreSqlGetInformationSchema2 = true; o.DisableInformationSchemaCache = true; });
+            }
+            finally
+            {
+                context.Database.ExecuteSqlRaw("DROP SCHEMA p001_other CASCADE");
+            }
+
+            Assert.Equal(new[] { "Ann" }, context.Customers.Select(x => x.Name).ToArray());
+        }
     }
 
     public class MariaDbJobTests : JobTests
