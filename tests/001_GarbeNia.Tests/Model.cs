@@ -28,6 +28,21 @@ namespace GarbeNia.Tests
         public string Label { get; set; }
     }
 
+    /// <summary>A source whose one property holds the columns, each sub-property naming its own.</summary>
+    public class Signup
+    {
+        public SignupDetails Details { get; set; }
+    }
+
+    public class SignupDetails
+    {
+        [System.ComponentModel.DataAnnotations.Schema.Column("Name")]
+        public string FullName { get; set; }
+
+        [System.ComponentModel.DataAnnotations.Schema.Column("Age")]
+        public int Years { get; set; }
+    }
+
     /// <summary>The test model, on SQLite (a temporary file), PostgreSQL or MariaDB.</summary>
     public class TestContext : DbContext
     {

@@ -186,6 +186,43 @@ namespace GarbeNia.Tests
             Assert.Equal("Ann 30", context.Customers.AsNoTracking().Select(x => x.Name + " " + x.Age).Single());
         }
 
+        /// <summary>
+        /// With IgnoreErrors, a class-typed property chosen by an expression is expanded, and each
+        /// sub-property goes to the column its own column attribute names.
+        /// </summary>
+        [Fact]
+        public void An_expanded_property_maps_each_sub_property_to_its_own_column_attribute()
+        {
+            using var context = CreateTables();
+            var connection = context.Database.GetDbConnection();
+            connection.Open();
+            BulkOperation<Signup> NewBulk() => new BulkOperation<Signup>(connection) { DestinationTableName = "p001_customer", IgnoreErrors = true, ActionType = BulkOperationActionType.Insert, DataSource = new List<Signup> { new Signup { Details = new SignupDetails { FullName = "Ann", Years = 30 } } } };
+
+            var insert = NewBulk();
+            insert.ColumnInputExpression = x => x.Details;
+            if (insert.PrepareExecution())
+            {
+                insert.ExecuteBulk();
+            }
+            Assert.Equal("Ann 30", context.Customers.AsNoTracking().Select(x => x.Name + " " + x.Age).Single());
+
+            var inputOutput = NewBulk();
+            inputOutput.ColumnInputOutputExpression = x => x.Details;
+            inputOutput.PrepareExecution();
+            Assert.Equal(new[] { "Name", "Age" }, inputOutput.Context.InputColumns.Select(x => x.Name));
+            Assert.Equal(new[] { "Name", "Age" }, inputOutput.Context.OutputColumns.Select(x => x.Name));
+
+            var output = NewBulk();
+            output.ColumnOutputExpression = x => x.Details;
+            output.PrepareExecution();
+            Assert.Equal(new[] { "Name", "Age" }, output.Context.OutputColumns.Select(x => x.Name));
+
+            var formula = NewBulk();
+            formula.ColumnStagingTableFormulaExpression = x => x.Details;
+            formula.PrepareExecution();
+            Assert.Equal(new[] { "Name", "Age" }, formula.Context.ColumnInputListSort.Select(x => x.Name));
+        }
+
         /// <summary>A destination-insensitive mapping finds its column whatever the case of the name.</summary>
         [Fact]
         public void A_destination_insensitive_mapping_finds_its_column_in_another_case()

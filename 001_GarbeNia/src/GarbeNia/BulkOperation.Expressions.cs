@@ -177,7 +177,7 @@ namespace GarbeNia
                                     // level.
                                     subProperty2 = ColumnNameMappings[subMappingKey];
                                 }
-                                else if (!TryGetAttributeName(propMemberInfo, out subProperty2) || !TryFindColumn(subProperty2, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false))
+                                else if (!TryGetAttributeName(subProperty, out subProperty2) || !TryFindColumn(subProperty2, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false))
                                 {
                                     subProperty2 = column.ToString() + "." + subProperty.Name;
                                     // A sub-property with no matching column is skipped silently

@@ -100,7 +100,7 @@ namespace GarbeNia
                                 else
                                 {
                                     // Value was not in mapping dictionary, try to map from property name
-                                    if (!(TryGetAttributeName(memberInfo, out childName) &&
+                                    if (!(TryGetAttributeName(property, out childName) &&
                                         TryFindColumn(childName, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false)))
                                     {
                                         childName = item.ToString() + "." + property.Name;
@@ -280,7 +280,7 @@ namespace GarbeNia
                                 else
                                 {
                                     // Value was not in mapping dictionary, try to map from property name
-                                    if (!(TryGetAttributeName(memberInformation, out childName) &&
+                                    if (!(TryGetAttributeName(property, out childName) &&
                                         TryFindColumn(childName, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false)))
                                     {
                                         childName = item.ToString() + "." + property.Name;

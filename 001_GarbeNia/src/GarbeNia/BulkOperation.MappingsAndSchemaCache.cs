@@ -92,7 +92,7 @@ namespace GarbeNia
                                 {
                                     valueKey = ColumnNameMappings[keyName];
                                 }
-                                else if (TryGetAttributeName(lastMember, out valueKey) == false || TryFindColumn(valueKey, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false) == false)
+                                else if (TryGetAttributeName(propertyInfo, out valueKey) == false || TryFindColumn(valueKey, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false) == false)
                                 {
                                     valueKey = info + "." + propertyInfo.Name;
                                     if (TryFindColumn(valueKey, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false) == false)
@@ -207,7 +207,7 @@ namespace GarbeNia
                                 {
                                     valueKey = ColumnNameMappings[keyName];
                                 }
-                                else if (TryGetAttributeName(lastMember, out valueKey) == false || TryFindColumn(valueKey, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false) == false)
+                                else if (TryGetAttributeName(propertyInfo, out valueKey) == false || TryFindColumn(valueKey, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false) == false)
                                 {
                                     valueKey = info + "." + propertyInfo.Name;
                                     if (TryFindColumn(valueKey, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false) == false)
