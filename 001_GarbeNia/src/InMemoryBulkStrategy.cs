@@ -759,9 +759,8 @@ internal class InMemoryBulkStrategy : BulkExecutor4
                     // execute update
                     inMemoryContext.SaveChanges();
 
-                    // The NewValue loop here is guarded by UseAudit, while the entry itself is
-                    // created under UseBulkOptions.
-                    if (bulkOperation.UseAudit)
+                    // The NewValue loop runs under UseBulkOptions, like the entry it fills.
+                    if (bulkOperation.UseBulkOptions)
                     {
                         // Filled by position in the same key order used for OldValue above.
                         for (int entityIndex = 0; entityIndex < bulkOperation.Context.PrimaryKeyColumns.Count; entityIndex++)

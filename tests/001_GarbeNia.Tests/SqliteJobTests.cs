@@ -311,4 +311,38 @@ namespace GarbeNia.Tests
             public override void Disposed(DbTransaction transaction, DbTransactionInterceptionContext interceptionContext) => log.Add("Disposed");
         }
     }
+
+    /// <summary>
+    /// The engine on EF Core's in-memory store, through the context wrapped as its connection
+    /// (as the EF Core layer ties an operation to an in-memory context), behind the licence gate.
+    /// </summary>
+    public class InMemoryJobTests
+    {
+        private readonly string name = "p001_" + Guid.NewGuid().ToString("N");
+
+        private static void Run<T>(DbContext context, string tableName, List<T> list, BulkOperationActionType action, Action<BulkOperation<T>> options = null) where T : class
+        {
+            var connection = new ContextDbConnection(context);
+            connection.Open();
+            var bulk = new BulkOperation<T>(connection) { DestinationTableName = tableName, DataSource = list, ActionType = action };
+            BulkOperationExtensions2.AssignContext(bulk, context);
+            options?.Invoke(bulk);
+            if (bulk.PrepareExecution())
+            {
+                bulk.ExecuteBulk();
+            }
+        }
+
+        [Fact]
+        public void An_audited_update_changes_the_stored_row()
+        {
+            using var context = new TestContext(o => o.UseInMemoryDatabase(name));
+            context.Customers.Add(new Customer { Id = 1, Name = "Ann", Age = 30 });
+            context.SaveChanges();
+
+            Run(context, "p001_customer", new List<Customer> { new Customer { Id = 1, Name = "Anna", Age = 31 } }, BulkOperationActionType.Update, o => o.UseAudit = true);
+
+            Assert.Equal("Anna 31", context.Customers.AsNoTracking().Select(x => x.Name + " " + x.Age).Single());
+        }
+    }
 }
