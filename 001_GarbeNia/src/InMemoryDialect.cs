@@ -79,9 +79,9 @@ internal class InMemoryDialect : BulkOperationBase
         foreach (var column in schemaTable.Columns)
         {
             schemaTable.ColumnsByName.Add(column.Name, column);
-            // A name that has already been seen, for example a column shared by an owner and an
-            // owned type, goes into DuplicateInsensitiveColumnNames instead of being added twice;
-            // ColumnsByName.Add runs first and would throw on a duplicate.
+            // A name already seen in another case goes into DuplicateInsensitiveColumnNames
+            // instead of being added twice; a column shared by an owner and an owned type is in
+            // Columns once (AddForeignKeyColumns), so ColumnsByName.Add meets no duplicate.
             if (schemaTable.ColumnsByNameInsensitive.ContainsKey(column.Name))
             {
                 schemaTable.DuplicateInsensitiveColumnNames.Add(column.Name);
@@ -111,6 +111,10 @@ internal class InMemoryDialect : BulkOperationBase
                     ClrType = property.ClrType,
                     IsPrimaryKey = propertyZInfo.IsKey,
                 };
+
+                // An owned type's key is the owner's key column, which the table already holds.
+                if (schemaTable.Columns.Any(x => x.Name == column.Name))
+                    continue;
 
                 schemaTable.Columns.Add(column);
 

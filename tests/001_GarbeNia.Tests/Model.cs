@@ -43,6 +43,32 @@ namespace GarbeNia.Tests
         public int Years { get; set; }
     }
 
+    /// <summary>A member whose address is an owned type kept in the member's table.</summary>
+    public class Member
+    {
+        public int Id { get; set; }
+        public string Name { get; set; }
+        public MemberAddress Address { get; set; }
+    }
+
+    public class MemberAddress
+    {
+        public string Street { get; set; }
+    }
+
+    /// <summary>Members with their owned address, in EF Core's in-memory store.</summary>
+    public class OwnedTestContext(Action<DbContextOptionsBuilder> configure) : DbContext
+    {
+        public DbSet<Member> Members { get; set; }
+
+        protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder) => configure(optionsBuilder);
+
+        protected override void OnModelCreating(ModelBuilder modelBuilder)
+        {
+            modelBuilder.Entity<Member>().ToTable("p001_member").OwnsOne(x => x.Address);
+        }
+    }
+
     /// <summary>The test model, on SQLite (a temporary file), PostgreSQL or MariaDB.</summary>
     public class TestContext : DbContext
     {

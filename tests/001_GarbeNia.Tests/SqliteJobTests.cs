@@ -344,5 +344,18 @@ namespace GarbeNia.Tests
 
             Assert.Equal("Anna 31", context.Customers.AsNoTracking().Select(x => x.Name + " " + x.Age).Single());
         }
+
+        /// <summary>The owned type's key is the owner's key column: the table's schema holds it once.</summary>
+        [Fact]
+        public void An_entity_with_an_owned_type_is_updated()
+        {
+            using var context = new OwnedTestContext(o => o.UseInMemoryDatabase(name));
+            context.Members.Add(new Member { Id = 1, Name = "Ann", Address = new MemberAddress { Street = "Main" } });
+            context.SaveChanges();
+
+            Run(context, "p001_member", new List<Member> { new Member { Id = 1, Name = "Anna" } }, BulkOperationActionType.Update);
+
+            Assert.Equal("Anna Main", context.Members.AsNoTracking().Select(x => x.Name + " " + x.Address.Street).Single());
+        }
     }
 }
