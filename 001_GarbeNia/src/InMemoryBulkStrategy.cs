@@ -269,8 +269,8 @@ internal class InMemoryBulkStrategy : BulkExecutor4
         // The column set depends on whether identity values from the source are kept. Without
         // InsertKeepIdentity, the identity columns are left for the store to generate.
         var bulckColumnMapping = bulkOperation.InsertKeepIdentity
-            ? bulkOperation.Context.PrimaryKeyColumns
-            : bulkOperation.Context.PrimaryKeyColumns;
+            ? bulkOperation.Context.InsertColumnsWithIdentity
+            : bulkOperation.Context.InsertColumns;
         List<object> entries = [];
         // Maps a combined key hash to the entity queued for that key. Two rows count as duplicates
         // exactly when their combined hashes are equal.
@@ -565,8 +565,8 @@ internal class InMemoryBulkStrategy : BulkExecutor4
                 // The insert path of the merge uses the same identity rule as InsertEntities. It
                 // filters columns by IsReadOnly instead of IgnoreOnInsert.
                 var bulckColumnMapping = bulkOperation.InsertKeepIdentity
-                    ? bulkOperation.Context.PrimaryKeyColumns
-                    : bulkOperation.Context.PrimaryKeyColumns;
+                    ? bulkOperation.Context.InsertColumnsWithIdentity
+                    : bulkOperation.Context.InsertColumns;
                 object entityNew = Activator.CreateInstance(obj.GetType(), true);
                 foreach (var columnMap in bulckColumnMapping)
                 {

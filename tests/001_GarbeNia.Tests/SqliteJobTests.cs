@@ -345,6 +345,18 @@ namespace GarbeNia.Tests
             Assert.Equal("Anna 31", context.Customers.AsNoTracking().Select(x => x.Name + " " + x.Age).Single());
         }
 
+        /// <summary>Insert, and merge's insert of an unmatched row, store the row's values, not only its key.</summary>
+        [Fact]
+        public void Insert_and_merge_store_the_values_of_new_rows()
+        {
+            using var context = new TestContext(o => o.UseInMemoryDatabase(name));
+
+            Run(context, "p001_customer", new List<Customer> { new Customer { Name = "Ann", Age = 30 } }, BulkOperationActionType.Insert);
+            Run(context, "p001_customer", new List<Customer> { new Customer { Id = 7, Name = "Bob", Age = 40 } }, BulkOperationActionType.Merge);
+
+            Assert.Equal(new[] { "Ann 30", "Bob 40" }, context.Customers.AsNoTracking().OrderBy(x => x.Name).Select(x => x.Name + " " + x.Age).ToList());
+        }
+
         /// <summary>The owned type's key is the owner's key column: the table's schema holds it once.</summary>
         [Fact]
         public void An_entity_with_an_owned_type_is_updated()
