@@ -186,6 +186,43 @@ namespace GarbeNia.Tests
             Assert.Equal("Ann 30", context.Customers.AsNoTracking().Select(x => x.Name + " " + x.Age).Single());
         }
 
+        /// <summary>
+        /// With IgnoreErrors, a class-typed property chosen by an expression is expanded, and each
+        /// sub-property goes to the column its own column attribute names.
+        /// </summary>
+        [Fact]
+        public void An_expanded_property_maps_each_sub_property_to_its_own_column_attribute()
+        {
+            using var context = CreateTables();
+            var connection = context.Database.GetDbConnection();
+            connection.Open();
+            BulkOperation<Signup> NewBulk() => new BulkOperation<Signup>(connection) { DestinationTableName = "p001_customer", IgnoreErrors = true, ActionType = BulkOperationActionType.Insert, DataSource = new List<Signup> { new Signup { Details = new SignupDetails { FullName = "Ann", Years = 30 } } } };
+
+            var insert = NewBulk();
+            insert.ColumnInputExpression = x => x.Details;
+            if (insert.PrepareExecution())
+            {
+                insert.ExecuteBulk();
+            }
+            Assert.Equal("Ann 30", context.Customers.AsNoTracking().Select(x => x.Name + " " + x.Age).Single());
+
+            var inputOutput = NewBulk();
+            inputOutput.ColumnInputOutputExpression = x => x.Details;
+            inputOutput.PrepareExecution();
+            Assert.Equal(new[] { "Name", "Age" }, inputOutput.Context.InputColumns.Select(x => x.Name));
+            Assert.Equal(new[] { "Name", "Age" }, inputOutput.Context.OutputColumns.Select(x => x.Name));
+
+            var output = NewBulk();
+            output.ColumnOutputExpression = x => x.Details;
+            output.PrepareExecution();
+            Assert.Equal(new[] { "Name", "Age" }, output.Context.OutputColumns.Select(x => x.Name));
+
+            var formula = NewBulk();
+            formula.ColumnStagingTableFormulaExpression = x => x.Details;
+            formula.PrepareExecution();
+            Assert.Equal(new[] { "Name", "Age" }, formula.Context.ColumnInputListSort.Select(x => x.Name));
+        }
+
         /// <summary>A destination-insensitive mapping finds its column whatever the case of the name.</summary>
         [Fact]
         public void A_destination_insensitive_mapping_finds_its_column_in_another_case()
@@ -298,6 +335,65 @@ namespace GarbeNia.Tests
             public override void Committed(DbTransaction transaction, DbTransactionInterceptionContext interceptionContext) => log.Add("Committed");
 
             public override void Disposed(DbTransaction transaction, DbTransactionInterceptionContext interceptionContext) => log.Add("Disposed");
+        }
+    }
+
+    /// <summary>
+    /// The engine on EF Core's in-memory store, through the context wrapped as its connection
+    /// (as the EF Core layer ties an operation to an in-memory context), behind the licence gate.
+    /// </summary>
+    public class InMemoryJobTests
+    {
+        private readonly string name = "p001_" + Guid.NewGuid().ToString("N");
+
+        private static void Run<T>(DbContext context, string tableName, List<T> list, BulkOperationActionType action, Action<BulkOperation<T>> options = null) where T : class
+        {
+            var connection = new ContextDbConnection(context);
+            connection.Open();
+            var bulk = new BulkOperation<T>(connection) { DestinationTableName = tableName, DataSource = list, ActionType = action };
+            BulkOperationExtensions2.AssignContext(bulk, context);
+            options?.Invoke(bulk);
+            if (bulk.PrepareExecution())
+            {
+                bulk.ExecuteBulk();
+            }
+        }
+
+        [Fact]
+        public void An_audited_update_changes_the_stored_row()
+        {
+            using var context = new TestContext(o => o.UseInMemoryDatabase(name));
+            context.Customers.Add(new Customer { Id = 1, Name = "Ann", Age = 30 });
+            context.SaveChanges();
+
+            Run(context, "p001_customer", new List<Customer> { new Customer { Id = 1, Name = "Anna", Age = 31 } }, BulkOperationActionType.Update, o => o.UseAudit = true);
+
+            Assert.Equal("Anna 31", context.Customers.AsNoTracking().Select(x => x.Name + " " + x.Age).Single());
+        }
+
+        /// <summary>Insert, and merge's insert of an unmatched row, store the row's values, not only its key.</summary>
+        [Fact]
+        public void Insert_and_merge_store_the_values_of_new_rows()
+        {
+            using var context = new TestContext(o => o.UseInMemoryDatabase(name));
+
+            Run(context, "p001_customer", new List<Customer> { new Customer { Name = "Ann", Age = 30 } }, BulkOperationActionType.Insert);
+            Run(context, "p001_customer", new List<Customer> { new Customer { Id = 7, Name = "Bob", Age = 40 } }, BulkOperationActionType.Merge);
+
+            Assert.Equal(new[] { "Ann 30", "Bob 40" }, context.Customers.AsNoTracking().OrderBy(x => x.Name).Select(x => x.Name + " " + x.Age).ToList());
+        }
+
+        /// <summary>The owned type's key is the owner's key column: the table's schema holds it once.</summary>
+        [Fact]
+        public void An_entity_with_an_owned_type_is_updated()
+        {
+            using var context = new OwnedTestContext(o => o.UseInMemoryDatabase(name));
+            context.Members.Add(new Member { Id = 1, Name = "Ann", Address = new MemberAddress { Street = "Main" } });
+            context.SaveChanges();
+
+            Run(context, "p001_member", new List<Member> { new Member { Id = 1, Name = "Anna" } }, BulkOperationActionType.Update);
+
+            Assert.Equal("Anna Main", context.Members.AsNoTracking().Select(x => x.Name + " " + x.Address.Street).Single());
         }
     }
 }
