@@ -118,7 +118,7 @@ namespace GarbeNia
                                     {
                                         nestedColumnName = ColumnMap[nestedPath];
                                     }
-                                    else if (!TryGetColumnAttributeName(memberInfo, out nestedColumnName) || !TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, IgnoreCaseFallback, false))
+                                    else if (!TryGetColumnAttributeName(property, out nestedColumnName) || !TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, IgnoreCaseFallback, false))
                                     {
                                         nestedColumnName = keyed.key.ToString() + "." + property.Name;
 

@@ -2484,7 +2484,7 @@ namespace GarbeNia
 
                                 if (ColumnNameDictionary != null && ColumnNameDictionary.ContainsKey(fullName))
                                     iname = ColumnNameDictionary[fullName];
-                                else if (!TryGetColumnAttributeName(member, out iname) || !TryFindColumn(iname, _context.IsTempTable, _useExact, false))
+                                else if (!TryGetColumnAttributeName(ii, out iname) || !TryFindColumn(iname, _context.IsTempTable, _useExact, false))
                                 {
                                     iname = accessor + "." + ii.Name;
 
@@ -2559,7 +2559,7 @@ namespace GarbeNia
 
                                 if (ColumnNameDictionary != null && ColumnNameDictionary.ContainsKey(fullName))
                                     iname = ColumnNameDictionary[fullName];
-                                else if (!TryGetColumnAttributeName(member, out iname) || !TryFindColumn(iname, _context.IsTempTable, _useExact, false))
+                                else if (!TryGetColumnAttributeName(ii, out iname) || !TryFindColumn(iname, _context.IsTempTable, _useExact, false))
                                 {
                                     iname = accessor + "." + ii.Name;
 
@@ -2635,7 +2635,7 @@ namespace GarbeNia
 
                                 if (ColumnNameDictionary != null && ColumnNameDictionary.ContainsKey(fullName))
                                     iname = ColumnNameDictionary[fullName];
-                                else if (!TryGetColumnAttributeName(member, out iname) || !TryFindColumn(iname, _context.IsTempTable, _useExact, false))
+                                else if (!TryGetColumnAttributeName(ii, out iname) || !TryFindColumn(iname, _context.IsTempTable, _useExact, false))
                                 {
                                     iname = accessor + "." + ii.Name;
 
@@ -2711,7 +2711,7 @@ namespace GarbeNia
 
                                 if (ColumnNameDictionary != null && ColumnNameDictionary.ContainsKey(fullName))
                                     iname = ColumnNameDictionary[fullName];
-                                else if (!TryGetColumnAttributeName(member, out iname) || !TryFindColumn(iname, _context.IsTempTable, _useExact, false))
+                                else if (!TryGetColumnAttributeName(ii, out iname) || !TryFindColumn(iname, _context.IsTempTable, _useExact, false))
                                 {
                                     iname = accessor + "." + ii.Name;
 
