@@ -32,12 +32,16 @@ namespace GarbeNia
 
             var list = source.Cast<ISoftDelete>();
 
-            // The query is deferred. It is evaluated once by Any and again when the insert
-            // enumerates it.
+            // The queries are deferred. Each is evaluated once by Any and again when the delete
+            // or the insert enumerates it.
             var listAdded = list.Where(q => q.IsDeleted == false);
+            var listDeleted = list.Where(q => q.IsDeleted);
 
-            // Only items with IsDeleted false are sent, and they are inserted with every column
-            // except Id.
+            // As in the DataTable overload, items with IsDeleted true are deleted by Id first.
+            if (listDeleted.Any())
+                BulkDelete(listDeleted, c => c.Name == "Id");
+
+            // Items with IsDeleted false are inserted with every column except Id.
             if (listAdded.Any())
                 BulkInsert(listAdded, options => options.ColumnInputExpression = c => c.Name != "Id", default(Action<BulkOptions<ISoftDelete>>));
 
