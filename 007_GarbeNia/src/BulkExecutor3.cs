@@ -1760,11 +1760,6 @@ internal class BulkExecutor3
             DbContextExtensions.CloseConnection(@this.Connection, context);
         }
 
-        if (shouldResetMapping)
-        {
-            @this.ColumnMappings.Clear();
-        }
-
         if (shouldResetDestinationTableName)
         {
             @this.DestinationTableName = "";
@@ -1787,6 +1782,11 @@ internal class BulkExecutor3
                     }
                 }
             }
+        }
+
+        if (shouldResetMapping)
+        {
+            @this.ColumnMappings.Clear();
         }
     }
 
