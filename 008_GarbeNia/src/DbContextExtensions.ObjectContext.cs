@@ -67,10 +67,8 @@ public static partial class DbContextExtensions
 
                 foreach (DataRow row in sourceTable.Rows)
                 {
-                    // Every row of the working column ends up DBNull whatever the source cell
-                    // held, so values from spatial and hierarchy columns are not carried over into
-                    // the working column.
-                    row[workingColumn] = row[unsupportedColumn] == DBNull.Value ? DBNull.Value : DBNull.Value;
+                    // Each row's value, DBNull included, is carried over into the working column.
+                    row[workingColumn] = row[unsupportedColumn] == DBNull.Value ? DBNull.Value : row[unsupportedColumn];
                 }
 
                 // The original column must be removed before the rename below; renaming first

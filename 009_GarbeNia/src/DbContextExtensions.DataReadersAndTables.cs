@@ -401,7 +401,7 @@ public static partial class DbContextExtensions
 
     /// <summary>
     /// Replaces every DbGeometry, DbGeography or HierarchyId column with an object-typed column of
-    /// the same name that holds only DBNull. Nothing happens when the table has no such column.
+    /// the same name that holds the same values. Nothing happens when the table has no such column.
     /// </summary>
     internal static void RemoveSpatialColumns(DataTable dt)
     {
@@ -429,7 +429,7 @@ public static partial class DbContextExtensions
 
                 foreach (DataRow row in dt.Rows)
                 {
-                    row[workingColumn] = DBNull.Value;
+                    row[workingColumn] = row[column];
                 }
 
                 // Removing the original before renaming frees its name, since a DataTable rejects

@@ -45,6 +45,21 @@ public class ContextHelperTests
     }
 
     [Fact]
+    public void ToDataTable_keeps_the_values_of_a_spatial_column_it_retypes()
+    {
+        var table = new DataTable();
+        table.Columns.Add("Shape", typeof(System.Data.Spatial.DbGeometry));
+        var shape = System.Data.Spatial.DbGeometry.FromText("POINT(1 2)");
+        table.Rows.Add(shape);
+        EntityFrameworkManager.SqlTypeLoaded = true; // as when the SQL types assembly is at hand
+
+        DbContextExtensions.RemoveSpatialColumns(table);
+
+        Assert.Equal(typeof(object), table.Columns["Shape"].DataType);
+        Assert.Same(shape, table.Rows[0]["Shape"]);
+    }
+
+    [Fact]
     public void AddOrUpdateExtension_adds_the_new_entities_and_updates_the_matched_ones()
     {
         using (var db = new SqliteDatabase())
