@@ -93,11 +93,10 @@ internal class OracleBulkCommandBuilder
 
         foreach (var mc in columns)
         {
-            // Stops at the first ZZZ_INDEX column rather than skipping it, so any column listed
-            // after it in the same list gets no parameter.
+            // The ZZZ_INDEX column is skipped; every other column in the list gets its parameter.
             if (mc.ParameterName == "ZZZ_INDEX")
             {
-                return;
+                continue;
             }
 
             var parameterName = mc.ParameterName;

@@ -118,13 +118,12 @@ internal class BulkCommandBuilder
             propertyBindByName.SetValue(command, true, null);
         }
 
-        // Columns after the ZZZ_INDEX entry are never given a parameter, since the loop stops
-        // there rather than skipping it.
+        // The ZZZ_INDEX entry is skipped; every other column gets its parameter.
         foreach (ColumnDescriptor fastLoadColumnMetadata in fastLoadColumnMetadatas)
         {
             if (fastLoadColumnMetadata.SourceName == "ZZZ_INDEX")
             {
-                break;
+                continue;
             }
 
             string parameterName = fastLoadColumnMetadata.SourceName;
