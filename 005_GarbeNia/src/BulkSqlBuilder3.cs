@@ -244,7 +244,7 @@ internal class BulkSqlBuilder3
         assignments.Add("DestinationTable." + column.DestinationName + " = " + parameterName);
       }
     }
-    return string.Join(", ", assignments);
+    return string.Join(" AND ", assignments);
   }
 
   public string BuildMergeMatching(BulkOperationContext context)

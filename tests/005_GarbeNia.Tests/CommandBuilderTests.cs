@@ -33,4 +33,15 @@ public class CommandBuilderTests
             Assert.Equal(":P_1", Assert.Single(command.Parameters.Cast<SQLiteParameter>()).ParameterName);
         }
     }
+
+    [Fact]
+    public void Audit_query_joins_the_key_columns_with_AND()
+    {
+        using (var command = new SQLiteCommand())
+        {
+            new BulkSqlBuilder3().PrepareAuditQuery(Context(Column("A"), Column("B")), command);
+
+            Assert.Contains(" AND DestinationTable.B = ", command.CommandText);
+        }
+    }
 }
