@@ -442,9 +442,9 @@ internal class OracleBulkProvider2 : BulkOperationProcessor
 
                 if (context.BulkOperation.Context.ColumnMappings != null)
                 {
-                    // A parameter that a column's default formula refers to stays bound even when
-                    // the first line does not name it.
-                    if (context.BulkOperation.Context.ColumnMappings.Any(x => !string.IsNullOrEmpty(x.FormulaInsert) && x.FormulaInsertResolved.Contains(param.ParameterName)))
+                    // A parameter that a column's resolved insert formula refers to stays bound
+                    // even when the first line does not name it.
+                    if (context.BulkOperation.Context.ColumnMappings.Any(x => !string.IsNullOrEmpty(x.FormulaInsertResolved) && x.FormulaInsertResolved.Contains(param.ParameterName)))
                     {
                         continue;
                     }

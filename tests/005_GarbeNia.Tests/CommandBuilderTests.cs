@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Data.Common;
 using System.Data.SQLite;
 using System.Linq;
 using GarbeNia;
@@ -42,6 +44,35 @@ public class CommandBuilderTests
             new BulkSqlBuilder3().PrepareAuditQuery(Context(Column("A"), Column("B")), command);
 
             Assert.Contains(" AND DestinationTable.B = ", command.CommandText);
+        }
+    }
+
+    [Fact]
+    public void Oracle_merge_rerun_passes_over_an_insert_formula_of_a_column_left_out_of_the_insert()
+    {
+        var context = Context();
+        context.BulkOperation.Context.ColumnMappings.Add(new ColumnMapping { FormulaInsert = "1" });
+        var provider = new RerunCounter();
+        using (var command = new SQLiteCommand("UPDATE t" + Environment.NewLine + "--INSERT INTO t (A) VALUES(:P_0)"))
+        {
+            command.Parameters.Add(new SQLiteParameter(":P_0", new object[] { 1 }));
+            command.Parameters.Add(new SQLiteParameter(":P_1", new object[] { 2 }));
+            command.Parameters.Add(new SQLiteParameter(":ZZZ_IS_UPDATED", new object[] { DBNull.Value }));
+
+            provider.AfterMerge(context, command);
+
+            Assert.Equal(1, provider.RerunParameters);
+        }
+    }
+
+    private class RerunCounter : OracleBulkProvider2
+    {
+        internal int RerunParameters;
+
+        public override int ExecuteBulkCommand(DbCommand command, BulkOperation bulk, int arrayBindCount = 0)
+        {
+            RerunParameters = command.Parameters.Count;
+            return 0;
         }
     }
 }
