@@ -15,7 +15,6 @@ public class CommandBuilderTests
         var operation = new BulkOperation { Context = new MappingContext { DestinationTableName = "t" } };
         operation.CustomProvider = new CustomProvider(ProviderType.Oracle) { SetBindByName = (c, b) => { } };
         operation.Context.PrimaryKeyMappings.AddRange(keys);
-        operation.Context.UpdateColumns.AddRange(keys);
         return new BulkOperationContext { BulkOperation = operation };
     }
 
