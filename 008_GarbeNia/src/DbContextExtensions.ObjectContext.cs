@@ -68,7 +68,7 @@ public static partial class DbContextExtensions
                 foreach (DataRow row in sourceTable.Rows)
                 {
                     // Each row's value, DBNull included, is carried over into the working column.
-                    row[workingColumn] = row[unsupportedColumn] == DBNull.Value ? DBNull.Value : row[unsupportedColumn];
+                    row[workingColumn] = row[unsupportedColumn];
                 }
 
                 // The original column must be removed before the rename below; renaming first
