@@ -43,6 +43,18 @@ public class P010Person
     public string Greet() => "Hi " + Name;
 }
 
+namespace P010Tools
+{
+    public static class P010Counter
+    {
+        public static int Twice(int value) => value * 2;
+
+        public static int Thrice(this int value) => value * 3;
+
+        public static int Step(int value) => value + 2;
+    }
+}
+
 public class RegisterTests
 {
     [Fact]
@@ -123,6 +135,17 @@ public class RegisterTests
         context.UnregisterMember(typeof(P010Person).GetMethod("Greet"));
         Assert.False(context.IsRegisteredMember(typeof(P010Person).GetMethod("Greet")));
         Assert.Throws<EvalException>(() => context.Execute("p.Greet()", new { p = person }));
+    }
+
+    [Fact]
+    public void UnregisterMemberOfARegisteredTypeClosesOnlyThatMember()
+    {
+        var context = new EvalContext { UseCache = false, SafeMode = true };
+        context.RegisterType(typeof(P010Tools.P010Counter));
+        context.UnregisterMember(typeof(P010Tools.P010Counter).GetMethod("Step"));
+        Assert.Equal(8, context.Execute("P010Counter.Twice(4)"));
+        Assert.Equal(12, context.Execute("X.Thrice()", new { X = 4 }));
+        Assert.Throws<EvalException>(() => context.Execute("P010Counter.Step(4)"));
     }
 
     [Fact]

@@ -293,10 +293,15 @@ public partial class EvalContext
       if (method.DeclaringType != null)
         if (AliasTypes.ContainsKey(method.DeclaringType.FullName))
         {
-          // Unregistering the declaring type clears what it contributed, and re-registering its
-          // members restores the rest; the member itself is removed from AliasMembers just below.
+          // Unregistering the declaring type drops its full-name alias, which in safe mode opens
+          // every member; its members, extension methods and short name (where it differs from
+          // the full name) are registered again, and the member itself is removed from
+          // AliasMembers just below.
           UnregisterType(method.DeclaringType);
           RegisterMember(method.DeclaringType);
+          RegisterExtensionMethod(method.DeclaringType);
+          if (method.DeclaringType.Name != method.DeclaringType.FullName)
+            AliasTypes.TryAdd(method.DeclaringType.Name, method.DeclaringType);
         }
 
       // Members are grouped by simple name, so only the entry keyed by this exact MemberInfo is
