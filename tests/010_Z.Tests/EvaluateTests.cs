@@ -140,6 +140,12 @@ public class EvaluateTests
     }
 
     [Fact]
+    public void NamedArgumentsPickAmongOverloads()
+    {
+        Assert.Equal(5, new EvalContext().Execute<int>("Math.Max(val1: 3, val2: 5)"));
+    }
+
+    [Fact]
     public void TextThatDoesNotParseIsAnEvalException()
     {
         var ex = Assert.Throws<EvalException>(() => new EvalContext().Execute("1 + (2"));

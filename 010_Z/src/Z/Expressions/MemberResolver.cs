@@ -112,11 +112,11 @@ internal partial class MemberResolver
                 }
             }
         }
-        // Every NamedParameters entry of first is assumed to have a match in second by MethodParameter. With
-        // no match, Find returns null and reading match.Power throws.
+        // Each named argument binds a parameter of that name in both members, so every
+        // NamedParameters entry of first has its match in second by parameter name.
         foreach (var parameter in first.NamedParameters)
         {
-            ApplicableMemberParameter match = second.NamedParameters.Find(p => p.MethodParameter == parameter.MethodParameter)!;
+            ApplicableMemberParameter match = second.NamedParameters.Find(p => p.MethodParameter.Name == parameter.MethodParameter.Name)!;
             if (parameter.Power == match.Power)
                 continue;
             ApplicableMember choice = parameter.Power < match.Power ? first : second;
