@@ -101,8 +101,9 @@ internal static partial class ConstantFolder
 
     /// <summary>
     /// Resolves identifierName on type, trying properties, then fields, then events, then nested
-    /// types, with an exact match winning over a prefix match at each step. Falls back to dynamic
-    /// member access, inherited interfaces, the base type and finally an object-typed instance.
+    /// types, with the exact name winning at each step over the name with a "Get" prefix ("On" for
+    /// events; for nested types, any name that begins with it). Falls back to dynamic member
+    /// access, inherited interfaces, the base type and finally an object-typed instance.
     /// </summary>
     internal static Expression? ResolveMemberExpression(ExpressionScope scope, SyntaxNode node, Type type, Expression? instance, bool checkInterface = false)
     {
@@ -130,8 +131,9 @@ internal static partial class ConstantFolder
         PropertyInfo[] propertyInfos = type.GetProperties(bindingFlags | scope.TopScope.BindingFlags);
         PropertyInfo? propertyInfo = propertyInfos.FirstOrDefault(item => item.GetTokenValue().Equals(identifierName, comparison));
 
-        // A prefix match is accepted when no exact name matches, so "Len" can resolve to "Length".
-        propertyInfo ??= propertyInfos.FirstOrDefault(item => item.GetTokenValue().StartsWith(identifierName, comparison));
+        // The name with a "Get" prefix is accepted when no exact name matches, so "Name" can
+        // resolve to "GetName".
+        propertyInfo ??= propertyInfos.FirstOrDefault(item => item.GetTokenValue().Equals("Get" + identifierName, comparison));
 
         if (propertyInfo != null)
         {
@@ -144,7 +146,7 @@ internal static partial class ConstantFolder
             FieldInfo[] fieldInfos = type.GetFields(bindingFlags | scope.TopScope.BindingFlags);
             FieldInfo? fieldInfo = fieldInfos.FirstOrDefault(item => item.GetTokenValue().Equals(identifierName, comparison));
 
-            fieldInfo ??= fieldInfos.FirstOrDefault(item => item.GetTokenValue().StartsWith(identifierName, comparison));
+            fieldInfo ??= fieldInfos.FirstOrDefault(item => item.GetTokenValue().Equals("Get" + identifierName, comparison));
 
             if (fieldInfo != null)
             {
@@ -164,7 +166,7 @@ internal static partial class ConstantFolder
                 EventInfo[] eventInfos = type.GetEvents(bindingFlags | scope.TopScope.BindingFlags);
                 EventInfo? eventInfo = eventInfos.FirstOrDefault(item => item.GetTokenValue().Equals(identifierName, comparison));
 
-                eventInfo ??= eventInfos.FirstOrDefault(item => item.GetTokenValue().StartsWith(identifierName, comparison));
+                eventInfo ??= eventInfos.FirstOrDefault(item => item.GetTokenValue().Equals("On" + identifierName, comparison));
 
                 if (eventInfo != null)
                 {

@@ -21,6 +21,13 @@ public class EvaluateTests
     }
 
     [Fact]
+    public void AMemberIsFoundByItsWholeName()
+    {
+        Assert.Equal(1, new EvalContext().Execute<int>("R.Value", new { R = new P010Reading() }));
+        Assert.ThrowsAny<Exception>(() => new EvalContext().Execute("R.Val", new { R = new P010Reading() }));
+    }
+
+    [Fact]
     public void EntriesOfADictionaryAreVariables()
     {
         var values = new Dictionary<string, object> { { "X", 1 }, { "Y", 3 } };

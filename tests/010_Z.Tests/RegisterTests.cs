@@ -36,6 +36,13 @@ public class P010Bag : List<int>
     public void Remove(List<int> items) => RemoveAll(items.Contains);
 }
 
+public class P010Reading
+{
+    public int Value = 1;
+
+    public int ValueText => 2;
+}
+
 public class P010Person
 {
     public string Name { get; set; }
