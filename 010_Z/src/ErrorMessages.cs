@@ -77,6 +77,7 @@ internal class ErrorMessages
         if (syntaxNode != null)
         {
             bool throwCurrentNode = false;
+            bool jumpedToLastOperator = false;
             while (syntaxNode.Token == null && !throwCurrentNode)
             {
                 if (syntaxNode.Left != null)
@@ -97,12 +98,12 @@ internal class ErrorMessages
                     continue;
                 }
 
-                // This checks the original node's LastOperator rather than the current one, so the
-                // jump happens only once. After that, the loop ends on the next pass, when nothing
-                // else applies.
-                if (node.LastOperator != null && node.LastOperator != node)
+                // The jump to the original node's LastOperator is taken only once; after it, a
+                // node with no token and nothing below it ends the search.
+                if (node.LastOperator != null && node.LastOperator != node && !jumpedToLastOperator)
                 {
                     syntaxNode = node.LastOperator;
+                    jumpedToLastOperator = true;
                     continue;
                 }
 
