@@ -21,6 +21,13 @@ public class EvaluateTests
     }
 
     [Fact]
+    public void AMemberIsFoundByItsWholeName()
+    {
+        Assert.Equal(1, new EvalContext().Execute<int>("R.Value", new { R = new P010Reading() }));
+        Assert.ThrowsAny<Exception>(() => new EvalContext().Execute("R.Val", new { R = new P010Reading() }));
+    }
+
+    [Fact]
     public void EntriesOfADictionaryAreVariables()
     {
         var values = new Dictionary<string, object> { { "X", 1 }, { "Y", 3 } };
@@ -137,6 +144,12 @@ public class EvaluateTests
         var context = new EvalContext();
         context.RegisterType(typeof(P010Runner));
         Assert.Equal(7, context.Execute<int>("P010Runner.Run(() => 7)"));
+    }
+
+    [Fact]
+    public void NamedArgumentsPickAmongOverloads()
+    {
+        Assert.Equal(5, new EvalContext().Execute<int>("Math.Max(val1: 3, val2: 5)"));
     }
 
     [Fact]
