@@ -59,11 +59,9 @@ namespace GarbeNia
             get { return this.BatchTimeoutSetting; }
             set
             {
-                // This reads BatchTimeoutSetting before the assignment below, so the flag reflects whether
-                // the previous timeout was zero, not the new value. Setting 30 then 60 leaves the
-                // flag false, and setting it the first time leaves it true because the field
-                // starts at zero. Moving this line after the assignment would change that result.
-                this.SkipIdentityColumns = (BatchTimeoutSetting == 0);
+                // The flag is true only when the new timeout is exactly zero: setting 30 leaves it
+                // false, and setting 30 then 0 leaves it true.
+                this.SkipIdentityColumns = (value == 0);
                 this.PostOperationActions.Add(x => x.BatchTimeout = value);
                 this.BatchTimeoutSetting = value;
             }
