@@ -10,19 +10,19 @@ using System.Threading.Tasks;
 internal static class ObjectContextExtensions
 {
     /// <summary>
-    /// Each ObjectParameter is copied into a new provider parameter created by the target command,
-    /// so the parameter type matches that command.
+    /// Each provider parameter is copied into a new provider parameter created by the target
+    /// command, so the parameter type matches that command.
     /// </summary>
     internal static void CopyParameters(this DbCommand dbCommand, DbParameterCollection values)
     {
         DbParameter dbParameter = null;
 
-        // foreach casts every item to ObjectParameter, and an item of another type throws
-        // InvalidCastException.
-        foreach (ObjectParameter value in values)
+        // Every item of a provider parameter collection is a DbParameter; its name, type, size,
+        // direction and value are copied.
+        foreach (DbParameter value in values)
         {
             dbParameter = dbCommand.CreateParameter();
-            EntityExtensions.CopyFromObjectParameter(dbParameter, value);
+            EntityExtensions.CopyParameter(dbParameter, value);
             dbCommand.Parameters.Add(dbParameter);
         }
     }
