@@ -97,7 +97,7 @@ internal class BulkSqlBuilder
 
 			if (column.DefaultExpression != "ZZZ_Index")
 			{
-				var parameterName = "@" + batch.Operation.CommandParameterPrefixSetting + "0_" + parameterIndex + batch.Operation.CommandParameterSuffix;
+				var parameterName = "@" + batch.Operation.CommandParameterPrefixSetting + (batch.Operation.CommandParameterAddRowIndexSetting ? batch.EndIndex : 0) + "_" + parameterIndex + batch.Operation.CommandParameterSuffix;
 				conditions.Add("DestinationTable." + column.Collation + " = " + parameterName);
 			}
 		}
@@ -111,14 +111,14 @@ internal class BulkSqlBuilder
 	}
 
 	/// <summary>
-	/// Every value uses row 0, so this text covers one entity per command. Without CommandParameterAddRowIndexSetting
-	/// the row part becomes 0 - EndIndex, for example -5 when EndIndex is 5.
+	/// Every value uses the batch's first row (EndIndex), so this text covers one entity per command. The row
+	/// part is named as in BuildStagingValuesTable: 0 without CommandParameterAddRowIndexSetting, EndIndex with it.
 	/// </summary>
 	public string BuildMergeValues(BulkBatch batch)
 	{
 		var columns = batch.Operation.Context.Overrides.Where(i => i.DefaultExpression != "ZZZ_Index").ToList();
 		var values = new List<string>();
-		var position = 0;
+		var position = batch.EndIndex;
 
 		for (var index = 0; index < columns.Count; index++)
 		{
@@ -236,7 +236,7 @@ internal class BulkSqlBuilder
 			columns = batch.Operation.Context.SortKeys;
 		}
 
-		var position = 0;
+		var position = batch.EndIndex;
 		for (var index = 0; index < columns.Count; index++)
 		{
 			var parameterName = "@" + batch.Operation.CommandParameterPrefixSetting +
@@ -827,9 +827,9 @@ internal class BulkSqlBuilder
 
 			for (var index = 0; index < columns.Count; index++)
 			{
-				// The audit path binds keys for row 0 only, using each column's position in
+				// The audit path binds keys for the batch's first row only, using each column's position in
 				// Overrides to match the parameters created from that list.
-				var position = 0;
+				var position = batch.EndIndex;
 				var column = columns[index];
 				var parameterIndex = batch.Operation.Context.Overrides.IndexOf(column);
 
@@ -945,14 +945,14 @@ internal class BulkSqlBuilder
 				}));
 			}
 
-			// In the audit path, assignments use row-0 parameters indexed by position in
+			// In the audit path, assignments use first-row parameters indexed by position in
 			// Overrides, so they line up with the staging parameters of the single row.
 			var columns = batch.Operation.Context.Batches.Where(i => i.DefaultExpression != "ZZZ_Index").ToList();
 			var assignments = new List<string>();
 
 			for (var index = 0; index < columns.Count; index++)
 			{
-				var position = 0;
+				var position = batch.EndIndex;
 				var column = columns[index];
 
 				if (column.DefaultExpression != "ZZZ_Index")
