@@ -686,8 +686,8 @@ internal class BulkOperationExecutor
 			return false;
 		}
 
-		// A Count of -1 means the row total is unknown. Batches are taken until one comes back
-		// with fewer rows than BatchSize, based on Position.
+		// A Count of -1 means the row total is unknown. Batches are taken until none is left or one
+		// comes back with fewer rows than BatchSize, based on Position.
 		if (action.Mappings.Count == -1)
 		{
 			DataSource2 list;
@@ -701,7 +701,7 @@ internal class BulkOperationExecutor
 					action.ChildBatches.ForEach(x => x.Mappings = list);
 					Execute(action.ChildBatches);
 				}
-			} while (list.Position >= action.BatchSize - 1);
+			} while (list != null && list.Position >= action.BatchSize - 1);
 		}
 		else if (action.Mappings.Count > action.BatchSize)
 		{
