@@ -437,7 +437,7 @@ internal class BulkOperationProcessor
             return false;
 
         // A Count of -1 marks a source of unknown length that is read forward. It is drained in
-        // BatchSize chunks until a chunk ends short of a full batch.
+        // BatchSize chunks until none is left or a chunk ends short of a full batch.
         if (first.Iterator.Count == -1)
         {
             AccessorIteratorBase batch;
@@ -449,7 +449,7 @@ internal class BulkOperationProcessor
                     first.ChildContexts.ForEach(x => x.Iterator = batch);
                     Execute(first.ChildContexts);
                 }
-            } while (batch.Position >= first.BatchSize - 1);
+            } while (batch != null && batch.Position >= first.BatchSize - 1);
         }
         else if (first.Iterator.Count > first.BatchSize)
         {
