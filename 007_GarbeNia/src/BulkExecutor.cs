@@ -663,7 +663,7 @@ internal class BulkExecutor
                     action.Actions.ForEach(p => p.DataSource = batch);
                     Execute(action.Actions);
                 }
-            } while (batch.Position2 >= action.BatchSize - 1);
+            } while (batch != null && batch.Position2 >= action.BatchSize - 1);
         }
         else if (action.DataSource.Count > action.BatchSize)
         {
