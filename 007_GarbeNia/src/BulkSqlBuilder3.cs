@@ -57,8 +57,8 @@ internal class BulkSqlBuilder3
     }
 
     /// <summary>
-    /// The WHERE clause is filled from BuildUpdateAssignments, so it uses parameter names for row
-    /// slot 0 only.
+    /// The WHERE clause is filled from BuildUpdateAssignments, so it uses parameter names for the
+    /// batch's first row only.
     /// </summary>
     public void SetAuditCommand(BulkContext context, DbCommand command)
     {
@@ -104,8 +104,8 @@ internal class BulkSqlBuilder3
 
     /// <summary>
     /// The parameter index is the column's position in AddedColumns, not in ConvertedColumns, so
-    /// each name matches the one BuildStagingUnion declares for that column. The row part is always
-    /// "0_", whatever the indexing mode.
+    /// each name matches the one BuildStagingUnion declares for that column. The row part names the
+    /// batch's first row as BuildStagingUnion does: "0_", or CurrentIndex with absolute indexing.
     /// </summary>
     public string BuildUpdateAssignments(BulkContext context)
     {
@@ -121,7 +121,7 @@ internal class BulkSqlBuilder3
 
             if (mapping.CollationName != "ZZZ_Index")
             {
-                var parameterName = "@" + bulk.CommandParameterName + "0_" + index + bulk.CommandParameterSuffix;
+                var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? context.CurrentIndex : 0) + "_" + index + bulk.CommandParameterSuffix;
                 listMapping.Add("DestinationTable." + mapping.DbTypeName + " = " + parameterName);
             }
         }
@@ -139,7 +139,7 @@ internal class BulkSqlBuilder3
     }
 
     /// <summary>
-    /// Produces parameter names for one row only, with row position 0. The index counts only the
+    /// Produces parameter names for one row only, the batch's first row. The index counts only the
     /// columns left after ZZZ_Index is removed, so it runs from 0 to n-1 with no gaps.
     /// </summary>
     public string BuildMergeValues(BulkContext context)
@@ -150,9 +150,9 @@ internal class BulkSqlBuilder3
 
         for (int index = 0; index < list.Count; index++)
         {
-            var rowIndex = 0;
-            // With relative indexing the row part is 0 minus RowStart, so it is "0_" only when
-            // RowStart is 0.
+            var rowIndex = context.CurrentIndex;
+            // With relative indexing the row part is CurrentIndex minus CurrentIndex, so it is "0_"
+            // as in BuildStagingUnion.
             var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.CurrentIndex) + "_") + bulk.Context.AddedColumns.IndexOf(list[index]) + bulk.CommandParameterSuffix;
             result.Add(parameterName);
         }
@@ -247,7 +247,7 @@ internal class BulkSqlBuilder3
 
     /// <summary>
     /// Uses the same column list as BuildInsertColumnNames, so the VALUES entries line up one to
-    /// one with the column names. The names are for row position 0 only.
+    /// one with the column names. The names are for the batch's first row only.
     /// </summary>
     public string BuildInsertValues(BulkContext context)
     {
@@ -260,7 +260,7 @@ internal class BulkSqlBuilder3
             list = bulk.Context.ExpressionColumns;
         }
 
-        var rowIndex = 0;
+        var rowIndex = context.CurrentIndex;
         for (int index = 0; index < list.Count; index++)
         {
             var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.CurrentIndex) + "_") + index + bulk.CommandParameterSuffix;
@@ -811,14 +811,14 @@ internal class BulkSqlBuilder3
         if (bulk.ActionType == BulkOperationActionType.Update)
         {
             // Single-row UPDATE ... RETURNING reads keys from parameters instead of the staging
-            // table, so each key compares to its parameter for row position 0. Its index is the
-            // column's position in AddedColumns, the same numbering the staging union uses.
+            // table, so each key compares to its parameter for the batch's first row. Its index is
+            // the column's position in AddedColumns, the same numbering the staging union uses.
             if (useAuditOrOutput)
             {
                 var mappings = bulk.Context.ConvertedColumns;
                 for (int index = 0; index < mappings.Count; index++)
                 {
-                    var rowIndex = 0;
+                    var rowIndex = context.CurrentIndex;
                     var mapping = mappings[index];
                     var columnIndex = bulk.Context.AddedColumns.IndexOf(mapping);
 
@@ -989,14 +989,14 @@ internal class BulkSqlBuilder3
                 }));
             }
 
-            // For the parameter-based UPDATE, each SET value is the parameter for row position 0,
-            // numbered by the column's AddedColumns position so it matches the parameter the
+            // For the parameter-based UPDATE, each SET value is the parameter for the batch's first
+            // row, numbered by the column's AddedColumns position so it matches the parameter the
             // staging union declares.
             var list = bulk.Context.TypedColumns.Where(i => i.CollationName != "ZZZ_Index").ToList();
             var listMapping = new List<string>();
             foreach (var mapping in list)
             {
-                var rowIndex = 0;
+                var rowIndex = context.CurrentIndex;
                 var index = bulk.Context.AddedColumns.IndexOf(mapping);
                 var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.CurrentIndex) + "_") + index + bulk.CommandParameterSuffix;
                 var value = parameterName;
