@@ -848,7 +848,7 @@ internal class SqlBulkOperationExecutor : BulkExecutor4
                         BuildAuditEntries(bulkOperation, table);
                     }
 
-                    hasMoreRows = table.Rows.Count > 1 && !isSoftDelete;
+                    hasMoreRows = table.Rows.Count > 0 && !isSoftDelete;
                 }
                 else
                 {
