@@ -186,6 +186,22 @@ namespace GarbeNia.Tests
             Assert.Equal("Ann 30", context.Customers.AsNoTracking().Select(x => x.Name + " " + x.Age).Single());
         }
 
+        /// <summary>An input name that matches no column stops the insert instead of leaving its column unwritten.</summary>
+        [Fact]
+        public void An_input_name_that_matches_no_column_fails_the_insert()
+        {
+            using var context = CreateTables();
+            var connection = context.Database.GetDbConnection();
+            connection.Open();
+            var bulk = new BulkOperation<Customer>(connection) { DestinationTableName = "p001_customer", DataSource = new List<Customer> { new Customer { Name = "Ann", Age = 30 } } };
+            bulk.ColumnInputNames = new List<string> { "Name", "Agee" };
+
+            bulk.ActionType = BulkOperationActionType.Insert;
+            var error = Assert.Throws<Exception>(() => { if (bulk.PrepareExecution()) bulk.ExecuteBulk(); });
+            Assert.Contains("resolving ColumnInput", error.Message);
+            Assert.Equal(0, context.Customers.Count());
+        }
+
         /// <summary>
         /// With IgnoreErrors, a class-typed property chosen by an expression is expanded, and each
         /// sub-property goes to the column its own column attribute names.

@@ -435,9 +435,9 @@ namespace GarbeNia
                 }
                 catch
                 {
-                    // When ThrowOnError is false, a column that cannot be mapped is skipped
-                    // silently. The method returns true in every case.
-                    if (ThrowOnError)
+                    // When ThrowOnError is true, a column that cannot be mapped is skipped
+                    // silently. Otherwise the error is rethrown.
+                    if (!ThrowOnError)
                         throw;
                 }
             }
