@@ -785,10 +785,10 @@ internal class BulkOperationProvider : BulkOperationExecutor2
                     if (currentBulkOperation.UseRowsAffected)
                         WriteAuditLog(currentBulkOperation, dataTable);
 
-                    // A round counts as productive only with more than one result row, so a table
-                    // holding a single row ends the loop. A soft-delete formula always limits the
-                    // statement to one round.
-                    hasMoreRows = dataTable.Rows.Count > 1 && !hasSoftDeleteFormula;
+                    // A round counts as productive with any result row, so only an empty table
+                    // ends the loop. A soft-delete formula always limits the statement to one
+                    // round.
+                    hasMoreRows = dataTable.Rows.Count > 0 && !hasSoftDeleteFormula;
                 }
                 else
                 {
