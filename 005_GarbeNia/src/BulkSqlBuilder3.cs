@@ -239,8 +239,8 @@ internal class BulkSqlBuilder3
       int parameterIndex = bulk.Context.UpdateColumns.IndexOf(column);
       if (column.SourceName != "ZZZ_Index")
       {
-        // This name always uses row part "0_", whatever CommandParameterAddRowIndex is.
-        string parameterName = "@" + bulk.CommandParameterPrefix + "0_" + parameterIndex + bulk.CommandParameterSuffix;
+        // The batch's first row names the key, as the update's key match does.
+        string parameterName = GetParameterName(context, "@", context.RowCount, parameterIndex);
         assignments.Add("DestinationTable." + column.DestinationName + " = " + parameterName);
       }
     }
