@@ -184,18 +184,17 @@ public static partial class DbContextExtensions
                 var r = new Regex($"(?i)(?'delete' *DELETE)?(?'update' *UPDATE +|@)\\[{typeof(TEntity).Name}\\] AS \\[Extent1\\]");
                 fromClause = r.Replace(fromClause, $"${{delete}}${{update}}[{tableAlias}] AS [{tableAlias}]");
             }
-            // A hint is appended only when a real cancellation token is supplied; the text is
-            // passed to InPlaceBulkOperation along with the expression, and the default token
-            // sends the clause without the hint.
-            fromClause += cancellationToken != CancellationToken.None ? "/*BatchSize(0)*//*EntitiesType(All)*/" : "";
+            // The batch and entity-type hint is appended whatever the cancellation token; the
+            // text is passed to InPlaceBulkOperation along with the expression.
+            fromClause += "/*BatchSize(0)*//*EntitiesType(All)*/";
             rowAffected = await query.InPlaceBulkOperation(parser.ToEntityExpression<TEntity>(), fromClause, bulkOperationFactory, cancellationToken);
         }
         else
         {
 
-            // Same hint rule as in the branch above, applied before the alias substitution so it
+            // Same hint as in the branch above, applied before the alias substitution so it
             // is never affected by the replacements that follow.
-            fromClause += cancellationToken != CancellationToken.None ? "/*BatchSize(0)*//*EntitiesType(All)*/" : "";
+            fromClause += "/*BatchSize(0)*//*EntitiesType(All)*/";
             // Every "[Extent1]" becomes the alias, but the reference to the first updated column
             // is pointed back at [Extent1]. An empty update expression makes First() throw
             // InvalidOperationException, and the result depends on the property order that
