@@ -268,8 +268,8 @@ public static partial class DatabaseExtensions
                 // the row before returning.
                 using (DbDataReader reader = dbCommand.ExecuteReader())
                 {
-                    // Move to the first record
-                    reader.Read();
+                    // Move to the first record; an empty result gives the default value
+                    if (!reader.Read()) return default(T);
 
                     // Only the first row is mapped. Any further rows and result sets are discarded
                     // when the reader is disposed.
@@ -423,8 +423,8 @@ public static partial class DatabaseExtensions
 
                 using (DbDataReader reader = dbCommand.ExecuteReader())
                 {
-                    // Move to the first record
-                    reader.Read();
+                    // Move to the first record; an empty result gives null
+                    if (!reader.Read()) return null;
 
                     // One dynamic object is built from the current row. The reader is disposed
                     // right after, so nothing may keep reading from it later.
