@@ -875,7 +875,7 @@ internal class SqlServerBulkProvider : BulkExecutor
 
                     // With audit validation and no separate output query, each pass reads its
                     // affected rows as a table and audits them.
-                    hasMoreRows = table.Rows.Count > 1 && !isSoftDelete;
+                    hasMoreRows = table.Rows.Count > 0 && !isSoftDelete;
                 }
                 else
                 {
