@@ -814,7 +814,7 @@ internal class SqlServerBulkProvider : BulkOperationExecutor
                     // The statement repeats only while rows are still being affected. A soft
                     // delete runs only once, because rows that were soft deleted would still match
                     // on the next run.
-                    hasMore = table.Rows.Count > 1 && !isSoftDelete;
+                    hasMore = table.Rows.Count > 0 && !isSoftDelete;
                 }
                 else
                 {
