@@ -573,7 +573,7 @@ class BulkSqlProvider : BulkExecutor
 
                 foreach (DataColumn column in destinationKeysTable.Columns)
                 {
-                    if (hasMatchedColumns == false || bulkContext.Operation.Context.MatchedColumns.Select(c => SubsetOperationBase.SubsetPrefix + c.CollationName).Contains(column.ColumnName, StringComparer.OrdinalIgnoreCase))
+                    if (hasMatchedColumns == false || !bulkContext.Operation.Context.MatchedColumns.Select(c => SubsetOperationBase.SubsetPrefix + c.CollationName).Contains(column.ColumnName, StringComparer.OrdinalIgnoreCase))
                     {
                         // A NULL becomes an empty string, so a NULL and an empty text value
                         // produce the same key.
@@ -714,11 +714,11 @@ class BulkSqlProvider : BulkExecutor
                     bulkOperation.Log = bulkContext.Operation.Log;
                 }
 
-                // Only key columns, or only matched columns when any exist, are mapped as keys.
-                // These decide which destination rows the nested operation targets.
+                // Only key columns are mapped as keys (the matched columns' SubsetPrefix names are
+                // no destination columns). These decide which destination rows the nested operation targets.
                 foreach (DataColumn column in destinationKeysTable.Columns)
                 {
-                    if (hasMatchedColumns == false || bulkContext.Operation.Context.MatchedColumns.Select(c => SubsetOperationBase.SubsetPrefix + c.CollationName).Contains(column.ColumnName, StringComparer.OrdinalIgnoreCase))
+                    if (hasMatchedColumns == false || !bulkContext.Operation.Context.MatchedColumns.Select(c => SubsetOperationBase.SubsetPrefix + c.CollationName).Contains(column.ColumnName, StringComparer.OrdinalIgnoreCase))
                     {
                         bulkOperation.ColumnMappings.Add(column.ColumnName, true);
                     }
@@ -757,7 +757,7 @@ class BulkSqlProvider : BulkExecutor
 
                 foreach (DataColumn column in destinationKeysTable.Columns)
                 {
-                    if (hasMatchedColumns == false || bulkContext.Operation.Context.MatchedColumns.Select(c => SubsetOperationBase.SubsetPrefix + c.CollationName).Contains(column.ColumnName, StringComparer.OrdinalIgnoreCase))
+                    if (hasMatchedColumns == false || !bulkContext.Operation.Context.MatchedColumns.Select(c => SubsetOperationBase.SubsetPrefix + c.CollationName).Contains(column.ColumnName, StringComparer.OrdinalIgnoreCase))
                     {
                         bulkOperation.ColumnMappings.Add(column.ColumnName, true);
                     }

@@ -29,7 +29,7 @@ namespace GarbeNia.Tests
         /// <summary>Whether the synchronize deletes the missing rows through a nested operation (MySQL, SQLite) rather than in its own statement (PostgreSQL).</summary>
         protected virtual bool DeletesThroughNestedOperation => false;
 
-        private DbConnection Fresh()
+        protected DbConnection Fresh()
         {
             var connection = Open();
             Run(connection, "DROP TABLE IF EXISTS " + Table);
@@ -46,7 +46,7 @@ namespace GarbeNia.Tests
             }
         }
 
-        private List<Member> Read(DbConnection connection)
+        protected List<Member> Read(DbConnection connection)
         {
             var rows = new List<Member>();
             using (var command = connection.CreateCommand())
@@ -64,7 +64,7 @@ namespace GarbeNia.Tests
             return rows;
         }
 
-        private void Execute(DbConnection connection, BulkOperationActionType action, IEnumerable<Member> rows, Action<BulkOperation> options = null)
+        private protected void Execute(DbConnection connection, BulkOperationActionType action, IEnumerable<Member> rows, Action<BulkOperation> options = null)
         {
             using (var operation = new BulkOperation { Connection = connection, DestinationTableName = Table, DataSource = rows.ToList() })
             {
@@ -221,6 +221,26 @@ namespace GarbeNia.Tests
             var connection = new MySqlConnection(Environment.GetEnvironmentVariable("BACKEND_MARIADB"));
             connection.Open();
             return connection;
+        }
+
+        /// <summary>
+        /// Two destination rows share the delete key subset's value: the rows missing from the
+        /// source are still told apart by their keys, and the run reaches the nested delete, which
+        /// the licence refuses.
+        /// </summary>
+        [Fact]
+        public void Synchronize_with_a_delete_key_subset_keys_destination_rows_by_their_key()
+        {
+            using (var connection = Fresh())
+            {
+                var rows = new List<Member> { new Member { Name = "Ann", Points = 1 }, new Member { Name = "Bob", Points = 1 }, new Member { Name = "Cid", Points = 2 } };
+                Execute(connection, BulkOperationActionType.Insert, rows);
+                var wanted = new List<Member> { new Member { Id = rows[1].Id, Name = "Bobby", Points = 1 } };
+
+                var error = Assert.Throws<Exception>(() => Execute(connection, BulkOperationActionType.Synchronize, wanted, x => x.ColumnSynchronizeDeleteKeySubsetNames = new List<string> { "Points" }));
+                Assert.Contains("trial period is expired", error.Message);
+                Assert.Equal(new[] { "Ann:1", "Bobby:1", "Cid:2" }, Read(connection).Select(x => x.Name + ":" + x.Points));
+            }
         }
     }
 }
