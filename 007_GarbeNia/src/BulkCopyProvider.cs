@@ -820,8 +820,8 @@ internal class BulkCopyProvider : BulkExecutor
 					}
 
 					// Unless the operation soft deletes, the command runs again while the output
-					// holds more than one row. A soft delete always stops after one pass.
-					hasMoreRows = dataTable.Rows.Count > 1 && !isSoftDelete;
+					// holds any row. A soft delete always stops after one pass.
+					hasMoreRows = dataTable.Rows.Count > 0 && !isSoftDelete;
 				}
 				else
 				{
