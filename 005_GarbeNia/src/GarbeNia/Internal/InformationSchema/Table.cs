@@ -156,17 +156,17 @@ namespace GarbeNia.Internal.InformationSchema
                 if (this.MatchedColumns == null)
                 {
                     // Double-checked lock: several operations can share one Table, and the lookups
-                    // must be built only once. MatchedColumns is assigned first, so another thread
-                    // that sees it non-null may briefly read the other two fields as still null.
+                    // must be built only once. MatchedColumns is assigned last, so another thread
+                    // that sees it non-null also sees the other two fields set.
                     lock (this.SyncRoot)
                     {
                         if (this.MatchedColumns == null)
                         {
                             var lookups = BuildLookups(this.ColumnsByName, this.ColumnsByNameIgnoreCase, this.CaseDuplicateNames, null);
 
-                            this.MatchedColumns = lookups.ExactColumns;
                             this.MatchedColumnsIgnoreCase = lookups.IgnoreCaseColumns;
                             this.MatchedNames = lookups.Names;
+                            this.MatchedColumns = lookups.ExactColumns;
                         }
                     }
                 }
