@@ -857,9 +857,9 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
                         WriteAuditEntries(ctx.BulkOperation, dt);
                     }
 
-                    // Repeats only while more than one row is returned, so a single final row
-                    // stops the loop.
-                    hasMoreRows = dt.Rows.Count > 1 && !hasSoftDeleteFormula;
+                    // Repeats while a pass returns any row, so only an empty pass stops the
+                    // loop.
+                    hasMoreRows = dt.Rows.Count > 0 && !hasSoftDeleteFormula;
                 }
                 else
                 {
