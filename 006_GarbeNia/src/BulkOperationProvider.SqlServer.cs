@@ -649,9 +649,8 @@ internal class SqlServerBulkProvider : BaseActionExecutor
                         CreateAuditEntries(action.Operation, ids);
                     }
 
-                    // With audit enabled, the loop runs again only while a pass returns more than
-                    // one row.
-                    loop = ids.Rows.Count > 1;
+                    // With audit enabled, the loop runs again while a pass returns any row.
+                    loop = ids.Rows.Count > 0;
                 }
                 else
                 {
