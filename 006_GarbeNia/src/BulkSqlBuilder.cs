@@ -249,8 +249,8 @@ OUTPUT
     }
 
     /// <summary>
-    /// The audit query compares each key against the row-0 parameter for that column's position in
-    /// StagingColumns. The index column is left out of the comparison.
+    /// The audit query compares each key against the batch's first-row parameter for that column's
+    /// position in StagingColumns. The index column is left out of the comparison.
     /// </summary>
     public string BuildAuditKeyAssignments(BulkOperationContext context)
     {
@@ -266,9 +266,9 @@ OUTPUT
                 continue;
             }
 
-            // The row part is fixed at "0_", so the audit lookup always reads the first row of the
-            // command.
-            string parameterName = "@" + context.Operation.ParameterPrefix + "0_" + columnIndex + context.Operation.CommandParameterSuffix;
+            // The batch's first row names the key, as the update's key match does, so the audit
+            // lookup always reads the first row of the command.
+            string parameterName = BuildParameterName(context, "@", context.EndIndex, columnIndex);
             assignments.Add("DestinationTable." + column.Expression + " = " + parameterName);
         }
 
