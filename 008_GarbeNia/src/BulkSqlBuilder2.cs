@@ -273,7 +273,8 @@ OUTPUT
                 continue;
             }
 
-            var parameterName = string.Concat("@", bulkOperation.ConnectionStringName, "0_", parameterIndex, bulkOperation.CommandParameterSuffix);
+            // The batch's first row names the key, as BuildStagingUnionSource names it.
+            var parameterName = string.Concat("@", bulkOperation.ConnectionStringName, bulkOperation.SkipCache ? context.StartIndex : 0, "_", parameterIndex, bulkOperation.CommandParameterSuffix);
 
             lines.Add("DestinationTable." + column.ColumnName + " = " + parameterName);
         }
