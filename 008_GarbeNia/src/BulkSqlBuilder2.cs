@@ -308,7 +308,7 @@ OUTPUT
         // which filters the same way.
         var list = bulkOperation.Context.UpdateProperties.Where(i => i.PropertyName != "ZZZ_Index").ToList();
         var values = new List<string>();
-        var counter = 0;
+        var counter = context.StartIndex;
 
         for (var index = 0; index < list.Count; index++)
         {
@@ -462,7 +462,7 @@ OUTPUT
             list = bulkOperation.Context.InsertIdentityProperties;
         }
 
-        var counter = 0;
+        var counter = context.StartIndex;
 
         for (var index = 0; index < list.Count; index++)
         {
@@ -1268,7 +1268,7 @@ OUTPUT
             // parameter created for that column's position in UpdateProperties.
             var list = bulkOperation.Context.PrimaryKeyProperties;
             var lines = new List<string>();
-            var counter = 0;
+            var counter = context.StartIndex;
 
             for (var index = 0; index < list.Count; index++)
             {
@@ -1394,7 +1394,7 @@ OUTPUT
 
             var list = bulkOperation.Context.UpdateSetProperties.Where(i => i.PropertyName != "ZZZ_Index").ToList();
             var lines = new List<string>();
-            var counter = 0;
+            var counter = context.StartIndex;
 
             for (var index = 0; index < list.Count; index++)
             {
