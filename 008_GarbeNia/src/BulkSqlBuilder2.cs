@@ -273,7 +273,8 @@ OUTPUT
                 continue;
             }
 
-            var parameterName = string.Concat("@", bulkOperation.ConnectionStringName, "0_", parameterIndex, bulkOperation.CommandParameterSuffix);
+            // The batch's first row names the key, as BuildStagingUnionSource names it.
+            var parameterName = string.Concat("@", bulkOperation.ConnectionStringName, bulkOperation.SkipCache ? context.StartIndex : 0, "_", parameterIndex, bulkOperation.CommandParameterSuffix);
 
             lines.Add("DestinationTable." + column.ColumnName + " = " + parameterName);
         }
@@ -307,7 +308,7 @@ OUTPUT
         // which filters the same way.
         var list = bulkOperation.Context.UpdateProperties.Where(i => i.PropertyName != "ZZZ_Index").ToList();
         var values = new List<string>();
-        var counter = 0;
+        var counter = context.StartIndex;
 
         for (var index = 0; index < list.Count; index++)
         {
@@ -461,7 +462,7 @@ OUTPUT
             list = bulkOperation.Context.InsertIdentityProperties;
         }
 
-        var counter = 0;
+        var counter = context.StartIndex;
 
         for (var index = 0; index < list.Count; index++)
         {
@@ -1267,7 +1268,7 @@ OUTPUT
             // parameter created for that column's position in UpdateProperties.
             var list = bulkOperation.Context.PrimaryKeyProperties;
             var lines = new List<string>();
-            var counter = 0;
+            var counter = context.StartIndex;
 
             for (var index = 0; index < list.Count; index++)
             {
@@ -1393,7 +1394,7 @@ OUTPUT
 
             var list = bulkOperation.Context.UpdateSetProperties.Where(i => i.PropertyName != "ZZZ_Index").ToList();
             var lines = new List<string>();
-            var counter = 0;
+            var counter = context.StartIndex;
 
             for (var index = 0; index < list.Count; index++)
             {
