@@ -131,7 +131,7 @@ internal class BulkCommandBuilder4
         int index = 0;
         while (index < columnMappingList.Count)
         {
-            int stagingIndex = 0;
+            int stagingIndex = context.StartIndex;
 
             if (columnMappingList[index].Name != "ZZZ_Index")
             {
@@ -237,7 +237,7 @@ internal class BulkCommandBuilder4
 
     /// <summary>
     /// Lists one parameter per insert column for the single-row INSERT ... VALUES. The names use
-    /// row 0 and the column position, matching the first row that BuildStagingUnionQuery creates.
+    /// the batch's first row and the column position, as BuildStagingUnionQuery names that row.
     /// </summary>
     public string BuildInsertValues(OperationContext context)
     {
@@ -250,7 +250,7 @@ internal class BulkCommandBuilder4
         if (context.BulkOperation.InsertKeepIdentity)
             columnMappingList = context.BulkOperation.context.InsertColumnsWithIdentity;
 
-        int stagingIndex = 0;
+        int stagingIndex = context.StartIndex;
 
         for (int index = 0; index < columnMappingList.Count; ++index)
         {
@@ -828,13 +828,13 @@ internal class BulkCommandBuilder4
             else
             {
                 // Audit updates have no staging source, so the key is compared against parameters
-                // named by row 0 and the column's position in StagingColumns.
+                // named by the batch's first row and the column's position in StagingColumns.
                 List<string> whereList = new List<string>();
                 List<ColumnMapping2> columnMappingList = context.BulkOperation.context.PrimaryKeyColumns;
                 int index = 0;
                 while (index < columnMappingList.Count)
                 {
-                    int stagingIndex = 0;
+                    int stagingIndex = context.StartIndex;
 
                     var columnMapping = columnMappingList[index];
 
@@ -935,8 +935,8 @@ internal class BulkCommandBuilder4
             else
             {
                 // For audit updates, each SET value is bound to the parameter at the column's
-                // StagingColumns position for row 0, because the single-row UPDATE has no
-                // StagingTable to reference.
+                // StagingColumns position for the batch's first row, because the single-row UPDATE
+                // has no StagingTable to reference.
                 var updateColumnList = context.BulkOperation.context.UpdateColumns.Where(i => i.Name != "ZZZ_Index").ToList();
 
                 List<string> updateList = new List<string>();
@@ -944,7 +944,7 @@ internal class BulkCommandBuilder4
                 int updateIndex = 0;
                 while (updateIndex < updateColumnList.Count)
                 {
-                    int staginIndex = 0;
+                    int staginIndex = context.StartIndex;
 
                     var updateColumnMapping = updateColumnList[updateIndex];
 
